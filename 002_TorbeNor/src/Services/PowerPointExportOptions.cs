@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.Windows.Media;
+using PdfSharp.Drawing;
+using System.Windows;
+using PdfSharp.Pdf;
+using ScanColor = System.Windows.Media.Color;
+
+namespace TorbeNor.Services;
+
+/// <summary>
+/// Pages are 0-based; null exports all of them, and Dpi only matters when PageAsPicture is true.
+/// </summary>
+public sealed record PowerPointExportOptions(
+    bool PageAsPicture = false,   // true: one image per page
+    int Dpi = 150,                // picture resolution when PageAsPicture
+    bool Comments = true,         // export comments
+    bool Links = true,            // export links
+    IReadOnlyList<int>? Pages = null,  // 0-based PDF pages to export (null = all)
+    bool EmbedFonts = true);      // embed fonts in the presentation

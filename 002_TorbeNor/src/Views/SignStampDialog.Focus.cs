@@ -1,0 +1,5 @@
+namespace TorbeNor.Views;
+
+public partial class SignStampDialog
+{
+}
