@@ -21,13 +21,7 @@ public enum NewFieldKind { Text, CheckBox, RadioButton, ComboBox, ListBox, PushB
 
 public enum OfficeEngine { MsOffice, LibreOffice }
 
-/// <summary>Which Office application.</summary>
-public enum OfficeHost { Word, Excel, PowerPoint, Outlook }
-
 public enum OfficeKind { Word, Excel, PowerPoint }
-
-/// <summary>What goes in the PDF from a deck.</summary>
-public enum OfficePdfScope { All, Current, Selection }
 
 public enum PageKind { Empty, Scan, Digital, ScannedText }
 
