@@ -21,7 +21,7 @@ public sealed class Sandbox : IDisposable
         Folder = Path.Combine(Path.GetTempPath(), "torbeNor-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Printer);
         string built = AppDomain.CurrentDomain.BaseDirectory;
-        foreach (string name in new[] { "torbeNor.PrintWatch.exe", "torbeNor.PrintWatch.exe.config", "torbeNor.Common.dll" })
+        foreach (string name in new[] { "torbeNor.PrintWatch.exe", "torbeNor.PrintWatch.exe.config", "torbeNor.Common.dll", "TORBENOR.GPD", "libwinspool.so" })
             File.Copy(Path.Combine(built, name), Path.Combine(Printer, name));
     }
 
@@ -31,6 +31,9 @@ public sealed class Sandbox : IDisposable
     public string App => Path.Combine(Folder, "App");
 
     public string Printer => Path.Combine(App, "printer");
+
+    /// <summary>The print spooler stand-in's state (stubs/winspool).</summary>
+    public string Spool => Path.Combine(Folder, "spool");
 
     /// <summary>Runs torbeNor.PrintWatch.exe with these arguments and returns its exit code.</summary>
     public int PrintWatch(params string[] args)
@@ -44,6 +47,8 @@ public sealed class Sandbox : IDisposable
         start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "machine");
         start.EnvironmentVariables["MONO_IOMAP"] = "all";
         start.EnvironmentVariables["TORBENOR_ADDONS_TESTROOT"] = "Test";
+        start.EnvironmentVariables["TORBENOR_PRINTER_NAME"] = "Test Printer";
+        start.EnvironmentVariables["WINSPOOL_STATE"] = Spool;
         using var process = Process.Start(start)!;
         process.WaitForExit();
         return process.ExitCode;
