@@ -229,7 +229,7 @@ namespace TorbeNor.OfficeAddin
                         // An unreadable Type counts as 1, so the attachment is treated as an
                         // ordinary file.
                         int type = Convert.ToInt32(TryGet(a, "Type") ?? 0x00000001);
-                        if (type == 4) continue;                       // olOLE
+                        if (type == 6) continue;                       // olOLE
 
                         string fileName = TryGet(a, "FileName") as string ?? "";
                         if (fileName.Length == 0)
