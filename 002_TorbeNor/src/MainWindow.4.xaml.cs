@@ -19,7 +19,7 @@ namespace TorbeNor
     {
         private async void Menu_CheckUpdates(object sender, RoutedEventArgs e)
         {
-            var r = await UpdateService.CheckAsync(manual: true, false);
+            var r = await UpdateService.CheckAsync(force: true, false);
             _shell.Start.SetUpdate(r.Outcome, r.Info?.Latest);
             if (r.Outcome == UpdateOutcome.CouldNotCheck)
                 SoldadexDialog.Warn(Loc.Instance["upd.title"],
@@ -36,7 +36,7 @@ namespace TorbeNor
             // Pending finish-up/what's-new dialogs wait until the application is idle.
             Dispatcher.BeginInvoke(() => { if (!ReportUnfinishedUpdate()) ShowWhatsNewAfterUpdate(); },
                 DispatcherPriority.ApplicationIdle);
-            var r = await UpdateService.CheckAsync(manual: false, true);
+            var r = await UpdateService.CheckAsync(force: false, true);
             _shell.Start.SetUpdate(r.Outcome, r.Info?.Latest);
             var settings = AppSettings.Current;
             if (r.Info is { } upd &&

@@ -27,6 +27,10 @@ public sealed partial class Loc
         // ── shared words ──
         ["common.cancel"] = ("Cancel", "ยกเลิก"),
         ["lbl.cancel"] = ("Cancel", "ยกเลิก"),
+        ["btn.ok"] = ("OK", "ตกลง"),
+        ["btn.yes"] = ("Yes", "ใช่"),
+        ["btn.no"] = ("No", "ไม่"),
+        ["btn.delete"] = ("Delete", "ลบ"),
         ["lbl.notetext"] = ("Note:", "โน้ต:"),
         ["lbl.stickynote"] = ("Note", "โน้ต"),
         ["time.min"] = ("{0} min", "{0} นาที"),

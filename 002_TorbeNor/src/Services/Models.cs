@@ -25,7 +25,7 @@ public enum OfficeKind { Word, Excel, PowerPoint }
 
 public enum PageKind { Empty, Scan, Digital, ScannedText }
 
-public enum PdfStampFieldKind { Fixed, Text, Date, AutoDate, AutoName, Tick }
+public enum PdfStampFieldKind { Fixed, Text, Date, AutoDate, AutoName, Tick, Check, Radio }
 
 public enum PenStyle { Plain, Fountain, Weighted, Pressure }
 

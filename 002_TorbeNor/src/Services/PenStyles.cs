@@ -10,7 +10,7 @@ namespace TorbeNor.Services;
 /// Pen rendering: drawing attributes per pen style and a speed-derived pressure profile.
 ///
 ///   - Plain       round, constant 2.6 pt, pressure ignored
-///   - Variable    round, 3.6 pt, speed -&gt; PressureFactor over [0.15, 0.95]
+///   - Weighted    round, 3.6 pt, speed -&gt; PressureFactor over [0.15, 0.95]
 ///   - Fountain    rectangular 1.2 x 6 pt nib rotated 45 deg, pressure ignored
 /// </summary>
 public static class PenStyles
@@ -64,8 +64,8 @@ public static class PenStyles
                 a.IgnorePressure = true;
                 break;
 
-            case PenStyle.Variable:
-            // Pressure and Variable share the round 3.6 pt tip with pressure honoured.
+            case PenStyle.Weighted:
+            // Pressure and Weighted share the round 3.6 pt tip with pressure honoured.
             case PenStyle.Pressure:
                 a.StylusTip = StylusTip.Ellipse;
                 a.Width = a.Height = VariableWidth;

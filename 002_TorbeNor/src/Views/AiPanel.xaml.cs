@@ -168,7 +168,7 @@ public partial class AiPanel : UserControl
                 SetActiveModel(ModelCombo.Text);
             }
         }
-        catch (Exception ex) { SyveBex.Error(Loc.Instance["tab.ai"], ex.Message); }
+        catch (Exception ex) { SoldadexDialog.Error(Loc.Instance["tab.ai"], ex.Message); }
         finally { SetBusy(false); }
     }
 
@@ -199,7 +199,7 @@ public partial class AiPanel : UserControl
             _docText ??= await DocumentTextProvider(_cts.Token);
             if (string.IsNullOrWhiteSpace(_docText))
             {
-                SyveBex.Info(Loc.Instance["tab.ai"], Loc.Instance["msg.noselectable"]);
+                SoldadexDialog.Info(Loc.Instance["tab.ai"], Loc.Instance["msg.noselectable"]);
                 return;
             }
 
@@ -217,7 +217,7 @@ public partial class AiPanel : UserControl
             _history.Add(new AiService.ChatMsg("assistant", summary));
         }
         catch (OperationCanceledException) { }
-        catch (Exception ex) { SyveBex.Error(Loc.Instance["tab.ai"], ex.Message); }
+        catch (Exception ex) { SoldadexDialog.Error(Loc.Instance["tab.ai"], ex.Message); }
         finally { SetBusy(false); }
     }
 
@@ -262,7 +262,7 @@ public partial class AiPanel : UserControl
             AddAssistant(reply);
         }
         catch (OperationCanceledException) { }
-        catch (Exception ex) { SyveBex.Error(Loc.Instance["tab.ai"], ex.Message); }
+        catch (Exception ex) { SoldadexDialog.Error(Loc.Instance["tab.ai"], ex.Message); }
         finally { SetBusy(false); }
     }
 
@@ -282,7 +282,7 @@ public partial class AiPanel : UserControl
     private bool Ready()
     {
         if (AiService.IsConfigured) return true;
-        SyveBex.Info(Loc.Instance["tab.ai"], Loc.Instance["ai.notconfigured"]);
+        SoldadexDialog.Info(Loc.Instance["tab.ai"], Loc.Instance["ai.notconfigured"]);
         return false;
     }
 

@@ -72,7 +72,7 @@ public partial class CreateIdDialog
     {
         if (string.IsNullOrWhiteSpace(NameBox.Text))
         {
-            SyveBex.Error(Loc.Instance["dlg.createid"], Loc.Instance["msg.needname"]);
+            SoldadexDialog.Error(Loc.Instance["dlg.createid"], Loc.Instance["msg.needname"]);
             return;
         }
         bool userStore = StoreCombo.SelectedIndex == 0;
@@ -86,13 +86,13 @@ public partial class CreateIdDialog
             password = ShowPwBtn.IsChecked == true ? PwPlain.Text : PwBox.Password;
             if (string.IsNullOrWhiteSpace(path))
             {
-                SyveBex.Error(Loc.Instance["dlg.createid"], Loc.Instance["msg.needpfxpath"]);
+                SoldadexDialog.Error(Loc.Instance["dlg.createid"], Loc.Instance["msg.needpfxpath"]);
                 return;
             }
             if (string.IsNullOrEmpty(password))
             {
                 // A .pfx without a password can't be a usable portable Digital ID.
-                SyveBex.Error(Loc.Instance["dlg.createid"], Loc.Instance["msg.needpfxpw"]);
+                SoldadexDialog.Error(Loc.Instance["dlg.createid"], Loc.Instance["msg.needpfxpw"]);
                 return;
             }
         }
@@ -118,7 +118,7 @@ public partial class CreateIdDialog
         catch (Exception ex)
         {
             // Only the exception message is shown, without the stack trace.
-            SyveBex.Error(Loc.Instance["dlg.createid"], "Could not create the Digital ID:\n\n" + ex.Message);
+            SoldadexDialog.Error(Loc.Instance["dlg.createid"], "Could not create the Digital ID:\n\n" + ex.Message);
         }
     }
 

@@ -60,7 +60,7 @@ public partial class CropDialog
         // At least one margin must be positive, because all zeros would crop nothing.
         if (LeftPt + TopPt + RightPt + BottomPt <= 0)
         {
-            SyveBex.Info("torbeNor", Loc.Instance["msg.needmargin"]);
+            SoldadexDialog.Info("torbeNor", Loc.Instance["msg.needmargin"]);
             return;
         }
         // The range is read only after the margins pass, so a bad range is reported only once
@@ -68,7 +68,7 @@ public partial class CropDialog
         Pages = ScopePages();
         if (Pages.Count == 0)
         {
-            SyveBex.Info("torbeNor", Loc.Instance["msg.nopagesinrange"]);
+            SoldadexDialog.Info("torbeNor", Loc.Instance["msg.nopagesinrange"]);
             return;
         }
         DialogResult = true;
@@ -92,7 +92,7 @@ public partial class CropDialog
         var pages = ScopePages();
         if (pages.Count == 0)
         {
-            SyveBex.Info("torbeNor", Loc.Instance["msg.nopagesinrange"]);
+            SoldadexDialog.Info("torbeNor", Loc.Instance["msg.nopagesinrange"]);
             return;
         }
         Pages = pages;

@@ -127,7 +127,7 @@ public partial class NewDynamicStampDialog : FluentWindow
 
     private void InsertAsk_Click(object sender, System.Windows.RoutedEventArgs e)
     {
-        var label = SyveBex.Prompt(Loc.Instance["stamp.dyn.title"],
+        var label = SoldadexDialog.Prompt(Loc.Instance["stamp.dyn.title"],
                                      Loc.Instance["stamp.dyn.ask.label"], "");
         if (string.IsNullOrWhiteSpace(label)) return;
         // keep the caption brace-free
@@ -164,7 +164,7 @@ public partial class NewDynamicStampDialog : FluentWindow
         // Only the name is required; empty content is allowed through to Save.
         if (string.IsNullOrWhiteSpace(t.Name))
         {
-            SyveBex.Error(Loc.Instance["stamp.dyn.title"], Loc.Instance["stamp.dyn.noname"]);
+            SoldadexDialog.Error(Loc.Instance["stamp.dyn.title"], Loc.Instance["stamp.dyn.noname"]);
             return;
         }
         try
@@ -176,7 +176,7 @@ public partial class NewDynamicStampDialog : FluentWindow
         catch (Exception ex)
         {
             // A failed save keeps the dialog open with the user's input intact.
-            SyveBex.Error(Loc.Instance["stamp.dyn.title"], ex.Message);
+            SoldadexDialog.Error(Loc.Instance["stamp.dyn.title"], ex.Message);
         }
     }
 

@@ -153,7 +153,7 @@ public partial class OcrProgressDialog : Wpf.Ui.Controls.FluentWindow
         catch (Exception ex)
         {
             Result = null;
-            SyveBex.Error(Loc.Instance["rb.ocr"], $"OCR failed:\n\n{ex.Message}");
+            SoldadexDialog.Error(Loc.Instance["rb.ocr"], $"OCR failed:\n\n{ex.Message}");
             DialogClose.Finish(this, false);
         }
         finally
@@ -271,24 +271,24 @@ public partial class OcrProgressDialog : Wpf.Ui.Controls.FluentWindow
                 if (recogniser is null) recogniser = "th";
                 var use = _typhoon;
                 // Typhoon readings apply only to the "th" and "latin" recognisers. For other
-                // scripts, the Server, FreeServer and Local choices are dropped below. Chat is not
+                // scripts, the Assist, All and Local choices are dropped below. Chat is not
                 // in that list, so it is kept.
                 bool needsThai = recogniser == "th" || recogniser == "latin";
-                if (!needsThai && use is PaddleOcrService.TyphoonUse.Server
-                                      or PaddleOcrService.TyphoonUse.FreeServer
+                if (!needsThai && use is PaddleOcrService.TyphoonUse.All
+                                      or PaddleOcrService.TyphoonUse.Assist
                                       or PaddleOcrService.TyphoonUse.Local)
                 {
                     TyphoonSkipped = true;
                     use = PaddleOcrService.TyphoonUse.None;
                 }
                 bool here = use == PaddleOcrService.TyphoonUse.Local;
-                // Chat needs a configured AI, and Server/FreeServer need Typhoon configured.
+                // Chat needs a configured AI, and Assist/All (read on the Typhoon server) need Typhoon configured.
                 // Otherwise asks stays false and the lines keep the local reading.
                 bool chat = use == PaddleOcrService.TyphoonUse.Chat && AiService.IsConfigured;
                 bool asks =
                     here || chat ||
-                    ((use == PaddleOcrService.TyphoonUse.Server
-                      || use == PaddleOcrService.TyphoonUse.FreeServer) && TyphoonOcrService.IsConfigured);
+                    ((use == PaddleOcrService.TyphoonUse.All
+                      || use == PaddleOcrService.TyphoonUse.Assist) && TyphoonOcrService.IsConfigured);
 
                 HeaderText.Text    = Loc.Instance[here ? "ocr.header.tlocal"
                                            : chat        ? "ocr.header.chat"
@@ -345,7 +345,7 @@ public partial class OcrProgressDialog : Wpf.Ui.Controls.FluentWindow
             // Without this, lines that could not be confirmed go back as the local reading the
             // page already had, which looks like nothing was done.
             if (_proofreadFailed > 0)
-                SyveBex.Warn(Loc.Instance["ocr.ai.failed.title"], string.Format(Loc.Instance["ocr.typhoon.failed"], _proofreadFailed, _proofreadError ?? "", _typhoonAsked));
+                SoldadexDialog.Warn(Loc.Instance["ocr.ai.failed.title"], string.Format(Loc.Instance["ocr.typhoon.failed"], _proofreadFailed, _proofreadError ?? "", _typhoonAsked));
             DialogClose.Finish(this, true);
             }
             catch (OperationCanceledException)
@@ -356,7 +356,7 @@ public partial class OcrProgressDialog : Wpf.Ui.Controls.FluentWindow
             catch (Exception ex)
             {
                 Result = null;
-                SyveBex.Error(Loc.Instance["rb.ocr"], $"OCR failed:\n\n{ex.Message}");
+                SoldadexDialog.Error(Loc.Instance["rb.ocr"], $"OCR failed:\n\n{ex.Message}");
                 DialogClose.Finish(this, false);
             }
             finally
@@ -384,7 +384,7 @@ public partial class OcrProgressDialog : Wpf.Ui.Controls.FluentWindow
     /// <summary>Shows an error, clears Result and closes this window.</summary>
     private void Fail(string message)
     {
-        SyveBex.Error(Loc.Instance["rb.ocr"], message);
+        SoldadexDialog.Error(Loc.Instance["rb.ocr"], message);
         Result = null;
         DialogClose.Finish(this, false);
     }
@@ -589,7 +589,7 @@ public partial class OcrProgressDialog : Wpf.Ui.Controls.FluentWindow
     {
         // Nothing is shown when every page was read.
         if (_proofreadFailed == 0) return;
-        SyveBex.Warn(
+        SoldadexDialog.Warn(
             Loc.Instance["ocr.ai.failed.title"],
             string.Format(Loc.Instance["ocr.ai.failed"], _proofreadFailed, _proofreadError ?? ""));
     }

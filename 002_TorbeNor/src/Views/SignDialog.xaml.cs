@@ -481,14 +481,14 @@ public partial class SignDialog
         // With a template selected, Save overwrites it by name without asking. Otherwise it
         // prompts for a new name.
         if (TemplateCombo.SelectedItem is SignTemplate cur) { PersistTemplate(cur.Name); return; }
-        var name = SyveBex.Prompt("Save template", "Template name:", "My signature", false);
+        var name = SoldadexDialog.Prompt("Save template", "Template name:", "My signature", false);
         if (!string.IsNullOrWhiteSpace(name)) PersistTemplate(name.Trim());
     }
 
     void SaveAsTemplate_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         var current = TemplateCombo.SelectedItem as SignTemplate;
-        var name = SyveBex.Prompt("Save as new template", "Template name:", current != null ? current.Name : "My signature", false);
+        var name = SoldadexDialog.Prompt("Save as new template", "Template name:", current != null ? current.Name : "My signature", false);
         if (!string.IsNullOrWhiteSpace(name)) PersistTemplate(name.Trim());
     }
 
@@ -502,7 +502,7 @@ public partial class SignDialog
         TemplateCombo.SelectedItem = tpls.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
         _loadedSnapshot = Snapshot();
         MarkTemplateDirty();
-        SyveBex.Info(Loc.Instance["dlg.templates"], $"Saved template '{name}'.");
+        SoldadexDialog.Info(Loc.Instance["dlg.templates"], $"Saved template '{name}'.");
     }
 
     SignTemplate BuildTemplate(string name)
@@ -551,7 +551,7 @@ public partial class SignDialog
     {
         var cur = ReasonBox.Text?.Trim() ?? "";
         if (string.IsNullOrWhiteSpace(cur)) return;
-        if (!SyveBex.Confirm(Loc.Instance["dlg.removereason"], string.Format(Loc.Instance["msg.removereason"], cur))) return;
+        if (!SoldadexDialog.Confirm(Loc.Instance["dlg.removereason"], string.Format(Loc.Instance["msg.removereason"], cur))) return;
         SignPrefs.RemoveReason(cur);
         var rem = SignPrefs.Load().Reasons;
         ReasonBox.ItemsSource = rem;
@@ -565,7 +565,7 @@ public partial class SignDialog
         var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Certificate (*.pfx;*.p12)|*.pfx;*.p12|All files (*.*)|*.*" };
         if (dlg.ShowDialog() != true) return;
         DigitalIdService.AddFileAsking(dlg.FileName, () =>
-            SyveBex.Prompt("Digital ID", $"Password for {Path.GetFileName(dlg.FileName)} (leave blank to skip):", "", mask: true));
+            SoldadexDialog.Prompt("Digital ID", $"Password for {Path.GetFileName(dlg.FileName)} (leave blank to skip):", "", mask: true));
         ReloadCerts();
         foreach (var it in CertCombo.Items)
             if (it is DigitalId d && d.PfxPath == dlg.FileName) { CertCombo.SelectedItem = it; break; }
@@ -580,14 +580,14 @@ public partial class SignDialog
     {
         if (CertCombo.SelectedItem is not DigitalId id)
         {
-            SyveBex.Info(Loc.Instance["dlg.digitalid"], "Select a Digital ID to remove first.");
+            SoldadexDialog.Info(Loc.Instance["dlg.digitalid"], "Select a Digital ID to remove first.");
             return;
         }
 
         string what = id.IsFile
             ? $"Remove '{id.DisplayName}' from the list?\n\nThe .pfx file stays on disk — this only unlinks it from torbeNor."
             : $"Permanently delete the Digital ID '{id.DisplayName}' from your Windows certificate store?\n\nThis cannot be undone.";
-        if (!SyveBex.Confirm(Loc.Instance["dlg.digitalid"], what)) return;
+        if (!SoldadexDialog.Confirm(Loc.Instance["dlg.digitalid"], what)) return;
 
         if (DigitalIdService.Remove(id))
         {
@@ -596,7 +596,7 @@ public partial class SignDialog
             CertCombo.SelectedIndex = -1; // detach the row being removed
             ReloadCerts();
         }
-        else SyveBex.Error(Loc.Instance["dlg.digitalid"],
+        else SoldadexDialog.Error(Loc.Instance["dlg.digitalid"],
             "Could not remove this Digital ID.", null);
     }
 
@@ -604,9 +604,9 @@ public partial class SignDialog
     {
         var loc = Loc.Instance;
         var id = CertCombo.SelectedItem as DigitalId;
-        if (id == null) { SyveBex.Info(loc["trust.title"], loc["sign.err.noid"]); return; }
+        if (id == null) { SoldadexDialog.Info(loc["trust.title"], loc["sign.err.noid"]); return; }
         var cert = DigitalIdService.Load(id, () =>
-            SyveBex.Prompt("Digital ID", $"Password for {id.DisplayName}:", "", mask: true));
+            SoldadexDialog.Prompt("Digital ID", $"Password for {id.DisplayName}:", "", mask: true));
         if (cert == null) return;
         new TrustIdDialog(cert) { Owner = this }.ShowDialog();
     }
@@ -619,7 +619,7 @@ public partial class SignDialog
         // Select the newly created identity
         foreach (var it in CertCombo.Items)
             if (it is DigitalId d && d.Key == dlg.Created.Key) { CertCombo.SelectedItem = it; break; }
-        SyveBex.Info(Loc.Instance["dlg.digitalid"],
+        SoldadexDialog.Info(Loc.Instance["dlg.digitalid"],
             $"Created Digital ID '{dlg.Created.DisplayName}'.\nStored in: {dlg.Created.Store}.");
     }
 
@@ -636,7 +636,7 @@ public partial class SignDialog
     void Sign_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         var id = CertCombo.SelectedItem as DigitalId;
-        if (id == null) { SyveBex.Error(Loc.Instance["sign.title"], Loc.Instance["sign.err.noid"], null); return; }
+        if (id == null) { SoldadexDialog.Error(Loc.Instance["sign.title"], Loc.Instance["sign.err.noid"], null); return; }
         SelectedId = id;
         Reason = Nn(ReasonBox.Text);
         Location = Nn(LocationBox.Text);

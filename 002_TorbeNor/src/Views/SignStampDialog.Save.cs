@@ -65,7 +65,7 @@ public partial class SignStampDialog
 
         if (png is null)
         {
-            SoldadexMsg.Show(Loc.Instance["sigstamp.empty"], "torbeNor", MessageBoxButton.OK, MessageBoxImage.Information);
+            SoldadexDialog.Info("torbeNor", Loc.Instance["sigstamp.empty"]);
             return;
         }
 

@@ -55,7 +55,7 @@ public partial class TrustIdDialog : Wpf.Ui.Controls.FluentWindow
             else
                 File.WriteAllBytes(dlg.FileName, CertTrustService.BuildAcrobatFdf(_cert, DateTime.Now));
         }
-        catch (Exception ex) { SyveBex.Error(t["trust.title"], ex.Message); return; }
+        catch (Exception ex) { SoldadexDialog.Error(t["trust.title"], ex.Message); return; }
         ShareState.Text = string.Format(t["trust.share.done"], dlg.FileName);
         ShareState.Visibility = Visibility.Visible;
     }

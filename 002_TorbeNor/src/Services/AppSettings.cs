@@ -1,0 +1,125 @@
+using System.Globalization;
+using System.IO;
+using System.Text.Json;
+
+namespace TorbeNor.Services;
+
+/// <summary>The theme the user chose; <see cref="ThemeService.ModeFor"/> maps it by name.</summary>
+public enum AppTheme { System, Light, Dark }
+
+/// <summary>
+/// The user's settings, kept as settings.json in <see cref="DataFolders.Local"/>.
+/// The Office add-in reads its "Language" entry with a plain pattern, so the file is written compact.
+/// </summary>
+public sealed class AppSettings
+{
+    /// <summary>The settings of this run, read once from disk; <see cref="Save"/> writes them back.</summary>
+    public static AppSettings Current { get; } = Load();
+
+    internal static string FilePath => Path.Combine(DataFolders.Local, "settings.json");
+
+    // ---- look and language / หน้าตาและภาษา ----
+    /// <summary>"th" or "en"; a first run follows the system's language.</summary>
+    public string Language { get; set; } = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "th" ? "th" : "en";
+    public AppTheme Theme { get; set; }
+    /// <summary>#RRGGBB, or null for the system's accent.</summary>
+    public string? AccentColor { get; set; }
+
+    // ---- who the user is / ผู้ใช้ ----
+    public string IdName { get; set; } = "";
+    public string IdEmail { get; set; } = "";
+
+    // ---- licence ----
+    public string PendingLicenseRef { get; set; } = "";
+    public bool PendingLicenseSent { get; set; }
+    public string ActiveLicenseRef { get; set; } = "";
+    /// <summary>The date the licence was activated on, as shown in the licence dialog.</summary>
+    public string LicenseActivatedOn { get; set; } = "";
+
+    // ---- updates ----
+    public bool UpdateCheckEnabled { get; set; } = true;
+    public DateTime LastUpdateCheckUtc { get; set; }
+    public string? UpdateDeclinedVersion { get; set; }
+    public DateTime UpdateDeclinedUtc { get; set; }
+    /// <summary>The version an update was started for; the next start reports when it did not arrive.</summary>
+    public string? UpdatingTo { get; set; }
+    /// <summary>The files to open again after the update restarts the program.</summary>
+    public List<string> ReopenAfterUpdate { get; set; } = new();
+
+    // ---- reading and documents ----
+    public bool ResumeReading { get; set; } = true;
+    public List<ReadingMark> ReadingMarks { get; set; } = new();
+    public bool WarnMissingFonts { get; set; } = true;
+    public bool ShowSignatureBadge { get; set; } = true;
+    /// <summary>"2", "3" or "both": the PDF/A part last chosen.</summary>
+    public string PdfALevel { get; set; } = "";
+
+    // ---- sticky notes: the defaults a new note is born in ----
+    public string? NoteFont { get; set; }
+    public double? NoteFontSize { get; set; }
+    public bool NoteBold { get; set; }
+    public bool NoteItalic { get; set; }
+    public string? NoteColor { get; set; }
+    public string? NoteAlign { get; set; }
+    public double? NoteLineSpacing { get; set; }
+
+    // ---- OCR ----
+    public string OcrLanguage { get; set; } = "";
+    /// <summary>none, assist, all, local or chat.</summary>
+    public string OcrTyphoonUse { get; set; } = "";
+    public bool OcrSaveAsNewFile { get; set; }
+    /// <summary>"typhoon" to proofread Thai OCR with Typhoon.</summary>
+    public string ThaiOcrProofreader { get; set; } = "";
+
+    // ---- signing route ----
+    public bool RouteNotifySender { get; set; } = true;
+    /// <summary>"Program" or "Copy" (<see cref="MailVia"/>).</summary>
+    public string? RouteMailVia { get; set; }
+    public List<string>? RecentRecipients { get; set; }
+
+    // ---- ID scan ----
+    public string IdScanType { get; set; } = "";
+    public string IdScanSetName { get; set; } = "";
+    public List<string> IdScanMySet { get; set; } = new();
+    public PictureMode IdScanColour { get; set; }
+    public int IdScanDpi { get; set; } = 300;
+    public bool IdScanDirect { get; set; }
+    public bool IdScanEnhance { get; set; } = true;
+    public bool IdScanCertify { get; set; }
+    public string IdScanLabel { get; set; } = "";
+    public string IdScanName { get; set; } = "";
+    public string IdScanPurpose { get; set; } = "";
+    public string IdScanSignature { get; set; } = "";
+    public int IdScanHideStyle { get; set; }
+    public bool? IdScanSoftEdge { get; set; }
+    public double IdScanFeather { get; set; }
+    public string IdScanPurposeColour { get; set; } = "";
+    public string IdScanInkColour { get; set; } = "";
+    public string IdScanPurposeFont { get; set; } = "";
+    public string IdScanInkFont { get; set; } = "";
+    public bool IdScanEsign { get; set; }
+    public string IdScanSeal { get; set; } = "";
+
+    /// <summary>The settings on disk; a missing or unreadable file gives the defaults.</summary>
+    internal static AppSettings Load()
+    {
+        try
+        {
+            if (File.Exists(FilePath))
+                return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(FilePath)) ?? new AppSettings();
+        }
+        catch { }
+        return new AppSettings();
+    }
+
+    /// <summary>Writes the settings; a failure (locked file, denied folder) only loses this change.</summary>
+    public void Save()
+    {
+        try
+        {
+            Directory.CreateDirectory(DataFolders.Local);
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(this));
+        }
+        catch { }
+    }
+}
