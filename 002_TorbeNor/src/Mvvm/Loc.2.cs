@@ -725,5 +725,17 @@ public sealed partial class Loc
         ["site.req.sent"] = ("Request sent. Your reference is {0}.", "ส่งคำขอแล้ว เลขอ้างอิงของคุณคือ {0}"),
         ["site.req.copied"] = ("The request is copied (reference {0}). Paste it into an e-mail to us.", "คัดลอกคำขอแล้ว (เลขอ้างอิง {0}) วางลงในอีเมลแล้วส่งถึงเรา"),
         ["site.req.failed"] = ("That didn't work. Please try again.", "ทำรายการไม่สำเร็จ ลองอีกครั้ง"),
+
+        // ── OCR and AI commands (ribbon), Markdown export, the local reader ──
+        ["ocr.done"] = ("Text layer added.", "เพิ่มชั้นข้อความแล้ว"),
+        ["ocr.tlocal.unset"] = ("The local reader isn't set up: TORBENOR_TYPHOON_LOCAL_URL gives its address.", "ยังไม่ได้ตั้งค่าตัวอ่านในเครื่อง: กำหนดที่อยู่ด้วย TORBENOR_TYPHOON_LOCAL_URL"),
+        ["ocr.tlocal.silent"] = ("The local reader doesn't answer at {0}.", "ตัวอ่านในเครื่องไม่ตอบที่ {0}"),
+        ["md.title"] = ("Export to Markdown", "ส่งออกเป็น Markdown"),
+        ["md.progress"] = ("Converting page {0} of {1} to Markdown…", "กำลังแปลงหน้า {0} จาก {1} เป็น Markdown…"),
+        ["ai.ask.th"] = ("Translate this document into Thai.", "แปลเอกสารนี้เป็นภาษาไทย"),
+        ["ai.ask.en"] = ("Translate this document into English.", "แปลเอกสารนี้เป็นภาษาอังกฤษ"),
+        ["ai.ask.extract"] = ("List the key facts in this document: names, dates, amounts and reference numbers.", "สรุปข้อมูลสำคัญในเอกสารนี้: ชื่อ วันที่ จำนวนเงิน และเลขอ้างอิง"),
+        ["ai.ask.keywords"] = ("Give the keywords of this document as a comma-separated list.", "บอกคำสำคัญของเอกสารนี้ คั่นด้วยเครื่องหมายจุลภาค"),
+        ["ai.translate.title"] = ("Translation", "คำแปล"),
     };
 }

@@ -214,3 +214,9 @@ public static class AmountCrossCheck
         return written;
     }
 }
+
+/// <summary>
+/// An amount in words on <paramref name="Line"/> that none of its figures matches, with the nearest figure.
+/// ยอดเงินที่เขียนเป็นตัวหนังสือแต่ไม่ตรงกับตัวเลขในบรรทัดเดียวกัน
+/// </summary>
+public sealed record AmountMismatch(int Page, string Figure, decimal FigureValue, string Words, decimal WordsValue, string Line);

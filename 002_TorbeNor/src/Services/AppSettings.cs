@@ -70,6 +70,38 @@ public sealed class AppSettings
     public bool OcrSaveAsNewFile { get; set; }
     /// <summary>"typhoon" to proofread Thai OCR with Typhoon.</summary>
     public string ThaiOcrProofreader { get; set; } = "";
+    /// <summary>The key for the online Typhoon reader (<see cref="TyphoonOcrService"/>).</summary>
+    public string TyphoonApiKey { get; set; } = "";
+
+    // ---- AI / ปัญญาประดิษฐ์ ----
+    /// <summary>The AIs the user has set up; the AI panel and the OCR dialog pick among them by name.</summary>
+    public List<AiProfile> AiProfiles { get; set; } = new();
+    /// <summary>The profile the AI panel talks to.</summary>
+    public string AiProfileForChat { get; set; } = "";
+    /// <summary>The profile OCR reads with; blank or unknown leaves the active one in force.</summary>
+    public string AiProfileForOcr { get; set; } = "";
+    /// <summary>
+    /// The AI every call goes to unless <see cref="AiService.Use"/> picks another: a copy of the chat
+    /// profile that <see cref="SyncActiveAi"/> keeps. AI ที่ทุกคำขอใช้ คัดลอกจากโปรไฟล์ของแชต
+    /// </summary>
+    public string ActiveAiBaseUrl { get; set; } = "";
+    public string ActiveAiKey { get; set; } = "";
+    public string ActiveAiModel { get; set; } = "";
+
+    /// <summary>The profile of that name, or null.</summary>
+    public AiProfile? AiFor(string? name) => AiProfiles.FirstOrDefault(p => p.Name == name);
+
+    /// <summary>The active profile: the chat choice, else the first profile; null when there is none.</summary>
+    public AiProfile? ActiveAi() => AiFor(AiProfileForChat) ?? AiProfiles.FirstOrDefault();
+
+    /// <summary>Copies the active profile into the ActiveAi* settings that <see cref="AiService"/> reads.</summary>
+    public void SyncActiveAi()
+    {
+        var p = ActiveAi();
+        ActiveAiBaseUrl = p?.BaseUrl ?? "";
+        ActiveAiKey = p?.ApiKey ?? "";
+        ActiveAiModel = p?.Model ?? "";
+    }
 
     // ---- signing route ----
     public bool RouteNotifySender { get; set; } = true;

@@ -482,7 +482,7 @@ public static class MarkdownExportService
     /// </summary>
     internal static string WithAmountWarning(string md)
     {
-        var found = ThaiAmount.Disagreements(md);
+        var found = AmountCrossCheck.Check(new[] { (0, md) }).Select(m => m.FigureValue).Distinct().ToList();
         if (found.Count == 0) return md;
 
         // Amounts are shown with thousands separators and up to two decimals, e.g. 12500.5 becomes

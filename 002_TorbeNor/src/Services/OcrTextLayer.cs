@@ -179,7 +179,7 @@ public static class OcrTextLayer
         text = System.Text.RegularExpressions.Regex.Replace(text, @"(?<![A-Za-z])BT(?![A-Za-z])", "BT\n3 Tr");
         contentStream.Stream.Value = System.Text.Encoding.Latin1.GetBytes(text);
         // The filter described the original bytes; the new value is stored unfiltered.
-        contentStream.Elements.Remove(PdfStream.Keys.Filter);
-        contentStream.Elements.Remove(PdfStream.Keys.DecodeParms);
+        contentStream.Elements.Remove(PdfDictionary.PdfStream.Keys.Filter);
+        contentStream.Elements.Remove(PdfDictionary.PdfStream.Keys.DecodeParms);
     }
 }

@@ -97,7 +97,7 @@ public partial class AiPanel : UserControl
         // Known models for the profile's endpoint; a saved model missing from that list is put
         // first so it stays selectable.
         var models = profile is null ? new List<string>()
-            : new List<string>(AiProviders.Match(profile.BaseUrl).Models);
+            : new List<string>(AiProviders.Match(profile.BaseUrl).CommonModels);
         if (profile is not null && !string.IsNullOrWhiteSpace(profile.Model) && !models.Contains(profile.Model))
             models.Insert(0, profile.Model);
         ModelCombo.ItemsSource = models;
@@ -113,6 +113,7 @@ public partial class AiPanel : UserControl
         if (_initialising || ProviderCombo.SelectedItem is not AiProfile p) return;
         var s = AppSettings.Current;
         s.AiProfileForChat = p.Name;
+        s.SyncActiveAi();
         s.Save();
         _initialising = true;
         FillModels(p);
@@ -376,6 +377,6 @@ public static class AiPick
         if (p is null) return "";
         // A blank saved model resolves to the provider's first known model, or empty if none.
         return !string.IsNullOrWhiteSpace(p.Model) ? p.Model
-            : AiProviders.Match(p.BaseUrl).Models.FirstOrDefault() ?? "";
+            : AiProviders.Match(p.BaseUrl).CommonModels.FirstOrDefault() ?? "";
     }
 }
