@@ -35,6 +35,10 @@ public sealed class AppSettings
     public string ActiveLicenseRef { get; set; } = "";
     /// <summary>The date the licence was activated on, as shown in the licence dialog.</summary>
     public string LicenseActivatedOn { get; set; } = "";
+    /// <summary>The latest date a server reported (UTC); <see cref="TrustedTime"/> never counts from before it.</summary>
+    public DateTime LastNetworkTimeUtc { get; set; }
+    /// <summary>When the installed site licence was last confirmed on the company network; null = not yet.</summary>
+    public DateTime? SiteVerifiedUtc { get; set; }
 
     // ---- updates ----
     public bool UpdateCheckEnabled { get; set; } = true;

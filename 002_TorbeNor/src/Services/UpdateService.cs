@@ -19,7 +19,7 @@ public static class UpdateService
     private const string DefaultSetupUrl = "https://dl.app.example/torbenor-setup.exe";
     private const string SetupHost = "dl.app.example";
 
-    private static string VersionUrl =>
+    internal static string VersionUrl =>
         Environment.GetEnvironmentVariable("TORBENOR_UPDATE_URL") is { Length: > 0 } custom ? custom : DefaultVersionUrl;
 
     /// <summary>
