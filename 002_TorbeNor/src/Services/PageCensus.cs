@@ -35,7 +35,7 @@ public readonly record struct PageCensus(
     {
         PdfiumNative.ObjCensus census;
         // Only the native call is under the lock; classifying afterwards is pure and needs none.
-        lock (PdfRenderService.PdfiumLock) census = PdfiumNative.Census(bytes, pageIndex);
+        lock (PdfiumNative.PdfiumLock) census = PdfiumNative.Census(bytes, pageIndex);
         return From(census);
     }
 
