@@ -725,5 +725,8 @@ public sealed partial class Loc
         ["site.req.sent"] = ("Request sent. Your reference is {0}.", "ส่งคำขอแล้ว เลขอ้างอิงของคุณคือ {0}"),
         ["site.req.copied"] = ("The request is copied (reference {0}). Paste it into an e-mail to us.", "คัดลอกคำขอแล้ว (เลขอ้างอิง {0}) วางลงในอีเมลแล้วส่งถึงเรา"),
         ["site.req.failed"] = ("That didn't work. Please try again.", "ทำรายการไม่สำเร็จ ลองอีกครั้ง"),
+        // ── annotations: takeoff categories (issue 8) ──
+        ["to.cat.instrument"] = ("Instrument", "เครื่องมือวัด"),
+        ["to.cat.valve"] = ("Valve", "วาล์ว"),
     };
 }

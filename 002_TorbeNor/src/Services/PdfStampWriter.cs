@@ -666,7 +666,7 @@ public static class PdfStampWriter
                           StringComparison.OrdinalIgnoreCase)) return;
         // A target that already holds the id is refused, so the same id is never in one collection
         // twice.
-        if (File.Exists(targetPath) && PdfStamps.ReadCollection(targetPath).stamps.Any(s => s.Id == def.Id))
+        if (File.Exists(targetPath) && PdfStamps.ReadCollection(targetPath).Stamps.Any(s => s.Id == def.Id))
             throw new InvalidOperationException(string.Format(Mvvm.Loc.Instance["stamp.move.there"],
                 def.Title, targetTitle));
 

@@ -38,7 +38,7 @@ namespace TorbeNor.Views
 
         /// <summary>Only a brand-new tick group (no field given) shows the editable
         /// options list.</summary>
-        public StampFieldDialog(string kind, Annotation field)
+        public StampFieldDialog(string kind, Annotation? field = null)
         {
             InitializeComponent();
             _kind = kind;

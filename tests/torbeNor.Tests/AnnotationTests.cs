@@ -1,0 +1,219 @@
+using System.Text;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using PdfSharp.Pdf.IO;
+using TorbeNor.Models;
+using Xunit.Abstractions;
+using TorbeNor.Services;
+using Annot = TorbeNor.Services.IncrementalAnnotService.Annot;
+using Page = TorbeNor.Services.IncrementalAnnotService.Page;
+
+namespace TorbeNor.Tests;
+
+/// <summary>The annotations' round trip through the PDF, at the WPF-free level the editor's writers rest on.</summary>
+[Collection("Environment")]
+public sealed class AnnotationTests(ITestOutputHelper output)
+{
+    /// <summary>A4 pages; the second turned a quarter, as a scan often is.</summary>
+    static byte[] Blank(int rotate = 0)
+    {
+        using var doc = new PdfDocument();
+        doc.AddPage();
+        doc.AddPage().Rotate = rotate;
+        using var ms = new MemoryStream();
+        doc.Save(ms);
+        return ms.ToArray();
+    }
+
+    static AnnotationData A(AnnotationKind kind, double x, double y, double w, double h, string colour = "#FF1E90FF", string text = "")
+        => new() { Id = Guid.NewGuid(), Kind = kind, X = x, Y = y, Width = w, Height = h, Color = colour, Text = text, StrokeThickness = 2, Created = new DateTime(2024, 5, 11, 10, 32, 1) };
+
+    static Annot Plain(AnnotationData d) => new(d, d);
+
+    /// <summary>Each kind the editor writes, on an upright and on a turned page.</summary>
+    static List<AnnotationData> EveryKind()
+    {
+        var line = A(AnnotationKind.Arrow, 0, 0, 0, 0);
+        (line.X, line.Y, line.X2, line.Y2, line.Width, line.Height) = (100, 500, 300, 560, 200, 60);
+        (line.StartCap, line.EndCap) = (LineCapKind.Arrow, LineCapKind.Arrow);
+        var cloud = A(AnnotationKind.Cloud, 60, 600, 120, 80, "#FFCC0000");
+        cloud.CloudPoints = [0, 0, 120, 20, 60, 80];
+        var polygon = A(AnnotationKind.Cloud, 260, 600, 100, 100);
+        (polygon.CloudPoints, polygon.StraightPoly, polygon.HasFill, polygon.FillColor) = ([0, 0, 100, 0, 100, 100, 0, 100], true, true, "#FFFFFF00");
+        var ink = A(AnnotationKind.Ink, 400, 100, 80, 40, "#FF008000");
+        ink.Ink = [0, 0, 40, 40, 80, 10];
+        var text = A(AnnotationKind.FreeText, 80, 260, 240, 60, "#FF202020", "ราคารวม 1,250 บาท");
+        (text.FontSize, text.BorderColor, text.HAlign) = (18, "#FF0000FF", TextHAlignKind.Center);
+        var note = A(AnnotationKind.Note, 500, 300, 22, 22, "#FFFFD700", "Please check\nthe total");
+        note.Replies.Add(new CommentReply("r1", "Somchai", "Checked, it is right.", new DateTime(2024, 5, 12, 9, 0, 0)));
+        note.States.Add(new ReviewState("s1", "Somchai", "Accepted", new DateTime(2024, 5, 12, 9, 1, 0)));
+        var stamp = A(AnnotationKind.Stamp, 420, 700, 150, 60);
+        stamp.StampName = "Approved";
+        var locked = A(AnnotationKind.Rectangle, 40, 900, 200, 100);
+        (locked.IsLocked, locked.Layer) = (true, "Site review");
+        var hidden = A(AnnotationKind.Ellipse, 300, 900, 100, 100);
+        hidden.IsPrintable = false;
+        return [A(AnnotationKind.Highlight, 72, 120, 300, 16, "#FFFFFF00", "the scope"), ink, line, polygon, cloud, text, note, stamp, locked, hidden];
+    }
+
+    static Annot WithPicture(AnnotationData d) => new(d, d, Picture: (ref int next, Action<int, string> emit)
+        => IncrementalAnnotService.EmitImage(ref next, emit, [0, 0, 255, 255, 0, 0, 255, 128, 0, 0, 255, 0, 0, 0, 255, 255], 2, 2));
+
+    [Fact]
+    public void EveryKindComesBackWithItsPlaceColourTextFlagsAndThread()
+    {
+        var pdf = Blank(90);
+        var wrote = EveryKind();
+        var second = EveryKind();
+        var saved = IncrementalAnnotService.Save(pdf,
+        [
+            new Page(0, wrote.Select(d => d.Kind == AnnotationKind.Stamp ? WithPicture(d) : Plain(d)).ToList()),
+            new Page(1, second.Select(Plain).ToList()),
+        ]);
+        Assert.Equal(pdf, saved[..pdf.Length]);   // appended, the original bytes untouched
+
+        var read = PdfAnnotationReader.Read(saved);
+        // Read again from the standard entries alone, as another program's would be: the
+        // placement written for other programs says the same as the saved data.
+        var plain = PdfAnnotationReader.Read(Encoding.Latin1.GetBytes(Encoding.Latin1.GetString(saved).Replace("/SoldadexData", "/SoldadexNone")));
+        foreach (var (page, list) in new[] { (0, wrote), (1, second) })
+        {
+            Assert.Equal(list.Count, read[page].Count);
+            for (int i = 0; i < list.Count; i++)
+            {
+                var (was, back, other) = (list[i], read[page][i].Data, plain[page][i].Data);
+                Assert.Equal(was.ToJson(), back.ToJson());
+                Assert.Equal(was.Id.ToString(), back.Name);
+                Assert.Equal(was.Kind, other.Kind);
+                foreach (var (a, b) in new[] { (was.X, other.X), (was.Y, other.Y), (was.Width, other.Width), (was.Height, other.Height), (was.X2, other.X2), (was.Y2, other.Y2) })
+                    Assert.Equal(a, b, 0.01);
+                Assert.Equal(was.Color, other.Color);
+                Assert.Equal(was.Text, other.Text);
+                Assert.Equal((was.IsLocked, was.IsPrintable), (other.IsLocked, other.IsPrintable));
+            }
+        }
+        var note = read[0].Single(f => f.Data.Kind == AnnotationKind.Note).Data;
+        Assert.Equal("Checked, it is right.", note.Replies.Single().Text);
+        Assert.Equal(("Somchai", "Accepted"), (note.States.Single().Author, note.States.Single().State));
+        Assert.Equal(18, plain[0].Single(f => f.Data.Kind == AnnotationKind.FreeText).Data.FontSize, 0.01);
+        var arrow = plain[1][2].Data;
+        Assert.Equal((LineCapKind.Arrow, LineCapKind.Arrow), (arrow.StartCap, arrow.EndCap));
+        Assert.True(plain[0].Single(f => f.Data.Kind == AnnotationKind.Cloud && f.Data.StraightPoly).Data.HasFill);
+        Assert.Equal("Site review", read[1].Single(f => f.Data.IsLocked).Data.Layer);
+        using var doc = PdfReader.Open(new MemoryStream(saved), PdfDocumentOpenMode.Import);
+        var groups = ((PdfDictionary)((PdfReference)doc.Internals.Catalog.Elements.GetDictionary("/OCProperties")!.Elements.GetArray("/OCGs")!.Elements[0]).Value);
+        Assert.Equal("Site review", groups.Elements.GetString("/Name"));   // one layer for both pages
+        Assert.Single(doc.Internals.Catalog.Elements.GetDictionary("/OCProperties")!.Elements.GetArray("/OCGs")!.Elements);
+        Assert.Contains("/SMask", Encoding.Latin1.GetString(saved));   // the stamp's half-clear picture keeps its alpha
+    }
+
+    [Fact]
+    public void AnIncrementalSaveKeepsTheEarlierRevisionAndLeavesUnchangedCommentsAlone()
+    {
+        var first = IncrementalAnnotService.Save(Blank(), [new Page(0, EveryKind().Select(d => d.Kind == AnnotationKind.Stamp ? WithPicture(d) : Plain(d)).ToList())]);
+        // Reopen, change one comment's words, move the stamp (its picture file is not at hand), save again.
+        var again = PdfAnnotationReader.Read(first)[0].Select(f => f.Data).ToList();
+        again[0].Text = "the whole scope";
+        var stamp = again.Single(d => d.Kind == AnnotationKind.Stamp);
+        stamp.X += 30;
+        var second = IncrementalAnnotService.Save(first, [new Page(0, again.Select(Plain).ToList())]);
+
+        var revisions = RevisionHistory.Read(second);
+        Assert.Equal(3, revisions.Count);
+        Assert.Equal(first, second[..revisions[1].End]);
+        // The earlier state still reads as it was saved.
+        Assert.Equal("the scope", PdfAnnotationReader.Read(second[..revisions[1].End])[0][0].Data.Text);
+        Assert.Equal("the whole scope", PdfAnnotationReader.Read(second)[0][0].Data.Text);
+        // Only what changed was written again, under its own number.
+        var added = RevisionHistory.AnnotationsIn(second, revisions[2]);
+        Assert.Equal(["Highlight", "Stamp"], added.Select(a => a.Subtype).Order());
+        Assert.Equal(added.Select(a => a.ObjectNumber).Order(),
+            RevisionHistory.AnnotationsIn(second, revisions[1]).Where(a => a.Subtype is "Highlight" or "Stamp").Select(a => a.ObjectNumber).Order());
+        Assert.Contains(RevisionHistory.AllAnnotationStates(second), s => s.Text == "the whole scope" && s.OwnKind == (int)AnnotationKind.Highlight);
+        // The moved stamp keeps the picture it had.
+        string stampNow = IncrementalAnnotService.ObjBody(Encoding.Latin1.GetString(second), added.Single(a => a.Subtype == "Stamp").ObjectNumber);
+        string stampWas = IncrementalAnnotService.ObjBody(Encoding.Latin1.GetString(first), added.Single(a => a.Subtype == "Stamp").ObjectNumber);
+        Assert.Equal(PdfDictText.Get(stampWas, "/AP"), PdfDictText.Get(stampNow, "/AP"));
+        // Deleting every comment leaves the page with none, in a fourth revision.
+        var third = IncrementalAnnotService.Save(second, [new Page(0, [])]);
+        Assert.Empty(PdfAnnotationReader.Read(third)[0]);
+        Assert.Equal(4, RevisionHistory.Read(third).Count);
+    }
+
+    [Fact]
+    public void AnotherProgramsCommentsReadAsPiecesAndStayUntouchedUntilChanged()
+    {
+        // A two-line highlight and a two-stroke ink drawing, with a reply, as another program writes them.
+        using var doc = new PdfDocument();
+        var page = doc.AddPage();
+        page.Height = PdfSharp.Drawing.XUnit.FromPoint(800);
+        PdfDictionary Annot(string subtype, string nm, params (string, PdfItem)[] more)
+        {
+            var d = new PdfDictionary(doc);
+            d.Elements["/Type"] = new PdfName("/Annot");
+            d.Elements["/Subtype"] = new PdfName(subtype);
+            d.Elements["/NM"] = new PdfString(nm);
+            d.Elements["/Rect"] = new PdfArray(doc, new PdfReal(0), new PdfReal(0), new PdfReal(10), new PdfReal(10));
+            foreach (var (k, v) in more) d.Elements[k] = v;
+            doc.Internals.AddObject(d);
+            page.Annotations.Elements.Add(d.Reference!);
+            return d;
+        }
+        PdfArray Nums(params double[] n) => new(doc, n.Select(v => (PdfItem)new PdfReal(v)).ToArray());
+        var hl = Annot("/Highlight", "hl-1", ("/QuadPoints", Nums(75, 725, 375, 725, 75, 710, 375, 710, 75, 700, 225, 700, 75, 685, 225, 685)),
+            ("/C", Nums(1, 1, 0)), ("/T", new PdfString("Ann")), ("/F", new PdfInteger(4)));
+        Annot("/Ink", "ink-1", ("/InkList", new PdfArray(doc, Nums(300, 400, 330, 370), Nums(400, 400, 430, 430))), ("/C", Nums(0, 0, 1)));
+        Annot("/Text", "re-1", ("/IRT", hl.Reference!), ("/T", new PdfString("Bob")), ("/Contents", new PdfString("Agreed")));
+        using var ms = new MemoryStream();
+        doc.Save(ms);
+        var pdf = ms.ToArray();
+
+        var read = PdfAnnotationReader.Read(pdf)[0];
+        Assert.Equal(4, read.Count);
+        var bands = read.Where(f => f.Data.Kind == AnnotationKind.Highlight).Select(f => f.Data).ToList();
+        Assert.Equal([(100.0, 100.0, 400.0), (100.0, 133.33, 200.0)], bands.Select(b => (Math.Round(b.X, 2), Math.Round(b.Y, 2), Math.Round(b.Width, 2))));
+        Assert.All(bands, b => Assert.Equal(("Ann", "hl-1", "#FFFFFF00"), (b.Author, b.NameOf, b.Color)));
+        Assert.Equal("Agreed", bands[0].Replies.Single().Text);
+        Assert.Equal(2, read.Count(f => f.Data.Kind == AnnotationKind.Ink));
+
+        // Saved as read: the other program's objects stay as they were, reply and all.
+        var same = IncrementalAnnotService.Save(pdf, [new Page(0, read.Select(f => Plain(f.Data)).ToList())]);
+        var last = RevisionHistory.Read(same)[^1];
+        Assert.Empty(RevisionHistory.AnnotationsIn(same, last));
+        Assert.Equal(read.Select(f => f.Number), PdfAnnotationReader.Read(same)[0].Select(f => f.Number));
+        // One stroke moved: the drawing becomes two of ours and the highlight stays.
+        var moved = read.Select(f => f.Data).ToList();
+        moved.First(d => d.Kind == AnnotationKind.Ink).X += 10;
+        var changed = IncrementalAnnotService.Save(pdf, [new Page(0, moved.Select(Plain).ToList())]);
+        Assert.Equal(["Ink", "Ink"], RevisionHistory.AnnotationsIn(changed, RevisionHistory.Read(changed)[^1]).Select(a => a.Subtype));
+        Assert.Contains(PdfAnnotationReader.Read(changed)[0], f => f.Data.NameOf == "hl-1" && f.Data.Replies.Count == 1);
+    }
+
+    /// <summary>
+    /// Every comment of a PDF moved and saved again comes back as it was, moved. Runs on the file
+    /// TORBENOR_ANNOT_PDF names (and writes the result beside it as *.saved.pdf to compare),
+    /// else on one made here.
+    /// </summary>
+    [Fact]
+    public void EveryCommentOfAPdfComesBackMovedAfterASave()
+    {
+        string? path = Environment.GetEnvironmentVariable("TORBENOR_ANNOT_PDF");
+        var pdf = !string.IsNullOrEmpty(path) ? File.ReadAllBytes(path)
+            : IncrementalAnnotService.Save(Blank(90), [new Page(0, EveryKind().Select(Plain).ToList()), new Page(1, EveryKind().Select(Plain).ToList())]);
+        var moved = PdfAnnotationReader.Read(pdf).ToDictionary(p => p.Key, p => p.Value.Select(f => f.Data).ToList());
+        foreach (var d in moved.Values.SelectMany(l => l))
+        {
+            (d.X, d.Y, d.X2, d.Y2) = (d.X + 10, d.Y + 10, d.X2 + 10, d.Y2 + 10);
+            if (d.CalloutTip is { Length: 2 } t) d.CalloutTip = [t[0] + 10, t[1] + 10];
+            if (d.CalloutKnee is { Length: 2 } k) d.CalloutKnee = [k[0] + 10, k[1] + 10];
+        }
+        var saved = IncrementalAnnotService.Save(pdf, moved.Select(p => new Page(p.Key, p.Value.Select(Plain).ToList())).ToList());
+        if (!string.IsNullOrEmpty(path)) File.WriteAllBytes(Path.ChangeExtension(path, ".saved.pdf"), saved);
+        var back = PdfAnnotationReader.Read(saved);
+        foreach (var (page, list) in moved)
+        {
+            Assert.Equal(list.Select(d => d.ToJson() + d.ThreadJson()), back[page].Select(f => f.Data.ToJson() + f.Data.ThreadJson()));
+            output.WriteLine($"page {page + 1}: {list.Count} comments came back");
+        }
+    }
+}
