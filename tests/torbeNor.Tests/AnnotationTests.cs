@@ -134,6 +134,11 @@ public sealed class AnnotationTests(ITestOutputHelper output)
         string stampNow = IncrementalAnnotService.ObjBody(Encoding.Latin1.GetString(second), added.Single(a => a.Subtype == "Stamp").ObjectNumber);
         string stampWas = IncrementalAnnotService.ObjBody(Encoding.Latin1.GetString(first), added.Single(a => a.Subtype == "Stamp").ObjectNumber);
         Assert.Equal(PdfDictText.Get(stampWas, "/AP"), PdfDictText.Get(stampNow, "/AP"));
+        // A copy that kept its original's name and place is saved as a comment of its own.
+        var copy = AnnotationData.FromJson(again[1].ToJson())!;
+        copy.Name = again[1].Name;
+        var withCopy = IncrementalAnnotService.Save(second, [new Page(0, [.. again.Select(Plain), Plain(copy)])]);
+        Assert.Equal(again.Count + 1, PdfAnnotationReader.Read(withCopy)[0].Count);
         // Deleting every comment leaves the page with none, in a fourth revision.
         var third = IncrementalAnnotService.Save(second, [new Page(0, [])]);
         Assert.Empty(PdfAnnotationReader.Read(third)[0]);

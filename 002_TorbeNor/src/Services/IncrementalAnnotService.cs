@@ -131,10 +131,16 @@ public static class IncrementalAnnotService
                 var old = a.Data.NameOf != null
                     ? read.FirstOrDefault(f => f.Data.NameOf == a.Data.NameOf && kept.Contains(f.Number))
                     : read.FirstOrDefault(f => f.Data.NameOf == null && (f.Data.Name ?? f.Data.Id.ToString()) == name);
+                if (old != null && old.Number > 0 && kept.Contains(old.Number) && placed.Contains(old.Number)) continue;
+                if (old != null && old.Number > 0 && placed.Contains(old.Number))
+                {
+                    // A second comment under the same name (a copy that kept it) is a new one.
+                    (old, name) = (null, Guid.NewGuid().ToString());
+                }
                 if (old != null && old.Number > 0
                     && (kept.Contains(old.Number) || old.Data.ToJson() + old.Data.ThreadJson() == a.Data.ToJson() + a.Data.ThreadJson()))
                 {
-                    if (!placed.Add(old.Number)) continue;
+                    placed.Add(old.Number);
                     refs.Add($"{old.Number} 0 R");
                     refs.AddRange(old.Thread.Select(t => $"{t} 0 R"));
                     continue;
