@@ -783,5 +783,8 @@ public sealed partial class Loc
         ["upd.ready.onclose"] = ("Install when I close torbeNor", "ติดตั้งเมื่อปิด torbeNor"),
         ["upd.ready.nothing"] = ("Not now", "ยังไม่ติดตั้ง"),
         ["upd.notreached"] = ("The update to {0} didn't finish. You still have version {1}.", "อัปเดตเป็นรุ่น {0} ไม่สำเร็จ ยังใช้รุ่น {1} อยู่"),
+        // ── annotations: takeoff categories (issue 8) ──
+        ["to.cat.instrument"] = ("Instrument", "เครื่องมือวัด"),
+        ["to.cat.valve"] = ("Valve", "วาล์ว"),
     };
 }
