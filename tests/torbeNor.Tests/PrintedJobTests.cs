@@ -1,0 +1,101 @@
+using System.Text;
+using Docnet.Core;
+using Docnet.Core.Models;
+using TorbeNor.Services;
+
+namespace TorbeNor.Tests;
+
+/// <summary>A printed job's spool file, as the print watcher hands it to the editor, turned into a PDF.</summary>
+public sealed class PrintedJobTests
+{
+    /// <summary>An EMF page of an A4 printer at 600 dpi: Thai text in a font this machine lacks, and a filled triangle.</summary>
+    private static byte[] EmfPage(string text)
+    {
+        var records = new List<byte[]>();
+        byte[] Rec(int type, params object[] fields)
+        {
+            var body = new MemoryStream();
+            foreach (var f in fields)
+                body.Write(f switch { int i => BitConverter.GetBytes(i), short s => BitConverter.GetBytes(s), byte[] b => b, _ => [] });
+            while (body.Length % 4 != 0) body.WriteByte(0);
+            var r = new byte[8 + body.Length];
+            BitConverter.GetBytes(type).CopyTo(r, 0);
+            BitConverter.GetBytes(r.Length).CopyTo(r, 4);
+            body.ToArray().CopyTo(r, 8);
+            return r;
+        }
+        var face = new byte[64];
+        Encoding.Unicode.GetBytes("Tahoma").CopyTo(face, 0);
+        // LOGFONTW: height -200 px (24 pt at 600 dpi), weight 400, then the face name.
+        records.Add(Rec(82, 1, -200, 0, 0, 0, 400, 0, 0, 0, 0, face));
+        records.Add(Rec(37, 1));                                            // SELECTOBJECT
+        records.Add(Rec(24, 0x8B3E1A));                                     // SETTEXTCOLOR
+        var chars = Encoding.Unicode.GetBytes(text);
+        // EXTTEXTOUTW at (600, 600): bounds, graphics mode, scales, then EMRTEXT with the string at offset 76.
+        records.Add(Rec(84, 0, 0, 0, 0, 1, 0, 0, 600, 600, text.Length, 76, 0, 0, 0, 0, 0, 0, chars));
+        records.Add(Rec(39, 2, 0, 0x00C000, 0));                            // CREATEBRUSHINDIRECT: green
+        records.Add(Rec(37, 2));
+        records.Add(Rec(86, 0, 0, 0, 0, 3, (short)600, (short)1200, (short)1800, (short)1200, (short)1200, (short)2000));   // POLYGON16
+        records.Add(Rec(14, 0, 16, 20));                                    // EOF
+        int total = 88 + records.Sum(r => r.Length);
+        var header = Rec(1, 0, 0, 4960, 7016, 0, 0, 21000, 29700, 0x464D4520, 0x10000, total, records.Count + 1,
+                         0x00000003, 0, 0, 0, 4960, 7016, 210, 297);
+        return [.. header, .. records.SelectMany(r => r)];
+    }
+
+    /// <summary>The spooler's layout: version, header size, the document name's offset, then typed records.</summary>
+    private static byte[] Spool(string name, params byte[][] pages)
+    {
+        var nameBytes = Encoding.Unicode.GetBytes(name + "\0");
+        var s = new MemoryStream();
+        s.Write(BitConverter.GetBytes(0x00010000));
+        s.Write(BitConverter.GetBytes(16 + nameBytes.Length));
+        s.Write(BitConverter.GetBytes(16));
+        s.Write(BitConverter.GetBytes(0));
+        s.Write(nameBytes);
+        foreach (var page in pages)
+        {
+            s.Write(BitConverter.GetBytes((int)SpoolFile.Rec.MetafileData));
+            s.Write(BitConverter.GetBytes(page.Length));
+            s.Write(page);
+            s.Write(BitConverter.GetBytes((int)SpoolFile.Rec.MetafileExt));   // the pointer record that follows each page
+            s.Write(BitConverter.GetBytes(8));
+            s.Write(new byte[8]);
+        }
+        return s.ToArray();
+    }
+
+    [Fact]
+    public void ASpooledJobBecomesAPdfWithItsPagesAndText()
+    {
+        var spool = Spool("รายงานประจำเดือน.docx - Word", EmfPage("ใบเสร็จรับเงิน ที่ 12"), EmfPage("หน้าสอง"));
+
+        // PrintedJob.FromSpool's path: the spool's pages, drawn into a PDF, its XMP put right.
+        var job = SpoolFile.Read(spool)!;
+        Assert.Equal("รายงานประจำเดือน.docx - Word", job.DocumentName);
+        Assert.Equal(2, job.Pages.Count);
+        var pdf = XmpTextFix.Apply(MetafilePdf.PagesToPdf(job.Pages, job.DocumentName, null)!);
+
+        lock (DocLib.Instance)
+        {
+            using var reader = DocLib.Instance.GetDocReader(pdf, new PageDimensions(1));
+            Assert.Equal(2, reader.GetPageCount());
+            using var first = reader.GetPageReader(0);
+            Assert.InRange(first.GetPageWidth(), 594, 596);                 // A4 from the metafile's frame
+            Assert.InRange(first.GetPageHeight(), 841, 843);
+        }
+        Assert.Equal("ใบเสร็จรับเงิน ที่ 12", ThaiPdfTextTests.PageText(pdf, 0).Trim());
+        Assert.Equal("หน้าสอง", ThaiPdfTextTests.PageText(pdf, 1).Trim());
+        Assert.Matches(@"^/[A-Z]{6}\+", ThaiPdfTextTests.EmbeddedFont(pdf).BaseFont);
+        Assert.Contains("รายงานประจำเดือน", Encoding.UTF8.GetString(pdf));   // the title, in the XMP
+    }
+
+    [Fact]
+    public void ASpoolWithoutPagesOrNotASpoolGivesNothing()
+    {
+        Assert.Null(SpoolFile.Read(Encoding.ASCII.GetBytes("%PDF-1.7 not a spool")));
+        var empty = SpoolFile.Read(Spool("empty"))!;
+        Assert.Empty(empty.Pages);
+        Assert.Null(MetafilePdf.PagesToPdf([new byte[100]], null, null));  // no EMF page
+    }
+}
