@@ -253,7 +253,7 @@ internal sealed class PrintedFonts
         => Recompose(s.Any(c => c is >= '\uF700' and <= '\uF71A')      // the font's own cmap held the forms
             ? new string(s.Select(c => FormLetters.TryGetValue(c, out var f) ? f : c).ToArray()) : s);
     private static readonly Dictionary<char, char> FormLetters
-        = SubsetFont.ThaiForms.SelectMany(f => f.Forms.Select(form => (form, f.Letter))).GroupBy(p => p.form).ToDictionary(g => g.Key, g => g.First().Letter);
+        = SubsetFont.ThaiForms.SelectMany(f => f.From.Select(form => (form, f.To))).GroupBy(p => p.form).ToDictionary(g => g.Key, g => g.First().To);
 
     /// <summary>Joins ํ and า, with any tone mark before or between them, back into ำ.</summary>
     internal static string Recompose(string s) => s.Contains('ํ')
