@@ -19,7 +19,11 @@ public static class CidFontEmbedder
 {
     /// <summary>A shaped line to draw: where its baseline starts on the page (points, y up), its size and fill colour (0-1).</summary>
     public sealed record Run(int PageIndex, string Text, ThaiShaper.Result Shaped, byte[] Face,
-        double X, double Y, double Size, double Red, double Green, double Blue);
+        double X, double Y, double Size, double Red, double Green, double Blue, int Line = 0, int Block = 0,
+        IReadOnlyList<string>? Layers = null);
+
+    /// <summary>A filled rectangle (an underline, a strike-through rule), in points with y up, and its colour (0-1).</summary>
+    public sealed record Box(int PageIndex, double L, double B, double R, double T, double Red, double Green, double Blue);
 
     private static readonly Lazy<byte[]?> Bundled = new(() =>
     {
@@ -121,12 +125,18 @@ public static class CidFontEmbedder
     /// <summary>
     /// Draws shaped lines into a PDF's pages. Each face goes in once, cut down to the glyphs the
     /// lines use; each line is drawn glyph by glyph at the shaper's positions, inside a span whose
-    /// /ActualText is the line as typed. The page's own content is kept in q … Q so its graphics
-    /// state cannot move the new text.
+    /// /ActualText is the line as typed (pieces of one stretched line, sharing a <see cref="Run.Line"/>
+    /// id, share one span; the lines of one paragraph, sharing a <see cref="Run.Block"/> id, are marked
+    /// as one /P sequence). A run in layers is drawn in those optional-content groups. Filled boxes (rules, highlights) and an <paramref name="underlay"/> block
+    /// go beneath the text. The page's own content is kept in q … Q so its graphics state cannot move
+    /// the new text; with <paramref name="behind"/> the new content goes under the page's instead.
+    /// The same array comes back when there is nothing to write.
     /// </summary>
-    public static byte[] WriteRuns(byte[] pdf, IReadOnlyList<Run> runs)
+    public static byte[] WriteRuns(byte[] pdf, IReadOnlyList<Run> runs, IReadOnlyList<Box>? boxes = null,
+        string? underlay = null, bool behind = false)
     {
-        if (runs.Count == 0) return pdf;
+        boxes ??= [];
+        if (runs.Count == 0 && boxes.Count == 0) return pdf;
         using var doc = PdfReader.Open(new MemoryStream(pdf, false), PdfDocumentOpenMode.Modify);
         var fonts = new Dictionary<byte[], PdfReference>(ReferenceEqualityComparer.Instance);
         foreach (var group in runs.GroupBy(r => r.Face, ReferenceEqualityComparer.Instance))
@@ -137,22 +147,37 @@ public static class CidFontEmbedder
             foreach (var run in group) Letters(face, run.Text, run.Shaped, letters);
             fonts[ttf] = AddFont(doc, face, ttf, letters, new SortedSet<int>(letters.Keys));
         }
-        foreach (var onPage in runs.Where(r => fonts.ContainsKey(r.Face)).GroupBy(r => r.PageIndex))
+        var pages = runs.Where(r => fonts.ContainsKey(r.Face)).Select(r => r.PageIndex).Concat(boxes.Select(b => b.PageIndex)).Distinct();
+        foreach (int p in pages)
         {
-            if (onPage.Key < 0 || onPage.Key >= doc.PageCount) continue;
-            var page = doc.Pages[onPage.Key];
-            var res = page.Resources;
-            var fontDict = res.Elements.GetDictionary("/Font");
-            if (fontDict is null) res.Elements["/Font"] = fontDict = new PdfDictionary(doc);
-            var sb = new StringBuilder("Q\nq\n");
-            foreach (var run in onPage)
+            if (p < 0 || p >= doc.PageCount) continue;
+            var page = doc.Pages[p];
+            var fontDict = page.Resources.Elements.GetDictionary("/Font");
+            if (fontDict is null) page.Resources.Elements["/Font"] = fontDict = new PdfDictionary(doc);
+            var sb = new StringBuilder(behind ? "q\n" : "Q\nq\n");
+            if (!string.IsNullOrWhiteSpace(underlay)) sb.Append("q\n").Append(underlay).Append("\nQ\n");
+            foreach (var b in boxes.Where(b => b.PageIndex == p))
+                sb.Append($"{Num(b.Red)} {Num(b.Green)} {Num(b.Blue)} rg {Num(b.L)} {Num(b.B)} {Num(b.R - b.L)} {Num(b.T - b.B)} re f\n");
+            var onPage = runs.Where(r => r.PageIndex == p && fonts.ContainsKey(r.Face)).ToList();
+            for (int i = 0; i < onPage.Count; i++)
             {
+                var run = onPage[i];
+                if (run.Block != 0 && (i == 0 || onPage[i - 1].Block != run.Block)) sb.Append("/P BDC\n");
+                var layers = LayerKeys(doc, page, run.Layers);
+                foreach (var key in layers) sb.Append($"/OC /{key} BDC\n");
+                // A span opens at the first piece of a line and closes after its last.
+                bool opens = run.Line == 0 || i == 0 || onPage[i - 1].Line != run.Line;
+                bool closes = run.Line == 0 || i == onPage.Count - 1 || onPage[i + 1].Line != run.Line;
+                if (opens)
+                {
+                    sb.Append("/Span << /ActualText <FEFF");
+                    for (int j = i; j < onPage.Count && (j == i || (run.Line != 0 && onPage[j].Line == run.Line)); j++)
+                        foreach (char ch in onPage[j].Text) sb.Append(((int)ch).ToString("X4"));
+                    sb.Append("> >> BDC\n");
+                }
                 string name = "/TnS" + fonts[run.Face].ObjectNumber;
                 fontDict.Elements[name] = fonts[run.Face];
                 double scale = run.Size / run.Shaped.UnitsPerEm;
-                sb.Append("/Span << /ActualText <FEFF");
-                foreach (char ch in run.Text) sb.Append(((int)ch).ToString("X4"));
-                sb.Append("> >> BDC\n");
                 sb.Append($"{Num(run.Red)} {Num(run.Green)} {Num(run.Blue)} rg\nBT {name} {Num(run.Size)} Tf\n");
                 double pen = run.X;
                 foreach (var g in run.Shaped.Glyphs)
@@ -160,15 +185,46 @@ public static class CidFontEmbedder
                     sb.Append($"1 0 0 1 {Num(pen + g.XOffset * scale)} {Num(run.Y + g.YOffset * scale)} Tm <{g.GlyphId:X4}> Tj\n");
                     pen += g.XAdvance * scale;
                 }
-                sb.Append("ET\nEMC\n");
+                sb.Append(closes ? "ET\nEMC\n" : "ET\n");
+                foreach (var _ in layers) sb.Append("EMC\n");
+                if (run.Block != 0 && (i == onPage.Count - 1 || onPage[i + 1].Block != run.Block)) sb.Append("EMC\n");
             }
             sb.Append("Q\n");
-            page.Contents.PrependContent().CreateStream(Encoding.ASCII.GetBytes("q\n"));
-            page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes(sb.ToString()));
+            if (behind)
+                page.Contents.PrependContent().CreateStream(Encoding.Latin1.GetBytes(sb.ToString()));
+            else
+            {
+                page.Contents.PrependContent().CreateStream(Encoding.ASCII.GetBytes("q\n"));
+                page.Contents.AppendContent().CreateStream(Encoding.Latin1.GetBytes(sb.ToString()));
+            }
         }
         using var ms = new MemoryStream();
         doc.Save(ms, false);
         return ms.ToArray();
+    }
+
+    /// <summary>
+    /// The page's resource keys (/Properties) for the optional-content groups named
+    /// <paramref name="layers"/>, added where missing; names the document has no group for are passed over.
+    /// </summary>
+    private static List<string> LayerKeys(PdfDocument doc, PdfPage page, IReadOnlyList<string>? layers)
+    {
+        var keys = new List<string>();
+        if (layers is not { Count: > 0 }) return keys;
+        var ocgs = doc.Internals.Catalog.Elements.GetDictionary("/OCProperties")?.Elements.GetArray("/OCGs");
+        if (ocgs is null) return keys;
+        var props = page.Resources.Elements.GetDictionary("/Properties");
+        if (props is null) page.Resources.Elements["/Properties"] = props = new PdfDictionary(doc);
+        foreach (var name in layers)
+            foreach (var item in ocgs.Elements)
+            {
+                if (item is not PdfReference r || r.Value is not PdfDictionary ocg || ocg.Elements.GetString("/Name") != name) continue;
+                string key = "Ly" + r.ObjectNumber;
+                props.Elements["/" + key] = r;
+                keys.Add(key);
+                break;
+            }
+        return keys;
     }
 
     /// <summary>
