@@ -602,6 +602,9 @@ public static class MetafilePdf
             if (text.Trim().Length == 0) return;
             var lf = _s.Font;
             var font = _fonts.For(lf.Face, lf.Weight >= 600, lf.Italic, glyphIndex);
+            // Letters the named face cannot draw (Thai in a Latin face) are written in the program's Thai face.
+            if (font != null && !glyphIndex && ThaiShaper.Shape(font.Bytes, text) is { } trial && trial.Glyphs.Any(g => g.GlyphId == 0))
+                font = _fonts.For("", lf.Weight >= 600, lf.Italic, false) ?? font;
             if (font == null) return;
             var face = font.Face;
 
