@@ -117,6 +117,8 @@ public sealed class AppSettings
     public string IdScanType { get; set; } = "";
     public string IdScanSetName { get; set; } = "";
     public List<string> IdScanMySet { get; set; } = new();
+    /// <summary>The user's named sets; null until the window first moves <see cref="IdScanMySet"/> into it.</summary>
+    public List<IdScanSet>? IdScanSets { get; set; }
     public PictureMode IdScanColour { get; set; }
     public int IdScanDpi { get; set; } = 300;
     public bool IdScanDirect { get; set; }
