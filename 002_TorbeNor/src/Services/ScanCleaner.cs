@@ -38,7 +38,7 @@ public static class ScanCleaner
         }
 
         // 2) saturation, blended against the picture's own greyscale so the neutral point is always 0.
-        if (a.Mode == PictureMode.Normal && a.Saturation != 0)
+        if (a.Mode == PictureMode.Colour && a.Saturation != 0)
         {
             using Mat grey = new();
             Cv2.CvtColor(img, grey, ColorConversionCodes.BGR2GRAY);
@@ -54,7 +54,7 @@ public static class ScanCleaner
         if (a.Sharpness > 0) Sharpen(img, dpi, a.Sharpness / 100.0 * 1.5);
 
         // 4) greyscale / black-and-white — after the sharpen, so the threshold sees the sharpened edges.
-        if (a.Mode != PictureMode.Normal)
+        if (a.Mode != PictureMode.Colour)
         {
             using Mat grey = new();
             Cv2.CvtColor(img, grey, ColorConversionCodes.BGR2GRAY);
@@ -295,7 +295,7 @@ public static class ScanCleaner
         int fullW = img.Width + 2 * ext, fullH = img.Height + 2 * ext;
         int W = fullW * rSs, H = fullH * rSs;
 
-        using var mask = new Mat(new OpenCvSharp.Size(W, H), MatType.CV_8UC1, 0);
+        using var mask = new Mat(new OpenCvSharp.Size(W, H), MatType.CV_8UC1, Scalar.All(0));
         // Adding f/2 to the inset centres the blurred ramp on the intended edge, so half of it
         // falls inside and half outside.
         int il = (int)Math.Round((ext + inset + f / 2) * rSs);
@@ -309,7 +309,7 @@ public static class ScanCleaner
         // The radius is capped at half the shorter side so the straight bands keep a non-negative
         // size.
         ir = Math.Min(ir, Math.Min(r.Width, r.Height) / 2);
-        if (ir <= 0) Cv2.Rectangle(mask, r, 255, -1);
+        if (ir <= 0) Cv2.Rectangle(mask, r, Scalar.All(255), -1);
         else
         {
             Cv2.Rectangle(mask, new OpenCvSharp.Rect(r.X + ir, r.Y,      r.Width - 2 * ir, r.Height),     new Scalar(255), -1);

@@ -90,7 +90,7 @@ public partial class IdScanWindow
         public BitmapSource? Thumb;
 
         public bool IsCard => Kind is AskKind.Front or AskKind.Back;
-        public bool IsSheet => Kind is AskKind.Show or AskKind.Cutout;
+        public bool IsSheet => Kind is AskKind.Sheet or AskKind.Feeder;
     }
 
     private sealed class Doc
