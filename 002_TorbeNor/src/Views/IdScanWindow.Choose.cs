@@ -41,8 +41,9 @@ public partial class IdScanWindow
         _settle.Tick += (_, _) =>
         {
             _settle.Stop();
-            foreach (var s in _toRefinish.ToList()) Refinish(s, true);
+            var due = _toRefinish.ToList();
             _toRefinish.Clear();
+            foreach (var s in due) Refinish(s, true);
             if (_restyleLater)
             {
                 _restyleLater = false;

@@ -87,6 +87,7 @@ public partial class IdScanWindow
     /// </summary>
     async Task RefinishAsync(Shot s, bool fromBase, bool firstTime)
     {
+        if (!_shots.Contains(s)) return;
         if (s.Working)
         {
             (fromBase ? _toRefinish : _fullAgain).Add(s);

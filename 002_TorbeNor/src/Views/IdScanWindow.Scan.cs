@@ -71,6 +71,7 @@ public partial class IdScanWindow
     void NextAsk()
     {
         _at++;
+        GlassImage.Source = null;
         if (_at < _asks.Count) ShowAsk();
         else if (_shots.Count > 0) ShowStep(3);
         else { _at = 0; ShowAsk(); }
@@ -240,6 +241,8 @@ public partial class IdScanWindow
         _burned.Remove(s);
         _placed.Remove(s);
         _origins.Remove(s);
+        _toRefinish.Remove(s);
+        _fullAgain.Remove(s);
         // A picture still being finished is let go when its run ends.
         if (!s.Working)
         {
