@@ -112,6 +112,10 @@ public sealed class Annotation : ObservableObject
     public double MarkLineY { get => _markLineY; set => SetProperty(ref _markLineY, value); }
     public double MarkLineWidth { get => _markLineWidth; set => SetProperty(ref _markLineWidth, value); }
 
+    RedactionService.RedactMode _redactMode;
+    /// <summary>How a redaction box covers what it hides: solid fill (its <see cref="Color"/>), blur or mosaic.</summary>
+    public RedactionService.RedactMode RedactMode { get => _redactMode; set => SetProperty(ref _redactMode, value); }
+
     // ---- words / ข้อความ ----
     string _text = "";
     string? _noteRc;

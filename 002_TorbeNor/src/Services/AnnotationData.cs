@@ -55,6 +55,8 @@ public sealed class AnnotationData
     [JsonPropertyName("ec")] public LineCapKind EndCap { get; set; }
     [JsonPropertyName("mly")] public double MarkLineY { get; set; }
     [JsonPropertyName("mlw")] public double MarkLineWidth { get; set; }
+    /// <summary>A redaction box's cover by name ("Blur", "Mosaic"); null for a solid fill.</summary>
+    [JsonPropertyName("rm")] public string? RedactMode { get; set; }
 
     [JsonPropertyName("txt")] public string Text { get; set; } = "";
     /// <summary>The rich text (/RC) of a note.</summary>

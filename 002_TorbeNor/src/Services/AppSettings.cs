@@ -58,6 +58,11 @@ public sealed class AppSettings
     /// <summary>"2", "3" or "both": the PDF/A part last chosen.</summary>
     public string PdfALevel { get; set; } = "";
 
+    // ---- compress / บีบอัด ----
+    /// <summary>The resolution compressing draws each page at, and the JPEG quality (1-100) it keeps.</summary>
+    public int CompressDpi { get; set; } = 150;
+    public int CompressQuality { get; set; } = 70;
+
     // ---- sticky notes: the defaults a new note is born in ----
     public string? NoteFont { get; set; }
     public double? NoteFontSize { get; set; }

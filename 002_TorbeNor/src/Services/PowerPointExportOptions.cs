@@ -1,10 +1,4 @@
 using System.Collections.Generic;
-using System.Collections.Concurrent;
-using System.Windows.Media;
-using PdfSharp.Drawing;
-using System.Windows;
-using PdfSharp.Pdf;
-using ScanColor = System.Windows.Media.Color;
 
 namespace TorbeNor.Services;
 

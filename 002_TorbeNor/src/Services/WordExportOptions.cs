@@ -1,6 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
-
 namespace TorbeNor.Services;
 
 /// <summary>Options for exporting a PDF to a Word document.</summary>

@@ -1,0 +1,142 @@
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using TorbeNor.Services;
+
+namespace TorbeNor.Tests;
+
+/// <summary>The Protect tab's jobs and PDF/A, on PDFs made here with a standard font.</summary>
+public sealed class ProtectTests
+{
+    /// <summary>US Letter pages, one content stream each; /F1 is Helvetica and /Im1 a grey 2x2 picture.</summary>
+    internal static byte[] Pdf(params string[] pages) => Pdf(null, pages);
+
+    internal static byte[] Pdf(Action<PdfDocument>? more, params string[] pages)
+    {
+        var doc = new PdfDocument();
+        var font = new PdfDictionary(doc);
+        font.Elements["/Type"] = new PdfName("/Font");
+        font.Elements["/Subtype"] = new PdfName("/Type1");
+        font.Elements["/BaseFont"] = new PdfName("/Helvetica");
+        doc.Internals.AddObject(font);
+        var image = new PdfDictionary(doc);
+        image.Elements["/Type"] = new PdfName("/XObject");
+        image.Elements["/Subtype"] = new PdfName("/Image");
+        image.Elements["/Width"] = new PdfInteger(2);
+        image.Elements["/Height"] = new PdfInteger(2);
+        image.Elements["/ColorSpace"] = new PdfName("/DeviceGray");
+        image.Elements["/BitsPerComponent"] = new PdfInteger(8);
+        image.CreateStream([40, 90, 140, 200]);
+        doc.Internals.AddObject(image);
+        foreach (var content in pages)
+        {
+            var page = doc.AddPage();
+            page.Width = PdfSharp.Drawing.XUnit.FromPoint(612);
+            page.Height = PdfSharp.Drawing.XUnit.FromPoint(792);
+            var resources = new PdfDictionary(doc);
+            resources.Elements["/Font"] = new PdfDictionary(doc) { Elements = { ["/F1"] = font.Reference } };
+            resources.Elements["/XObject"] = new PdfDictionary(doc) { Elements = { ["/Im1"] = image.Reference } };
+            page.Elements["/Resources"] = resources;
+            var stream = new PdfDictionary(doc);
+            stream.CreateStream(System.Text.Encoding.Latin1.GetBytes(content));
+            doc.Internals.AddObject(stream);
+            page.Elements["/Contents"] = stream.Reference;
+        }
+        more?.Invoke(doc);
+        using var output = new MemoryStream();
+        doc.Save(output);
+        return output.ToArray();
+    }
+
+    internal static string Line(double y, string text) => $"BT /F1 12 Tf 72 {y} Td ({text}) Tj ET\n";
+
+    [Fact]
+    public void EncryptedFileOpensOnlyWithItsPasswordAndDecryptsBack()
+    {
+        var pdf = Pdf(Line(700, "Salary list"));
+        var locked = PasswordProtection.Encrypt(pdf, "s3cret");
+
+        Assert.ThrowsAny<PdfReaderException>(() => PdfReader.Open(new MemoryStream(locked), PdfDocumentOpenMode.Import));
+        using (var opened = PdfReader.Open(new MemoryStream(locked), "s3cret", PdfDocumentOpenMode.Import))
+            Assert.Equal(1, opened.PageCount);
+        Assert.True(PasswordProtection.IsEncrypted(locked));
+        Assert.False(PasswordProtection.IsEncrypted(pdf));
+        // A protected file is not protected twice, and a wrong password takes nothing off.
+        Assert.Throws<InvalidOperationException>(() => PasswordProtection.Encrypt(locked, "other"));
+        Assert.Throws<InvalidOperationException>(() => PasswordProtection.Decrypt(locked, "wrong"));
+
+        var open = PasswordProtection.Decrypt(locked, "s3cret");
+        Assert.False(PasswordProtection.IsEncrypted(open));
+        Assert.Contains("Salary list", ExportService.ToText(open));
+    }
+
+    [Fact]
+    public void SanitizeRemovesOnlyTheKindsChosen()
+    {
+        var pdf = Pdf(doc =>
+        {
+            doc.Info.Author = "Ann Secret";
+            var script = new PdfDictionary(doc);
+            script.Elements["/S"] = new PdfName("/JavaScript");
+            script.Elements["/JS"] = new PdfString("app.alert('hi')");
+            var file = new PdfDictionary(doc);
+            file.Elements["/Type"] = new PdfName("/Filespec");
+            file.Elements["/F"] = new PdfString("budget.xlsx");
+            file.Elements["/UF"] = new PdfString("budget.xlsx");
+            var names = new PdfDictionary(doc);
+            names.Elements["/JavaScript"] = new PdfDictionary(doc) { Elements = { ["/Names"] = new PdfArray(doc, new PdfString("hello"), script) } };
+            names.Elements["/EmbeddedFiles"] = new PdfDictionary(doc) { Elements = { ["/Names"] = new PdfArray(doc, new PdfString("budget"), file) } };
+            doc.Internals.Catalog.Elements["/Names"] = names;
+        }, Line(700, "Hello"));
+
+        var found = HiddenInfo.Find(pdf);
+        Assert.Contains(found, i => i.What == HiddenInfo.Kind.Metadata && i.Value.Contains("Ann Secret"));
+        Assert.Contains(found, i => i.What == HiddenInfo.Kind.JavaScript && i.Value.Contains("app.alert"));
+        Assert.Contains(found, i => i.What == HiddenInfo.Kind.Attachments && i.Value == "budget.xlsx");
+
+        var cleaned = HiddenInfo.Find(HiddenInfo.Remove(pdf, [HiddenInfo.Kind.Metadata, HiddenInfo.Kind.JavaScript]));
+        Assert.DoesNotContain(cleaned, i => i.Value.Contains("Ann Secret") || i.What == HiddenInfo.Kind.JavaScript);
+        Assert.Contains(cleaned, i => i.What == HiddenInfo.Kind.Attachments);
+        Assert.DoesNotContain(HiddenInfo.Find(HiddenInfo.Remove(pdf, [HiddenInfo.Kind.Attachments])), i => i.What == HiddenInfo.Kind.Attachments);
+    }
+
+    [Fact]
+    public void FoundPhoneNumberIsRedactedFromThePageText()
+    {
+        var pdf = Pdf(Line(700, "Call 081 234 5678 today") + Line(650, "Keep this line"), Line(700, "Mail ann@example.com"));
+
+        var boxes = PageChars.Matches(pdf, [PatternSearch.Kind.Phone], null);
+        Assert.Equal([0], boxes.Keys);
+        // The box sits over the number: one line near the top of the page (700 pt up is 92 pt down).
+        var box = Assert.Single(boxes[0]);
+        Assert.InRange(box.Y * 0.75, 80, 100);
+        Assert.InRange(box.X * 0.75, 90, 120);
+
+        byte[] redacted;
+        lock (PdfiumNative.PdfiumLock) redacted = PdfiumNative.RemoveObjectsInBoxes(pdf, boxes, out _);
+        var text = ExportService.ToText(redacted);
+        Assert.DoesNotContain("5678", text);
+        Assert.Contains("Keep this line", text);
+        Assert.Contains("ann@example.com", text);
+    }
+
+    [Fact]
+    public void PdfACheckFailsThenPassesAfterConvert()
+    {
+        // A page of a square and a picture: no font that would have to be embedded.
+        var pdf = Pdf(doc => doc.Pages[0].Elements.GetDictionary("/Resources")!.Elements.Remove("/Font"),
+            "0 0 1 rg 72 600 200 100 re f q 100 0 0 50 72 500 cm /Im1 Do Q\n");
+        var before = PdfAService.Check(pdf, PdfAService.Level.A2b);
+        Assert.False(before.Passes);
+        Assert.Contains(before.Problems, p => p.Code == "outputintent");
+
+        var converted = PdfAService.Convert(pdf, out var report, PdfAService.Level.A2b, "Archive");
+        Assert.True(report.Passes, string.Join("; ", report.Problems.Select(p => p.Code + " " + p.Detail)));
+        Assert.True(PdfAService.Check(converted, PdfAService.Level.A2b).Passes);
+        // The output intent carries the sRGB profile: an ICC display profile of RGB colour.
+        using var doc = PdfReader.Open(new MemoryStream(converted), PdfDocumentOpenMode.Import);
+        var intent = doc.Internals.Catalog.Elements.GetArray("/OutputIntents")!.Elements.GetDictionary(0)!;
+        var profile = intent.Elements.GetDictionary("/DestOutputProfile")!.Stream.UnfilteredValue;
+        Assert.Equal(profile.Length, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(profile));
+        Assert.Equal("acspmntrRGB ", System.Text.Encoding.ASCII.GetString(profile, 36, 4) + System.Text.Encoding.ASCII.GetString(profile, 12, 8));
+    }
+}
