@@ -104,9 +104,13 @@ public sealed class ProtectTests
     {
         var pdf = Pdf(Line(700, "Call 081 234 5678 today") + Line(650, "Keep this line"), Line(700, "Mail ann@example.com"));
 
-        var boxes = PageChars.Matches(pdf, [PatternSearch.Kind.Phone], null);
+        // What Find and redact marks: a box for each line a match runs over (DocumentViewModel.MarkPatterns).
+        var boxes = new Dictionary<int, List<PdfiumNative.RectDip>>();
+        foreach (var page in PageChars.Read(pdf))
+            foreach (var hit in PatternSearch.Scan(page.Text, [PatternSearch.Kind.Phone]))
+                boxes[page.Index] = page.BoxesOf(hit.Start, hit.Length);
         Assert.Equal([0], boxes.Keys);
-        // The box sits over the number: one line near the top of the page (700 pt up is 92 pt down).
+        // The box sits over the number, near the top of the page (700 pt up is 92 pt down).
         var box = Assert.Single(boxes[0]);
         Assert.InRange(box.Y * 0.75, 80, 100);
         Assert.InRange(box.X * 0.75, 90, 120);

@@ -9,7 +9,7 @@ internal static partial class PdfiumNative
 /// <summary>
 /// One page's text as PDFium reads it, with each character's box in page units (1/96 inch,
 /// top-left origin, as the editor places its marks), and the page's shown size in points.
-/// What the exports and the search for personal data read.
+/// What the exports read.
 /// ข้อความของหน้าพร้อมกรอบของแต่ละอักษร
 /// </summary>
 internal sealed record PageChars(int Index, double WidthPt, double HeightPt, string Text, IReadOnlyList<PdfiumNative.RectDip> Boxes)
@@ -49,21 +49,6 @@ internal sealed record PageChars(int Index, double WidthPt, double HeightPt, str
             finally { PdfiumNative.CloseDocument(doc, pin); }
         }
         return read;
-    }
-
-    /// <summary>
-    /// Where <see cref="PatternSearch"/> finds the kinds asked for, page by page: a box (page units)
-    /// for each line a match runs over. What Find and redact marks for redaction.
-    /// </summary>
-    public static Dictionary<int, List<PdfiumNative.RectDip>> Matches(byte[] pdf, IReadOnlyCollection<PatternSearch.Kind> kinds, string? custom)
-    {
-        var found = new Dictionary<int, List<PdfiumNative.RectDip>>();
-        foreach (var page in Read(pdf))
-        {
-            var boxes = PatternSearch.Scan(page.Text, kinds, custom).SelectMany(h => page.BoxesOf(h.Start, h.Length)).ToList();
-            if (boxes.Count > 0) found[page.Index] = boxes;
-        }
-        return found;
     }
 
     /// <summary>The box around characters <paramref name="start"/> to start + length, one per line they run over.</summary>
