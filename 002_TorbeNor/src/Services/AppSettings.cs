@@ -107,6 +107,10 @@ public sealed class AppSettings
         ActiveAiModel = p?.Model ?? "";
     }
 
+    // ---- digital IDs / ดิจิทัลไอดี ----
+    /// <summary>The .pfx files the user added as Digital IDs (<see cref="DigitalIdService"/>); the files stay where they are.</summary>
+    public List<string> DigitalIdFiles { get; set; } = new();
+
     // ---- signing route ----
     public bool RouteNotifySender { get; set; } = true;
     /// <summary>"Program" or "Copy" (<see cref="MailVia"/>).</summary>

@@ -54,7 +54,33 @@ public static class SigningService
     // Placement is in DIPs (1/96 in); PDF user space is points (1/72 in), so pt = DIP × 0.75.
     private const double DipToPoint = 0.75;
 
-    public static byte[] Sign(byte[] original, X509Certificate2 cert, SignInfo info)
+    /// <summary>One display line of the appearance text: its text, left edge and baseline in design
+    /// units (y measured down from the top).</summary>
+    public readonly record struct TextLine(string Text, double X, double Baseline);
+
+    /// <summary>The appearance text laid out: its lines, family, size, colour (0-255), clockwise
+    /// rotation and box, in the 1000-unit-wide design space.</summary>
+    public sealed record TextPlan(IReadOnlyList<TextLine> Lines, string Family, double FontSize,
+        (byte R, byte G, byte B) Colour, double Rotation, (double X, double Y, double Width, double Height) Box);
+
+    /// <summary>
+    /// What draws a visible signature: the editor's <c>SignAppearance</c> (WPF) lays its text out,
+    /// rasterises the picture with or without that text, and finds the face a family embeds as.
+    /// ตัววาดหน้าตาลายเซ็นที่มองเห็น (ฝั่งโปรแกรมใช้ SignAppearance ของ WPF)
+    /// </summary>
+    public sealed record Appearance(Func<SignAppearanceSpec, double, TextPlan?> PlanText,
+        Func<int, int, SignAppearanceSpec, bool, (int w, int h, byte[] rgb, byte[] alpha)> RenderRgbaSplit,
+        Func<string, byte[]?> FaceFor);
+
+    /// <summary>
+    /// Adds a document timestamp (RFC 3161, /DocTimeStamp) from <paramref name="tsaUrl"/>: the
+    /// authority's token over the file as it stands, as an incremental update.
+    /// ประทับเวลาเอกสารจากผู้ให้บริการประทับเวลา
+    /// </summary>
+    public static byte[] Timestamp(byte[] original, string tsaUrl) =>
+        Sign(original, null, new SignInfo(null, null, null, null, DateTime.Now, tsaUrl), null);
+
+    public static byte[] Sign(byte[] original, X509Certificate2? cert, SignInfo info, Appearance? look)
     {
         // Latin-1 maps each byte to one char and back, so string indexes equal byte offsets. All
         // offset arithmetic below depends on this, and so does writing stream data back through
@@ -98,6 +124,7 @@ public static class SigningService
         var f = info.Visible;
         if (f is not null)
         {
+            if (cert is null || look is null) throw new ArgumentException("A visible signature needs a certificate and an appearance.");
             // Rasterize the annotation appearance: RGB image + gray soft mask
             int pxW = Math.Max(2, (int)(f.Width * 4)), pxH = Math.Max(2, (int)(f.Height * 4));
             var tspec = f.TextSpec;
@@ -110,15 +137,15 @@ public static class SigningService
             // The text plan uses a box 1000 units wide, and this is the matching height in those
             // units: 200×68 DIP gives 340. The 1e-6 floor avoids dividing by zero.
             double boxWu = 1000.0 * (f.Height / Math.Max(1e-6, f.Width));
-            var plan = SignAppearance.PlanText(appSpec, boxWu);
-            var embeddableFont = plan is null ? null : EmbeddableFontFor(plan.Family);
+            var plan = look.PlanText(appSpec, boxWu);
+            var embeddableFont = plan is null ? null : look.FaceFor(plan.Family);
             var shaped0 = ShapeLines(plan, embeddableFont);
             // Shaping is all-or-nothing. If any line fails to shape, the whole text stays in the
             // raster.
             bool embedThai = shaped0 is not null;
             // The last argument is true exactly when the text will not be emitted as PDF text
             // operators.
-            var rast = SignAppearance.RenderRgbaSplit(pxW, pxH, appSpec, !embedThai);
+            var rast = look.RenderRgbaSplit(pxW, pxH, appSpec, !embedThai);
             var gz = Deflate(rast.alpha);
             var rgbz = Deflate(rast.rgb);
 
@@ -138,7 +165,7 @@ public static class SigningService
                 if (tjFont == null)
                 {
                     embedThai = false;
-                    rast = SignAppearance.RenderRgbaSplit(pxW, pxH, appSpec, true);
+                    rast = look.RenderRgbaSplit(pxW, pxH, appSpec, true);
                     gz = Deflate(rast.alpha);
                     rgbz = Deflate(rast.rgb);
                 }
@@ -204,7 +231,10 @@ public static class SigningService
             ? $"/Reference [<< /Type /SigRef /TransformMethod /DocMDP /Data {rootNum} 0 R " +
               $"/TransformParams << /Type /TransformParams /P {info.CertifyLevel} /V /1.2 >> /DigestMethod /SHA256 >>] "
             : "";
-        string sigDict = $"{sigObj} 0 obj\n<< /Type /Sig /Filter /Adobe.PPKLite /SubFilter /adbe.pkcs7.detached " +
+        string sigDict = cert is null
+            ? $"{sigObj} 0 obj\n<< /Type /DocTimeStamp /Filter /Adobe.PPKLite /SubFilter /ETSI.RFC3161 " +
+              $"/ByteRange [0 {Field()} {Field()} {Field()}] /Contents <{new string('0', HexLen)}> >>\nendobj\n"
+            : $"{sigObj} 0 obj\n<< /Type /Sig /Filter /Adobe.PPKLite /SubFilter /adbe.pkcs7.detached " +
             $"/ByteRange [0 {Field()} {Field()} {Field()}] /Contents <{new string('0', HexLen)}> " +
             $"/M ({ft}) /Name {PdfText(info.Name ?? cert.GetNameInfo(X509NameType.SimpleName, false))} " +
             $"/Reason {PdfText(info.Reason ?? "Signed with torbeNor")} /Location {PdfText(info.Location ?? "")} " +
@@ -375,7 +405,8 @@ public static class SigningService
         Array.Copy(bytes, 0, content, 0, b1Len);
         Array.Copy(bytes, b2Start, content, b1Len, b2Len);
 
-        var signedCms = CreatePkcs7(content, cert, info.When, info.TsaUrl);
+        // A document timestamp's contents are the authority's token over the bytes themselves.
+        var signedCms = cert is null ? RequestTimestamp(info.TsaUrl!, content) : CreatePkcs7(content, cert, info.When, info.TsaUrl);
         // The encoded size is known only after signing and timestamping. Hex takes two characters
         // per byte, so this check guarantees the result fits in the HexLen reserved digits.
         if (signedCms.Length > ReservedBytes)
@@ -387,7 +418,52 @@ public static class SigningService
         {
             bytes[hexStart + i] = (byte)hex[i];
         }
-        return bytes;
+        return info.Ltv && cert is not null ? AddValidationData(bytes, signedCms) : bytes;
+    }
+
+    /// <summary>
+    /// Long-term validation: the certificates the signature and its timestamp carry go into the
+    /// catalog's /DSS as an incremental update of their own, so the signature can still be checked
+    /// once they are gone from every store. An update that only adds this is no change to the
+    /// signature (<see cref="RevisionHistory.OnlyAddsValidationData"/>). ข้อมูลตรวจสอบระยะยาว (LTV)
+    /// </summary>
+    internal static byte[] AddValidationData(byte[] pdf, byte[] cms)
+    {
+        var signed = new SignedCms();
+        signed.Decode(cms);
+        var certs = signed.Certificates.Cast<X509Certificate2>().ToList();
+        foreach (var attribute in signed.SignerInfos[0].UnsignedAttributes)
+            if (attribute.Oid.Value == "1.2.840.113549.1.9.16.2.14"
+                && Rfc3161TimestampToken.TryDecode(attribute.Values[0].RawData, out var token, out _))
+                certs.AddRange(token.AsSignedCms().Certificates.Cast<X509Certificate2>());
+
+        string all = Latin1.GetString(pdf);
+        var xref = PdfXref.For(all);
+        int startxref = LastInt(all, "startxref");
+        string trailer = xref.TrailerDict.Length > 0 ? xref.TrailerDict : LastTrailer(all);
+        int next = DictInt(trailer, "Size"), rootNum = RefNum(trailer, "Root");
+        var catalog = PdfDictText.Entries(ObjBody(all, rootNum));
+        // Certificates an earlier signature put in the store stay in it.
+        string? dss = catalog.Where(p => p.Key == "/DSS").Select(p => p.Value).LastOrDefault();
+        if (dss != null && Regex.IsMatch(dss, @"^\d+\s+\d+\s+R$")) dss = ObjBody(all, int.Parse(dss.Split(' ')[0]));
+        var refs = PdfDictText.Items(dss == null ? null : PdfDictText.Get(dss, "/Certs"));
+
+        var sb = new StringBuilder(all.EndsWith('\n') ? "" : "\n");
+        var offsets = new Dictionary<int, int>();
+        foreach (var c in certs.DistinctBy(c => c.Thumbprint))
+        {
+            offsets[next] = pdf.Length + sb.Length;
+            refs.Add($"{next} 0 R");
+            sb.Append($"{next++} 0 obj\n<< /Length {c.RawData.Length} >>\nstream\n")
+              .Append(Latin1.GetString(c.RawData)).Append("\nendstream\nendobj\n");
+        }
+        offsets[rootNum] = pdf.Length + sb.Length;
+        sb.Append($"{rootNum} 0 obj\n")
+          .Append(PdfDictText.Write(catalog.Where(p => p.Key != "/DSS").Append(("/DSS", $"<< /Certs [{string.Join(" ", refs)}] >>"))))
+          .Append("\nendobj\n");
+        XrefSection.Append(sb, pdf.Length, offsets, next, rootNum, startxref, xref.IdArray,
+                           XrefSection.InfoRef(all), XrefSection.IsStreamAt(all, startxref));
+        return Concat(pdf, Latin1.GetBytes(sb.ToString()));
     }
 
     private static byte[] CreatePkcs7(byte[] content, X509Certificate2 cert, DateTime when, string? tsaUrl)
@@ -423,12 +499,25 @@ public static class SigningService
         return signedCms.Encode();
     }
 
-    private static byte[] RequestTimestamp(string url, SignerInfo signerInfo)
-    {
+    private static byte[] RequestTimestamp(string url, SignerInfo signerInfo) =>
         // The request hashes the signer's signature value. Asking for signer certificates lets the
         // token be verified without fetching the TSA certificate separately.
-        var request = Rfc3161TimestampRequest.CreateFromSignerInfo(signerInfo, HashAlgorithmName.SHA256,
-            requestSignerCertificates: true);
+        RequestTimestamp(url, Rfc3161TimestampRequest.CreateFromSignerInfo(signerInfo, HashAlgorithmName.SHA256,
+            requestSignerCertificates: true));
+
+    /// <summary>A token over <paramref name="data"/> itself, for a document timestamp.</summary>
+    private static byte[] RequestTimestamp(string url, byte[] data)
+    {
+        try
+        {
+            return RequestTimestamp(url, Rfc3161TimestampRequest.CreateFromData(data, HashAlgorithmName.SHA256,
+                nonce: RandomNumberGenerator.GetBytes(8), requestSignerCertificates: true));
+        }
+        catch (Exception e) { throw new TimestampUnavailableException(url, e); }
+    }
+
+    private static byte[] RequestTimestamp(string url, Rfc3161TimestampRequest request)
+    {
         byte[] requestBytes = request.Encode();
 
         using var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
@@ -460,26 +549,11 @@ public static class SigningService
     /// </summary>
     private static string F(double v) => v.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
 
-    private static byte[]? EmbeddableFontFor(string family)
-    {
-        try
-        {
-            var tf = new System.Windows.Media.Typeface(family);
-            // Any failure here returns null, which leaves the text in the raster.
-            if (!tf.TryGetGlyphTypeface(out var gt)) return null;
-            using var raw = gt.GetFontStream();
-            using var ms = new System.IO.MemoryStream();
-            raw.CopyTo(ms);
-            return CidFontEmbedder.ToEmbeddable(ms.ToArray());
-        }
-        catch { return null; }
-    }
-
-    private static List<(SignAppearance.SignTextLine L, ThaiShaper.Result R)>? ShapeLines(
-        SignAppearance.SignTextPlan? plan, byte[]? ttf)
+    private static List<(TextLine L, ThaiShaper.Result R)>? ShapeLines(
+        TextPlan? plan, byte[]? ttf)
     {
         if (plan is null || ttf is null || plan.Lines.Count == 0) return null;
-        var list = new List<(SignAppearance.SignTextLine L, ThaiShaper.Result R)>(plan.Lines.Count);
+        var list = new List<(TextLine L, ThaiShaper.Result R)>(plan.Lines.Count);
         foreach (var ln in plan.Lines)
         {
             var shaped = ThaiShaper.Shape(ttf, ln.Text);
@@ -489,8 +563,8 @@ public static class SigningService
         return list;
     }
 
-    private static string SignerTextOps(SignAppearance.SignTextPlan plan,
-        List<(SignAppearance.SignTextLine L, ThaiShaper.Result R)> lines,
+    private static string SignerTextOps(TextPlan plan,
+        List<(TextLine L, ThaiShaper.Result R)> lines,
         double wPt, double hPt, string resName)
     {
         // Example: a 150 pt wide stamp gives k = 0.15, so a plan font size of 40 units becomes 6
@@ -790,7 +864,7 @@ public static class SigningService
         return d;
     });
 
-    private static string ObjBody(string all, int num)
+    internal static string ObjBody(string all, int num)
     {
         if (ObjectIndex(all).TryGetValue(num, out int bodyStart))
         {
@@ -803,7 +877,7 @@ public static class SigningService
         throw new InvalidOperationException($"Object {num} not found.");
     }
 
-    private static List<int> CollectPages(string all, int nodeNum)
+    internal static List<int> CollectPages(string all, int nodeNum)
     {
         var result = new List<int>();
         void Walk(int n)

@@ -101,12 +101,12 @@ public partial class CreateIdDialog
         // Blank optional fields become null through Nn rather than empty strings; the key size is
         // 2048 unless index 1 is picked, and validity is fixed at five years.
         var req = new SelfSignedRequest(
-            CommonName: NameBox.Text.Trim(),
-            OU: Nn(OuBox.Text), O: Nn(OrgBox.Text), Email: Nn(EmailBox.Text),
-            Country: countryTag,
-            RsaBits: KeyCombo.SelectedIndex == 1 ? 4096 : 2048,
-            ForAdobe: UsageCombo.SelectedIndex == 0, ValidYears: 5,
-            UserStore: userStore, PfxPath: path, PfxPassword: password);
+            Name: NameBox.Text.Trim(),
+            OrgUnit: Nn(OuBox.Text) ?? "", Org: Nn(OrgBox.Text) ?? "", Email: Nn(EmailBox.Text) ?? "",
+            CountryCode: countryTag,
+            KeyBits: KeyCombo.SelectedIndex == 1 ? 4096 : 2048,
+            ForEncryption: UsageCombo.SelectedIndex == 1, ValidYears: 5,
+            ToWindowsStore: userStore, PfxPath: path ?? "", PfxPassword: password ?? "");
         try
         {
             // Close runs only if creation returns; on an exception the dialog stays open with its

@@ -166,7 +166,7 @@ public partial class SignTextDialog : Wpf.Ui.Controls.FluentWindow
         var stub = new SignAppearanceSpec(null, null, 0.20, 0, SignText.Build(s, _facts), 0, 0, 40, 40, null, null,
                                           new ElemBox(0.02, 0.04, 0.96, 0.92, 0),
                                           s.FontFamily, s.FontSize, s.ColorHex, s.Align);
-        try { PreviewImage.Source = SignAppearance.RenderBitmap(W, H, stub, showFrame: true); }
+        try { PreviewImage.Source = SignAppearance.RenderBitmap(W, H, stub, withText: true); }
         catch { /* a half-built form renders nothing — the last good preview stays */ }
     }
 

@@ -1,0 +1,157 @@
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using TorbeNor.Services;
+
+namespace TorbeNor.Tests;
+
+/// <summary>Digital IDs, signing, checking signatures, the signing route and timestamps, as the Sign tab's handlers join them.</summary>
+[Collection("Environment")]   // Digital IDs are listed in the settings
+public sealed class SigningTests
+{
+    private const string Thai = "สมชาย ใจดี";
+
+    /// <summary>
+    /// The editor lays a visible signature's text out and rasterises its pictures with WPF
+    /// (SignLook); here each line of the text is one laid-out line, drawn over a clear picture.
+    /// </summary>
+    private static readonly SigningService.Appearance Look = new(
+        (spec, _) => new SigningService.TextPlan(
+            spec.Text.Split('\n').Select((t, i) => new SigningService.TextLine(t, 20, 60 + 50 * i)).ToList(),
+            "Loma", 40, (0, 0, 128), 0, (10, 10, 980, 320)),
+        (w, h, _, _) => (w, h, new byte[w * h * 3], new byte[w * h]),
+        _ => CidFontEmbedder.FontBytes);
+
+    private static byte[] Pdf()
+    {
+        using var doc = new PdfDocument();
+        doc.Options.CompressContentStreams = false;
+        using (var g = XGraphics.FromPdfPage(doc.AddPage()))
+            g.DrawRectangle(XBrushes.Gray, 72, 72, 200, 100);
+        using var ms = new MemoryStream();
+        doc.Save(ms);
+        return ms.ToArray();
+    }
+
+    private static X509Certificate2 NewId(string folder, string name)
+    {
+        var id = DigitalIdService.CreateSelfSigned(new SelfSignedRequest(name, "", "", "", "TH", 2048, false, 5,
+            false, Path.Combine(folder, name + ".pfx"), "pw"));
+        Assert.Contains(DigitalIdService.List(), d => d.Key == id.Key);
+        return DigitalIdService.Load(id, () => "pw")!;
+    }
+
+    private static SigningService.SignInfo Info(SigningService.VisiblePlacement? visible = null, int certify = 0, string? tsa = null, bool ltv = false) =>
+        new(null, "อนุมัติ", "กรุงเทพฯ", null, DateTime.Now, tsa, visible, certify, Ltv: ltv);
+
+    /// <summary>The text every form XObject of the signature widget's appearance draws, decompressed.</summary>
+    private static string AppearanceText(byte[] pdf)
+    {
+        using var doc = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(pdf), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+        var widget = (PdfDictionary)((PdfReference)doc.Pages[0].Elements.GetArray("/Annots")!.Elements[0]).Value;
+        var sb = new StringBuilder();
+        void Walk(PdfDictionary form)
+        {
+            sb.Append(Encoding.Latin1.GetString(form.Stream.UnfilteredValue));
+            foreach (var x in form.Elements.GetDictionary("/Resources")?.Elements.GetDictionary("/XObject")?.Elements.Values ?? [])
+                if (x is PdfReference { Value: PdfDictionary inner } && inner.Elements.GetName("/Subtype") == "/Form") Walk(inner);
+        }
+        Walk((PdfDictionary)((PdfReference)widget.Elements.GetDictionary("/AP")!.Elements["/N"]!).Value);
+        return sb.ToString();
+    }
+
+    [Fact]
+    public void ASelfSignedIdSignsVisiblyInThaiAndAChangedByteBreaksTheSignature()
+    {
+        using var home = new TempHome();
+        var cert = NewId(home.Folder, Thai);
+        var signed = SigningService.Sign(Pdf(), cert, Info(new SigningService.VisiblePlacement(0, 300, 600, 240, 81.6)), Look);
+
+        var sig = Assert.Single(SignatureValidator.Validate(signed));
+        Assert.Equal((Thai, SignatureInfo.Standing.Sealed, 0), (sig.SignerName, sig.Status, sig.PageIndex));
+        Assert.True(sig.SelfIssued);
+        Assert.Equal(SignatureInfo.Identity.Untrusted, sig.SignerIdentity);
+        Assert.Equal((300, 600, 240), (Math.Round(sig.XDip), Math.Round(sig.YDip), Math.Round(sig.WDip)));
+        // The name is drawn as shaped text in an embedded subset, and copies out as Thai.
+        Assert.Matches("/ActualText <FEFF[0-9A-F]*" + Convert.ToHexString(Encoding.BigEndianUnicode.GetBytes(Thai)), AppearanceText(signed));
+        Assert.Contains("/FontFile2", Encoding.Latin1.GetString(signed));
+
+        // One byte of the page's drawing changes: the signed bytes no longer match.
+        int at = Encoding.Latin1.GetString(signed).IndexOf(" re", StringComparison.Ordinal) - 1;
+        signed[at] = (byte)(signed[at] == (byte)'0' ? '1' : '0');
+        var broken = Assert.Single(SignatureValidator.Validate(signed));
+        Assert.Equal(SignatureInfo.Standing.Problem, broken.Status);
+        Assert.Equal(SignatureInfo.Verification.Invalid, broken.Verified);
+    }
+
+    [Fact]
+    public void ASecondSignatureKeepsTheFirstValidUnlessTheFirstCertifiedNoChanges()
+    {
+        using var home = new TempHome();
+        var first = NewId(home.Folder, "Ann");
+        var second = NewId(home.Folder, "Ben");
+
+        var once = SigningService.Sign(Pdf(), first, Info(), null);
+        var twice = SigningService.Sign(once, second, Info(), null);
+        var sigs = SignatureValidator.Validate(twice);
+        Assert.Equal(["Ann", "Ben"], sigs.Select(s => s.SignerName));
+        Assert.Equal(SignatureInfo.Standing.ChangedAllowed, sigs[0].Status);
+        Assert.Equal((1, 0), (sigs[0].SignedRevisionsAfter, sigs[0].CommentsAfter));
+        Assert.Equal(SignatureInfo.Standing.Sealed, sigs[1].Status);
+
+        // A certification that allows no changes is broken by any later signature.
+        var certified = SigningService.Sign(Pdf(), first, Info(certify: 1), null);
+        var after = SignatureValidator.Validate(SigningService.Sign(certified, second, Info(), null));
+        Assert.Equal((1, false, SignatureInfo.Standing.Problem), (after[0].CertifyLevel, after[0].ChangesPermitted, after[0].Status));
+    }
+
+    [Fact]
+    public void TheSigningRouteReadsBackInOrderThroughSignaturesAndIsNoChangeToThem()
+    {
+        using var home = new TempHome();
+        var route = new SigningRoute([new RouteSigner("Ann", "ann@example.com"), new RouteSigner("Ben", "ben@example.com")],
+            "Kim", "กรุณาลงนาม", 0, DateTime.Now, "kim@example.com");
+        var routed = SigningRouteStore.Write(Pdf(), route);
+        var signed = SigningService.Sign(routed, NewId(home.Folder, "Ann"), Info(), null);
+
+        var back = SigningRouteStore.Read(signed)!;
+        Assert.Equal(["Ann", "Ben"], back.Signers.Select(s => s.Name));
+        var sigs = SignatureValidator.Validate(signed);
+        Assert.Equal(1, back.Next(sigs.Count));
+        Assert.Equal("Ann", Assert.Single(RouteMail.SignedSoFar(back, sigs)).Name);
+        var mail = RouteMail.Build(RouteMailKind.Next, back, sigs, "Ann", "a.pdf", "a", true, "");
+        Assert.Equal(("ben@example.com", "kim@example.com"), (Assert.Single(mail.To).Email, Assert.Single(mail.Cc).Email));
+
+        // Changing the route after signing leaves the signature as it was.
+        var rerouted = SigningRouteStore.Write(signed, back with { Signers = [.. back.Signers, new RouteSigner("Cat")] });
+        Assert.Equal(3, SigningRouteStore.Read(rerouted)!.Signers.Count);
+        Assert.Equal(SignatureInfo.Standing.Sealed, Assert.Single(SignatureValidator.Validate(rerouted)).Status);
+    }
+
+    [Fact]
+    public void ATimestampedSignatureCarriesTheStandInAuthoritysToken()
+    {
+        using var home = new TempHome();
+        using var tsa = new TsaStandIn.StandIn();
+        var cert = NewId(home.Folder, "Ann");
+
+        var signed = SigningService.Sign(Pdf(), cert, Info(tsa: tsa.Url, ltv: true), null);
+        var sig = Assert.Single(SignatureValidator.Validate(signed));
+        Assert.Equal((true, true, "torbeNor Test Timestamp Authority"), (sig.HasTimestamp, sig.TimestampVerified, sig.TimestampAuthority));
+        Assert.Equal(SignatureInfo.TimestampTrust.UnknownIssuer, sig.TimestampState);
+        Assert.InRange(sig.TimestampAt!.Value, DateTime.Now.AddMinutes(-2), DateTime.Now.AddMinutes(2));
+        // The certificates went into the document's store in an update of their own, which changes nothing signed.
+        Assert.Equal((true, SignatureInfo.Standing.Sealed), (sig.HasLtv, sig.Status));
+
+        // The date and time stamp: the authority's token over the whole file.
+        var stamped = SignatureValidator.Validate(SigningService.Timestamp(signed, tsa.Url));
+        Assert.Equal((2, "torbeNor Test Timestamp Authority", SignatureInfo.Verification.Valid),
+            (stamped.Count, stamped[1].SignerName, stamped[1].Verified));
+
+        string gone = tsa.Url;
+        tsa.Dispose();
+        Assert.Throws<SigningService.TimestampUnavailableException>(() => SigningService.Sign(Pdf(), cert, Info(tsa: gone), null));
+    }
+}
