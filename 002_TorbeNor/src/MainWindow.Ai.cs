@@ -8,6 +8,7 @@ using Docnet.Core.Readers;
 using Microsoft.Win32;
 using TorbeNor.Mvvm;
 using TorbeNor.Services;
+using TorbeNor.ViewModels;
 using TorbeNor.Views;
 
 namespace TorbeNor;

@@ -266,7 +266,7 @@ public partial class MainWindow
             menu.Items.Add(Mi(SymbolRegular.Cut24, L("ctx.cut"), () => CutAnnotation(page, hit), "Ctrl+X"));
             // Paste is only offered while the annotation clipboard holds something, and it lands
             // at the click point, not at the original position.
-            if (_annClip is not null) menu.Items.Add(Mi(SymbolRegular.ClipboardPaste24, L("ctx.paste"), () => PasteAnnotation(page, pos), "Ctrl+V"));
+            if (_annClips is not null) menu.Items.Add(Mi(SymbolRegular.ClipboardPaste24, L("ctx.paste"), () => PasteAnnotation(page, pos), "Ctrl+V"));
             menu.Items.Add(Mi(SymbolRegular.Delete24, _extraSel.Count > 0 ? string.Format(L("ctx.deletesel"), _extraSel.Count + 1) : L("ctx.delete"), DeleteSelection, "Del"));
             menu.Items.Add(ArrangeMenu(page, hit));
             menu.Items.Add(LayerMenu(page, hit));
@@ -280,7 +280,7 @@ public partial class MainWindow
             menu.Items.Add(ReplyItem(hit));
             menu.Items.Add(new Separator());
         }
-        else if (_annClip is not null)
+        else if (_annClips is not null)
         {
             // Not over any object: offer plain "Paste" anchored at the click.
             menu.Items.Add(Mi(SymbolRegular.ClipboardPaste24, L("ctx.paste"), () => PasteAnnotation(page, pos), "Ctrl+V"));

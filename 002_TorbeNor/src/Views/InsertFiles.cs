@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using TorbeNor.Mvvm;
 using TorbeNor.Services;

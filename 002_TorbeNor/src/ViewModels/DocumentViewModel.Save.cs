@@ -1,0 +1,60 @@
+using TorbeNor.Models;
+using TorbeNor.Services;
+
+namespace TorbeNor.ViewModels;
+
+/// <summary>Saving, and the document with its comments painted in (บันทึก และเอกสารที่ฝังคอมเมนต์ลงในหน้า).</summary>
+public sealed partial class DocumentViewModel
+{
+    /// <summary>Closing it would lose something: a change not saved, or the whole of a document never saved.</summary>
+    public bool NeedsSaving => HasUnsavedChanges || (FilePath == null && StampDesign == null);
+
+    /// <summary>Where a document never saved is first offered to be saved (a printed job's own folder); null for the usual place.</summary>
+    public string? SuggestedFolder { get; set; }
+
+    /// <summary>
+    /// The file as it is to be saved: the comments written as PDF annotations in an update appended
+    /// to the file as last saved, or - once the pages' content changed - to the changed content.
+    /// </summary>
+    public byte[] BytesToSave()
+    {
+        bool sameContent = ReferenceEquals(_working, _cleanWorking);
+        var source = sameContent ? _fileBytes : _working;
+        // Pages whose comments the source carries, and pages that carry comments now.
+        var pages = Pages.Where(p => (sameContent && _markedInFile.Contains(p.Index)) || p.Annotations.Any(a => !a.IsTransient))
+            .Select(p => new PdfMarkupWriter.PageAnnotations(p.Index, p.Annotations.ToList()))
+            .ToList();
+        return pages.Count == 0 ? source : PdfMarkupWriter.Write(source, pages);
+    }
+
+    /// <summary>
+    /// Writes the document to <paramref name="path"/> (its own file when null) and takes that file
+    /// as its own: it is then unchanged, and further saves append to it.
+    /// </summary>
+    public void Save(string? path = null)
+    {
+        path ??= FilePath ?? throw new InvalidOperationException("The document has no file yet.");
+        var bytes = BytesToSave();
+        DocumentFile.Write(path, bytes);
+        _fileBytes = bytes;
+        _cleanWorking = _working;
+        _markedInFile.Clear();
+        foreach (var p in Pages.Where(p => p.Annotations.Any(a => !a.IsTransient))) _markedInFile.Add(p.Index);
+        FilePath = path;
+        _history.MarkSaved();
+        RecentFilesService.Visit(path);
+        StateChanged();
+    }
+
+    /// <summary>
+    /// The content with the comments painted into the pages, so they are part of them and no longer
+    /// comments; with <paramref name="printing"/>, those not marked to print are left out, as on paper.
+    /// </summary>
+    public byte[] Flattened(bool printing)
+    {
+        var pages = Pages.Where(p => p.Annotations.Count > 0)
+            .Select(p => new PdfAnnotationWriter.PageAnnotations(p.Index, p.Annotations.Where(a => !a.LayerHidden).ToList()))
+            .ToList();
+        return pages.Count == 0 ? _working : PdfAnnotationWriter.Burn(_working, pages, printing);
+    }
+}

@@ -1,0 +1,155 @@
+using System.IO;
+using System.Windows;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using TorbeNor.Mvvm;
+using TorbeNor.Services;
+
+namespace TorbeNor.ViewModels;
+
+/// <summary>
+/// Changing the page text itself (the Edit tab): a run, a picked object, a paragraph or a block
+/// rewritten, new text written, text restyled; and where a form field stands among the page's
+/// annotations. Every change is one undoable change of the page content.
+/// แก้ไขข้อความจริงบนหน้า — ทุกการแก้ไขย้อนกลับได้
+/// </summary>
+public sealed partial class DocumentViewModel
+{
+    /// <summary>One edited paragraph: its plain text, and its text cut into styled pieces (<paramref name="Styled"/> when they differ in style).</summary>
+    public sealed record ParagraphLine(string Text, List<(string, PdfTextStyle)> Cuts, bool Styled);
+
+    /// <summary>Where a form field moves among the page's annotations.</summary>
+    public enum Restack { Front, Forward, Backward, Back }
+
+    /// <summary>Takes rewritten page content as a change, or says it could not be written; true when taken.</summary>
+    private bool TakeText(byte[]? written)
+    {
+        if (written == null || ReferenceEquals(written, _working))
+        {
+            Status = Loc.Instance["doc.text.failed"];
+            return false;
+        }
+        ReplaceBytes(written);
+        return true;
+    }
+
+    /// <summary>
+    /// Writes <paramref name="text"/> in place of a run, in <paramref name="restyle"/> (its own style
+    /// when null), moved by <paramref name="moveDip"/>; a <paramref name="frame"/> is then drawn
+    /// around it (and a frame there taken away, when it draws nothing).
+    /// </summary>
+    public bool EditDocumentText(PdfTextRun run, string text, PdfTextStyle? restyle, TextFrame? frame, Point moveDip)
+    {
+        // Unstyled, each part keeps its style as far as the text still runs.
+        IReadOnlyList<(string, PdfTextStyle)> cuts = restyle is { } style || run.Parts is not { Count: > 1 } parts
+            ? [(text, restyle ?? run.Style)]
+            : Recut(text, parts);
+        var written = PdfRenderService.ReplaceTextRunStyled(_working, run, cuts, moveDip);
+        if (frame != null && !ReferenceEquals(written, _working) && Renderer.SpaceOf(run.PageIndex) is { } space)
+        {
+            var existing = Renderer.TextFrameOf([run], run.ObjIndices, out bool behind);
+            written = PdfRenderService.SetTextFrame(written, [run with { Text = text }], frame, space, existing, behind);
+        }
+        return TakeText(written);
+    }
+
+    /// <summary>The text cut at the parts' lengths, each piece in its part's style; what runs past the last part takes its style.</summary>
+    private static List<(string, PdfTextStyle)> Recut(string text, IReadOnlyList<PdfTextRunPart> parts)
+    {
+        var cuts = new List<(string, PdfTextStyle)>();
+        int at = 0;
+        for (int i = 0; i < parts.Count && at < text.Length; i++)
+        {
+            int take = i == parts.Count - 1 ? text.Length - at : Math.Min(parts[i].Length, text.Length - at);
+            cuts.Add((text.Substring(at, take), parts[i].Style));
+            at += take;
+        }
+        return cuts;
+    }
+
+    /// <summary>Writes styled pieces in place of a run, moved by <paramref name="moveDip"/>.</summary>
+    public bool EditDocumentTextStyled(PdfTextRun run, List<(string, PdfTextStyle)> cuts, Point moveDip)
+        => TakeText(PdfRenderService.ReplaceTextRunStyled(_working, run, cuts, moveDip));
+
+    /// <summary>Writes <paramref name="text"/> in place of a picked text object, in <paramref name="restyle"/> (its own style when null).</summary>
+    public bool EditSelectedContent(ContentPick pick, string text, PdfTextStyle? restyle)
+    {
+        var run = new PdfTextRun(pick.PageIndex, pick.Text, pick.BoundsBase, pick.BaselineBase, pick.Style, pick.ObjIndices)
+            { Parts = pick.Parts };
+        return EditDocumentText(run, text, restyle, null, default);
+    }
+
+    /// <summary>Lines of a paragraph rewritten: each edited line on the baseline of the line it replaces, further lines below.</summary>
+    public bool EditParagraph(IReadOnlyList<PdfTextRun> paragraph, List<ParagraphLine> edited)
+    {
+        if (paragraph.Count == 0) return false;
+        var lines = edited.Select((line, i) => CutsOf(line, paragraph[Math.Min(i, paragraph.Count - 1)].Style)).ToList();
+        return TakeText(PdfRenderService.ReplaceLines(_working, paragraph, lines));
+    }
+
+    /// <summary>
+    /// A block of paragraphs rewritten: the edited paragraphs wrapped again to the block's width,
+    /// from its left edge and first baseline.
+    /// </summary>
+    public bool EditBlockParagraphs(IReadOnlyList<PdfTextRun> block, List<ParagraphLine> edited)
+    {
+        if (block.Count == 0) return false;
+        var bounds = block.Select(r => r.BoundsBase).Aggregate(Rect.Union);
+        double widthPt = bounds.Width * 0.75;
+        var (lines, ends) = PdfRenderService.Wrap(edited.Select(p => (IReadOnlyList<(string, PdfTextStyle)>)CutsOf(p, block[0].Style)).ToList(), widthPt);
+        var layout = new BlockLayout(TextAlign.Left, widthPt) { ParaEnds = ends };
+        return TakeText(PdfRenderService.ReplaceLines(_working, block, lines, layout));
+    }
+
+    private static List<(string Text, PdfTextStyle Style)> CutsOf(ParagraphLine line, PdfTextStyle style) =>
+        line.Styled && line.Cuts.Count > 0 ? line.Cuts.Select(c => (c.Item1, c.Item2)).ToList() : [(line.Text, style)];
+
+    /// <summary>
+    /// New text on a page: its first line's box at (<paramref name="x"/>, <paramref name="y"/>) in
+    /// base space, <paramref name="lineHeight"/> high, in the style, on the given content layers.
+    /// </summary>
+    public bool AddDocumentText(int pageIndex, double x, double y, double lineHeight, string text, PdfTextStyle style,
+        IReadOnlyList<string>? layers)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return false;
+        return TakeText(Renderer.AddText(_working, pageIndex, x, y, lineHeight, [(text, style)], layers ?? []));
+    }
+
+    /// <summary>Lines rewritten with each part's style changed by <paramref name="restyle"/>.</summary>
+    public bool RestyleBlock(IReadOnlyList<PdfTextRun> lines, Func<PdfTextStyle, PdfTextStyle> restyle)
+    {
+        if (lines.Count == 0) return false;
+        var outLines = lines.Select(l => (l.Parts is { Count: > 0 } parts ? parts : [new PdfTextRunPart(0, l.Text.Length, l.Style)])
+            .Where(p => p.Length > 0 && p.Start < l.Text.Length)
+            .Select(p => (l.Text.Substring(p.Start, Math.Min(p.Length, l.Text.Length - p.Start)), restyle(p.Style)))
+            .ToList()).ToList();
+        return TakeText(PdfRenderService.ReplaceLines(_working, lines, outLines));
+    }
+
+    /// <summary>Changes how picked text is painted (colour, outline, spacing…); false when it could not be changed.</summary>
+    public bool SetTextLook(ContentPick pick, TextLook look) => TakeText(PdfRenderService.RestyleText(_working, pick, look));
+
+    /// <summary>
+    /// Whether the form field at <paramref name="annotIndex"/> of the page's annotations can move
+    /// that way: not past the top or the bottom.
+    /// </summary>
+    public bool CanArrangeFormField(int pageIndex, int annotIndex, Restack how)
+    {
+        int count = AnnotCount(pageIndex);
+        if (annotIndex < 0 || annotIndex >= count) return false;
+        return how is Restack.Front or Restack.Forward ? annotIndex < count - 1 : annotIndex > 0;
+    }
+
+    /// <summary>How many annotations the page's content lists (/Annots), form fields among them.</summary>
+    private int AnnotCount(int pageIndex)
+    {
+        try
+        {
+            using var doc = PdfReader.Open(new MemoryStream(_working, false), PdfDocumentOpenMode.Import);
+            if (pageIndex < 0 || pageIndex >= doc.PageCount) return 0;
+            var annots = doc.Pages[pageIndex].Elements["/Annots"];
+            return ((annots is PdfSharp.Pdf.Advanced.PdfReference r ? r.Value : annots) as PdfArray)?.Elements.Count ?? 0;
+        }
+        catch (Exception e) when (e is InvalidOperationException or IOException or PdfReaderException) { return 0; }
+    }
+}

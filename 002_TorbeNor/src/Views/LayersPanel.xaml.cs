@@ -1,0 +1,34 @@
+using System.Windows;
+using System.Windows.Controls;
+using TorbeNor.Mvvm;
+using TorbeNor.ViewModels;
+
+namespace TorbeNor.Views;
+
+/// <summary>
+/// The layers of the document in front (its DataContext): the page content's layers to show or
+/// hide, and the comment layers to show, lock, make the default and locate on the pages.
+/// เลเยอร์ของเนื้อหาหน้าและเลเยอร์ของคอมเมนต์
+/// </summary>
+public partial class LayersPanel : UserControl
+{
+    public LayersPanel() => InitializeComponent();
+
+    /// <summary>A name for a new comment layer that no layer of the document has yet: "Layer 1", "Layer 2", …</summary>
+    public static string NextName(DocumentViewModel doc)
+    {
+        for (int n = 1; ; n++)
+        {
+            var name = string.Format(Loc.Instance["cl.next"], n);
+            if (doc.CommentLayers.All(r => r.Name != name)) return name;
+        }
+    }
+
+    /// <summary>A comment layer's comments are to be found on the pages.</summary>
+    public event Action<CommentLayerRow>? Locate;
+
+    private void Locate_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is CommentLayerRow row) Locate?.Invoke(row);
+    }
+}
