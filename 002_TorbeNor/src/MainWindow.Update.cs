@@ -34,8 +34,14 @@ public partial class MainWindow
         var release = ChangelogService.BuiltIn.FirstOrDefault(r => r.Version == UpdateService.CurrentText);
         // No entry kept for this version: nothing to tell.
         if (release == null) return;
+        ShowChanges([release]);
+    }
+
+    /// <summary>The releases' changes in a window of their own, titled with this version.</summary>
+    private void ShowChanges(IReadOnlyList<ChangeRelease> releases)
+    {
         var changes = new ChangesView { Margin = new Thickness(20) };
-        changes.Show([release], Loc.Instance.IsThai);
+        changes.Show(releases, Loc.Instance.IsThai);
         new Wpf.Ui.Controls.FluentWindow
         {
             Title = string.Format(Loc.Instance["home.new.title"], UpdateService.CurrentText),

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.IO;
 using System.Text.Json;
+using TorbeNor.Mvvm;
 
 namespace TorbeNor.Services;
 
@@ -24,6 +25,19 @@ public sealed class AppSettings
     public AppTheme Theme { get; set; }
     /// <summary>#RRGGBB, or null for the system's accent.</summary>
     public string? AccentColor { get; set; }
+
+    /// <summary>
+    /// The language the settings chose: kept for the next start (which opens in it), applied to every
+    /// string now (<see cref="Loc.SetLanguage"/>) and carried to Explorer's menu (<see cref="ExplorerMenu.Sync"/>).
+    /// ภาษาที่เลือกในการตั้งค่า — บันทึก ใช้ทันที และส่งต่อให้เมนูคลิกขวาของ Explorer
+    /// </summary>
+    public void ChooseLanguage(string language)
+    {
+        Language = language == "th" ? "th" : "en";
+        Save();
+        Loc.SetLanguage(Language);
+        ExplorerMenu.Sync();
+    }
 
     // ---- who the user is / ผู้ใช้ ----
     public string IdName { get; set; } = "";
@@ -49,6 +63,10 @@ public sealed class AppSettings
     public string? UpdatingTo { get; set; }
     /// <summary>The files to open again after the update restarts the program.</summary>
     public List<string> ReopenAfterUpdate { get; set; } = new();
+
+    // ---- Explorer / เมนูคลิกขวา ----
+    /// <summary>torbeNor's commands show in Explorer's right-click menu for this user (<see cref="ExplorerMenu.Sync"/>).</summary>
+    public bool ExplorerMenuEnabled { get; set; } = true;
 
     // ---- reading and documents ----
     public bool ResumeReading { get; set; } = true;
@@ -110,6 +128,31 @@ public sealed class AppSettings
         ActiveAiBaseUrl = p?.BaseUrl ?? "";
         ActiveAiKey = p?.ApiKey ?? "";
         ActiveAiModel = p?.Model ?? "";
+    }
+
+    /// <summary>A new profile for the provider, named after it (numbered when the name is taken), added last.</summary>
+    public AiProfile AddAi(AiProvider provider)
+    {
+        var name = provider.Name;
+        for (var n = 2; AiFor(name) != null; n++) name = $"{provider.Name} {n}";
+        var profile = new AiProfile { Name = name, BaseUrl = provider.BaseUrl };
+        AiProfiles.Add(profile);
+        SyncActiveAi();
+        return profile;
+    }
+
+    /// <summary>
+    /// Renames a profile; the chat and OCR choices that named it follow. The pickers choose by name, so
+    /// a blank name or one another profile holds is refused (false).
+    /// </summary>
+    public bool RenameAi(AiProfile profile, string name)
+    {
+        name = name.Trim();
+        if (name.Length == 0 || AiProfiles.Any(p => p != profile && p.Name == name)) return false;
+        if (AiProfileForChat == profile.Name) AiProfileForChat = name;
+        if (AiProfileForOcr == profile.Name) AiProfileForOcr = name;
+        profile.Name = name;
+        return true;
     }
 
     // ---- digital IDs / ดิจิทัลไอดี ----

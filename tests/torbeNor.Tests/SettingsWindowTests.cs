@@ -1,0 +1,75 @@
+using TorbeNor.Mvvm;
+using TorbeNor.Services;
+
+namespace TorbeNor.Tests;
+
+/// <summary>What the settings window changes: the language, Explorer's menu and the AI profiles.</summary>
+[Collection("Environment")]
+public sealed class SettingsWindowTests
+{
+    [Fact]
+    public void ALanguageChosenAppliesAtOnceAndOnTheNextStart()
+    {
+        using var home = new TempHome();
+        var s = AppSettings.Load();
+        try
+        {
+            s.ChooseLanguage("th");
+            Assert.True(Loc.Instance.IsThai);
+            Loc.SetLanguage("en");                            // a new run starts in English…
+            Loc.SetLanguage(AppSettings.Load().Language);     // …until App's start reads the settings
+            Assert.True(Loc.Instance.IsThai);
+
+            s.ChooseLanguage("th-TH");                        // anything but "th" is English
+            Assert.Equal("en", AppSettings.Load().Language);
+        }
+        finally { Loc.SetLanguage("en"); }
+    }
+
+    [Fact]
+    public void ExplorersEntriesFollowTheLanguageAndTurnOffForThisUser()
+    {
+        var installed = new Dictionary<string, string>
+        {
+            ["MUIVerb"] = Loc.Instance.In("en", "ctx.topdf"),
+            ["Icon"] = "\"C:\\torbeNor\\torbeNor.exe\",0",
+            ["AppliesTo"] = "System.FileExtension:=.docx",
+            ["command"] = "\"C:\\torbeNor\\torbeNor.exe\" \"%1\"",
+        };
+        var thai = Loc.Instance.In("th", "ctx.topdf");
+
+        Assert.Null(ExplorerMenu.UserEntry(null, thai, on: true));                   // nothing installed
+        Assert.Null(ExplorerMenu.UserEntry(installed, installed["MUIVerb"], on: true)); // the installer's entry serves
+
+        var copy = ExplorerMenu.UserEntry(installed, thai, on: true)!;
+        Assert.Equal(thai, copy["MUIVerb"]);
+        Assert.Equal(installed["command"], copy["command"]);
+        Assert.Equal(installed["AppliesTo"], copy["AppliesTo"]);
+        Assert.False(copy.ContainsKey("LegacyDisable"));
+
+        var off = ExplorerMenu.UserEntry(installed, installed["MUIVerb"], on: false)!;
+        Assert.True(off.ContainsKey("LegacyDisable"));
+        Assert.False(off.ContainsKey("command"));
+    }
+
+    [Fact]
+    public void AiProfilesAddedAndRenamedKeepTheChoicesThatNameThem()
+    {
+        var s = new AppSettings();
+        var ollama = AiProviders.All.Single(p => p.Name == "Ollama (local)");
+        var first = s.AddAi(ollama);
+        var second = s.AddAi(ollama);
+        Assert.Equal(["Ollama (local)", "Ollama (local) 2"], s.AiProfiles.Select(p => p.Name));
+        Assert.Equal(ollama.BaseUrl, s.ActiveAiBaseUrl);
+
+        s.AiProfileForChat = s.AiProfileForOcr = second.Name;
+        Assert.True(s.RenameAi(second, " Home server "));
+        Assert.Equal("Home server", s.AiProfileForChat);
+        Assert.Equal("Home server", s.AiProfileForOcr);
+        Assert.Same(second, s.ActiveAi());
+
+        Assert.False(s.RenameAi(first, "Home server"));   // the pickers choose by name
+        Assert.False(s.RenameAi(first, " "));
+        Assert.Equal("Ollama (local)", first.Name);
+    }
+}
