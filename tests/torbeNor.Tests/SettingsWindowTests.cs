@@ -3,7 +3,7 @@ using TorbeNor.Services;
 
 namespace TorbeNor.Tests;
 
-/// <summary>What the settings window changes: the language, Explorer's menu and the AI profiles.</summary>
+/// <summary>What the settings window changes: the language and the AI profiles.</summary>
 [Collection("Environment")]
 public sealed class SettingsWindowTests
 {
@@ -24,32 +24,6 @@ public sealed class SettingsWindowTests
             Assert.Equal("en", AppSettings.Load().Language);
         }
         finally { Loc.SetLanguage("en"); }
-    }
-
-    [Fact]
-    public void ExplorersEntriesFollowTheLanguageAndTurnOffForThisUser()
-    {
-        var installed = new Dictionary<string, string>
-        {
-            ["MUIVerb"] = Loc.Instance.In("en", "ctx.topdf"),
-            ["Icon"] = "\"C:\\torbeNor\\torbeNor.exe\",0",
-            ["AppliesTo"] = "System.FileExtension:=.docx",
-            ["command"] = "\"C:\\torbeNor\\torbeNor.exe\" \"%1\"",
-        };
-        var thai = Loc.Instance.In("th", "ctx.topdf");
-
-        Assert.Null(ExplorerMenu.UserEntry(null, thai, on: true));                   // nothing installed
-        Assert.Null(ExplorerMenu.UserEntry(installed, installed["MUIVerb"], on: true)); // the installer's entry serves
-
-        var copy = ExplorerMenu.UserEntry(installed, thai, on: true)!;
-        Assert.Equal(thai, copy["MUIVerb"]);
-        Assert.Equal(installed["command"], copy["command"]);
-        Assert.Equal(installed["AppliesTo"], copy["AppliesTo"]);
-        Assert.False(copy.ContainsKey("LegacyDisable"));
-
-        var off = ExplorerMenu.UserEntry(installed, installed["MUIVerb"], on: false)!;
-        Assert.True(off.ContainsKey("LegacyDisable"));
-        Assert.False(off.ContainsKey("command"));
     }
 
     [Fact]

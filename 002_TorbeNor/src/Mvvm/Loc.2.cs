@@ -1072,7 +1072,6 @@ public sealed partial class Loc
         ["set.ocr.typhoonkey"] = ("Typhoon key", "คีย์ Typhoon"),
         ["set.ocr.proofread"] = ("Check Thai OCR with Typhoon", "ตรวจทาน OCR ภาษาไทยด้วย Typhoon"),
         ["set.g.system"] = ("Windows and updates", "Windows และการอัปเดต"),
-        ["set.explorer"] = ("Show torbeNor in Explorer's right-click menu", "แสดง torbeNor ในเมนูคลิกขวาของ Explorer"),
         ["set.updates"] = ("Check for updates when torbeNor starts", "ตรวจหาอัปเดตเมื่อเปิด torbeNor"),
         ["about.title"] = ("About torbeNor", "เกี่ยวกับ torbeNor"),
         ["about.body"] = ("torbeNor {0}\n{1}\n\nMade by {2}.", "torbeNor รุ่น {0}\n{1}\n\nพัฒนาโดย {2}"),

@@ -64,10 +64,6 @@ public sealed class AppSettings
     /// <summary>The files to open again after the update restarts the program.</summary>
     public List<string> ReopenAfterUpdate { get; set; } = new();
 
-    // ---- Explorer / เมนูคลิกขวา ----
-    /// <summary>torbeNor's commands show in Explorer's right-click menu for this user (<see cref="ExplorerMenu.Sync"/>).</summary>
-    public bool ExplorerMenuEnabled { get; set; } = true;
-
     // ---- reading and documents ----
     public bool ResumeReading { get; set; } = true;
     public List<ReadingMark> ReadingMarks { get; set; } = new();

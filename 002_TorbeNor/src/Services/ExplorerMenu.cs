@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using Microsoft.Win32;
 using TorbeNor.Mvvm;
@@ -30,29 +29,43 @@ public static class ExplorerMenu
     /// HKLM. The entry is identical to the installer's, shadowing it per
     /// user, because the shell reads HKCU layered over HKLM: this is what
     /// lets a language switch take effect without a reinstall (HKLM alone
-    /// needs elevation). With the menu turned off in the settings
-    /// (<see cref="AppSettings.ExplorerMenuEnabled"/>) the per user entry hides it.
+    /// needs elevation).
     /// </summary>
     public static void Sync()
     {
         var loc = Loc.Instance;
-        var on = AppSettings.Current.ExplorerMenuEnabled;
         foreach (var (verb, key) in Verbs)
         {
             try
             {
                 using var machine =
                     Registry.LocalMachine.OpenSubKey(KeyOf(verb));
-                var entry = UserEntry(machine is null ? null : Values(machine), loc[key], on);
+                var text = loc[key];
 
-                // The false argument makes this a no-op when no per user key exists, so the
-                // common case throws nothing.
-                Registry.CurrentUser.DeleteSubKeyTree(KeyOf(verb), false);
-                if (entry is null) continue;
+                // No installer entry, or matching installer text: the HKLM
+                // entry governs. Any stale per user override is simply removed.
+                if (machine is null
+                    || Equals(machine.GetValue("MUIVerb"), text))
+                {
+                    // The false argument makes this a no-op when no per user key exists, so the
+                    // common case throws nothing.
+                    Registry.CurrentUser.DeleteSubKeyTree(KeyOf(verb), false);
+                    continue;
+                }
+
+                // Language changed: write a full per user copy that shadows
+                // the HKLM one.
                 using var user = Registry.CurrentUser.CreateSubKey(KeyOf(verb));
-                foreach (var (name, value) in entry)
-                    if (name != Command) user.SetValue(name, value);
-                if (entry.TryGetValue(Command, out var exe))
+                user.SetValue("MUIVerb", text);
+                // Only string values are copied, so an Icon or AppliesTo stored as another
+                // registry type is dropped from the per user copy.
+                foreach (var copy in new[] { "Icon", "AppliesTo" })
+                    if (machine.GetValue(copy) is string s)
+                        user.SetValue(copy, s);
+                using var command = machine.OpenSubKey("command");
+                // Without a command subkey the per user copy gets text and icon but nothing to
+                // run.
+                if (command?.GetValue(null) is string exe)
                     using (var cmd = user.CreateSubKey("command"))
                         cmd.SetValue(null, exe);
             }
@@ -63,46 +76,6 @@ public static class ExplorerMenu
         }
         // Runs even when every verb failed, since it is guarded by its own catch.
         RenameSendTo(loc["ctx.sendto.combine"]);
-    }
-
-    /// <summary>The name <see cref="Values"/> and <see cref="UserEntry"/> give the command line under.</summary>
-    const string Command = "command";
-
-    /// <summary>
-    /// The installer's entry: its text, icon and file types, and under <see cref="Command"/> what it
-    /// runs. Only string values are read, so an Icon or AppliesTo stored as another registry type is
-    /// dropped from the per user copy.
-    /// </summary>
-    static Dictionary<string, string> Values(RegistryKey machine)
-    {
-        var values = new Dictionary<string, string>();
-        foreach (var name in new[] { "MUIVerb", "Icon", "AppliesTo" })
-            if (machine.GetValue(name) is string s)
-                values[name] = s;
-        using var command = machine.OpenSubKey("command");
-        if (command?.GetValue(null) is string exe)
-            values[Command] = exe;
-        return values;
-    }
-
-    /// <summary>
-    /// What this user's entry for a verb holds, from the installer's entry (null when there is none),
-    /// the verb's text in the current language and whether the menu is on; null = no per user entry.
-    /// </summary>
-    internal static Dictionary<string, string>? UserEntry(IReadOnlyDictionary<string, string>? machine, string text, bool on)
-    {
-        // No installer entry, or matching installer text with the menu on: the HKLM
-        // entry governs. Any stale per user override is simply removed.
-        if (machine is null || (on && machine.GetValueOrDefault("MUIVerb") == text))
-            return null;
-
-        // Turned off: the shell leaves out a verb whose entry carries LegacyDisable.
-        if (!on)
-            return new() { ["MUIVerb"] = text, ["LegacyDisable"] = "" };
-
-        // Language changed: a full per user copy that shadows the HKLM one.
-        // Without a command the copy gets text and icon but nothing to run.
-        return new(machine) { ["MUIVerb"] = text };
     }
 
     /// <summary>

@@ -61,7 +61,6 @@ public sealed class SettingsDialog : FluentWindow
             ("", Check("set.ocr.proofread", _s.ThaiOcrProofreader == "typhoon", v => _s.ThaiOcrProofreader = v ? "typhoon" : "")));
 
         Section(body, "set.g.system",
-            ("", Check("set.explorer", _s.ExplorerMenuEnabled, v => { _s.ExplorerMenuEnabled = v; ExplorerMenu.Sync(); })),
             ("", Check("set.updates", _s.UpdateCheckEnabled, v => _s.UpdateCheckEnabled = v)));
 
         body.Children.Add(FormLayout.Buttons(FormLayout.Button(T("exp.done.close"), (_, _) => Close())));
