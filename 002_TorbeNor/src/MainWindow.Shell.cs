@@ -32,6 +32,9 @@ public partial class MainWindow
     /// <summary>The window's state: the documents, the one in front, the start screen.</summary>
     private readonly MainViewModel _shell = new();
 
+    /// <summary>The window's state, for the program's start (files to open, documents made from the command line).</summary>
+    internal MainViewModel Shell => _shell;
+
     /// <summary>The document in front; null while the start screen shows.</summary>
     internal DocumentViewModel? Doc => _shell.ActiveDocument;
 
