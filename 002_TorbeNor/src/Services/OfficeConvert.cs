@@ -93,7 +93,8 @@ public static class OfficeConvert
         {
             var settings = new Dictionary<string, object>();
             if (forScreen) { settings["ReduceImageResolution"] = true; settings["MaxImageResolution"] = 150; settings["Quality"] = 75; }
-            return WithLibreOffice(htmlPath, "writer_web_pdf_Export", settings, timeout, cancel);
+            // Read into Writer itself, not Writer/Web, whose export starts with an empty page.
+            return WithLibreOffice(htmlPath, "writer_pdf_Export", settings, timeout, cancel, "HTML (StarWriter)");
         }
         return OnStaThread(target => ExportWithOffice(OfficeKind.Word, htmlPath, target, new OfficeOptions { ForEmail = forScreen, Bookmarks = false }),
             timeout, cancel);
@@ -105,7 +106,8 @@ public static class OfficeConvert
     /// Runs soffice headless with a profile of its own (so an open LibreOffice is not disturbed),
     /// the export filter's settings given as JSON, and reads the PDF it writes.
     /// </summary>
-    private static byte[] WithLibreOffice(string path, string filter, Dictionary<string, object> settings, TimeSpan timeout, CancellationToken cancel)
+    private static byte[] WithLibreOffice(string path, string filter, Dictionary<string, object> settings, TimeSpan timeout, CancellationToken cancel,
+        string? importFilter = null)
     {
         string soffice = SofficePath() ?? throw new InvalidOperationException("LibreOffice is not installed.");
         var work = Directory.CreateTempSubdirectory("torbeNor-office-");
@@ -118,7 +120,9 @@ public static class OfficeConvert
             }));
             var start = new ProcessStartInfo(soffice) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
             start.ArgumentList.Add("-env:UserInstallation=" + new Uri(Path.Combine(work.FullName, "profile")).AbsoluteUri);
-            foreach (var a in new[] { "--headless", "--norestore", "--nolockcheck", "--nodefault", "--nologo", "--convert-to" }) start.ArgumentList.Add(a);
+            foreach (var a in new[] { "--headless", "--norestore", "--nolockcheck", "--nodefault", "--nologo" }) start.ArgumentList.Add(a);
+            if (importFilter != null) start.ArgumentList.Add("--infilter=" + importFilter);
+            start.ArgumentList.Add("--convert-to");
             start.ArgumentList.Add("pdf:" + filter + (settings.Count > 0 ? ":" + json : ""));
             start.ArgumentList.Add("--outdir");
             start.ArgumentList.Add(work.FullName);

@@ -38,13 +38,16 @@ public static class OfficeMailRun
             if (job.Merge)
             {
                 if (mails.Count == 0) return written;
-                written.Add(Write(job.Output, DocumentFile.Merge(mails.Select(m => m.Pdf).ToList()), job.Overwrite));
+                var merged = DocumentFile.Merge(mails.Select(m => m.Pdf).ToList());
+                string title = mails.Count == 1 ? mails[0].Item.Title : Path.GetFileNameWithoutExtension(job.Output);
+                written.Add(Write(job.Output, Finish(merged, title, job.Embed ? mails.SelectMany(m => m.Item.Attachments) : []), job.Overwrite));
             }
             else
             {
                 Directory.CreateDirectory(job.Output);
                 foreach (var (item, pdf) in mails)
-                    written.Add(Write(Path.Combine(job.Output, OfficeMail.SafeFileName(item.Name, "mail") + ".pdf"), pdf, job.Overwrite));
+                    written.Add(Write(Path.Combine(job.Output, OfficeMail.SafeFileName(item.Name, "mail") + ".pdf"),
+                        Finish(pdf, item.Title, job.Embed ? item.Attachments : []), job.Overwrite));
             }
             return written;
         }
@@ -55,24 +58,27 @@ public static class OfficeMailRun
         }
     }
 
-    /// <summary>One mail as PDF: its page, then its attachments as pages when asked; its attachments inside it when asked; its title set.</summary>
+    /// <summary>One mail as PDF: its page, then its attachments as pages when the job asks.</summary>
     private static byte[] Mail(OfficeMailItem item, OfficeMailJob job, OfficeEngine engine, Func<string, byte[]?> attachmentToPdf,
         CancellationToken cancel)
     {
         var parts = new List<byte[]> { OfficeConvert.HtmlToPdf(item.Page, engine, job.ForScreen, PageTimeout, cancel) };
-        var present = item.Attachments.Where(File.Exists).ToList();
         if (job.Convert)
-            foreach (var file in present)
+            foreach (var file in item.Attachments.Where(File.Exists))
                 if (attachmentToPdf(file) is { } pages) parts.Add(pages);
-        var merged = DocumentFile.Merge(parts);
-        using var doc = PdfReader.Open(new MemoryStream(merged, false), PdfDocumentOpenMode.Modify);
-        if (item.Title.Length > 0) doc.Info.Title = item.Title;
-        if (job.Embed)
-            foreach (var file in present)
-            {
-                using var stream = File.OpenRead(file);
-                doc.AddEmbeddedFile(Path.GetFileName(file), stream);
-            }
+        return DocumentFile.Merge(parts);
+    }
+
+    /// <summary>A finished file: its title set and the attachments put inside it (after merging, which keeps pages only).</summary>
+    private static byte[] Finish(byte[] pdf, string title, IEnumerable<string> attachments)
+    {
+        using var doc = PdfReader.Open(new MemoryStream(pdf, false), PdfDocumentOpenMode.Modify);
+        if (title.Length > 0) doc.Info.Title = title;
+        foreach (var file in attachments.Where(File.Exists))
+        {
+            using var stream = File.OpenRead(file);
+            doc.AddEmbeddedFile(Path.GetFileName(file), stream);
+        }
         using var ms = new MemoryStream();
         doc.Save(ms, false);
         return ms.ToArray();

@@ -56,12 +56,14 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
             try
             {
                 working = IncrementalAnnotService.Save(file, marks.Keys.Select(i => new IncrementalAnnotService.Page(i, [])).ToList());
-                RestorePictures(file, marks);
             }
-            catch (InvalidOperationException)
+            catch (Exception e) when (e is InvalidOperationException or FormatException or ArgumentException or IOException or PdfSharp.Pdf.IO.PdfReaderException)
             {
                 marks.Clear();
             }
+            // A picture that cannot be made again leaves the comment drawn from the file's appearance, which saving keeps.
+            try { RestorePictures(file, marks); }
+            catch (Exception e) when (e is InvalidOperationException or IOException or PdfSharp.Pdf.IO.PdfReaderException) { }
         }
         var renderer = new PdfRenderService();
         // The file itself shows the pages as they are, its comments drawn as their program drew them.
@@ -284,8 +286,9 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
         byte[] display = await StaThread.Run(() =>
         {
             byte[] shown = working;
+            // A file that cannot take the comments (encrypted, damaged) is shown without them.
             try { if (pages.Count > 0) shown = PdfMarkupWriter.Write(working, pages); }
-            catch (InvalidOperationException) { }
+            catch (Exception e) when (e is InvalidOperationException or FormatException or ArgumentException or IOException or PdfSharp.Pdf.IO.PdfReaderException) { }
             return hidden.Count > 0 ? PdfLayers.WithHidden(shown, hidden) : shown;
         });
         if (_disposed || version != _displayVersion) return;
