@@ -1048,5 +1048,20 @@ public sealed partial class Loc
         ["printjob.empty"] = ("The print job held no pages.", "งานพิมพ์นี้ไม่มีหน้าใดเลย"),
         ["combine.title"] = ("Combine", "รวมไฟล์"),
         ["combine.made"] = ("{0} files combined. Save it to keep it.", "รวม {0} ไฟล์แล้ว บันทึกไว้เพื่อเก็บ"),
+        // ── forms: form data in and out, merge, tab order, arrange (issue 18) ──
+        ["form.data.title"] = ("Form data", "ข้อมูลฟอร์ม"),
+        ["form.nofields"] = ("This document has no form fields to fill.", "เอกสารนี้ไม่มีช่องฟอร์มให้กรอก"),
+        ["form.data.unreadable"] = ("Couldn't read the form data file.", "อ่านไฟล์ข้อมูลฟอร์มไม่ได้"),
+        ["form.data.nomatch"] = ("No name in the file is a field of this form.", "ไม่มีชื่อในไฟล์ที่ตรงกับช่องของฟอร์มนี้"),
+        ["form.import.done"] = ("{0} fields filled.", "กรอกแล้ว {0} ช่อง"),
+        ["form.combine"] = ("Form data merge", "รวมข้อมูลฟอร์ม"),
+        ["form.combine.folder"] = ("Folder for the filled copies", "โฟลเดอร์สำหรับสำเนาที่กรอกแล้ว"),
+        ["form.combine.done"] = ("{0} filled copies saved.", "บันทึกสำเนาที่กรอกแล้ว {0} ฉบับ"),
+        ["form.pick.first"] = ("Select a field first.", "เลือกช่องฟอร์มก่อน"),
+        ["form.order.title"] = ("Tab order", "ลำดับการกด Tab"),
+        ["form.order.few"] = ("This page has fewer than two fields.", "หน้านี้มีช่องฟอร์มน้อยกว่าสองช่อง"),
+        ["form.order.up"] = ("Move up", "เลื่อนขึ้น"),
+        ["form.order.down"] = ("Move down", "เลื่อนลง"),
+        ["form.order.done"] = ("Tab order set.", "ตั้งลำดับการกด Tab แล้ว"),
     };
 }

@@ -1,0 +1,146 @@
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using TorbeNor.Services;
+
+namespace TorbeNor.Tests;
+
+/// <summary>Filling forms, form data in and out, merge, and the fields' order on the page (FormService).</summary>
+public sealed class FormTests
+{
+    /// <summary>
+    /// One page with a text field, a check box, a radio group of two buttons (states S and L), a
+    /// combo box and a list box, top to bottom, listed in /Annots and /AcroForm /Fields.
+    /// </summary>
+    static byte[] Form()
+    {
+        using var doc = new PdfDocument();
+        var page = doc.AddPage();
+        var annots = new PdfArray(doc);
+        var fields = new PdfArray(doc);
+        double top = 760;
+        PdfDictionary Widget(string? name, string? type, PdfDictionary? parent = null, params string[] states)
+        {
+            var w = new PdfDictionary(doc);
+            doc.Internals.AddObject(w);
+            w.Elements["/Type"] = new PdfName("/Annot");
+            w.Elements["/Subtype"] = new PdfName("/Widget");
+            w.Elements["/Rect"] = new PdfArray(doc, new PdfReal(72), new PdfReal(top - 20), new PdfReal(272), new PdfReal(top));
+            top -= 40;
+            if (name != null) w.Elements["/T"] = new PdfString(name);
+            if (type != null) w.Elements["/FT"] = new PdfName(type);
+            if (states.Length > 0)
+            {
+                var n = new PdfDictionary(doc);
+                foreach (var s in states) n.Elements[s] = new PdfDictionary(doc);
+                w.Elements["/AP"] = new PdfDictionary(doc) { Elements = { ["/N"] = n } };
+                w.Elements["/AS"] = new PdfName("/Off");
+            }
+            else w.Elements["/AP"] = new PdfDictionary(doc) { Elements = { ["/N"] = new PdfDictionary(doc) } };
+            if (parent != null) w.Elements["/Parent"] = parent.Reference;
+            else fields.Elements.Add(w.Reference!);
+            annots.Elements.Add(w.Reference!);
+            return w;
+        }
+        Widget("Name", "/Tx");
+        Widget("Agree", "/Btn", null, "/Off", "/Yes");
+        var size = new PdfDictionary(doc);
+        doc.Internals.AddObject(size);
+        size.Elements["/T"] = new PdfString("Size");
+        size.Elements["/FT"] = new PdfName("/Btn");
+        size.Elements["/Ff"] = new PdfInteger(1 << 15);
+        var kids = new PdfArray(doc);
+        kids.Elements.Add(Widget(null, null, size, "/Off", "/S").Reference!);
+        kids.Elements.Add(Widget(null, null, size, "/Off", "/L").Reference!);
+        size.Elements["/Kids"] = kids;
+        fields.Elements.Add(size.Reference!);
+        Widget("City", "/Ch").Elements["/Ff"] = new PdfInteger(1 << 17);
+        Widget("Colour", "/Ch").Elements["/Opt"] = new PdfArray(doc, new PdfString("Red"), new PdfString("Blue"));
+        page.Elements["/Annots"] = annots;
+        var form = new PdfDictionary(doc);
+        form.Elements["/Fields"] = fields;
+        doc.Internals.Catalog.Elements["/AcroForm"] = form;
+        using var ms = new MemoryStream();
+        doc.Save(ms);
+        return ms.ToArray();
+    }
+
+    static Dictionary<string, string> Values(byte[] pdf) => FormService.ReadValues(pdf).ToDictionary(v => v.Name, v => v.Value);
+
+    static readonly Dictionary<string, string> Row = new()
+    {
+        ["Name"] = "สมชาย ใจดี", ["Agree"] = "Yes", ["Size"] = "L", ["City"] = "Bangkok, \"Krung Thep\"\nTH", ["Colour"] = "Blue",
+    };
+
+    [Fact]
+    public void FillsTextCheckRadioComboAndListFieldsAndReadsThemBack()
+    {
+        var blank = Form();
+        Assert.Equal(["", "Off", "Off", "", ""], FormService.ReadValues(blank).Select(v => v.Value));
+
+        var filled = FormService.Fill(blank, new Dictionary<string, string>(Row) { ["Nobody"] = "x" }, out int count);
+
+        Assert.Equal(5, count);
+        Assert.Equal(Row, Values(filled));
+        using var doc = PdfReader.Open(new MemoryStream(filled), PdfDocumentOpenMode.Import);
+        var annots = doc.Pages[0].Elements.GetArray("/Annots")!;
+        Assert.Equal(["/Yes", "/Off", "/L"], new[] { 1, 2, 3 }.Select(i => annots.Elements.GetDictionary(i)!.Elements.GetName("/AS")));
+        Assert.False(annots.Elements.GetDictionary(0)!.Elements.ContainsKey("/AP"));   // the text is drawn again from its value
+        Assert.True(annots.Elements.GetDictionary(1)!.Elements.ContainsKey("/AP"));    // a check box keeps its states
+        Assert.True(((PdfDictionary)doc.Internals.Catalog).Elements.GetDictionary("/AcroForm")!.Elements.GetBoolean("/NeedAppearances"));
+
+        // "Off" unchecks; a radio value no button has leaves the group with none; unknown names alone change nothing.
+        var unset = Values(FormService.Fill(filled, new Dictionary<string, string> { ["Agree"] = "Off", ["Size"] = "M" }, out _));
+        Assert.Equal(("Off", "Off"), (unset["Agree"], unset["Size"]));
+        Assert.Same(blank, FormService.Fill(blank, new Dictionary<string, string> { ["Nobody"] = "x" }, out int none));
+        Assert.Equal(0, none);
+    }
+
+    [Theory]
+    [InlineData(".xfdf")]
+    [InlineData(".csv")]
+    public void ExportedDataImportsBackIntoABlankForm(string extension)
+    {
+        var filled = FormService.Fill(Form(), Row, out _);
+
+        var text = FormService.WriteData(FormService.ReadValues(filled), extension, "form.pdf");
+        var rows = FormService.ReadData(text, extension);
+
+        Assert.Equal(Row, Values(FormService.Fill(Form(), Assert.Single(rows), out _)));
+    }
+
+    [Fact]
+    public void XfdfNestedFieldsAreNamedParentDotChild()
+    {
+        var xfdf = "<xfdf xmlns='http://ns.adobe.com/xfdf/'><fields><field name='Address'>"
+                 + "<field name='City'><value>Chiang Mai</value></field></field></fields></xfdf>";
+        Assert.Equal("Chiang Mai", Assert.Single(FormService.ReadData(xfdf, ".xfdf"))["Address.City"]);
+    }
+
+    [Fact]
+    public void CombineMakesOneFilledCopyPerDataRow()
+    {
+        var rows = FormService.ReadData("Name,Size\r\nAnan,S\r\n\r\nBua,L\r\n", ".csv");
+
+        var copies = FormService.Combine(Form(), rows);
+
+        Assert.Equal([("Anan", "S"), ("Bua", "L")], copies.Select(Values).Select(v => (v["Name"], v["Size"])));
+    }
+
+    [Fact]
+    public void TabOrderAndStackingChangeTheWidgetsOrder()
+    {
+        var form = Form();
+        var order = FormService.TabOrder(form, 0);
+        Assert.Equal(["Name", "Agree", "Size (S)", "Size (L)", "City", "Colour"], order.Select(f => f.Name));
+
+        var reordered = FormService.SetTabOrder(form, 0, [4, 0, 1, 2, 3, 5]);
+        Assert.Equal(["City", "Name", "Agree", "Size (S)", "Size (L)", "Colour"], FormService.TabOrder(reordered, 0).Select(f => f.Name));
+        using (var doc = PdfReader.Open(new MemoryStream(reordered), PdfDocumentOpenMode.Import))
+            Assert.Equal("/A", doc.Pages[0].Elements.GetName("/Tabs"));
+        Assert.Same(form, FormService.SetTabOrder(form, 0, [0, 0, 1, 2, 3, 5]));       // an index twice is no order
+
+        var front = FormService.MoveAnnotation(form, 0, 0, int.MaxValue, out int at);
+        Assert.Equal(5, at);
+        Assert.Equal("Name", FormService.TabOrder(front, 0)[^1].Name);
+    }
+}
