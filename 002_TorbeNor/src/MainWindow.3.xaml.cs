@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using TorbeNor.Controls;
 using TorbeNor.Models;
 using TorbeNor.Mvvm;
-using TorbeNor.Ocr;
 using TorbeNor.Services;
 using TorbeNor.ViewModels;
 using TorbeNor.Views;

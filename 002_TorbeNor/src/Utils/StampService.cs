@@ -9,30 +9,10 @@ namespace TorbeNor.Utils;
 
 /// <summary>
 /// Text stamps: the picture of a label in a colour and frame ("rect", "ribbon" or "none"), and the
-/// stamp kept in the user's stamp library (%APPDATA%\torbeNor\Stamps\&lt;group&gt;) as a PNG.
+/// stamp kept in a group of the user's stamp library (<see cref="StampLibrary"/>) as a PNG.
 /// </summary>
 public static class StampService
 {
-    /// <summary>The folder of a stamp group in the user's library, made when missing.</summary>
-    internal static string Library(string group)
-    {
-        var safe = string.Concat((string.IsNullOrWhiteSpace(group) ? "My stamps" : group).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
-        var dir = Path.Combine(DataFolders.Roaming, "Stamps", safe);
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
-    /// <summary>A file name in <paramref name="dir"/> for <paramref name="name"/> that no file has yet.</summary>
-    internal static string FreeName(string dir, string name, string ext)
-    {
-        var stem = string.Concat(name.Trim().Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
-        if (stem.Length == 0) stem = "stamp";
-        if (stem.Length > 60) stem = stem[..60];
-        string path = Path.Combine(dir, stem + ext);
-        for (int n = 2; File.Exists(path); n++) path = Path.Combine(dir, $"{stem} ({n}){ext}");
-        return path;
-    }
-
     /// <summary>The preview of a text stamp, as it will be made.</summary>
     public static ImageSource RenderTextStamp(string label, string hex, string shape)
         => Render(label, hex, shape, "Tahoma", 28, true);
@@ -41,7 +21,7 @@ public static class StampService
     public static StampItem CreateTextStamp(string label, string hex, string shape, string group)
     {
         var picture = Render(label, hex, shape, "Tahoma", 28, true);
-        var path = FreeName(Library(group), label, ".png");
+        var path = StampLibrary.FreeName(StampLibrary.Folder(group), label, ".png");
         var png = new PngBitmapEncoder();
         png.Frames.Add(BitmapFrame.Create(picture));
         using (var fs = File.Create(path)) png.Save(fs);

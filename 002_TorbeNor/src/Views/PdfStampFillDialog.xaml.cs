@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using TorbeNor.Services;
 using Wpf.Ui.Controls;
