@@ -14,18 +14,11 @@ namespace TorbeNor;
 
 /// <summary>
 /// The form tabs: form data imported, exported and merged into filled copies (Fill in); a field's
-/// place in the page's stack, the page's tab order, and leaving the design (Form design); and the
-/// ink and frame a stamp design's fillable fields are drawn in.
+/// place in the page's stack, the page's tab order, and leaving the design (Form design).
 /// แท็บฟอร์ม: นำเข้า ส่งออก และรวมข้อมูลฟอร์ม ลำดับชั้นและลำดับ Tab ของช่อง
 /// </summary>
 public partial class MainWindow
 {
-    /// <summary>The ink a stamp's fillable fields and their labels are written in.</summary>
-    private static readonly Color FieldInk = Color.FromRgb(0x1F, 0x29, 0x37);
-
-    /// <summary>The dashed frame round a stamp's text field: the grey of a form field's border.</summary>
-    private static readonly Color FieldFrame = Color.FromRgb(0x8C, 0x8C, 0x99);
-
     private const string FormDataFilter = "XFDF (*.xfdf)|*.xfdf|CSV (*.csv)|*.csv";
 
     /// <summary>Fills the form from a data file: an XFDF file, or the first row of a CSV file.</summary>
