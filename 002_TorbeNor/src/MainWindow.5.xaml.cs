@@ -361,6 +361,7 @@ public partial class MainWindow : FluentWindow
         SearchListBtn = new ToggleButton();
         var searchHits = new ListBox();
         searchHits.SelectionChanged += SearchHit_Selected;
+        _searchHits = searchHits;
 
         // Viewer and side panels
         ViewerRoot = new Grid();

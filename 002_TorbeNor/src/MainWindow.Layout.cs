@@ -309,6 +309,7 @@ public partial class MainWindow
         _layersPanel.Locate += LocateCommentLayer;
         AiAssistant.PopOutRequested += (_, _) => PopAiOut();
         _aiWired = true;
+        WireView();
     }
 
     /// <summary>A click on a tab's name brings it to the front; on its cross, closes it.</summary>

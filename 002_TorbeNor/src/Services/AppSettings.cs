@@ -55,6 +55,8 @@ public sealed class AppSettings
     public List<ReadingMark> ReadingMarks { get; set; } = new();
     public bool WarnMissingFonts { get; set; } = true;
     public bool ShowSignatureBadge { get; set; } = true;
+    /// <summary>The rulers' unit: "mm", "cm", "in" or "pt".</summary>
+    public string RulerUnit { get; set; } = "mm";
     /// <summary>"2", "3" or "both": the PDF/A part last chosen.</summary>
     public string PdfALevel { get; set; } = "";
 

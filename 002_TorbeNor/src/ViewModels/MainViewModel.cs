@@ -67,6 +67,7 @@ public sealed class MainViewModel : ObservableObject
         try
         {
             var doc = await DocumentViewModel.OpenAsync(path);
+            doc.CurrentPage = ReadingMarks.LastPage(path);
             Add(doc);
             RecentFilesService.Visit(path);
             return doc;
@@ -164,7 +165,11 @@ public sealed class MainViewModel : ObservableObject
         Documents.Remove(doc);
         if (ActiveDocument == doc || ActiveDocument == null)
             ActiveDocument = Documents.Count == 0 ? null : Documents[Math.Min(at, Documents.Count - 1)];
-        if (doc.FilePath != null) ReadingMarks.SetLastPage(doc.FilePath, doc.CurrentPage);
+        if (doc.FilePath != null)
+        {
+            ReadingMarks.SetLastPage(doc.FilePath, doc.CurrentPage);
+            ReadingMarks.Save();
+        }
         doc.Dispose();
         return true;
     }
