@@ -245,8 +245,8 @@ public partial class MainWindow : FluentWindow
         OnClick(new Button(), HlText_Click);
         OnClick(new Button(), HlArea_Click);
         OnClick(new Button(), HlFree_Click);
-        OnClick(new ToggleButton(), MarkupToggle_Click);
-        OnClick(new ToggleButton(), MarkupToggle_Click);
+        OnClick(new ToggleButton { Tag = "Underline" }, MarkupToggle_Click);
+        OnClick(new ToggleButton { Tag = "Strikethrough" }, MarkupToggle_Click);
         OnClick(new Button(), Comment_Picture);
         OnClick(new Button(), Comment_Stamp);
         OnClick(new Button(), Comment_SaveAsStamp);

@@ -69,6 +69,7 @@ public partial class MainWindow
             = (L("mw.tab.tools"), L("mw.tab.comment"), L("mw.tab.edit"), L("mw.tab.formfill"), L("mw.tab.formdesign"), L("mw.tab.protect"), L("mw.tab.sign"));
         ToolsTab.Content = Strip(PageBox, LoupeBtn, PagesPanelBtn, PropsPanelBtn);
         CommentTab.Content = Strip(HlDropToggle, SwatchGrid);
+        FillCommentTab();
         EditTab.Content = Strip(PagesTabPanel, new Button { Content = RibbonPinIcon }, RibbonPinListBtn, ResumeToggle);
         foreach (var tab in new[] { ToolsTab, CommentTab, EditTab, FormFillTab, FormDesignTab, ProtectTab, SignTab }) Ribbon.Items.Add(tab);
         Ribbon.SelectedIndex = 0;
