@@ -76,7 +76,7 @@ public sealed class PrintedJobTests
         Assert.Equal(2, job.Pages.Count);
         var pdf = XmpTextFix.Apply(MetafilePdf.PagesToPdf(job.Pages, job.DocumentName, null)!);
 
-        lock (DocLib.Instance)
+        lock (PdfiumNative.PdfiumLock)
         {
             using var reader = DocLib.Instance.GetDocReader(pdf, new PageDimensions(1));
             Assert.Equal(2, reader.GetPageCount());

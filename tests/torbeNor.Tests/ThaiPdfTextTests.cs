@@ -15,7 +15,7 @@ public sealed class ThaiPdfTextTests
 
     internal static string PageText(byte[] pdf, int page = 0)
     {
-        lock (DocLib.Instance)
+        lock (PdfiumNative.PdfiumLock)
         {
             using var reader = DocLib.Instance.GetDocReader(pdf, new PageDimensions(1));
             using var p = reader.GetPageReader(page);

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using HarfBuzzSharp;
 
 namespace TorbeNor.Services;
@@ -30,7 +31,11 @@ public static class ThaiShaper
         public readonly object Gate = new();
         public HbFont(byte[] ttf)
         {
-            Blob = Blob.FromStream(new MemoryStream(ttf, false));
+            // HarfBuzz reads the face in place, so it gets a copy the garbage collector cannot move
+            // (Blob.FromStream would hand it a managed array that is pinned only while it is made).
+            var copy = Marshal.AllocHGlobal(ttf.Length);
+            Marshal.Copy(ttf, 0, copy, ttf.Length);
+            Blob = new Blob(copy, ttf.Length, MemoryMode.ReadOnly, () => Marshal.FreeHGlobal(copy));
             Face = new Face(Blob, 0);
             Font = new Font(Face);
         }
