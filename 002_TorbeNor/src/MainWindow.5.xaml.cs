@@ -177,6 +177,7 @@ public partial class MainWindow : FluentWindow
         recentItemMenu.Items.Add(MenuCommand(RecentCtx_CopyName));
         recentItemMenu.Items.Add(MenuCommand(RecentCtx_Pin));
         recentItemMenu.Items.Add(MenuCommand(RecentCtx_Remove));
+        _recentItemMenu = recentItemMenu;
 
         // Document tab context menu
         var tabMenu = new ContextMenu();
@@ -344,7 +345,9 @@ public partial class MainWindow : FluentWindow
         TabScroll.PreviewMouseWheel += TabStrip_Wheel;
         TabScroll.ScrollChanged += TabScroll_Changed;
         TabScroll.SizeChanged += TabStrip_SizeChanged;
+        tabStripHost.Child = TabScroll;
         TabStrip = new ItemsControl();
+        TabStrip.ContextMenu = tabMenu;
 
         // Stamp designer
         OnClick(new Wpf.Ui.Controls.Button(), Comment_SaveAsStamp);

@@ -104,7 +104,7 @@ public partial class MainWindow
         tabRow.Children.Add(Docked(SearchBox, System.Windows.Controls.Dock.Right));
         tabRow.Children.Add(Docked(TabLeft, System.Windows.Controls.Dock.Left));
         tabRow.Children.Add(Docked(TabRight, System.Windows.Controls.Dock.Left));
-        tabRow.Children.Add(TabScroll);
+        tabRow.Children.Add((UIElement)TabScroll.Parent);
 
         // ---- left panel ----
         var pagesPart = new DockPanel();
@@ -260,6 +260,7 @@ public partial class MainWindow
             "<StackPanel Margin='2,4'><TextBlock Text='{Binding FileName}' FontWeight='SemiBold' />" +
             "<TextBlock Text='{Binding Directory}' Opacity='0.6' FontSize='11' TextTrimming='CharacterEllipsis' /></StackPanel>");
         recent.MouseDoubleClick += async (_, _) => { if (recent.SelectedItem is Services.RecentFile f) await _shell.Open(f.Path); };
+        _recentList = recent;
         foreach (var c in new UIElement[] { greeting, today, RecentSearchFrame, views, recent }) StartMain.Children.Add(c);
 
         var version = new TextBlock();
@@ -309,6 +310,7 @@ public partial class MainWindow
         _layersPanel.Locate += LocateCommentLayer;
         AiAssistant.PopOutRequested += (_, _) => PopAiOut();
         _aiWired = true;
+        WireFilesAndTabs();
     }
 
     /// <summary>A click on a tab's name brings it to the front; on its cross, closes it.</summary>

@@ -58,6 +58,10 @@ public sealed class AppSettings
     /// <summary>"2", "3" or "both": the PDF/A part last chosen.</summary>
     public string PdfALevel { get; set; } = "";
 
+    // ---- start screen / หน้าเริ่มต้น ----
+    /// <summary>How the recent files are shown: "list", "details", "tiles" or "thumbs".</summary>
+    public string RecentView { get; set; } = "list";
+
     // ---- compress / บีบอัด ----
     /// <summary>The resolution compressing draws each page at, and the JPEG quality (1-100) it keeps.</summary>
     public int CompressDpi { get; set; } = 150;

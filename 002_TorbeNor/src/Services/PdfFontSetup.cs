@@ -100,6 +100,12 @@ public static class PdfFontSetup
             yield return d;
     }
 
+    /// <summary>A font was added to a folder searched: the next look-up indexes the folders again.</summary>
+    internal static void Reindex()
+    {
+        lock (Gate) _index = null;
+    }
+
     /// <summary>Every TrueType face found, by lower-cased family name (both its family and typographic family).</summary>
     private static Dictionary<string, List<Installed>> Index()
     {

@@ -1,79 +1,70 @@
 using System.Collections.ObjectModel;
 using System.IO;
-using System.Text.Json;
 
 namespace TorbeNor.Services;
 
 /// <summary>
 /// The recent files the start screen and the recent menu list: opened or saved documents, most
-/// recent first, pinned ones kept; stored in %APPDATA%\torbeNor\recent.json. Files in temporary
-/// storage (a mail attachment, a download folder emptied by the system) are not remembered.
+/// recent first, pinned ones kept. <see cref="RecentFilesStore"/> keeps them (in
+/// %APPDATA%\torbeNor\recent.json) with the list's rules; <see cref="Items"/> are its rows, each
+/// keeping its thumbnail and facts while the list changes around it.
 /// รายการไฟล์ล่าสุด — ไฟล์ที่ปักหมุดไว้ไม่ถูกลบออกเอง
 /// </summary>
 public static class RecentFilesService
 {
-    /// <summary>The most files kept that are not pinned.</summary>
-    public const int Limit = 50;
+    private static string StorePath => Path.Combine(DataFolders.Roaming, "recent.json");
 
-    private sealed record Stored(string Path, bool Pinned, int Visits, DateTime LastVisit);
-
-    private static string StorePath => System.IO.Path.Combine(DataFolders.Roaming, "recent.json");
-
+    private static RecentFilesStore? _store;
     private static ObservableCollection<RecentFile>? _items;
 
-    /// <summary>The files, most recently visited first; read from disk the first time.</summary>
-    public static ObservableCollection<RecentFile> Items => _items ??= Load();
+    /// <summary>The list as stored; read from disk the first time.</summary>
+    public static RecentFilesStore Store => _store ??= RecentFilesStore.Load(StorePath);
 
-    private static ObservableCollection<RecentFile> Load()
+    /// <summary>The files, most recently visited first.</summary>
+    public static ObservableCollection<RecentFile> Items
     {
-        try
+        get
         {
-            var stored = JsonSerializer.Deserialize<List<Stored>>(File.ReadAllText(StorePath)) ?? [];
-            return new(stored.Where(s => !string.IsNullOrWhiteSpace(s.Path))
-                .Select(s => new RecentFile(s.Path, s.Pinned, s.Visits, s.LastVisit)));
+            if (_items == null) { _items = []; Follow(); }
+            return _items;
         }
-        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException) { return []; }
     }
 
     /// <summary>A document was opened or saved: it moves to the top, counted once more.</summary>
     public static void Visit(string path)
     {
-        if (string.IsNullOrWhiteSpace(path) || VolatilePath.IsVolatile(path)) return;
-        path = System.IO.Path.GetFullPath(path);
-        var known = Find(path);
-        var file = new RecentFile(path, known?.IsPinned ?? false, (known?.VisitCount ?? 0) + 1, DateTime.Now);
-        if (known != null) Items.Remove(known);
-        Items.Insert(0, file);
-        // The oldest unpinned files go past the limit.
-        foreach (var old in Items.Where(f => !f.IsPinned).Skip(Limit).ToList()) Items.Remove(old);
-        Save();
+        if (Store.Visit(path, DateTime.Now)) Follow();
     }
 
     /// <summary>Forgets a file (it stays on disk).</summary>
     public static void Remove(string path)
     {
-        if (Find(path) is { } f) { Items.Remove(f); Save(); }
+        Store.Remove(path);
+        Follow();
     }
 
     /// <summary>Pins a file, so it stays in the list, or unpins it.</summary>
     public static void SetPinned(string path, bool pinned)
     {
-        if (Find(path) is not { } f || f.IsPinned == pinned) return;
-        f.IsPinned = pinned;
-        Save();
+        Store.SetPinned(path, pinned);
+        Follow();
     }
 
-    private static RecentFile? Find(string path) =>
-        Items.FirstOrDefault(f => string.Equals(f.Path, path, StringComparison.OrdinalIgnoreCase));
-
-    /// <summary>Writes the list; a failure only loses this change.</summary>
-    public static void Save()
+    /// <summary>The rows take the store's order and state; a file's row stays the same object while it is listed.</summary>
+    private static void Follow()
     {
-        try
+        var items = Items;
+        var entries = Store.Entries;
+        for (int i = 0; i < entries.Count; i++)
         {
-            Directory.CreateDirectory(DataFolders.Roaming);
-            File.WriteAllText(StorePath, JsonSerializer.Serialize(Items.Select(f => new Stored(f.Path, f.IsPinned, f.VisitCount, f.LastVisit)).ToList()));
+            var e = entries[i];
+            int at = -1;
+            for (int k = i; k < items.Count && at < 0; k++)
+                if (string.Equals(items[k].Path, e.Path, StringComparison.OrdinalIgnoreCase)) at = k;
+            if (at < 0) { items.Insert(i, new RecentFile(e.Path, e.Pinned, e.Visits, e.LastVisit)); continue; }
+            (items[at].IsPinned, items[at].VisitCount, items[at].LastVisit) = (e.Pinned, e.Visits, e.LastVisit);
+            if (at != i) items.Move(at, i);
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        while (items.Count > entries.Count) items.RemoveAt(items.Count - 1);
     }
 }

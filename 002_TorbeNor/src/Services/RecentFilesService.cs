@@ -108,26 +108,7 @@ public sealed class RecentFile : ObservableObject
 
     /// <summary>Case-insensitive match on name or folder, every word of the query searched separately;
     /// all words must be found in one or the other.</summary>
-    public bool Matches(string query)
-    {
-        if (string.IsNullOrWhiteSpace(query))
-        {
-            return true;
-        }
-
-        // A null separator array splits on any whitespace; each word may match either the name or
-        // the folder.
-        foreach (string w in query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries))
-        {
-            if (FileName.IndexOf(w, StringComparison.CurrentCultureIgnoreCase) < 0
-                && Directory.IndexOf(w, StringComparison.CurrentCultureIgnoreCase) < 0)
-            {
-                return false;
-            }
-        }
-
-        return true;
-    }
+    public bool Matches(string query) => RecentFilesStore.Matches(Path, query);
 
     /// <summary>Size of the file for the details pane, read from disk on each access so a file rewritten in place is not shown stale.</summary>
     public string SizeText
@@ -229,7 +210,7 @@ public sealed class RecentFile : ObservableObject
                 creator = OrDash(pdf.Info.Creator);
                 // The version is held as a two-digit number: 17 shows as "1.7".
                 version = $"{pdf.Version / 10}.{pdf.Version % 10}";
-                form = pdf.AcroForm is not null ? "Acro-Form" : "—";
+                form = pdf.Internals.Catalog.Elements.ContainsKey("/AcroForm") ? "Acro-Form" : "—";
                 pages = pdf.PageCount.ToString();
             }
             catch

@@ -36,6 +36,17 @@ public sealed partial class DocumentViewModel
         path ??= FilePath ?? throw new InvalidOperationException("The document has no file yet.");
         var bytes = BytesToSave();
         DocumentFile.Write(path, bytes);
+        TakeSavedFile(path, bytes);
+    }
+
+    /// <summary>
+    /// Takes <paramref name="bytes"/>, just written to <paramref name="path"/>, as its own file:
+    /// it is then unchanged, and further saves append to it. Saved under a new name, the file
+    /// keeps where it was read to and its pinned pages.
+    /// </summary>
+    public void TakeSavedFile(string path, byte[] bytes)
+    {
+        if (FilePath != null && ReadingMarks.CopyTo(FilePath, path)) ReadingMarks.Save();
         _fileBytes = bytes;
         _cleanWorking = _working;
         _markedInFile.Clear();

@@ -327,11 +327,15 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
 
     /// <summary>Fonts the file uses but neither carries nor finds on this computer, so they are drawn in another face.</summary>
     private static List<string> MissingFonts(byte[] pdf) => FontCensus.Read(pdf)
-        .Where(f => !f.Embedded)
-        .Select(f => System.Text.RegularExpressions.Regex.Replace(f.BaseFont.TrimStart('/'), @"^[A-Z]{6}\+", "").Split(',', '-')[0])
-        .Where(n => n.Length > 0 && !Standard14.Any(s => n.StartsWith(s, StringComparison.OrdinalIgnoreCase))
-                    && PdfFontSetup.FontFile(n, false, false) == null)
-        .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        .Where(IsMissing).Select(FamilyOf).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+
+    /// <summary>The family a font of the file names, without its subset tag and style ("ABCDEF+Sarabun-Bold" is "Sarabun").</summary>
+    internal static string FamilyOf(DocFont f) =>
+        System.Text.RegularExpressions.Regex.Replace(f.BaseFont.TrimStart('/'), @"^[A-Z]{6}\+", "").Split(',', '-')[0];
+
+    /// <summary>The font is drawn in another face: the file does not carry it, it is no standard font, and this computer lacks it.</summary>
+    internal static bool IsMissing(DocFont f) => !f.Embedded && FamilyOf(f) is { Length: > 0 } n
+        && !Standard14.Any(s => n.StartsWith(s, StringComparison.OrdinalIgnoreCase)) && PdfFontSetup.FontFile(n, false, false) == null;
 
     /// <summary>The notice names the missing fonts, when the settings ask for it.</summary>
     private void ShowFontNotice(IReadOnlyList<string> missing) =>

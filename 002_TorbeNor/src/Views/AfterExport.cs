@@ -49,7 +49,7 @@ internal static class AfterExport
         }
     }
 
-    private static void Reveal(string path)
+    internal static void Reveal(string path)
     {
         try
         {
@@ -60,7 +60,7 @@ internal static class AfterExport
         catch { /* Kein Explorer: nichts zu tun. */ }
     }
 
-    private static void OpenFolder(string folder)
+    internal static void OpenFolder(string folder)
     {
         try { Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true }); }
         catch { /* Ziel nicht betretbar, nichts zu melden */ }

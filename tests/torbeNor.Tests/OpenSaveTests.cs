@@ -1,0 +1,110 @@
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using TorbeNor.Models;
+using TorbeNor.Services;
+using Annot = TorbeNor.Services.IncrementalAnnotService.Annot;
+using Page = TorbeNor.Services.IncrementalAnnotService.Page;
+
+namespace TorbeNor.Tests;
+
+/// <summary>New documents, the recent files, and saving under a new name.</summary>
+public sealed class OpenSaveTests
+{
+    [Fact]
+    public void ANewDocumentHasTheChosenSizeAndNumberOfPages()
+    {
+        // A4 landscape, three pages, as the new-document dialog hands it on.
+        var info = DocumentInfo.Read(BlankDocument.Create(210, 297, landscape: true, pages: 3))!;
+        Assert.Equal(3, info.Pages);
+        Assert.All(info.PageSizes, s => Assert.Equal((841.9, 595.3), (Math.Round(s.Width, 1), Math.Round(s.Height, 1))));
+        // A size given the long side first is still turned as asked; a page is always made.
+        var letter = DocumentInfo.Read(BlankDocument.Create(279.4, 215.9, landscape: false, pages: 0))!;
+        Assert.Equal((612.0, 792.0), (Math.Round(letter.PageSizes.Single().Width, 1), Math.Round(letter.PageSizes.Single().Height, 1)));
+        Assert.Throws<ArgumentOutOfRangeException>(() => BlankDocument.Create(0, 297, false, 1));
+    }
+
+    [Fact]
+    public void APageTurnedAQuarterShowsItsSizeAsTurned()
+    {
+        using var doc = PdfReader.Open(new MemoryStream(BlankDocument.Create(210, 297, false, 1)), PdfDocumentOpenMode.Modify);
+        doc.Pages[0].Rotate = 90;
+        using var ms = new MemoryStream();
+        doc.Save(ms);
+        var size = DocumentInfo.Read(ms.ToArray())!.PageSizes.Single();
+        Assert.True(size.Width > size.Height);
+    }
+
+    [Fact]
+    public void TheRecentListCountsVisitsKeepsPinnedFilesAndIsSearched()
+    {
+        var folder = Directory.CreateTempSubdirectory("torbeNor-recent-").FullName;
+        try
+        {
+            string file = Path.Combine(folder, "recent.json");
+            var store = RecentFilesStore.Load(file);
+            var now = new DateTime(2025, 3, 1, 9, 0, 0);
+            string budget = "/work/Reports/Budget 2024.pdf", letter = "/home/ann/Letters/budget-old.pdf", notes = "/home/ann/notes.pdf";
+            foreach (var path in new[] { budget, letter, notes, budget }) store.Visit(path, now = now.AddMinutes(1));
+            Assert.Equal([budget, notes, letter], store.Entries.Select(e => e.Path));
+            Assert.Equal(2, store.Entries[0].Visits);
+            // A file in temporary storage (a mail's attachment) is not remembered.
+            Assert.False(store.Visit(Path.Combine(Path.GetTempPath(), "attachment.pdf"), now));
+
+            // Pinned, the oldest file stays when the list runs over; the oldest unpinned go.
+            store.SetPinned(letter, true);
+            for (int i = 0; i < RecentFilesStore.Limit; i++) store.Visit($"/data/scan-{i}.pdf", now = now.AddMinutes(1));
+            Assert.Equal(RecentFilesStore.Limit + 1, store.Entries.Count);
+            Assert.Contains(store.Entries, e => e.Path == letter && e.Pinned);
+            Assert.DoesNotContain(store.Entries, e => e.Path == budget || e.Path == notes);
+
+            // Every word is looked for in the name or the folder, in any case; pinned files come first.
+            store.Visit(budget, now.AddMinutes(1));
+            Assert.Equal([letter, budget], store.Search("BUDGET").Select(e => e.Path));
+            Assert.Equal([letter], store.Search("ann budget").Select(e => e.Path));
+            Assert.Empty(store.Search("budget notes"));
+            Assert.Equal(store.Entries.Count, store.Search(" ").Count());
+
+            // What is removed and pinned is kept on disk.
+            store.Remove(budget);
+            var again = RecentFilesStore.Load(file);
+            Assert.Equal(store.Entries, again.Entries);
+            Assert.DoesNotContain(again.Entries, e => e.Path == budget);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public void SavingUnderANewNameKeepsTheCommentsAndTheDocumentInformation()
+    {
+        using var made = new PdfDocument();
+        made.AddPage();
+        (made.Info.Title, made.Info.Author, made.Info.Keywords) = ("ใบเสนอราคา", "Somchai", "quote; 2024");
+        made.Info.CreationDate = new DateTime(2024, 5, 11, 10, 0, 0);
+        using var ms = new MemoryStream();
+        made.Save(ms);
+        var first = Note("Please check the total");
+        var file = IncrementalAnnotService.Save(ms.ToArray(), [new Page(0, [new Annot(first, first)])]);
+
+        // Opened, the comments are taken out of the pages the editor works on (DocumentViewModel.Prepare).
+        var working = IncrementalAnnotService.Save(file, [new Page(0, [])]);
+        Assert.False(PdfAnnotationReader.Read(working).TryGetValue(0, out var left) && left.Count > 0);
+
+        // Saved as with one more comment: written over the file as opened, or over the working
+        // pages once their content changed (DocumentViewModel.BytesToSave).
+        var second = Note("Checked");
+        foreach (var source in new[] { file, working })
+        {
+            var saved = IncrementalAnnotService.Save(source, [new Page(0, [new Annot(first, first), new Annot(second, second)])]);
+            Assert.Equal([first.Id, second.Id], PdfAnnotationReader.Read(saved)[0].Select(f => f.Data.Id));
+            var info = DocumentInfo.Read(saved)!;
+            Assert.Equal(("ใบเสนอราคา", "Somchai", "quote; 2024"), (info.Title, info.Author, info.Keywords));
+            Assert.Equal(new DateTime(2024, 5, 11), info.Created?.Date);
+        }
+    }
+
+    static AnnotationData Note(string text) => new()
+    {
+        Id = Guid.NewGuid(), Kind = AnnotationKind.Note, X = 100, Y = 120, Width = 22, Height = 22,
+        Color = "#FFFFD700", Text = text, Created = new DateTime(2024, 5, 12, 9, 0, 0),
+    };
+}
