@@ -63,11 +63,11 @@ namespace TorbeNor.Views
                         {
                             var page = doc.Pages[pageNumber - 1];
                             rot = string.Format(Loc.Instance["pi.degrees"],
-                                page.Elements.GetInteger(PdfPage.Keys.Rotate));
+                                page.Elements.GetInteger("/Rotate"));
                             // The size comes out of the document at full precision.
                             exactW = page.MediaBox.Width;
                             exactH = page.MediaBox.Height;
-                            var cropBox = page.Elements.ContainsKey(PdfPage.Keys.CropBox)
+                            var cropBox = page.Elements.ContainsKey("/CropBox")
                                 ? page.CropBox : null;
                             // Crop box only counts as different when a side differs by more than
                             // half a point; smaller gaps still show the same-sheet text.
@@ -120,7 +120,7 @@ namespace TorbeNor.Views
         {
             var seen = new HashSet<PdfObjectID>();
             var count = 0;
-            Visit(page.Elements.GetDictionary(PdfPage.Keys.Resources), depth: 0);
+            Visit(page.Elements.GetDictionary("/Resources"), depth: 0);
             return count;
 
             void Visit(PdfDictionary? resources, int depth)
