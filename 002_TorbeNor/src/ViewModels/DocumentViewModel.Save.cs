@@ -15,14 +15,22 @@ public sealed partial class DocumentViewModel
     /// <summary>
     /// The file as it is to be saved: the comments written as PDF annotations in an update appended
     /// to the file as last saved, or - once the pages' content changed - to the changed content.
+    /// Redaction marks are not kept as comments: what lies under them is taken out of the pages for good
+    /// (<see cref="RedactionService.RedactContentAware"/>).
     /// </summary>
     public byte[] BytesToSave()
     {
         bool sameContent = ReferenceEquals(_working, _cleanWorking);
         var source = sameContent ? _fileBytes : _working;
+        var redactions = Pages
+            .Select(p => (p.Index, Boxes: p.Annotations.Where(a => a.Kind == AnnotationKind.Redact)
+                .Select(a => new RedactionService.Box(a.X, a.Y, a.Width, a.Height, a.Color.R, a.Color.G, a.Color.B, a.RedactMode)).ToList()))
+            .Where(r => r.Boxes.Count > 0)
+            .ToDictionary(r => r.Index, r => r.Boxes);
+        source = RedactionService.RedactContentAware(source, redactions);
         // Pages whose comments the source carries, and pages that carry comments now.
         var pages = Pages.Where(p => (sameContent && _markedInFile.Contains(p.Index)) || p.Annotations.Any(a => !a.IsTransient))
-            .Select(p => new PdfMarkupWriter.PageAnnotations(p.Index, p.Annotations.ToList()))
+            .Select(p => new PdfMarkupWriter.PageAnnotations(p.Index, p.Annotations.Where(a => a.Kind != AnnotationKind.Redact).ToList()))
             .ToList();
         return pages.Count == 0 ? source : PdfMarkupWriter.Write(source, pages);
     }
