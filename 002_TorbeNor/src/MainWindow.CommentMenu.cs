@@ -26,7 +26,7 @@ namespace TorbeNor;
 public partial class MainWindow
 {
     /// <summary>The colours the menus and the Comment tab offer (#RRGGBB).</summary>
-    private static readonly string[] Palette =
+    internal static readonly string[] Palette =
         ["#FFEB3B", "#8BC34A", "#4FC3F7", "#F48FB1", "#FF0000", "#FF9800", "#1E6FD9", "#8E5CB8", "#000000", "#FFFFFF"];
 
     private static Color ColourOf(string hex) => (Color)ColorConverter.ConvertFromString(hex);
@@ -314,14 +314,7 @@ public partial class MainWindow
     // ---- replies and notes / คำตอบและโน้ต ----
 
     /// <summary>The Reply row: asks for the answer and adds it to the comment's thread, in the user's name.</summary>
-    private MenuItem ReplyItem(Annotation hit) => Mi(SymbolRegular.ArrowReply24, L("ctx.reply"), () =>
-    {
-        if (Doc is not { } doc || SoldadexDialog.Prompt(L("ctx.reply"), L("lbl.reply"), "") is not { Length: > 0 } text) return;
-        FlushEdit();
-        doc.PushUndo();
-        hit.Replies = [.. hit.Replies, new CommentReply(Guid.NewGuid().ToString(), IdentityService.AuthorName, text, DateTime.Now)];
-        doc.MarkDirty();
-    });
+    private MenuItem ReplyItem(Annotation hit) => Mi(SymbolRegular.ArrowReply24, L("ctx.reply"), () => AskReply(hit));
 
     /// <summary>Asks for a note's words and sets them, as one change.</summary>
     private void TypeIntoNote(Annotation note, PageViewModel page)
@@ -391,7 +384,7 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>The picture rows at the top of a picture's menu: another picture in its place, or the picture saved as a file.</summary>
+    /// <summary>The picture rows at the top of a picture's menu: another picture in its place, the picture cropped, or saved as a file.</summary>
     private void AddPictureItems(ContextMenu menu, Annotation hit)
     {
         if (hit.Kind is not (AnnotationKind.Image or AnnotationKind.Stamp or AnnotationKind.Signature) || hit.ImagePath is not { } path || !File.Exists(path)) return;
@@ -413,6 +406,8 @@ public partial class MainWindow
                     SoldadexDialog.Error(L("rb.picture"), L("pic.failed"), ex.Message);
                 }
             }));
+        if (!hit.IsLocked && Doc?.PageOf(hit) is { } page)
+            menu.Items.Add(Mi(SymbolRegular.CropRotate24, L("crop.docrop"), () => StartCrop(hit, page)));
         menu.Items.Add(Mi(SymbolRegular.Save24, L("ctx.pic.save"), () =>
         {
             string ext = System.IO.Path.GetExtension(path);

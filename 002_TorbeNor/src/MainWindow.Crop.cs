@@ -50,10 +50,12 @@ public partial class MainWindow
 
     /// <summary>
     /// Keeps the part of the picture under the box, as one undoable change: a PNG or JPEG is cut to a
-    /// new PNG, a PDF stamp gets a crop box (it stays vector) and a new preview.
+    /// new PNG, a PDF stamp gets a crop box (it stays vector) and a new preview. A box drawn to crop
+    /// pages (Pages tab) crops them instead.
     /// </summary>
     private void FinalizeCrop()
     {
+        if (_cropping == null && _cropPagesChosen != null) { ApplyPageCrop(); return; }
         var (picture, preview, page) = (_cropping, _cropPreviewAnn, _cropPreviewPage);
         CancelCrop();
         if (picture?.ImagePath is not { } path || preview == null || page == null) return;

@@ -195,11 +195,13 @@ public partial class MainWindow
         return StartTextSelection(page, cvs, pos);
     }
 
-    /// <summary>A double click on a comment: a note or a text box is typed into.</summary>
+    /// <summary>A double click on a comment: a note or a text box is typed into, a stamp's field asks again, a fillable stamp is filled in again.</summary>
     private void EditWords(Annotation hit, PageViewModel page)
     {
         if (hit.IsLocked) { if (Doc != null) Doc.Status = L("ann.locked"); return; }
         if (hit.Kind == AnnotationKind.Note) TypeIntoNote(hit, page);
+        else if (hit.IsStampField) EditStampField(hit, page);
+        else if (hit.StampTemplatePath != null) _ = RefillStampAsync(hit, page);
         else if (hit.Kind == AnnotationKind.FreeText && SoldadexDialog.Prompt(L("ctx.edittext"), L("lbl.notetext"), hit.Text) is { } text && text != hit.Text)
         {
             Doc?.PushUndo();

@@ -377,13 +377,13 @@ namespace TorbeNor.Views
 
         void Bullets_Click(object sender, RoutedEventArgs e)
         {
-            Editor.ToggleList(ordered: false);
+            Editor.ToggleList(numbered: false);
             Back();
         }
 
         void Numbers_Click(object sender, RoutedEventArgs e)
         {
-            Editor.ToggleList(ordered: true);
+            Editor.ToggleList(numbered: true);
             Back();
         }
 
