@@ -461,6 +461,7 @@ public partial class MainWindow
     {
         if (Doc is not { } doc) return;
         if (!doc.IsChangeAllowed(a.Kind)) { doc.Status = L("ann.notallowed"); return; }
+        if (_measuring is { } measuring && measuring.Doc == doc && !TakeMeasure(doc, measuring.Calibrating, a)) return;
         FlushEdit();
         if (a.Kind == AnnotationKind.Note && a.Text.Length == 0)
         {

@@ -92,6 +92,10 @@ public sealed class AppSettings
     public string? NoteAlign { get; set; }
     public double? NoteLineSpacing { get; set; }
 
+    // ---- takeoff / ถอดปริมาณ ----
+    /// <summary>The unit price of each takeoff category (<see cref="TakeoffCategory.All"/>), as last given for an export.</summary>
+    public Dictionary<string, decimal> TakeoffPrices { get; set; } = new();
+
     // ---- OCR ----
     public string OcrLanguage { get; set; } = "";
     /// <summary>none, assist, all, local or chat.</summary>
