@@ -121,6 +121,11 @@ public static class PrintJobName
                         i--;
                         b.Add((byte)v);
                     }
+                    else if (n == '\r' && i + 1 < t.Length && t[i + 1] == '\n')
+                    {
+                        // A backslash before CR LF continues the line: both end-of-line bytes go.
+                        i++;
+                    }
                     else if (n != '\r' && n != '\n')
                     {
                         b.Add((byte)(n switch { 'n' => '\n', 'r' => '\r', 't' => '\t', 'b' => '\b', 'f' => '\f', _ => n }));
