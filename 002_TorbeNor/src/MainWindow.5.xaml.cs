@@ -144,7 +144,7 @@ public partial class MainWindow : FluentWindow
     /// Adds the handler without replacing any other; calling it twice on one button runs the
     /// handler twice per click.
     /// </summary>
-    private static void OnClick(ButtonBase button, RoutedEventHandler handler) => button.Click += handler;
+    private void OnClick(ButtonBase button, RoutedEventHandler handler) { button.Click += handler; _clicks.Add((button, handler)); }
 
     /// <summary>
     /// Builds a context-menu entry with only its click handler set, so the entry carries no header

@@ -63,9 +63,6 @@ public partial class MainWindow
             SwatchGrid.Children.Add(swatch);
         }
         SwatchGrid.Rows = 2;
-        var more = new Button { Content = "…", Width = 22, Height = 22, Margin = new Thickness(1), ToolTip = L("ctx.morecolours") };
-        more.Click += MoreColours_Click;
-        SwatchGrid.Children.Add(more);
         var ways = new ContextMenu { PlacementTarget = HlDropToggle, Placement = PlacementMode.Bottom };
         foreach (var (key, handler) in new (string, RoutedEventHandler)[] { ("rb.highlight", HlText_Click), ("hl.area", HlArea_Click), ("ctx.hlfree", HlFree_Click) })
         {
@@ -316,20 +313,12 @@ public partial class MainWindow
     /// <summary>The Reply row: asks for the answer and adds it to the comment's thread, in the user's name.</summary>
     private MenuItem ReplyItem(Annotation hit) => Mi(SymbolRegular.ArrowReply24, L("ctx.reply"), () => AskReply(hit));
 
-    /// <summary>Asks for a note's words and sets them, as one change.</summary>
+    /// <summary>Opens a note's popup to type its words in (typing is one change).</summary>
     private void TypeIntoNote(Annotation note, PageViewModel page)
     {
         if (Doc is not { } doc) return;
         if (note.IsLocked) { doc.Status = L("ann.locked"); return; }
-        _noteToType = note;
-        var text = SoldadexDialog.Prompt(L("lbl.stickynote"), L("lbl.notetext"), note.Text);
-        _noteToType = null;
-        if (text == null || text == note.Text) return;
-        FlushEdit();
-        doc.PushUndo();
-        note.SetNoteText(text, null);
-        doc.MarkDirty();
-        SelectAnnotation(note, page);
+        OpenNote(note, page);
     }
 
     // ---- pictures / รูปภาพ ----

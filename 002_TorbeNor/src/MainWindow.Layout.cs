@@ -70,8 +70,9 @@ public partial class MainWindow
         ToolsTab.Content = Strip(PageBox, LoupeBtn, PagesPanelBtn, PropsPanelBtn);
         CommentTab.Content = Strip(HlDropToggle, SwatchGrid);
         FillCommentTab();
-        EditTab.Content = Strip(PagesTabPanel, new Button { Content = RibbonPinIcon }, RibbonPinListBtn, ResumeToggle);
+        EditTab.Content = Strip(PagesTabPanel, RibbonPinListBtn, ResumeToggle);
         foreach (var tab in new[] { ToolsTab, CommentTab, EditTab, FormFillTab, FormDesignTab, ProtectTab, SignTab }) Ribbon.Items.Add(tab);
+        FillRibbon();
         Ribbon.SelectedIndex = 0;
         var ribbonRow = new DockPanel();
         ribbonRow.Children.Add(Docked(RecentBtn, System.Windows.Controls.Dock.Left));
@@ -154,7 +155,19 @@ public partial class MainWindow
             "<ItemsControl.ItemsPanel><ItemsPanelTemplate><Canvas /></ItemsPanelTemplate></ItemsControl.ItemsPanel>" +
             "<ItemsControl.ItemTemplate><DataTemplate><Canvas /></DataTemplate></ItemsControl.ItemTemplate></ItemsControl>" +
             "<v:ReplyBadgeLayer />" +
-            "<Canvas x:Name='InputOverlay' Background='Transparent' ClipToBounds='True' /></Grid>");
+            "<Canvas x:Name='InputOverlay' Background='Transparent' ClipToBounds='True' />" +
+            // Over the overlay, so it takes its own clicks: a note's popup while the note is selected and open.
+            "<ItemsControl ItemsSource='{Binding Annotations}'>" +
+            "<ItemsControl.ItemsPanel><ItemsPanelTemplate><Canvas /></ItemsPanelTemplate></ItemsControl.ItemsPanel>" +
+            "<ItemsControl.ItemContainerStyle><Style TargetType='ContentPresenter'>" +
+            "<Setter Property='Canvas.Left' Value='{Binding X}' /><Setter Property='Canvas.Top' Value='{Binding Y}' /></Style></ItemsControl.ItemContainerStyle>" +
+            "<ItemsControl.ItemTemplate><DataTemplate><ContentControl x:Name='Note' Content='{Binding}' Focusable='False' Visibility='Collapsed'>" +
+            "<ContentControl.RenderTransform><TranslateTransform X='{Binding NotePopupDx}' Y='{Binding NotePopupDy}' /></ContentControl.RenderTransform></ContentControl>" +
+            "<DataTemplate.Triggers><MultiDataTrigger><MultiDataTrigger.Conditions><Condition Binding='{Binding Kind}' Value='Note' />" +
+            "<Condition Binding='{Binding IsSelected}' Value='True' /><Condition Binding='{Binding IsNoteEditing}' Value='True' /></MultiDataTrigger.Conditions>" +
+            "<Setter TargetName='Note' Property='Visibility' Value='Visible' />" +
+            "<Setter TargetName='Note' Property='ContentTemplate'><Setter.Value><DataTemplate><v:NotePopup /></DataTemplate></Setter.Value></Setter>" +
+            "</MultiDataTrigger></DataTemplate.Triggers></DataTemplate></ItemsControl.ItemTemplate></ItemsControl></Grid>");
         PagesList.AddHandler(MouseRightButtonUpEvent, new MouseButtonEventHandler(PagesList_OverlayRightButtonUp));
         PagesList.SizeChanged += (_, _) => { if (Doc != null) Doc.Viewport = new Size(PagesList.ActualWidth, PagesList.ActualHeight); };
         RulerUnitButton.Text = "mm";
@@ -300,9 +313,10 @@ public partial class MainWindow
         StartScreen.Children.Add(new ScrollViewer { Content = StartLayout, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
     }
 
-    /// <summary>Wires what the layout adds: the panels' requests, the tabs' buttons, the AI panel's popping out.</summary>
+    /// <summary>Wires what the layout adds: the panels' requests, the tabs' buttons, the AI panel's popping out, the window's keys.</summary>
     private void WirePanels()
     {
+        PreviewKeyDown += Window_PreviewKeyDown;
         BookmarksPanelView.GoTo += ScrollToPageTop;
         BookmarksPanelView.ViewTop = ViewTopForBookmark;
         BookmarksPanelView.TitleFromSelection = BookmarkTitleFromSelection;
@@ -327,6 +341,7 @@ public partial class MainWindow
     /// <summary>A right click on a page goes to the page's overlay menu.</summary>
     private void PagesList_OverlayRightButtonUp(object sender, MouseButtonEventArgs e)
     {
+        if (PageCanvasUnder(e.OriginalSource as DependencyObject) == null) return;   // a note's popup keeps its own clicks
         for (var d = e.OriginalSource as DependencyObject; d != null && !ReferenceEquals(d, PagesList); d = VisualTreeHelper.GetParent(d))
             if (d is Grid { DataContext: PageViewModel } grid && FindInputOverlay(grid) is { } overlay)
             {

@@ -2,7 +2,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 using TorbeNor.Models;
 using TorbeNor.Services;
 using TorbeNor.ViewModels;
@@ -42,7 +44,25 @@ public partial class MainWindow
         DependencyObject? popup = editor;
         while (popup != null && popup is not NotePopup) popup = VisualTreeHelper.GetParent(popup);
         if (popup is NotePopup shown)
-            shown.IsKeyboardFocusWithinChanged += (_, e) => { if (e.NewValue is false && editor.Note is { } note) note.IsNoteEditing = false; };
+            shown.IsKeyboardFocusWithinChanged += (_, e) =>
+            {
+                // The popup's own menus (more, review status) take the keyboard without closing it.
+                if (e.NewValue is false && Keyboard.FocusedElement is not (System.Windows.Controls.ContextMenu or MenuItem) && editor.Note is { } note) note.IsNoteEditing = false;
+            };
+        if (!ReferenceEquals(editor.DataContext, _noteToType)) return;
+        _noteToType = null;
+        Dispatcher.BeginInvoke(DispatcherPriority.Input, () => editor.Focus());
+    }
+
+    /// <summary>
+    /// Opens a note's popup (the page shows it while the note is selected and open) with its editor
+    /// taking the keyboard once it loads.
+    /// </summary>
+    private void OpenNote(Annotation note, PageViewModel page)
+    {
+        _noteToType = note;
+        SelectAnnotation(note, page);
+        note.IsNoteEditing = true;
     }
 
     /// <summary>The popup's offset from its note after a drag from <paramref name="from"/> to <paramref name="to"/>, starting at (<paramref name="dx"/>, <paramref name="dy"/>).</summary>

@@ -429,6 +429,7 @@ public partial class MainWindow
                 var cover = Box(tool == ToolMode.Redact ? AnnotationKind.Redact : AnnotationKind.Whiteout);
                 (cover.Color, cover.FillColor, cover.HasFill, cover.StrokeThickness) = tool == ToolMode.Redact
                     ? (Colors.Black, Colors.Black, true, 0.0) : (Colors.White, Colors.White, true, 0.0);
+                if (tool == ToolMode.Redact) cover.RedactMode = _redactStyle;
                 return cover;
             case ToolMode.Line or ToolMode.Arrow or ToolMode.Connector:
                 var line = new Annotation
@@ -458,20 +459,16 @@ public partial class MainWindow
         catch (Exception ex) when (ex is NotSupportedException or System.IO.IOException or UriFormatException or ArgumentException) { return null; }
     }
 
-    /// <summary>Puts a comment made on a page there, as one change, and selects it; a note is given its words first.</summary>
+    /// <summary>Puts a comment made on a page there, as one change, and selects it; a new note opens its popup to be typed into.</summary>
     private void FinishCreate(PageViewModel page, Annotation a)
     {
         if (Doc is not { } doc) return;
         if (!doc.IsChangeAllowed(a.Kind)) { doc.Status = L("ann.notallowed"); return; }
         if (_measuring is { } measuring && measuring.Doc == doc && !TakeMeasure(doc, measuring.Calibrating, a)) return;
         FlushEdit();
-        if (a.Kind == AnnotationKind.Note && a.Text.Length == 0)
-        {
-            if (SoldadexDialog.Prompt(L("lbl.stickynote"), L("lbl.notetext"), "") is not { } words) return;
-            a.Text = words;
-        }
         doc.AddAnnotation(page, a);
         SelectAnnotation(a, page);
+        if (a.Kind == AnnotationKind.Note && a.Text.Length == 0) OpenNote(a, page);
     }
 
     // ---- points one click at a time / วาดทีละจุด ----

@@ -143,10 +143,10 @@ public partial class MainWindow
         FinishSigning(cert, info with { Visible = placement with { PageIndex = drag.Page.Index, X = x, Y = y, Width = w, Height = h } });
     }
 
-    /// <summary>The page canvas (its DataContext the page) that an element under the pointer sits in.</summary>
+    /// <summary>The page canvas (its DataContext the page) that an element under the pointer sits in; none inside a note's popup.</summary>
     private static (Canvas Canvas, PageViewModel Page)? PageCanvasUnder(DependencyObject? element)
     {
-        for (var d = element; d != null; d = d is Visual or Visual3D ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
+        for (var d = element; d != null && d is not NotePopup; d = d is Visual or Visual3D ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
             if (d is Canvas { DataContext: PageViewModel page } canvas) return (canvas, page);
         return null;
     }
