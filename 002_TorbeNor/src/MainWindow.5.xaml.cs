@@ -429,6 +429,7 @@ public partial class MainWindow : FluentWindow
         var rulerUnitHost = new Border();
         rulerUnitHost.MouseLeftButtonUp += RulerUnit_Click;
         RulerUnitButton = new TextBlock();
+        rulerUnitHost.Child = RulerUnitButton;
         TopRuler = new Views.RulerBar();
         LeftRuler = new Views.RulerBar();
         PagesList = new ListBox();
@@ -445,6 +446,7 @@ public partial class MainWindow : FluentWindow
         TopBars.SizeChanged += TopBars_SizeChanged;
         var signatureBanner = new Border();
         signatureBanner.MouseLeftButtonUp += SignatureBanner_Click;
+        _signatureBanner = signatureBanner;
         OnClick(new Wpf.Ui.Controls.Button(), RouteSign_Click);
         OnClick(new Wpf.Ui.Controls.Button(), RouteSend_Click);
         OnClick(new Wpf.Ui.Controls.Button(), RouteSendBack_Click);

@@ -178,7 +178,7 @@ public partial class MainWindow
         viewer.RowDefinitions.Add(new RowDefinition());
         viewer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         viewer.ColumnDefinitions.Add(new ColumnDefinition());
-        viewer.Children.Add(Cell(new Border { Child = RulerUnitButton }, 0, 0));
+        viewer.Children.Add(Cell((UIElement)RulerUnitButton.Parent, 0, 0));
         viewer.Children.Add(Cell(TopRuler, 0, 1));
         viewer.Children.Add(Cell(LeftRuler, 1, 0));
         viewer.Children.Add(Cell(PagesList, 1, 1));
@@ -243,6 +243,7 @@ public partial class MainWindow
         root.Children.Add(Cell(tabRow, 1));
         root.Children.Add(Cell(middle, 2));
         root.Children.Add(Cell(status, 3));
+        FillBars();
         return root;
     }
 

@@ -63,6 +63,24 @@ public partial class MainWindow
             (nameof(Menu_CheckUpdates), "upd.title"), (nameof(Menu_BuyCoffee), "rb.coffee")]),
     ];
 
+    /// <summary>How many of <see cref="_clicks"/> have been placed: the ribbon's first, then the bars' (MainWindow.Bars).</summary>
+    private int _clicksPlaced;
+
+    /// <summary>
+    /// The next button not yet placed that was made for <paramref name="click"/> (a handler's
+    /// name), captioned by <paramref name="key"/>; null when none is left.
+    /// </summary>
+    private ButtonBase? TakeButton(string click, string key)
+    {
+        int at = _clicks.FindIndex(_clicksPlaced, c => c.Click.Method.Name == click);
+        if (at < 0) return null;
+        _clicksPlaced = at + 1;
+        var button = _clicks[at].Button;
+        button.Margin = new Thickness(2);
+        button.Content = L(key);
+        return button;
+    }
+
     /// <summary>
     /// Puts the buttons in their tabs after what the layout placed there, captioned, adding the
     /// Home, AI and Help tabs. The ribbon's pin button shows the pin icon; the redaction toggles
@@ -71,7 +89,7 @@ public partial class MainWindow
     private void FillRibbon()
     {
         TabItem[] tabs = [new(), ToolsTab, CommentTab, EditTab, FormFillTab, FormDesignTab, ProtectTab, SignTab, new(), new()];
-        int next = 0, redactions = 0;
+        int redactions = 0;
         for (int t = 0; t < tabs.Length; t++)
         {
             var (header, buttons) = RibbonButtons[t];
@@ -80,14 +98,9 @@ public partial class MainWindow
             if (!Ribbon.Items.Contains(tabs[t])) Ribbon.Items.Insert(t, tabs[t]);
             foreach (var (click, key) in buttons)
             {
-                int at = _clicks.FindIndex(next, c => c.Click.Method.Name == click);
-                if (at < 0) continue;
-                var button = _clicks[at].Button;
-                next = at + 1;
-                button.Margin = new Thickness(2);
-                button.Content = click == nameof(Nav_TogglePin)
-                    ? new StackPanel { Orientation = Orientation.Horizontal, Children = { RibbonPinIcon, new TextBlock { Text = L(key), Margin = new Thickness(4, 0, 0, 0) } } }
-                    : L(key);
+                if (TakeButton(click, key) is not { } button) continue;
+                if (click == nameof(Nav_TogglePin))
+                    button.Content = new StackPanel { Orientation = Orientation.Horizontal, Children = { RibbonPinIcon, new TextBlock { Text = L(key), Margin = new Thickness(4, 0, 0, 0) } } };
                 if (click == nameof(Redact_Toggle_Click))
                 {
                     button.Tag = (RedactionService.RedactMode)redactions++;

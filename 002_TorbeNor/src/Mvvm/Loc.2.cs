@@ -1425,5 +1425,12 @@ public sealed partial class Loc
         ["rb.shortcuts"] = ("Keyboard shortcuts", "คีย์ลัด"),
         ["rb.whatsnew"] = ("What's new", "มีอะไรใหม่"),
         ["rb.coffee"] = ("Buy us a coffee", "เลี้ยงกาแฟเรา"),
+
+        // ── the bars: banners above the pages, the selection bar, the left panel, the status bar (placing the rest) ──
+        ["bar.hide"] = ("Hide", "ซ่อน"),
+        ["bar.clear"] = ("Clear", "ล้าง"),
+        ["bar.first"] = ("First page", "ไปหน้าแรก"),
+        ["bar.last"] = ("Last page", "ไปหน้าสุดท้าย"),
+        ["bar.signed"] = ("Digital signatures: {0}. Click for the details.", "ลายเซ็นดิจิทัล {0} รายการ คลิกเพื่อดูรายละเอียด"),
     };
 }
