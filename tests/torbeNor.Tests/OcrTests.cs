@@ -35,8 +35,8 @@ public sealed class OcrTests
 
         byte[] repaired = ThaiOcrLayer.Repair(searchable);
 
-        Assert.NotEqual(line, TextOf(searchable));   // Tesseract's own layer spaces the letters out and splits ำ
-        Assert.Equal(line, TextOf(repaired));
+        Assert.NotEqual(line, ThaiPdfTextTests.PageText(searchable).Trim());   // Tesseract's own layer spaces the letters out and splits ำ
+        Assert.Equal(line, ThaiPdfTextTests.PageText(repaired).Trim());
         using var read = PdfReader.Open(new MemoryStream(repaired), PdfDocumentOpenMode.Import);
         var invisible = false;   // drawn in render mode 3, neither filled nor stroked
         foreach (var content in read.Pages[0].Contents)
@@ -77,16 +77,6 @@ public sealed class OcrTests
                 pgm.WriteByte((byte)(255 - a + ink * a / 255));
             }
             return pgm.ToArray();
-        }
-    }
-
-    private static string TextOf(byte[] pdf)
-    {
-        lock (PdfiumNative.PdfiumLock)
-        {
-            using var reader = DocLib.Instance.GetDocReader(pdf, new PageDimensions(1));
-            using var page = reader.GetPageReader(0);
-            return page.GetText().Trim();
         }
     }
 }
