@@ -15,7 +15,7 @@ namespace TorbeNor.Tests;
 public sealed class AnnotationTests(ITestOutputHelper output)
 {
     /// <summary>A4 pages; the second turned a quarter, as a scan often is.</summary>
-    static byte[] Blank(int rotate = 0)
+    internal static byte[] Blank(int rotate = 0)
     {
         using var doc = new PdfDocument();
         doc.AddPage();

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using TorbeNor.Models;
 using TorbeNor.Services;
@@ -12,16 +11,6 @@ namespace TorbeNor.Tests;
 [Collection("Environment")]
 public sealed class CommentTests
 {
-    static byte[] Blank(int rotate = 0)
-    {
-        using var doc = new PdfDocument();
-        doc.AddPage();
-        doc.AddPage().Rotate = rotate;
-        using var ms = new MemoryStream();
-        doc.Save(ms);
-        return ms.ToArray();
-    }
-
     static AnnotationData A(AnnotationKind kind, double x, double y, double w, double h, string colour, string text = "") =>
         new() { Id = Guid.NewGuid(), Kind = kind, X = x, Y = y, Width = w, Height = h, Color = colour, Text = text, StrokeThickness = 2,
                 Created = new DateTime(2024, 5, 11, 10, 32, 1), Author = "Ann" };
@@ -38,11 +27,11 @@ public sealed class CommentTests
         note.States.Add(new ReviewState("s1", "Somchai", "Accepted", new DateTime(2024, 5, 12, 9, 1, 0)));
         var marks = new List<AnnotationData> { A(AnnotationKind.Highlight, 72, 120, 300, 16, "#FFFFFF00", "the scope"), line, ink, note,
             A(AnnotationKind.Rectangle, 40, 700, 200, 100, "#FFCC0000") };
-        var saved = IncrementalAnnotService.Save(Blank(90), [new Page(0, marks.Select(d => new Annot(d, d)).ToList()),
+        var saved = IncrementalAnnotService.Save(AnnotationTests.Blank(90), [new Page(0, marks.Select(d => new Annot(d, d)).ToList()),
             new Page(1, [new Annot(marks[4], marks[4])])]);
 
         var xfdf = XfdfService.Export(saved, "plan.pdf");
-        var back = PdfAnnotationReader.Read(XfdfService.Import(Blank(90), xfdf));
+        var back = PdfAnnotationReader.Read(XfdfService.Import(AnnotationTests.Blank(90), xfdf));
         var was = PdfAnnotationReader.Read(saved);
         foreach (var page in new[] { 0, 1 })
             Assert.Equal(was[page].Select(f => f.Data.ToJson()), back[page].Select(f => f.Data.ToJson()));
@@ -50,7 +39,7 @@ public sealed class CommentTests
         Assert.Equal(("ถูกต้องแล้ว", "Accepted"), (thread.Replies.Single().Text, thread.States.Single().State));
 
         // Read from the standard entries alone, as another program would: the same as the PDF's own.
-        var plain = PdfAnnotationReader.Read(XfdfService.Import(Blank(90), Regex.Replace(xfdf, "<data xmlns=\"urn:torbenor:annotation\">.*?</data>", "", RegexOptions.Singleline)));
+        var plain = PdfAnnotationReader.Read(XfdfService.Import(AnnotationTests.Blank(90), Regex.Replace(xfdf, "<data xmlns=\"urn:torbenor:annotation\">.*?</data>", "", RegexOptions.Singleline)));
         var other = PdfAnnotationReader.Read(System.Text.Encoding.Latin1.GetBytes(System.Text.Encoding.Latin1.GetString(saved).Replace("/SoldadexData", "/SoldadexNone")));
         for (int i = 0; i < marks.Count; i++)
         {
@@ -60,7 +49,7 @@ public sealed class CommentTests
                 Assert.Equal(p, q, 0.01);
         }
         Assert.Equal("Somchai", plain[0].Single(f => f.Data.Kind == AnnotationKind.Note).Data.Replies.Single().Author);
-        Assert.Throws<System.Xml.XmlException>(() => XfdfService.Import(Blank(), "not xml"));
+        Assert.Throws<System.Xml.XmlException>(() => XfdfService.Import(AnnotationTests.Blank(), "not xml"));
     }
 
     [Fact]
@@ -86,7 +75,7 @@ public sealed class CommentTests
     [Fact]
     public void AnAddedShapeIsPageContentNotAComment()
     {
-        var pdf = PageContentWriter.AddShape(Blank(), 0, ContentShapeKind.Rectangle, 96, 96, 192, 144, (255, 0, 0), null, 2);
+        var pdf = PageContentWriter.AddShape(AnnotationTests.Blank(), 0, ContentShapeKind.Rectangle, 96, 96, 192, 144, (255, 0, 0), null, 2);
 
         Assert.Empty(PdfAnnotationReader.Read(pdf)[0]);
         using (var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import))
