@@ -1,5 +1,4 @@
 using System.Collections.Specialized;
-using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -389,14 +388,8 @@ public partial class MainWindow
                       + (m.Cc.Count > 0 ? $"{l["mail.cc"]}: {string.Join(", ", m.Cc)}\n" : "")
                       + $"{l["mail.subject"]}: {m.Subject}\n\n{m.Body}";
         Clipboard.SetText(text);
-        RevealFile(m.Attachment);
+        AfterExport.Reveal(m.Attachment);
         SoldadexDialog.Info(l["mail.title"], l[programFailed ? "mail.copied.noprogram" : "mail.copied"]);
-    }
-
-    private static void RevealFile(string path)
-    {
-        try { Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true }); }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { }
     }
 
     // ---- the bar after signing / แถบหลังลงนาม ----
@@ -419,7 +412,7 @@ public partial class MainWindow
 
     private void AfterSign_Folder(object sender, RoutedEventArgs e)
     {
-        if (Doc is { AfterSignPath: { } path }) RevealFile(path);
+        if (Doc is { AfterSignPath: { } path }) AfterExport.Reveal(path);
     }
 
     private void AfterSign_Dismiss(object sender, RoutedEventArgs e)
