@@ -21,7 +21,7 @@ internal static class LayerMarks
         var ocgs = props?.Elements.GetArray("/OCGs");
         PdfDictionary? group = null;
         for (int i = 0; ocgs != null && i < ocgs.Elements.Count && group == null; i++)
-            if (Resolve(ocgs.Elements[i]) is PdfDictionary g && NameOf(g, i) == layer.Trim())
+            if (Resolve(ocgs.Elements[i]) is PdfDictionary g && PdfLayers.NameOf(g, i) == layer.Trim())
                 group = g;
         if (group == null)
         {
@@ -73,13 +73,6 @@ internal static class LayerMarks
         array = new PdfArray(doc);
         owner.Elements[key] = array;
         return array;
-    }
-
-    // Layer names as PdfLayers gives them: trimmed, or "Layer n" (one-based) when blank.
-    private static string NameOf(PdfDictionary g, int i)
-    {
-        string? s = (Resolve(g.Elements["/Name"]) as PdfString)?.Value;
-        return string.IsNullOrWhiteSpace(s) ? $"Layer {i + 1}" : s.Trim();
     }
 
     private static PdfItem? Resolve(PdfItem? item) => item is PdfReference r ? r.Value : item;

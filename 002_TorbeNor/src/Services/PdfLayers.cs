@@ -246,7 +246,7 @@ public static class PdfLayers
         catch { return true; }
     }
 
-    private static string NameOf(PdfDictionary g, int i)
+    internal static string NameOf(PdfDictionary g, int i)
     {
         string s = (Resolve(g.Elements["/Name"]) as PdfString)?.Value;
         // One-based fallback: index 0 becomes "Layer 1".
