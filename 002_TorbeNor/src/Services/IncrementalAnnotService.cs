@@ -39,12 +39,7 @@ public static class IncrementalAnnotService
     // ---- reading the text of a PDF ----
 
     /// <summary>The number after the last <paramref name="keyword"/> (e.g. startxref).</summary>
-    public static int LastInt(string all, string keyword)
-    {
-        int i = all.LastIndexOf(keyword, StringComparison.Ordinal);
-        var m = Regex.Match(all.Substring(i + keyword.Length), @"\s*(\d+)");
-        return int.Parse(m.Groups[1].Value);
-    }
+    public static int LastInt(string all, string keyword) => SigningService.LastInt(all, keyword);
 
     /// <summary>The last classic trailer dictionary.</summary>
     public static string LastTrailer(string all)
@@ -56,16 +51,10 @@ public static class IncrementalAnnotService
     }
 
     /// <summary>The integer value of /<paramref name="key"/> in a dictionary's text.</summary>
-    public static int DictInt(string dict, string key)
-        => int.Parse(Regex.Match(dict, "/" + key + @"\s+(\d+)").Groups[1].Value);
+    public static int DictInt(string dict, string key) => SigningService.DictInt(dict, key);
 
     /// <summary>The object number /<paramref name="key"/> refers to.</summary>
-    public static int RefNum(string dict, string key)
-    {
-        var m = Regex.Match(dict, "/" + key + @"\s+(\d+)\s+\d+\s+R");
-        if (!m.Success) throw new InvalidOperationException("/" + key + " reference not found.");
-        return int.Parse(m.Groups[1].Value);
-    }
+    public static int RefNum(string dict, string key) => SigningService.RefNum(dict, key);
 
     /// <summary>The body of object <paramref name="num"/> as the file now stands, between "obj" and "endobj".</summary>
     public static string ObjBody(string all, int num)

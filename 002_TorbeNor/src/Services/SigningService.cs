@@ -784,7 +784,7 @@ public static class SigningService
         return "(" + Esc(s) + ")";
     }
 
-    private static int LastInt(string all, string keyword)
+    internal static int LastInt(string all, string keyword)
     {
         int i = all.LastIndexOf(keyword, StringComparison.Ordinal);
         var m = Regex.Match(all.Substring(i + keyword.Length), @"\s*(\d+)");
@@ -801,9 +801,9 @@ public static class SigningService
         int close = all.IndexOf(">>", open, StringComparison.Ordinal);
         return all.Substring(open, close - open + 2);
     }
-    private static int DictInt(string dict, string key) =>
+    internal static int DictInt(string dict, string key) =>
         int.Parse(Regex.Match(dict, "/" + key + @"\s+(\d+)").Groups[1].Value);
-    private static int RefNum(string dict, string key)
+    internal static int RefNum(string dict, string key)
     {
         var m = Regex.Match(dict, "/" + key + @"\s+(\d+)\s+\d+\s+R");
         if (!m.Success)
