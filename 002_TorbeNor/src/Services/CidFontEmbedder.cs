@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Text;
 using PdfSharp.Pdf;
@@ -108,14 +107,14 @@ public static class CidFontEmbedder
         var parts = Parts(face, font, Mapped(face), null);
         int file = nextObj++, desc = nextObj++, cid = nextObj++, map = nextObj++, type0 = nextObj++;
         var latin1 = Encoding.Latin1;
-        var z = Deflate(font);
+        var z = SigningService.Deflate(font);
         add(file, $"{file} 0 obj\n<< /Length1 {font.Length} /Filter /FlateDecode /Length {z.Length} >>\nstream\n{latin1.GetString(z)}\nendstream\nendobj\n");
         add(desc, $"{desc} 0 obj\n<< /Type /FontDescriptor /FontName /{parts.Name} /Flags 4 /FontBBox [{string.Join(' ', parts.Box)}] " +
                   $"/ItalicAngle 0 /Ascent {parts.Ascent} /Descent {parts.Descent} /CapHeight {parts.CapHeight} /StemV 80 /FontFile2 {file} 0 R >>\nendobj\n");
         add(cid, $"{cid} 0 obj\n<< /Type /Font /Subtype /CIDFontType2 /BaseFont /{parts.Name} " +
                  $"/CIDSystemInfo << /Registry (Adobe) /Ordering (Identity) /Supplement 0 >> /FontDescriptor {desc} 0 R " +
                  $"/CIDToGIDMap /Identity /DW 1000 /W [{string.Join(' ', parts.Widths.Select(w => $"{w.Gid} [{Num(w.Width)}]"))}] >>\nendobj\n");
-        var cmap = Deflate(Encoding.ASCII.GetBytes(parts.ToUnicode));
+        var cmap = SigningService.Deflate(Encoding.ASCII.GetBytes(parts.ToUnicode));
         add(map, $"{map} 0 obj\n<< /Filter /FlateDecode /Length {cmap.Length} >>\nstream\n{latin1.GetString(cmap)}\nendstream\nendobj\n");
         add(type0, $"{type0} 0 obj\n<< /Type /Font /Subtype /Type0 /BaseFont /{parts.Name} /Encoding /Identity-H " +
                    $"/DescendantFonts [{cid} 0 R] /ToUnicode {map} 0 R >>\nendobj\n");
@@ -325,7 +324,7 @@ public static class CidFontEmbedder
         var file = Add(new PdfDictionary(doc));
         file.Elements["/Length1"] = new PdfInteger(parts.File.Length);
         file.Elements["/Filter"] = new PdfName("/FlateDecode");
-        file.CreateStream(Deflate(parts.File));
+        file.CreateStream(SigningService.Deflate(parts.File));
         var desc = Add(new PdfDictionary(doc));
         desc.Elements["/Type"] = new PdfName("/FontDescriptor");
         desc.Elements["/FontName"] = new PdfName("/" + parts.Name);
@@ -358,7 +357,7 @@ public static class CidFontEmbedder
         cid.Elements["/W"] = w;
         var map = Add(new PdfDictionary(doc));
         map.Elements["/Filter"] = new PdfName("/FlateDecode");
-        map.CreateStream(Deflate(Encoding.ASCII.GetBytes(parts.ToUnicode)));
+        map.CreateStream(SigningService.Deflate(Encoding.ASCII.GetBytes(parts.ToUnicode)));
         // A Type0 object reserved earlier, while its pages were written, is filled in here.
         var type0 = into ?? Add(new PdfDictionary(doc));
         type0.Elements["/Type"] = new PdfName("/Font");
@@ -425,13 +424,6 @@ public static class CidFontEmbedder
     }
 
     internal static string Num(double v) => Math.Round(v, 4).ToString("0.####", CultureInfo.InvariantCulture);
-
-    internal static byte[] Deflate(byte[] data)
-    {
-        using var ms = new MemoryStream();
-        using (var z = new ZLibStream(ms, CompressionLevel.Optimal, true)) z.Write(data);
-        return ms.ToArray();
-    }
 
     private static int U16(byte[] b, int o) => b[o] << 8 | b[o + 1];
     private static uint U32(byte[] b, int o) => (uint)b[o] << 24 | (uint)b[o + 1] << 16 | (uint)b[o + 2] << 8 | b[o + 3];

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text;
 using System.Text.RegularExpressions;
 using PdfSharp.Pdf;
@@ -227,7 +226,7 @@ public static class IncrementalAnnotService
         }
         string Image(int num, byte[] raw, string space, string more)
         {
-            var z = Deflate(raw);
+            var z = SigningService.Deflate(raw);
             return $"{num} 0 obj\n<< /Type /XObject /Subtype /Image /Width {width} /Height {height} /ColorSpace {space} " +
                    $"/BitsPerComponent 8{more} /Filter /FlateDecode /Length {z.Length} >>\nstream\n{Latin1.GetString(z)}\nendstream\nendobj\n";
         }
@@ -236,13 +235,6 @@ public static class IncrementalAnnotService
         int id = next++;
         emit(id, Image(id, rgb, "/DeviceRGB", see ? $" /SMask {mask} 0 R" : ""));
         return id;
-    }
-
-    static byte[] Deflate(byte[] raw)
-    {
-        using var ms = new MemoryStream();
-        using (var z = new ZLibStream(ms, CompressionLevel.Optimal)) z.Write(raw);
-        return ms.ToArray();
     }
 
     // ---- the update ----

@@ -163,7 +163,7 @@ public static class MetafilePdf
             _out.Append("Q\n");
             var content = new PdfDictionary(_doc);
             _doc.Internals.AddObject(content);
-            content.CreateStream(CidFontEmbedder.Deflate(Encoding.Latin1.GetBytes(_out.ToString())));
+            content.CreateStream(SigningService.Deflate(Encoding.Latin1.GetBytes(_out.ToString())));
             content.Elements["/Filter"] = new PdfName("/FlateDecode");
             _page.Elements["/Contents"] = content.Reference;
         }
@@ -561,7 +561,7 @@ public static class MetafilePdf
                         rgb[d] = red; rgb[d + 1] = green; rgb[d + 2] = blue;
                     }
                 }
-                img.CreateStream(CidFontEmbedder.Deflate(rgb));
+                img.CreateStream(SigningService.Deflate(rgb));
                 img.Elements["/Filter"] = new PdfName("/FlateDecode");
             }
             var xo = _page.Resources.Elements.GetDictionary("/XObject");

@@ -728,7 +728,7 @@ public static class SigningService
         _ => (ux, h - uy),
     };
 
-    private static byte[] Deflate(byte[] data)
+    internal static byte[] Deflate(byte[] data)
     {
         using var ms = new System.IO.MemoryStream();
         using (var z = new System.IO.Compression.ZLibStream(ms, System.IO.Compression.CompressionLevel.Optimal, leaveOpen: true))
