@@ -5,16 +5,16 @@
 // other bearer token with 401, as the providers do.
 using System.Buffers.Binary;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using StandIns;
 
 namespace OpenAiStandIn;
 
 /// <summary>The stand-in server; <see cref="BaseUrl"/> is what an AI profile points at.</summary>
 public sealed class StandIn : IDisposable
 {
-    private readonly HttpListener _listener = new();
+    private readonly StandInListener _listener;
     private readonly string? _key;
     private readonly string[] _models;
 
@@ -23,35 +23,15 @@ public sealed class StandIn : IDisposable
     /// <param name="models">What GET /models lists.</param>
     public StandIn(int port = 0, string? key = null, params string[] models)
     {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
         _key = key;
         _models = models.Length > 0 ? models : ["stand-in"];
-        BaseUrl = $"http://127.0.0.1:{port}/v1";
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
+        _listener = new StandInListener(port, Answer);
+        BaseUrl = $"http://127.0.0.1:{_listener.Port}/v1";
     }
 
     public string BaseUrl { get; }
 
-    public void Dispose() => _listener.Close();
-
-    private async Task ServeAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) { return; }   // closed
-            _ = Task.Run(() => Answer(context));
-        }
-    }
+    public void Dispose() => _listener.Dispose();
 
     private void Answer(HttpListenerContext context)
     {

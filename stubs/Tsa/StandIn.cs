@@ -4,40 +4,31 @@
 // test authority. That authority's key and certificate are made when it starts and kept nowhere.
 using System.Formats.Asn1;
 using System.Net;
-using System.Net.Sockets;
 using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
+using StandIns;
 
 namespace TsaStandIn;
 
 /// <summary>The stand-in authority; <see cref="Url"/> is what a signature's timestamp server points at.</summary>
 public sealed class StandIn : IDisposable
 {
-    private readonly HttpListener _listener = new();
+    private readonly StandInListener _listener;
     private readonly RSA _key = RSA.Create(2048);
     private long _serial;
 
     /// <param name="port">0 takes a free one.</param>
     public StandIn(int port = 0)
     {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
         var request = new CertificateRequest("CN=torbeNor Test Timestamp Authority", _key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true));
         // A timestamp authority's certificate names time stamping, and only that, as critical.
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.8")], true));
         Certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-        Url = $"http://127.0.0.1:{port}/tsa";
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
+        _listener = new StandInListener(port, Answer);
+        Url = $"http://127.0.0.1:{_listener.Port}/tsa";
     }
 
     public string Url { get; }
@@ -47,20 +38,9 @@ public sealed class StandIn : IDisposable
 
     public void Dispose()
     {
-        _listener.Close();
+        _listener.Dispose();
         Certificate.Dispose();
         _key.Dispose();
-    }
-
-    private async Task ServeAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) { return; }   // closed
-            _ = Task.Run(() => Answer(context));
-        }
     }
 
     private void Answer(HttpListenerContext context)
