@@ -68,7 +68,7 @@ public sealed partial class PdfRenderService
         space.ToUser(dip.X / PointToDip, space.DisplayH - dip.Y / PointToDip);
 
     /// <summary>A user-space point in base-space DIP.</summary>
-    private static Point UserToDip(PageSpace space, double x, double y)
+    internal static Point UserToDip(PageSpace space, double x, double y)
     {
         var (dx, dy) = space.ToDisplay(x, y);
         return new Point(dx * PointToDip, (space.DisplayH - dy) * PointToDip);

@@ -40,8 +40,8 @@ internal static class PdfiumEditing
                 double baseline;
                 if (space is { IsIdentity: false } s)
                 {
-                    box = new Rect(ToDip(s, run.Left, run.Bottom), ToDip(s, run.Right, run.Top));
-                    var origin = ToDip(s, run.OriginX, run.OriginY);
+                    box = new Rect(PdfRenderService.UserToDip(s, run.Left, run.Bottom), PdfRenderService.UserToDip(s, run.Right, run.Top));
+                    var origin = PdfRenderService.UserToDip(s, run.OriginX, run.OriginY);
                     baseline = s.Rot is 90 or 270 ? origin.X : origin.Y;
                 }
                 else
@@ -178,13 +178,6 @@ internal static class PdfiumEditing
     /// <summary>A user-space box in DIP, y flipped against the page height in points.</summary>
     private static Rect Flip(double left, double bottom, double right, double top, double pagePt) =>
         new(left * PointToDip, (pagePt - top) * PointToDip, Math.Max(0, right - left) * PointToDip, Math.Max(0, top - bottom) * PointToDip);
-
-    /// <summary>A user-space point in base-space DIP through the page's rotation and crop.</summary>
-    private static Point ToDip(PageSpace s, double x, double y)
-    {
-        var (dx, dy) = s.ToDisplay(x, y);
-        return new Point(dx * PointToDip, (s.DisplayH - dy) * PointToDip);
-    }
 
     /// <summary>True when (x, y) lies in the filled path or within reach of its stroke.</summary>
     private static bool Touches(PdfiumNative.PathShape path, double x, double y, double reach)
