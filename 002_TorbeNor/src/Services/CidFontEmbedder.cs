@@ -290,7 +290,7 @@ public static class CidFontEmbedder
         var glyphs = keep ?? new SortedSet<int>(letters.Keys);
         glyphs.Add(0);
         var ps = new string(face.PostScript.Where(c => c > ' ' && c < 127 && "[](){}<>/%#".IndexOf(c) < 0).ToArray());
-        string name = (keep != null ? Tag(glyphs) + "+" : "") + (ps.Length > 0 ? ps : "Font");
+        string name = (keep != null ? SubsetFont.Tag(glyphs) + "+" : "") + (ps.Length > 0 ? ps : "Font");
         var widths = glyphs.Where(g => g < face.Glyphs).Select(g => (g, Math.Round(face.Metric(g).Advance * scale, 3))).ToList();
         var sb = new StringBuilder();
         sb.Append("/CIDInit /ProcSet findresource begin\n12 dict begin\nbegincmap\n");
@@ -312,7 +312,7 @@ public static class CidFontEmbedder
         }
         sb.Append("endcmap\nCMapName currentdict /CMap defineresource pop\nend\nend\n");
         return new FontParts(name, [T(S(head, 36)), T(S(head, 38)), T(S(head, 40)), T(S(head, 42))],
-            T(S(hhea, 4)), T(S(hhea, 6)), T(cap), widths, sb.ToString(), keep != null ? Subset(face, glyphs) : ttf);
+            T(S(hhea, 4)), T(S(hhea, 6)), T(cap), widths, sb.ToString(), keep != null ? SubsetFont.KeepGlyphs(face, glyphs) : ttf);
     }
 
     /// <summary>Adds the font objects through PDFsharp and returns the Type0 font.</summary>
@@ -369,66 +369,8 @@ public static class CidFontEmbedder
         return type0.Reference!;
     }
 
-    /// <summary>
-    /// The face with only the kept glyphs' outlines, and the components their composites use, in
-    /// the face's own glyph numbering (the rest become empty), so glyph ids stay the CIDs.
-    /// </summary>
-    internal static byte[] Subset(SubsetFont.Face f, ISet<int> keep)
-    {
-        var want = new HashSet<int>(keep.Where(g => g >= 0 && g < f.Glyphs)) { 0 };
-        var stack = new Stack<int>(want);
-        var d = f.Data;
-        while (stack.Count > 0)
-        {
-            var (off, len) = f.Glyph(stack.Pop());
-            // A negative contour count marks a composite; its component records follow the 10-byte header.
-            if (len < 10 || (short)U16(d, off) >= 0) continue;
-            for (int p = off + 10; p + 4 <= off + len;)
-            {
-                int flags = U16(d, p), component = U16(d, p + 2);
-                if (component < f.Glyphs && want.Add(component)) stack.Push(component);
-                p += 4 + ((flags & 1) != 0 ? 4 : 2) + ((flags & 8) != 0 ? 2 : (flags & 64) != 0 ? 4 : (flags & 128) != 0 ? 8 : 0);
-                if ((flags & 32) == 0) break;
-            }
-        }
-        var glyf = new MemoryStream();
-        var loca = new byte[(f.Glyphs + 1) * 4];
-        for (int g = 0; g < f.Glyphs; g++)
-        {
-            W32(loca, g * 4, (uint)glyf.Length);
-            if (!want.Contains(g)) continue;
-            var (off, len) = f.Glyph(g);
-            if (len > 0) { glyf.Write(d, off, len); while (glyf.Length % 4 != 0) glyf.WriteByte(0); }
-        }
-        W32(loca, f.Glyphs * 4, (uint)glyf.Length);
-        var tables = new SortedDictionary<string, byte[]>(StringComparer.Ordinal);
-        foreach (var tag in new[] { "cvt ", "fpgm", "prep", "hhea", "hmtx", "maxp" })
-            if (f.Table(tag) is { } b) tables[tag] = b;
-        var head = f.Table("head")!;
-        head[50] = 0; head[51] = 1;                         // long loca
-        W32(head, 8, 0);                                    // checkSumAdjustment, filled in by Write
-        tables["head"] = head;
-        tables["glyf"] = glyf.ToArray();
-        tables["loca"] = loca;
-        return SubsetFont.Write(tables);
-    }
-
-    /// <summary>A six-letter subset tag hashed from the kept glyphs, so one subset always gets one tag.</summary>
-    private static string Tag(IEnumerable<int> glyphs)
-    {
-        uint h = 2166136261u;
-        foreach (int g in glyphs) h = (h ^ (uint)g) * 16777619u;
-        var tag = new char[6];
-        for (int i = 0; i < 6; i++) { tag[i] = (char)('A' + h % 26); h /= 26; }
-        return new string(tag);
-    }
-
     internal static string Num(double v) => Math.Round(v, 4).ToString("0.####", CultureInfo.InvariantCulture);
 
     private static int U16(byte[] b, int o) => b[o] << 8 | b[o + 1];
     private static uint U32(byte[] b, int o) => (uint)b[o] << 24 | (uint)b[o + 1] << 16 | (uint)b[o + 2] << 8 | b[o + 3];
-    private static void W32(byte[] b, int o, uint v)
-    {
-        b[o] = (byte)(v >> 24); b[o + 1] = (byte)(v >> 16); b[o + 2] = (byte)(v >> 8); b[o + 3] = (byte)v;
-    }
 }

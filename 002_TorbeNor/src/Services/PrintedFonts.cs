@@ -259,64 +259,6 @@ internal sealed class PrintedFonts
     internal static string Recompose(string s) => s.Contains('ํ')
         ? Regex.Replace(s, "ํ([่-๋]?)า|([่-๋])ํา", m => m.Groups[1].Value + m.Groups[2].Value + "ำ") : s;
 
-    /// <summary>The font with only the used glyphs' outlines kept - and the components they pull in -
-    /// in the font's own glyph numbering.</summary>
-    internal static byte[] KeepGlyphs(SubsetFont.Face f, System.Collections.Generic.ISet<int> used)
-    {
-        // Ids outside the font are dropped, and glyph 0 is always added.
-        var want = new HashSet<int>(used.Where(g => g >= 0 && g < f.Glyphs)) { 0 };   // .notdef in every subset
-        var stack = new Stack<int>(want);
-        var glyf = f.Data;
-        // Components are pushed only when first added to want, so a component shared by many
-        // glyphs, or a cycle, is visited once.
-        while (stack.Count > 0) {
-            var (off, len) = f.Glyph(stack.Pop());
-            // A glyf entry with a negative contour count is a composite, and its component records
-            // start after the 10-byte glyph header; simple glyphs and empty ones pull in nothing
-            // more.
-            if (len < 10 || S16(glyf, off) >= 0) continue;          // only a composite names components, after its header
-            for (int p = off + 10; p + 4 <= off + len; ) {
-                int flags = U16(glyf, p), ci = U16(glyf, p + 2);
-                if (ci < f.Glyphs && want.Add(ci)) stack.Push(ci);
-                // Each component record is flags and glyph index (4 bytes), then two arguments as
-                // words when flag 1 is set (4) or as bytes (2), then a single scale (flag 8, 2
-                // bytes), an x/y scale (flag 64, 4) or a 2x2 matrix (flag 128, 8).
-                p += 4 + ((flags & 1) != 0 ? 4 : 2) + ((flags & 8) != 0 ? 2 : (flags & 64) != 0 ? 4 : (flags & 128) != 0 ? 8 : 0);
-                // Flag 32 says another component follows, so without it the walk stops even if
-                // bytes remain.
-                if ((flags & 32) == 0) break;                       // no more components
-            }
-        }
-        var glyfOut = new MemoryStream();
-        var locaOut = new byte[(f.Glyphs + 1) * 4];
-        // Every glyph keeps its own loca slot so the font's numbering survives; a glyph left out
-        // gets the same offset as the next one, which makes it empty.
-        for (int g = 0; g < f.Glyphs; g++) {
-            W32(locaOut, g * 4, (uint)glyfOut.Length);
-            if (!want.Contains(g)) continue;
-            var (off, len) = f.Glyph(g);
-            // Each kept outline is padded to a 4-byte boundary, so every loca offset stays a
-            // multiple of 4.
-            if (len > 0) { glyfOut.Write(glyf, off, len); while (glyfOut.Length % 4 != 0) glyfOut.WriteByte(0); }
-        }
-        // loca holds Glyphs + 1 offsets; the last one closes the final glyph.
-        W32(locaOut, f.Glyphs * 4, (uint)glyfOut.Length);
-        var tables = new SortedDictionary<string, byte[]>(StringComparer.Ordinal);
-        foreach (var tag in new[] { "cvt ", "fpgm", "prep", "hhea", "hmtx", "maxp" }) {
-            var b = f.Table(tag);
-            if (b != null) tables[tag] = b;
-        }
-        var head = f.Table("head");
-        // indexToLocFormat = 1 must match the 32-bit offsets written into locaOut above.
-        W16(head, 50, 1);                                           // long loca
-        // checkSumAdjustment is cleared, since the old value was computed over the whole font.
-        W32(head, 8, 0);                                            // checkSumAdjustment
-        tables["head"] = head;
-        tables["glyf"] = glyfOut.ToArray();
-        tables["loca"] = locaOut;
-        return SubsetFont.Write(tables);
-    }
-
     /// <summary>Builds the PDF objects of every font the job embedded.</summary>
     public void Finish()
     {
@@ -336,8 +278,8 @@ internal sealed class PrintedFonts
 
         // The cut keeps the font's own glyph numbering, so a glyph's id is its CID.
         var glyphs = new SortedSet<int>(e.Used) { 0 };
-        string subTag = Tag(glyphs) + "+" + PostScriptName(face);
-        byte[] cut = KeepGlyphs(face, glyphs);
+        string subTag = SubsetFont.Tag(glyphs) + "+" + PostScriptName(face);
+        byte[] cut = SubsetFont.KeepGlyphs(face, glyphs);
 
         var fontFile = new PdfDictionary(_doc);
         _doc.Internals.AddObject(fontFile);
@@ -441,22 +383,6 @@ internal sealed class PrintedFonts
         return name.Length > 0 ? name : "Font";
     }
 
-    /// <summary>A six-letter subset tag, hashed from the glyphs the subset keeps.</summary>
-    private static string Tag(IEnumerable<int> glyphs)
-    {
-        // The hash depends only on the glyph set, so the same subset of a font always gets the
-        // same tag.
-        uint h = 2166136261u;
-        foreach (int g in glyphs) h = (h ^ (uint)g) * 16777619u;
-        var tag = new char[6];
-        for (int i = 0; i < 6; i++) {
-            // Six base-26 digits of the hash, each an uppercase letter.
-            tag[i] = (char)('A' + h % 26);
-            h /= 26;
-        }
-        return new string(tag);
-    }
-
     private static byte[] Deflate(byte[] data)
     {
         using var ms = new MemoryStream();
@@ -472,18 +398,4 @@ internal sealed class PrintedFonts
     private static int U16(byte[] b, int o) => b[o] << 8 | b[o + 1];
     private static uint U32(byte[] b, int o) => (uint)b[o] << 24 | (uint)b[o + 1] << 16 | (uint)b[o + 2] << 8 | b[o + 3];
     private static short S16(byte[] b, int o) => (short)(b[o] << 8 | b[o + 1]);
-
-    private static void W16(byte[] b, int o, int v)
-    {
-        b[o] = (byte)(v >> 8);
-        b[o + 1] = (byte)v;
-    }
-
-    private static void W32(byte[] b, int o, uint v)
-    {
-        b[o] = (byte)(v >> 24);
-        b[o + 1] = (byte)(v >> 16);
-        b[o + 2] = (byte)(v >> 8);
-        b[o + 3] = (byte)v;
-    }
 }

@@ -662,6 +662,80 @@ internal static class SubsetFont
     return file;
   }
 
+  /// <summary>The font with only the used glyphs' outlines kept - and the components they pull in -
+  /// in the font's own glyph numbering.</summary>
+  internal static byte[] KeepGlyphs(Face f, System.Collections.Generic.ISet<int> used)
+  {
+    // Ids outside the font are dropped, and glyph 0 is always added.
+    var want = new HashSet<int>(used.Where(g => g >= 0 && g < f.Glyphs)) { 0 };   // .notdef in every subset
+    var stack = new Stack<int>(want);
+    var glyf = f.Data;
+    // Components are pushed only when first added to want, so a component shared by many
+    // glyphs, or a cycle, is visited once.
+    while (stack.Count > 0) {
+      var (off, len) = f.Glyph(stack.Pop());
+      // A glyf entry with a negative contour count is a composite, and its component records
+      // start after the 10-byte glyph header; simple glyphs and empty ones pull in nothing
+      // more.
+      if (len < 10 || S16(glyf, off) >= 0) continue;          // only a composite names components, after its header
+      for (int p = off + 10; p + 4 <= off + len; ) {
+        int flags = U16(glyf, p), ci = U16(glyf, p + 2);
+        if (ci < f.Glyphs && want.Add(ci)) stack.Push(ci);
+        // Each component record is flags and glyph index (4 bytes), then two arguments as
+        // words when flag 1 is set (4) or as bytes (2), then a single scale (flag 8, 2
+        // bytes), an x/y scale (flag 64, 4) or a 2x2 matrix (flag 128, 8).
+        p += 4 + ((flags & 1) != 0 ? 4 : 2) + ((flags & 8) != 0 ? 2 : (flags & 64) != 0 ? 4 : (flags & 128) != 0 ? 8 : 0);
+        // Flag 32 says another component follows, so without it the walk stops even if
+        // bytes remain.
+        if ((flags & 32) == 0) break;                       // no more components
+      }
+    }
+    var glyfOut = new MemoryStream();
+    var locaOut = new byte[(f.Glyphs + 1) * 4];
+    // Every glyph keeps its own loca slot so the font's numbering survives; a glyph left out
+    // gets the same offset as the next one, which makes it empty.
+    for (int g = 0; g < f.Glyphs; g++) {
+      W32(locaOut, g * 4, (uint)glyfOut.Length);
+      if (!want.Contains(g)) continue;
+      var (off, len) = f.Glyph(g);
+      // Each kept outline is padded to a 4-byte boundary, so every loca offset stays a
+      // multiple of 4.
+      if (len > 0) { glyfOut.Write(glyf, off, len); while (glyfOut.Length % 4 != 0) glyfOut.WriteByte(0); }
+    }
+    // loca holds Glyphs + 1 offsets; the last one closes the final glyph.
+    W32(locaOut, f.Glyphs * 4, (uint)glyfOut.Length);
+    var tables = new SortedDictionary<string, byte[]>(StringComparer.Ordinal);
+    foreach (var tag in new[] { "cvt ", "fpgm", "prep", "hhea", "hmtx", "maxp" }) {
+      var b = f.Table(tag);
+      if (b != null) tables[tag] = b;
+    }
+    var head = f.Table("head");
+    // indexToLocFormat = 1 must match the 32-bit offsets written into locaOut above.
+    W16(head, 50, 1);                                           // long loca
+    // checkSumAdjustment is cleared, since the old value was computed over the whole font.
+    W32(head, 8, 0);                                            // checkSumAdjustment
+    tables["head"] = head;
+    tables["glyf"] = glyfOut.ToArray();
+    tables["loca"] = locaOut;
+    return SubsetFont.Write(tables);
+  }
+
+  /// <summary>A six-letter subset tag, hashed from the glyphs the subset keeps.</summary>
+  internal static string Tag(IEnumerable<int> glyphs)
+  {
+    // The hash depends only on the glyph set, so the same subset of a font always gets the
+    // same tag.
+    uint h = 2166136261u;
+    foreach (int g in glyphs) h = (h ^ (uint)g) * 16777619u;
+    var tag = new char[6];
+    for (int i = 0; i < 6; i++) {
+      // Six base-26 digits of the hash, each an uppercase letter.
+      tag[i] = (char)('A' + h % 26);
+      h /= 26;
+    }
+    return new string(tag);
+  }
+
   private static uint Checksum(byte[] d)
   {
     uint sum = 0;
