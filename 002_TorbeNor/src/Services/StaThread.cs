@@ -2,7 +2,8 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// Work for a thread of its own in a single-threaded apartment: WPF's drawing into bitmaps (which
-/// writing a text box's picture into a PDF may need) refuses the pool's threads.
+/// writing a text box's picture into a PDF may need) refuses the pool's threads, and WIA's automation
+/// objects want one. Apartments are Windows' alone; elsewhere the thread is a plain one.
 /// งานที่ต้องรันบนเธรด STA ของตัวเอง
 /// </summary>
 internal static class StaThread
@@ -16,7 +17,7 @@ internal static class StaThread
             try { done.SetResult(work()); }
             catch (Exception e) { done.SetException(e); }
         }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
+        if (OperatingSystem.IsWindows()) thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         return done.Task;
     }

@@ -21,7 +21,7 @@ public sealed class WiaScanService : IScanService
     // HRESULTs: the feeder is empty, the device is busy, the device is off or unplugged.
     const int PaperEmpty = unchecked((int)0x80210003), Busy = unchecked((int)0x80210006), Offline = unchecked((int)0x80210005);
 
-    public Task<IReadOnlyList<ScannerInfo>> ListAsync(CancellationToken ct = default) => OnSta<IReadOnlyList<ScannerInfo>>(() =>
+    public Task<IReadOnlyList<ScannerInfo>> ListAsync(CancellationToken ct = default) => StaThread.Run<IReadOnlyList<ScannerInfo>>(() =>
     {
         var found = new List<ScannerInfo>();
         if (Manager() is not { } manager) return found;
@@ -31,7 +31,7 @@ public sealed class WiaScanService : IScanService
         return found;
     });
 
-    public Task<IReadOnlyList<byte[]>> ScanAsync(ScanRequest request, CancellationToken ct = default) => OnSta<IReadOnlyList<byte[]>>(() =>
+    public Task<IReadOnlyList<byte[]>> ScanAsync(ScanRequest request, CancellationToken ct = default) => StaThread.Run<IReadOnlyList<byte[]>>(() =>
     {
         dynamic? device = null;
         if (Manager() is { } manager)
@@ -98,24 +98,5 @@ public sealed class WiaScanService : IScanService
                 p.Value = value;
                 return;
             }
-    }
-
-    /// <summary>Runs <paramref name="work"/> on a new single-threaded-apartment thread.</summary>
-    static Task<T> OnSta<T>(Func<T> work)
-    {
-        var done = new TaskCompletionSource<T>();
-        if (!OperatingSystem.IsWindows())
-        {
-            try { done.SetResult(work()); } catch (Exception ex) { done.SetException(ex); }
-            return done.Task;
-        }
-        var thread = new Thread(() =>
-        {
-            try { done.SetResult(work()); }
-            catch (Exception ex) { done.SetException(ex); }
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return done.Task;
     }
 }
