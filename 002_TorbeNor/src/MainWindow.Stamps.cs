@@ -317,24 +317,8 @@ public partial class MainWindow
     }
 
     /// <summary>The picture a stamp shows: a PNG or JPEG itself, a PDF stamp its preview; null when it cannot be read.</summary>
-    private static BitmapSource? StampPicture(string path)
-    {
-        if (PdfPictureForm.IsPdf(path)) return PdfPictureForm.ImageOf(path);
-        try
-        {
-            var img = new BitmapImage();
-            img.BeginInit();
-            img.CacheOption = BitmapCacheOption.OnLoad;
-            img.UriSource = new Uri(path);
-            img.EndInit();
-            img.Freeze();
-            return img;
-        }
-        catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException or ArgumentException)
-        {
-            return null;
-        }
-    }
+    private static BitmapSource? StampPicture(string path) =>
+        PdfPictureForm.IsPdf(path) ? PdfPictureForm.ImageOf(path) : CopyBurn.Picture(path);
 
     // ---- placing with the ghost / วางด้วยภาพเงา ----
 
