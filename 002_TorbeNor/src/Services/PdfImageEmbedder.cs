@@ -1,5 +1,4 @@
 using System.IO;
-using System.IO.Compression;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using PdfSharp.Pdf;
@@ -41,25 +40,7 @@ public static class PdfImageEmbedder
             alpha[i] = (byte)Math.Round(px[i * 4 + 3] * keep);
         }
         // The mask goes first: the colour image names it by reference.
-        var mask = Image(doc, w, h, alpha, "/DeviceGray", null);
-        return Image(doc, w, h, rgb, "/DeviceRGB", mask);
-    }
-
-    static PdfDictionary Image(PdfDocument doc, int w, int h, byte[] samples, string colourSpace, PdfDictionary? mask)
-    {
-        var image = new PdfDictionary(doc);
-        doc.Internals.AddObject(image);
-        image.Elements["/Type"] = new PdfName("/XObject");
-        image.Elements["/Subtype"] = new PdfName("/Image");
-        image.Elements["/Width"] = new PdfInteger(w);
-        image.Elements["/Height"] = new PdfInteger(h);
-        image.Elements["/ColorSpace"] = new PdfName(colourSpace);
-        image.Elements["/BitsPerComponent"] = new PdfInteger(8);
-        if (mask is not null) image.Elements["/SMask"] = mask.Reference!;
-        using var ms = new MemoryStream();
-        using (var z = new ZLibStream(ms, CompressionLevel.Optimal, true)) z.Write(samples, 0, samples.Length);
-        image.CreateStream(ms.ToArray());
-        image.Elements["/Filter"] = new PdfName("/FlateDecode");
-        return image;
+        var mask = PageStampService.NewImage(doc, w, h, alpha, "/DeviceGray", null);
+        return PageStampService.NewImage(doc, w, h, rgb, "/DeviceRGB", mask);
     }
 }
