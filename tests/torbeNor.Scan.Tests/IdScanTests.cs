@@ -6,8 +6,8 @@ namespace TorbeNor.Tests;
 
 /// <summary>
 /// The ID scan window's picture work that needs no WPF. ScanCleaner itself is WPF-bound (its laser-code
-/// box is a System.Windows.Rect, its reader PaddleOcrService), so its crop and straightening are tested
-/// through what they rest on: the corners CardFinder gives Extract, and the angle FindSkew gives Straighten.
+/// box is a System.Windows.Rect, its reader PaddleOcrService), so its crop is tested through what it rests
+/// on: the corners CardFinder gives Extract (the angle FindSkew gives Straighten: PageScanTests).
 /// </summary>
 public sealed class IdScanTests
 {
@@ -32,24 +32,6 @@ public sealed class IdScanTests
         double top = found![0].DistanceTo(found[1]), side = found[1].DistanceTo(found[2]);
         Assert.InRange(top / side, 85.6 / 53.98 * 0.95, 85.6 / 53.98 * 1.05);   // wide, as a card reads
         Assert.Null(CardFinder.Find(new Mat(600, 600, MatType.CV_8UC3, Scalar.White), Dpi, true));
-    }
-
-    [Fact]
-    public void TheSkewOfAPageIsTheTurnThatLevelsItsLines()
-    {
-        using var page = new Mat(1200, 900, MatType.CV_8UC3, Scalar.White);
-        for (int y = 150; y < 1050; y += 40)
-            Cv2.Rectangle(page, new Rect(120, y, 660, 12), Scalar.Black, -1);
-        using var turn = Cv2.GetRotationMatrix2D(new Point2f(450, 600), 5, 1);
-        using var tilted = new Mat();
-        Cv2.WarpAffine(page, tilted, turn, page.Size(), InterpolationFlags.Linear, BorderTypes.Constant, Scalar.White);
-        using var grey8 = tilted.CvtColor(ColorConversionCodes.BGR2GRAY);
-
-        var grey = new BookScanService.Gray(grey8.Width, grey8.Height);
-        grey8.GetArray<byte>(out var pixels);
-        Array.Copy(pixels, grey.P, pixels.Length);
-
-        Assert.InRange(BookScanService.FindSkew(BookScanService.Resample(grey, 600), 16, 0.1), -5.2, -4.8);
     }
 
     [Fact]

@@ -194,17 +194,24 @@ public sealed class AnnotationTests(ITestOutputHelper output)
         Assert.Contains(PdfAnnotationReader.Read(changed)[0], f => f.Data.NameOf == "hl-1" && f.Data.Replies.Count == 1);
     }
 
+    /// <summary>Runs only when TORBENOR_ANNOT_PDF names a PDF: on one made here, the round trip is the first test's.</summary>
+    private sealed class AnnotPdfFactAttribute : FactAttribute
+    {
+        public AnnotPdfFactAttribute()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TORBENOR_ANNOT_PDF"))) Skip = "TORBENOR_ANNOT_PDF names no PDF";
+        }
+    }
+
     /// <summary>
-    /// Every comment of a PDF moved and saved again comes back as it was, moved. Runs on the file
-    /// TORBENOR_ANNOT_PDF names (and writes the result beside it as *.saved.pdf to compare),
-    /// else on one made here.
+    /// Every comment of the PDF TORBENOR_ANNOT_PDF names, moved and saved again, comes back as it
+    /// was, moved; the result is written beside it as *.saved.pdf to compare.
     /// </summary>
-    [Fact]
+    [AnnotPdfFact]
     public void EveryCommentOfAPdfComesBackMovedAfterASave()
     {
-        string? path = Environment.GetEnvironmentVariable("TORBENOR_ANNOT_PDF");
-        var pdf = !string.IsNullOrEmpty(path) ? File.ReadAllBytes(path)
-            : IncrementalAnnotService.Save(Blank(90), [new Page(0, EveryKind().Select(Plain).ToList()), new Page(1, EveryKind().Select(Plain).ToList())]);
+        string path = Environment.GetEnvironmentVariable("TORBENOR_ANNOT_PDF")!;
+        var pdf = File.ReadAllBytes(path);
         var moved = PdfAnnotationReader.Read(pdf).ToDictionary(p => p.Key, p => p.Value.Select(f => f.Data).ToList());
         foreach (var d in moved.Values.SelectMany(l => l))
         {
@@ -213,7 +220,7 @@ public sealed class AnnotationTests(ITestOutputHelper output)
             if (d.CalloutKnee is { Length: 2 } k) d.CalloutKnee = [k[0] + 10, k[1] + 10];
         }
         var saved = IncrementalAnnotService.Save(pdf, moved.Select(p => new Page(p.Key, p.Value.Select(Plain).ToList())).ToList());
-        if (!string.IsNullOrEmpty(path)) File.WriteAllBytes(Path.ChangeExtension(path, ".saved.pdf"), saved);
+        File.WriteAllBytes(Path.ChangeExtension(path, ".saved.pdf"), saved);
         var back = PdfAnnotationReader.Read(saved);
         foreach (var (page, list) in moved)
         {

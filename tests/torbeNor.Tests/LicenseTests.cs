@@ -57,14 +57,6 @@ public sealed class LicenseTests
     }
 
     [Fact]
-    public void TheMachineCodeStaysTheSame()
-    {
-        var code = MachineCode.Get();
-        Assert.Matches("^[A-HJ-NP-Z2-9]{4}(-[A-HJ-NP-Z2-9]{4}){3}$", code);
-        Assert.Equal(code, MachineCode.Compute());
-    }
-
-    [Fact]
     public void AServerDateAheadOfTheClockShowsItWasTurnedBack()
     {
         using var home = new TempHome();

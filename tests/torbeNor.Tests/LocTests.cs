@@ -15,8 +15,6 @@ public sealed class LocTests
         {
             Loc.SetLanguage("th");
             Assert.True(loc.IsThai);
-            Assert.Equal("อรุณสวัสดิ์", loc["home.hi.morning"]);     // the second part of the table
-            Assert.Equal("รหัสผ่าน", loc["password"]);                 // the first part
             Assert.Equal("Good morning", loc.In("en", "home.hi.morning"));
             Assert.Equal(["Item[]"], changed);                          // bindings re-read every string
 

@@ -1,42 +1,42 @@
 using System.Text;
-using Docnet.Core;
-using Docnet.Core.Models;
-using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
-using Tesseract;
 using TorbeNor.Services;
 
 namespace TorbeNor.Tests;
 
 /// <summary>
-/// OCR with Tesseract, the engine that runs here (Debian's libtesseract5 and its Thai data, from .ci/run).
-/// OcrService.MakeSearchable renders its pages through WPF, so the test takes its steps from a page it
-/// renders itself: Tesseract's PDF renderer lays the invisible text over the scan, and the Thai repair
-/// puts that text right.
+/// The Thai repair of an OCR text layer (ThaiOcrLayer.Repair), which OcrService.MakeSearchable runs on
+/// what Tesseract's PDF renderer wrote. MakeSearchable renders its pages through WPF, so the repair is
+/// tested on the layer Tesseract 5.3 wrote over a scan of "ทำงานกรุงเทพ 10200".
 /// </summary>
 public sealed class OcrTests
 {
-    private const string Tessdata = "/usr/share/tesseract-ocr/5/tessdata";
+    /// <summary>Tesseract's invisible text: a letter a TJ, each squeezed (Tz) to the box it was read in, in its glyph-less font.</summary>
+    private const string Layer = "BT\n3 Tr 1 0 0 1 88.457 256.857 Tm /f-0-0 93 Tf 49.77 Tz [ <0E170020> ] TJ 59.657 0 Td 26.544 Tz [ <0E4D0020> ] TJ "
+        + "23.657 0 Td 42.028 Tz [ <0E320020> ] TJ 38.057 0 Td 17.696 Tz [ <0E070020> ] TJ 38.057 0 Td 26.544 Tz [ <0E320020> ] TJ "
+        + "44.229 0 Td 40.922 Tz [ <0E190020> ] TJ 51.429 0 Td 33.18 Tz [ <0E010020> ] TJ 29.829 0 Td 42.028 Tz [ <0E230020> ] TJ "
+        + "38.057 0 Td 24.332 Tz [ <0E380020> ] TJ 44.229 0 Td 42.028 Tz [ <0E070020> ] TJ 54.514 0 Td 47.188 Tz [ <0E400E170020> ] TJ "
+        + "64.8 0 Td 43.134 Tz [ <0E1E0020> ] TJ 83.314 0 Td 96.884 Tz [ <00310030003200300030> ] TJ \nET\n";
+
+    /// <summary>Tesseract's glyph-less font: one empty box of a glyph, 500 units wide.</summary>
+    private const string GlyphLessFont =
+        "AAEAAAAKAIAAAwAgT1MvMlbeyJQAAAEoAAAAYGNtYXAACgA0AAABkAAAAB5nbHlmFSJBJAAAAbgAAAAYaGVhZAt48WUAAACsAAAANmhoZWEMAg"
+        + "QCAAAA5AAAACRobXR4BAAAAAAAAYgAAAAIbG9jYQAMAAAAAAGwAAAABm1heHAABAAFAAABCAAAACBuYW1l8usW2gAAAdAAAABLcG9zdAABAAEA"
+        + "AAIcAAAAIAABAAAAAQAAsJRxEF8PPPUEBwgAAAAAAM+a/G4AAAAA1MOn8gAAAAAEAAgAAAAAEAACAAAAAAAAAAEAAAgA//8AAAQAAAAAAAQAAA"
+        + "EAAAAAAAAAAAAAAAAAAAACAAEAAAACAAQAAQAAAAAAAQAAAAAAAAAAAAAAAAAAAAAAAwAAAZAABQAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAUA"
+        + "AQABAAAAAAAAAAAAAAAAAAAAAAAAAAAAR09PRwBAAAAAAAAB//8AAAABAAGAAAAAAAAAAAAAAAAAAAABAAAAAAAABAAAAAAAAAIAAQAAAAAAFA"
+        + "ADAAAAAAAUAAYACgAAAAAAAAAAAAAAAAAMAAAAAQAAAAAEAAgAAAMAADEhESEEAPwACAAAAAADACoAAAADAAAABQAWAAAAAQAAAAAABQALABYA"
+        + "AwABBAkABQAWAAAAVgBlAHIAcwBpAG8AbgAgADEALgAwVmVyc2lvbiAxLjAAAAEAAAAAAAAAAAAAAAAAAQAAAAAAAAAAAAAAAAAAAAA=";
 
     [Fact]
-    public void AThaiScanGetsAnInvisibleTextLayerThatReadsAsThePage()
+    public void TesseractsThaiLayerIsRepairedToReadAsThePageAndStaysInvisible()
     {
-        const string line = "ทำงานกรุงเทพ 10200";
-        string output = Path.Combine(Path.GetTempPath(), "torbenor_ocr_" + Guid.NewGuid().ToString("N"));
-        using (var engine = new TesseractEngine(Tessdata, "tha", EngineMode.Default))
-        using (var renderer = ResultRenderer.CreatePdfRenderer(output, Tessdata, false))
-        using (renderer.BeginDocument("torbeNor OCR"))
-        using (var pix = Pix.LoadFromMemory(Scan(line)))
-        using (var page = engine.Process(pix))
-            renderer.AddPage(page);
-        byte[] searchable = File.ReadAllBytes(output + ".pdf");
-        File.Delete(output + ".pdf");
-
+        byte[] searchable = Searchable();
         byte[] repaired = ThaiOcrLayer.Repair(searchable);
 
-        Assert.NotEqual(line, ThaiPdfTextTests.PageText(searchable).Trim());   // Tesseract's own layer spaces the letters out and splits ำ
-        Assert.Equal(line, ThaiPdfTextTests.PageText(repaired).Trim());
+        Assert.NotEqual("ทำงานกรุงเทพ 10200", ThaiPdfTextTests.PageText(searchable).Trim());   // the letters spaced out, ำ split
+        Assert.Equal("ทำงานกรุงเทพ 10200", ThaiPdfTextTests.PageText(repaired).Trim());
         using var read = PdfReader.Open(new MemoryStream(repaired), PdfDocumentOpenMode.Import);
         var invisible = false;   // drawn in render mode 3, neither filled nor stroked
         foreach (var content in read.Pages[0].Contents)
@@ -44,39 +44,56 @@ public sealed class OcrTests
         Assert.True(invisible);
     }
 
-    /// <summary>The line drawn on a page in Loma (fonts-tlwg-loma-ttf) and rendered at 300 dpi, as a grey PGM picture.</summary>
-    private static byte[] Scan(string line)
+    /// <summary>A page of <see cref="Layer"/> in Tesseract's font: Identity-H codes that are their own Unicode.</summary>
+    private static byte[] Searchable()
     {
-        PdfFontSetup.Ensure();   // the program's own resolver serves the installed Thai faces
-        byte[] pdf;
-        using (var doc = new PdfDocument())
-        {
-            var page = doc.AddPage();
-            page.Width = XUnit.FromPoint(400);
-            page.Height = XUnit.FromPoint(120);
-            using (var gfx = XGraphics.FromPdfPage(page))
-                gfx.DrawString(line, new XFont("Loma", 20, XFontStyleEx.Regular, new XPdfFontOptions(PdfFontEncoding.Unicode)),
-                    XBrushes.Black, 20, 60);
-            using var ms = new MemoryStream();
-            doc.Save(ms);
-            pdf = ms.ToArray();
-        }
-
-        lock (PdfiumNative.PdfiumLock)
-        {
-            using var reader = DocLib.Instance.GetDocReader(pdf, new PageDimensions(300 / 72.0));
-            using var rendered = reader.GetPageReader(0);
-            int w = rendered.GetPageWidth(), h = rendered.GetPageHeight();
-            var bgra = rendered.GetImage();
-            var pgm = new MemoryStream();
-            pgm.Write(Encoding.ASCII.GetBytes($"P5\n{w} {h}\n255\n"));
-            for (int i = 0; i < w * h; i++)
-            {
-                // Unpainted pixels are transparent: laid on white.
-                int a = bgra[i * 4 + 3], ink = (bgra[i * 4] + bgra[i * 4 + 1] + bgra[i * 4 + 2]) / 3;
-                pgm.WriteByte((byte)(255 - a + ink * a / 255));
-            }
-            return pgm.ToArray();
-        }
+        using var doc = new PdfDocument();
+        var page = doc.AddPage();
+        (page.Width, page.Height) = (PdfSharp.Drawing.XUnit.FromPoint(1713.6), PdfSharp.Drawing.XUnit.FromPoint(514.29));
+        var toUnicode = new PdfDictionary(doc);
+        toUnicode.CreateStream(Encoding.ASCII.GetBytes("/CIDInit /ProcSet findresource begin 12 dict begin begincmap "
+            + "/CIDSystemInfo << /Registry (Adobe) /Ordering (UCS) /Supplement 0 >> def /CMapName /Adobe-Identify-UCS def /CMapType 2 def "
+            + "1 begincodespacerange <0000> <FFFF> endcodespacerange 1 beginbfrange <0000> <FFFF> <0000> endbfrange "
+            + "endcmap CMapName currentdict /CMap defineresource pop end end"));
+        doc.Internals.AddObject(toUnicode);
+        var cid = new PdfDictionary(doc);
+        cid.Elements["/Type"] = new PdfName("/Font");
+        cid.Elements["/Subtype"] = new PdfName("/CIDFontType2");
+        cid.Elements["/BaseFont"] = new PdfName("/GlyphLessFont");
+        cid.Elements["/CIDSystemInfo"] = new PdfDictionary(doc)
+            { Elements = { ["/Registry"] = new PdfString("Adobe"), ["/Ordering"] = new PdfString("Identity"), ["/Supplement"] = new PdfInteger(0) } };
+        cid.Elements["/DW"] = new PdfInteger(500);
+        var descriptor = new PdfDictionary(doc);
+        descriptor.Elements["/Type"] = new PdfName("/FontDescriptor");
+        descriptor.Elements["/FontName"] = new PdfName("/GlyphLessFont");
+        descriptor.Elements["/Flags"] = new PdfInteger(5);
+        var file = new PdfDictionary(doc);
+        file.CreateStream(Convert.FromBase64String(GlyphLessFont));
+        file.Elements["/Length1"] = new PdfInteger(file.Stream.Length);
+        doc.Internals.AddObject(file);
+        descriptor.Elements["/FontFile2"] = file.Reference;
+        doc.Internals.AddObject(descriptor);
+        var gids = new PdfDictionary(doc);      // every code drawn with glyph 1, the one box
+        gids.CreateStream(Enumerable.Range(0, 0x20000).Select(i => (byte)(i % 2)).ToArray());
+        doc.Internals.AddObject(gids);
+        cid.Elements["/CIDToGIDMap"] = gids.Reference;
+        cid.Elements["/FontDescriptor"] = descriptor.Reference;
+        doc.Internals.AddObject(cid);
+        var font = new PdfDictionary(doc);
+        font.Elements["/Type"] = new PdfName("/Font");
+        font.Elements["/Subtype"] = new PdfName("/Type0");
+        font.Elements["/BaseFont"] = new PdfName("/GlyphLessFont");
+        font.Elements["/Encoding"] = new PdfName("/Identity-H");
+        font.Elements["/DescendantFonts"] = new PdfArray(doc, cid.Reference!);
+        font.Elements["/ToUnicode"] = toUnicode.Reference;
+        doc.Internals.AddObject(font);
+        page.Elements["/Resources"] = new PdfDictionary(doc) { Elements = { ["/Font"] = new PdfDictionary(doc) { Elements = { ["/f-0-0"] = font.Reference } } } };
+        var content = new PdfDictionary(doc);
+        content.CreateStream(Encoding.Latin1.GetBytes(Layer));
+        doc.Internals.AddObject(content);
+        page.Elements["/Contents"] = content.Reference;
+        using var ms = new MemoryStream();
+        doc.Save(ms);
+        return ms.ToArray();
     }
 }

@@ -7,7 +7,7 @@ using Page = TorbeNor.Services.IncrementalAnnotService.Page;
 
 namespace TorbeNor.Tests;
 
-/// <summary>New documents, the recent files, and saving under a new name.</summary>
+/// <summary>New documents, the recent files, and saving.</summary>
 public sealed class OpenSaveTests
 {
     [Fact]
@@ -74,7 +74,7 @@ public sealed class OpenSaveTests
     }
 
     [Fact]
-    public void SavingUnderANewNameKeepsTheCommentsAndTheDocumentInformation()
+    public void SavingKeepsTheCommentsAndTheDocumentInformation()
     {
         using var made = new PdfDocument();
         made.AddPage();
@@ -85,21 +85,13 @@ public sealed class OpenSaveTests
         var first = Note("Please check the total");
         var file = IncrementalAnnotService.Save(ms.ToArray(), [new Page(0, [new Annot(first, first)])]);
 
-        // Opened, the comments are taken out of the pages the editor works on (DocumentViewModel.Prepare).
-        var working = IncrementalAnnotService.Save(file, [new Page(0, [])]);
-        Assert.False(PdfAnnotationReader.Read(working).TryGetValue(0, out var left) && left.Count > 0);
-
-        // Saved as with one more comment: written over the file as opened, or over the working
-        // pages once their content changed (DocumentViewModel.BytesToSave).
+        // Saved with one more comment, appended to the file.
         var second = Note("Checked");
-        foreach (var source in new[] { file, working })
-        {
-            var saved = IncrementalAnnotService.Save(source, [new Page(0, [new Annot(first, first), new Annot(second, second)])]);
-            Assert.Equal([first.Id, second.Id], PdfAnnotationReader.Read(saved)[0].Select(f => f.Data.Id));
-            var info = DocumentInfo.Read(saved)!;
-            Assert.Equal(("ใบเสนอราคา", "Somchai", "quote; 2024"), (info.Title, info.Author, info.Keywords));
-            Assert.Equal(new DateTime(2024, 5, 11), info.Created?.Date);
-        }
+        var saved = IncrementalAnnotService.Save(file, [new Page(0, [new Annot(first, first), new Annot(second, second)])]);
+        Assert.Equal([first.Id, second.Id], PdfAnnotationReader.Read(saved)[0].Select(f => f.Data.Id));
+        var info = DocumentInfo.Read(saved)!;
+        Assert.Equal(("ใบเสนอราคา", "Somchai", "quote; 2024"), (info.Title, info.Author, info.Keywords));
+        Assert.Equal(new DateTime(2024, 5, 11), info.Created?.Date);
     }
 
     static AnnotationData Note(string text) => new()

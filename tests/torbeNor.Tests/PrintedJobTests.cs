@@ -70,11 +70,11 @@ public sealed class PrintedJobTests
     {
         var spool = Spool("รายงานประจำเดือน.docx - Word", EmfPage("ใบเสร็จรับเงิน ที่ 12"), EmfPage("หน้าสอง"));
 
-        // PrintedJob.FromSpool's path: the spool's pages, drawn into a PDF, its XMP put right.
+        // The spool's pages and name, as PrintedJob.FromSpool reads them and has them drawn.
         var job = SpoolFile.Read(spool)!;
         Assert.Equal("รายงานประจำเดือน.docx - Word", job.DocumentName);
         Assert.Equal(2, job.Pages.Count);
-        var pdf = XmpTextFix.Apply(MetafilePdf.PagesToPdf(job.Pages, job.DocumentName, null)!);
+        var pdf = MetafilePdf.PagesToPdf(job.Pages, job.DocumentName, null)!;
 
         lock (PdfiumNative.PdfiumLock)
         {

@@ -1,4 +1,5 @@
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 using TorbeNor.Services;
 
@@ -7,17 +8,25 @@ namespace TorbeNor.Tests;
 /// <summary>The Protect tab's jobs and PDF/A, on PDFs made here with a standard font.</summary>
 public sealed class ProtectTests
 {
-    /// <summary>US Letter pages, one content stream each; /F1 is Helvetica and /Im1 a grey 2x2 picture.</summary>
+    /// <summary>
+    /// The tests' PDF: US Letter pages, one content stream each; /F1 is Helvetica, /F2 Helvetica-Bold
+    /// and /Im1 a grey 2x2 picture. <c>more</c> changes the document before it is saved.
+    /// </summary>
     internal static byte[] Pdf(params string[] pages) => Pdf(null, pages);
 
     internal static byte[] Pdf(Action<PdfDocument>? more, params string[] pages)
     {
         var doc = new PdfDocument();
-        var font = new PdfDictionary(doc);
-        font.Elements["/Type"] = new PdfName("/Font");
-        font.Elements["/Subtype"] = new PdfName("/Type1");
-        font.Elements["/BaseFont"] = new PdfName("/Helvetica");
-        doc.Internals.AddObject(font);
+        PdfReference Font(string name)
+        {
+            var font = new PdfDictionary(doc);
+            font.Elements["/Type"] = new PdfName("/Font");
+            font.Elements["/Subtype"] = new PdfName("/Type1");
+            font.Elements["/BaseFont"] = new PdfName(name);
+            doc.Internals.AddObject(font);
+            return font.Reference!;
+        }
+        var (regular, bold) = (Font("/Helvetica"), Font("/Helvetica-Bold"));
         var image = new PdfDictionary(doc);
         image.Elements["/Type"] = new PdfName("/XObject");
         image.Elements["/Subtype"] = new PdfName("/Image");
@@ -33,7 +42,7 @@ public sealed class ProtectTests
             page.Width = PdfSharp.Drawing.XUnit.FromPoint(612);
             page.Height = PdfSharp.Drawing.XUnit.FromPoint(792);
             var resources = new PdfDictionary(doc);
-            resources.Elements["/Font"] = new PdfDictionary(doc) { Elements = { ["/F1"] = font.Reference } };
+            resources.Elements["/Font"] = new PdfDictionary(doc) { Elements = { ["/F1"] = regular, ["/F2"] = bold } };
             resources.Elements["/XObject"] = new PdfDictionary(doc) { Elements = { ["/Im1"] = image.Reference } };
             page.Elements["/Resources"] = resources;
             var stream = new PdfDictionary(doc);
@@ -100,27 +109,22 @@ public sealed class ProtectTests
     }
 
     [Fact]
-    public void FoundPhoneNumberIsRedactedFromThePageText()
+    public void APhoneNumberIsFoundAndWhatABoxCoversIsTakenOutOfThePage()
     {
+        // Find and redact reads each page's text through PatternSearch.Scan (DocumentViewModel.MarkPatterns).
+        const string text = "Call 081 234 5678 today, mail ann@example.com";
+        var hit = Assert.Single(PatternSearch.Scan(text, [PatternSearch.Kind.Phone]));
+        Assert.Equal("081 234 5678", text.Substring(hit.Start, hit.Length));
+
+        // Saving burns the boxes in: RedactionService first removes what they cover (DIP, from the top left).
         var pdf = Pdf(Line(700, "Call 081 234 5678 today") + Line(650, "Keep this line"), Line(700, "Mail ann@example.com"));
-
-        // What Find and redact marks: a box for each line a match runs over (DocumentViewModel.MarkPatterns).
-        var boxes = new Dictionary<int, List<PdfiumNative.RectDip>>();
-        foreach (var page in PageChars.Read(pdf))
-            foreach (var hit in PatternSearch.Scan(page.Text, [PatternSearch.Kind.Phone]))
-                boxes[page.Index] = page.BoxesOf(hit.Start, hit.Length);
-        Assert.Equal([0], boxes.Keys);
-        // The box sits over the number, near the top of the page (700 pt up is 92 pt down).
-        var box = Assert.Single(boxes[0]);
-        Assert.InRange(box.Y * 0.75, 80, 100);
-        Assert.InRange(box.X * 0.75, 90, 120);
-
         byte[] redacted;
-        lock (PdfiumNative.PdfiumLock) redacted = PdfiumNative.RemoveObjectsInBoxes(pdf, boxes, out _);
-        var text = ExportService.ToText(redacted);
-        Assert.DoesNotContain("5678", text);
-        Assert.Contains("Keep this line", text);
-        Assert.Contains("ann@example.com", text);
+        lock (PdfiumNative.PdfiumLock)
+            redacted = PdfiumNative.RemoveObjectsInBoxes(pdf, new Dictionary<int, List<PdfiumNative.RectDip>> { [0] = [new(150, 110, 80, 16)] }, out _);
+        var left = ExportService.ToText(redacted);
+        Assert.DoesNotContain("5678", left);
+        Assert.Contains("Keep this line", left);
+        Assert.Contains("ann@example.com", left);   // page 2 had no box
     }
 
     [Fact]

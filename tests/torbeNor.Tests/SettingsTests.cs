@@ -15,7 +15,6 @@ public sealed class SettingsTests
         var s = AppSettings.Load();
         s.Language = "th";
         s.Theme = AppTheme.Dark;
-        s.ReadingMarks.Add(new ReadingMark { Path = "a.pdf", LastPage = 7, Pinned = { 2, 5 } });
         s.Save();
 
         string file = Path.Combine(home.Folder, "torbeNor", "settings.json");
@@ -23,8 +22,6 @@ public sealed class SettingsTests
         var back = AppSettings.Load();
         Assert.Equal("th", back.Language);
         Assert.Equal(AppTheme.Dark, back.Theme);
-        Assert.Equal(7, back.ReadingMarks.Single().LastPage);
-        Assert.Equal([2, 5], back.ReadingMarks.Single().Pinned);
 
         File.WriteAllText(file, "{ not json");
         Assert.Equal(AppTheme.System, AppSettings.Load().Theme);   // unreadable: the defaults

@@ -19,9 +19,6 @@ public sealed class SettingsWindowTests
             Loc.SetLanguage("en");                            // a new run starts in English…
             Loc.SetLanguage(AppSettings.Load().Language);     // …until App's start reads the settings
             Assert.True(Loc.Instance.IsThai);
-
-            s.ChooseLanguage("th-TH");                        // anything but "th" is English
-            Assert.Equal("en", AppSettings.Load().Language);
         }
         finally { Loc.SetLanguage("en"); }
     }

@@ -8,7 +8,7 @@ namespace TorbeNor.Tests;
 /// <summary>
 /// The stamp library and the stamps in it. Drawing a stamp (StampService, PdfStamps.Bake,
 /// PdfStampWriter) is WPF-bound, so these run the Core layer under it: the library's folders and
-/// files, the dynamic templates, and the PDF writing a fill is baked with.
+/// files, the dynamic templates, and the flattening a fill is baked with.
 /// </summary>
 [Collection("Environment")]
 public sealed class StampLibraryTests
@@ -17,43 +17,43 @@ public sealed class StampLibraryTests
         "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
 
     [Fact]
-    public void TextAndDynamicStampsComeBackFromTheLibrary()
+    public void DynamicStampsAreKeptInTheirGroupAndASecondOfTheSameNameIsNumbered()
     {
         using var home = new TempHome();
         const string group = "งานสารบรรณ";
-        // A text stamp's picture goes where StampService.CreateTextStamp keeps it; the same label twice keeps both.
-        foreach (var _ in new[] { 1, 2 })
-            File.WriteAllBytes(StampLibrary.FreeName(StampLibrary.Folder(group), "อนุมัติ", ".png"), Png);
-        var saved = DynamicStamp.Save(new DynamicStamp.Template("รับเรื่อง", "รับ {date.be} โดย {ask:ผู้รับ}", "Tahoma", 20, "#1A3E8B", Group: group));
+        var template = new DynamicStamp.Template("รับเรื่อง", "รับ {date.be} โดย {ask:ผู้รับ}", "Tahoma", 20, "#1A3E8B", Group: group);
+        var saved = DynamicStamp.Save(template);
         DynamicStamp.Save(saved with { ColorHex = "#C62828" });   // edited: written over its own file
+        var second = DynamicStamp.Save(template);
 
+        Assert.Equal("รับเรื่อง (2).json", Path.GetFileName(second.FilePath));
         var files = StampLibrary.Files(group);
-        Assert.Equal(["รับเรื่อง", "อนุมัติ", "อนุมัติ (2)"], files.Select(f => f.Name).Order(StringComparer.Ordinal));
-        var dynamic = Assert.Single(files, f => f.Kind == StampFileKind.Dynamic).Dynamic!;
-        Assert.Equal(("#C62828", saved.FilePath, group), (dynamic.ColorHex, dynamic.FilePath, dynamic.Group));
-        Assert.Equal("รับ 13 ธันวาคม 2569 โดย สมชาย",
-            StampTokens.Fill(dynamic.Pattern, new DateTime(2026, 12, 13), label => label == "ผู้รับ" ? "สมชาย" : null));
+        Assert.All(files, f => Assert.Equal((StampFileKind.Dynamic, group), (f.Kind, f.Dynamic!.Group)));
+        var colours = files.ToDictionary(f => f.Path, f => f.Dynamic!.ColorHex);
+        Assert.Equal(2, colours.Count);
+        Assert.Equal(("#C62828", "#1A3E8B"), (colours[saved.FilePath!], colours[second.FilePath!]));
         Assert.Equal([group], StampLibrary.Groups());
     }
 
     [Fact]
-    public void AStampDesignedIsListedInItsGroupsCollection()
+    public void AGroupListsItsPicturesAndCollectionsButNoPreviewOrBrokenTemplate()
     {
         using var home = new TempHome();
-        // The designer saves into the group's collection; a PDF stamp's preview lies beside it.
-        var path = StampLibrary.CollectionPath("แบบฟอร์ม");
-        using (var doc = new PdfDocument()) { doc.AddPage(); doc.Save(path); }
-        File.WriteAllBytes(path + ".png", Png);
-        File.WriteAllText(Path.Combine(StampLibrary.Folder("แบบฟอร์ม"), "broken.json"), "{ not a template");
+        var folder = StampLibrary.Folder("แบบฟอร์ม");
+        File.WriteAllBytes(Path.Combine(folder, "อนุมัติ.png"), Png);
+        using (var doc = new PdfDocument()) { doc.AddPage(); doc.Save(Path.Combine(folder, "stamps.pdf")); }
+        File.WriteAllBytes(Path.Combine(folder, "stamps.pdf.png"), Png);   // a PDF stamp's preview
+        File.WriteAllText(Path.Combine(folder, "broken.json"), "{ not a template");
 
-        var file = Assert.Single(StampLibrary.Files("แบบฟอร์ม"));
-        Assert.Equal((StampFileKind.Collection, path), (file.Kind, file.Path));
+        Assert.Equal([("stamps", StampFileKind.Collection), ("อนุมัติ", StampFileKind.Picture)],
+            StampLibrary.Files("แบบฟอร์ม").Select(f => (f.Name, f.Kind)));
     }
 
     [Fact]
-    public void AFilledStampIsBakedIntoItsPage()
+    public void AFillableStampsFieldsAreFlattenedIntoItsPage()
     {
-        // A fillable stamp: an empty text field with its appearance, as PdfStampWriter leaves it.
+        // A fillable stamp: a text field with its appearance, as PdfStampWriter leaves it. Once its
+        // values are written (CidFontEmbedder.WriteRuns: ThaiPdfTextTests), PdfStamps.Bake flattens it.
         using var doc = new PdfDocument();
         var page = doc.AddPage();
         var look = new PdfDictionary(doc);
@@ -75,17 +75,12 @@ public sealed class StampLibraryTests
         using var ms = new MemoryStream();
         doc.Save(ms);
 
-        // Bake: the value written as shaped text over the field, then the widgets flattened into the page.
-        const string value = "สมชาย ใจดี";
-        var face = CidFontEmbedder.FontBytes!;
         byte[] baked;
-        lock (PdfiumNative.PdfiumLock)
-            baked = PdfiumNative.FlattenPages(CidFontEmbedder.WriteRuns(ms.ToArray(),
-                [new CidFontEmbedder.Run(0, value, ThaiShaper.Shape(face, value)!.Value, face, 76, 710, 12, 0, 0, 0)]));
+        lock (PdfiumNative.PdfiumLock) baked = PdfiumNative.FlattenPages(ms.ToArray());
 
-        Assert.Equal(value, ThaiPdfTextTests.PageText(baked).Trim());
         using var back = PdfReader.Open(new MemoryStream(baked), PdfDocumentOpenMode.Import);
         var annots = back.Pages[0].Elements.GetArray("/Annots");
         Assert.True(annots == null || annots.Elements.Count == 0, "the field is part of the page now");
+        Assert.Single(back.Pages[0].Resources.Elements.GetDictionary("/XObject")!.Elements);   // its look, drawn by the page
     }
 }

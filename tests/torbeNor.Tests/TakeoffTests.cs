@@ -1,6 +1,6 @@
-using PdfSharp.Pdf;
 using TorbeNor.Models;
 using TorbeNor.Services;
+using static TorbeNor.Tests.ProtectTests;
 using Annot = TorbeNor.Services.IncrementalAnnotService.Annot;
 using Page = TorbeNor.Services.IncrementalAnnotService.Page;
 
@@ -10,29 +10,6 @@ namespace TorbeNor.Tests;
 [Collection("Environment")]
 public sealed class TakeoffTests
 {
-    /// <summary>A letter page a line of text (Helvetica, 14 pt) for each of <paramref name="pages"/>.</summary>
-    static byte[] Pdf(params string[] pages)
-    {
-        using var doc = new PdfDocument();
-        var font = new PdfDictionary(doc);
-        font.Elements["/Type"] = new PdfName("/Font");
-        font.Elements["/Subtype"] = new PdfName("/Type1");
-        font.Elements["/BaseFont"] = new PdfName("/Helvetica");
-        doc.Internals.AddObject(font);
-        foreach (var text in pages)
-        {
-            var page = doc.AddPage();
-            page.Elements["/Resources"] = new PdfDictionary(doc) { Elements = { ["/Font"] = new PdfDictionary(doc) { Elements = { ["/F1"] = font.Reference! } } } };
-            var stream = new PdfDictionary(doc);
-            stream.CreateStream(System.Text.Encoding.Latin1.GetBytes($"BT /F1 14 Tf 72 700 Td ({text}) Tj ET"));
-            doc.Internals.AddObject(stream);
-            page.Elements["/Contents"] = stream.Reference;
-        }
-        using var ms = new MemoryStream();
-        doc.Save(ms);
-        return ms.ToArray();
-    }
-
     static AnnotationData Shape(AnnotationKind kind, double x, double y, double x2 = 0, double y2 = 0)
         => new() { Id = Guid.NewGuid(), Kind = kind, X = x, Y = y, X2 = x2, Y2 = y2, Width = 1, Height = 1, Color = "#FFFF0000" };
 
@@ -81,7 +58,7 @@ public sealed class TakeoffTests
     [Fact]
     public void TagsAreFoundByPatternWithTheirPagesAndLookAlikesAreOnlyCounted()
     {
-        var pages = PageChars.Read(Pdf("FIC-101 and PV 2301 per REV-12", "", "see TJ-100 for FIC-101"));
+        var pages = PageChars.Read(Pdf(Line(700, "FIC-101 and PV 2301 per REV-12"), "", Line(700, "see TJ-100 for FIC-101")));
         var (tags, suspects) = Takeoff.FindTags(pages);
 
         Assert.Equal([(0, "FIC-101"), (0, "PV-2301"), (2, "FIC-101")], tags.Select(t => (t.PageIndex, t.Hit.Key)));

@@ -1,5 +1,6 @@
 using PdfSharp.Pdf;
 using TorbeNor.Services;
+using static TorbeNor.Tests.ProtectTests;
 
 namespace TorbeNor.Tests;
 
@@ -7,53 +8,10 @@ namespace TorbeNor.Tests;
 [Collection("Environment")]
 public sealed class ViewTests
 {
-    /// <summary>Letter pages, each drawing its content stream with /F1 Helvetica; with <paramref name="layered"/>, /L1 names a layer "Plan".</summary>
-    private static byte[] Pdf(bool layered, params string[] pages)
-    {
-        var doc = new PdfDocument();
-        var font = new PdfDictionary(doc);
-        font.Elements["/Type"] = new PdfName("/Font");
-        font.Elements["/Subtype"] = new PdfName("/Type1");
-        font.Elements["/BaseFont"] = new PdfName("/Helvetica");
-        doc.Internals.AddObject(font);
-        var layer = new PdfDictionary(doc);
-        if (layered)
-        {
-            layer.Elements["/Type"] = new PdfName("/OCG");
-            layer.Elements["/Name"] = new PdfString("Plan");
-            doc.Internals.AddObject(layer);
-            var ocgs = new PdfArray(doc, layer.Reference!);
-            var config = new PdfDictionary(doc);
-            config.Elements["/Order"] = new PdfArray(doc, layer.Reference!);
-            var properties = new PdfDictionary(doc);
-            properties.Elements["/OCGs"] = ocgs;
-            properties.Elements["/D"] = config;
-            ((PdfDictionary)doc.Internals.Catalog).Elements["/OCProperties"] = properties;
-        }
-        foreach (var content in pages)
-        {
-            var page = doc.AddPage();
-            (page.Width, page.Height) = (PdfSharp.Drawing.XUnit.FromPoint(612), PdfSharp.Drawing.XUnit.FromPoint(792));
-            var resources = new PdfDictionary(doc);
-            resources.Elements["/Font"] = new PdfDictionary(doc) { Elements = { ["/F1"] = font.Reference! } };
-            if (layered) resources.Elements["/Properties"] = new PdfDictionary(doc) { Elements = { ["/L1"] = layer.Reference! } };
-            page.Elements["/Resources"] = resources;
-            var stream = new PdfDictionary(doc);
-            stream.CreateStream(System.Text.Encoding.Latin1.GetBytes(content));
-            doc.Internals.AddObject(stream);
-            page.Elements["/Contents"] = stream.Reference;
-        }
-        using var output = new MemoryStream();
-        doc.Save(output);
-        return output.ToArray();
-    }
-
-    private static string Line(double y, string text) => $"BT /F1 14 Tf 72 {y} Td ({text}) Tj ET ";
-
     [Fact]
     public void FindReturnsEveryHitInPageOrderWhateverTheCaseAndLineBreaks()
     {
-        var pdf = Pdf(false,
+        var pdf = Pdf(
             Line(700, "Total due") + Line(600, "and the total paid"),
             Line(700, "Grand") + Line(680, "total"),
             "",
@@ -77,7 +35,7 @@ public sealed class ViewTests
     [Fact]
     public void ReorderingPagesMovesTheirCommentsWithThem()
     {
-        var pdf = Pdf(false, Line(700, "Alpha"), Line(700, "Bravo"), Line(700, "Charlie"));
+        var pdf = Pdf(Line(700, "Alpha"), Line(700, "Bravo"), Line(700, "Charlie"));
         string[][] comments = [["on alpha"], [], ["on charlie", "also charlie"]];
 
         var order = PageMove.Order(3, [0], 3);                  // the first page dragged to the end
@@ -125,7 +83,20 @@ public sealed class ViewTests
     [Fact]
     public void ALayerHiddenIsAbsentFromTheRenderedPage()
     {
-        var pdf = Pdf(true, "/OC /L1 BDC 0 0 0 rg 100 100 200 200 re f EMC 0 0 0 rg 400 100 100 100 re f");
+        // /L1 names a layer "Plan".
+        var pdf = Pdf(doc =>
+        {
+            var layer = new PdfDictionary(doc);
+            layer.Elements["/Type"] = new PdfName("/OCG");
+            layer.Elements["/Name"] = new PdfString("Plan");
+            doc.Internals.AddObject(layer);
+            doc.Internals.Catalog.Elements["/OCProperties"] = new PdfDictionary(doc) { Elements =
+            {
+                ["/OCGs"] = new PdfArray(doc, layer.Reference!),
+                ["/D"] = new PdfDictionary(doc) { Elements = { ["/Order"] = new PdfArray(doc, layer.Reference!) } },
+            } };
+            doc.Pages[0].Elements.GetDictionary("/Resources")!.Elements["/Properties"] = new PdfDictionary(doc) { Elements = { ["/L1"] = layer.Reference! } };
+        }, "/OC /L1 BDC 0 0 0 rg 100 100 200 200 re f EMC 0 0 0 rg 400 100 100 100 re f");
         var layer = Assert.Single(PdfLayers.Read(pdf));
         Assert.Equal(("Plan", true), (layer.Name, layer.OnByDefault));
 
