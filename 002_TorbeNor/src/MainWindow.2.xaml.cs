@@ -325,6 +325,16 @@ namespace TorbeNor
             e.Handled = true;
         }
 
+        /// <summary>A move of the selected comments that leaves the pages goes on as a
+        /// "torbeNor.Comments" drag, for a comment layer's row to take; true when it did.</summary>
+        private bool DragSelectionOut(System.Windows.Input.MouseEventArgs e)
+        {
+            if (new WpfRect(PagesList.RenderSize).Contains(e.GetPosition(PagesList))) return false;
+            EndEdit(null); // the move is let go: the comments stay where they were
+            DragDrop.DoDragDrop(PagesList, new DataObject("torbeNor.Comments", SelectedGroup().Select(x => x.A).ToList()), DragDropEffects.Move);
+            return true;
+        }
+
         /// <summary>There is a selected comment to move.</summary>
         internal bool HasCommentSelection => _selectedAnn != null;
 

@@ -248,6 +248,15 @@ public partial class MainWindow : FluentWindow
         OnClick(new Button(), HlFree_Click);
         OnClick(new ToggleButton { Tag = "Underline" }, MarkupToggle_Click);
         OnClick(new ToggleButton { Tag = "Strikethrough" }, MarkupToggle_Click);
+        OnClick(new ToggleButton { Tag = "SelectComments" }, MarkupToggle_Click);
+        OnClick(new ToggleButton { Tag = "Ellipse" }, MarkupToggle_Click);
+        OnClick(new ToggleButton { Tag = "Cloud" }, MarkupToggle_Click);
+        OnClick(new ToggleButton { Tag = "Line" }, MarkupToggle_Click);
+        OnClick(new ToggleButton { Tag = "Polyline" }, MarkupToggle_Click);
+        OnClick(new ToggleButton { Tag = "Connector" }, MarkupToggle_Click);
+        OnClick(new ToggleButton { Tag = "FreeText" }, MarkupToggle_Click);
+        OnClick(new ToggleButton { Tag = "Callout" }, MarkupToggle_Click);
+        OnClick(new ToggleButton { Tag = "Erase" }, MarkupToggle_Click);
         OnClick(new Button(), Comment_Picture);
         OnClick(new Button(), Comment_Stamp);
         OnClick(new Button(), Comment_SaveAsStamp);

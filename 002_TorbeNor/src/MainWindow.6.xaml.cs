@@ -20,18 +20,14 @@ namespace TorbeNor;
 
 public partial class MainWindow : FluentWindow
 {
-    /// <summary>A checkable row that moves the given comments onto <paramref name="layer"/>.</summary>
+    /// <summary>A checkable row that moves the selected comments (the menu selects <paramref name="which"/> first) onto <paramref name="layer"/>.</summary>
     private void AddLayerItem(MenuItem menu, HashSet<Annotation> which, string header, string layer)
     {
         // Shown checked only when every given comment already sits on that layer.
         var item = new MenuItem { Header = header, IsCheckable = true, IsChecked = which.All(a => a.Layer == layer) };
-        item.Click += (_, _) =>
-        {
-            // The open in-place edit is committed first, so the layer move does not act on stale
-            // text.
-            FlushEdit();
-            Doc?.MoveToCommentLayer(which, layer);
-        };
+        // The open in-place edit is committed first (MoveSelectionToLayer flushes it), so the
+        // layer move does not act on stale text.
+        item.Click += (_, _) => MoveSelectionToLayer(layer);
         menu.Items.Add(item);
     }
 

@@ -210,7 +210,7 @@ public partial class MainWindow
         var which = SelectionOnPage(page, hit);
         var menu = new MenuItem { Header = L("ctx.layer") };
         var none = new MenuItem { Header = L("ctx.nolayer"), IsCheckable = true, IsChecked = which.All(a => a.Layer == null) };
-        none.Click += (_, _) => { FlushEdit(); Doc?.MoveToCommentLayer(which, null); };
+        none.Click += (_, _) => MoveSelectionToLayerOrNone("");
         menu.Items.Add(none);
         foreach (var row in Doc?.CommentLayers.ToList() ?? []) AddLayerItem(menu, which, row.Name, row.Name);
         menu.Items.Add(new Separator());

@@ -324,6 +324,9 @@ public partial class MainWindow
         CommentsPanelView.Picked += PickFromList;
         CommentsPanelView.DeleteRequested += DeleteSelectionFromList;
         _layersPanel.Locate += LocateCommentLayer;
+        _layersPanel.HasComments = () => HasCommentSelection;
+        _layersPanel.CommentsDropped += row => MoveSelectionToLayer(row.Name);
+        CommentsPanelView.Toggled += ToggleFromList;
         AiAssistant.PopOutRequested += (_, _) => PopAiOut();
         _aiWired = true;
         WireView();

@@ -230,7 +230,7 @@ public partial class MainWindow
         }
         else if (_selecting && _selCanvas != null) ShowTextSelection(e.GetPosition(_selCanvas));
         else if (_marquee != null && _marqueeCanvas != null) MoveMarquee(e.GetPosition(_marqueeCanvas));
-        else if (_editMode != EditMode.None && _editCanvas != null) DragEdit(e.GetPosition(_editCanvas));
+        else if (_editMode != EditMode.None && _editCanvas != null) { if (_editMode != EditMode.Move || !DragSelectionOut(e)) DragEdit(e.GetPosition(_editCanvas)); }
         else Hover(e);
     }
 
@@ -825,12 +825,13 @@ public partial class MainWindow
 
     private void HlFree_Click(object sender, RoutedEventArgs e) => PickMarkup(ToolMode.HighlightFree);
 
-    /// <summary>The underline and strike-through toggles, told apart by their tag (the tool's name); each shows whether its tool is armed.</summary>
+    /// <summary>The Comment tab's tool toggles (underline, strike-through, select, the shapes, lines, text boxes, callouts, white-out), told apart by their tag (the tool's name); each shows whether its tool is armed.</summary>
     private void MarkupToggle_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not ToggleButton { Tag: string name } toggle || !Enum.TryParse<ToolMode>(name, out var tool)) return;
+        if (sender is not ToggleButton { Tag: string name } || !Enum.TryParse<ToolMode>(name, out var tool)) return;
         PickMarkup(tool);
-        toggle.IsChecked = Doc?.ActiveTool == tool;
+        foreach (var (button, _) in _clicks)
+            if (button is ToggleButton { Tag: string other } each && Enum.TryParse<ToolMode>(other, out var its)) each.IsChecked = Doc?.ActiveTool == its;
     }
 
     private void PickMarkup(ToolMode tool)

@@ -13,8 +13,9 @@ namespace TorbeNor.Views;
 
 /// <summary>
 /// Every comment of the document in front, page by page: picking rows selects the comments on the
-/// pages (with Ctrl they join the selection), Delete deletes them; the page's selection is shown
-/// back here through <see cref="Reveal"/>.
+/// pages (with Ctrl they join the selection, or a picked one leaves it), Delete deletes them,
+/// dragging them onto a comment layer moves them there; the page's selection is shown back here
+/// through <see cref="Reveal"/>.
 /// รายการคอมเมนต์ทั้งหมดของเอกสาร เลือกแถวเพื่อเลือกคอมเมนต์บนหน้า
 /// </summary>
 public partial class CommentsPanel : UserControl
@@ -85,11 +86,33 @@ public partial class CommentsPanel : UserControl
     /// <summary>Delete was pressed on the list: the selected comments are to be deleted.</summary>
     public event Action? DeleteRequested;
 
+    /// <summary>A picked row was Ctrl+clicked: its comment is to leave the selection.</summary>
+    public event Action<CommentListItem>? Toggled;
+
     private void List_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (_quiet || e.AddedItems.Count == 0) return;
+        if (_quiet) return;
+        // Ctrl+click on a picked row takes it out of the list's selection, and its comment out of the pages'.
+        if (e.AddedItems.Count == 0 && e.RemovedItems.Count == 1 && e.RemovedItems[0] is Row gone
+            && Keyboard.Modifiers == ModifierKeys.Control) Toggled?.Invoke(gone.Item);
+        if (e.AddedItems.Count == 0) return;
         bool add = (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Shift)) != 0;
         Picked?.Invoke(e.AddedItems.OfType<Row>().Select(r => r.Item).ToList(), add);
+    }
+
+    private Point? _pressAt;
+
+    private void List_PressRow(object sender, MouseButtonEventArgs e)
+        => _pressAt = ItemsControl.ContainerFromElement(List, e.OriginalSource as DependencyObject) is ListBoxItem ? e.GetPosition(List) : null;
+
+    /// <summary>Picked rows dragged away carry their comments, selected on the pages, to a comment layer's row ("torbeNor.Comments").</summary>
+    private void List_DragRows(object sender, MouseEventArgs e)
+    {
+        if (e.LeftButton != MouseButtonState.Pressed || _pressAt is not { } at || List.SelectedItems.Count == 0) return;
+        var d = e.GetPosition(List) - at;
+        if (Math.Abs(d.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(d.Y) < SystemParameters.MinimumVerticalDragDistance) return;
+        _pressAt = null;
+        DragDrop.DoDragDrop(List, new DataObject("torbeNor.Comments", List.SelectedItems.OfType<Row>().Select(r => r.Item.Ann).ToList()), DragDropEffects.Move);
     }
 
     private void List_KeyDown(object sender, KeyEventArgs e)

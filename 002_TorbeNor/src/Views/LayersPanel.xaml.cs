@@ -7,7 +7,8 @@ namespace TorbeNor.Views;
 
 /// <summary>
 /// The layers of the document in front (its DataContext): the page content's layers to show or
-/// hide, and the comment layers to show, lock, make the default and locate on the pages.
+/// hide, and the comment layers to show, lock, make the default, locate on the pages and drop
+/// selected comments on.
 /// เลเยอร์ของเนื้อหาหน้าและเลเยอร์ของคอมเมนต์
 /// </summary>
 public partial class LayersPanel : UserControl
@@ -30,5 +31,23 @@ public partial class LayersPanel : UserControl
     private void Locate_Click(object sender, RoutedEventArgs e)
     {
         if ((sender as FrameworkElement)?.DataContext is CommentLayerRow row) Locate?.Invoke(row);
+    }
+
+    /// <summary>Whether comments are selected for a drop to move.</summary>
+    public Func<bool>? HasComments { get; set; }
+
+    /// <summary>Comments dragged from the pages or the comments list ("torbeNor.Comments") were dropped on a comment layer's row.</summary>
+    public event Action<CommentLayerRow>? CommentsDropped;
+
+    private void Layer_DragOver(object sender, DragEventArgs e)
+    {
+        e.Effects = e.Data.GetDataPresent("torbeNor.Comments") && HasComments?.Invoke() == true ? DragDropEffects.Move : DragDropEffects.None;
+        e.Handled = true;
+    }
+
+    private void Layer_Drop(object sender, DragEventArgs e)
+    {
+        if (e.Data.GetDataPresent("torbeNor.Comments") && (sender as FrameworkElement)?.DataContext is CommentLayerRow row) CommentsDropped?.Invoke(row);
+        e.Handled = true;
     }
 }
