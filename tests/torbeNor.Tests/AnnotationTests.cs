@@ -194,6 +194,57 @@ public sealed class AnnotationTests(ITestOutputHelper output)
         Assert.Contains(PdfAnnotationReader.Read(changed)[0], f => f.Data.NameOf == "hl-1" && f.Data.Replies.Count == 1);
     }
 
+    [Fact]
+    public void ALockedAndAHiddenCommentLayerStaySoAfterSaving()
+    {
+        var locked = A(AnnotationKind.Rectangle, 40, 100, 200, 100);
+        (locked.Layer, locked.LayerLocked) = ("Site review", true);
+        var hidden = A(AnnotationKind.Ellipse, 300, 100, 100, 100);
+        (hidden.Layer, hidden.LayerHidden) = ("Draft", true);
+        var saved = IncrementalAnnotService.Save(Blank(), [new Page(0, [Plain(locked), Plain(hidden)])]);
+        var back = PdfAnnotationReader.Read(saved)[0].Select(f => f.Data).ToList();
+        Assert.Equal([("Site review", false, true), ("Draft", true, false)], back.Select(d => (d.Layer!, d.LayerHidden, d.LayerLocked)));
+        // Shown and unlocked again: saved so, though the comments themselves did not change.
+        foreach (var d in back) (d.LayerHidden, d.LayerLocked) = (false, false);
+        var again = IncrementalAnnotService.Save(saved, [new Page(0, back.Select(Plain).ToList())]);
+        Assert.All(PdfAnnotationReader.Read(again)[0], f => Assert.False(f.Data.LayerHidden || f.Data.LayerLocked));
+    }
+
+    [Fact]
+    public void CommentsKeepTheirPlaceAmongOtherAnnotationsAndOneBroughtToTheFrontIsLast()
+    {
+        var (low, high) = (A(AnnotationKind.Rectangle, 40, 100, 100, 100), A(AnnotationKind.Ellipse, 300, 100, 100, 100));
+        var pdf = IncrementalAnnotService.Save(Blank(), [new Page(0, [Plain(low), Plain(high)])]);
+        // A link of another program between them, which the editor leaves as it is.
+        using (var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify))
+        {
+            var link = new PdfDictionary(doc);
+            link.Elements["/Subtype"] = new PdfName("/Link");
+            link.Elements["/Rect"] = new PdfArray(doc, new PdfReal(0), new PdfReal(0), new PdfReal(10), new PdfReal(10));
+            doc.Internals.AddObject(link);
+            doc.Pages[0].Elements.GetArray("/Annots")!.Elements.Insert(1, link.Reference!);
+            using var ms = new MemoryStream();
+            doc.Save(ms);
+            pdf = ms.ToArray();
+        }
+        static string[] Order(byte[] file)
+        {
+            using var doc = PdfReader.Open(new MemoryStream(file), PdfDocumentOpenMode.Import);
+            return doc.Pages[0].Elements.GetArray("/Annots")!.Elements.Select(i => ((PdfDictionary)((PdfReference)i).Value).Elements.GetString("/NM") is { Length: > 0 } nm ? nm : "link").ToArray();
+        }
+        var read = PdfAnnotationReader.Read(pdf)[0].Select(f => f.Data).ToList();
+        read[0].Text = "changed";
+        var saved = IncrementalAnnotService.Save(pdf, [new Page(0, read.Select(Plain).ToList())]);
+        Assert.Equal([low.Id.ToString(), "link", high.Id.ToString()], Order(saved));
+
+        // Brought to the front (Arrange sets it above all the others): last, and read back so.
+        var front = PdfAnnotationReader.Read(saved)[0].Select(f => f.Data).ToList();
+        front[0].KeptBelow = null;
+        var again = IncrementalAnnotService.Save(saved, [new Page(0, [Plain(front[1]), Plain(front[0])])]);
+        Assert.Equal(["link", high.Id.ToString(), low.Id.ToString()], Order(again));
+        Assert.Equal(low.Id, PdfAnnotationReader.Read(again)[0][^1].Data.Id);
+    }
+
     /// <summary>
     /// Every comment of a PDF moved and saved again comes back as it was, moved. Runs on the file
     /// TORBENOR_ANNOT_PDF names (and writes the result beside it as *.saved.pdf to compare),

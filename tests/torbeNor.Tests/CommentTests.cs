@@ -53,6 +53,21 @@ public sealed class CommentTests
     }
 
     [Fact]
+    public void AnXfdfCommentOnALayerComesInOnThatLayer()
+    {
+        var box = A(AnnotationKind.Rectangle, 40, 700, 200, 100, "#FFCC0000");
+        box.Layer = "ตรวจแบบ";
+        var saved = IncrementalAnnotService.Save(AnnotationTests.Blank(), [new Page(0, [new Annot(box, box)])]);
+        var xfdf = XfdfService.Export(saved, "plan.pdf");
+        var found = PdfAnnotationReader.Read(XfdfService.Import(AnnotationTests.Blank(), xfdf))[0].Single();
+        // On the layer in the editor and, as a layer of the file, in other programs.
+        Assert.Equal(("ตรวจแบบ", "ตรวจแบบ"), (found.Data.Layer, CommentLayers.NameOf(found.Dict)));
+        // Into a file that has the layer already: that one, not a second of the name.
+        using var doc = PdfReader.Open(new MemoryStream(XfdfService.Import(saved, xfdf)), PdfDocumentOpenMode.Import);
+        Assert.Single(doc.Internals.Catalog.Elements.GetDictionary("/OCProperties")!.Elements.GetArray("/OCGs")!.Elements);
+    }
+
+    [Fact]
     public void TheSummaryListsTheCommentsInTheChosenOrderWithTheirReplies()
     {
         var comments = new List<SummaryComment>

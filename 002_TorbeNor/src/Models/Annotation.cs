@@ -156,6 +156,8 @@ public sealed class Annotation : ObservableObject
     public string? ForeignName { get; set; }
     /// <summary>The /NM of another program's annotation this one is a piece of.</summary>
     public string? ForeignNameOf { get; set; }
+    /// <summary>How many of the page's annotations the editor leaves as they are lie below it in the file; null: above all of them.</summary>
+    public int? KeptBelow { get; set; }
     string? _foreignAuthor, _foreignIntent;
     string _foreignSubject = "";
     /// <summary>Who wrote it, when not the user; null for the user's own.</summary>

@@ -115,6 +115,9 @@ public sealed class AnnotationData
     [JsonIgnore] public bool LayerHidden { get; set; }
     /// <summary>Its comment layer is locked in the document's default view.</summary>
     [JsonIgnore] public bool LayerLocked { get; set; }
+    /// <summary>How many of the page's annotations the editor leaves as they are (links, form
+    /// fields, other kinds) lie below it; null: above all of them.</summary>
+    [JsonIgnore] public int? KeptBelow { get; set; }
     /// <summary>Where the hatch lines of a turned shape start and at what angle (x, y, degrees),
     /// set on the shape the editor writes.</summary>
     [JsonIgnore] public double[]? HatchFrame { get; set; }

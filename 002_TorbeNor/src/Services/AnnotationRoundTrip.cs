@@ -63,6 +63,7 @@ public static class AnnotationRoundTrip
         TakeoffTag = a.TakeoffTag, TakeoffSource = a.TakeoffSource,
         NotePopupW = a.NotePopupW, NotePopupH = a.NotePopupH, NotePopupDx = a.NotePopupDx, NotePopupDy = a.NotePopupDy,
         Name = a.ForeignName, Replies = a.Replies.ToList(), States = a.States.ToList(), LayerHidden = a.LayerHidden,
+        LayerLocked = a.Unpickable, KeptBelow = a.KeptBelow,
         HatchFrame = a.HatchFrame is var (o, angle) ? [o.X, o.Y, angle] : null,
     };
 
@@ -91,5 +92,6 @@ public static class AnnotationRoundTrip
         TakeoffTag = d.TakeoffTag, TakeoffSource = d.TakeoffSource,
         NotePopupW = d.NotePopupW, NotePopupH = d.NotePopupH, NotePopupDx = d.NotePopupDx, NotePopupDy = d.NotePopupDy,
         ForeignName = d.Name, Replies = d.Replies, States = d.States, LayerHidden = d.LayerHidden, Unpickable = d.LayerLocked,
+        KeptBelow = d.KeptBelow,
     };
 }

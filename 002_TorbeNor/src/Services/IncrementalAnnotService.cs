@@ -71,8 +71,10 @@ public static class IncrementalAnnotService
     /// <summary>
     /// <paramref name="pdf"/> with each listed page carrying exactly the given annotations as an
     /// appended update. What the editor read from the page is replaced; what it does not read
-    /// (links, form fields, other kinds) stays. An annotation that is unchanged, thread and all,
-    /// keeps its object untouched; a changed one is rewritten under its own number.
+    /// (links, form fields, other kinds) stays, each comment above as many of those as its
+    /// <see cref="AnnotationData.KeptBelow"/> says. An annotation that is unchanged, thread and all,
+    /// keeps its object untouched; a changed one is rewritten under its own number. The comment
+    /// layers' shown and locked state goes into the default view.
     /// </summary>
     public static byte[] Save(byte[] pdf, IReadOnlyList<Page> pages) => Append(pdf, (u, doc) =>
     {
@@ -86,20 +88,21 @@ public static class IncrementalAnnotService
             var read = PdfAnnotationReader.Page(doc, page.Index, layers);
             var ours = read.SelectMany(f => f.Thread.Append(f.Number)).Where(n => n > 0).ToHashSet();
 
-            // What stays: every entry the editor did not read. Popups stay while their comment does.
+            // What stays: every entry the editor did not read, in its order. The popups of a
+            // comment stay while it does, and go with it.
             var popups = new List<(string Item, int Parent)>();
-            var refs = new List<string>();
+            var stay = new List<string>();
             string body = ObjBody(u.All, pageNum);
             foreach (var item in PdfDictText.Items(u.Value(PdfDictText.Get(body, "/Annots"))))
             {
                 var num = Regex.Match(item, @"^(\d+)\s+\d+\s+R$");
-                if (!num.Success) { refs.Add(item); continue; }
+                if (!num.Success) { stay.Add(item); continue; }
                 int n = int.Parse(num.Groups[1].Value);
                 if (ours.Contains(n)) continue;
                 var d = doc.Internals.GetObject(new PdfObjectID(n)) as PdfDictionary;
-                if (d?.Elements.GetName("/Subtype") == "/Popup" && d.Elements["/Parent"] is PdfReference parent)
+                if (d?.Elements.GetName("/Subtype") == "/Popup" && d.Elements["/Parent"] is PdfReference parent && ours.Contains(parent.ObjectNumber))
                     popups.Add((item, parent.ObjectNumber));
-                else refs.Add(item);
+                else stay.Add(item);
             }
 
             var kept = new HashSet<int>();
@@ -113,8 +116,12 @@ public static class IncrementalAnnotService
                     kept.Add(was[0].Number);
             }
             var placed = new HashSet<int>();
+            // Each comment's entries: itself, its thread and popups.
+            var groups = new List<List<string>>();
             foreach (var a in page.Annots)
             {
+                var refs = new List<string>();
+                groups.Add(refs);
                 string name = a.Data.Name ?? a.Data.Id.ToString();
                 var old = a.Data.NameOf != null
                     ? read.FirstOrDefault(f => f.Data.NameOf == a.Data.NameOf && kept.Contains(f.Number))
@@ -150,11 +157,24 @@ public static class IncrementalAnnotService
                 foreach (var s in a.Data.States)
                     refs.Add(u.Add(AnnotationApText.Thread(num, rect, s.Id, s.Author, "", s.When, s.FileCreated, s.FileModified, s.State)));
             }
-            var present = refs.Select(r => Regex.Match(r, @"^(\d+)\s").Groups[1].Value).ToHashSet();
-            refs.AddRange(popups.Where(p => present.Contains(p.Parent.ToString())).Select(p => p.Item));
+            foreach (var (item, parent) in popups)
+                groups.FirstOrDefault(g => g.Contains($"{parent} 0 R"))?.Add(item);
+            foreach (var a in page.Annots)
+                if (a.Data.Layer is { } layer && u.Layers.TryGetValue(layer, out int group)) u.States[group] = (a.Data.LayerHidden, a.Data.LayerLocked);
 
+            // Each comment goes back above as many of the entries that stay as it had below it
+            // (all of them when new or brought to the front).
+            var levels = AnnotsOrder.Levels(page.Annots.Select(a => a.Data.KeptBelow).ToList(), stay.Count);
+            var annots = new List<string>();
+            int next = 0;
+            for (int i = 0; i < groups.Count; i++)
+            {
+                while (next < levels[i]) annots.Add(stay[next++]);
+                annots.AddRange(groups[i]);
+            }
+            annots.AddRange(stay.Skip(next));
             var entries = PdfDictText.Entries(body).Where(p => p.Key != "/Annots").ToList();
-            entries.Add(("/Annots", "[" + string.Join(" ", refs) + "]"));
+            entries.Add(("/Annots", "[" + string.Join(" ", annots) + "]"));
             u.Emit(pageNum, $"{pageNum} 0 obj\n{PdfDictText.Write(entries)}\nendobj\n");
         }
     });
@@ -247,6 +267,8 @@ public static class IncrementalAnnotService
         public readonly Dictionary<int, int> Offsets = new();
         public readonly Dictionary<string, int> Layers = new(StringComparer.Ordinal);
         public readonly List<int> NewLayers = new();
+        /// <summary>The comment layers' state as the editor has it (off, locked), by object number.</summary>
+        public readonly Dictionary<int, (bool Off, bool Locked)> States = new();
         public int Next = next;
 
         public void Emit(int num, string text) { Offsets[num] = baseLen + Text.Length; Text.Append(text); }
@@ -289,17 +311,33 @@ public static class IncrementalAnnotService
             if ((g.Value as PdfDictionary)?.Elements.GetString("/Name") is { Length: > 0 } n) u.Layers.TryAdd(n, g.ObjectNumber);
 
         write(u, doc);
-        if (u.NewLayers.Count > 0)
+        if (u.NewLayers.Count > 0 || u.States.Count > 0)
         {
-            // The catalog lists the new layers, which are on in the default view.
             string catalog = ObjBody(all, root);
             var props = PdfDictText.Entries(u.Value(PdfDictText.Get(catalog, "/OCProperties")) ?? "<< >>");
-            var groups = PdfDictText.Items(u.Value(props.Where(p => p.Key == "/OCGs").Select(p => p.Value).LastOrDefault())).ToList();
-            groups.AddRange(u.NewLayers.Select(n => $"{n} 0 R"));
-            props = props.Where(p => p.Key != "/OCGs").Prepend(("/OCGs", "[" + string.Join(" ", groups) + "]")).ToList();
-            if (!props.Any(p => p.Key == "/D")) props.Add(("/D", "<< /Order [" + string.Join(" ", groups) + "] >>"));
-            var entries = PdfDictText.Entries(catalog).Where(p => p.Key != "/OCProperties").Append(("/OCProperties", PdfDictText.Write(props)));
-            u.Emit(root, $"{root} 0 obj\n{PdfDictText.Write(entries)}\nendobj\n");
+            var view = PdfDictText.Entries(u.Value(props.Where(p => p.Key == "/D").Select(p => p.Value).LastOrDefault()) ?? "<< >>");
+            // The comment layers switched off or locked go in the default view's /OFF and /Locked.
+            bool changed = u.NewLayers.Count > 0;
+            foreach (var (key, on) in new (string, Func<(bool Off, bool Locked), bool>)[] { ("/OFF", s => s.Off), ("/Locked", s => s.Locked) })
+            {
+                var was = PdfDictText.Items(u.Value(view.Where(p => p.Key == key).Select(p => p.Value).LastOrDefault()));
+                var now = was.Where(r => !u.States.ContainsKey(int.TryParse(r.Split(' ')[0], out int n) ? n : 0))
+                    .Concat(u.States.Where(g => on(g.Value)).Select(g => $"{g.Key} 0 R")).ToList();
+                if (now.Order().SequenceEqual(was.Order())) continue;
+                view = view.Where(p => p.Key != key).Append((key, "[" + string.Join(" ", now) + "]")).ToList();
+                changed = true;
+            }
+            if (changed)
+            {
+                // The catalog lists the new layers, which are on in the default view unless switched off.
+                var groups = PdfDictText.Items(u.Value(props.Where(p => p.Key == "/OCGs").Select(p => p.Value).LastOrDefault())).ToList();
+                groups.AddRange(u.NewLayers.Select(n => $"{n} 0 R"));
+                if (!props.Any(p => p.Key == "/D")) view.Insert(0, ("/Order", "[" + string.Join(" ", groups) + "]"));
+                props = props.Where(p => p.Key is not ("/OCGs" or "/D")).Prepend(("/OCGs", "[" + string.Join(" ", groups) + "]"))
+                    .Append(("/D", PdfDictText.Write(view))).ToList();
+                var entries = PdfDictText.Entries(catalog).Where(p => p.Key != "/OCProperties").Append(("/OCProperties", PdfDictText.Write(props)));
+                u.Emit(root, $"{root} 0 obj\n{PdfDictText.Write(entries)}\nendobj\n");
+            }
         }
         if (u.Offsets.Count == 0) return pdf;
         XrefSection.Append(u.Text, baseLen, u.Offsets, u.Next, root, startxref, xref.IdArray,

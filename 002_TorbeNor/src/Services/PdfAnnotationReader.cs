@@ -72,7 +72,7 @@ public static class PdfAnnotationReader
             var group = CommentLayers.GroupOf(d)?.Reference?.ObjectNumber ?? -1;
             foreach (var a in pieces)
             {
-                a.Layer = CommentLayers.NameOf(d);
+                a.Layer = CommentLayers.NameOf(d) ?? a.Layer;
                 a.LayerHidden = layers.Off.Contains(group);
                 a.LayerLocked = layers.Locked.Contains(group);
                 found.Add(new Found(a, d, number, []));
@@ -97,6 +97,19 @@ public static class PdfAnnotationReader
             a.Replies = a.Replies.OrderBy(r => r.When).ToList();
             a.States = a.States.OrderBy(r => r.When).ToList();
             found[i] = found[i] with { Thread = thread.Select(t => t.Number).Where(n => n > 0).ToList() };
+        }
+        // How many entries saving leaves as they are (neither read here nor a popup of what is)
+        // lie below each comment, so it goes back in its place among them.
+        var ours = found.SelectMany(f => f.Thread.Append(f.Number)).Where(n => n > 0).ToHashSet();
+        int below = 0;
+        foreach (var item in annots.Elements)
+        {
+            int number = (item as PdfReference)?.ObjectNumber ?? 0;
+            if (ours.Contains(number))
+                foreach (var f in found.Where(f => f.Number == number)) f.Data.KeptBelow = below;
+            else if (!(Resolve(item) is PdfDictionary d && d.Elements.GetName("/Subtype") == "/Popup"
+                       && d.Elements["/Parent"] is PdfReference parent && ours.Contains(parent.ObjectNumber)))
+                below++;
         }
         return found;
     }

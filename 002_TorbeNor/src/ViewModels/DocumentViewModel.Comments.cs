@@ -77,6 +77,10 @@ public sealed partial class DocumentViewModel
         var order = Restacked(page.Annotations, which, how);
         if (order.SequenceEqual(page.Annotations)) return;
         PushUndo();
+        // To the front is above what the file has that the editor leaves as it is (links, form
+        // fields, …); to the back, below it.
+        if (how is Restack.Front or Restack.Back)
+            foreach (var a in which) a.KeptBelow = how == Restack.Front ? null : 0;
         for (int i = 0; i < order.Count; i++)
         {
             int at = page.Annotations.IndexOf(order[i]);

@@ -120,8 +120,6 @@ public sealed partial class DocumentViewModel
     {
         var copy = AnnotationRoundTrip.FromData(AnnotationRoundTrip.ToData(a));
         copy.ImagePath = a.ImagePath;
-        copy.Unpickable = a.Unpickable;
-        copy.LayerHidden = a.LayerHidden;
         return copy;
     }
 
@@ -130,7 +128,7 @@ public sealed partial class DocumentViewModel
     {
         var copy = Clone(a);
         copy.Id = Guid.NewGuid();
-        copy.ForeignName = null;
+        (copy.ForeignName, copy.KeptBelow) = (null, null);
         copy.Created = DateTime.Now;
         return copy;
     }
