@@ -11,7 +11,8 @@ namespace TorbeNor.Views;
 
 /// <summary>
 /// The bookmarks of the document in front, as a tree: a click goes to the place, and bookmarks
-/// are added at the top of the view (named after the selected text), renamed and deleted. Every
+/// are added at the top of the view (named after the selected text), renamed, deleted, cut,
+/// copied and pasted after the selected one (Ctrl+X, C, V). Every
 /// change is written into the file as one undoable change.
 /// ที่คั่นหน้าของเอกสาร — คลิกเพื่อไปยังตำแหน่ง เพิ่ม เปลี่ยนชื่อ และลบได้
 /// </summary>
@@ -101,6 +102,16 @@ public partial class BookmarksPanel : UserControl
 
     private Node? Selected => Tree.SelectedItem as Node;
 
+    /// <summary>The bookmark cut or copied, with those under it, to paste after the selected one.</summary>
+    private Node? _clip;
+
+    private static Node Copy(Node n, Node? parent)
+    {
+        var copy = new Node { Title = n.Title, PageIndex = n.PageIndex, TopPt = n.TopPt, Parent = parent };
+        foreach (var c in n.Children) copy.Children.Add(Copy(c, copy));
+        return copy;
+    }
+
     private Collection<Node> SiblingsOf(Node n) => n.Parent?.Children ?? _roots;
 
     private void Tree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
@@ -169,6 +180,16 @@ public partial class BookmarksPanel : UserControl
             case Key.Delete: Delete(BookmarkDelete.WithChildren); break;
             case Key.Insert: Add_Click(sender, e); break;
             case Key.Enter when Selected is { PageIndex: >= 0 } n: GoTo?.Invoke(n.PageIndex, n.TopPt * 4 / 3); break;
+            case Key.C or Key.X when Keyboard.Modifiers == ModifierKeys.Control && Selected is { } n:
+                _clip = Copy(n, null);
+                if (e.Key == Key.X) Delete(BookmarkDelete.WithChildren);
+                break;
+            case Key.V when Keyboard.Modifiers == ModifierKeys.Control && _clip != null:
+                var parent = Selected?.Parent;
+                var list = parent?.Children ?? _roots;
+                list.Insert(Selected is { } at ? list.IndexOf(at) + 1 : list.Count, Copy(_clip, parent));
+                Commit();
+                break;
             default: return;
         }
         e.Handled = true;

@@ -497,14 +497,21 @@ public partial class IdScanWindow
                 _selMask = -1;
                 Refinish(s, true);
                 break;
-            case Key.Left or Key.Right or Key.Up or Key.Down when _selCorner >= 0 && _frame != null:
+            case Key.Left or Key.Right when Keyboard.Modifiers.HasFlag(ModifierKeys.Control):
+                // Ctrl+←/→ turns the frame 0.1°, 1° with Shift.
+                TurnFrame((e.Key == Key.Right ? 1 : -1) * (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? 1 : 0.1));
+                break;
+            case Key.Left or Key.Right or Key.Up or Key.Down when _frame != null:
                 Nudge(s, e.Key);
                 break;
-            case Key.Left or Key.PageUp:
+            case Key.PageUp:
                 ShowEdit(_edit - 1);
                 break;
-            case Key.Right or Key.PageDown:
+            case Key.PageDown:
                 ShowEdit(_edit + 1);
+                break;
+            case Key.D0 or Key.NumPad0 when Keyboard.Modifiers == ModifierKeys.Control:
+                ZoomFit_Click(this, e);
                 break;
             case Key.R:
                 TurnUpsideDown();

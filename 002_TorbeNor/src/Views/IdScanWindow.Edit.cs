@@ -498,13 +498,14 @@ public partial class IdScanWindow
         if (!TurnBox.IsKeyboardFocused) TurnBox.Text = deg.ToString("0.0", CultureInfo.CurrentCulture) + "°";
     }
 
-    /// <summary>Moves the selected corner, or both ends of the selected edge, one screen pixel.</summary>
+    /// <summary>Moves the selected corner, both ends of the selected edge, or with none selected the whole frame, 0.2 mm on the scan (2 mm with Shift).</summary>
     async void Nudge(Shot s, Key key)
     {
         if (_frame == null || s.Working) return;
-        var (dx, dy) = key switch { Key.Left => (-1d, 0d), Key.Right => (1d, 0d), Key.Up => (0d, -1d), _ => (0d, 1d) };
+        double step = (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? 2 : 0.2) * s.ScanDpi / 25.4 * _editScale;
+        var (dx, dy) = key switch { Key.Left => (-step, 0d), Key.Right => (step, 0d), Key.Up => (0d, -step), _ => (0d, step) };
         var points = _frame.poly.Points;
-        foreach (int i in _selCorner < 4 ? new[] { _selCorner } : new[] { _selCorner - 4, (_selCorner - 3) % 4 })
+        foreach (int i in _selCorner < 0 ? [0, 1, 2, 3] : _selCorner < 4 ? new[] { _selCorner } : new[] { _selCorner - 4, (_selCorner - 3) % 4 })
             points[i] = new Point(points[i].X + dx, points[i].Y + dy);
         _frame.Place();
         await Measure(s, s.Thumb!, _frame.FrameCorners(), false);

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using TorbeNor.Mvvm;
 using TorbeNor.ViewModels;
 
@@ -7,12 +8,22 @@ namespace TorbeNor.Views;
 
 /// <summary>
 /// The layers of the document in front (its DataContext): the page content's layers to show or
-/// hide, and the comment layers to show, lock, make the default and locate on the pages.
+/// hide, and the comment layers to show, lock, make the default and locate on the pages (Shift+click).
 /// เลเยอร์ของเนื้อหาหน้าและเลเยอร์ของคอมเมนต์
 /// </summary>
 public partial class LayersPanel : UserControl
 {
-    public LayersPanel() => InitializeComponent();
+    public LayersPanel()
+    {
+        InitializeComponent();
+        // Shift+click on a comment layer goes to the next page that has it.
+        PreviewMouseLeftButtonDown += (_, e) =>
+        {
+            if (Keyboard.Modifiers != ModifierKeys.Shift || (e.OriginalSource as FrameworkElement)?.DataContext is not CommentLayerRow row) return;
+            Locate?.Invoke(row);
+            e.Handled = true;
+        };
+    }
 
     /// <summary>A name for a new comment layer that no layer of the document has yet: "Layer 1", "Layer 2", …</summary>
     public static string NextName(DocumentViewModel doc)

@@ -7,7 +7,8 @@ namespace TorbeNor.Views;
 /// <summary>
 /// A small box for one number with its unit after it ("0.8 mm"). What is typed counts when Enter is
 /// pressed or the box is left: the number is kept within <see cref="Minimum"/> and
-/// <see cref="Maximum"/>, shown again with its unit, and <see cref="Committed"/> is raised.
+/// <see cref="Maximum"/>, shown again with its unit, and <see cref="Committed"/> is raised. Esc
+/// puts back the number shown before; ↑/↓ and the wheel step it by <see cref="Step"/>.
 /// ช่องกรอกตัวเลขพร้อมหน่วย
 /// </summary>
 public sealed class NumberField : System.Windows.Controls.TextBox
@@ -19,10 +20,21 @@ public sealed class NumberField : System.Windows.Controls.TextBox
     {
         MinWidth = 56;
         VerticalContentAlignment = VerticalAlignment.Center;
-        KeyDown += (_, e) =>
+        PreviewKeyDown += (_, e) =>
         {
-            if (e.Key != Key.Enter) return;
-            Commit();
+            switch (e.Key)
+            {
+                case Key.Enter: Commit(); break;
+                case Key.Escape: Show(); break;
+                case Key.Up or Key.Down: StepBy(e.Key == Key.Up ? 1 : -1); break;
+                default: return;
+            }
+            e.Handled = true;
+        };
+        PreviewMouseWheel += (_, e) =>
+        {
+            if (!IsKeyboardFocusWithin) return;
+            StepBy(Math.Sign(e.Delta));
             e.Handled = true;
         };
         LostKeyboardFocus += (_, _) => Commit();
@@ -56,6 +68,16 @@ public sealed class NumberField : System.Windows.Controls.TextBox
 
     public double Minimum { get; set; } = double.MinValue;
     public double Maximum { get; set; } = double.MaxValue;
+
+    /// <summary>What ↑/↓ and a notch of the wheel add or take away.</summary>
+    public double Step { get; set; } = 1;
+
+    /// <summary>Steps the number up (1) or down (−1) and takes it.</summary>
+    private void StepBy(int notches)
+    {
+        Value += notches * Step;
+        Committed?.Invoke(this, new RoutedEventArgs());
+    }
 
     private void Show() => Text = _value.ToString("0.##", CultureInfo.CurrentCulture) + (_suffix.Length > 0 ? " " + _suffix : "");
 

@@ -15,8 +15,9 @@ namespace TorbeNor.Views;
 /// turned like paper: the sheet curls over (<see cref="SheetFold"/>), the roll catches the light
 /// (<see cref="RollWash"/>) and casts its shadow (<see cref="FoldShadow"/>). How pages pair and
 /// which way they run are kept for the file (<see cref="ReadingMarks"/>), and so is the page it was
-/// left at. Keys: arrows, Page Up/Down, Space, Home, End; C shows the cover alone or not, R turns
-/// the reading direction; Esc closes.
+/// left at. Keys: arrows, Page Up/Down, Space, Home, End; 1 and 2 show one page or two side by
+/// side, 3 cycles the single pages that lead the spreads (0 to 3), 4 turns the reading direction;
+/// Esc and F11 close.
 /// โหมดอ่านเต็มจอ พลิกหน้าเหมือนหนังสือ
 /// </summary>
 public sealed class ReaderWindow : Window
@@ -38,6 +39,8 @@ public sealed class ReaderWindow : Window
     private List<int[]> _spreads = [];
     private int _spread;
     private bool _twoUp;
+    /// <summary>One page (false) or two (true) as keys 1 and 2 chose; null lets the screen's shape decide.</summary>
+    private bool? _twoUpChosen;
     private double _scale;
 
     /// <summary>A turn under way: the spread it goes to, the side whose leaf turns, and the pages on the leaf, behind it, under it and on the other side (−1 for none).</summary>
@@ -79,7 +82,7 @@ public sealed class ReaderWindow : Window
         if (_doc.Pages.Count == 0 || _stage.ActualWidth <= 0) return;
         int keep = PageIndex, n = _doc.Pages.Count;
         double widest = _doc.Pages.Max(p => p.BaseWidth), tallest = _doc.Pages.Max(p => p.BaseHeight);
-        _twoUp = _stage.ActualWidth / _stage.ActualHeight >= 1.8 * widest / tallest;
+        _twoUp = _twoUpChosen ?? _stage.ActualWidth / _stage.ActualHeight >= 1.8 * widest / tallest;
         _spreads = [];
         for (int i = 0; i < n;)
         {
@@ -214,15 +217,19 @@ public sealed class ReaderWindow : Window
     {
         switch (e.Key)
         {
-            case Key.Escape: Close(); break;
+            case Key.Escape or Key.F11: Close(); break;
             case Key.Right: TurnSide(true); break;
             case Key.Left: TurnSide(false); break;
             case Key.PageDown or Key.Space or Key.Down: TurnPage(true); break;
             case Key.PageUp or Key.Back or Key.Up: TurnPage(false); break;
             case Key.Home: Show(0); break;
             case Key.End: Show(_spreads.Count - 1); break;
-            case Key.C: Repair(_pairing with { Lead = _pairing.Lead > 0 ? 0 : 1 }); break;
-            case Key.R: Repair(_pairing with { Direction = _pairing.LeftToRight ? ReadingDirection.RightToLeft : ReadingDirection.LeftToRight }); break;
+            case Key.D1 or Key.NumPad1 or Key.D2 or Key.NumPad2:
+                _twoUpChosen = e.Key is Key.D2 or Key.NumPad2;
+                Arrange();
+                break;
+            case Key.D3 or Key.NumPad3: Repair(_pairing with { Lead = (_pairing.Lead + 1) % 4 }); break;
+            case Key.D4 or Key.NumPad4: Repair(_pairing with { Direction = _pairing.LeftToRight ? ReadingDirection.RightToLeft : ReadingDirection.LeftToRight }); break;
             default: base.OnKeyDown(e); return;
         }
         e.Handled = true;
