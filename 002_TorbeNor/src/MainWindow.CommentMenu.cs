@@ -142,13 +142,18 @@ public partial class MainWindow
 
     // ---- copy, cut, paste / คัดลอก ตัด วาง ----
 
-    /// <summary>Copies the comments the menu acts on, in their stacking order, to paste on any page.</summary>
+    /// <summary>
+    /// Copies the comments the menu acts on, in their stacking order, to paste on any page until
+    /// another program puts something on the clipboard (its sequence number is kept to tell).
+    /// </summary>
     private void CopyAnnotation(PageViewModel page, Annotation hit)
     {
         var which = SelectionOnPage(page, hit);
         _annClips = page.Annotations.Where(which.Contains).Select(DocumentViewModel.Clone).ToList();
         _annClipPage = page;
         _pasteSeq = 0;
+        _sourceSlotFree = false;
+        _annClipSeq = GetClipboardSequenceNumber();
     }
 
     private void CutAnnotation(PageViewModel page, Annotation hit)
@@ -158,6 +163,7 @@ public partial class MainWindow
         if (which.Count == 0) { doc.Status = L("ann.locked"); return; }
         CopyAnnotation(page, hit);
         _annClips = _annClips!.Where(c => which.Any(a => a.Id == c.Id)).ToList();
+        _sourceSlotFree = true;
         FlushEdit();
         SelectAnnotation(null);
         doc.RemoveAnnotations(which);
@@ -356,21 +362,23 @@ public partial class MainWindow
         var open = new OpenFileDialog { Filter = PictureFilter };
         if (open.ShowDialog(this) != true) return;
         var page = doc.Pages[Math.Clamp(doc.CurrentPage - 1, 0, doc.Pages.Count - 1)];
-        try
-        {
-            string kept = KeepPicture(open.FileName);
-            var size = PictureSize(kept) ?? throw new InvalidDataException();
-            double scale = Math.Min(1, Math.Min(page.BaseWidth / 2 / size.Width, page.BaseHeight / 2 / size.Height));
-            double w = size.Width * scale, h = size.Height * scale;
-            FinishCreate(page, new Annotation
-            {
-                Kind = AnnotationKind.Image, X = (page.BaseWidth - w) / 2, Y = (page.BaseHeight - h) / 2, Width = w, Height = h, ImagePath = kept,
-            });
-        }
+        try { PutPicture(page, KeepPicture(open.FileName)); }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or NotSupportedException or InvalidOperationException)
         {
             SoldadexDialog.Error(L("rb.picture"), L("pic.failed"), ex.Message);
         }
+    }
+
+    /// <summary>A kept picture put on the page as a comment, in the middle at its size (at most half the page), selected.</summary>
+    private void PutPicture(PageViewModel page, string kept)
+    {
+        var size = PictureSize(kept) ?? throw new InvalidDataException();
+        double scale = Math.Min(1, Math.Min(page.BaseWidth / 2 / size.Width, page.BaseHeight / 2 / size.Height));
+        double w = size.Width * scale, h = size.Height * scale;
+        FinishCreate(page, new Annotation
+        {
+            Kind = AnnotationKind.Image, X = (page.BaseWidth - w) / 2, Y = (page.BaseHeight - h) / 2, Width = w, Height = h, ImagePath = kept,
+        });
     }
 
     /// <summary>The picture rows at the top of a picture's menu: another picture in its place, the picture cropped, or saved as a file.</summary>

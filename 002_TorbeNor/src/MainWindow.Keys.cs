@@ -12,7 +12,7 @@ namespace TorbeNor;
 /// <summary>
 /// The window's keyboard shortcuts: those the shortcuts list (<see cref="ShortcutsDialog"/>) and
 /// the menus name, each sent to the handler or helper that does the job. Keys typed into a text
-/// box, and the thumbnails' and the bookmarks' own keys, are left to them.
+/// box (but F3 in the search box), and the thumbnails' and the bookmarks' own keys, are left to them.
 /// คีย์ลัดของหน้าต่างหลัก ตามรายการคีย์ลัดและเมนู
 /// </summary>
 public partial class MainWindow
@@ -20,7 +20,9 @@ public partial class MainWindow
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         var focused = Keyboard.FocusedElement as DependencyObject;
-        if (focused is TextBoxBase || BookmarksPanelHasKey(e)) return;
+        if (e.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftShift or Key.RightShift) ShowConnPoints();
+        // F3 goes on through the hits while the search box is being typed in.
+        if ((focused is TextBoxBase && !(e.Key == Key.F3 && focused == SearchBox)) || BookmarksPanelHasKey(e)) return;
         bool thumbs = IsInside(focused, ThumbList);
         if (thumbs && e.Key is Key.Enter or Key.Escape or Key.Delete or Key.A or Key.Tab) return;
         e.Handled = Shortcut(e.Key, Keyboard.Modifiers, thumbs, focused);
@@ -80,15 +82,18 @@ public partial class MainWindow
                 else CopySelectedText();
                 return true;
             case Key.X when ctrl && _selectedAnn is { } cut && _selectedAnnPage is { } cutFrom: CutAnnotation(cutFrom, cut); return true;
-            case Key.V when ctrl && _annClips is { Count: > 0 } clips:
-                var page = doc.Pages[doc.CurrentPage - 1];
-                var span = Rect.Empty;
-                foreach (var c in clips) span.Union(AlignTool.Bounds(c));
-                // On the page it was copied from, each paste lands a step further down and right.
-                double step = page == _annClipPage ? 10 * (_pasteSeq + 1) : 0;
-                PasteAnnotation(page, new Point(span.X + step, span.Y + step));
+            case Key.V when ctrl: PasteHere(doc); return true;
+            case Key.Delete when none && _selConnPoint != null: RemoveConnPoint(); return true;
+            case Key.Escape when none && _selConnPoint != null:
+                _selConnPoint = null;
+                ShowConnPoints();
                 return true;
             case Key.Delete when none && _selectedAnn != null: DeleteSelection(); return true;
+            case Key.Left or Key.Right or Key.Up or Key.Down when (none || shift || ctrl) && _selectedAnn != null
+                && !IsInside(focused, LeftPanel) && !IsInside(focused, PropsPanel):
+                NudgeSelection(key, mods);
+                return true;
+            case Key.Space when none && focused is not ButtonBase: HoldSpace(true); return true;
             case Key.Tab when (none || shift) && (_selectedAnn != null || !IsInside(focused, Ribbon)): return StepComment(doc, shift);
             case Key.OemCloseBrackets or Key.OemOpenBrackets when ctrl || ctrlShift:
                 var how = key == Key.OemCloseBrackets ? (ctrl ? DocumentViewModel.Restack.Forward : DocumentViewModel.Restack.Front)
@@ -120,6 +125,10 @@ public partial class MainWindow
             case Key.Escape when _selectedAnn != null || HasTextSelection:
                 SelectAnnotation(null);
                 ClearTextSelection();
+                return true;
+            case Key.Escape when _hitsFor.Length > 0:
+                SearchBox.Text = "";
+                ClearSearch();
                 return true;
             case Key.Escape when doc.ActiveTool != ToolMode.Hand: doc.ActiveTool = ToolMode.Hand; return true;
         }

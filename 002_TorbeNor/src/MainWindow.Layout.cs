@@ -318,6 +318,8 @@ public partial class MainWindow
     private void WirePanels()
     {
         PreviewKeyDown += Window_PreviewKeyDown;
+        PreviewKeyUp += Window_PreviewKeyUp;
+        Deactivated += (_, _) => HoldSpace(false);
         BookmarksPanelView.GoTo += ScrollToPageTop;
         BookmarksPanelView.ViewTop = ViewTopForBookmark;
         BookmarksPanelView.TitleFromSelection = BookmarkTitleFromSelection;

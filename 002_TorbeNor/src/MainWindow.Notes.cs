@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
@@ -23,8 +24,8 @@ public partial class MainWindow
 {
     /// <summary>
     /// Joins a popup's editor to its note (the popup's data) once: the text follows the note, a
-    /// locked note is read only, typing is one undo step from when the editor took the keyboard, and
-    /// the formatting bar goes when the keyboard leaves the popup.
+    /// locked note is read only, typing is one undo step from when the editor took the keyboard,
+    /// Delete in an empty note deletes it, and the formatting bar goes when the keyboard leaves the popup.
     /// </summary>
     internal void NoteEditorLoaded(NoteRichBox editor)
     {
@@ -41,6 +42,15 @@ public partial class MainWindow
             doc.MarkDirty();
         };
         editor.LostKeyboardFocus += (_, _) => before = null;
+        // Delete in a note with nothing in it deletes the note.
+        editor.PreviewKeyDown += (_, e) =>
+        {
+            if (e.Key != Key.Delete || editor.Note is not { IsLocked: false } note || Doc?.PageOf(note) is not { } page
+                || new TextRange(editor.Document.ContentStart, editor.Document.ContentEnd).Text.Trim().Length > 0) return;
+            SelectAnnotation(note, page);
+            DeleteSelection();
+            e.Handled = true;
+        };
         DependencyObject? popup = editor;
         while (popup != null && popup is not NotePopup) popup = VisualTreeHelper.GetParent(popup);
         if (popup is NotePopup shown)

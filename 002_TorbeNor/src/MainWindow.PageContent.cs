@@ -35,7 +35,8 @@ public partial class MainWindow
 
     /// <summary>
     /// Opens a box over a run of page text with its parts in their faces, sizes and colours;
-    /// Enter or leaving the box writes the text back into the page, Esc leaves it as it was.
+    /// Enter (Ctrl+Enter in several lines) or leaving the box writes the text back into the page,
+    /// Esc leaves it as it was.
     /// </summary>
     private void StartRealTextEdit(PageViewModel page, Canvas cvs, PdfTextRun run, bool selectAll)
     {
@@ -71,8 +72,10 @@ public partial class MainWindow
         box.SelectionChanged += editor.ShowStyleIfLive;
         box.PreviewKeyDown += (_, k) =>
         {
+            // Enter keeps one line; in several lines it makes a new one and Ctrl+Enter keeps them.
+            bool several = editor.Wrap || editor.Lines.Count > 1 || box.Document.Blocks.Count > 1;
             if (k.Key == Key.Escape) EndRealTextEdit(false);
-            else if (k.Key == Key.Enter && (Keyboard.Modifiers & ModifierKeys.Shift) == 0) EndRealTextEdit(true);
+            else if (k.Key == Key.Enter && (several ? Keyboard.Modifiers == ModifierKeys.Control : (Keyboard.Modifiers & ModifierKeys.Shift) == 0)) EndRealTextEdit(true);
             else return;
             k.Handled = true;
         };

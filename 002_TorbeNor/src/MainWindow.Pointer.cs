@@ -96,12 +96,15 @@ public partial class MainWindow
 
     private void PagesList_PreviewMouseDown(object sender, MouseButtonEventArgs e)
     {
-        if (Doc is not { } doc || e.ChangedButton != MouseButton.Left || PlacingElsewhere()) return;
-        // A press in the box that edits page text is the box's own.
+        if (Doc is not { } doc || PanPress(e) || e.ChangedButton != MouseButton.Left) return;
+        // A press in the box that edits page text, or a text box's words, is the box's own.
         if (_liveTextEdit is { } live && IsInside(e.OriginalSource as DependencyObject, live.Box)) return;
+        if (_boxTyping is { } typing && IsInside(e.OriginalSource as DependencyObject, typing.Editor)) return;
         if (PageCanvasUnder(e.OriginalSource as DependencyObject) is not { } under) return;
         var (cvs, page) = under;
         var pos = e.GetPosition(cvs);
+        // While a crop box is out, it alone takes the pointer: its edges and corners are dragged.
+        if (PlacingElsewhere() && !(_cropMode && HitAnnotation(page, pos, out _, true) is { Kind: AnnotationKind.CropPreview })) return;
         FlushEdit();
         HoverComment(null, null);
         _snap = null;
@@ -124,7 +127,7 @@ public partial class MainWindow
             if (How(tool) == DrawBy.Points && page == _polyPage)
             {
                 if (e.ClickCount >= 2) FinishPoints();
-                else AddPoint(Snapped(page, pos));
+                else AddPoint(Held(Snapped(page, pos)));
                 e.Handled = true;
                 return;
             }
@@ -137,6 +140,9 @@ public partial class MainWindow
             e.Handled = true;
             return;
         }
+        // A press on a comment picks it up; with Shift a new shape is drawn over it.
+        if (how is DrawBy.Box or DrawBy.Line or DrawBy.Points or DrawBy.Freehand && (Keyboard.Modifiers & ModifierKeys.Shift) == 0
+            && HitAnnotation(page, pos, out _, true) != null) how = DrawBy.None;
         switch (how)
         {
             case DrawBy.Box or DrawBy.Line:
@@ -171,22 +177,37 @@ public partial class MainWindow
             StartRealTextEdit(page, cvs, run, false);
             return true;
         }
+        var mods = Keyboard.Modifiers;
+        // An Alt that clicks here is not to open the menus when let go.
+        _altClicked = (mods & ModifierKeys.Alt) != 0;
+        if (ConnPointPress(page, pos)) return true;
         var hit = HitAnnotation(page, pos, out var mode, true);
         if (hit != null)
         {
             ClearTextSelection();
             if (e.ClickCount >= 2) { EditWords(hit, page); return true; }
-            if ((Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Shift)) != 0) { ToggleInSelection(hit, page); return true; }
+            if (mode == EditMode.Move && (mods & ModifierKeys.Alt) != 0) hit = ReachUnder(page, pos, hit);
+            bool movable = !hit.IsLocked && doc.IsChangeAllowed(hit.Kind);
+            if (mode == EditMode.Move && (mods & (ModifierKeys.Control | ModifierKeys.Shift)) != 0)
+            {
+                // Shift or Ctrl+click adds the comment or takes it out; a Shift+drag moves the selection along one axis.
+                bool wasIn = IsInSelection(hit);
+                if (!wasIn || (mods & ModifierKeys.Shift) == 0 || !movable) ToggleInSelection(hit, page);
+                if ((mods & ModifierKeys.Shift) == 0 || !movable || !IsInSelection(hit)) return true;
+                StartEdit(page, cvs, hit, mode, pos);
+                _pressedOn = (hit, page, cvs, pos, wasIn);
+                return true;
+            }
             SelectKeepingGroup(hit, page);
-            if (!hit.IsLocked && doc.IsChangeAllowed(hit.Kind)) StartEdit(page, cvs, hit, mode, pos);
+            if (movable) StartEdit(page, cvs, hit, mode, pos);
             return true;
         }
-        if (_selectedAnn != null && (Keyboard.Modifiers & ModifierKeys.Control) == 0) SelectAnnotation(null);
-        if (doc.ActiveTool == ToolMode.SelectComments)
+        if (_selectedAnn != null && (mods & (ModifierKeys.Control | ModifierKeys.Shift)) == 0) SelectAnnotation(null);
+        if (doc.ActiveTool == ToolMode.SelectComments || (mods & ModifierKeys.Alt) != 0)
         {
             ClearTextSelection();
             _marquee = new Rectangle { Stroke = Brushes.SteelBlue, StrokeThickness = 1 / ViewZoom, Fill = new SolidColorBrush(Color.FromArgb(0x22, 0x46, 0x82, 0xB4)), IsHitTestVisible = false };
-            (_marqueeCanvas, _marqueePage, _marqueeStart, _marqueeMods) = (cvs, page, pos, Keyboard.Modifiers);
+            (_marqueeCanvas, _marqueePage, _marqueeStart, _marqueeMods) = (cvs, page, pos, mods);
             cvs.Children.Add(_marquee);
             MoveMarquee(pos);
             PagesList.CaptureMouse();
@@ -195,19 +216,14 @@ public partial class MainWindow
         return StartTextSelection(page, cvs, pos);
     }
 
-    /// <summary>A double click on a comment: a note or a text box is typed into, a stamp's field asks again, a fillable stamp is filled in again.</summary>
+    /// <summary>A double click on a comment: a note or a text box is typed into on the page, a stamp's field asks again, a fillable stamp is filled in again.</summary>
     private void EditWords(Annotation hit, PageViewModel page)
     {
         if (hit.IsLocked) { if (Doc != null) Doc.Status = L("ann.locked"); return; }
         if (hit.Kind == AnnotationKind.Note) TypeIntoNote(hit, page);
         else if (hit.IsStampField) EditStampField(hit, page);
         else if (hit.StampTemplatePath != null) _ = RefillStampAsync(hit, page);
-        else if (hit.Kind == AnnotationKind.FreeText && SoldadexDialog.Prompt(L("ctx.edittext"), L("lbl.notetext"), hit.Text) is { } text && text != hit.Text)
-        {
-            Doc?.PushUndo();
-            hit.Text = text;
-            Doc?.MarkDirty();
-        }
+        else if (hit.Kind == AnnotationKind.FreeText) TypeIntoBox(hit, page);
     }
 
     // ---- move / เลื่อน ----
@@ -215,7 +231,9 @@ public partial class MainWindow
     private void PagesList_PreviewMouseMove(object sender, MouseEventArgs e)
     {
         if (Doc == null) return;
-        if (_drawing && _dragCanvas != null && _drawPage != null) ShowDraw(Snapped(_drawPage, e.GetPosition(_dragCanvas)));
+        if (_panning) PanTo(e.GetPosition(PagesList));
+        else if (_connDrag != null && _selectedAnnPage is { } connPage && OverlayOf(connPage) is { } connOn) SlideConnPoint(e.GetPosition(connOn));
+        else if (_drawing && _dragCanvas != null && _drawPage != null) ShowDraw(Held(Snapped(_drawPage, e.GetPosition(_dragCanvas))));
         else if (_inking && _inkCanvas != null && _inkPts != null && _inkPreview != null)
         {
             var p = e.GetPosition(_inkCanvas);
@@ -225,8 +243,7 @@ public partial class MainWindow
         }
         else if (_polyPts != null && _polyCanvas != null && _polyPreview != null && _polyPage != null)
         {
-            var p = Snapped(_polyPage, e.GetPosition(_polyCanvas));
-            _polyPreview.Points[^1] = p;
+            _polyPreview.Points[^1] = Held(Snapped(_polyPage, e.GetPosition(_polyCanvas)));
         }
         else if (_selecting && _selCanvas != null) ShowTextSelection(e.GetPosition(_selCanvas));
         else if (_marquee != null && _marqueeCanvas != null) MoveMarquee(e.GetPosition(_marqueeCanvas));
@@ -263,10 +280,17 @@ public partial class MainWindow
 
     private void PagesList_PreviewMouseUp(object sender, MouseButtonEventArgs e)
     {
-        if (e.ChangedButton != MouseButton.Left || Doc == null) return;
-        if (_drawing && _dragCanvas != null && _drawPage is { } page)
+        if (_panning)
         {
-            var end = Snapped(page, e.GetPosition(_dragCanvas));
+            EndPan();
+            e.Handled = true;
+            return;
+        }
+        if (e.ChangedButton != MouseButton.Left || Doc == null) return;
+        if (_connDrag != null) EndConnDrag();
+        else if (_drawing && _dragCanvas != null && _drawPage is { } page)
+        {
+            var end = Held(Snapped(page, e.GetPosition(_dragCanvas)));
             var start = _dragStart;
             var tool = _drawTool;
             EndDraw();
@@ -293,6 +317,8 @@ public partial class MainWindow
     /// <summary>The press lost the pointer (another window took it): what was being drawn is dropped, a drag keeps what it did.</summary>
     private void PagesList_LostMouseCapture(object sender, MouseEventArgs e)
     {
+        EndPan();
+        EndConnDrag();
         if (_drawing) EndDraw();
         if (_inking) EndInk();
         if (_selecting) _selecting = false;
@@ -389,11 +415,12 @@ public partial class MainWindow
             return;
         }
         if (ShapeFor(tool, start, end, box, click) is not { } made) return;
-        FinishCreate(page, made);
+        if (made.Kind == AnnotationKind.FreeText) TypeIntoBox(made, page);
+        else FinishCreate(page, made);
         if (tool is ToolMode.FreeText or ToolMode.Callout or ToolMode.Signature) Doc!.ActiveTool = ToolMode.Hand;
     }
 
-    /// <summary>The comment a tool makes of a drag (null for a click where it needs a drag, or a text box left empty).</summary>
+    /// <summary>The comment a tool makes of a drag (null for a click where it needs a drag); a text box comes empty, to be typed into.</summary>
     private Annotation? ShapeFor(ToolMode tool, Point start, Point end, Rect box, bool click)
     {
         var pen = PenColour(tool);
@@ -402,12 +429,11 @@ public partial class MainWindow
         {
             case ToolMode.FreeText or ToolMode.Callout:
                 if (tool == ToolMode.Callout && click) return null;
-                if (SoldadexDialog.Prompt(AnnotationNames.Of(tool), L("lbl.notetext"), "") is not { Length: > 0 } text) return null;
                 var at = tool == ToolMode.Callout ? end : start;
                 var frame = click || tool == ToolMode.Callout ? new Rect(at.X, at.Y - 20, 200, 40) : box;
                 return new Annotation
                 {
-                    Kind = AnnotationKind.FreeText, X = frame.X, Y = frame.Y, Width = frame.Width, Height = frame.Height, Text = text,
+                    Kind = AnnotationKind.FreeText, X = frame.X, Y = frame.Y, Width = frame.Width, Height = frame.Height,
                     Color = Colors.Black, BorderColor = pen, StrokeThickness = 1, CalloutTip = tool == ToolMode.Callout ? start : null,
                 };
             case ToolMode.Signature:
@@ -630,8 +656,7 @@ public partial class MainWindow
         switch (_editMode)
         {
             case EditMode.Move:
-                var first = Snapped(page, new Point(_origX + d.X, _origY + d.Y), a);
-                d = new Vector(first.X - _origX, first.Y - _origY);
+                d = MoveBy(page, a, d);
                 _dragGhostLayer ??= AdornerLayer.GetAdornerLayer(PagesList);
                 if (_dragGhost == null && _dragGhostLayer != null) _dragGhostLayer.Add(_dragGhost = new DragGhost(PagesList));
                 var toList = cvs.TransformToVisual(PagesList);
@@ -639,6 +664,11 @@ public partial class MainWindow
                 break;
             case EditMode.Resize:
                 var p = Unturned(a, Snapped(page, pos, a));
+                if (_grip.X != 0 && _grip.Y != 0 && CornerRatio(a) is { } ratio)
+                {
+                    var (px, py) = DragRules.Proportional(_resizeAnchor.X, _resizeAnchor.Y, p.X, p.Y, ratio.W, ratio.H);
+                    p = new Point(px, py);
+                }
                 double x0 = _grip.X == 0 ? _origX : Math.Min(_resizeAnchor.X, p.X), x1 = _grip.X == 0 ? _origX + _origW : Math.Max(_resizeAnchor.X, p.X);
                 double y0 = _grip.Y == 0 ? _origY : Math.Min(_resizeAnchor.Y, p.Y), y1 = _grip.Y == 0 ? _origY + _origH : Math.Max(_resizeAnchor.Y, p.Y);
                 if (a.Kind == AnnotationKind.Ink && a.InkBaseWidth <= 0) (a.InkBaseWidth, a.InkBaseHeight) = (_origW, _origH);
@@ -653,9 +683,30 @@ public partial class MainWindow
                 a.Rotation = (angle % 360 + 360) % 360;
                 break;
             case EditMode.LineStart or EditMode.LineEnd:
-                var end = Snapped(page, pos, a);
-                if (_editMode == EditMode.LineStart) (a.X, a.Y) = (end.X, end.Y); else (a.X2, a.Y2) = (end.X, end.Y);
+                var path = a.PathPoints();
+                var end = (Keyboard.Modifiers & ModifierKeys.Shift) != 0 ? Step45(_editMode == EditMode.LineStart ? path[1] : path[^2], pos)
+                    : CatchEnd(page, cvs, Snapped(page, pos, a));
+                if (_editMode == EditMode.LineEnd) (a.X2, a.Y2) = (end.X, end.Y);
+                else
+                {
+                    // The bends, kept from the first end, stay where they are on the page.
+                    var by = new Vector(a.X - end.X, a.Y - end.Y);
+                    a.Bends = a.Bends.Select(b => b + by).ToList();
+                    (a.X, a.Y) = (end.X, end.Y);
+                    a.NotifyBends();
+                }
                 (a.Width, a.Height) = (Math.Abs(a.X2 - a.X), Math.Abs(a.Y2 - a.Y));
+                break;
+            case EditMode.Bend when _grip.X < a.Bends.Count:
+                var bend = Step45(a.PathPoints()[_grip.X], Snapped(page, pos, a));
+                a.Bends[_grip.X] = new Point(bend.X - a.X, bend.Y - a.Y);
+                a.NotifyBends();
+                break;
+            case EditMode.CalloutTip:
+                a.CalloutTip = Snapped(page, pos, a);
+                break;
+            case EditMode.CalloutKnee:
+                a.CalloutKnee = ElbowAt(a, Snapped(page, pos, a));
                 break;
         }
         if (_editMode != EditMode.Move) ShowSelection();
@@ -671,13 +722,16 @@ public partial class MainWindow
         if (_dragGhost != null) _dragGhostLayer?.Remove(_dragGhost);
         _dragGhost = null;
         PagesList.ReleaseMouseCapture();
+        _lineEndSnap = null;
+        ShowConnPoints();
+        // A Shift+click on a selected comment, not dragged, takes it out of the selection.
+        if (pressed is { Item5: true } unmoved && !_editMoved) ToggleInSelection(unmoved.Item1, unmoved.Item2);
         if (pressed is not { } p || Doc is not { } doc || !_editMoved) return;
         if (mode == EditMode.Move)
         {
             if (e == null || _groupOrig == null) return;
             var target = PagesList.InputHitTest(e.GetPosition(PagesList)) is DependencyObject over && PageCanvasUnder(over) is { } landed ? landed : (p.Item3, p.Item2);
-            var first = Snapped(p.Item2, new Point(_origX, _origY) + (e.GetPosition(p.Item3) - _editStart), p.Item1);
-            var d = target.Item2 == p.Item2 ? new Vector(first.X - _origX, first.Y - _origY) : e.GetPosition(target.Item1) - _editStart;
+            var d = target.Item2 == p.Item2 ? MoveBy(p.Item2, p.Item1, e.GetPosition(p.Item3) - _editStart) : e.GetPosition(target.Item1) - _editStart;
             foreach (var (a, _, _, _, _) in _groupOrig)
             {
                 if (target.Item2 != p.Item2)
@@ -719,7 +773,7 @@ public partial class MainWindow
         (_marquee.Width, _marquee.Height) = (r.Width, r.Height);
     }
 
-    /// <summary>Selects the comments wholly inside the box (added to the selection with Ctrl).</summary>
+    /// <summary>Selects the comments wholly inside the box: they replace the selection, or with Shift are added to it, with Ctrl taken out of it.</summary>
     private void EndMarquee()
     {
         var r = new Rect(Canvas.GetLeft(_marquee), Canvas.GetTop(_marquee), _marquee!.Width, _marquee.Height);
@@ -727,9 +781,9 @@ public partial class MainWindow
         _marquee = null;
         PagesList.ReleaseMouseCapture();
         if (_marqueePage is not { } page) return;
-        var inside = page.Annotations.Where(a => !a.LayerHidden && !a.Unpickable && !a.IsTransient && r.Contains(AlignTool.Bounds(a))).ToList();
-        if ((_marqueeMods & ModifierKeys.Control) == 0) SelectAnnotation(null);
-        foreach (var a in inside.Where(a => !IsInSelection(a))) ToggleInSelection(a, page);
+        bool add = (_marqueeMods & ModifierKeys.Shift) != 0, takeOut = !add && (_marqueeMods & ModifierKeys.Control) != 0;
+        if (!add && !takeOut) SelectAnnotation(null);
+        foreach (var a in Pickable(page).Where(a => r.Contains(AlignTool.Bounds(a)) && IsInSelection(a) == takeOut)) ToggleInSelection(a, page);
     }
 
     // ---- page text / ข้อความบนหน้า ----
@@ -869,27 +923,35 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The connection points of the boxes on a page, shown while a connector is drawn: its ends
-    /// catch on them (a box's own points, else the middles of its sides).
+    /// The connection points of the boxes on a page (or of one of them), shown while a connector
+    /// is drawn or a line's end dragged, for its ends to catch on them, and while Ctrl is held
+    /// (a box's own points, else the middles of its sides).
     /// </summary>
     private sealed class ConnectorLayer : FrameworkElement
     {
         private readonly PageViewModel _page;
         private readonly double _zoom;
+        private readonly Annotation? _only;
         private SnapHit? _caught;
 
-        public ConnectorLayer(PageViewModel page, double zoom)
+        public ConnectorLayer(PageViewModel page, double zoom, Annotation? only = null)
         {
-            (_page, _zoom) = (page, zoom);
+            (_page, _zoom, _only) = (page, zoom, only);
             IsHitTestVisible = false;
         }
 
         private static readonly ConnectionPoint[] Sides = [new(0.5, 0), new(1, 0.5), new(0.5, 1), new(0, 0.5)];
 
+        /// <summary>Whether connectors attach to the comment.</summary>
+        public static bool Connectable(Annotation a) => a.IsBox && !a.IsTransient && !a.LayerHidden && a.Kind is AnnotationKind.Rectangle
+            or AnnotationKind.Ellipse or AnnotationKind.Cloud or AnnotationKind.FreeText or AnnotationKind.Stamp or AnnotationKind.Image;
+
+        /// <summary>A box's connection points: its own, else the middles of its sides.</summary>
+        public static List<ConnectionPoint> PointsOf(Annotation a) => a.ConnectionPoints.Count > 0 ? a.ConnectionPoints : [.. Sides];
+
         private IEnumerable<SnapHit> Points() => _page.Annotations
-            .Where(a => a.IsBox && !a.IsTransient && !a.LayerHidden && a.Kind is AnnotationKind.Rectangle or AnnotationKind.Ellipse
-                or AnnotationKind.Cloud or AnnotationKind.FreeText or AnnotationKind.Stamp or AnnotationKind.Image)
-            .SelectMany(a => (a.ConnectionPoints.Count > 0 ? a.ConnectionPoints : [.. Sides]).Select(c => new SnapHit(a, c)));
+            .Where(a => Connectable(a) && (_only == null || a == _only))
+            .SelectMany(a => PointsOf(a).Select(c => new SnapHit(a, c)));
 
         /// <summary>Where a connection point is on the page.</summary>
         public static Point Where(SnapHit hit)

@@ -83,7 +83,7 @@ public partial class MainWindow
         return (p - (a + t * ab)).Length;
     }
 
-    /// <summary>The grip of a selected comment at the point: a line's ends, a box's corners and sides, its turning arm.</summary>
+    /// <summary>The grip of a selected comment at the point: a line's ends and bends, a callout's tip and elbow, a box's corners and sides, its turning arm.</summary>
     private EditMode GripAt(Annotation a, Point pos, double reach)
     {
         if (!a.IsBox)
@@ -91,8 +91,16 @@ public partial class MainWindow
             var path = a.PathPoints();
             if ((pos - path[0]).Length <= reach) return EditMode.LineStart;
             if ((pos - path[^1]).Length <= reach) return EditMode.LineEnd;
+            for (int i = 1; i + 1 < path.Count; i++)
+                if ((pos - path[i]).Length <= reach)
+                {
+                    _grip = (i - 1, 0);
+                    return EditMode.Bend;
+                }
             return EditMode.None;
         }
+        if (a.CalloutTip is Point tip && (pos - tip).Length <= reach) return EditMode.CalloutTip;
+        if (a.CalloutTip != null && (pos - Knee(a)).Length <= reach) return EditMode.CalloutKnee;
         var p = Unturned(a, pos);
         if (AnnotationTurn.TurnsByAngle(a.Kind) && (p - new Point(a.X + a.Width / 2, a.Y - RotationArm / ViewZoom)).Length <= reach)
             return EditMode.Rotate;
@@ -135,6 +143,7 @@ public partial class MainWindow
     {
         foreach (var (x, _) in SelectedGroup()) x.IsSelected = false;
         _extraSel.Clear();
+        _selConnPoint = null;
         _selectedAnn = a;
         _selectedAnnPage = a == null ? null : page ?? Doc?.PageOf(a);
         if (a != null) a.IsSelected = true;
@@ -189,6 +198,7 @@ public partial class MainWindow
     private void FlushEdit()
     {
         if (_liveTextEdit != null) EndRealTextEdit(true);
+        EndBoxTyping();
     }
 
     /// <summary>A press on the pages is under way: drawing, dragging, selecting text or a box.</summary>
@@ -274,17 +284,14 @@ public partial class MainWindow
     /// <summary>Where a comment's grips are drawn, on the page.</summary>
     private IEnumerable<Point> Grips(Annotation a)
     {
-        if (!a.IsBox)
-        {
-            var path = a.PathPoints();
-            return [path[0], path[^1]];
-        }
+        if (!a.IsBox) return a.PathPoints();
         var grips = new List<Point>();
         if (AnnotationTurn.TurnsByAngle(a.Kind)) grips.Add(new Point(a.X + a.Width / 2, a.Y - RotationArm / ViewZoom));
         if (a.Kind is not (AnnotationKind.Note or AnnotationKind.Highlight or AnnotationKind.Underline or AnnotationKind.Strikethrough))
             for (int gy = -1; gy <= 1; gy++)
                 for (int gx = -1; gx <= 1; gx++)
                     if (gx != 0 || gy != 0) grips.Add(new Point(a.X + a.Width * (gx + 1) / 2, a.Y + a.Height * (gy + 1) / 2));
-        return grips.Select(p => Turned(a, p));
+        var turned = grips.Select(p => Turned(a, p));
+        return a.CalloutTip is Point tip ? turned.Append(tip).Append(Knee(a)) : turned;
     }
 }

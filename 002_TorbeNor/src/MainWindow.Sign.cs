@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using Microsoft.Win32;
+using TorbeNor.Models;
 using TorbeNor.Mvvm;
 using TorbeNor.Services;
 using TorbeNor.ViewModels;
@@ -50,7 +51,8 @@ public partial class MainWindow
 
     /// <summary>
     /// The signing dialog, then the Digital ID's key. An invisible signature is made at once; a
-    /// visible one waits for a drag (or a click) on a page, which <see cref="SignPlace_Up"/> takes.
+    /// visible one waits for a drag (or a click) on a page, which <see cref="SignPlace_Up"/> shows
+    /// as a preview, and for Enter to sign there (<see cref="SignPlace_Key"/>).
     /// </summary>
     private void StartSigning()
     {
@@ -99,6 +101,8 @@ public partial class MainWindow
 
     private void EndSignaturePlacement()
     {
+        if (_signPreviewAnn is { } preview) _signPreviewPage?.Annotations.Remove(preview);
+        (_signPreviewAnn, _signPreviewPage) = (null, null);
         _placingSignature = false;
         _signDrag = null;
         _pendingSignCert = null;
@@ -109,27 +113,39 @@ public partial class MainWindow
         Mouse.OverrideCursor = null;
     }
 
-    /// <summary>Esc gives up placing the signature.</summary>
+    /// <summary>Enter signs where the preview stands; Esc gives up placing the signature.</summary>
     private void SignPlace_Key(object sender, KeyEventArgs e)
     {
-        if (e.Key != Key.Escape) return;
-        EndSignaturePlacement();
-        if (Doc != null) Doc.Status = Loc.Instance["sign.cancelled"];
+        if (e.Key == Key.Enter && _signPreviewAnn is { } preview && _signPreviewPage is { } page
+            && _pendingSignCert is { } cert && _pendingSignInfo is { Visible: { } placement } info)
+        {
+            EndSignaturePlacement();
+            FinishSigning(cert, info with { Visible = placement with { PageIndex = page.Index, X = preview.X, Y = preview.Y, Width = preview.Width, Height = preview.Height } });
+        }
+        else if (e.Key == Key.Escape)
+        {
+            EndSignaturePlacement();
+            if (Doc != null) Doc.Status = Loc.Instance["sign.cancelled"];
+        }
+        else return;
         e.Handled = true;
     }
 
+    /// <summary>A press starts the box, again when a preview is out (it goes).</summary>
     private void SignPlace_Down(object sender, MouseButtonEventArgs e)
     {
         if (!_placingSignature || PageCanvasUnder(e.OriginalSource as DependencyObject) is not { } hit) return;
+        if (_signPreviewAnn is { } preview) _signPreviewPage?.Annotations.Remove(preview);
         _signDrag = (hit.Canvas, hit.Page, e.GetPosition(hit.Canvas));
         PagesList.CaptureMouse();
         e.Handled = true;   // the page's own tool does not see this press
     }
 
-    /// <summary>Ends the drag: the box, fitted to the appearance's shape and kept on the page, is where the signature goes.</summary>
+    /// <summary>Ends the drag: the box, fitted to the appearance's shape and kept on the page, is shown where the signature goes (a preview, never saved) until Enter signs there.</summary>
     private void SignPlace_Up(object sender, MouseButtonEventArgs e)
     {
-        if (_signDrag is not { } drag || _pendingSignCert is not { } cert || _pendingSignInfo is not { Visible: { } placement } info) return;
+        if (_signDrag is not { } drag || _pendingSignCert == null) return;
+        _signDrag = null;
         PagesList.ReleaseMouseCapture();
         e.Handled = true;
         var box = new Rect(drag.At, e.GetPosition(drag.Canvas));
@@ -138,8 +154,14 @@ public partial class MainWindow
         var (w, h) = SigningService.FitAppearance(box.Width, box.Height);
         double x = Math.Clamp(box.X, 0, Math.Max(0, drag.Page.BaseWidth - w));
         double y = Math.Clamp(box.Y, 0, Math.Max(0, drag.Page.BaseHeight - h));
-        EndSignaturePlacement();
-        FinishSigning(cert, info with { Visible = placement with { PageIndex = drag.Page.Index, X = x, Y = y, Width = w, Height = h } });
+        _signPreviewAnn = new Annotation
+        {
+            Kind = AnnotationKind.SignaturePreview, X = x, Y = y, Width = w, Height = h, IsTransient = true,
+            Color = Colors.DodgerBlue, StrokeThickness = 1.5, StrokeStyle = StrokeStyleKind.Dashed, HasFill = false,
+        };
+        _signPreviewPage = drag.Page;
+        drag.Page.Annotations.Add(_signPreviewAnn);
+        if (Doc != null) Doc.Status = Loc.Instance["sign.preview"];
     }
 
     /// <summary>The page canvas (its DataContext the page) that an element under the pointer sits in; none inside a note's popup.</summary>

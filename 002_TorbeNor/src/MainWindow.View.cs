@@ -75,13 +75,19 @@ public partial class MainWindow
 
     /// <summary>
     /// Ctrl with the wheel zooms about the point under the pointer (a notch is a tenth); Shift
-    /// with it scrolls sideways; the wheel alone scrolls as usual.
+    /// with it scrolls sideways; the wheel alone scrolls as usual. While the loupe is out the
+    /// wheel sets it instead (<see cref="LoupeWheel"/>).
     /// </summary>
     private void PagesList_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
     {
         if (Doc == null || PagesSv is not { } sv) return;
         if ((Keyboard.Modifiers & ModifierKeys.Control) == 0)
         {
+            if (_loupeActive)
+            {
+                LoupeWheel(e);
+                return;
+            }
             if ((Keyboard.Modifiers & ModifierKeys.Shift) == 0) return;
             sv.ScrollToHorizontalOffset(sv.HorizontalOffset - e.Delta);
             e.Handled = true;
@@ -197,6 +203,9 @@ public partial class MainWindow
 
     private const double LoupeSize = 180, LoupeZoom = 2.5;
 
+    /// <summary>The lens's size and how much it magnifies, as the wheel set them.</summary>
+    private double _loupeSize = LoupeSize, _loupeZoom = LoupeZoom;
+
     /// <summary>The magnifier on or off: while on, a glass follows the pointer over the pages and shows them larger.</summary>
     private void ToggleLoupe(object sender, RoutedEventArgs e)
     {
@@ -204,11 +213,10 @@ public partial class MainWindow
         if (_loupeBrush == null)
         {
             _loupeBrush = new VisualBrush(PagesList) { ViewboxUnits = BrushMappingMode.Absolute, Stretch = Stretch.Fill };
-            LoupeHost.Width = LoupeHost.Height = LoupeGlass.Width = LoupeGlass.Height = LoupeSize;
             LoupeGlass.Fill = _loupeBrush;
             LoupeGlass.Stroke = Brushes.DimGray;
             LoupeGlass.StrokeThickness = 2;
-            LoupeMagText.Text = LoupeZoom.ToString("0.#") + "×";
+            ShowLoupeSettings();
             LoupeMagText.HorizontalAlignment = HorizontalAlignment.Center;
             LoupeMagText.VerticalAlignment = VerticalAlignment.Bottom;
             LoupeMagText.Margin = new Thickness(0, 0, 0, 10);
@@ -223,11 +231,28 @@ public partial class MainWindow
     private void MoveLoupe(Point at)
     {
         if (!_loupeActive || _loupeBrush == null) return;
-        double seen = LoupeSize / LoupeZoom;
+        double seen = _loupeSize / _loupeZoom;
         _loupeBrush.Viewbox = new Rect(at.X - seen / 2, at.Y - seen / 2, seen, seen);
-        Canvas.SetLeft(LoupeHost, at.X - LoupeSize / 2);
-        Canvas.SetTop(LoupeHost, at.Y - LoupeSize / 2);
+        Canvas.SetLeft(LoupeHost, at.X - _loupeSize / 2);
+        Canvas.SetTop(LoupeHost, at.Y - _loupeSize / 2);
         LoupeHost.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>The wheel magnifies more or less (1.5× to 8×); with Shift it makes the lens larger or smaller (80 to 400).</summary>
+    private void LoupeWheel(MouseWheelEventArgs e)
+    {
+        double notches = e.Delta / 120.0;
+        if ((Keyboard.Modifiers & ModifierKeys.Shift) != 0) _loupeSize = Math.Clamp(_loupeSize + 20 * notches, 80, 400);
+        else _loupeZoom = Math.Clamp(_loupeZoom * Math.Pow(1.25, notches), 1.5, 8);
+        ShowLoupeSettings();
+        MoveLoupe(e.GetPosition(PagesList));
+        e.Handled = true;
+    }
+
+    private void ShowLoupeSettings()
+    {
+        LoupeHost.Width = LoupeHost.Height = LoupeGlass.Width = LoupeGlass.Height = _loupeSize;
+        LoupeMagText.Text = _loupeZoom.ToString("0.#") + "×";
     }
 
     // ---- side panels / แผงข้าง ----

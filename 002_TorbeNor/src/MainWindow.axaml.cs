@@ -173,11 +173,7 @@ public partial class MainWindow
             if (hit.Kind == AnnotationKind.Note)
                 menu.Items.Add(Mi(SymbolRegular.TextEditStyle24, L("ctx.edittext"), () => TypeIntoNote(hit, page)));
             if (hit.Kind == AnnotationKind.FreeText)
-                menu.Items.Add(Mi(SymbolRegular.TextEditStyle24, L("ctx.edittext"), () =>
-                {
-                    var t = SoldadexDialog.Prompt("Edit", "Text:", hit.Text);
-                    if (t != null) hit.Text = t;
-                }));
+                menu.Items.Add(Mi(SymbolRegular.TextEditStyle24, L("ctx.edittext"), () => TypeIntoBox(hit, page)));
             if (hit.IsTextMarkup)
                 menu.Items.Add(Mi(SymbolRegular.NoteEdit24, L("ctx.marknote"), () =>
                 {

@@ -7,7 +7,7 @@ using Page = TorbeNor.Services.IncrementalAnnotService.Page;
 
 namespace TorbeNor.Tests;
 
-/// <summary>The comments as files and reports (XFDF, the summary) and shapes added to the page content.</summary>
+/// <summary>The comments as files and reports (XFDF, the summary), shapes added to the page content, and what a held key does to a drag.</summary>
 [Collection("Environment")]
 public sealed class CommentTests
 {
@@ -96,5 +96,38 @@ public sealed class CommentTests
                 PdfiumNative.CloseDocument(doc, pin);
             }
         }
+    }
+
+    [Fact]
+    public void ShiftTakesALineEndTo45DegreeSteps()
+    {
+        static (double, double) End(double x, double y)
+        {
+            var (ex, ey) = DragRules.Degrees45(100, 100, x, y);
+            return (Math.Round(ex, 6), Math.Round(ey, 6));
+        }
+        Assert.Equal((140, 100), End(140, 104));
+        Assert.Equal((120, 120), End(118, 122));
+        Assert.Equal((100, 60), End(98, 60));
+        Assert.Equal((77, 123), End(76, 122));
+    }
+
+    [Fact]
+    public void ACornerDragKeepsTheProportionsAndAShiftedMoveOneAxis()
+    {
+        // A 60 x 20 shape dragged from its top-left corner to (90, 10): it grows to 90 x 30.
+        Assert.Equal((90, 30), DragRules.Proportional(0, 0, 90, 10, 60, 20));
+        // A square drawn up and to the left takes the longer side both ways.
+        Assert.Equal((-40, -40), DragRules.Proportional(0, 0, -5, -40, 1, 1));
+        Assert.Equal((0, -7), DragRules.OneAxis(3, -7));
+    }
+
+    [Fact]
+    public void AConnectionPointGoesOntoTheShapesOutline()
+    {
+        Assert.Equal((0.3, 0.0), DragRules.OnEdge(0.3, 0.1, false));
+        Assert.Equal((1.0, 0.6), DragRules.OnEdge(1.4, 0.6, false));
+        var (u, v) = DragRules.OnEdge(0.9, 0.9, true);
+        Assert.Equal((0.8536, 0.8536), (Math.Round(u, 4), Math.Round(v, 4)));
     }
 }

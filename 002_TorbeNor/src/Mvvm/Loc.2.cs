@@ -923,6 +923,7 @@ public sealed partial class Loc
         // ── digital signatures: signing, timestamps, checking, the route's e-mails (issue 12) ──
         ["sign.nocertify"] = ("This document is already signed, so it can take approval signatures only.", "เอกสารนี้มีลายเซ็นแล้ว จึงลงนามได้แบบอนุมัติเท่านั้น"),
         ["sign.place"] = ("Drag a box on the page where the signature goes, or click. Esc cancels.", "ลากกรอบบนหน้าเอกสารตรงที่จะวางลายเซ็น หรือคลิก กด Esc เพื่อยกเลิก"),
+        ["sign.preview"] = ("The signature goes here: Enter signs, a new drag places it again, Esc cancels.", "ลายเซ็นจะอยู่ตรงนี้ กด Enter เพื่อเซ็น ลากใหม่เพื่อวางอีกครั้ง กด Esc เพื่อยกเลิก"),
         ["sign.cancelled"] = ("Signing cancelled.", "ยกเลิกการลงนามแล้ว"),
         ["sign.notsa"] = ("The timestamp server couldn't be reached. Sign without a trusted timestamp?", "ติดต่อเซิร์ฟเวอร์ประทับเวลาไม่ได้ ลงนามโดยไม่ประทับเวลาไหม"),
         ["sign.failed"] = ("The document couldn't be signed.", "ลงนามเอกสารไม่สำเร็จ"),
