@@ -318,12 +318,17 @@ public partial class MainWindow
     private void WirePanels()
     {
         PreviewKeyDown += Window_PreviewKeyDown;
+        PreviewKeyUp += Window_PreviewKeyUp;
+        Deactivated += (_, _) => HoldSpace(false);
         BookmarksPanelView.GoTo += ScrollToPageTop;
         BookmarksPanelView.ViewTop = ViewTopForBookmark;
         BookmarksPanelView.TitleFromSelection = BookmarkTitleFromSelection;
         CommentsPanelView.Picked += PickFromList;
         CommentsPanelView.DeleteRequested += DeleteSelectionFromList;
         _layersPanel.Locate += LocateCommentLayer;
+        _layersPanel.HasComments = () => HasCommentSelection;
+        _layersPanel.CommentsDropped += row => MoveSelectionToLayer(row.Name);
+        CommentsPanelView.Toggled += ToggleFromList;
         AiAssistant.PopOutRequested += (_, _) => PopAiOut();
         _aiWired = true;
         WireView();
