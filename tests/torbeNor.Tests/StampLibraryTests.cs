@@ -41,11 +41,11 @@ public sealed class StampLibraryTests
         using var home = new TempHome();
         var folder = StampLibrary.Folder("แบบฟอร์ม");
         File.WriteAllBytes(Path.Combine(folder, "อนุมัติ.png"), Png);
-        using (var doc = new PdfDocument()) { doc.AddPage(); doc.Save(Path.Combine(folder, "stamps.pdf")); }
-        File.WriteAllBytes(Path.Combine(folder, "stamps.pdf.png"), Png);   // a PDF stamp's preview
+        using (var doc = new PdfDocument()) { doc.AddPage(); doc.Save(Path.Combine(folder, "approvals.pdf")); }
+        File.WriteAllBytes(Path.Combine(folder, "approvals.pdf.png"), Png);   // a PDF stamp's preview
         File.WriteAllText(Path.Combine(folder, "broken.json"), "{ not a template");
 
-        Assert.Equal([("stamps", StampFileKind.Collection), ("อนุมัติ", StampFileKind.Picture)],
+        Assert.Equal([("approvals", StampFileKind.Collection), ("อนุมัติ", StampFileKind.Picture)],
             StampLibrary.Files("แบบฟอร์ม").Select(f => (f.Name, f.Kind)));
     }
 
