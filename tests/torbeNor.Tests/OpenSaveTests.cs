@@ -1,3 +1,6 @@
+using Docnet.Core;
+using Docnet.Core.Exceptions;
+using Docnet.Core.Models;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using TorbeNor.Models;
@@ -32,6 +35,24 @@ public sealed class OpenSaveTests
         doc.Save(ms);
         var size = DocumentInfo.Read(ms.ToArray())!.PageSizes.Single();
         Assert.True(size.Width > size.Height);
+    }
+
+    [Fact]
+    public void ADamagedLockedOrNonPdfFileGivesTheCodesErrorAndALockedOneOpensWithItsPassword()
+    {
+        var pdf = AnnotationTests.Blank();
+        var locked = PasswordProtection.Encrypt(pdf, "s3cret");
+        // Opening (DocumentViewModel.Prepare) reads the comments, of which such a file has none, then
+        // loads the pages: none for a damaged file or one not a PDF (doc.notpdf), the password asked for a locked one.
+        foreach (var (file, needsPassword) in new[] { ("Not a PDF\n"u8.ToArray(), false), (pdf[..(pdf.Length / 2)], false), (locked, true) })
+        {
+            Assert.Empty(PdfAnnotationReader.Read(file));
+            var error = Assert.Throws<DocnetLoadDocumentException>(() => DocLib.Instance.GetDocReader(file, null, new PageDimensions(1)));
+            Assert.Equal(needsPassword, error.ErrorCode == PdfiumNative.PasswordNeeded);
+        }
+        Assert.True(PdfiumNative.TryOpenDocument(locked, out var doc, out var pin, "s3cret"));
+        Assert.Equal(2, PdfiumNative.TryReadPagePointSizes(doc)?.Count);
+        PdfiumNative.CloseDocument(doc, pin);
     }
 
     [Fact]

@@ -35,7 +35,8 @@ public static class PdfAnnotationReader
             var layers = LayerStates(doc);
             for (int i = 0; i < doc.PageCount; i++) result[i] = Page(doc, i, layers);
         }
-        catch (Exception e) when (e is InvalidOperationException or IOException or PdfSharp.Pdf.IO.PdfReaderException) { }
+        // PDFsharp throws a plain Exception on a file cut short (no startxref to read).
+        catch (Exception e) when (e is InvalidOperationException or IOException or PdfSharp.Pdf.IO.PdfReaderException || e.GetType() == typeof(Exception)) { }
         return result;
     }
 

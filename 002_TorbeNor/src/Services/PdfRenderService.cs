@@ -233,6 +233,9 @@ public sealed partial class PdfRenderService : IDisposable
 
     public IReadOnlyList<Size> BasePagePointSizes => _basePoints;
 
+    /// <summary>The password a locked document opens with; null for one without.</summary>
+    public string? Password { get; init; }
+
     internal bool NeedsFormLayer
     {
         get { lock (_lock) return _needsFormLayer; }
@@ -279,7 +282,7 @@ public sealed partial class PdfRenderService : IDisposable
             _mayHaveStaleSpans = AtLeast(bytes, "/ActualText"u8, 3);
             _ = DocLib.Instance;
 
-            if (PdfiumNative.TryOpenDocument(bytes, out _nativeDoc, out _nativePin))
+            if (PdfiumNative.TryOpenDocument(bytes, out _nativeDoc, out _nativePin, Password))
             {
                 // The form layer is needed only when Pdfium reports a form and the census can't
                 // rule out widget annotations.
@@ -328,7 +331,7 @@ public sealed partial class PdfRenderService : IDisposable
             _readerScale = known.Item2;
             return;
         }
-        var reader = DocLib.Instance.GetDocReader(_bytes, new PageDimensions(scale));
+        var reader = DocLib.Instance.GetDocReader(_bytes, Password, new PageDimensions(scale));
         _readers[key] = (reader, scale);
         _reader = reader;
         _readerScale = scale;
@@ -366,7 +369,7 @@ public sealed partial class PdfRenderService : IDisposable
             // if reopening succeeds, otherwise it stays false with no native document.
             var needsFormLayer = _needsFormLayer;
             CloseNativeDocument();
-            if (PdfiumNative.TryOpenDocument(_bytes, out _nativeDoc, out _nativePin))
+            if (PdfiumNative.TryOpenDocument(_bytes, out _nativeDoc, out _nativePin, Password))
                 _needsFormLayer = needsFormLayer;
             // Reopening the document resets the area count that triggers flushes in
             // RenderPageCore.

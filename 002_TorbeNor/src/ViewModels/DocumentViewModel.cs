@@ -5,6 +5,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
+using Docnet.Core.Exceptions;
 using TorbeNor.Models;
 using TorbeNor.Mvvm;
 using TorbeNor.Services;
@@ -45,9 +46,10 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
     /// <summary>
     /// The slow part of opening, for any thread: the comments read (pictures of stamps made again),
     /// the page content without them, and the renderer loaded. An encrypted file keeps its comments
-    /// in its pages, where they are drawn but not edited.
+    /// in its pages, where they are drawn but not edited; one locked with a password is drawn with
+    /// <paramref name="password"/>, and without the right one throws PDFium's password error.
     /// </summary>
-    public static Prepared Prepare(byte[] file)
+    public static Prepared Prepare(byte[] file, string? password = null)
     {
         var marks = AnnotationRoundTrip.Read(file).Where(p => p.Value.Count > 0).ToDictionary(p => p.Key, p => p.Value);
         byte[] working = file;
@@ -65,9 +67,12 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
             try { RestorePictures(file, marks); }
             catch (Exception e) when (e is InvalidOperationException or IOException or PdfSharp.Pdf.IO.PdfReaderException) { }
         }
-        var renderer = new PdfRenderService();
+        var renderer = new PdfRenderService { Password = password };
         // The file itself shows the pages as they are, its comments drawn as their program drew them.
-        renderer.Load(file);
+        // A file PDFium cannot read has no pages.
+        try { renderer.Load(file); }
+        catch (DocnetLoadDocumentException e) when (e.ErrorCode != PdfiumNative.PasswordNeeded) { }
+        catch (DocnetLoadDocumentException) { renderer.Dispose(); throw; }
         if (renderer.PageCount == 0)
         {
             renderer.Dispose();
@@ -104,10 +109,10 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
         ShowFontNotice(prepared.MissingFonts);
     }
 
-    /// <summary>A new tab for a file on disk.</summary>
-    public static async Task<DocumentViewModel> OpenAsync(string path)
+    /// <summary>A new tab for a file on disk (a locked one opened with <paramref name="password"/>).</summary>
+    public static async Task<DocumentViewModel> OpenAsync(string path, string? password = null)
     {
-        var prepared = await Task.Run(() => Prepare(File.ReadAllBytes(path)));
+        var prepared = await Task.Run(() => Prepare(File.ReadAllBytes(path), password));
         return new DocumentViewModel(prepared, path, Path.GetFileName(path));
     }
 

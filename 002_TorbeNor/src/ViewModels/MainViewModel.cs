@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.IO;
+using Docnet.Core.Exceptions;
 using Microsoft.Win32;
 using TorbeNor.Mvvm;
 using TorbeNor.Services;
@@ -54,9 +55,10 @@ public sealed class MainViewModel : ObservableObject
 
     /// <summary>
     /// Opens a PDF in a tab of its own and brings it to the front; one already open is only brought
-    /// to the front. Null when it cannot be read (the user is told why).
+    /// to the front. A PDF locked with a password is opened with <paramref name="password"/>, asked
+    /// for when not given or wrong. Null when it cannot be read (the user is told why) or no password is given.
     /// </summary>
-    public async Task<DocumentViewModel?> Open(string path)
+    public async Task<DocumentViewModel?> Open(string path, string? password = null)
     {
         path = Path.GetFullPath(path);
         if (Documents.FirstOrDefault(d => string.Equals(d.FilePath, path, StringComparison.OrdinalIgnoreCase)) is { } open)
@@ -66,11 +68,17 @@ public sealed class MainViewModel : ObservableObject
         }
         try
         {
-            var doc = await DocumentViewModel.OpenAsync(path);
+            var doc = await DocumentViewModel.OpenAsync(path, password);
             doc.CurrentPage = ReadingMarks.LastPage(path);
             Add(doc);
             RecentFilesService.Visit(path);
             return doc;
+        }
+        catch (DocnetLoadDocumentException e) when (e.ErrorCode == PdfiumNative.PasswordNeeded)
+        {
+            var typed = SoldadexDialog.Prompt(L("doc.open.title"),
+                password == null ? string.Format(L("mid.pfxpw"), Path.GetFileName(path)) : L("msg_bad_password"), "", mask: true);
+            return typed == null ? null : await Open(path, typed);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException)
         {
