@@ -79,7 +79,7 @@ public partial class MainWindow
     private void Menu_Compress(object sender, RoutedEventArgs e)
     {
         var doc = Doc;
-        var bytes = doc?.WorkingBytesSnapshot;
+        var bytes = doc?.BytesToSave();
         if (doc == null || bytes == null) return;
         var t = Loc.Instance;
         try
@@ -106,7 +106,7 @@ public partial class MainWindow
     private void Menu_PdfA(object sender, RoutedEventArgs e)
     {
         var doc = Doc;
-        var bytes = doc?.WorkingBytesSnapshot;
+        var bytes = doc?.BytesToSave();
         if (doc == null || bytes == null) return;
         new PdfADialog(bytes, Path.GetFileNameWithoutExtension(doc.FilePath)) { Owner = this }.ShowDialog();
     }

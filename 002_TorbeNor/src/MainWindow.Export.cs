@@ -54,7 +54,7 @@ public partial class MainWindow
     private async void ExportTo(object sender, string filter, string extension, Action<byte[], Stream> write)
     {
         var doc = Doc;
-        var bytes = doc?.WorkingBytesSnapshot;
+        var bytes = doc?.BytesToSave();
         if (doc == null || bytes == null) return;
         var save = new SaveFileDialog { Filter = filter, FileName = Path.GetFileNameWithoutExtension(doc.FilePath) + extension };
         if (save.ShowDialog(this) != true) return;
@@ -79,7 +79,7 @@ public partial class MainWindow
     private void Menu_ExportImages(object sender, RoutedEventArgs e)
     {
         var doc = Doc;
-        var bytes = doc?.WorkingBytesSnapshot;
+        var bytes = doc?.BytesToSave();
         if (doc == null || bytes == null) return;
         var t = Loc.Instance;
         var save = new SaveFileDialog
@@ -171,7 +171,7 @@ public partial class MainWindow
     private void Menu_Email(object sender, RoutedEventArgs e)
     {
         var doc = Doc;
-        var bytes = doc?.WorkingBytesSnapshot;
+        var bytes = doc?.BytesToSave();
         if (doc == null || bytes == null) return;
         try
         {

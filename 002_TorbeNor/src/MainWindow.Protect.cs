@@ -18,7 +18,7 @@ public partial class MainWindow
     private void Protect_Encrypt(object sender, RoutedEventArgs e)
     {
         var doc = Doc;
-        var bytes = doc?.WorkingBytesSnapshot;
+        var bytes = doc?.BytesToSave();
         if (doc == null || bytes == null) return;
         var t = Loc.Instance;
         if (PasswordProtection.IsEncrypted(bytes))

@@ -157,7 +157,7 @@ public partial class MainWindow
     private void FinishSigning(X509Certificate2 cert, SigningService.SignInfo info)
     {
         var doc = Doc;
-        if (doc?.WorkingBytesSnapshot is not { } bytes) return;
+        if (doc?.BytesToSave() is not { } bytes) return;
         byte[] signed;
         try
         {
@@ -185,7 +185,7 @@ public partial class MainWindow
     private void Sign_DateTimeStamp(object sender, RoutedEventArgs e)
     {
         var doc = Doc;
-        if (doc?.WorkingBytesSnapshot is not { } bytes || !ProGate.Require(ProFeature.Sign, this, Loc.Instance["dts.title"])) return;
+        if (doc?.BytesToSave() is not { } bytes || !ProGate.Require(ProFeature.Sign, this, Loc.Instance["dts.title"])) return;
         string last = SignPrefs.Load().Templates.Select(t => t.TsaUrl).FirstOrDefault(u => !string.IsNullOrWhiteSpace(u)) ?? OfferedTimestampServer;
         if (SoldadexDialog.Prompt(Loc.Instance["dts.title"], Loc.Instance["dts.server"], last) is not { } url || url.Trim().Length == 0) return;
         byte[] stamped;
@@ -200,8 +200,8 @@ public partial class MainWindow
 
     /// <summary>
     /// Writes a signed (or routed) file where the user says, its own place first; the tab then
-    /// shows it: the same tab when it went over the document's file, a new one otherwise. The
-    /// path, or null when not saved.
+    /// shows it as its saved file: the same tab when it went over the document's file, a new one
+    /// otherwise. The path, or null when not saved.
     /// </summary>
     private string? SaveAndShow(DocumentViewModel doc, byte[] bytes, string status)
     {
@@ -221,9 +221,9 @@ public partial class MainWindow
         }
         var shown = doc;
         if (hasFile && string.Equals(Path.GetFullPath(ask.FileName), Path.GetFullPath(doc.FilePath), StringComparison.OrdinalIgnoreCase))
-            doc.ReplaceBytes(bytes);
+            doc.TakeSavedFile(ask.FileName, bytes);
         else if (_shell.OpenNewFromBytes(bytes, status, ask.FileName) is { } opened)
-            shown = opened;
+            (shown = opened).TakeSavedFile(ask.FileName, bytes);
         shown.Status = status;
         shown.AfterSignPath = ask.FileName;
         RefreshSignatureMarks();
@@ -313,7 +313,7 @@ public partial class MainWindow
     private void Route_Click(object sender, RoutedEventArgs e)
     {
         var doc = Doc;
-        if (doc?.WorkingBytesSnapshot is not { } bytes) return;
+        if (doc?.BytesToSave() is not { } bytes) return;
         var current = SigningRouteStore.Read(bytes);
         string listed = current == null ? "" : string.Join(", ", current.Signers.Select(s => new MailPerson(s.Name, s.Email)));
         if (SoldadexDialog.Prompt(Loc.Instance["route.title"], Loc.Instance["route.signers"], listed) is not { } typed) return;

@@ -49,16 +49,19 @@ public sealed partial class DocumentViewModel
 
     /// <summary>
     /// Takes <paramref name="bytes"/>, just written to <paramref name="path"/>, as its own file:
-    /// it is then unchanged, and further saves append to it. Saved under a new name, the file
-    /// keeps where it was read to and its pinned pages.
+    /// it is then unchanged, and further saves append to it; its pages are those written (redactions
+    /// taken out, a signature's field added), their comments taken out as on opening. Saved under a
+    /// new name, the file keeps where it was read to and its pinned pages.
     /// </summary>
     public void TakeSavedFile(string path, byte[] bytes)
     {
         if (FilePath != null && ReadingMarks.CopyTo(FilePath, path)) ReadingMarks.Save();
         _fileBytes = bytes;
-        _cleanWorking = _working;
         _markedInFile.Clear();
         foreach (var p in Pages.Where(p => p.Annotations.Any(a => !a.IsTransient))) _markedInFile.Add(p.Index);
+        SetWorking(_markedInFile.Count == 0 ? bytes
+            : IncrementalAnnotService.Save(bytes, _markedInFile.Select(i => new IncrementalAnnotService.Page(i, [])).ToList()));
+        _cleanWorking = _working;
         FilePath = path;
         _history.MarkSaved();
         RecentFilesService.Visit(path);
