@@ -92,6 +92,14 @@ public sealed class PageTests
         // 400 wide onto 595: scale 1.4882, centred from the foot by (841.89 - 300 * 1.4882) / 2.
         Assert.Equal([15, 227, 89, 272], RectOf(resized.Pages[0]));
         Assert.Equal([10, 20, 60, 50], RectOf(resized.Pages[1]));
+
+        // A cropped page is fitted by its media box as well: the comments, as shown from the crop
+        // box's corner, move with the content under them (the square's top left shows at 5, 692).
+        var cropped = PageEdits.Crop(Pdf((595, 842)), [0], left: 5, top: 100, right: 50, bottom: 10);
+        var fit = PageEdits.ResizeFits(cropped, [0], 612, 792)[0];
+        using var letter = Open(PageEdits.Resize(cropped, [0], 612, 792));
+        var square = RectOf(letter.Pages[0]);
+        Assert.Equal([square[0], 792 - square[3]], [Math.Round(5 * fit.Scale + fit.OffsetX * 0.75), Math.Round(692 * fit.Scale + fit.OffsetY * 0.75)]);
     }
 
     /// <summary>Four pages, bookmarks "A" (page 1) over "A.1" (page 2) and "B" (page 3) over "B.1" (page 4), a form field on pages 2 and 4.</summary>

@@ -94,6 +94,29 @@ public static class PageEdits
         return PageResizeService.Resize(upright, turned, heightPt, widthPt);
     }
 
+    /// <summary>
+    /// Where <see cref="Resize"/> puts each page's content as shown, in Base units (1/96 inch) from
+    /// the page's top-left corner: its media box is fitted to the new size, so a cropped page's
+    /// content moves with the place of its crop box in the media box.
+    /// </summary>
+    public static Dictionary<int, PageResizeService.Placement> ResizeFits(byte[] pdf, IReadOnlyCollection<int> pages, double widthPt, double heightPt)
+    {
+        using var doc = PdfReader.Open(new MemoryStream(pdf, false), PdfDocumentOpenMode.Import);
+        var fits = new Dictionary<int, PageResizeService.Placement>();
+        foreach (int i in pages.Where(i => i >= 0 && i < doc.PageCount))
+        {
+            var frame = PageFrame.Of(doc.Pages[i]);
+            var (w, h) = frame.Rotate % 180 == 0 ? (frame.W, frame.H) : (frame.H, frame.W);
+            // A page of that size already is left as it is, crop box and all.
+            if (Math.Abs(w - widthPt) < 0.01 && Math.Abs(h - heightPt) < 0.01) { fits[i] = new(1, 0, 0); continue; }
+            var (x0, y0, x1, y1) = Visible(doc.Pages[i]);
+            var (a, b) = (frame.ToDisplay(x0, y0), frame.ToDisplay(x1, y1));
+            var fit = PageResizeService.Fit(w, h, widthPt, heightPt);
+            fits[i] = new(fit.Scale, fit.OffsetX * 4 / 3 + Math.Min(a.X, b.X) * fit.Scale, fit.OffsetY * 4 / 3 + Math.Min(a.Y, b.Y) * fit.Scale);
+        }
+        return fits;
+    }
+
     /// <summary>The pages of <paramref name="other"/> let in before the page at <paramref name="at"/> (the page count: at the end).</summary>
     public static byte[] Insert(byte[] pdf, int at, byte[] other) => Edit(pdf, doc =>
     {

@@ -26,12 +26,15 @@ public sealed partial class DocumentViewModel
             horizontal ? q => new Point(p.BaseWidth - q.X, q.Y) : q => new Point(q.X, p.BaseHeight - q.Y)));
 
     /// <summary>Gives the pages another paper size (points, as shown): the content scaled to fit and centred.</summary>
-    public void ResizePages(IReadOnlyCollection<int> pages, double widthPt, double heightPt) =>
+    public void ResizePages(IReadOnlyCollection<int> pages, double widthPt, double heightPt)
+    {
+        var fits = PageEdits.ResizeFits(_working, pages, widthPt, heightPt);
         ChangePages(PageEdits.Resize(_working, pages, widthPt, heightPt), pages, (a, p) =>
         {
-            var fit = PageResizeService.Fit(p.BaseWidth, p.BaseHeight, widthPt * DipPerPoint, heightPt * DipPerPoint);
+            var fit = fits[p.Index];
             AnnotationTransform.Apply(a, q => new Point(q.X * fit.Scale + fit.OffsetX, q.Y * fit.Scale + fit.OffsetY));
         });
+    }
 
     /// <summary>Crops the pages by margins in points at their left, top, right and bottom as shown.</summary>
     public void CropPages(IReadOnlyCollection<int> pages, double left, double top, double right, double bottom) =>
