@@ -142,5 +142,10 @@ public sealed class ProtectTests
         var profile = intent.Elements.GetDictionary("/DestOutputProfile")!.Stream.UnfilteredValue;
         Assert.Equal(profile.Length, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(profile));
         Assert.Equal("acspmntrRGB ", System.Text.Encoding.ASCII.GetString(profile, 36, 4) + System.Text.Encoding.ASCII.GetString(profile, 12, 8));
+
+        // Text in a font the file does not carry cannot be made PDF/A: the report says why (the batch's reason for failing it).
+        PdfAService.Convert(Pdf(Line(700, "Hello")), out var failed, PdfAService.Level.A2b);
+        Assert.False(failed.Passes);
+        Assert.Contains(failed.Problems, p => !p.Fixable && p.Say().Contains("Helvetica"));
     }
 }
