@@ -134,7 +134,8 @@ public partial class App
             Shutdown();
             return;
         }
-        var work = Task.Run(() => OfficeMailRun.Run(jobPath, engine, InsertSources.ToPdfOrNull));
+        // Attachments are made into pages as the batch makes them: WPF draws an SVG, so the work has an STA thread.
+        var work = StaThread.Run(() => OfficeMailRun.Run(jobPath, engine, InsertSources.ToPdfOrNull));
         new SaveProgressDialog(work, L("office.title"), L("office.mailjob"), string.Join(", ", job.Items.Select(i => i.Title))).ShowDialog();
         List<string> written;
         try { written = await work; }
