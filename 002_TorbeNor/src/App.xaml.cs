@@ -32,7 +32,7 @@ public partial class App : Application
         }
     }
 
-    /// <summary>The main window, themed, shown and made the one whose closing ends the program.</summary>
+    /// <summary>The main window, themed and shown; the program ends when its last window (a torn-off one too) closes.</summary>
     private MainWindow ShowMain()
     {
         if (MainWindow is MainWindow shown) return shown;
@@ -40,7 +40,7 @@ public partial class App : Application
         MainWindow = main;
         ThemeService.Initialize(main, ThemeService.ModeFor(AppSettings.Current.Theme));
         main.Show();
-        ShutdownMode = ShutdownMode.OnMainWindowClose;
+        ShutdownMode = ShutdownMode.OnLastWindowClose;
         return main;
     }
 

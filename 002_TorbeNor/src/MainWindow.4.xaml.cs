@@ -166,8 +166,11 @@ namespace TorbeNor
         private void CheckLicenseOnStartup()
         {
             RefreshProGates();
-            // site license changes retune the gates live
-            SiteLicenseService.Changed += () => Dispatcher.BeginInvoke(new Action(RefreshProGates));
+            // site license changes retune the gates live, in every window
+            SiteLicenseService.Changed += () => Dispatcher.BeginInvoke(new Action(() =>
+            {
+                foreach (var window in Application.Current.Windows.OfType<MainWindow>()) window.RefreshProGates();
+            }));
             // Not awaited; the gates update through Changed when the refresh completes.
             SiteLicenseService.RefreshAsync();
             // Re-check the site license every six hours.

@@ -55,6 +55,9 @@ public partial class MainWindow
 
     private static string L(string key) => Loc.Instance[key];
 
+    /// <summary>The start-up checks have run in the program's first window.</summary>
+    private static bool _checksRun;
+
     public MainWindow()
     {
         InitializeComponent();
@@ -70,6 +73,9 @@ public partial class MainWindow
         {
             ArrangeStart(StartLayout.ActualWidth);
             _shell.Start.Refresh(_shell.Recent);
+            // The start-up checks are the program's, once; a window torn off later only takes the licence's gates.
+            if (_checksRun) { RefreshProGates(); return; }
+            _checksRun = true;
             CheckLicenseOnStartup();
             CheckPendingLicenseRequest();
             CheckUpdatesOnStartup();
