@@ -431,7 +431,7 @@ public partial class MainWindow : FluentWindow
         RulerUnitButton = new TextBlock();
         rulerUnitHost.Child = RulerUnitButton;
         TopRuler = new Views.RulerBar();
-        LeftRuler = new Views.RulerBar();
+        LeftRuler = new Views.RulerBar { Horizontal = false };
         PagesList = new ListBox();
         PagesList.PreviewMouseWheel += PagesList_PreviewMouseWheel;
         PagesList.PreviewMouseDown += PagesList_PreviewMouseDown;
