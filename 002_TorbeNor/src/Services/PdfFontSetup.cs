@@ -26,8 +26,11 @@ public static class PdfFontSetup
     private static bool _done;
     private static Dictionary<string, List<Installed>>? _index;
 
-    /// <summary>One face in a font file; <see cref="Index"/> counts faces within a collection.</summary>
-    private sealed record Installed(string Path, int Index, bool Bold, bool Italic);
+    /// <summary>
+    /// One face in a font file; <see cref="Index"/> counts faces within a collection, <see cref="Width"/>
+    /// and <see cref="Weight"/> are its OS/2 width class (5 normal) and weight class (400 regular, 700 bold).
+    /// </summary>
+    private sealed record Installed(string Path, int Index, bool Bold, bool Italic, int Width, int Weight);
 
     /// <summary>Installs the resolver once per process; later calls return at once.</summary>
     public static void Ensure()
@@ -61,8 +64,10 @@ public static class PdfFontSetup
     {
         if (string.IsNullOrWhiteSpace(family) || !Index().TryGetValue(family.Trim().ToLowerInvariant(), out var faces))
             return null;
-        // Style misses cost: slant 1, weight 2, so a bold face is preferred over an italic one for bold italic.
-        return faces.OrderBy(f => (f.Bold == bold ? 0 : 2) + (f.Italic == italic ? 0 : 1)).First();
+        // Style misses cost: slant 1, weight 2, so a bold face is preferred over an italic one for bold italic;
+        // among faces alike in style, the normal width before a condensed or expanded one, then the nearest weight.
+        return faces.OrderBy(f => (f.Bold == bold ? 0 : 2) + (f.Italic == italic ? 0 : 1))
+            .ThenBy(f => Math.Abs(f.Width - 5)).ThenBy(f => Math.Abs(f.Weight - (bold ? 700 : 400))).First();
     }
 
     private static readonly Dictionary<Installed, byte[]?> Loaded = new();
@@ -165,12 +170,14 @@ public static class PdfFontSetup
             }
             if (name == null || headT == null || headT.Length < 46) continue;
             bool bold = (headT[45] & 1) != 0, italic = (headT[45] & 2) != 0;
+            int width = 5, weight = bold ? 700 : 400;
             if (os2 is { Length: >= 64 })
             {
-                bold |= (os2[4] << 8 | os2[5]) >= 600;
+                (weight, width) = (os2[4] << 8 | os2[5], os2[6] << 8 | os2[7]);
+                bold |= weight >= 600;
                 italic |= (os2[63] & 1) != 0;
             }
-            var face = new Installed(file, i, bold, italic);
+            var face = new Installed(file, i, bold, italic, width, weight);
             foreach (var id in new[] { 1, 16, 4 })
                 if (Eot.NameIn(name, 0, id) is { } family)
                 {
