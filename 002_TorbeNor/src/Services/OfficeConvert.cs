@@ -46,8 +46,20 @@ public static class OfficeConvert
     {
         var found = new List<OfficeEngine>();
         if (OperatingSystem.IsWindows() && Type.GetTypeFromProgID(ProgId(kind)) != null) found.Add(OfficeEngine.MsOffice);
-        if (SofficePath() != null) found.Add(OfficeEngine.LibreOffice);
+        if (SofficePath() is { } soffice && HasLibreOfficePart(soffice, kind)) found.Add(OfficeEngine.LibreOffice);
         return found;
+    }
+
+    /// <summary>
+    /// LibreOffice's part for a kind is installed (Writer, Calc, Impress, which may come apart):
+    /// its library lies beside soffice's program, in Frameworks on a Mac.
+    /// </summary>
+    private static bool HasLibreOfficePart(string soffice, OfficeKind kind)
+    {
+        string folder = Path.GetDirectoryName(new FileInfo(soffice).ResolveLinkTarget(true)?.FullName ?? soffice)!;
+        string part = kind switch { OfficeKind.Excel => "sclo", OfficeKind.PowerPoint => "sdlo", _ => "swlo" };
+        return OperatingSystem.IsWindows() ? File.Exists(Path.Combine(folder, part + ".dll"))
+            : File.Exists(Path.Combine(folder, "lib" + part + ".so")) || File.Exists(Path.Combine(folder, "..", "Frameworks", "lib" + part + ".dylib"));
     }
 
     /// <summary>LibreOffice's program: soffice on the PATH, else in its usual folders; null when it is not installed.</summary>
