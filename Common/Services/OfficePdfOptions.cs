@@ -57,6 +57,13 @@ public sealed class OfficePdfOptions
     [DataMember]
     public string MailFolder { get; set; } = "";
 
+    /// <summary>
+    /// The serializer makes the object without its initialisers: the defaults are set before the
+    /// file is read, so a field the file lacks keeps its default.
+    /// </summary>
+    [OnDeserializing]
+    private void SetDefaults(StreamingContext context) => (Bookmarks, MailAttach, Overwrite, MailMerge, MailFolder) = (true, true, true, true, "");
+
     /// <summary>%LOCALAPPDATA%\torbeNor, beside the desktop app's settings.json.</summary>
     public static string DefaultFolder => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "torbeNor");

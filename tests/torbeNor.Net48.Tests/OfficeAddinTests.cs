@@ -97,6 +97,16 @@ public sealed class OfficeAddinTests
     }
 
     [Fact]
+    public void AnOptionsFileWithoutAFieldKeepsItsDefault()
+    {
+        using var box = new Sandbox();
+        File.WriteAllText(Path.Combine(box.Folder, OfficePdfOptions.FileName), "{\"PdfA\":true}");
+        var read = OfficePdfOptions.Load(box.Folder);
+        Assert.True(read.PdfA && read.Bookmarks && read.MailAttach && read.Overwrite && read.MailMerge);
+        Assert.False(read.ForScreen);
+    }
+
+    [Fact]
     public void OptionsAndOpenAppStartTorbeNor()
     {
         using var box = new Sandbox();
