@@ -131,6 +131,26 @@ public sealed class SigningTests
     }
 
     [Fact]
+    public void TheValidationDataOfAFileWithACrossReferenceStreamChangesNothingSigned()
+    {
+        using var home = new TempHome();
+        // The file's last section a cross-reference stream, as a file saved with object streams has: the updates follow it.
+        var pdf = Pdf();
+        string all = Encoding.Latin1.GetString(pdf), trailer = IncrementalAnnotService.LastTrailer(all);
+        var section = new StringBuilder();
+        XrefSection.Append(section, pdf.Length, new Dictionary<int, int>(), IncrementalAnnotService.DictInt(trailer, "Size"),
+            IncrementalAnnotService.RefNum(trailer, "Root"), IncrementalAnnotService.LastInt(all, "startxref"), null, null, asStream: true);
+        pdf = [.. pdf, .. Encoding.Latin1.GetBytes(section.ToString())];
+        var cert = NewId(home.Folder, "Ann");
+
+        var signed = SigningService.Sign(pdf, cert, Info(ltv: true), null);
+        Assert.Contains("/Type /XRef", Encoding.Latin1.GetString(signed, pdf.Length, signed.Length - pdf.Length));
+        Assert.Equal((true, SignatureInfo.Standing.Sealed), Assert.Single(SignatureValidator.Validate(signed)) is var s ? (s.HasLtv, s.Status) : default);
+        var certified = SignatureValidator.Validate(SigningService.Sign(pdf, cert, Info(certify: 1, ltv: true), null));
+        Assert.Equal(SignatureInfo.Standing.Sealed, Assert.Single(certified).Status);
+    }
+
+    [Fact]
     public void ATimestampedSignatureCarriesTheStandInAuthoritysToken()
     {
         using var home = new TempHome();

@@ -101,8 +101,10 @@ public static class RevisionHistory
             int size = IncrementalAnnotService.DictInt(original, "Size");
             int root = IncrementalAnnotService.RefNum(original, "Root");
             // An update that points the trailer at a different catalog changes the document, not
-            // just its validation data.
-            if (IncrementalAnnotService.RefNum(IncrementalAnnotService.LastTrailer(appended), "Root") != root)
+            // just its validation data. Its trailer is a classic one or its cross-reference stream's dictionary.
+            var updateXref = PdfXref.For(Latin1.GetString(bytes, 0, revision.End));
+            string updated = updateXref.TrailerDict.Length > 0 ? updateXref.TrailerDict : IncrementalAnnotService.LastTrailer(appended);
+            if (IncrementalAnnotService.RefNum(updated, "Root") != root)
                 return false;
             foreach (var (n, _, bodyStart) in Objects(appended))
             {
