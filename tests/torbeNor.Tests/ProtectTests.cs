@@ -94,7 +94,8 @@ public sealed class ProtectTests
         Assert.Contains(found, i => i.What == HiddenInfo.Kind.Attachments && i.Value == "budget.xlsx");
 
         var cleaned = HiddenInfo.Find(HiddenInfo.Remove(pdf, [HiddenInfo.Kind.Metadata, HiddenInfo.Kind.JavaScript]));
-        Assert.DoesNotContain(cleaned, i => i.Value.Contains("Ann Secret") || i.What == HiddenInfo.Kind.JavaScript);
+        // Nothing of the document details is left, not even what PDFsharp writes on saving.
+        Assert.DoesNotContain(cleaned, i => i.What is HiddenInfo.Kind.Metadata or HiddenInfo.Kind.JavaScript);
         Assert.Contains(cleaned, i => i.What == HiddenInfo.Kind.Attachments);
         Assert.DoesNotContain(HiddenInfo.Find(HiddenInfo.Remove(pdf, [HiddenInfo.Kind.Attachments])), i => i.What == HiddenInfo.Kind.Attachments);
     }

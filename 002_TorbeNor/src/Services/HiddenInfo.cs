@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
@@ -74,7 +75,21 @@ public static class HiddenInfo
         }
         using var output = new MemoryStream();
         doc.Save(output, false);
-        return output.ToArray();
+        return kinds.Contains(Kind.Metadata) ? WithoutSaverMarks(output.ToArray()) : output.ToArray();
+    }
+
+    /// <summary>
+    /// The file as PDFsharp saved it, without the Creator, Producer and XMP packet it writes on every
+    /// save: overwritten with spaces, so no object moves and the cross-reference table still holds.
+    /// </summary>
+    private static byte[] WithoutSaverMarks(byte[] pdf)
+    {
+        string all = System.Text.Encoding.Latin1.GetString(pdf);
+        var text = all.ToCharArray();
+        foreach (Match m in Regex.Matches(all, @"/(Creator|Producer)\s*(\((?:\\.|[^\\)])*\)|<[^>]*>)|/Metadata\s+\d+\s+\d+\s+R|(?<=/Type\s*/Metadata[^>]*>>\s*stream\r?\n).*?(?=\r?\nendstream)",
+                     RegexOptions.Singleline))
+            Array.Fill(text, ' ', m.Index, m.Length);
+        return System.Text.Encoding.Latin1.GetBytes(text);
     }
 
     /// <summary>The document's scripts: named ones, the opening action's, and those of links and fields.</summary>
