@@ -105,6 +105,17 @@ public sealed class PrinterTests : IDisposable
         Assert.False(File.Exists(Path.Combine(_box.Spool, "drivers", Engine)));
     }
 
+    [Fact]
+    public void JobsSeenTogetherEachGetASessionFolderOfTheirOwn()
+    {
+        string root = Path.Combine(_box.Folder, "torbeNor-print");
+        var now = new DateTime(2025, 3, 4, 10, 20, 30, 400);
+        var sessions = Enumerable.Range(0, 20).Select(_ => PrintWatch.Watcher.NewSession(root, now)).ToList();
+        Assert.Equal(20, sessions.Distinct().Count());
+        Assert.All(sessions, s => Assert.True(Directory.Exists(s)));
+        Assert.Equal(new[] { "20250304-102030-400", "20250304-102030-400-2" }, sessions.Take(2).Select(Path.GetFileName));
+    }
+
     public void Dispose()
     {
         _box.Dispose();

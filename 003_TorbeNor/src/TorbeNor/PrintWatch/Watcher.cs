@@ -302,9 +302,7 @@ internal sealed class Watcher
 
     private static string StartWindow()
     {
-        string session = Path.Combine(Path.GetTempPath(), "torbeNor-print",
-            DateTime.Now.ToString("yyyyMMdd-HHmmss-fff"));
-        Directory.CreateDirectory(session);
+        string session = NewSession(Path.Combine(Path.GetTempPath(), "torbeNor-print"), DateTime.Now);
 
         // The editor sits one folder up from this program unless TORBENOR_EXE names another.
         string exe = Environment.GetEnvironmentVariable("TORBENOR_EXE");
@@ -320,6 +318,23 @@ internal sealed class Watcher
         {
             Log("torbeNor.exe not found at " + exe);
         }
+        return session;
+    }
+
+    /// <summary>
+    /// A session folder of its own under <paramref name="root"/>, named by the time; jobs first
+    /// seen in the same millisecond get -2, -3, … after the stamp, so none shares another's data
+    /// and done marker.
+    /// </summary>
+    internal static string NewSession(string root, DateTime now)
+    {
+        string stamp = Path.Combine(root, now.ToString("yyyyMMdd-HHmmss-fff"));
+        string session = stamp;
+        for (int n = 2; Directory.Exists(session); n++)
+        {
+            session = stamp + "-" + n;
+        }
+        Directory.CreateDirectory(session);
         return session;
     }
 
