@@ -77,7 +77,8 @@ public partial class App
             var made = await Task.Run<(byte[] Pdf, string Title)?>(() =>
             {
                 if (PrintJobFolder.Wait(folder, PrintWait) is not { } printed) return null;
-                var pdf = printed.Spool ? PrintedJob.FromSpool(printed.Data) : printed.Data;
+                // A PDF from Windows' own PDF driver has its thinnest lines (0.5 pt) drawn as hairlines.
+                var pdf = printed.Spool ? PrintedJob.FromSpool(printed.Data) : PrintedLines.Thin(printed.Data);
                 if (pdf != null && choices.AsPictures) pdf = PrintedJob.AsPictures(pdf);
                 return pdf == null ? null : (pdf, printed.Title);
             });

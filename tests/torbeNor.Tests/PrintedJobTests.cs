@@ -8,8 +8,8 @@ namespace TorbeNor.Tests;
 /// <summary>A printed job's spool file, as the print watcher hands it to the editor, turned into a PDF.</summary>
 public sealed class PrintedJobTests
 {
-    /// <summary>An EMF page of an A4 printer at 600 dpi: Thai text in a font this machine lacks, and a filled triangle.</summary>
-    private static byte[] EmfPage(string text)
+    /// <summary>An EMF page of an A4 printer at 600 dpi: Thai text in a font (by default one this machine lacks), and a filled triangle.</summary>
+    private static byte[] EmfPage(string text, string font = "Tahoma")
     {
         var records = new List<byte[]>();
         byte[] Rec(int type, params object[] fields)
@@ -25,9 +25,9 @@ public sealed class PrintedJobTests
             return r;
         }
         var face = new byte[64];
-        Encoding.Unicode.GetBytes("Tahoma").CopyTo(face, 0);
+        Encoding.Unicode.GetBytes(font).CopyTo(face, 0);
         // LOGFONTW: height -200 px (24 pt at 600 dpi), weight 400, then the face name.
-        records.Add(Rec(82, 1, -200, 0, 0, 0, 400, 0, 0, 0, 0, face));
+        records.Add(Rec(82, 1, -200, 0, 0, 0, 400, 0, 0, face));
         records.Add(Rec(37, 1));                                            // SELECTOBJECT
         records.Add(Rec(24, 0x8B3E1A));                                     // SETTEXTCOLOR
         var chars = Encoding.Unicode.GetBytes(text);
@@ -88,6 +88,31 @@ public sealed class PrintedJobTests
         Assert.Equal("หน้าสอง", ThaiPdfTextTests.PageText(pdf, 1).Trim());
         Assert.Matches(@"^/[A-Z]{6}\+", ThaiPdfTextTests.EmbeddedFont(pdf).BaseFont);
         Assert.Contains("รายงานประจำเดือน", Encoding.UTF8.GetString(pdf));   // the title, in the XMP
+    }
+
+    [Fact]
+    public void AFontTheJobCarriesIsTheOneEmbedded()
+    {
+        // A face this machine lacks: its Thai face with every name in it changed, carried as a font record (0, 1 file, its length, then the font at 16).
+        var font = CidFontEmbedder.FontBytes!.ToArray();
+        string family = Eot.Name(font, 1)!, renamed = "Q" + family[1..];
+        var (at, length) = SubsetFont.Face.Read(font)!.Tables["name"];
+        foreach (var encoding in new[] { Encoding.BigEndianUnicode, Encoding.ASCII })
+        {
+            byte[] from = encoding.GetBytes(family), to = encoding.GetBytes(renamed);
+            for (int i = at; i + from.Length <= at + length; i++)
+                if (font.AsSpan(i, from.Length).SequenceEqual(from)) to.CopyTo(font, i);
+        }
+        byte[] record = [.. BitConverter.GetBytes(0), .. BitConverter.GetBytes(1), .. BitConverter.GetBytes(font.Length), .. new byte[4], .. font];
+        var job = SpoolFile.Read([.. Spool("carried", EmfPage("ภาษาไทย", renamed)),
+            .. BitConverter.GetBytes((int)SpoolFile.Rec.EngineFont), .. BitConverter.GetBytes(record.Length), .. record])!;
+        Assert.Equal(record, job.FontRecords.Single());
+
+        var pdf = MetafilePdf.PagesToPdf(job.Pages, null, null, job.FontRecords)!;
+        Assert.Contains("+" + renamed, ThaiPdfTextTests.EmbeddedFont(pdf).BaseFont);
+        Assert.Equal("ภาษาไทย", ThaiPdfTextTests.PageText(pdf).Trim());
+        // Not carried, the face is missing here: the page is written in the program's Thai face.
+        Assert.DoesNotContain(renamed, ThaiPdfTextTests.EmbeddedFont(MetafilePdf.PagesToPdf(job.Pages, null, null)!).BaseFont);
     }
 
     [Fact]

@@ -9,9 +9,10 @@ namespace TorbeNor.Services;
 /// <summary>
 /// Draws the pages of a print job - one Enhanced Metafile (EMF) each, as the printer's spool file
 /// holds them - into a PDF: lines, shapes and paths as PDF paths, pictures as images, and text as
-/// text in the fonts the job named, embedded as subsets with a /ToUnicode map, so the printout can
-/// be searched and copied. The GDI records that printing programs write are read; EMF+ comments are
-/// passed over, since every dual EMF+ page carries the same drawing as GDI records too.
+/// text in the fonts the job named (those its spool file carried first), embedded through
+/// <see cref="PrintedFonts"/> as subsets with a /ToUnicode map, so the printout can be searched
+/// and copied. The GDI records that printing programs write are read; EMF+ comments are passed
+/// over, since every dual EMF+ page carries the same drawing as GDI records too.
 /// วาดหน้ากระดาษจากไฟล์สพูลของงานพิมพ์ลงใน PDF
 /// </summary>
 public static class MetafilePdf
@@ -24,13 +25,15 @@ public static class MetafilePdf
 
     /// <summary>
     /// The pages as one PDF, each the size of its metafile's frame; <paramref name="title"/> becomes the
-    /// document title. Pages that are no EMF are left out. Null when no page could be drawn.
+    /// document title, and the fonts of <paramref name="carried"/> (the spool's font records) are
+    /// drawn with before installed ones. Pages that are no EMF are left out. Null when no page could be drawn.
     /// </summary>
-    public static byte[]? PagesToPdf(IReadOnlyList<byte[]> pages, string? title, Action<int, int>? progress)
+    public static byte[]? PagesToPdf(IReadOnlyList<byte[]> pages, string? title, Action<int, int>? progress, IReadOnlyList<byte[]>? carried = null)
     {
         using var doc = new PdfDocument();
         if (!string.IsNullOrEmpty(title)) doc.Info.Title = title;
-        var fonts = new Fonts(doc);
+        var fonts = new PrintedFonts(doc);
+        foreach (var record in carried ?? []) fonts.Carry(record);
         for (int i = 0; i < pages.Count; i++)
         {
             if (IsEmf(pages[i]))
@@ -45,48 +48,6 @@ public static class MetafilePdf
         using var ms = new MemoryStream();
         doc.Save(ms, false);
         return ms.ToArray();
-    }
-
-    /// <summary>The job's fonts: one Type0 font per face, its glyphs gathered over every page and cut at the end.</summary>
-    private sealed class Fonts(PdfDocument doc)
-    {
-        public sealed class Used
-        {
-            public required SubsetFont.Face Face;
-            public required byte[] Bytes;
-            public required PdfDictionary Type0;
-            public readonly Dictionary<int, string> Letters = new();
-            public Dictionary<int, char>? Reverse;
-        }
-
-        private readonly Dictionary<string, Used?> _byName = new(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<byte[], Used> _byBytes = new(ReferenceEqualityComparer.Instance);
-
-        /// <summary>
-        /// The face the job asked for, nearest in weight and slant; with <paramref name="exact"/> false a
-        /// family the machine lacks, or may not embed, gives way to the Thai face the program writes with.
-        /// </summary>
-        public Used? For(string family, bool bold, bool italic, bool exact)
-        {
-            string key = family + "|" + bold + "|" + italic + "|" + exact;
-            if (_byName.TryGetValue(key, out var hit)) return hit;
-            byte[]? bytes = PdfFontSetup.FontFile(family, bold, italic) is { } raw ? CidFontEmbedder.ToEmbeddable(raw) : null;
-            if (bytes == null && !exact) bytes = CidFontEmbedder.FontBytes;
-            Used? used = null;
-            if (bytes != null && !_byBytes.TryGetValue(bytes, out used) && SubsetFont.Face.Read(bytes) is { UnitsPerEm: > 0 } face)
-            {
-                var type0 = new PdfDictionary(doc);
-                doc.Internals.AddObject(type0);      // reserved now so pages can name it; filled in by Finish
-                _byBytes[bytes] = used = new Used { Face = face, Bytes = bytes, Type0 = type0 };
-            }
-            return _byName[key] = used;
-        }
-
-        public void Finish()
-        {
-            foreach (var u in _byBytes.Values)
-                CidFontEmbedder.AddFont(doc, u.Face, u.Bytes, u.Letters, new SortedSet<int>(u.Letters.Keys), u.Type0);
-        }
     }
 
     private sealed record Pen(int Style, double Width, byte R, byte G, byte B);
@@ -119,7 +80,7 @@ public static class MetafilePdf
     private sealed class Painter
     {
         private readonly PdfDocument _doc;
-        private readonly Fonts _fonts;
+        private readonly PrintedFonts _fonts;
         private readonly byte[] _b;
         private readonly StringBuilder _out = new("q\n");
         private readonly Dictionary<uint, object> _objects = new();
@@ -131,7 +92,7 @@ public static class MetafilePdf
         private string _donePath = "";
         private int _images;
 
-        public Painter(PdfDocument doc, Fonts fonts, byte[] emf) { _doc = doc; _fonts = fonts; _b = emf; }
+        public Painter(PdfDocument doc, PrintedFonts fonts, byte[] emf) { _doc = doc; _fonts = fonts; _b = emf; }
 
         public void Run()
         {
@@ -601,10 +562,11 @@ public static class MetafilePdf
             string text = Encoding.Unicode.GetString(_b, r + offStr, 2 * n);
             if (text.Trim().Length == 0) return;
             var lf = _s.Font;
-            var font = _fonts.For(lf.Face, lf.Weight >= 600, lf.Italic, glyphIndex);
-            // Letters the named face cannot draw (Thai in a Latin face) are written in the program's Thai face.
-            if (font != null && !glyphIndex && ThaiShaper.Shape(font.Bytes, text) is { } trial && trial.Glyphs.Any(g => g.GlyphId == 0))
-                font = _fonts.For("", lf.Weight >= 600, lf.Italic, false) ?? font;
+            bool bold = lf.Weight >= 600;
+            var font = Face(lf.Face, bold, lf.Italic);
+            // A family the machine lacks, or letters the named face cannot draw (Thai in a Latin face), are written in the program's Thai face.
+            if (!glyphIndex && (font == null || ThaiShaper.Shape(font.Face.Data, text) is { } trial && trial.Glyphs.Any(g => g.GlyphId == 0)))
+                font = ThaiFace(bold) ?? font;
             if (font == null) return;
             var face = font.Face;
 
@@ -628,22 +590,18 @@ public static class MetafilePdf
             var placed = new List<(int Gid, double X, double Y)>();
             if (glyphIndex)
             {
-                font.Reverse ??= CidFontEmbedder.Reverse(face);
                 double pen = 0, rise = 0;
                 for (int i = 0; i < n; i++)
                 {
                     int gid = text[i];
                     placed.Add((gid, pen, rise));
-                    if (gid < face.Glyphs)
-                        font.Letters.TryAdd(gid, font.Reverse.TryGetValue(gid, out var c) ? c.ToString() : "");
                     pen += dx != null ? dx[i] * face.UnitsPerEm / em : gid < face.Glyphs ? face.Metric(gid).Advance : 0;
                     if (dy != null) rise -= dy[i] * face.UnitsPerEm / em;
                 }
             }
             else
             {
-                if (ThaiShaper.Shape(font.Bytes, text) is not { } shaped) return;
-                CidFontEmbedder.Letters(face, text, shaped, font.Letters);
+                if (ThaiShaper.Shape(face.Data, text) is not { } shaped) return;
                 // Each cluster starts where the spacing array puts its first character; within it the shaper's advances hold.
                 var starts = new double[n + 1];
                 for (int i = 0; i < n; i++) starts[i + 1] = starts[i] + (dx != null ? dx[i] * face.UnitsPerEm / em : 0);
@@ -657,6 +615,7 @@ public static class MetafilePdf
                 }
             }
             if (placed.Count == 0) return;
+            font.Used.UnionWith(placed.Select(p => p.Gid).Where(g => g < face.Glyphs));
             double width = dx != null ? dx.Sum() * face.UnitsPerEm / em
                 : placed[^1].X + (placed[^1].Gid < face.Glyphs ? face.Metric(placed[^1].Gid).Advance : 0);
 
@@ -680,12 +639,12 @@ public static class MetafilePdf
 
             var xo = _page.Resources.Elements.GetDictionary("/Font");
             if (xo == null) _page.Resources.Elements["/Font"] = xo = new PdfDictionary(_doc);
-            string name = "/F" + font.Type0.Reference!.ObjectNumber;
+            string name = "/" + font.Res;
             xo.Elements[name] = font.Type0.Reference;
             if (!glyphIndex)
             {
                 _out.Append("/Span << /ActualText <FEFF");
-                foreach (char c in text) _out.Append(((int)c).ToString("X4"));
+                foreach (char c in PrintedFonts.Readable(text)) _out.Append(((int)c).ToString("X4"));
                 _out.Append("> >> BDC\n");
             }
             var (tr, tg, tb) = _s.TextColour;
@@ -697,6 +656,15 @@ public static class MetafilePdf
             }
             _out.Append(glyphIndex ? "ET\n" : "ET\nEMC\n");
         }
+
+        /// <summary>The face the job asks for - one its spool file carried, else an installed one - nearest in weight and slant.</summary>
+        private PrintedFonts.Embedded? Face(string family, bool bold, bool italic)
+            => (_fonts.Carried(family, bold, italic) ?? PdfFontSetup.FontUri(family, bold, italic)) is { } file ? _fonts.For(file) : null;
+
+        /// <summary>The Thai face the program writes with: Sarabun (shipped beside it), else the first Thai-capable face installed.</summary>
+        private PrintedFonts.Embedded? ThaiFace(bool bold)
+            => new[] { "Sarabun" }.Concat(PdfFontSetup.ThaiFallbacks).Select(f => Face(f, bold, false))
+                .FirstOrDefault(e => e != null && e.Face.Map.ContainsKey('\u0E01'));
 
         /// <summary>The Windows cell height (usWinAscent + usWinDescent, else the hhea values) that a positive LOGFONT height names.</summary>
         private static double CellHeight(SubsetFont.Face face)

@@ -47,6 +47,13 @@ public static class PdfFontSetup
     internal static byte[]? FontFile(string family, bool bold, bool italic)
         => Pick(family, bold, italic) is { } face ? Load(face) : null;
 
+    /// <summary>
+    /// The file of the face <see cref="FontFile"/> gives, a collection's face named by the URI's
+    /// fragment (as <see cref="PrintedFonts.For"/> takes it). Null when the family is not installed.
+    /// </summary>
+    internal static Uri? FontUri(string family, bool bold, bool italic)
+        => Pick(family, bold, italic) is { } face ? new UriBuilder(new Uri(face.Path)) { Fragment = face.Index.ToString() }.Uri : null;
+
     /// <summary>The first installed Thai-capable face of <see cref="ThaiFallbacks"/>; null when the machine has none.</summary>
     internal static byte[]? ThaiFace(bool bold)
     {

@@ -35,7 +35,7 @@ internal sealed class PrintedFonts
     private readonly Dictionary<string, Embedded?> _byFile = new(StringComparer.OrdinalIgnoreCase); // null = nothing usable
     // Fonts a document carried in its own EOT blocks, by the name it gave them.
     private readonly List<(string Name, bool Bold, bool Italic, string File)> _carried = [];
-    private readonly Dictionary<string, System.Windows.Media.GlyphTypeface?> _carriedFaces = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, Uri?> _carriedFaces = new(StringComparer.OrdinalIgnoreCase);
 
     public PrintedFonts(PdfDocument doc) => _doc = doc;
 
@@ -60,7 +60,7 @@ internal sealed class PrintedFonts
             string? name = Eot.Name(under, 16) ?? Eot.Name(under, 1);
             if (string.IsNullOrWhiteSpace(name)) return;
 
-            // WPF will only use a font it can read, by URI - so it goes to disk.
+            // A face is named by its file's URI (as For takes it) - so it goes to disk.
             var dir = Path.Combine(Path.GetTempPath(), "torbeNor-print-fonts");
             Directory.CreateDirectory(dir);
             // The file is named by a hash of the font bytes, so the same font carried twice shares
@@ -74,37 +74,40 @@ internal sealed class PrintedFonts
         catch (UnauthorizedAccessException) { }
     }
 
-    /// <summary>The face a document carried by this name, nearest in weight and slant; null when there is none.</summary>
-    public System.Windows.Media.GlyphTypeface? Carried(string family, bool bold, bool italic)
+    /// <summary>The file of the face a document carried by this name, nearest in weight and slant; null when there is none.</summary>
+    public Uri? Carried(string family, bool bold, bool italic)
     {
         var key = family + "|" + bold + "|" + italic;
         if (_carriedFaces.TryGetValue(key, out var cached)) return cached;
-        System.Windows.Media.GlyphTypeface? face = null;
+        Uri? face = null;
         var pick = _carried.Where(c => string.Equals(c.Name, family, StringComparison.OrdinalIgnoreCase))
                            .OrderBy(c => (c.Bold == bold ? 0 : 2) + (c.Italic == italic ? 0 : 1)).FirstOrDefault();
-        if (pick.File != null) try { face = new System.Windows.Media.GlyphTypeface(new Uri(pick.File)); } catch { }
+        if (pick.File != null) face = new Uri(pick.File);
         // A miss is cached as null too, so a family that is not carried is not searched again.
         return _carriedFaces[key] = face;
     }
 
-    /// <summary>What a glyph was drawn with, embedded once per file. Null when the font cannot leave.</summary>
-    public Embedded? For(System.Windows.Media.GlyphTypeface gt)
+    /// <summary>
+    /// What a glyph was drawn with - a font file, a collection's face named by the URI's fragment -
+    /// embedded once per file. Null when the font cannot leave.
+    /// </summary>
+    public Embedded? For(Uri font)
     {
-        var uri = gt.FontUri.ToString();
+        var uri = font.ToString();
         // Failures are cached as null as well, so a font that cannot be embedded is tried only
         // once per job.
         if (_byFile.TryGetValue(uri, out var hit)) return hit;
         Embedded? e = null;
-        try { e = Make(gt); } catch { /* the printout is still printed, without this font embedded */ }
+        try { e = Make(font); } catch { /* the printout is still printed, without this font embedded */ }
         _byFile[uri] = e;
         return e;
     }
 
     /// <summary>Reads a font for embedding and reserves its Type0 font object and resource name.</summary>
-    private Embedded? Make(System.Windows.Media.GlyphTypeface gt)
+    private Embedded? Make(Uri font)
     {
         byte[] raw;
-        using (var s = gt.GetFontStream()) {
+        using (var s = File.OpenRead(font.LocalPath)) {
             raw = new byte[s.Length];
             // A stream may return fewer bytes than asked for, so reading repeats until the buffer
             // is full or the stream ends.
@@ -114,7 +117,7 @@ internal sealed class PrintedFonts
         if (raw.Length > 12 && raw[0] == 't' && raw[1] == 't' && raw[2] == 'c' && raw[3] == 'f') {
             // The URI fragment holds the face index in the collection; with no readable index the
             // first face is used.
-            int ix = int.TryParse(gt.FontUri.Fragment.TrimStart('#'), out var f) ? f : 0;
+            int ix = int.TryParse(font.Fragment.TrimStart('#'), out var f) ? f : 0;
             raw = CidFontEmbedder.ExtractFromCollection(raw, ix) ?? [];
         }
         // A licence that forbids embedding keeps its font off the printed page.

@@ -76,7 +76,8 @@ public static class PrintedJob
         if (job is null || job.Pages.Count == 0) return null;
 
         // A blank document name is passed as null so the PDF gets no empty title.
-        byte[]? pdf = MetafilePdf.PagesToPdf(job.Pages, string.IsNullOrWhiteSpace(job.DocumentName) ? null : job.DocumentName, null);
+        // The fonts the job carries are drawn with before the ones installed here.
+        byte[]? pdf = MetafilePdf.PagesToPdf(job.Pages, string.IsNullOrWhiteSpace(job.DocumentName) ? null : job.DocumentName, null, job.FontRecords);
         return pdf is not null ? XmpTextFix.Apply(pdf) : null;
     }
 

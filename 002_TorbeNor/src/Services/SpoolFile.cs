@@ -4,7 +4,7 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// Čte spool soubor tiskárny (<c>*.SPL</c>) a vrací stránky jako EMF data
-/// a počet záznamů s fonty.
+/// a záznamy s fonty, které úloha nese.
 /// </summary>
 public sealed class SpoolFile
 {
@@ -37,7 +37,8 @@ public sealed class SpoolFile
 
     public string DocumentName { get; private init; } = "";
     public IReadOnlyList<byte[]> Pages { get; private init; } = Array.Empty<byte[]>();
-    public int FontRecords { get; private init; }
+    /// <summary>The font records the job carries, as they stand in the spool (<see cref="PrintedFonts.Carry"/> reads them).</summary>
+    public IReadOnlyList<byte[]> FontRecords { get; private init; } = Array.Empty<byte[]>();
 
     public static SpoolFile? Read(byte[] b)
     {
@@ -48,7 +49,7 @@ public sealed class SpoolFile
         if (hs < 16 || hs > b.Length) return null;
         var name = Utf16At(b, BitConverter.ToInt32(b, 8), hs);
         var pages = new List<byte[]>();
-        int fonts = 0;
+        var fonts = new List<byte[]>();
         // The offset is a long so that adding a uint record size cannot overflow int.
         var o = (long)hs;
         while (o + 8 <= b.Length)
@@ -70,7 +71,7 @@ public sealed class SpoolFile
                 case Rec.EngineFont: case Rec.Type1Font: case Rec.DesignVector: case Rec.SubsetFont:
                 case Rec.DeltaFont: case Rec.EngineFontExt: case Rec.Type1FontExt: case Rec.DesignVectorExt:
                 case Rec.SubsetFontExt: case Rec.DeltaFontExt: case Rec.EmbedFontExt:
-                    fonts++;
+                    fonts.Add(b.AsSpan((int)d, (int)size).ToArray());
                     break;
             }
             // Unknown record types are stepped over by their size.
