@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.IO;
+using System.Security;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -27,6 +28,9 @@ public partial class MainWindow
     /// <summary>The start screen's recent list (made by the layout).</summary>
     private ListBox? _recentList;
 
+    /// <summary>The details view's pane under the list: the chosen file's size, times, visits and the PDF's own information.</summary>
+    private readonly ContentControl _recentPane = new() { Margin = new Thickness(0, 8, 0, 0) };
+
     /// <summary>The recent list's plain template, as the layout made it: the "list" view.</summary>
     private DataTemplate? _recentListTemplate;
 
@@ -43,6 +47,10 @@ public partial class MainWindow
         {
             list.ContextMenu = _recentItemMenu;
             _recentListTemplate = list.ItemTemplate;
+            _recentPane.ContentTemplate = RecentPaneTemplate();
+            _recentPane.SetBinding(ContentControl.ContentProperty, new Binding(nameof(ListBox.SelectedItem)) { Source = list });
+            if (list.Parent is Panel host) host.Children.Insert(host.Children.IndexOf(list) + 1, _recentPane);
+            list.SelectionChanged += (_, _) => ReadRecentInfo();
             var view = CollectionViewSource.GetDefaultView(_shell.Recent);
             view.SortDescriptions.Add(new SortDescription(nameof(RecentFile.IsPinned), ListSortDirection.Descending));
             view.SortDescriptions.Add(new SortDescription(nameof(RecentFile.LastVisit), ListSortDirection.Descending));
@@ -159,27 +167,58 @@ public partial class MainWindow
         bool wrap = name is "tiles" or "thumbs";
         list.ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(wrap ? typeof(WrapPanel) : typeof(VirtualizingStackPanel)));
         ScrollViewer.SetHorizontalScrollBarVisibility(list, wrap ? System.Windows.Controls.ScrollBarVisibility.Disabled : System.Windows.Controls.ScrollBarVisibility.Auto);
+        // A file's name, then a mark for a signed one and one with a form.
+        string named = "<StackPanel Orientation='Horizontal'><StackPanel.Resources><BooleanToVisibilityConverter x:Key='shown' /></StackPanel.Resources>" +
+            "<TextBlock Text='{Binding FileName}' FontWeight='SemiBold' TextTrimming='CharacterEllipsis' ToolTip='{Binding Path}' />" +
+            $"<TextBlock Text=' ✍' ToolTip='{SecurityElement.Escape(L("di.signatures"))}' Visibility='{{Binding IsSigned, Converter={{StaticResource shown}}}}' />" +
+            $"<TextBlock Text=' ☑' ToolTip='{SecurityElement.Escape(L("di.form"))}' Visibility='{{Binding HasForm, Converter={{StaticResource shown}}}}' /></StackPanel>";
         list.ItemTemplate = name switch
         {
             "details" => Template(
                 "<Grid Margin='2,3'><Grid.ColumnDefinitions><ColumnDefinition Width='260' /><ColumnDefinition Width='170' />" +
-                "<ColumnDefinition Width='130' /><ColumnDefinition Width='*' /></Grid.ColumnDefinitions>" +
-                "<TextBlock Text='{Binding FileName}' FontWeight='SemiBold' TextTrimming='CharacterEllipsis' ToolTip='{Binding Path}' />" +
+                "<ColumnDefinition Width='130' /><ColumnDefinition Width='*' /></Grid.ColumnDefinitions>" + named +
                 "<TextBlock Grid.Column='1' Text='{Binding FactsLine}' Opacity='0.7' />" +
                 "<TextBlock Grid.Column='2' Text='{Binding WriteTimeText}' Opacity='0.7' />" +
                 "<TextBlock Grid.Column='3' Text='{Binding Directory}' Opacity='0.6' TextTrimming='CharacterEllipsis' /></Grid>"),
             "tiles" => Template(
                 "<Border Width='230' Margin='4' Padding='10,8' CornerRadius='4' Background='{DynamicResource CardBackgroundFillColorDefaultBrush}'>" +
-                "<StackPanel><TextBlock Text='{Binding FileName}' FontWeight='SemiBold' TextTrimming='CharacterEllipsis' />" +
-                "<TextBlock Text='{Binding FactsLine}' Opacity='0.7' />" +
+                "<StackPanel>" + named + "<TextBlock Text='{Binding FactsLine}' Opacity='0.7' />" +
                 "<TextBlock Text='{Binding Directory}' Opacity='0.6' FontSize='11' TextTrimming='CharacterEllipsis' /></StackPanel></Border>"),
+            // Until the first page is drawn (or when it cannot be), the frame shows the file's kind.
             "thumbs" => Template(
-                "<StackPanel Width='140' Margin='4'><Border Height='170' Background='White' BorderThickness='1' BorderBrush='{DynamicResource ControlStrokeColorDefaultBrush}'>" +
-                "<Image Source='{Binding Thumbnail}' Stretch='Uniform' /></Border>" +
-                "<TextBlock Text='{Binding FileName}' TextTrimming='CharacterEllipsis' HorizontalAlignment='Center' ToolTip='{Binding Path}' /></StackPanel>"),
+                "<StackPanel Width='140' Margin='4'><StackPanel.Resources><BooleanToVisibilityConverter x:Key='shown' /></StackPanel.Resources>" +
+                "<Border Height='170' Background='White' BorderThickness='1' BorderBrush='{DynamicResource ControlStrokeColorDefaultBrush}'><Grid>" +
+                "<TextBlock Text='PDF' Foreground='Gray' FontSize='20' HorizontalAlignment='Center' VerticalAlignment='Center' />" +
+                "<Image Source='{Binding Thumbnail}' Stretch='Uniform' Visibility='{Binding HasThumbnail, Converter={StaticResource shown}}' /></Grid></Border>" +
+                named + "</StackPanel>"),
             _ => _recentListTemplate,
         };
+        // The details pane: what the chosen file is and says about itself.
+        _recentPane.Visibility = name == "details" ? Visibility.Visible : Visibility.Collapsed;
+        ReadRecentInfo();
         if (name != "list") RequestRecentFacts();
+    }
+
+    /// <summary>The pane's rows: each fact's name and the chosen file's value.</summary>
+    private static DataTemplate RecentPaneTemplate()
+    {
+        var rows = new[]
+        {
+            ("di.size", nameof(RecentFile.SizeText)), ("di.modified", nameof(RecentFile.WriteTimeText)), ("rf.visited", nameof(RecentFile.VisitTimeText)),
+            ("rf.visits", nameof(RecentFile.VisitsText)), ("di.doctitle", nameof(RecentFile.InfoTitle)), ("di.author", nameof(RecentFile.InfoAuthor)),
+            ("di.subject", nameof(RecentFile.InfoSubject)), ("di.keywords", nameof(RecentFile.InfoKeywords)), ("di.creator", nameof(RecentFile.InfoCreator)),
+            ("di.producer", nameof(RecentFile.InfoProducer)), ("di.version", nameof(RecentFile.InfoVersion)), ("di.form", nameof(RecentFile.InfoForm)),
+            ("di.pages", nameof(RecentFile.InfoPages)),
+        };
+        return Template("<UniformGrid Columns='2'>" + string.Concat(rows.Select(r =>
+            $"<TextBlock Margin='0,1' TextTrimming='CharacterEllipsis'><Run Text='{SecurityElement.Escape(L(r.Item1))}: ' Foreground='Gray' />" +
+            $"<Run Text='{{Binding {r.Item2}, Mode=OneWay}}' /></TextBlock>")) + "</UniformGrid>");
+    }
+
+    /// <summary>The details pane shows a file: what the PDF says about itself is read, once.</summary>
+    private void ReadRecentInfo()
+    {
+        if (_recentPane.Visibility == Visibility.Visible && _recentList?.SelectedItem is RecentFile f) f.EnsureInfo();
     }
 
     /// <summary>
@@ -198,10 +237,8 @@ public partial class MainWindow
                 byte[] bytes;
                 try { bytes = File.ReadAllBytes(f.Path); }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException) { continue; }
-                var info = DocumentInfo.Read(bytes);
-                var facts = info == null ? null : new RecentFacts(info.Pages,
-                    RecentFacts.PaperOf(info.PageSizes.Select(s => new Size(s.Width, s.Height))), RecentFacts.LooksSigned(bytes), info.HasForm);
-                var picture = info == null ? null : PrintService.RenderPreviewPage(bytes, 0, annotations: true, grayscale: false, scale: 0.3);
+                var facts = RecentFacts.Of(bytes);
+                var picture = facts == null ? null : PrintService.RenderPreviewPage(bytes, 0, annotations: true, grayscale: false, scale: 0.3);
                 Dispatcher.BeginInvoke(() => { f.Facts = facts; f.Thumbnail = picture; });
             }
         });

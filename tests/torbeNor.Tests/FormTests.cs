@@ -11,7 +11,7 @@ public sealed class FormTests
     /// One page with a text field, a check box, a radio group of two buttons (states S and L), a
     /// combo box and a list box, top to bottom, listed in /Annots and /AcroForm /Fields.
     /// </summary>
-    static byte[] Form()
+    internal static byte[] Form()
     {
         using var doc = new PdfDocument();
         var page = doc.AddPage();

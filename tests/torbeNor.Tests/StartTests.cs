@@ -37,6 +37,20 @@ public sealed class StartTests
     }
 
     [Fact]
+    public void ARecentSignedFormIsShownWithItsPaperPagesSignatureAndForm()
+    {
+        using var key = System.Security.Cryptography.RSA.Create(2048);
+        using var id = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=Somchai", key,
+                System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        var signed = SigningService.Sign(FormTests.Form(), id, new SigningService.SignInfo(null, null, null, null, DateTime.Now), null);
+
+        Assert.Equal(new RecentFacts(1, "A4", Signed: true, Form: true), RecentFacts.Of(signed));
+        Assert.Equal(new RecentFacts(3, "A4", Signed: false, Form: false), RecentFacts.Of(Pdf(3)));
+        Assert.Null(RecentFacts.Of(Encoding.ASCII.GetBytes("not a PDF")));
+    }
+
+    [Fact]
     public void CombineGivesAllFilesToTheOneProcessThatCollects()
     {
         // Explorer starts both at once: whichever collects gets both files, the other hands its file over and ends.

@@ -130,6 +130,8 @@ public sealed partial class Loc
         // ── recent files ──
         ["rf.page1"] = ("{0} page", "{0} หน้า"),
         ["rf.pages"] = ("{0} pages", "{0} หน้า"),
+        ["rf.visited"] = ("Last opened", "เปิดล่าสุด"),
+        ["rf.visits"] = ("Times opened", "จำนวนครั้งที่เปิด"),
         ["ri.protected"] = ("Password-protected", "มีรหัสผ่าน"),
 
         // ── ribbon tools and comment kinds (AnnotationNames) ──
