@@ -134,7 +134,16 @@ public partial class MainWindow
             case "startmain": StartMain.Children.Insert(2, row); break;
             case "recentsearch": Around(RecentSearchFrame, row, right); break;
             case "startfoot": StartMain.Children.Add(row); break;
-            case "sideabout": Around(SideAbout, row, System.Windows.Controls.Dock.Bottom); break;
+            case "sideabout":
+                // The check becomes the update button once a newer version is known.
+                if (row.Children.Count > 0 && row.Children[0] is ButtonBase check)
+                    _shell.Start.PropertyChanged += (_, e) =>
+                    {
+                        if (e.PropertyName == nameof(StartInfo.UpdateButton))
+                            check.Content = _shell.Start.HasUpdate ? _shell.Start.UpdateButton : L("upd.title");
+                    };
+                Around(SideAbout, row, System.Windows.Controls.Dock.Bottom);
+                break;
             case "sidenew": Around(SideNew, row, System.Windows.Controls.Dock.Bottom); break;
             case "tip": Around(TipCard, row, System.Windows.Controls.Dock.Bottom); break;
             case "status":

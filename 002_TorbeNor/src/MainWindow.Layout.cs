@@ -276,15 +276,17 @@ public partial class MainWindow
             "<TextBlock Text='{Binding Directory}' Opacity='0.6' FontSize='11' TextTrimming='CharacterEllipsis' /></StackPanel>");
         recent.MouseDoubleClick += async (_, _) => { if (recent.SelectedItem is Services.RecentFile f) await _shell.Open(f.Path); };
         _recentList = recent;
-        foreach (var c in new UIElement[] { greeting, today, RecentSearchFrame, views, recent }) StartMain.Children.Add(c);
+        foreach (var c in new UIElement[] { greeting, today, ResumeCard(start), RecentSearchFrame, views, recent }) StartMain.Children.Add(c);
 
         var version = new TextBlock();
         version.SetBinding(TextBlock.TextProperty, Bind(nameof(StartInfo.Version), start));
+        var released = new TextBlock { Opacity = 0.7 };
+        released.SetBinding(TextBlock.TextProperty, Bind(nameof(StartInfo.ReleaseDate), start));
         var update = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = 0.7 };
         update.SetBinding(TextBlock.TextProperty, Bind(nameof(StartInfo.UpdateText), start));
         var licence = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = 0.7 };
         licence.SetBinding(TextBlock.TextProperty, Bind(nameof(StartInfo.LicenseText), start));
-        SideAbout.Child = new StackPanel { Children = { version, update, licence, DevTierBox } };
+        SideAbout.Child = new StackPanel { Children = { version, released, update, licence, DevTierBox } };
         var news = new TextBlock { FontWeight = FontWeights.SemiBold };
         news.SetBinding(TextBlock.TextProperty, Bind(nameof(StartInfo.WhatsNewTitle), start));
         SideNew.Child = news;
@@ -312,6 +314,37 @@ public partial class MainWindow
         StartLayout.Children.Add(Cell(StartMain, 0, 2));
         StartLayout.Children.Add(Cell(StartSide, 0, 4));
         StartScreen.Children.Add(new ScrollViewer { Content = StartLayout, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+    }
+
+    /// <summary>
+    /// The card of the file read last, while it is there: where it was left and how much is read,
+    /// and a button that opens it at that page.
+    /// </summary>
+    private Border ResumeCard(StartInfo start)
+    {
+        var name = new TextBlock { FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
+        name.SetBinding(TextBlock.TextProperty, Bind(nameof(StartInfo.Resume) + "." + nameof(Services.RecentFile.FileName), start));
+        var line = new TextBlock { Opacity = 0.7 };
+        line.SetBinding(TextBlock.TextProperty, Bind(nameof(StartInfo.ResumeLine), start));
+        var shown = new BooleanToVisibilityConverter();
+        var progress = new ProgressBar { Maximum = 1, Height = 4, Margin = new Thickness(0, 6, 0, 2) };
+        progress.SetBinding(RangeBase.ValueProperty, Bind(nameof(StartInfo.ResumeProgress), start));
+        progress.SetBinding(VisibilityProperty, new Binding(nameof(StartInfo.HasResumeProgress)) { Source = start, Converter = shown });
+        var read = new TextBlock { Opacity = 0.6, FontSize = 11 };
+        read.SetBinding(TextBlock.TextProperty, Bind(nameof(StartInfo.ResumeProgressText), start));
+        var open = new Button { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        open.SetBinding(ContentControl.ContentProperty, Bind(nameof(StartInfo.ResumeButton), start));
+        // Opening takes the document to where its reading was left (ReadingMarks).
+        open.Click += async (_, _) => { if (start.Resume is { } file) await OpenRecent(file); };
+        var card = new Border
+        {
+            Padding = new Thickness(12),
+            Margin = new Thickness(0, 0, 0, 16),
+            Child = new DockPanel { Children = { Docked(open, System.Windows.Controls.Dock.Right), new StackPanel { Children = { name, line, progress, read } } } },
+        };
+        card.SetResourceReference(Border.BackgroundProperty, "CardBackgroundFillColorDefaultBrush");
+        card.SetBinding(VisibilityProperty, new Binding(nameof(StartInfo.HasResume)) { Source = start, Converter = shown });
+        return card;
     }
 
     /// <summary>Wires what the layout adds: the panels' requests, the tabs' buttons, the AI panel's popping out, the window's keys.</summary>
