@@ -116,10 +116,16 @@ public partial class MainWindow
         pagesPart.Children.Add(ThumbList);
         ThumbList.SelectionMode = SelectionMode.Extended;
         ThumbList.ContextMenu = ThumbCtxHeader.Parent as ContextMenu;
+        // Under each thumbnail its number and badges: text, picture or scan with text; form, signature, comments.
+        var badges = new[] { ("Aa", "tb.text", "IsText"), ("▨", "tb.picture", "IsPicture"), ("▨Aa", "tb.scantext", "IsScannedText"),
+            ("☑", "di.form", "Form"), ("✍", "di.signatures", "Signature"), ("✎", "mw.tab.comments", "Comment") };
         ThumbList.ItemTemplate = Template(
-            "<StackPanel Margin='4'><Border BorderThickness='1' BorderBrush='{DynamicResource Brush.PageEdge}' Background='White' HorizontalAlignment='Center'>" +
+            "<StackPanel Margin='4'><StackPanel.Resources><BooleanToVisibilityConverter x:Key='shown' /></StackPanel.Resources>" +
+            "<Border BorderThickness='1' BorderBrush='{DynamicResource Brush.PageEdge}' Background='White' HorizontalAlignment='Center'>" +
             "<Image Source='{Binding Thumbnail}' Width='120' /></Border>" +
-            "<TextBlock Text='{Binding PageNumber}' HorizontalAlignment='Center' /></StackPanel>");
+            "<StackPanel Orientation='Horizontal' HorizontalAlignment='Center'><TextBlock Text='{Binding PageNumber}' />" +
+            string.Concat(badges.Select(b => $"<TextBlock Text='{b.Item1}' Margin='4,0,0,0' Opacity='0.7' ToolTip='{System.Security.SecurityElement.Escape(L(b.Item2))}' " +
+                $"Visibility='{{Binding Badges.{b.Item3}, Converter={{StaticResource shown}}}}' />")) + "</StackPanel></StackPanel>");
         VirtualizingPanel.SetIsVirtualizing(ThumbList, true);
         LeftTabs.Items.Add(new TabItem { Header = L("mw.tab.pages"), Content = pagesPart });
         LeftTabs.Items.Add(new TabItem { Header = L("mw.tab.bookmarks"), Content = BookmarksPanelView });

@@ -100,6 +100,7 @@ public sealed partial class DocumentViewModel
         Rights = DocumentFile.RightsOf(bytes);
         ReadLayers();
         RebuildDisplay();
+        ShowBadges();
         OnPropertyChanged(nameof(WorkingBytesSnapshot));
     }
 

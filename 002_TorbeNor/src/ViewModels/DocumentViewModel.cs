@@ -102,6 +102,8 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
         ReadLayers();
         RebuildCommentLayers();
         ShowFontNotice(prepared.MissingFonts);
+        Signatures.CollectionChanged += (_, _) => ShowBadges();
+        ShowBadges();
     }
 
     /// <summary>A new tab for a file on disk.</summary>
@@ -296,6 +298,36 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
         foreach (var p in Pages) p.DisplayChanged();
     }
 
+    // ---- the thumbnails' badges / ป้ายบนภาพย่อ ----
+
+    /// <summary>The content whose pages were read for their kind and form fields, and what was read.</summary>
+    private byte[]? _censusOf;
+    private IReadOnlyList<PageCensus> _census = [];
+    private HashSet<int> _formPages = [];
+
+    /// <summary>
+    /// Each page's badges: its kind (<see cref="PageCensus.OfAll"/>) and form fields, read off the
+    /// UI thread once for each content, with the signatures and comments it has now.
+    /// </summary>
+    private async void ShowBadges()
+    {
+        var working = _working;
+        if (!ReferenceEquals(working, _censusOf))
+        {
+            _censusOf = working;
+            int count = Pages.Count;
+            (IReadOnlyList<PageCensus>, HashSet<int>) read;
+            // A page that cannot be read has no kind; its badges wait for the next content.
+            try { read = await Task.Run(() => (PageCensus.OfAll(working, count), FormService.PagesWithFields(working))); }
+            catch (Exception e) when (e is InvalidOperationException or ArgumentException or IOException) { return; }
+            if (_disposed || !ReferenceEquals(working, _working)) return;
+            (_census, _formPages) = read;
+        }
+        foreach (var page in Pages)
+            page.Badges = new PageBadges(page.Index < _census.Count ? _census[page.Index].Kind : PageKind.Empty, _formPages.Contains(page.Index),
+                Signatures.Any(s => s.PageIndex == page.Index), page.Annotations.Count > 0);
+    }
+
     // ---- comments as they change / ติดตามการเปลี่ยนแปลงของคอมเมนต์ ----
 
     private void Hook(PageViewModel page) => page.Annotations.CollectionChanged += Annotations_CollectionChanged;
@@ -308,6 +340,7 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
             foreach (var a in list) { a.PropertyChanged -= Annotation_PropertyChanged; a.PropertyChanged += Annotation_PropertyChanged; }
         CountCommentLayers();
         MarksChanged();
+        ShowBadges();
     }
 
     private void Annotation_PropertyChanged(object? sender, PropertyChangedEventArgs e)

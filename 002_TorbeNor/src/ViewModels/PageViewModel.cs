@@ -49,6 +49,10 @@ public sealed class PageViewModel : ObservableObject
     /// <summary>On a page designing a stamp: the box the stamp will take; empty when nothing is on it.</summary>
     public Rect StampEdge { get => _stampEdge; set => SetProperty(ref _stampEdge, value); }
 
+    private PageBadges _badges;
+    /// <summary>What its thumbnail marks: the page's kind (text, picture, scan with text), and whether it holds form fields, a signature or comments.</summary>
+    public PageBadges Badges { get => _badges; internal set => SetProperty(ref _badges, value); }
+
     /// <summary>The run of page text at a point in base units; null where there is none.</summary>
     public PdfTextRun? TextRunAt(Point basePoint) => Owner.Renderer.GetTextRunAt(Index, basePoint);
 
