@@ -102,6 +102,7 @@ public partial class App
             }
             if (main.Shell.OpenNewFromBytes(pdf, string.Format(L("printjob.made"), title), stem + ".pdf") is not { } doc) return;
             doc.SuggestedFolder = place;
+            doc.Printed = choices;
             // The folder a printed document is first saved to is offered for the next one.
             doc.PropertyChanged += (_, e) =>
             {

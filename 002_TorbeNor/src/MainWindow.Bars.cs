@@ -81,7 +81,27 @@ public partial class MainWindow
             }
             PlaceBar(bar, row);
         }
+        TopBars.Children.Add(ShownUnless(Banner(new TextBlock { Text = L("printjob.title") }, PrintedChoicesRow()), nameof(DocumentViewModel.Printed), null));
         _shell.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(MainViewModel.ActiveDocument)) FollowBars(); };
+    }
+
+    /// <summary>
+    /// The printer's choices, over a printed job opened to be saved: whether printed jobs open here
+    /// (or are saved beside their original at once) and whether their pages are made pictures; kept
+    /// as they are ticked.
+    /// </summary>
+    private WrapPanel PrintedChoicesRow()
+    {
+        var row = Strip();
+        row.Margin = new Thickness(0);
+        foreach (var (key, choice) in new[] { ("printjob.openafter", nameof(Services.PrintedChoices.OpenAfter)), ("printjob.aspictures", nameof(Services.PrintedChoices.AsPictures)) })
+        {
+            var box = new CheckBox { Content = L(key), Margin = new Thickness(8, 2, 8, 2), VerticalAlignment = VerticalAlignment.Center };
+            box.SetBinding(ToggleButton.IsCheckedProperty, new Binding("ActiveDocument.Printed." + choice) { Mode = BindingMode.TwoWay });
+            box.Click += (_, _) => Doc?.Printed?.Save();
+            row.Children.Add(box);
+        }
+        return row;
     }
 
     /// <summary>

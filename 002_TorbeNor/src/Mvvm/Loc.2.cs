@@ -1051,6 +1051,8 @@ public sealed partial class Loc
         ["printjob.title"] = ("Printed to PDF", "พิมพ์เป็น PDF"),
         ["printjob.made"] = ("Printed from {0}. Save it to keep it.", "พิมพ์มาจาก {0} บันทึกไว้เพื่อเก็บ"),
         ["printjob.empty"] = ("The print job held no pages.", "งานพิมพ์นี้ไม่มีหน้าใดเลย"),
+        ["printjob.openafter"] = ("Open printed documents here to be saved (otherwise each is saved beside its original at once)", "เปิดเอกสารที่พิมพ์ไว้ที่นี่ก่อนบันทึก (ไม่เช่นนั้นจะบันทึกไว้ข้างไฟล์ต้นฉบับทันที)"),
+        ["printjob.aspictures"] = ("Make the pages of printed documents pictures (no text to select or copy)", "ทำหน้าของเอกสารที่พิมพ์เป็นภาพ (เลือกหรือคัดลอกข้อความไม่ได้)"),
         ["combine.title"] = ("Combine", "รวมไฟล์"),
         ["combine.made"] = ("{0} files combined. Save it to keep it.", "รวม {0} ไฟล์แล้ว บันทึกไว้เพื่อเก็บ"),
         // ── settings, about and what's new (issue 23) ──

@@ -12,6 +12,10 @@ public sealed partial class DocumentViewModel
     /// <summary>Where a document never saved is first offered to be saved (a printed job's own folder); null for the usual place.</summary>
     public string? SuggestedFolder { get; set; }
 
+    private PrintedChoices? _printed;
+    /// <summary>For a printed job opened to be saved: the printer's choices (printer.json), offered over its pages.</summary>
+    public PrintedChoices? Printed { get => _printed; set => SetProperty(ref _printed, value); }
+
     /// <summary>
     /// The file as it is to be saved: the comments written as PDF annotations in an update appended
     /// to the file as last saved, or - once the pages' content changed - to the changed content.

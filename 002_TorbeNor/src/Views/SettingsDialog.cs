@@ -63,6 +63,12 @@ public sealed class SettingsDialog : FluentWindow
         Section(body, "set.g.system",
             ("", Check("set.updates", _s.UpdateCheckEnabled, v => _s.UpdateCheckEnabled = v)));
 
+        // The printer's choices (printer.json), offered too over each printed job opened to be saved.
+        var printed = PrintedChoices.Load();
+        Section(body, "printjob.title",
+            ("", Check("printjob.openafter", printed.OpenAfter, v => { printed.OpenAfter = v; printed.Save(); })),
+            ("", Check("printjob.aspictures", printed.AsPictures, v => { printed.AsPictures = v; printed.Save(); })));
+
         body.Children.Add(FormLayout.Buttons(FormLayout.Button(T("exp.done.close"), (_, _) => Close())));
         Content = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         Closed += (_, _) => _s.Save();
