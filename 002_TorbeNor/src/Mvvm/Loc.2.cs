@@ -908,6 +908,10 @@ public sealed partial class Loc
         ["cmp.onlyright"] = ("Page {0}: only in the second", "หน้า {0}: มีเฉพาะฉบับที่สอง"),
         ["cmp.nochange"] = ("No differences.", "ไม่มีจุดต่าง"),
         ["cmp.summary"] = ("{0} pages differ. F3: next difference.", "ต่างกัน {0} หน้า กด F3 ไปจุดต่างถัดไป"),
+        ["cmp.sensitivity"] = ("Sensitivity", "ความไว"),
+        ["cmp.offset"] = ("Page offset", "เยื้องหน้า"),
+        ["cmp.together"] = ("Over each other", "ซ้อนกัน"),
+        ["cmp.counts"] = ("Place {0} of {1}, {2} of them on both pages · marked {3} red, {4} blue, {5} on both · {6:P1} of the page differs", "จุดที่ {0} จาก {1} (อยู่ทั้งสองฉบับ {2}) · ทำเครื่องหมายแดง {3} น้ำเงิน {4} ทั้งสองฉบับ {5} · ต่างกัน {6:P1} ของหน้า"),
         ["compress.title"] = ("Compress", "บีบอัดไฟล์"),
         ["compress.intro"] = ("Compressing turns every page into a picture. The copy opens in a new tab, without:", "การบีบอัดจะเปลี่ยนทุกหน้าเป็นรูปภาพ สำเนาจะเปิดในแท็บใหม่ โดยไม่มี:"),
         ["compress.text"] = ("Text", "ข้อความ"),
@@ -925,6 +929,7 @@ public sealed partial class Loc
         // ── digital signatures: signing, timestamps, checking, the route's e-mails (issue 12) ──
         ["sign.nocertify"] = ("This document is already signed, so it can take approval signatures only.", "เอกสารนี้มีลายเซ็นแล้ว จึงลงนามได้แบบอนุมัติเท่านั้น"),
         ["sign.place"] = ("Drag a box on the page where the signature goes, or click. Esc cancels.", "ลากกรอบบนหน้าเอกสารตรงที่จะวางลายเซ็น หรือคลิก กด Esc เพื่อยกเลิก"),
+        ["sign.preview"] = ("The signature goes here: Enter signs, a new drag places it again, Esc cancels.", "ลายเซ็นจะอยู่ตรงนี้ กด Enter เพื่อเซ็น ลากใหม่เพื่อวางอีกครั้ง กด Esc เพื่อยกเลิก"),
         ["sign.cancelled"] = ("Signing cancelled.", "ยกเลิกการลงนามแล้ว"),
         ["sign.notsa"] = ("The timestamp server couldn't be reached. Sign without a trusted timestamp?", "ติดต่อเซิร์ฟเวอร์ประทับเวลาไม่ได้ ลงนามโดยไม่ประทับเวลาไหม"),
         ["sign.failed"] = ("The document couldn't be signed.", "ลงนามเอกสารไม่สำเร็จ"),
