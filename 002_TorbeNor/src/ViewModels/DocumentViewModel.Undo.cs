@@ -121,8 +121,6 @@ public sealed partial class DocumentViewModel
     {
         var copy = AnnotationRoundTrip.FromData(AnnotationRoundTrip.ToData(a));
         copy.ImagePath = a.ImagePath;
-        copy.Unpickable = a.Unpickable;
-        copy.LayerHidden = a.LayerHidden;
         return copy;
     }
 
@@ -131,7 +129,7 @@ public sealed partial class DocumentViewModel
     {
         var copy = Clone(a);
         copy.Id = Guid.NewGuid();
-        copy.ForeignName = null;
+        (copy.ForeignName, copy.KeptBelow) = (null, null);
         copy.Created = DateTime.Now;
         return copy;
     }
