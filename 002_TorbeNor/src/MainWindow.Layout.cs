@@ -116,10 +116,16 @@ public partial class MainWindow
         pagesPart.Children.Add(ThumbList);
         ThumbList.SelectionMode = SelectionMode.Extended;
         ThumbList.ContextMenu = ThumbCtxHeader.Parent as ContextMenu;
+        // Under each thumbnail its number and badges: text, picture or scan with text; form, signature, comments.
+        var badges = new[] { ("Aa", "tb.text", "IsText"), ("▨", "tb.picture", "IsPicture"), ("▨Aa", "tb.scantext", "IsScannedText"),
+            ("☑", "di.form", "Form"), ("✍", "di.signatures", "Signature"), ("✎", "mw.tab.comments", "Comment") };
         ThumbList.ItemTemplate = Template(
-            "<StackPanel Margin='4'><Border BorderThickness='1' BorderBrush='{DynamicResource Brush.PageEdge}' Background='White' HorizontalAlignment='Center'>" +
+            "<StackPanel Margin='4'><StackPanel.Resources><BooleanToVisibilityConverter x:Key='shown' /></StackPanel.Resources>" +
+            "<Border BorderThickness='1' BorderBrush='{DynamicResource Brush.PageEdge}' Background='White' HorizontalAlignment='Center'>" +
             "<Image Source='{Binding Thumbnail}' Width='120' /></Border>" +
-            "<TextBlock Text='{Binding PageNumber}' HorizontalAlignment='Center' /></StackPanel>");
+            "<StackPanel Orientation='Horizontal' HorizontalAlignment='Center'><TextBlock Text='{Binding PageNumber}' />" +
+            string.Concat(badges.Select(b => $"<TextBlock Text='{b.Item1}' Margin='4,0,0,0' Opacity='0.7' ToolTip='{System.Security.SecurityElement.Escape(L(b.Item2))}' " +
+                $"Visibility='{{Binding Badges.{b.Item3}, Converter={{StaticResource shown}}}}' />")) + "</StackPanel></StackPanel>");
         VirtualizingPanel.SetIsVirtualizing(ThumbList, true);
         LeftTabs.Items.Add(new TabItem { Header = L("mw.tab.pages"), Content = pagesPart });
         LeftTabs.Items.Add(new TabItem { Header = L("mw.tab.bookmarks"), Content = BookmarksPanelView });
@@ -276,15 +282,17 @@ public partial class MainWindow
             "<TextBlock Text='{Binding Directory}' Opacity='0.6' FontSize='11' TextTrimming='CharacterEllipsis' /></StackPanel>");
         recent.MouseDoubleClick += async (_, _) => { if (recent.SelectedItem is Services.RecentFile f) await _shell.Open(f.Path); };
         _recentList = recent;
-        foreach (var c in new UIElement[] { greeting, today, RecentSearchFrame, views, recent }) StartMain.Children.Add(c);
+        foreach (var c in new UIElement[] { greeting, today, ResumeCard(start), RecentSearchFrame, views, recent }) StartMain.Children.Add(c);
 
         var version = new TextBlock();
         version.SetBinding(TextBlock.TextProperty, Bind(nameof(StartInfo.Version), start));
+        var released = new TextBlock { Opacity = 0.7 };
+        released.SetBinding(TextBlock.TextProperty, Bind(nameof(StartInfo.ReleaseDate), start));
         var update = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = 0.7 };
         update.SetBinding(TextBlock.TextProperty, Bind(nameof(StartInfo.UpdateText), start));
         var licence = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = 0.7 };
         licence.SetBinding(TextBlock.TextProperty, Bind(nameof(StartInfo.LicenseText), start));
-        SideAbout.Child = new StackPanel { Children = { version, update, licence, DevTierBox } };
+        SideAbout.Child = new StackPanel { Children = { version, released, update, licence, DevTierBox } };
         var news = new TextBlock { FontWeight = FontWeights.SemiBold };
         news.SetBinding(TextBlock.TextProperty, Bind(nameof(StartInfo.WhatsNewTitle), start));
         SideNew.Child = news;
@@ -312,6 +320,37 @@ public partial class MainWindow
         StartLayout.Children.Add(Cell(StartMain, 0, 2));
         StartLayout.Children.Add(Cell(StartSide, 0, 4));
         StartScreen.Children.Add(new ScrollViewer { Content = StartLayout, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+    }
+
+    /// <summary>
+    /// The card of the file read last, while it is there: where it was left and how much is read,
+    /// and a button that opens it at that page.
+    /// </summary>
+    private Border ResumeCard(StartInfo start)
+    {
+        var name = new TextBlock { FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
+        name.SetBinding(TextBlock.TextProperty, Bind(nameof(StartInfo.Resume) + "." + nameof(Services.RecentFile.FileName), start));
+        var line = new TextBlock { Opacity = 0.7 };
+        line.SetBinding(TextBlock.TextProperty, Bind(nameof(StartInfo.ResumeLine), start));
+        var shown = new BooleanToVisibilityConverter();
+        var progress = new ProgressBar { Maximum = 1, Height = 4, Margin = new Thickness(0, 6, 0, 2) };
+        progress.SetBinding(RangeBase.ValueProperty, Bind(nameof(StartInfo.ResumeProgress), start));
+        progress.SetBinding(VisibilityProperty, new Binding(nameof(StartInfo.HasResumeProgress)) { Source = start, Converter = shown });
+        var read = new TextBlock { Opacity = 0.6, FontSize = 11 };
+        read.SetBinding(TextBlock.TextProperty, Bind(nameof(StartInfo.ResumeProgressText), start));
+        var open = new Button { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        open.SetBinding(ContentControl.ContentProperty, Bind(nameof(StartInfo.ResumeButton), start));
+        // Opening takes the document to where its reading was left (ReadingMarks).
+        open.Click += async (_, _) => { if (start.Resume is { } file) await OpenRecent(file); };
+        var card = new Border
+        {
+            Padding = new Thickness(12),
+            Margin = new Thickness(0, 0, 0, 16),
+            Child = new DockPanel { Children = { Docked(open, System.Windows.Controls.Dock.Right), new StackPanel { Children = { name, line, progress, read } } } },
+        };
+        card.SetResourceReference(Border.BackgroundProperty, "CardBackgroundFillColorDefaultBrush");
+        card.SetBinding(VisibilityProperty, new Binding(nameof(StartInfo.HasResume)) { Source = start, Converter = shown });
+        return card;
     }
 
     /// <summary>Wires what the layout adds: the panels' requests, the tabs' buttons, the AI panel's popping out, the window's keys.</summary>
