@@ -115,6 +115,20 @@ public sealed class OpenSaveTests
         Assert.Equal(new DateTime(2024, 5, 11), info.Created?.Date);
     }
 
+    [Fact]
+    public void AFileWrittenHasItsMetadataMended()
+    {
+        var pdf = ProtectTests.Pdf(doc => doc.Info.Title = "Q&A <draft>", ProtectTests.Line(700, "Hello"));
+        string path = Path.Combine(Path.GetTempPath(), $"torbeNor-{Guid.NewGuid():N}.pdf");
+        try
+        {
+            DocumentFile.Write(path, pdf);
+            using var written = PdfReader.Open(path, PdfDocumentOpenMode.Import);
+            Assert.Equal("Q&A <draft>", ProtectTests.Xmp(written).Descendants().First(e => e.Name.LocalName == "li").Value);
+        }
+        finally { File.Delete(path); }
+    }
+
     static AnnotationData Note(string text) => new()
     {
         Id = Guid.NewGuid(), Kind = AnnotationKind.Note, X = 100, Y = 120, Width = 22, Height = 22,

@@ -58,15 +58,23 @@ public sealed class ProtectTests
 
     internal static string Line(double y, string text) => $"BT /F1 12 Tf 72 {y} Td ({text}) Tj ET\n";
 
+    /// <summary>The document's XMP metadata, read as XML (which throws where it is not well-formed).</summary>
+    internal static System.Xml.Linq.XDocument Xmp(PdfDocument doc) => System.Xml.Linq.XDocument.Parse(
+        System.Text.Encoding.UTF8.GetString(doc.Internals.Catalog.Elements.GetDictionary("/Metadata")!.Stream.UnfilteredValue));
+
     [Fact]
     public void EncryptedFileOpensOnlyWithItsPasswordAndDecryptsBack()
     {
-        var pdf = Pdf(Line(700, "Salary list"));
+        var pdf = Pdf(doc => doc.Info.Title = "Q&A <draft>", Line(700, "Salary list"));
         var locked = PasswordProtection.Encrypt(pdf, "s3cret");
 
         Assert.ThrowsAny<PdfReaderException>(() => PdfReader.Open(new MemoryStream(locked), PdfDocumentOpenMode.Import));
         using (var opened = PdfReader.Open(new MemoryStream(locked), "s3cret", PdfDocumentOpenMode.Import))
+        {
             Assert.Equal(1, opened.PageCount);
+            // The metadata PDFsharp writes the title into unescaped is mended under the encryption.
+            Assert.Equal("Q&A <draft>", Xmp(opened).Descendants().First(e => e.Name.LocalName == "li").Value);
+        }
         Assert.True(PasswordProtection.IsEncrypted(locked));
         Assert.False(PasswordProtection.IsEncrypted(pdf));
         // A protected file is not protected twice, and a wrong password takes nothing off.

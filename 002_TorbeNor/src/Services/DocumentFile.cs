@@ -40,14 +40,15 @@ public static class DocumentFile
 
     /// <summary>
     /// Writes <paramref name="bytes"/> to <paramref name="path"/> through a file beside it, so a
-    /// failure half-way never leaves the old file broken.
+    /// failure half-way never leaves the old file broken; metadata text that is not well-formed XML
+    /// is mended on the way (<see cref="XmpTextFix.Write"/>).
     /// </summary>
     public static void Write(string path, byte[] bytes)
     {
         string full = Path.GetFullPath(path);
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
         string part = full + ".part";
-        File.WriteAllBytes(part, bytes);
+        XmpTextFix.Write(part, bytes);
         File.Move(part, full, overwrite: true);
     }
 

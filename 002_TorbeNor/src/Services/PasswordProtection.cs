@@ -6,7 +6,8 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// Puts a password on a PDF and takes it off again (Protect tab). One password opens the file and
-/// also owns it; the file is encrypted with AES-256. A failure is thrown with the sentence the
+/// also owns it; the file is encrypted with AES-128 (AESV2), whose metadata
+/// <see cref="XmpTextFix.ApplyEncrypted"/> can mend. A failure is thrown with the sentence the
 /// user sees (the msg_* strings of <see cref="Loc"/>).
 /// ใส่และถอดรหัสผ่านของ PDF
 /// </summary>
@@ -33,10 +34,10 @@ public static class PasswordProtection
         byte[] result;
         using (var doc = PdfReader.Open(new MemoryStream(pdf, false), PdfDocumentOpenMode.Modify))
         {
-            doc.SecurityHandler.SetEncryptionToV5();
+            doc.SecurityHandler.SetEncryptionToV4UsingAES();
             doc.SecuritySettings.UserPassword = password;
             doc.SecuritySettings.OwnerPassword = password;
-            result = Save(doc);
+            result = XmpTextFix.ApplyEncrypted(Save(doc), password);
         }
         if (!IsEncrypted(result) || !Opens(result, password))
             throw new InvalidOperationException(Loc.Instance["msg_protect_aborted"]);
