@@ -19,6 +19,8 @@ public partial class App : Application
         base.OnStartup(e);
         Loc.SetLanguage(AppSettings.Current.Language);
         PdfFontSetup.Ensure();
+        // The signature colours' brushes, which the dialogs look up by name (SigGoodWashBrush, …).
+        SignatureBadge.Register(Resources);
         // Until a main window shows, closing a dialog must not end the program.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         try

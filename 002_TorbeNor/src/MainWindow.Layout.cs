@@ -160,7 +160,7 @@ public partial class MainWindow
             "<ItemsControl ItemsSource='{Binding Annotations}'>" +
             "<ItemsControl.ItemsPanel><ItemsPanelTemplate><Canvas /></ItemsPanelTemplate></ItemsControl.ItemsPanel>" +
             "<ItemsControl.ItemTemplate><DataTemplate><Canvas /></DataTemplate></ItemsControl.ItemTemplate></ItemsControl>" +
-            "<v:ReplyBadgeLayer />" +
+            "<v:ReplyBadgeLayer /><v:SignatureBadgeLayer />" +
             "<Canvas x:Name='InputOverlay' Background='Transparent' ClipToBounds='True' />" +
             // Over the overlay, so it takes its own clicks: a note's popup while the note is selected and open.
             "<ItemsControl ItemsSource='{Binding Annotations}'>" +

@@ -107,6 +107,7 @@ public partial class MainWindow
         if (PlacingElsewhere() && !(_cropMode && HitAnnotation(page, pos, out _, true) is { Kind: AnnotationKind.CropPreview })) return;
         FlushEdit();
         HoverComment(null, null);
+        HoverSignature(null, null);
         _snap = null;
         if (ReplyBadgeAt(page, pos) is { } answered)
         {
@@ -257,6 +258,7 @@ public partial class MainWindow
         if (PlacingElsewhere() || PageCanvasUnder(e.OriginalSource as DependencyObject) is not { } under)
         {
             HoverComment(null, null);
+            HoverSignature(null, null);
             return;
         }
         var (cvs, page) = under;
@@ -266,6 +268,7 @@ public partial class MainWindow
         Annotation? hit = null;
         if (How(tool) == DrawBy.None) hit = HitAnnotation(page, pos, out mode, true);
         HoverComment(hit == null ? null : cvs, hit);
+        HoverSignature(cvs, hit == null && How(tool) == DrawBy.None ? SignatureAt(page.Index, pos) : null);
         cvs.Cursor = How(tool) switch
         {
             DrawBy.None when tool == ToolMode.EditText => page.TextRunAt(pos) != null ? Cursors.IBeam : null,
@@ -329,6 +332,7 @@ public partial class MainWindow
     private void PagesList_MouseLeave(object sender, MouseEventArgs e)
     {
         HoverComment(null, null);
+        HoverSignature(null, null);
         if (_polyPreview is { Points.Count: > 1 } && _polyPts != null) _polyPreview.Points[^1] = _polyPts[^1];
     }
 

@@ -4,9 +4,11 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
+using System.Windows.Threading;
 using Microsoft.Win32;
 using TorbeNor.Models;
 using TorbeNor.Mvvm;
@@ -308,8 +310,9 @@ public partial class MainWindow
 
     /// <summary>
     /// Checks the document's signatures again and keeps them, with its signing route, on the
-    /// document: the marks on the pages and the bars above them show from these. The file as
-    /// saved is checked, since a signature covers its bytes, not edits not yet saved.
+    /// document: the marks on the pages (<see cref="SignatureBadgeLayer"/>) and the bars above them
+    /// show from these. The file as saved is checked, since a signature covers its bytes, not edits
+    /// not yet saved; whether a signer's certificate was revoked is asked online meanwhile.
     /// </summary>
     private void RefreshSignatureMarks()
     {
@@ -318,8 +321,66 @@ public partial class MainWindow
         byte[]? bytes = File.Exists(doc.FilePath) ? File.ReadAllBytes(doc.FilePath) : doc.WorkingBytesSnapshot;
         var found = bytes == null ? [] : SignatureValidator.Validate(bytes);
         doc.Signatures.Clear();
-        foreach (var s in found) doc.Signatures.Add(s);
+        foreach (var s in found)
+        {
+            doc.Signatures.Add(s);
+            _ = SignatureValidator.CheckRevocation(s);
+        }
         doc.Route = bytes == null ? null : SigningRouteStore.Read(bytes);
+    }
+
+    /// <summary>
+    /// The pointer is on a signature's widget (<paramref name="over"/>), or off them all (null):
+    /// after a short rest its card opens at the pointer; a change of signature closes it.
+    /// </summary>
+    private void HoverSignature(FrameworkElement? page, SignatureInfo? over)
+    {
+        if (ReferenceEquals(over, _hotSig)) return;
+        _sigCardDelay?.Stop();
+        if (_sigCard != null) _sigCard.IsOpen = false;
+        _hotSig = over;
+        if (over == null || page == null) return;
+        if (_sigCardDelay == null)
+        {
+            _sigCardDelay = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(600) };
+            _sigCardDelay.Tick += (_, _) => OpenSignatureCard();
+        }
+        _sigCardDelay.Tag = page;
+        _sigCardDelay.Start();
+    }
+
+    /// <summary>
+    /// A signature's card, in its standing's colours (<see cref="SignatureBadge.WashFor"/>): who
+    /// signed and its standing, the signer's identity and the timestamp each marked by whether it
+    /// holds, what changed since, and when it was checked.
+    /// </summary>
+    private void OpenSignatureCard()
+    {
+        _sigCardDelay?.Stop();
+        if (_hotSig is not { } s || _sigCardDelay?.Tag is not FrameworkElement { IsMouseOver: true } page) return;
+        if (_sigCard == null)
+        {
+            _sigCardBody = new Border { Padding = new Thickness(10, 8, 10, 8), CornerRadius = new CornerRadius(6), BorderThickness = new Thickness(1), MaxWidth = 380 };
+            _sigCard = new Popup { Child = _sigCardBody, Placement = PlacementMode.Mouse, AllowsTransparency = true };
+        }
+        var (wash, ink) = SignatureBadge.WashFor(s.Status);
+        var lines = new StackPanel();
+        System.Windows.Documents.TextElement.SetForeground(lines, new SolidColorBrush(ink));
+        void Line(string? text, double opacity = 1)
+        {
+            if (!string.IsNullOrWhiteSpace(text)) lines.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Opacity = opacity });
+        }
+        lines.Children.Add(new TextBlock { Text = s.ToString(), FontWeight = FontWeights.SemiBold });
+        Line(s.StatusText);
+        Line((s.IdentityEstablished ? "✓ " : "⚠ ") + s.IdentityText);
+        if (s.TimestampText is { } stamp) Line((s.TimestampTrusted ? "✓ " : "⚠ ") + stamp);
+        Line(s.AfterNote);
+        Line(string.Format(Loc.Instance["sig.checkedat"], s.CheckedAt.ToString("t")), 0.7);
+        _sigCardBody!.Background = new SolidColorBrush(wash);
+        _sigCardBody.BorderBrush = new SolidColorBrush(SignatureBadge.For(s.Status).Color);
+        _sigCardBody.Child = lines;
+        _sigCard.PlacementTarget = page;
+        _sigCard.IsOpen = true;
     }
 
     // ---- the signing route / ลำดับผู้ลงนาม ----

@@ -174,4 +174,57 @@ public sealed class SigningTests
         tsa.Dispose();
         Assert.Throws<SigningService.TimestampUnavailableException>(() => SigningService.Sign(Pdf(), cert, Info(tsa: gone), null));
     }
+
+    [Fact]
+    public async Task ARevokedSignersCertificateReadsAsRevokedOnceCheckedOnline()
+    {
+        // An authority this user trusts, whose revocation list (served here) names one of two signers.
+        using var caKey = System.Security.Cryptography.RSA.Create(2048);
+        var caRequest = new CertificateRequest("CN=torbeNor Test CA", caKey, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
+        using var ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddYears(1));
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        string crlUrl = $"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}/ca.crl";
+        probe.Stop();
+        X509Certificate2 Signer(string name, byte serial)
+        {
+            using var key = System.Security.Cryptography.RSA.Create(2048);
+            var request = new CertificateRequest("CN=" + name, key, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension([crlUrl]));
+            using var made = request.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddMonths(6), [serial]);
+            return made.CopyWithPrivateKey(key);
+        }
+        using var revoked = Signer("Ann", 7);
+        using var kept = Signer("Ben", 8);
+        var list = new CertificateRevocationListBuilder();
+        list.AddEntry(revoked, DateTimeOffset.UtcNow.AddHours(-1));
+        byte[] crl = list.Build(ca, 1, DateTimeOffset.UtcNow.AddDays(7), System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+        using var server = new System.Net.HttpListener { Prefixes = { crlUrl[..^"ca.crl".Length] } };
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var asked = await server.GetContextAsync();
+                asked.Response.OutputStream.Write(crl);
+                asked.Response.Close();
+            }
+        });
+        Assert.True(CertTrustService.TrustOnThisMachine(ca));
+        try
+        {
+            var sigs = SignatureValidator.Validate(SigningService.Sign(SigningService.Sign(Pdf(), revoked, Info(), null), kept, Info(), null));
+            foreach (var sig in sigs) await SignatureValidator.CheckRevocation(sig);
+            Assert.Equal((RevocationState.Revoked, false), (sigs[0].Revocation, sigs[0].IdentityEstablished));
+            Assert.Equal((RevocationState.Good, true, true), (sigs[1].Revocation, sigs[1].RevocationOnline, sigs[1].IdentityEstablished));
+        }
+        finally
+        {
+            using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Remove(ca);
+        }
+    }
 }

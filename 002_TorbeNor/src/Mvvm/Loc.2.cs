@@ -291,6 +291,11 @@ public sealed partial class Loc
         ["sig.ltv.yes"] = ("Long-term validation (LTV) included", "มีข้อมูลตรวจสอบระยะยาว (LTV)"),
         ["sig.viewcert"] = ("View certificate", "ดูใบรับรอง"),
         ["sig.copy"] = ("Copy details", "คัดลอกรายละเอียด"),
+        ["sig.badge.ok"] = ("Valid", "ถูกต้อง"),
+        ["sig.badge.unknown"] = ("Not verified", "ตรวจสอบไม่ได้"),
+        ["sig.badge.problem"] = ("Invalid", "ไม่ถูกต้อง"),
+        ["sig.badge.changed"] = ("Changed since", "มีการแก้ไขภายหลัง"),
+        ["sig.checkedat"] = ("Checked at {0}", "ตรวจเมื่อ {0}"),
 
         // ── signature text block: labels on the page (sig.f.*), rows in the editor (st.*) ──
         ["sig.f.name"] = ("Digitally signed by", "ลงนามดิจิทัลโดย"),

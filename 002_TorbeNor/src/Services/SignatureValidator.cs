@@ -183,6 +183,37 @@ public static class SignatureValidator
         };
     }
 
+    /// <summary>
+    /// Asks whether the signer's certificate was revoked, online, of the revocation services (OCSP,
+    /// CRL) its certificates name, and sets the answer on <paramref name="signature"/> with
+    /// <see cref="SignatureInfo.SetRevocation"/>: Checking meanwhile, then Good or Revoked, or
+    /// Unreachable when no service answered. A self-issued certificate names none and is not asked
+    /// about (<see cref="SignatureInfo.CanCheckRevocationOnline"/>). The answer is set on the
+    /// caller's thread.
+    /// </summary>
+    public static async Task CheckRevocation(SignatureInfo signature)
+    {
+        if (!signature.CanCheckRevocationOnline) return;
+        signature.SetRevocation(RevocationState.Checking, null, false);
+        var state = await Task.Run(() => Revocation(signature.Certificate!, signature.ChainCertificates));
+        signature.SetRevocation(state, null, state != RevocationState.Unreachable);
+    }
+
+    private static RevocationState Revocation(X509Certificate2 cert, X509Certificate2Collection? extra)
+    {
+        using var chain = new X509Chain();
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
+        chain.ChainPolicy.RevocationFlag = X509RevocationFlag.ExcludeRoot;
+        chain.ChainPolicy.UrlRetrievalTimeout = TimeSpan.FromSeconds(15);
+        if (extra != null) chain.ChainPolicy.ExtraStore.AddRange(extra);
+        try { chain.Build(cert); }
+        catch (CryptographicException) { return RevocationState.Unreachable; }
+        var found = chain.ChainElements.SelectMany(e => e.ChainElementStatus).Aggregate(X509ChainStatusFlags.NoError, (all, s) => all | s.Status);
+        return found.HasFlag(X509ChainStatusFlags.Revoked) ? RevocationState.Revoked
+            : (found & (X509ChainStatusFlags.RevocationStatusUnknown | X509ChainStatusFlags.OfflineRevocation)) != 0 ? RevocationState.Unreachable
+            : RevocationState.Good;
+    }
+
     /// <summary>Whether <paramref name="cert"/> leads to a root this machine trusts, as of <paramref name="at"/>.</summary>
     private static bool Trusted(X509Certificate2 cert, X509Certificate2Collection? extra, DateTime at)
     {
