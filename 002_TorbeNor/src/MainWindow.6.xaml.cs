@@ -334,7 +334,7 @@ public partial class MainWindow : FluentWindow
         Doc?.EditBlockParagraphs(paragraph, edited);
 
     private void EditParagraphLines(IReadOnlyList<PdfTextRun> paragraph, List<DocumentViewModel.ParagraphLine> edited) =>
-        Doc?.EditParagraph(paragraph, edited);
+        EditBlockParagraphs(paragraph, edited);
 
     private void EditStyledRun(PdfTextRun run0, List<(string, PdfTextStyle)> trimmed, Point mdelta) =>
         Doc?.EditDocumentTextStyled(run0, trimmed, mdelta);

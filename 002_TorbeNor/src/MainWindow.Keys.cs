@@ -89,6 +89,7 @@ public partial class MainWindow
                 PasteAnnotation(page, new Point(span.X + step, span.Y + step));
                 return true;
             case Key.Delete when none && _selectedAnn != null: DeleteSelection(); return true;
+            case Key.Delete or Key.Back when none && _selPick != null: DeletePick(); return true;
             case Key.Tab when (none || shift) && (_selectedAnn != null || !IsInside(focused, Ribbon)): return StepComment(doc, shift);
             case Key.OemCloseBrackets or Key.OemOpenBrackets when ctrl || ctrlShift:
                 var how = key == Key.OemCloseBrackets ? (ctrl ? DocumentViewModel.Restack.Forward : DocumentViewModel.Restack.Front)
@@ -117,6 +118,7 @@ public partial class MainWindow
                 LoupeBtn.IsChecked = false;
                 ToggleLoupe(LoupeBtn, e);
                 return true;
+            case Key.Escape when _selPick != null: DropPick(); return true;
             case Key.Escape when _selectedAnn != null || HasTextSelection:
                 SelectAnnotation(null);
                 ClearTextSelection();

@@ -22,8 +22,8 @@ namespace TorbeNor;
 /// </summary>
 public partial class MainWindow
 {
-    /// <summary>Page text being edited: the run, the box over it, its editor, where it is shown.</summary>
-    private sealed record LiveEdit(PdfTextRun Run, RichTextBox Box, RealTextEditor Editor, PageViewModel Page, Canvas Canvas);
+    /// <summary>Page text being edited: the run, the box over it, its editor, where it is shown, and the pick it was opened on.</summary>
+    private sealed record LiveEdit(PdfTextRun Run, RichTextBox Box, RealTextEditor Editor, PageViewModel Page, Canvas Canvas, ContentPick? Pick);
 
     /// <summary>The tool a shape for the page content was armed with.</summary>
     private ToolMode _contentShapeTool;
@@ -34,10 +34,12 @@ public partial class MainWindow
     // ---- editing page text in place / แก้ข้อความบนหน้าในที่ ----
 
     /// <summary>
-    /// Opens a box over a run of page text with its parts in their faces, sizes and colours;
-    /// Enter or leaving the box writes the text back into the page, Esc leaves it as it was.
+    /// Opens a box over a run of page text (or a <paramref name="pick"/> of it) with its parts in
+    /// their faces, sizes and colours; text in its own frame wraps at its width. Enter or leaving
+    /// the box writes the text back into the page, Esc leaves it as it was; the box's frame drags
+    /// it, and the text, elsewhere.
     /// </summary>
-    private void StartRealTextEdit(PageViewModel page, Canvas cvs, PdfTextRun run, bool selectAll)
+    private void StartRealTextEdit(PageViewModel page, Canvas cvs, PdfTextRun run, bool selectAll, ContentPick? pick = null)
     {
         if (Doc == null) return;
         EndRealTextEdit(true);
@@ -49,7 +51,7 @@ public partial class MainWindow
             Owner = this, Parts = parts, Lines = [run], Dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip,
             Bounds = run.BoundsBase, BlockWidth = run.BoundsBase.Width, StepDip = run.BoundsBase.Height, RefDip = run.Style.SizeBase,
             ShownStep = double.NaN, BaseHeight = run.BoundsBase.Height + 4, Ox = run.BoundsBase.X,
-            Scripts = parts.Select(p => p.Style.Script).ToList(),
+            Scripts = parts.Select(p => p.Style.Script).ToList(), Wrap = run.ObjIndices.Count > 0 && Doc.OwnFrame([run]) != null,
         };
         editor.Families = parts.Select((p, k) => editor.FamilyFor(Slice(run.Text, p), k)).ToList();
         var paragraph = new Paragraph { Margin = new Thickness(0) };
@@ -59,6 +61,7 @@ public partial class MainWindow
             Background = Brushes.White, BorderBrush = Brushes.SteelBlue, BorderThickness = new Thickness(1), Padding = new Thickness(1),
             Document = new FlowDocument(paragraph) { PagePadding = new Thickness(0) },
         };
+        if (editor.Wrap) box.Document.PageWidth = run.BoundsBase.Width + 4;
         editor.Box = box;
         Canvas.SetLeft(box, run.BoundsBase.X - 2);
         Canvas.SetTop(box, run.BoundsBase.Y - 2);
@@ -69,6 +72,10 @@ public partial class MainWindow
         box.LostKeyboardFocus += editor.OnLostFocus;
         box.PreviewTextInput += editor.OnTextInput;
         box.SelectionChanged += editor.ShowStyleIfLive;
+        box.PreviewMouseLeftButtonDown += EditorFramePress;
+        box.PreviewMouseMove += EditorFrameMove;
+        box.PreviewMouseLeftButtonUp += EditorFrameRelease;
+        box.LostMouseCapture += EditorFrameLost;
         box.PreviewKeyDown += (_, k) =>
         {
             if (k.Key == Key.Escape) EndRealTextEdit(false);
@@ -76,27 +83,59 @@ public partial class MainWindow
             else return;
             k.Handled = true;
         };
-        _liveTextEdit = new LiveEdit(run, box, editor, page, cvs);
+        _liveTextEdit = new LiveEdit(run, box, editor, page, cvs, pick);
+        (_editMoveDx, _editMoveDy) = (0, 0);
         box.Focus();
         if (selectAll) box.SelectAll(); else box.CaretPosition = box.Document.ContentEnd;
         ShowEditorStyle(box);
     }
 
-    /// <summary>Closes the box over page text; with <paramref name="commit"/> what was typed (and restyled) goes into the page, as one change.</summary>
+    /// <summary>
+    /// Closes the box over page text; with <paramref name="commit"/> what was typed (and restyled)
+    /// goes into the page where the box was left, as one change: new text is added, several
+    /// paragraphs (or text that wraps in its frame) are wrapped again, a line is written over.
+    /// </summary>
     private void EndRealTextEdit(bool commit)
     {
         if (_liveTextEdit is not { } live) return;
         var lines = live.Box.Document.Blocks.OfType<Paragraph>().Select(ParagraphLineOf).ToList();
         _liveTextEdit = null;
+        if (_moveGhost != null) live.Canvas.Children.Remove(_moveGhost);
+        (_movingText, _moveGhost, _suppressEditorCommit) = (false, null, false);
         live.Canvas.Children.Remove(live.Box);
         _editorShown = null;
         PropsPanel.ShowText(null);
+        var mdelta = new Point(_editMoveDx, _editMoveDy);
+        var addedOn = ReferenceEquals(live.Run, _pendingTextRun) ? _pendingTextPage : null;
+        (_pendingTextRun, _pendingTextPage) = (null, null);
         if (!commit || lines.Count == 0) return;
+        if (addedOn != null)
+        {
+            // New text is picked where it was written, to be moved or sized at once.
+            var box = live.Run.BoundsBase;
+            AddTypedText(live.Run, mdelta, box.Height, string.Join("\n", lines.Select(l => l.Text)),
+                lines[0].Cuts.Count > 0 ? lines[0].Cuts[0].Item2 : live.Run.Style);
+            ReselectAt(addedOn, new Point(box.X + mdelta.X + 2, box.Y + mdelta.Y + box.Height / 2));
+            return;
+        }
         var before = live.Editor.Parts.Select(p => (ThaiText.Normalise(Slice(live.Run.Text, p)), p.Style)).Where(c => c.Item1.Length > 0).ToList();
-        if (lines.Count == 1 && lines[0].Text == ThaiText.Normalise(live.Run.Text).TrimEnd() && (!lines[0].Styled || lines[0].Cuts.SequenceEqual(before))) return;
-        if (lines.Count > 1) EditParagraphLines([live.Run], lines);
-        else if (lines[0].Styled) EditStyledRun(live.Run, lines[0].Cuts, default);
-        else EditLiveRun(live, lines[0].Text, default);
+        if (mdelta == default && lines.Count == 1 && lines[0].Text == ThaiText.Normalise(live.Run.Text).TrimEnd()
+            && (!lines[0].Styled || lines[0].Cuts.SequenceEqual(before))) return;
+        if (lines.Count > 1 || live.Editor.Wrap)
+        {
+            // Unwrapped, the paragraphs keep the width the box showed them in.
+            var block = live.Run.BoundsBase;
+            if (!live.Editor.Wrap) block.Width = Math.Max(block.Width, live.Box.ActualWidth - 14);
+            EditParagraphLines([live.Run with { BoundsBase = block }], lines);
+        }
+        else if (!lines[0].Styled && live.Pick is { } pick && mdelta == default) EditPickedText(pick, lines[0].Text);
+        else if (!lines[0].Styled) EditLiveRun(live, lines[0].Text, mdelta);
+        else if (lines[0].Cuts.Count == 1 && mdelta == default)
+        {
+            if (live.Pick is { } restyled) EditPickedContent(restyled, lines[0].Text, lines[0].Cuts[0].Item2);
+            else EditRunText(live.Run, lines[0].Text, lines[0].Cuts[0].Item2);
+        }
+        else EditStyledRun(live.Run, lines[0].Cuts, mdelta);
     }
 
     /// <summary>The typed runs of a paragraph as styled cuts: each run's part style with what was changed in the box; cuts of one style joined.</summary>

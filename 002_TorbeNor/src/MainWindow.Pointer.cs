@@ -165,12 +165,7 @@ public partial class MainWindow
     /// <summary>A press with the select tools or the text tool; false when it is left to the list (an empty spot).</summary>
     private bool PressToSelect(DocumentViewModel doc, PageViewModel page, Canvas cvs, Point pos, MouseButtonEventArgs e)
     {
-        if (doc.ActiveTool == ToolMode.EditText)
-        {
-            if (!PdfRenderService.SupportsTextEditing || !doc.IsChangeAllowed(AnnotationKind.FreeText) || page.TextRunAt(pos) is not { } run) return false;
-            StartRealTextEdit(page, cvs, run, false);
-            return true;
-        }
+        if (doc.ActiveTool == ToolMode.EditText) return PressContent(doc, page, cvs, pos, e);
         var hit = HitAnnotation(page, pos, out var mode, true);
         if (hit != null)
         {
@@ -231,6 +226,7 @@ public partial class MainWindow
         else if (_selecting && _selCanvas != null) ShowTextSelection(e.GetPosition(_selCanvas));
         else if (_marquee != null && _marqueeCanvas != null) MoveMarquee(e.GetPosition(_marqueeCanvas));
         else if (_editMode != EditMode.None && _editCanvas != null) DragEdit(e.GetPosition(_editCanvas));
+        else if (PickDragging) DragPick(e);
         else Hover(e);
     }
 
@@ -251,7 +247,7 @@ public partial class MainWindow
         HoverComment(hit == null ? null : cvs, hit);
         cvs.Cursor = How(tool) switch
         {
-            DrawBy.None when tool == ToolMode.EditText => page.TextRunAt(pos) != null ? Cursors.IBeam : null,
+            DrawBy.None when tool == ToolMode.EditText => HoverContent(page, cvs, pos),
             DrawBy.None when hit != null => hit.IsLocked ? Cursors.Arrow : mode == EditMode.Move ? Cursors.SizeAll : Cursors.Cross,
             DrawBy.None => null,
             DrawBy.Text => Cursors.IBeam,
@@ -286,6 +282,7 @@ public partial class MainWindow
         }
         else if (_marquee != null) EndMarquee();
         else if (_editMode != EditMode.None) EndEdit(e);
+        else if (PickDragging) EndPickDrag(e);
         else return;
         e.Handled = true;
     }
@@ -298,11 +295,13 @@ public partial class MainWindow
         if (_selecting) _selecting = false;
         if (_marquee != null) EndMarquee();
         if (_editMode != EditMode.None) EndEdit(null);
+        if (PickDragging) EndPickDrag(null);
     }
 
     private void PagesList_MouseLeave(object sender, MouseEventArgs e)
     {
         HoverComment(null, null);
+        ClearHover();
         if (_polyPreview is { Points.Count: > 1 } && _polyPts != null) _polyPreview.Points[^1] = _polyPts[^1];
     }
 

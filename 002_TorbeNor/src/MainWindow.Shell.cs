@@ -133,6 +133,7 @@ public partial class MainWindow
             _selectedAnn = null;
             _selectedAnnPage = null;
             _extraSel.Clear();
+            DropPick();
             _copyText = "";
             _markPage = null;
             PagesList.ItemsSource = doc?.Pages;
@@ -153,6 +154,10 @@ public partial class MainWindow
     {
         if (e.PropertyName == nameof(DocumentViewModel.CurrentPage) && Doc != null)
             StatusPageBox.Text = PageBox.Text = Doc.CurrentPage.ToString();
+        // Picked page content is let go when the page content changes or the Edit tab's tool is put down.
+        if (sender == _selRunPage?.Owner && (e.PropertyName == nameof(DocumentViewModel.WorkingBytesSnapshot)
+            || (e.PropertyName == nameof(DocumentViewModel.ActiveTool) && _selRunPage.Owner.ActiveTool != ToolMode.EditText)))
+            DropPick();
     }
 
     // ---- closing / ปิดหน้าต่าง ----

@@ -60,6 +60,7 @@ public partial class MainWindow
         // Direct text editing: offer it only while the Edit Text tool is active AND the point is over real text.
         if (Doc.ActiveTool == ToolMode.EditText && hit is null && PdfRenderService.SupportsTextEditing)
         {
+            if (ContentMenu(page, cvs, pos, menu)) { menu.PlacementTarget = cvs; menu.IsOpen = true; e.Handled = true; return; }
             // Returns null when the click is not over a text run. In that case the branch falls
             // through to the generic menu instead of opening an empty one.
             var run = page.TextRunAt(pos);

@@ -1206,6 +1206,12 @@ public sealed partial class Loc
         ["pc.place"] = ("Drag a box on the page where the picture goes, or click to put it there at its own size.", "ลากกรอบบนหน้าตรงที่จะวางรูปภาพ หรือคลิกเพื่อวางตามขนาดจริง"),
         ["pc.draw"] = ("Draw the shape on the page. It becomes part of the page, not a comment.", "วาดรูปทรงบนหน้า รูปทรงจะเป็นส่วนหนึ่งของหน้า ไม่ใช่คอมเมนต์"),
         ["pc.done"] = ("Added to the page.", "เพิ่มลงในหน้าแล้ว"),
+        ["pc.picked"] = ("Drag to move it, a grip to size it, the round grip to turn it (Shift: 15° steps). Delete removes it, Esc lets it go, Alt+click reaches the one underneath.", "ลากเพื่อย้าย ลากจุดจับเพื่อย่อขยาย ลากจุดกลมเพื่อหมุน (Shift: ทีละ 15°) Delete เพื่อลบ Esc เพื่อยกเลิก Alt+คลิกเพื่อเลือกสิ่งที่อยู่ข้างใต้"),
+        ["pc.style"] = ("Text style", "รูปแบบข้อความ"),
+        ["pc.bold"] = ("Bold", "ตัวหนา"),
+        ["pc.italic"] = ("Italic", "ตัวเอียง"),
+        ["pc.larger"] = ("Larger", "ใหญ่ขึ้น"),
+        ["pc.smaller"] = ("Smaller", "เล็กลง"),
 
         // ── open, save, tabs, recent files, start screen, print, document properties, fonts (issue 14) ──
         ["rc.open"] = ("Open", "เปิด"),

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.IO;
 using System.Text;
-using System.Windows.Media;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 
@@ -25,6 +24,16 @@ internal static class ContentTextRemover
     /// <summary>A path to remove: its place among the page's painted paths and the box of its
     /// points as the stream writes them.</summary>
     public readonly record struct PathTarget(int Order, float Left, float Bottom, float Right, float Top);
+
+    /// <summary>A change to how text objects are painted; every null leaves that part as it is:
+    /// fill and outline colour, outline width (points), render mode, opacity (0..1), character and
+    /// word spacing (points), horizontal scale (percent) and rise (points).</summary>
+    public sealed record Repaint((byte R, byte G, byte B)? Fill, (byte R, byte G, byte B)? Stroke, double? StrokeWidth,
+        int? RenderMode, double? Opacity, double? CharSpacing, double? WordSpacing, double? HorizontalScale, double? Rise);
+
+    /// <summary>How a text object is painted as its stream sets it: fill and outline colour (null
+    /// in a colour space other than gray, RGB or CMYK), outline width and render mode.</summary>
+    public sealed record Painted((byte R, byte G, byte B)? Fill, (byte R, byte G, byte B)? Stroke, double StrokeWidth, int RenderMode);
 
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
@@ -112,7 +121,7 @@ internal static class ContentTextRemover
 
     /// <summary>Repaints the job's text objects with <paramref name="look"/>; what it leaves null
     /// stays, and the state after each object is as it was.</summary>
-    public static byte[]? Restyle(byte[] bytes, PageJob job, TextLook look) =>
+    public static byte[]? Restyle(byte[] bytes, PageJob job, Repaint look) =>
         Edit(bytes, job.PageIndex, (page, read) =>
         {
             string? opacity = look.Opacity is { } o ? StateName(page, Math.Clamp(o, 0, 1)) : null;
@@ -178,7 +187,7 @@ internal static class ContentTextRemover
 
     /// <summary>How the first of the job's text objects is painted; null when the stream does not
     /// match the page's text objects.</summary>
-    public static TextPaint? PaintOf(byte[] bytes, PageJob job)
+    public static Painted? ReadPaint(byte[] bytes, PageJob job)
     {
         try
         {
@@ -189,7 +198,7 @@ internal static class ContentTextRemover
             int k = Ordinals(job).FirstOrDefault(-1);
             if (k < 0) return null;
             var state = read.Texts[k].State;
-            return new TextPaint(ColourOf(state.Fill, state.FillSpace), ColourOf(state.Stroke, state.StrokeSpace),
+            return new Painted(ColourOf(state.Fill, state.FillSpace), ColourOf(state.Stroke, state.StrokeSpace),
                 state.Width is { } w ? Num(w.Split(' ')[0]) : 1, state.Mode is { } m ? (int)Num(m.Split(' ')[0]) : 0);
         }
         catch
@@ -534,18 +543,18 @@ internal static class ContentTextRemover
 
     /// <summary>A colour set by g, rg, k (or sc/scn in a device space) as a colour: black when
     /// never set, null in any other colour space.</summary>
-    private static Color? ColourOf(string? set, string? space)
+    private static (byte R, byte G, byte B)? ColourOf(string? set, string? space)
     {
-        if (set == null) return Colors.Black;
+        if (set == null) return (0, 0, 0);
         var parts = set.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var v = parts[..^1].Select(Num).ToArray();
         string op = parts[^1];
         string? cs = space?.Split(' ', StringSplitOptions.RemoveEmptyEntries)[0];
         byte B(double x) => (byte)Math.Round(Math.Clamp(x, 0, 1) * 255);
-        if ((op is "g" or "G" || cs is "/DeviceGray") && v.Length == 1) return Color.FromRgb(B(v[0]), B(v[0]), B(v[0]));
-        if ((op is "rg" or "RG" || cs is "/DeviceRGB") && v.Length == 3) return Color.FromRgb(B(v[0]), B(v[1]), B(v[2]));
+        if ((op is "g" or "G" || cs is "/DeviceGray") && v.Length == 1) return (B(v[0]), B(v[0]), B(v[0]));
+        if ((op is "rg" or "RG" || cs is "/DeviceRGB") && v.Length == 3) return (B(v[0]), B(v[1]), B(v[2]));
         if ((op is "k" or "K" || cs is "/DeviceCMYK") && v.Length == 4)
-            return Color.FromRgb(B((1 - v[0]) * (1 - v[3])), B((1 - v[1]) * (1 - v[3])), B((1 - v[2]) * (1 - v[3])));
+            return (B((1 - v[0]) * (1 - v[3])), B((1 - v[1]) * (1 - v[3])), B((1 - v[2]) * (1 - v[3])));
         return null;
     }
 

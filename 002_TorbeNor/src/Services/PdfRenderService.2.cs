@@ -442,9 +442,9 @@ public sealed partial class PdfRenderService : IDisposable
             if (localTop is { Item1: var ctrlKind } && ctrlKind != ContentKind.Text)
                 return PickOf(index, localBoxes!, localTop.Value);
 
-            // Reaching here with a hit means the top object is Text, and the native search is told
-            // to look past it.
-            bool ctrlTextExcluded = localTop is not null; // top is Text and Text is not allowed
+            // Reaching here with a hit means the top object is Text: the native search finds its
+            // run, unless Text is not allowed.
+            bool ctrlTextExcluded = allow is not null && !allow(ContentKind.Text); // top is Text and Text is not allowed
 
             PageSpace? sp = raw;
             // The identity case passes page-point coordinates and page height straight to pdfium;

@@ -12,11 +12,13 @@ public sealed partial class PdfRenderService
     /// <summary>
     /// <paramref name="outLines"/> written in place of <paramref name="lines"/>: the measured
     /// baselines are kept, lines beyond them stack below; with a <paramref name="layout"/> the
-    /// lines are aligned and justified in its width. Null when a line cannot be measured or written.
+    /// lines are aligned and justified in its width; <paramref name="wrote"/> is told the box (user
+    /// space) round what was written. Null when a line cannot be measured or written.
     /// </summary>
     internal static byte[]? ReplaceLines(byte[] bytes, IReadOnlyList<PdfTextRun> lines,
-        List<List<(string Text, PdfTextStyle Style)>> outLines, BlockLayout? layout = null)
-        => lines.Count == 0 || outLines.Count == 0 ? null : WriteLines(bytes, lines, outLines, 0, false, layout: layout);
+        List<List<(string Text, PdfTextStyle Style)>> outLines, BlockLayout? layout = null,
+        Action<(double L, double B, double R, double T)>? wrote = null)
+        => lines.Count == 0 || outLines.Count == 0 ? null : WriteLines(bytes, lines, outLines, 0, false, wrote: wrote, layout: layout);
 
     /// <summary>
     /// Each paragraph broken into lines no wider than <paramref name="widthPt"/>, at spaces and at

@@ -35,7 +35,11 @@ public sealed record PdfTextRun(int PageIndex, string Text, Rect BoundsBase, dou
 /// </summary>
 public sealed record ContentPick(int PageIndex, IReadOnlyList<int> ObjIndices, string Text, Rect BoundsBase,
     double BaselineBase, PdfTextStyle Style, double AngleDeg, ContentKind Kind, double OriginXBase,
-    IReadOnlyList<PdfTextRunPart>? Parts, IReadOnlyList<string>? Layers);
+    IReadOnlyList<PdfTextRunPart>? Parts, IReadOnlyList<string>? Layers)
+{
+    /// <summary>The picked text as a run of page text, to be written over.</summary>
+    public PdfTextRun AsRun() => new(PageIndex, Text, BoundsBase, BaselineBase, Style, ObjIndices) { Parts = Parts };
+}
 
 /// <summary>
 /// A change to how picked text is painted; every null leaves that part as it is: fill colour,
@@ -49,6 +53,27 @@ public sealed record TextLook(Color? Fill, Color? Stroke, double? StrokeWidth, i
 /// colour (null when set in a colour space other than gray, RGB or CMYK), outline width and
 /// text render mode.</summary>
 public sealed record TextPaint(Color? Fill, Color? Stroke, double StrokeWidth, int RenderMode);
+
+/// <summary>The repainting of page text (<see cref="ContentTextRemover"/>, in Core) in the
+/// editor's colours: <see cref="TextLook"/> in, <see cref="TextPaint"/> out.</summary>
+internal static class ContentTextLooks
+{
+    extension(ContentTextRemover)
+    {
+        /// <summary>Repaints the job's text objects with <paramref name="look"/>; null when the stream does not match the page.</summary>
+        public static byte[]? Restyle(byte[] bytes, ContentTextRemover.PageJob job, TextLook look) =>
+            ContentTextRemover.Restyle(bytes, job, new ContentTextRemover.Repaint(Rgb(look.Fill), Rgb(look.Stroke), look.StrokeWidth,
+                look.RenderMode, look.Opacity, look.CharSpacing, look.WordSpacing, look.HorizontalScale, look.Rise));
+
+        /// <summary>How the first of the job's text objects is painted; null when the stream does not match the page.</summary>
+        public static TextPaint? PaintOf(byte[] bytes, ContentTextRemover.PageJob job) =>
+            ContentTextRemover.ReadPaint(bytes, job) is { } p ? new TextPaint(Colour(p.Fill), Colour(p.Stroke), p.StrokeWidth, p.RenderMode) : null;
+    }
+
+    private static (byte R, byte G, byte B)? Rgb(Color? c) => c is { } v ? (v.R, v.G, v.B) : null;
+
+    private static Color? Colour((byte R, byte G, byte B)? c) => c is { } v ? Color.FromRgb(v.R, v.G, v.B) : null;
+}
 
 /// <summary>One rendered page: its pixels and size in DIP at the requested zoom, whether the
 /// density was capped, and the form fields drawn apart (null when drawn in).</summary>

@@ -34,6 +34,7 @@ internal static partial class PdfiumNative
     [DllImport(Lib)] private static extern CULong FPDFFont_GetFontName(nint font, byte[]? buffer, CULong length);
     [DllImport(Lib)] private static extern int FPDFFont_GetIsEmbedded(nint font);
     [DllImport(Lib)] private static extern int FPDFPage_GenerateContent(nint page);
+    [DllImport(Lib)] private static extern void FPDFPageObj_Transform(nint obj, double a, double b, double c, double d, double e, double f);
 
     /// <summary>A top-level page object: its index in drawing order, PDFium's handle and type,
     /// and its box in user space.</summary>
@@ -217,6 +218,26 @@ internal static partial class PdfiumNative
         return true;
     }
 
+    /// <summary>
+    /// Page <paramref name="pageIndex"/> of <paramref name="bytes"/> with its top-level objects
+    /// <paramref name="objects"/> carried through <paramref name="change"/> (user space), or taken
+    /// off when it is null, and the page written anew by PDFium. Null when an index is not on the
+    /// page or the page cannot be written.
+    /// </summary>
+    public static byte[]? ChangeObjects(byte[] bytes, int pageIndex, IReadOnlyCollection<int> objects, Matrix? change)
+    {
+        using var opened = OpenedPage.Of(bytes, pageIndex);
+        if (opened == null || objects.Count == 0) return null;
+        if (change is { } m)
+        {
+            int count = FPDFPage_CountObjects(opened.Page);
+            if (objects.Any(i => i < 0 || i >= count)) return null;
+            foreach (int i in objects.Distinct()) FPDFPageObj_Transform(FPDFPage_GetObject(opened.Page, i), m.A, m.B, m.C, m.D, m.E, m.F);
+        }
+        else if (!RemoveObjectsInMemory(opened.Page, objects)) return null;
+        return FPDFPage_GenerateContent(opened.Page) != 0 ? SaveCopy(opened.Doc) : null;
+    }
+
     /// <summary>Boxes (left, low y, right, high y) in user space of the top-level objects that
     /// <paramref name="take"/> accepts.</summary>
     public static IEnumerable<(double Left, double Top, double Right, double Bottom)> BoxesWhere(nint page, Func<nint, bool> take) =>
@@ -394,9 +415,10 @@ internal static partial class PdfiumNative
         return origins;
     }
 
-    /// <summary>An object's angle in degrees (0..360), from its matrix.</summary>
+    /// <summary>An object's angle in degrees (0..360), from its matrix: clockwise as the page shows
+    /// it, as PDFium gives a character's.</summary>
     internal static double AngleOf(nint obj) =>
-        FPDFPageObj_GetMatrix(obj, out var m) == 0 ? 0 : (Math.Atan2(m.B, m.A) * 180 / Math.PI % 360 + 360) % 360;
+        FPDFPageObj_GetMatrix(obj, out var m) == 0 ? 0 : (Math.Atan2(-m.B, m.A) * 180 / Math.PI % 360 + 360) % 360;
 
     /// <summary>How the top-level text object <paramref name="objIndex"/> of a page is painted;
     /// null when it is not a text object.</summary>

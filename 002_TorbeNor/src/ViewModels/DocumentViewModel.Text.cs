@@ -72,24 +72,13 @@ public sealed partial class DocumentViewModel
         => TakeText(PdfRenderService.ReplaceTextRunStyled(_working, run, cuts, moveDip));
 
     /// <summary>Writes <paramref name="text"/> in place of a picked text object, in <paramref name="restyle"/> (its own style when null).</summary>
-    public bool EditSelectedContent(ContentPick pick, string text, PdfTextStyle? restyle)
-    {
-        var run = new PdfTextRun(pick.PageIndex, pick.Text, pick.BoundsBase, pick.BaselineBase, pick.Style, pick.ObjIndices)
-            { Parts = pick.Parts };
-        return EditDocumentText(run, text, restyle, null, default);
-    }
-
-    /// <summary>Lines of a paragraph rewritten: each edited line on the baseline of the line it replaces, further lines below.</summary>
-    public bool EditParagraph(IReadOnlyList<PdfTextRun> paragraph, List<ParagraphLine> edited)
-    {
-        if (paragraph.Count == 0) return false;
-        var lines = edited.Select((line, i) => CutsOf(line, paragraph[Math.Min(i, paragraph.Count - 1)].Style)).ToList();
-        return TakeText(PdfRenderService.ReplaceLines(_working, paragraph, lines));
-    }
+    public bool EditSelectedContent(ContentPick pick, string text, PdfTextStyle? restyle) =>
+        EditDocumentText(pick.AsRun(), text, restyle, null, default);
 
     /// <summary>
     /// A block of paragraphs rewritten: the edited paragraphs wrapped again to the block's width,
-    /// from its left edge and first baseline.
+    /// from its left edge and first baseline. A frame drawn close round the block is fitted to the
+    /// text as written anew.
     /// </summary>
     public bool EditBlockParagraphs(IReadOnlyList<PdfTextRun> block, List<ParagraphLine> edited)
     {
@@ -98,7 +87,24 @@ public sealed partial class DocumentViewModel
         double widthPt = bounds.Width * 0.75;
         var (lines, ends) = PdfRenderService.Wrap(edited.Select(p => (IReadOnlyList<(string, PdfTextStyle)>)CutsOf(p, block[0].Style)).ToList(), widthPt);
         var layout = new BlockLayout(TextAlign.Left, widthPt) { ParaEnds = ends };
-        return TakeText(PdfRenderService.ReplaceLines(_working, block, lines, layout));
+        var frame = OwnFrame(block);
+        (double L, double B, double R, double T)? ink = null;
+        var written = PdfRenderService.ReplaceLines(_working, block, lines, layout, box => ink = box);
+        if (written != null && frame is { } f && ink is { } k)
+            written = PdfRenderService.RefitFrame(written, block[0].PageIndex, f, k, block[0].Style.SizePt);
+        return TakeText(written);
+    }
+
+    /// <summary>The frame round a block of text when it is the block's own: each side within one
+    /// text size of the padded box round the lines; null otherwise (a table cell, a page border).</summary>
+    internal (PdfiumNative.FoundFrame Frame, int Count)? OwnFrame(IReadOnlyList<PdfTextRun> block)
+    {
+        if (Renderer.SpaceOf(block[0].PageIndex) is not { } space || PdfRenderService.FrameBox(block, space) is not { } box
+            || Renderer.TextFrameOf(block, block.SelectMany(r => r.ObjIndices).ToList(), out _) is not { } found) return null;
+        var f = found.Frame;
+        double near = Math.Max(2, block[0].Style.SizePt);
+        return Math.Abs(f.L - box.L) <= near && Math.Abs(f.B - box.B) <= near && Math.Abs(f.R - box.R) <= near && Math.Abs(f.T - box.T) <= near
+            ? found : null;
     }
 
     private static List<(string Text, PdfTextStyle Style)> CutsOf(ParagraphLine line, PdfTextStyle style) =>
@@ -128,6 +134,46 @@ public sealed partial class DocumentViewModel
 
     /// <summary>Changes how picked text is painted (colour, outline, spacing…); false when it could not be changed.</summary>
     public bool SetTextLook(ContentPick pick, TextLook look) => TakeText(PdfRenderService.RestyleText(_working, pick, look));
+
+    /// <summary>
+    /// Picked objects carried through <paramref name="change"/> (moved, sized, turned; in base
+    /// units of the page as shown), written anew by PDFium, as one change.
+    /// </summary>
+    public bool TransformContent(ContentPick pick, System.Windows.Media.Matrix change)
+    {
+        if (Renderer.SpaceOf(pick.PageIndex) is not { } space) return false;
+        // The change in the page's own space: where it takes the origin and the two unit steps.
+        (double X, double Y) Through(double x, double y)
+        {
+            var p = change.Transform(PdfRenderService.UserToDip(space, x, y));
+            return space.ToUser(p.X * 0.75, space.DisplayH - p.Y * 0.75);
+        }
+        var (o, ex, ey) = (Through(0, 0), Through(1, 0), Through(0, 1));
+        var user = new PdfiumNative.Matrix
+        {
+            A = (float)(ex.X - o.X), B = (float)(ex.Y - o.Y), C = (float)(ey.X - o.X), D = (float)(ey.Y - o.Y), E = (float)o.X, F = (float)o.Y,
+        };
+        byte[]? written;
+        lock (PdfRenderService.PdfiumLock)
+            written = PdfiumNative.ChangeObjects(_working, pick.PageIndex, pick.ObjIndices, user);
+        return TakeText(written);
+    }
+
+    /// <summary>Takes picked objects off the page as one change: a path cut out of the content
+    /// stream where it is written, anything else (or a path that cannot be cut so) through PDFium.</summary>
+    public bool DeleteContent(ContentPick pick)
+    {
+        var written = pick.Kind == ContentKind.Path ? Renderer.DeletePathsFromBoxes(_working, pick) : null;
+        if (written == null)
+            lock (PdfRenderService.PdfiumLock)
+                written = PdfiumNative.ChangeObjects(_working, pick.PageIndex, pick.ObjIndices, null);
+        return TakeText(written);
+    }
+
+    /// <summary>Moves picked text into the page layer <paramref name="layer"/> (out of every layer
+    /// when null; a new layer when <paramref name="create"/>), as one change.</summary>
+    public bool MoveTextToLayer(ContentPick pick, string? layer, bool create) =>
+        TakeText(PdfRenderService.MoveTextToLayer(_working, pick, layer, create));
 
     /// <summary>
     /// Whether the form field at <paramref name="annotIndex"/> of the page's annotations can move
