@@ -36,6 +36,7 @@ public partial class MainWindow
         if (!PdfRenderService.SupportsTextEditing || !doc.IsChangeAllowed(AnnotationKind.FreeText)) return false;
         ClearHover();
         bool alt = (Keyboard.Modifiers & ModifierKeys.Alt) != 0;
+        _altClicked = alt;   // not to open the menus when let go
         if (_selPick is { } sel && _selRunPage == page && !alt)
         {
             var grip = PickGripAt(pos);

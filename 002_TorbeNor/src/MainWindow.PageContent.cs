@@ -35,9 +35,9 @@ public partial class MainWindow
 
     /// <summary>
     /// Opens a box over a run of page text (or a <paramref name="pick"/> of it) with its parts in
-    /// their faces, sizes and colours; text in its own frame wraps at its width. Enter or leaving
-    /// the box writes the text back into the page, Esc leaves it as it was; the box's frame drags
-    /// it, and the text, elsewhere.
+    /// their faces, sizes and colours; text in its own frame wraps at its width. Enter (Ctrl+Enter
+    /// in several lines) or leaving the box writes the text back into the page, Esc leaves it as it
+    /// was; the box's frame drags it, and the text, elsewhere.
     /// </summary>
     private void StartRealTextEdit(PageViewModel page, Canvas cvs, PdfTextRun run, bool selectAll, ContentPick? pick = null)
     {
@@ -78,8 +78,10 @@ public partial class MainWindow
         box.LostMouseCapture += EditorFrameLost;
         box.PreviewKeyDown += (_, k) =>
         {
+            // Enter keeps one line; in several lines it makes a new one and Ctrl+Enter keeps them.
+            bool several = editor.Wrap || editor.Lines.Count > 1 || box.Document.Blocks.Count > 1;
             if (k.Key == Key.Escape) EndRealTextEdit(false);
-            else if (k.Key == Key.Enter && (Keyboard.Modifiers & ModifierKeys.Shift) == 0) EndRealTextEdit(true);
+            else if (k.Key == Key.Enter && (several ? Keyboard.Modifiers == ModifierKeys.Control : (Keyboard.Modifiers & ModifierKeys.Shift) == 0)) EndRealTextEdit(true);
             else return;
             k.Handled = true;
         };
