@@ -103,7 +103,8 @@ public sealed class ProtectTests
         Assert.Contains(found, i => i.What == HiddenInfo.Kind.Attachments && i.Value == "budget.xlsx");
 
         var cleaned = HiddenInfo.Find(HiddenInfo.Remove(pdf, [HiddenInfo.Kind.Metadata, HiddenInfo.Kind.JavaScript]));
-        Assert.DoesNotContain(cleaned, i => i.Value.Contains("Ann Secret") || i.What == HiddenInfo.Kind.JavaScript);
+        // Nothing of the document details is left, not even what PDFsharp writes on saving.
+        Assert.DoesNotContain(cleaned, i => i.What is HiddenInfo.Kind.Metadata or HiddenInfo.Kind.JavaScript);
         Assert.Contains(cleaned, i => i.What == HiddenInfo.Kind.Attachments);
         Assert.DoesNotContain(HiddenInfo.Find(HiddenInfo.Remove(pdf, [HiddenInfo.Kind.Attachments])), i => i.What == HiddenInfo.Kind.Attachments);
     }
@@ -146,5 +147,10 @@ public sealed class ProtectTests
         var profile = intent.Elements.GetDictionary("/DestOutputProfile")!.Stream.UnfilteredValue;
         Assert.Equal(profile.Length, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(profile));
         Assert.Equal("acspmntrRGB ", System.Text.Encoding.ASCII.GetString(profile, 36, 4) + System.Text.Encoding.ASCII.GetString(profile, 12, 8));
+
+        // Text in a font the file does not carry cannot be made PDF/A: the report says why (the batch's reason for failing it).
+        PdfAService.Convert(Pdf(Line(700, "Hello")), out var failed, PdfAService.Level.A2b);
+        Assert.False(failed.Passes);
+        Assert.Contains(failed.Problems, p => !p.Fixable && p.Say().Contains("Helvetica"));
     }
 }

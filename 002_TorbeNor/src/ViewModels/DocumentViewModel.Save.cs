@@ -12,6 +12,10 @@ public sealed partial class DocumentViewModel
     /// <summary>Where a document never saved is first offered to be saved (a printed job's own folder); null for the usual place.</summary>
     public string? SuggestedFolder { get; set; }
 
+    private PrintedChoices? _printed;
+    /// <summary>For a printed job opened to be saved: the printer's choices (printer.json), offered over its pages.</summary>
+    public PrintedChoices? Printed { get => _printed; set => SetProperty(ref _printed, value); }
+
     /// <summary>
     /// The file as it is to be saved: the comments written as PDF annotations in an update appended
     /// to the file as last saved, or - once the pages' content changed - to the changed content.
@@ -49,16 +53,19 @@ public sealed partial class DocumentViewModel
 
     /// <summary>
     /// Takes <paramref name="bytes"/>, just written to <paramref name="path"/>, as its own file:
-    /// it is then unchanged, and further saves append to it. Saved under a new name, the file
-    /// keeps where it was read to and its pinned pages.
+    /// it is then unchanged, and further saves append to it; its pages are those written (redactions
+    /// taken out, a signature's field added), their comments taken out as on opening. Saved under a
+    /// new name, the file keeps where it was read to and its pinned pages.
     /// </summary>
     public void TakeSavedFile(string path, byte[] bytes)
     {
         if (FilePath != null && ReadingMarks.CopyTo(FilePath, path)) ReadingMarks.Save();
         _fileBytes = bytes;
-        _cleanWorking = _working;
         _markedInFile.Clear();
         foreach (var p in Pages.Where(p => p.Annotations.Any(a => !a.IsTransient))) _markedInFile.Add(p.Index);
+        SetWorking(_markedInFile.Count == 0 ? bytes
+            : IncrementalAnnotService.Save(bytes, _markedInFile.Select(i => new IncrementalAnnotService.Page(i, [])).ToList()));
+        _cleanWorking = _working;
         FilePath = path;
         _history.MarkSaved();
         RecentFilesService.Visit(path);
