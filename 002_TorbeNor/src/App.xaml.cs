@@ -19,6 +19,7 @@ public partial class App : Application
         base.OnStartup(e);
         Loc.SetLanguage(AppSettings.Current.Language);
         PdfFontSetup.Ensure();
+        FormAuthorService.CaptionPicture = FormCaption.Picture;
         // Until a main window shows, closing a dialog must not end the program.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         try

@@ -161,7 +161,7 @@ public partial class MainWindow : FluentWindow
     /// Builds every control in code and wires its events; many buttons are created and wired but
     /// kept in no field, so only the fields declared above can be reached from other members.
     /// Handlers wired more than once (MarkupToggle_Click, Redact_Toggle_Click, StampField_Click,
-    /// RecentView_Click) serve several controls and must tell them apart by sender.
+    /// RecentView_Click, FormDesign_AddField) serve several controls and must tell them apart by sender.
     /// </summary>
     public void InitializeComponent()
     {
@@ -294,6 +294,7 @@ public partial class MainWindow : FluentWindow
 
         FormDesignTab = new TabItem();
         OnClick(new Button(), Menu_NewDocument);
+        foreach (var kind in Enum.GetValues<Services.NewFieldKind>()) OnClick(new ToggleButton { Tag = kind }, FormDesign_AddField);
         OnClick(new Button(), FormDesign_TabOrder);
         OnClick(new Button(), FormDesign_Arrange);
         OnClick(new Button(), LeaveFormDesign_Click);

@@ -434,7 +434,7 @@ public partial class MainWindow
     /// <summary>A form field selected in form design takes the right click on its widget: its stacking rows.</summary>
     private bool FieldContextMenu(PageViewModel page, Canvas cvs, Point pos, ContextMenu menu)
     {
-        if (_fieldPick is not { } field || _fieldPage != page || !field.RectBase.Contains(pos)) return false;
+        if (_fieldPick is not { } field || _fieldPage != page || !BoxOf(field).Contains(pos)) return false;
         foreach (var item in FieldArrangeItems()) menu.Items.Add(item);
         return true;
     }

@@ -20,7 +20,7 @@ public partial class MainWindow
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         var focused = Keyboard.FocusedElement as DependencyObject;
-        if (focused is TextBoxBase || BookmarksPanelHasKey(e)) return;
+        if (focused is TextBoxBase || IsInside(focused, _fillBox) || BookmarksPanelHasKey(e)) return;
         bool thumbs = IsInside(focused, ThumbList);
         if (thumbs && e.Key is Key.Enter or Key.Escape or Key.Delete or Key.A or Key.Tab) return;
         e.Handled = Shortcut(e.Key, Keyboard.Modifiers, thumbs, focused);
@@ -65,6 +65,7 @@ public partial class MainWindow
             case Key.D when ctrlShift: ThumbCtx_Delete(this, e); return true;
         }
         if (doc == null) return false;
+        if (FormKey(doc, key, mods)) return true;
         switch (key)
         {
             // zoom / ย่อ-ขยาย

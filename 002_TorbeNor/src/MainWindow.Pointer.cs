@@ -97,14 +97,16 @@ public partial class MainWindow
     private void PagesList_PreviewMouseDown(object sender, MouseButtonEventArgs e)
     {
         if (Doc is not { } doc || e.ChangedButton != MouseButton.Left || PlacingElsewhere()) return;
-        // A press in the box that edits page text is the box's own.
+        // A press in the box that edits page text, or fills a field, is the box's own.
         if (_liveTextEdit is { } live && IsInside(e.OriginalSource as DependencyObject, live.Box)) return;
+        if (IsInside(e.OriginalSource as DependencyObject, _fillBox)) return;
         if (PageCanvasUnder(e.OriginalSource as DependencyObject) is not { } under) return;
         var (cvs, page) = under;
         var pos = e.GetPosition(cvs);
         FlushEdit();
         HoverComment(null, null);
         _snap = null;
+        if (FieldPress(doc, page, cvs, pos, e)) return;
         if (ReplyBadgeAt(page, pos) is { } answered)
         {
             OpenReplies(answered, page);
@@ -214,7 +216,7 @@ public partial class MainWindow
 
     private void PagesList_PreviewMouseMove(object sender, MouseEventArgs e)
     {
-        if (Doc == null) return;
+        if (Doc == null || FieldDrag(e)) return;
         if (_drawing && _dragCanvas != null && _drawPage != null) ShowDraw(Snapped(_drawPage, e.GetPosition(_dragCanvas)));
         else if (_inking && _inkCanvas != null && _inkPts != null && _inkPreview != null)
         {
@@ -263,7 +265,7 @@ public partial class MainWindow
 
     private void PagesList_PreviewMouseUp(object sender, MouseButtonEventArgs e)
     {
-        if (e.ChangedButton != MouseButton.Left || Doc == null) return;
+        if (e.ChangedButton != MouseButton.Left || Doc == null || FieldDragEnd(e)) return;
         if (_drawing && _dragCanvas != null && _drawPage is { } page)
         {
             var end = Snapped(page, e.GetPosition(_dragCanvas));
@@ -293,6 +295,7 @@ public partial class MainWindow
     /// <summary>The press lost the pointer (another window took it): what was being drawn is dropped, a drag keeps what it did.</summary>
     private void PagesList_LostMouseCapture(object sender, MouseEventArgs e)
     {
+        FieldDragLost();
         if (_drawing) EndDraw();
         if (_inking) EndInk();
         if (_selecting) _selecting = false;

@@ -189,6 +189,7 @@ public partial class MainWindow
     private void FlushEdit()
     {
         if (_liveTextEdit != null) EndRealTextEdit(true);
+        KeepFormEdits();
     }
 
     /// <summary>A press on the pages is under way: drawing, dragging, selecting text or a box.</summary>

@@ -120,6 +120,7 @@ public partial class MainWindow
     private void ShowDocument(DocumentViewModel? doc)
     {
         _switchingDocs = true;
+        EndFormWork();
         try
         {
             if (_wiredDoc != null) _wiredDoc.PropertyChanged -= Doc_PropertyChanged;

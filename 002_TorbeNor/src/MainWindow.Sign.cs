@@ -89,6 +89,7 @@ public partial class MainWindow
                 dlg.LogoOpacityValue, dlg.BackgroundOpacityValue, null, dlg.SigBgRemovalValue, dlg.SigBoxOut, dlg.LogoBoxOut,
                 dlg.TextBoxOut, dlg.TextSpec, dlg.LogoBgRemovalValue, dlg.SigBgToleranceValue, dlg.LogoBgToleranceValue),
         };
+        if (SignIntoField(cert)) return;
         _placingSignature = true;
         doc.Status = Loc.Instance["sign.place"];
         PagesList.PreviewMouseLeftButtonDown += SignPlace_Down;

@@ -179,6 +179,7 @@ public partial class MainWindow
         if (Doc is not { } doc) return;
         FlushEdit();
         if (!(undo ? doc.Undo() : doc.Redo())) return;
+        DropFieldPick();
         _selectedAnn = null;
         _selectedAnnPage = null;
         _extraSel.Clear();
@@ -196,6 +197,7 @@ public partial class MainWindow
     private void Ribbon_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (!ReferenceEquals(e.OriginalSource, Ribbon) || Doc is not { } doc) return;
+        if (e.RemovedItems.Contains(FormDesignTab)) EndFieldDesign();
         if (e.RemovedItems.Contains(EditTab))
         {
             FlushEdit();

@@ -4,9 +4,93 @@ using TorbeNor.Services;
 
 namespace TorbeNor.Tests;
 
-/// <summary>Filling forms, form data in and out, merge, and the fields' order on the page (FormService).</summary>
+/// <summary>
+/// Fields added, filled in place, copied, pasted, moved and deleted (FormAuthorService); filling
+/// forms, form data in and out, merge, and the fields' order on the page (FormService).
+/// </summary>
 public sealed class FormTests
 {
+    /// <summary>The height of <see cref="AnnotationTests.Blank"/>'s A4 pages in Base units (96 dpi).</summary>
+    const double PageHeight = 842 / 0.75;
+
+    static PdfDictionary Widget(PdfDocument doc, int page, int annot) => doc.Pages[page].Elements.GetArray("/Annots")!.Elements.GetDictionary(annot)!;
+
+    static (double, double, double, double) Rounded((double X, double Y, double Width, double Height) r)
+        => (Math.Round(r.X, 3), Math.Round(r.Y, 3), Math.Round(r.Width, 3), Math.Round(r.Height, 3));
+
+    [Fact]
+    public void AddedTextFieldAndCheckBoxAreFilledInPlace()
+    {
+        var blank = AnnotationTests.Blank();
+        Assert.Equal([false, false], FormAuthorService.PagesWithFields(blank, 2));
+
+        var pdf = FormAuthorService.AddField(blank, 1, (100, 100, 200, 24), PageHeight, NewFieldKind.Text, "Name");
+        pdf = FormAuthorService.AddField(pdf, 1, (100, 140, 16, 16), PageHeight, NewFieldKind.CheckBox, "");
+        Assert.Equal([false, true], FormAuthorService.PagesWithFields(pdf, 2));
+        var boxes = FormAuthorService.GetFieldBoxes(pdf, 1, PageHeight);
+        Assert.Equal([("Name", NewFieldKind.Text), ("Check", NewFieldKind.CheckBox)], boxes.Select(b => (b.Name, b.Kind)));
+        Assert.Equal((100, 100, 200, 24), Rounded(boxes[0].RectBase));
+
+        pdf = FormService.SetValue(pdf, 1, boxes[0].AnnotIndex, "สมหญิง");
+        pdf = FormAuthorService.SetButtonState(pdf, 1, boxes[1].AnnotIndex, true);
+
+        Assert.True(FormAuthorService.IsButtonOn(pdf, 1, boxes[1].AnnotIndex));
+        Assert.Equal("สมหญิง", FormService.ValueAt(pdf, 1, boxes[0].AnnotIndex));
+        using (var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import))
+        {
+            var text = Widget(doc, 1, boxes[0].AnnotIndex);
+            Assert.Equal("สมหญิง", text.Elements.GetString("/V"));
+            var rect = text.Elements.GetArray("/Rect")!;
+            Assert.Equal([75, 749, 225, 767], Enumerable.Range(0, 4).Select(i => Math.Round(rect.Elements.GetReal(i), 3)));
+            var check = Widget(doc, 1, boxes[1].AnnotIndex);
+            Assert.Equal(("/Yes", "/Yes"), (check.Elements.GetName("/V"), check.Elements.GetName("/AS")));
+        }
+        Assert.Equal([("Name", "สมหญิง"), ("Check", "Yes")], FormService.ReadValues(pdf));
+
+        var unticked = FormAuthorService.SetButtonState(pdf, 1, boxes[1].AnnotIndex, false);
+        Assert.Equal("Off", FormService.ValueAt(unticked, 1, boxes[1].AnnotIndex));
+    }
+
+    [Fact]
+    public void RadioButtonsAddedOneAfterAnotherAreOneGroupWithOneChoice()
+    {
+        var pdf = FormAuthorService.AddField(AnnotationTests.Blank(), 0, (100, 100, 16, 16), PageHeight, NewFieldKind.RadioButton, "");
+        pdf = FormAuthorService.AddField(pdf, 0, (100, 130, 16, 16), PageHeight, NewFieldKind.RadioButton, "");
+
+        pdf = FormAuthorService.SetButtonState(FormAuthorService.SetButtonState(pdf, 0, 0, true), 0, 1, true);
+
+        Assert.Equal(("Radio", "Choice2"), Assert.Single(FormService.ReadValues(pdf)));
+        Assert.False(FormAuthorService.IsButtonOn(pdf, 0, 0));
+        Assert.Equal(["Radio (Choice1)", "Radio (Choice2)"], FormService.TabOrder(pdf, 0).Select(f => f.Name));
+        // The group stays while it has a button, and leaves the form with its last one.
+        var one = FormAuthorService.DeleteField(pdf, 0, 1);
+        Assert.Single(FormService.ReadValues(one));
+        Assert.Empty(FormService.ReadValues(FormAuthorService.DeleteField(one, 0, 0)));
+    }
+
+    [Fact]
+    public void CopiedFieldIsPastedWithItsPropertiesThenMovedAndTheFirstDeleted()
+    {
+        var pdf = FormAuthorService.AddField(AnnotationTests.Blank(), 0, (100, 100, 160, 24), PageHeight, NewFieldKind.ComboBox, "City");
+        pdf = FormAuthorService.UpdateField(pdf, 0, 0, "City", true, 0, ["Bangkok", " ", "Chiang Mai"], tooltip: "Where you live");
+
+        var copy = FormAuthorService.CopyField(pdf, 0, 0, PageHeight)!;
+        pdf = FormAuthorService.PasteField(pdf, 0, (100, 140, copy.WidthBase, copy.HeightBase), PageHeight, copy);
+
+        var boxes = FormAuthorService.GetFieldBoxes(pdf, 0, PageHeight);
+        Assert.Equal(["City", "City 2"], boxes.Select(b => b.Name));
+        Assert.All(boxes, b => Assert.Equal(["Bangkok", "Chiang Mai"], b.Options));
+        Assert.All(boxes, b => Assert.True(b.Required));
+        Assert.Equal("Where you live", boxes[0].Tooltip);
+
+        pdf = FormAuthorService.SetFieldRect(pdf, 0, boxes[1].AnnotIndex, (300, 200, 100, 30), PageHeight);
+        Assert.Equal((300, 200, 100, 30), Rounded(FormAuthorService.GetFieldBoxes(pdf, 0, PageHeight)[1].RectBase));
+
+        pdf = FormAuthorService.DeleteField(pdf, 0, 0);
+        Assert.Equal(["City 2"], FormAuthorService.GetFieldBoxes(pdf, 0, PageHeight).Select(b => b.Name));
+        Assert.Equal(["City 2"], FormService.ReadValues(pdf).Select(v => v.Name));
+    }
+
     /// <summary>
     /// One page with a text field, a check box, a radio group of two buttons (states S and L), a
     /// combo box and a list box, top to bottom, listed in /Annots and /AcroForm /Fields.

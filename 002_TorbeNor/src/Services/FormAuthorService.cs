@@ -4,13 +4,12 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Media;
-using TorbeNor.Models;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
+using Color = (byte R, byte G, byte B);
+using Rect = (double X, double Y, double Width, double Height);
 
 namespace TorbeNor.Services;
 
@@ -31,7 +30,7 @@ public static class FormAuthorService
     const double D = 0.75;
 
     // /Ff bits (PDF 32000-1, Table 221 / 226 / 228).
-    const int FfMultiline = 1 << 12, FfPushButton = 1 << 16,
+    internal const int FfMultiline = 1 << 12, FfPushButton = 1 << 16,
               FfRadio = 1 << 15, FfCombo = 1 << 17, FfEditableChoice = 1 << 18,
               FfDoNotSpellCheck = 1 << 22;
 
@@ -302,7 +301,8 @@ public static class FormAuthorService
         int AnnotIndex, string Name, NewFieldKind Kind, Rect RectBase, bool Required,
         double FontSizePt, string[] Options, Color? BorderColour, Color? BackColour,
         bool EditableChoice = false, string FontFamily = "", bool Signed = false,
-        string? Layer = null, bool AutoSize = false, double BorderPt = 1);
+        string? Layer = null, bool AutoSize = false, double BorderPt = 1,
+        bool Multiline = false, string Tooltip = "");
 
     /// <summary>
     /// The editable frames on an already-saved PDF, for re-laying the editor after a reload.
@@ -353,7 +353,7 @@ public static class FormAuthorService
                     i,
                     FieldName(d),
                     KindOf(d),
-                    new Rect(bx, by, Math.Max(1, bw), Math.Max(1, bh)),
+                    (bx, by, Math.Max(1, bw), Math.Max(1, bh)),
                     (Flags(d) & 2) != 0,
                     FontSizeFromDa(da),
                     options,
@@ -368,7 +368,9 @@ public static class FormAuthorService
                     // Auto size (/DA size 0) counts only for a single-line text box or a combo box.
                     AutoSize: ((KindOf(d) == NewFieldKind.Text && (Flags(d) & FfMultiline) == 0)
                                || KindOf(d) == NewFieldKind.ComboBox) && DaIsAuto(da),
-                    BorderPt: FormService.AutoInsetPt(d)));
+                    BorderPt: FormService.AutoInsetPt(d),
+                    Multiline: (Flags(d) & FfMultiline) != 0,
+                    Tooltip: Inherited(d, x => x.Elements.GetString("/TU")) ?? ""));
             }
         }
         catch { }
@@ -433,8 +435,7 @@ public static class FormAuthorService
         try
         {
             // Any exception while listing system fonts counts as not installed.
-            foreach (var f in Fonts.SystemFontFamilies)
-                if (string.Equals(f.Source, family, StringComparison.OrdinalIgnoreCase)) return true;
+            return PdfFontSetup.Has(family);
         }
         catch { }
         return false;
@@ -519,13 +520,13 @@ public static class FormAuthorService
 
     /// <summary>
     /// Property-panel edit: name, required, default size, colours and — for choice fields —
-    /// the options list.
+    /// the options list; the tooltip (/TU) when one is given, an empty one taking it off.
     /// </summary>
     public static byte[] UpdateField(byte[] bytes, int pageIndex, int annotIndex,
                                      string? name, bool required, double fontSizePt,
                                      IReadOnlyList<string>? options,
                                      Color? borderColour = null, Color? backColour = null,
-                                     bool setColours = false)
+                                     bool setColours = false, string? tooltip = null)
         => Mutate(bytes, pageIndex, annotIndex, (doc, a) =>
         {
             // Colours are written on the WIDGET's own /MK. A null colour writes an empty
@@ -546,6 +547,11 @@ public static class FormAuthorService
 
             if (!string.IsNullOrWhiteSpace(name))
                 target.Elements["/T"] = new PdfString(name!.Trim());
+            if (tooltip is not null)
+            {
+                if (tooltip.Trim().Length == 0) target.Elements.Remove("/TU");
+                else target.Elements["/TU"] = new PdfString(tooltip.Trim(), PdfStringEncoding.Unicode);
+            }
 
             // The flags are read through inheritance and then written on the owning field, so an
             // inherited value becomes a local copy there.
@@ -753,7 +759,7 @@ public static class FormAuthorService
     /// The appearance-state NAME a button widget is drawn under when on — the first /N key
     /// that is not /Off. Falls back to /Yes so a widget without /N still has a target.
     /// </summary>
-    static string OnStateOf(PdfDictionary a)
+    internal static string OnStateOf(PdfDictionary a)
     {
         var n = a.Elements.GetDictionary("/AP")?.Elements.GetDictionary("/N");
         if (n is not null)
@@ -859,7 +865,7 @@ public static class FormAuthorService
 
     /// <summary>/Ff is inheritable like /FT, and real forms often keep flags on the
     /// group rather than on each kid.</summary>
-    static int Flags(PdfDictionary a)
+    internal static int Flags(PdfDictionary a)
         => Inherited(a, x => x.Elements.ContainsKey("/Ff")
                 ? x.Elements.GetInteger("/Ff") : (int?)null) ?? 0;
 
@@ -1131,8 +1137,8 @@ public static class FormAuthorService
     {
         Elements =
         {
-            ["/BC"] = Rgb(doc, Color.FromRgb(0x8C, 0x8C, 0x99)),   // border
-            ["/BG"] = Rgb(doc, Colors.White),                      // background
+            ["/BC"] = Rgb(doc, (0x8C, 0x8C, 0x99)),   // border
+            ["/BG"] = Rgb(doc, (255, 255, 255)),      // background
         }
     };
 
@@ -1149,9 +1155,9 @@ public static class FormAuthorService
         byte B(double v) => (byte)Math.Clamp(v * 255.0, 0, 255);
         return a.Elements.Count switch
         {
-            1 => Color.FromRgb(B(V(0)), B(V(0)), B(V(0))),                 // gray
-            3 => Color.FromRgb(B(V(0)), B(V(1)), B(V(2))),                 // rgb
-            4 => Color.FromRgb(B((1 - V(0)) * (1 - V(3))),                 // cmyk → rgb
+            1 => (B(V(0)), B(V(0)), B(V(0))),                 // gray
+            3 => (B(V(0)), B(V(1)), B(V(2))),                 // rgb
+            4 => (B((1 - V(0)) * (1 - V(3))),                 // cmyk → rgb
                                B((1 - V(1)) * (1 - V(3))),
                                B((1 - V(2)) * (1 - V(3)))),
             _ => null                                                      // unknown colour space: leave it — never default a drawn colour
@@ -1213,6 +1219,13 @@ public static class FormAuthorService
     }
 
     /// <summary>
+    /// Draws the caption of an unsigned signature box as a picture put into the document, from the
+    /// caption and the box's width and height in Base units; null draws none. The editor sets it
+    /// (<c>FormCaption.Picture</c>): drawing text into a picture takes WPF.
+    /// </summary>
+    internal static Func<PdfDocument, string, double, double, PdfDictionary?>? CaptionPicture { get; set; }
+
+    /// <summary>
     /// An unsigned signature widget's /N: a dashed frame with the localised caption drawn
     /// as an image, so every viewer shows it without needing a font.
     /// </summary>
@@ -1228,29 +1241,14 @@ public static class FormAuthorService
         // box.
         double wBase = w / D;
         double hBase = h / D;
-        var png = AnnotationApRenderer.RenderTextPng(new Annotation
+        var image = CaptionPicture?.Invoke(doc, caption, wBase, hBase);
+        if (image is not null)
         {
-            Text = caption,
-            FontSize = Math.Clamp(hBase * 0.34, 9, 15),
-            FontFamilyName = ResolveFamily(null, null),
-            Color = Color.FromRgb(107, 116, 134),
-            HasFill = false,
-            StrokeThickness = 0,
-            HAlignKind = TextHAlignKind.Center,
-            VAlignKind = TextVAlignKind.Middle,
-        }, wBase, hBase, null);
-
-        if (png is not null)
-        {
-            var image = PdfImageEmbedder.EmbedPng(doc, png, 1);
-            if (image is not null)
-            {
-                var xobjects = new PdfDictionary(doc);
-                xobjects.Elements["/Im"] = image.Reference;
-                resources.Elements["/XObject"] = xobjects;
-                // The image is scaled to the full BBox, w by h points.
-                sb.Append("q ").Append(F(w)).Append(" 0 0 ").Append(F(h)).Append(" 0 0 cm /Im Do Q").Append('\n');
-            }
+            var xobjects = new PdfDictionary(doc);
+            xobjects.Elements["/Im"] = image.Reference;
+            resources.Elements["/XObject"] = xobjects;
+            // The image is scaled to the full BBox, w by h points.
+            sb.Append("q ").Append(F(w)).Append(" 0 0 ").Append(F(h)).Append(" 0 0 cm /Im Do Q").Append('\n');
         }
 
         var st = new PdfDictionary(doc);

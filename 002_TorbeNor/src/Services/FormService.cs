@@ -17,9 +17,6 @@ namespace TorbeNor.Services;
 
 public static class FormService
 {
-    // /Ff bits (PDF 32000-1, Table 226).
-    const int FfRadio = 1 << 15, FfPushButton = 1 << 16;
-
     static readonly XNamespace Xfdf = "http://ns.adobe.com/xfdf/";
 
     // ================================================================== APPEARANCE
@@ -95,11 +92,7 @@ public static class FormService
                 if (Inherited(field, "/FT") is PdfName { Value: "/Btn" })
                     SetButtons(field, value);
                 else
-                {
-                    // PDFDocEncoding cannot hold Thai, so such text goes in as UTF-16.
-                    field.Elements["/V"] = value.Any(c => c > '~') ? new PdfString(value, PdfStringEncoding.Unicode) : new PdfString(value);
-                    foreach (var widget in Widgets(field)) widget.Elements.Remove("/AP");
-                }
+                    SetText(field, value);
                 count++;
             }
             form.Elements.SetBoolean("/NeedAppearances", true);
@@ -109,6 +102,43 @@ public static class FormService
         return result;
     }
 
+    /// <summary>
+    /// The value of the field of the widget at <paramref name="annotIndex"/> of the page's /Annots,
+    /// as <see cref="ReadValues"/> gives it; "" when there is no such widget.
+    /// </summary>
+    public static string ValueAt(byte[] bytes, int pageIndex, int annotIndex)
+    {
+        try
+        {
+            using var doc = PdfReader.Open(new MemoryStream(bytes, false), PdfDocumentOpenMode.Import);
+            return AnnotsOf(doc, pageIndex) is { } annots && (uint)annotIndex < (uint)annots.Elements.Count
+                && annots.Elements.GetDictionary(annotIndex) is { } widget && IsField(widget) ? ValueOf(widget) : "";
+        }
+        catch (Exception e) when (e is InvalidOperationException or IOException or PdfReaderException) { return ""; }
+    }
+
+    /// <summary>
+    /// The value typed or chosen in place into the field of the widget at <paramref name="annotIndex"/>
+    /// of the page's /Annots (the widget's own field, or the one it is a kid of), drawn again from it.
+    /// The bytes as they were when there is no such widget.
+    /// </summary>
+    public static byte[] SetValue(byte[] bytes, int pageIndex, int annotIndex, string value) => Change(bytes, doc =>
+    {
+        if (AcroForm(doc) is not { } form || AnnotsOf(doc, pageIndex) is not { } annots || (uint)annotIndex >= (uint)annots.Elements.Count
+            || annots.Elements.GetDictionary(annotIndex) is not { } widget || !IsField(widget)) return false;
+        SetText(widget.Elements.ContainsKey("/T") ? widget : widget.Elements.GetDictionary("/Parent") ?? widget, value);
+        form.Elements.SetBoolean("/NeedAppearances", true);
+        return true;
+    });
+
+    /// <summary>A text or choice field's value; its widgets' drawn appearances go, to be drawn again from it.</summary>
+    static void SetText(PdfDictionary field, string value)
+    {
+        // PDFDocEncoding cannot hold Thai, so such text goes in as UTF-16.
+        field.Elements["/V"] = value.Any(c => c > '~') ? new PdfString(value, PdfStringEncoding.Unicode) : new PdfString(value);
+        foreach (var widget in Widgets(field)) widget.Elements.Remove("/AP");
+    }
+
     /// <summary>One filled copy of the form for each row of values.</summary>
     public static List<byte[]> Combine(byte[] bytes, IEnumerable<IReadOnlyDictionary<string, string>> rows)
         => rows.Select(row => Fill(bytes, row, out _)).ToList();
@@ -116,12 +146,12 @@ public static class FormService
     /// <summary>/AS of each button of the field, and /V: the state named by the value, or /Off.</summary>
     static void SetButtons(PdfDictionary field, string value)
     {
-        bool radio = (Flags(field) & FfRadio) != 0;
+        bool radio = (FormAuthorService.Flags(field) & FormAuthorService.FfRadio) != 0;
         bool check = value.Length > 0 && !value.Equals("Off", StringComparison.OrdinalIgnoreCase);
         string? chosen = null;
         foreach (var widget in Widgets(field))
         {
-            var state = OnState(widget);
+            var state = FormAuthorService.OnStateOf(widget);
             bool on = radio ? string.Equals(state[1..], value, StringComparison.OrdinalIgnoreCase) : check;
             widget.Elements.SetName("/AS", on ? state : "/Off");
             if (on) chosen ??= state;
@@ -264,7 +294,7 @@ public static class FormService
                 if (annots.Elements.GetDictionary(i) is not { } widget || !IsField(widget)) continue;
                 var r = widget.Elements.GetRectangle("/Rect");
                 string name = FullName(widget);
-                if (!widget.Elements.ContainsKey("/T") && (Flags(widget) & FfRadio) != 0) name += " (" + OnState(widget)[1..] + ")";
+                if (!widget.Elements.ContainsKey("/T") && (FormAuthorService.Flags(widget) & FormAuthorService.FfRadio) != 0) name += " (" + FormAuthorService.OnStateOf(widget)[1..] + ")";
                 found.Add((i, name, Math.Min(r.X1, r.X2), Math.Max(r.Y1, r.Y2)));
             }
         }
@@ -354,7 +384,7 @@ public static class FormService
     }
 
     static bool IsValueType(PdfDictionary field) => Inherited(field, "/FT") is PdfName { Value: var type }
-        && (type is "/Tx" or "/Ch" || (type == "/Btn" && (Flags(field) & FfPushButton) == 0));
+        && (type is "/Tx" or "/Ch" || (type == "/Btn" && (FormAuthorService.Flags(field) & FormAuthorService.FfPushButton) == 0));
 
     /// <summary>The widgets of a field: its kids, or the field itself when it is its own widget.</summary>
     static IEnumerable<PdfDictionary> Widgets(PdfDictionary field)
@@ -373,16 +403,6 @@ public static class FormService
         _ => Inherited(field, "/FT") is PdfName { Value: "/Btn" } ? "Off" : "",
     };
 
-    /// <summary>The name a button widget's on state is drawn under: the first /N key that is not /Off; /Yes without one.</summary>
-    static string OnState(PdfDictionary widget)
-    {
-        var n = widget.Elements.GetDictionary("/AP")?.Elements.GetDictionary("/N");
-        if (n is not null)
-            foreach (var state in n.Elements.Keys)
-                if (state != "/Off") return state;
-        return "/Yes";
-    }
-
     /// <summary>The full name of a widget's field: the /T of it and its parents, joined with dots.</summary>
     static string FullName(PdfDictionary widget)
     {
@@ -392,8 +412,6 @@ public static class FormService
             if (d.Elements.GetString("/T") is { Length: > 0 } t) parts.Insert(0, t);
         return string.Join(".", parts);
     }
-
-    static int Flags(PdfDictionary d) => Inherited(d, "/Ff") is PdfInteger f ? f.Value : 0;
 
     /// <summary>An inheritable entry (/FT, /Ff, /V) from the dictionary or the nearest parent that has it.</summary>
     static PdfItem? Inherited(PdfDictionary d, string key)

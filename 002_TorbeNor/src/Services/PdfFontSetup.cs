@@ -47,6 +47,9 @@ public static class PdfFontSetup
     internal static byte[]? FontFile(string family, bool bold, bool italic)
         => Pick(family, bold, italic) is { } face ? Load(face) : null;
 
+    /// <summary>Whether a face of <paramref name="family"/> is installed.</summary>
+    internal static bool Has(string family) => Pick(family, false, false) != null;
+
     /// <summary>The first installed Thai-capable face of <see cref="ThaiFallbacks"/>; null when the machine has none.</summary>
     internal static byte[]? ThaiFace(bool bold)
     {

@@ -11,18 +11,24 @@ namespace TorbeNor.Views;
 
 /// <summary>
 /// The side panel of properties: for the selected comment its colour, opacity, line width and
-/// text size (each change one undoable change of the document), or for page text being edited
-/// in place the face and size it is set in.
-/// แผงคุณสมบัติของคอมเมนต์ที่เลือก หรือของข้อความที่กำลังแก้ไขบนหน้า
+/// text size (each change one undoable change of the document), for a form field its name,
+/// tooltip, whether it must be filled, its face and size and a list's options, or for page text
+/// being edited in place the face and size it is set in.
+/// แผงคุณสมบัติของคอมเมนต์ที่เลือก ของช่องฟอร์ม หรือของข้อความที่กำลังแก้ไขบนหน้า
 /// </summary>
 public partial class PropertiesPanel : UserControl
 {
     /// <summary>Page text being edited in place: its style, the family it is written in (null when unknown) and its size in DIP.</summary>
     public sealed record ContentTextEdit(PdfTextStyle Style, string? Family, double SizeDip);
 
+    /// <summary>A form field's properties as the panel has them: its size in points (0 for auto), a list's options a line each.</summary>
+    public sealed record FieldProps(string Name, string Tooltip, bool Required, string Family, double SizePt, string[] Options);
+
     private Annotation? _ann;
     private DocumentViewModel? _doc;
     private bool _filling;
+    private Action<FieldProps>? _fieldChanged;
+    private bool _fieldChanging;
 
     public PropertiesPanel() => InitializeComponent();
 
@@ -35,7 +41,8 @@ public partial class PropertiesPanel : UserControl
         _ann = a;
         _doc = doc;
         _filling = true;
-        TextPart.Visibility = Visibility.Collapsed;
+        TextPart.Visibility = FieldPart.Visibility = Visibility.Collapsed;
+        _fieldChanged = null;
         CommentPart.Visibility = a == null ? Visibility.Collapsed : Visibility.Visible;
         Heading.Text = a == null ? Loc.Instance["pp.none"] : AnnotationNames.Of(a);
         if (a != null)
@@ -55,13 +62,54 @@ public partial class PropertiesPanel : UserControl
     public void ShowText(ContentTextEdit? edit)
     {
         _ann = null;
-        CommentPart.Visibility = Visibility.Collapsed;
+        _fieldChanged = null;
+        CommentPart.Visibility = FieldPart.Visibility = Visibility.Collapsed;
         TextPart.Visibility = edit == null ? Visibility.Collapsed : Visibility.Visible;
         Heading.Text = Loc.Instance[edit == null ? "pp.none" : "pp.text"];
         if (edit == null) return;
         var s = edit.Style;
         TextFont.Text = (edit.Family ?? s.FontName) + (s.Bold ? " · B" : "") + (s.Italic ? " · I" : "");
         TextSize.Text = string.Format(Loc.Instance["pp.textsize"], Math.Round(s.SizePt, 1));
+    }
+
+    /// <summary>Shows a form field's properties; <paramref name="changed"/> takes them as they are after each change.</summary>
+    public void ShowField(FormAuthorService.FormFieldBox f, Action<FieldProps> changed)
+    {
+        _ann = null;
+        _filling = true;
+        CommentPart.Visibility = TextPart.Visibility = Visibility.Collapsed;
+        FieldPart.Visibility = Visibility.Visible;
+        Heading.Text = f.Name;
+        if (FieldFont.ItemsSource == null)
+            FieldFont.ItemsSource = Fonts.SystemFontFamilies.Select(family => family.Source).Order(StringComparer.CurrentCultureIgnoreCase).ToList();
+        FieldName.Text = f.Name;
+        FieldTip.Text = f.Tooltip;
+        FieldRequired.IsChecked = f.Required;
+        FieldFont.Text = f.FontFamily;
+        FieldSize.Text = f.AutoSize ? "" : f.FontSizePt.ToString("0.#", CultureInfo.CurrentCulture);
+        FieldChoices.Visibility = f.Kind is NewFieldKind.ComboBox or NewFieldKind.ListBox ? Visibility.Visible : Visibility.Collapsed;
+        FieldOptions.Text = string.Join(Environment.NewLine, f.Options);
+        _fieldChanged = changed;
+        _filling = false;
+    }
+
+    private void FieldFont_Changed(object sender, SelectionChangedEventArgs e) => Field_Changed(sender, e);
+
+    /// <summary>What was typed into the field's boxes and not yet taken, taken now (the field is about to be let go).</summary>
+    public void KeepField() => Field_Changed(this, new RoutedEventArgs());
+
+    private void Field_Changed(object sender, RoutedEventArgs e)
+    {
+        if (_filling || _fieldChanging || _fieldChanged is not { } changed) return;
+        double size = double.TryParse(FieldSize.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double s) && s is >= 4 and <= 400 ? s : 0;
+        string family = FieldFont.SelectedItem as string ?? FieldFont.Text;
+        _fieldChanging = true;
+        try
+        {
+            changed(new FieldProps(FieldName.Text.Trim(), FieldTip.Text.Trim(), FieldRequired.IsChecked == true, family.Trim(), size,
+                FieldOptions.Text.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)));
+        }
+        finally { _fieldChanging = false; }
     }
 
     /// <summary>One change to the shown comment, as one undoable change of its document.</summary>
