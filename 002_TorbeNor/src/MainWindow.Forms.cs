@@ -250,6 +250,7 @@ public partial class MainWindow
     /// </summary>
     private bool FieldPress(DocumentViewModel doc, PageViewModel page, Canvas cvs, Point pos, MouseButtonEventArgs e)
     {
+        if (PlacingElsewhere()) return false;
         if (_fieldPage != null && _fieldPage.Owner != doc) DropFieldPick();
         if (Designing)
         {
