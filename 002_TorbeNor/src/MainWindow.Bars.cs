@@ -96,7 +96,11 @@ public partial class MainWindow
         {
             case "stampdesign":
                 var design = new TextBlock();
-                design.SetBinding(TextBlock.TextProperty, Bind("ActiveDocument.Title"));
+                // The stamp's name and the size of what it will take (the crop box's, once one is drawn).
+                design.SetBinding(TextBlock.TextProperty, new MultiBinding
+                {
+                    StringFormat = "{0}   {1}", Bindings = { Bind("ActiveDocument.Title"), Bind("ActiveDocument.StampEdgeCaption") },
+                });
                 TopBars.Children.Add(ShownUnless(Banner(design, row), "StampDesign", null));
                 break;
             case "thumbpick": Around(ThumbPickBar, row, right); break;

@@ -155,6 +155,8 @@ public partial class MainWindow
             "<ItemsControl.ItemsPanel><ItemsPanelTemplate><Canvas /></ItemsPanelTemplate></ItemsControl.ItemsPanel>" +
             "<ItemsControl.ItemTemplate><DataTemplate><Canvas /></DataTemplate></ItemsControl.ItemTemplate></ItemsControl>" +
             "<v:ReplyBadgeLayer />" +
+            // On a page designing a stamp: the box the stamp will take, which the crop gestures draw, resize and move.
+            "<Path Stroke='DodgerBlue' StrokeThickness='1' StrokeDashArray='4 3' IsHitTestVisible='False'><Path.Data><RectangleGeometry Rect='{Binding StampEdge}' /></Path.Data></Path>" +
             "<Canvas x:Name='InputOverlay' Background='Transparent' ClipToBounds='True' />" +
             // Over the overlay, so it takes its own clicks: a note's popup while the note is selected and open.
             "<ItemsControl ItemsSource='{Binding Annotations}'>" +

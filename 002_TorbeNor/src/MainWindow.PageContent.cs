@@ -217,7 +217,7 @@ public partial class MainWindow
         if (!doc.Rights.Modify) { doc.Status = L("ann.notallowed"); return; }
         var open = new OpenFileDialog { Filter = PictureFilter };
         if (open.ShowDialog(this) != true) return;
-        try { _contentPicture = InsertSources.ToPdf(open.FileName); }
+        try { _contentPicture = PdfStamps.Store(InsertSources.ToPdf(open.FileName), null); }
         catch (Exception ex) when (ex is InvalidDataException or IOException or InvalidOperationException or UnauthorizedAccessException)
         {
             SoldadexDialog.Error(L("pc.image"), L("pic.failed"), ex.Message);
@@ -245,20 +245,24 @@ public partial class MainWindow
         menu.IsOpen = true;
     }
 
-    /// <summary>Draws the waiting picture into the page in the box (at its own size, at most the page's, for a click), as one change.</summary>
-    private void AddPictureContent(PageViewModel page, byte[] picture, Rect box, bool click)
+    /// <summary>
+    /// Draws the waiting picture (a one-page PDF, its page embedded as a form by
+    /// <see cref="PdfPictureForm.EmbedForm"/>) into the page in the box (at its own size, at most the
+    /// page's, for a click), as one change.
+    /// </summary>
+    private void AddPictureContent(PageViewModel page, string picture, Rect box, bool click)
     {
         if (Doc is not { } doc) return;
         try
         {
-            if (click)
+            if (click && PdfPictureForm.SizeOf(picture) is { } pt)
             {
-                using var read = PdfReader.Open(new MemoryStream(picture, false), PdfDocumentOpenMode.Import);
-                double w = read.Pages[0].Width.Point * 4 / 3, h = read.Pages[0].Height.Point * 4 / 3;
+                double w = pt.W * 4 / 3, h = pt.H * 4 / 3;
                 double scale = Math.Min(1, Math.Min(page.BaseWidth / w, page.BaseHeight / h));
                 box = new Rect(box.X, box.Y, w * scale, h * scale);
             }
-            doc.ReplaceBytes(PageContentWriter.AddPicture(doc.WorkingBytesSnapshot, page.Index, picture, box.X, box.Y, box.Width, box.Height));
+            doc.ReplaceBytes(PageContentWriter.AddPicture(doc.WorkingBytesSnapshot, page.Index, d => PdfPictureForm.EmbedForm(d, picture),
+                box.X, box.Y, box.Width, box.Height));
             doc.Status = L("pc.done");
         }
         catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException or PdfReaderException or ArgumentOutOfRangeException)

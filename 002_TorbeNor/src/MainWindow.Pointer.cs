@@ -73,8 +73,8 @@ public partial class MainWindow
     private (PageViewModel Page, SnapIndex Index)? _snap;
     /// <summary>The colour picked for new comments; null gives each tool its usual colour.</summary>
     private Color? _penColour;
-    /// <summary>A picture waiting to be drawn into a page's content (Edit tab); null when none.</summary>
-    private byte[]? _contentPicture;
+    /// <summary>A picture waiting to be drawn into a page's content (Edit tab), kept as a one-page PDF; null when none.</summary>
+    private string? _contentPicture;
     /// <summary>The page text selected: the line bands, the character it started at, and what is drawn for it.</summary>
     private List<Rect> _selBands = [];
     private int _selFrom;
@@ -114,6 +114,11 @@ public partial class MainWindow
         if (_contentPicture != null)
         {
             StartDraw(page, cvs, pos, ToolMode.Rectangle);
+            e.Handled = true;
+            return;
+        }
+        if (PressStampCrop(doc, page, cvs, pos))
+        {
             e.Handled = true;
             return;
         }
@@ -231,6 +236,7 @@ public partial class MainWindow
         else if (_selecting && _selCanvas != null) ShowTextSelection(e.GetPosition(_selCanvas));
         else if (_marquee != null && _marqueeCanvas != null) MoveMarquee(e.GetPosition(_marqueeCanvas));
         else if (_editMode != EditMode.None && _editCanvas != null) DragEdit(e.GetPosition(_editCanvas));
+        else if (_stampCropDrag is { } crop) DragStampCrop(e.GetPosition(crop.Canvas));
         else Hover(e);
     }
 
@@ -253,6 +259,7 @@ public partial class MainWindow
         {
             DrawBy.None when tool == ToolMode.EditText => page.TextRunAt(pos) != null ? Cursors.IBeam : null,
             DrawBy.None when hit != null => hit.IsLocked ? Cursors.Arrow : mode == EditMode.Move ? Cursors.SizeAll : Cursors.Cross,
+            DrawBy.None when tool == ToolMode.Hand && Doc.StampDesign != null => StampCropCursor(page.StampEdge, pos),
             DrawBy.None => null,
             DrawBy.Text => Cursors.IBeam,
             _ => Cursors.Cross,
@@ -286,6 +293,7 @@ public partial class MainWindow
         }
         else if (_marquee != null) EndMarquee();
         else if (_editMode != EditMode.None) EndEdit(e);
+        else if (_stampCropDrag != null) EndStampCrop();
         else return;
         e.Handled = true;
     }
@@ -298,6 +306,7 @@ public partial class MainWindow
         if (_selecting) _selecting = false;
         if (_marquee != null) EndMarquee();
         if (_editMode != EditMode.None) EndEdit(null);
+        if (_stampCropDrag != null) EndStampCrop();
     }
 
     private void PagesList_MouseLeave(object sender, MouseEventArgs e)

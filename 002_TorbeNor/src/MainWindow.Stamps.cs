@@ -18,7 +18,7 @@ namespace TorbeNor;
 /// <summary>
 /// Stamps: the library under the Comment tab's Stamp button (text, dynamic, picture, designed and
 /// fillable stamps in their groups, and a signature), placing a stamp with its ghost on a page,
-/// and keeping a selection or a stamp design as a stamp.
+/// keeping a selection or a stamp design as a stamp, and the crop box on a stamp design's page.
 /// ตราประทับ: คลังตราประทับ การวางลงบนหน้า และการบันทึกเป็นตราประทับ
 /// </summary>
 public partial class MainWindow
@@ -60,11 +60,19 @@ public partial class MainWindow
     private MenuItem StampGroupMenu(string group, IReadOnlyList<string> groups)
     {
         var menu = new MenuItem { Header = group };
+        // F2 on the group, or anywhere in its part of the library, renames it.
+        menu.PreviewKeyDown += (_, e) =>
+        {
+            if (e.Key != Key.F2) return;
+            e.Handled = true;
+            if (menu.Parent is ContextMenu library) library.IsOpen = false;
+            RenameStampGroup(group);
+        };
         var stamps = LibraryStamps(group);
         foreach (var s in stamps)
         {
             var item = Mi(s.Name, () => PlaceLibraryStamp(s));
-            if (s.Dynamic == null && s.Pdf == null && StampPicture(s.Path) is { } thumb)
+            if (s.Dynamic == null && (s.Pdf == null ? StampPicture(s.Path) : s.Pdf.PageIndex == 0 ? CollectionPicture(s.Path) : null) is { } thumb)
                 item.Icon = new Image { Source = thumb, Width = 32, Height = 20, Stretch = Stretch.Uniform };
             menu.Items.Add(item);
         }
@@ -115,18 +123,27 @@ public partial class MainWindow
             _ => PdfStamps.ReadCollection(f.Path).Stamps.Select(d => new StampItem(d.Title, f.Path, false, group, Pdf: d)),
         }).ToList();
 
+    /// <summary>
+    /// Files added to a group: a picture kept as it is; a PDF, or an SVG made one as vector art, written
+    /// as a collection of the group as the designer writes one, each of its pages a stamp with an id of
+    /// its own, so each can be deleted and moved.
+    /// </summary>
     private void AddStampFiles(string group)
     {
-        var pick = new OpenFileDialog { Filter = L("stamp.lib.files") + "|*.png;*.jpg;*.jpeg;*.pdf", Multiselect = true };
+        var pick = new OpenFileDialog { Filter = L("stamp.lib.files") + "|*.png;*.jpg;*.jpeg;*.pdf;*.svg", Multiselect = true };
         if (pick.ShowDialog(this) != true) return;
         try
         {
-            // A PDF becomes a collection of the group: each of its pages a stamp.
             foreach (var file in pick.FileNames)
-                File.Copy(file, StampLibrary.FreeName(StampLibrary.Folder(group), Path.GetFileNameWithoutExtension(file),
-                    Path.GetExtension(file).ToLowerInvariant()));
+            {
+                string name = Path.GetFileNameWithoutExtension(file), ext = Path.GetExtension(file).ToLowerInvariant();
+                if (ext is ".pdf" or ".svg")
+                    PdfStampFile.Add(InsertSources.ToPdf(file), name, StampLibrary.FreeName(StampLibrary.Folder(group), name, ".pdf"), group);
+                else File.Copy(file, StampLibrary.FreeName(StampLibrary.Folder(group), name, ext));
+            }
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException
+                                   or PdfSharp.Pdf.IO.PdfReaderException)
         {
             SoldadexDialog.Error(L("stamp"), ex.Message);
         }
@@ -144,7 +161,7 @@ public partial class MainWindow
         {
             // A stamp alone in its file goes with the file; one of several moves into the group's collection.
             if (s.Pdf is { } def && PdfStamps.ReadCollection(def.CollectionPath).Stamps.Count > 1)
-                PdfStampWriter.MoveStamp(def, StampLibrary.CollectionPath(group), group);
+                PdfStampFile.MoveStamp(def.CollectionPath, def.Id, StampLibrary.CollectionPath(group), group);
             else
                 MoveStampFile(s.Path, StampLibrary.FreeName(StampLibrary.Folder(group),
                     Path.GetFileNameWithoutExtension(s.Path), Path.GetExtension(s.Path)));
@@ -168,7 +185,7 @@ public partial class MainWindow
         try
         {
             if (s.Pdf is { } def && PdfStamps.ReadCollection(def.CollectionPath).Stamps.Count > 1)
-                PdfStampWriter.RemoveStamp(def.CollectionPath, def.Id);
+                PdfStampFile.RemoveStamp(def.CollectionPath, def.Id);
             else
             {
                 File.Delete(s.Path);
@@ -314,6 +331,30 @@ public partial class MainWindow
         png.Frames.Add(BitmapFrame.Create(picture));
         using (var fs = File.Create(path)) png.Save(fs);
         return path;
+    }
+
+    /// <summary>
+    /// The picture the library shows for a collection, on its first stamp: the blank picture of that
+    /// stamp (<see cref="PdfStamps.PictureFrom"/>), kept beside the file as its preview and made again
+    /// once the file is newer. Null when there is none.
+    /// </summary>
+    private static BitmapSource? CollectionPicture(string path)
+    {
+        var preview = PdfPictureForm.PreviewPath(path);
+        try
+        {
+            if ((!File.Exists(preview) || File.GetLastWriteTimeUtc(preview) < File.GetLastWriteTimeUtc(path))
+                && PdfStamps.PictureFrom(path).Path is { } picture && File.Exists(PdfPictureForm.PreviewPath(picture)))
+            {
+                File.Move(PdfPictureForm.PreviewPath(picture), preview, true);
+                File.Delete(picture);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or PdfSharp.Pdf.IO.PdfReaderException)
+        {
+            // A collection that cannot be drawn shows the preview it had, if any.
+        }
+        return PdfPictureForm.ImageOf(path);
     }
 
     /// <summary>The picture a stamp shows: a PNG or JPEG itself, a PDF stamp its preview; null when it cannot be read.</summary>
@@ -480,9 +521,25 @@ public partial class MainWindow
         try
         {
             // The art is drawn through WPF (an STA thread) and flattened by PDFium (its lock).
+            var box = layout?.Box ?? PdfStampWriter.Bounds(copies);
             var id = await StaThread.Run(() =>
             {
-                lock (PdfRenderService.PdfiumLock) return PdfStampWriter.Save(path, group, title, copies, replace, layout);
+                lock (PdfRenderService.PdfiumLock)
+                {
+                    var saved = PdfStampWriter.Save(path, group, title, copies, replace, layout);
+                    // A collection of this stamp alone shows it in the library: its preview, the pieces
+                    // drawn where they sit on the stamp.
+                    if (PdfStamps.ReadCollection(path).Stamps is [{ } only] && only.Id == saved)
+                    {
+                        foreach (var c in copies)
+                        {
+                            AlignTool.Move(c, -box.X, -box.Y);
+                            c.ShiftCallout(-box.X, -box.Y);
+                        }
+                        File.WriteAllBytes(PdfPictureForm.PreviewPath(path), PdfStampWriter.PreviewPng(copies, box.Size));
+                    }
+                    return saved;
+                }
             });
             if (session != null)
             {
@@ -496,4 +553,82 @@ public partial class MainWindow
             SoldadexDialog.Error(L("stamp"), ex.Message);
         }
     }
+
+    // ---- the stamp's crop box / กรอบครอปของตราประทับ ----
+
+    /// <summary>
+    /// A drag of the crop box on a page designing a stamp: the page and its canvas, where the press
+    /// was, which edges follow the pointer, and the crop the stamp had before. Null when none.
+    /// </summary>
+    private (PageViewModel Page, Canvas Canvas, Point From, bool Left, bool Top, bool Right, bool Bottom, Rect? Was)? _stampCropDrag;
+
+    /// <summary>
+    /// A press with the Hand tool on a page designing a stamp, taken by the box the stamp will take
+    /// (<see cref="PageViewModel.StampEdge"/>): with Ctrl inside the box it moves the box; on an
+    /// edge, off the pieces, it resizes it; elsewhere off the pieces it draws a new one. Once it
+    /// changes, the stamp is cropped to it when saved. False when the press is the pieces'.
+    /// </summary>
+    private bool PressStampCrop(DocumentViewModel doc, PageViewModel page, Canvas cvs, Point pos)
+    {
+        if (doc.StampDesign is not { } session || doc.ActiveTool != ToolMode.Hand) return false;
+        var box = page.StampEdge;
+        bool move = (Keyboard.Modifiers & ModifierKeys.Control) != 0 && box.Contains(pos);
+        if (!move && HitAnnotation(page, pos, out _, true) != null) return false;
+        var (left, top, right, bottom) = move ? (true, true, true, true) : StampCropEdges(box, pos);
+        if (!(left || top || right || bottom))
+        {
+            // A new box, from the press to where the pointer goes.
+            SelectAnnotation(null);
+            box = new Rect(pos, pos);
+            (right, bottom) = (true, true);
+        }
+        _stampCrop = (box.Left, box.Top, box.Right, box.Bottom);
+        _stampCropDrag = (page, cvs, pos, left, top, right, bottom, session.Crop);
+        PagesList.CaptureMouse();
+        return true;
+    }
+
+    /// <summary>The edges taken follow the pointer; the stamp is cropped to the box from then on (a box too small to hold anything changes nothing).</summary>
+    private void DragStampCrop(Point at)
+    {
+        if (_stampCropDrag is not { } drag || drag.Page.Owner.StampDesign is not { } session) return;
+        var (l, t, r, b) = _stampCrop;
+        var d = at - drag.From;
+        // A click that slips a pixel or two is no drag.
+        if (session.Crop == drag.Was && d.Length * ViewZoom < 3) return;
+        var box = new Rect(new Point(l + (drag.Left ? d.X : 0), t + (drag.Top ? d.Y : 0)),
+            new Point(r + (drag.Right ? d.X : 0), b + (drag.Bottom ? d.Y : 0)));
+        if (box.Width * ViewZoom < 4 || box.Height * ViewZoom < 4) return;
+        (session.Mode, session.Crop) = (StampLayout.Crop, box);
+        UpdateStampEdge(drag.Page.Owner);
+    }
+
+    /// <summary>The drag ends; a crop that changed is a change to the design.</summary>
+    private void EndStampCrop()
+    {
+        if (_stampCropDrag is not { } drag) return;
+        _stampCropDrag = null;
+        PagesList.ReleaseMouseCapture();
+        if (drag.Page.Owner.StampDesign is { } session && session.Crop != drag.Was) drag.Page.Owner.MarkDirty();
+    }
+
+    /// <summary>The edges of <paramref name="box"/> within a few screen pixels of <paramref name="at"/>.</summary>
+    private (bool Left, bool Top, bool Right, bool Bottom) StampCropEdges(Rect box, Point at)
+    {
+        double near = 5 / ViewZoom;
+        bool across = at.Y > box.Top - near && at.Y < box.Bottom + near, along = at.X > box.Left - near && at.X < box.Right + near;
+        return (across && Math.Abs(at.X - box.Left) < near, along && Math.Abs(at.Y - box.Top) < near,
+            across && Math.Abs(at.X - box.Right) < near, along && Math.Abs(at.Y - box.Bottom) < near);
+    }
+
+    /// <summary>What a press off the pieces would do to the crop box: move it (Ctrl, inside), resize it at an edge or a corner, or draw a new one.</summary>
+    private Cursor StampCropCursor(Rect box, Point at) =>
+        (Keyboard.Modifiers & ModifierKeys.Control) != 0 && box.Contains(at) ? Cursors.SizeAll : StampCropEdges(box, at) switch
+        {
+            (true, true, _, _) or (_, _, true, true) => Cursors.SizeNWSE,
+            (true, _, _, true) or (_, true, true, _) => Cursors.SizeNESW,
+            (true, _, _, _) or (_, _, true, _) => Cursors.SizeWE,
+            (_, true, _, _) or (_, _, _, true) => Cursors.SizeNS,
+            _ => Cursors.Cross,
+        };
 }

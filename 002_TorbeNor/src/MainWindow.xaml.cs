@@ -310,6 +310,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     private Rectangle? _dynPreviewBorder;
     private Size _dynNatural;
     private bool _placingSignature;
+    /// <summary>The stamp's crop box as a drag of it began: left, top, right, bottom (<see cref="PressStampCrop"/>).</summary>
     private (double, double, double, double) _stampCrop;
     private const double StampDefaultWidth = 170.0;
     private IsaSymbols.Def? _pendingIsa;

@@ -8,7 +8,8 @@ namespace TorbeNor.Tests;
 /// <summary>
 /// The stamp library and the stamps in it. Drawing a stamp (StampService, PdfStamps.Bake,
 /// PdfStampWriter) is WPF-bound, so these run the Core layer under it: the library's folders and
-/// files, the dynamic templates, and the PDF writing a fill is baked with.
+/// files, its collections' stamps by id (PdfStampFile), the dynamic templates, and the PDF writing a
+/// fill is baked with.
 /// </summary>
 [Collection("Environment")]
 public sealed class StampLibraryTests
@@ -48,6 +49,32 @@ public sealed class StampLibraryTests
 
         var file = Assert.Single(StampLibrary.Files("แบบฟอร์ม"));
         Assert.Equal((StampFileKind.Collection, path), (file.Kind, file.Path));
+    }
+
+    [Fact]
+    public void AnAddedPdfsStampsAreDeletedAndMovedOneByOne()
+    {
+        using var home = new TempHome();
+        // "Add from a file…" with a plain two-page PDF: a collection of the group, a stamp a page.
+        var path = StampLibrary.FreeName(StampLibrary.Folder("สัญญา"), "ใบรับ", ".pdf");
+        PdfStampFile.Add(AnnotationTests.Blank(), "ใบรับ", path, "สัญญา");
+        var added = Stamps(path);
+        Assert.Equal(["ใบรับ 1", "ใบรับ 2"], added.Select(s => s.Title));
+
+        PdfStampFile.RemoveStamp(path, added[0].Id);
+        Assert.Equal([added[1]], Stamps(path));
+        var elsewhere = StampLibrary.CollectionPath("อื่น ๆ");
+        PdfStampFile.MoveStamp(path, added[1].Id, elsewhere, "อื่น ๆ");
+        Assert.Equal([added[1]], Stamps(elsewhere));
+        Assert.False(File.Exists(path), "nothing is left in the group's collection");
+    }
+
+    /// <summary>A collection's stamps in page order: their ids and titles, as its name tree gives them.</summary>
+    private static List<(string Id, string Title)> Stamps(string path)
+    {
+        using var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import);
+        var names = PdfStampFile.PageNames(doc);
+        return Enumerable.Range(0, doc.PageCount).Select(i => names[doc.Pages[i].Reference!.ObjectNumber]).ToList();
     }
 
     [Fact]

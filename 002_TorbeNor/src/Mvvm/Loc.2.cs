@@ -1101,7 +1101,7 @@ public sealed partial class Loc
         ["stamp.lib.text"] = ("New text stamp…", "ตราประทับข้อความใหม่…"),
         ["stamp.lib.dynamic"] = ("New dynamic stamp…", "ตราประทับอัตโนมัติใหม่…"),
         ["stamp.lib.add"] = ("Add from a file…", "เพิ่มจากไฟล์…"),
-        ["stamp.lib.files"] = ("Pictures and PDF stamps", "รูปภาพและตราประทับ PDF"),
+        ["stamp.lib.files"] = ("Pictures, SVG drawings and PDF stamps", "รูปภาพ ภาพ SVG และตราประทับ PDF"),
         ["stamp.lib.edit"] = ("Edit", "แก้ไข"),
         ["stamp.lib.move"] = ("Move to", "ย้ายไปที่"),
         ["stamp.lib.delete"] = ("Delete", "ลบ"),

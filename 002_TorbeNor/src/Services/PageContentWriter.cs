@@ -54,39 +54,22 @@ public static class PageContentWriter
     }
 
     /// <summary>
-    /// <paramref name="pdf"/> with the first page of <paramref name="picture"/> (a PDF: a picture,
-    /// a drawing or a page made into one) drawn into the box at (<paramref name="x"/>, <paramref name="y"/>).
-    /// <see cref="InvalidDataException"/> when <paramref name="picture"/> has no page.
+    /// <paramref name="pdf"/> with a picture drawn into the box at (<paramref name="x"/>, <paramref name="y"/>):
+    /// the form <paramref name="form"/> makes in the document over the unit square (a PDF picture's
+    /// first page, as <c>PdfPictureForm.EmbedForm</c> makes it). <see cref="InvalidDataException"/>
+    /// when it makes none.
     /// </summary>
-    public static byte[] AddPicture(byte[] pdf, int pageIndex, byte[] picture, double x, double y, double w, double h)
-    {
-        using var src = PdfReader.Open(new MemoryStream(picture, false), PdfDocumentOpenMode.Import);
-        if (src.PageCount == 0) throw new InvalidDataException();
-        var page = src.Pages[0];
-        var box = page.Elements.ContainsKey("/CropBox") ? page.CropBox : page.MediaBox;
-        double bx = Math.Min(box.X1, box.X2), by = Math.Min(box.Y1, box.Y2), bw = Math.Max(1, Math.Abs(box.X2 - box.X1)), bh = Math.Max(1, Math.Abs(box.Y2 - box.Y1));
-        var content = new MemoryStream();
-        foreach (var part in page.Contents.Elements.Select(e => (e as PdfReference)?.Value ?? e).OfType<PdfDictionary>())
-            if (part.Stream?.UnfilteredValue is { } bytes) { content.Write(bytes); content.WriteByte((byte)'\n'); }
-        PdfItem? resources = page.Elements["/Resources"];
-        return Append(pdf, pageIndex, (height, draw) => draw(
-            $"{N(w * Pt / bw)} 0 0 {N(h * Pt / bh)} {N(x * Pt - bx * w * Pt / bw)} {N(height - (y + h) * Pt - by * h * Pt / bh)} cm /Pic Do\n"),
+    public static byte[] AddPicture(byte[] pdf, int pageIndex, Func<PdfDocument, PdfDictionary?> form, double x, double y, double w, double h)
+        => Append(pdf, pageIndex, (height, draw) => draw($"{N(w * Pt)} 0 0 {N(h * Pt)} {N(x * Pt)} {N(height - (y + h) * Pt)} cm /Pic Do\n"),
             (doc, target) =>
             {
-                var form = new PdfDictionary(doc);
-                doc.Internals.AddObject(form);
-                form.Elements["/Type"] = new PdfName("/XObject");
-                form.Elements["/Subtype"] = new PdfName("/Form");
-                form.Elements["/BBox"] = new PdfArray(doc, new PdfReal(bx), new PdfReal(by), new PdfReal(bx + bw), new PdfReal(by + bh));
-                if (resources != null) form.Elements["/Resources"] = PdfObjectCopy.Into(doc, resources, []);
-                form.CreateStream(content.ToArray());
+                var made = form(doc) ?? throw new InvalidDataException();
                 var xobjects = target.Resources.Elements.GetDictionary("/XObject");
                 if (xobjects is null) target.Resources.Elements["/XObject"] = xobjects = new PdfDictionary(doc);
-                string name = "/Pic" + form.Reference!.ObjectNumber;
-                xobjects.Elements[name] = form.Reference;
+                string name = "/Pic" + made.Reference!.ObjectNumber;
+                xobjects.Elements[name] = made.Reference;
                 return name;
             });
-    }
 
     /// <summary>
     /// Appends drawing to the page, written in display points (y up) by <paramref name="write"/>

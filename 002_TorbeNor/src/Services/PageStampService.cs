@@ -273,7 +273,7 @@ public static class PageStampService
         catch { return Color.FromRgb(0x22, 0x22, 0x22); }
     }
 
-    private static PdfDictionary? NewImage(PdfDocument doc, int w, int h, byte[] samples,
+    internal static PdfDictionary? NewImage(PdfDocument doc, int w, int h, byte[] samples,
                                            string cs, PdfDictionary? smask)
     {
         var dict = new PdfDictionary(doc);

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Media;
@@ -66,7 +65,7 @@ public static class PdfStampWriter
         var hPt = box.Height * D;
         // Reusing replaceId keeps the page name and the field-name prefix the same for a replaced
         // stamp.
-        var id = replaceId ?? NewId();
+        var id = replaceId ?? PdfStampFile.NewId();
 
         // Copies of the items, moved so the box's origin is the stamp's origin.
         var bg = design.Select(a =>
@@ -92,7 +91,7 @@ public static class PdfStampWriter
             return_ = PdfReader.Open(new MemoryStream(File.ReadAllBytes(collectionPath)), PdfDocumentOpenMode.Modify);
             // The old stamp is removed before the new page is added, so its name and fields do not
             // clash with the reused id.
-            if (replaceId != null) Remove(return_, replaceId);
+            if (replaceId != null) PdfStampFile.Remove(return_, replaceId);
         }
         else
         {
@@ -108,7 +107,7 @@ public static class PdfStampWriter
             // so the page's only annotations are the widgets added below.
             page.Elements.Remove("/Annots");
 
-            var acro = AcroForm(out_);
+            var acro = PdfStampFile.AcroForm(out_);
             var helv = HelvOf(out_, acro);
             var thai = ThaiOf(out_, acro);
             var annots = new PdfArray(out_);
@@ -208,7 +207,7 @@ public static class PdfStampWriter
             page.Elements["/SoldadexStamp"] = new PdfString(System.Text.Json.JsonSerializer.Serialize(meta), PdfStringEncoding.Unicode);
 
             // Name the page in the catalog so the stamp can be found by its id.
-            AddName(out_, id + "=" + stampTitle, page);
+            PdfStampFile.AddName(out_, id + "=" + stampTitle, page);
 
             // The document is saved to memory first, so the file is only written once the whole
             // save has succeeded.
@@ -319,15 +318,6 @@ public static class PdfStampWriter
     static string Cap(string k)
         => k.Length == 0 ? "Field" : char.ToUpperInvariant(k[0]) + k[1..];
 
-    internal static string NewId()
-    {
-        const string t = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789_";
-        // 22 random bytes mapped onto 63 characters; the modulo makes the first characters
-        // slightly more likely. The id starts with "#".
-        var b = RandomNumberGenerator.GetBytes(22);
-        return "#" + new string(b.Select(x => t[x % t.Length]).ToArray());
-    }
-
     /// <summary>
     /// The visible ink as a one-page document sized in points: the ink is burnt into the page,
     /// the real markup written as annotations after it, and the page then flattened.
@@ -355,24 +345,6 @@ public static class PdfStampWriter
     }
 
     // === the AcroForm ===
-
-    // The catalog's AcroForm holds the fields and the calculate order for the whole
-    // collection. The first stamp that is added creates it.
-    static PdfDictionary AcroForm(PdfDocument doc)
-    {
-        var catalog = doc.Internals.Catalog;
-        var existing = PdfStamps.Resolve(catalog.Elements["/AcroForm"]) as PdfDictionary;
-        if (existing == null)
-        {
-            existing = new PdfDictionary(doc);
-            catalog.Elements["/AcroForm"] = existing;
-        }
-        if (existing.Elements.GetArray("/Fields") == null)
-            existing.Elements["/Fields"] = new PdfArray(doc);
-        if (existing.Elements.GetArray("/CO") == null)
-            existing.Elements["/CO"] = new PdfArray(doc);
-        return existing;
-    }
 
     // ONE font for the widgets, /Helv, registered in the AcroForm dictionary's own resources.
     static PdfReference HelvOf(PdfDocument doc, PdfDictionary form)
@@ -616,184 +588,5 @@ public static class PdfStampWriter
         Flush();
         // An empty format gives an empty string literal rather than an empty expression.
         return parts.Count == 0 ? "\"\"" : string.Join(" + ", parts);
-    }
-
-    // === the catalog's /Names /Pages tree ===
-
-    static void AddName(PdfDocument doc, string key, PdfPage page)
-    {
-        // A flat name tree: the pairs are re-sorted by key, and /Kids and /Limits are dropped.
-        var catalog = doc.Internals.Catalog;
-        var names = PdfStamps.Resolve(catalog.Elements["/Names"]) as PdfDictionary
-                    ?? new PdfDictionary(doc);
-        catalog.Elements["/Names"] = names;
-        var pages = PdfStamps.Resolve(names.Elements["/Pages"]) as PdfDictionary ?? new PdfDictionary(doc);
-        names.Elements["/Pages"] = pages;
-        var arr = PdfStamps.Resolve(pages.Elements["/Names"]) as PdfArray ?? new PdfArray(doc);
-        pages.Elements["/Names"] = arr;
-
-        var pairs = new List<(string, PdfItem)>();
-        // Names come in key/value pairs; a trailing odd element is dropped.
-        for (var i = 0; i + 1 < arr.Elements.Count; i += 2)
-        {
-            var n = PdfStamps.Resolve(arr.Elements[i]) as PdfString;
-            pairs.Add((n?.Value ?? "", arr.Elements[i + 1]));
-        }
-        pairs.Add((key, page.Reference!));
-
-        arr.Elements.Clear();
-        // Keys are kept sorted by ordinal comparison, as a flat name tree requires.
-        foreach (var (n, v) in pairs.OrderBy(p => p.Item1, StringComparer.Ordinal))
-        {
-            arr.Elements.Add(new PdfString(n, n.Any(ch => ch > '~') ? PdfStringEncoding.Unicode : PdfStringEncoding.PDFDocEncoding));
-            arr.Elements.Add(v);
-        }
-        pages.Elements.Remove("/Kids");
-        pages.Elements.Remove("/Limits");
-    }
-
-    /// <summary>
-    /// Moves one stamp from its collection into another: the page lands in the target (created
-    /// if absent) with its meta, form fields and name, and the source is rewritten without it.
-    /// The source file is dropped when nothing is left in it. Fonts named by the widgets' /DA
-    /// are copied into the target's /DR.
-    /// </summary>
-    public static void MoveStamp(PdfStampDef def, string targetPath, string targetTitle)
-    {
-        // Moving a stamp into its own collection does nothing; paths are compared
-        // case-insensitively.
-        if (string.Equals(Path.GetFullPath(def.CollectionPath), Path.GetFullPath(targetPath),
-                          StringComparison.OrdinalIgnoreCase)) return;
-        // A target that already holds the id is refused, so the same id is never in one collection
-        // twice.
-        if (File.Exists(targetPath) && PdfStamps.ReadCollection(targetPath).Stamps.Any(s => s.Id == def.Id))
-            throw new InvalidOperationException(string.Format(Mvvm.Loc.Instance["stamp.move.there"],
-                def.Title, targetTitle));
-
-        var target = File.Exists(targetPath)
-            ? PdfReader.Open(new MemoryStream(File.ReadAllBytes(targetPath)), PdfDocumentOpenMode.Modify)!
-            : new PdfDocument { Info = { Title = targetTitle } };
-        using (target)
-        using (var src = PdfReader.Open(new MemoryStream(File.ReadAllBytes(def.CollectionPath)), PdfDocumentOpenMode.Import)!)
-        {
-            var srcPage = src.Pages[def.PageIndex];
-            var page = target.AddPage(srcPage);
-            // The stamp's meta is written again on the new page.
-            if (PdfStamps.Resolve(srcPage.Elements["/SoldadexStamp"]) is PdfString meta)
-                page.Elements["/SoldadexStamp"] = new PdfString(meta.Value, PdfStringEncoding.Unicode);
-
-            var acro = AcroForm(target);
-            var fields = acro.Elements.GetArray("/Fields")!;
-            var co = acro.Elements.GetArray("/CO")!;
-            var copied = new HashSet<string>(StringComparer.Ordinal);
-            if (PdfStamps.Resolve(page.Elements["/Annots"]) is PdfArray annots)
-                foreach (var it in annots.Elements)
-                {
-                    if (PdfStamps.Resolve(it) is not PdfDictionary w) continue;
-                    if (w.Elements.GetName("/Subtype") != "/Widget") continue;
-                    // Points at the TARGET page now.
-                    w.Elements["/P"] = page.Reference!;
-                    // The field dictionary is not always the annotation: /Fields and /CO must
-                    // name the top field, not the widget.
-                    var top = w;
-                    // Climbs at most eight /Parent links, so a looping parent chain cannot run
-                    // forever.
-                    for (var up = 0; up < 8 && PdfStamps.Resolve(top.Elements["/Parent"]) is PdfDictionary par; up++) top = par;
-                    var fromRef = top.Reference ?? it as PdfReference;
-                    if (fromRef == null) continue;
-                    if (!fields.Elements.OfType<PdfReference>().Any(r => r.Value == fromRef.Value))
-                        fields.Elements.Add(fromRef);
-                    // Only fields with a calculate action, on the widget or its top field, join
-                    // /CO.
-                    if (new[] { w, top }.Any(d => PdfStamps.Resolve(d.Elements["/AA"]) is PdfDictionary aa
-                                                  && aa.Elements.ContainsKey("/C"))
-                        && !co.Elements.OfType<PdfReference>().Any(r => r.Value == fromRef.Value))
-                        co.Elements.Add(fromRef);
-                    // Collect the fonts the /DA strings name, so they can be copied into the target's /DR.
-                    foreach (var d in new[] { w, top })
-                    {
-                        var da = d.Elements.GetString("/DA");
-                        if (da is null or "") continue;
-                        // Picks each font name before a size and Tf in /DA, e.g. "/SoldadexThai" from
-                        // "0 0 0 rg /SoldadexThai 12 Tf".
-                        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(da, @"/([^\s/]+)\s+[\d.]+\s+Tf"))
-                            copied.Add("/" + m.Groups[1].Value);
-                    }
-                }
-            if (copied.Count > 0 && PdfStamps.Resolve(src.Internals.Catalog.Elements["/AcroForm"]) is PdfDictionary form
-                && PdfStamps.Resolve(form.Elements["/DR"]) is PdfDictionary srcDR
-                && PdfStamps.Resolve(srcDR.Elements["/Font"]) is PdfDictionary srcFonts)
-            {
-                var dr = PdfStamps.Resolve(acro.Elements["/DR"]) as PdfDictionary ?? (PdfDictionary)(acro.Elements["/DR"] = new PdfDictionary(target));
-                var fonts = PdfStamps.Resolve(dr.Elements["/Font"]) as PdfDictionary ?? (PdfDictionary)(dr.Elements["/Font"] = new PdfDictionary(target));
-                var seen = new Dictionary<int, PdfReference>();
-                foreach (var k in copied)
-                    if (!fonts.Elements.ContainsKey(k) && srcFonts.Elements[k] is PdfItem it)
-                        fonts.Elements[k] = PdfObjectCopy.Into(target, it, seen);
-            }
-            AddName(target, def.Id + "=" + def.Title, page);
-
-            using (var ms = new MemoryStream())
-            {
-                target.Save(ms);
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(targetPath))!);
-                File.WriteAllBytes(targetPath, XmpTextFix.Apply(ms.ToArray()));
-            }
-        }
-        // The source is only changed after the target is saved, so a failed move leaves the stamp
-        // in its source.
-        RemoveStamp(def.CollectionPath, def.Id);
-    }
-
-    public static void RemoveStamp(string collectionPath, string id)
-    {
-        using var doc = PdfReader.Open(new MemoryStream(File.ReadAllBytes(collectionPath)), PdfDocumentOpenMode.Modify);
-        Remove(doc, id);
-        // An empty collection is deleted rather than saved with no pages.
-        if (doc.PageCount == 0) { File.Delete(collectionPath); return; }
-        using var ms = new MemoryStream();
-        doc.Save(ms);
-        File.WriteAllBytes(collectionPath, XmpTextFix.Apply(ms.ToArray()));
-    }
-
-    static void Remove(PdfDocument doc, string id)
-    {
-        var catalog = doc.Internals.Catalog;
-        var names = PdfStamps.Resolve((PdfStamps.Resolve((PdfStamps.Resolve(catalog.Elements["/Names"])
-                     as PdfDictionary)?.Elements["/Pages"]) as PdfDictionary)?.Elements["/Names"]) as PdfArray;
-        if (names == null) return;
-
-        int? page = null;
-        for (var i = 0; i + 1 < names.Elements.Count; i += 2)
-        {
-            var key = (PdfStamps.Resolve(names.Elements[i]) as PdfString)?.Value ?? "";
-            // Keys are "id=title", so matching on id plus "=" leaves a longer id sharing the
-            // prefix alone.
-            if (!key.StartsWith(id + "=", StringComparison.Ordinal)) continue;
-            page = (names.Elements[i + 1] as PdfReference)?.ObjectNumber;
-            names.Elements.RemoveAt(i + 1);
-            names.Elements.RemoveAt(i);
-            break;
-        }
-        if (page == null) return;
-
-        // Field names embed the stamp id: strip by that prefix.
-        var acro = (PdfStamps.Resolve(catalog.Elements["/AcroForm"]) as PdfDictionary);
-        if (acro != null)
-            foreach (var key in new[] { "/Fields", "/CO" })
-            {
-                var arr = acro.Elements.GetArray(key);
-                if (arr == null) continue;
-                // Walks backwards so removing an entry does not shift the ones still to be
-                // checked.
-                for (var i = arr.Elements.Count - 1; i >= 0; i--)
-                    if (PdfStamps.Resolve(arr.Elements[i]) is PdfDictionary w
-                        && ((w.Elements.GetString("/T") ?? "").StartsWith(id + "#", StringComparison.Ordinal)))
-                        arr.Elements.RemoveAt(i);
-            }
-
-        // The page is found by the object number its name pointed to, not by position.
-        for (var i = 0; i < doc.PageCount; i++)
-            if (doc.Pages[i].Reference?.ObjectNumber == page) { doc.Pages.RemoveAt(i); break; }
     }
 }

@@ -33,7 +33,7 @@ public static class PdfStamps
             var t = d.Elements.GetString("/Title");
             if (!string.IsNullOrEmpty(t)) title = t;
 
-            var names = PageNames(doc);
+            var names = PdfStampFile.PageNames(doc);
             var fonts = DrFonts(doc);
             for (int n = 0; n < doc.PageCount; n++)
             {
@@ -85,38 +85,6 @@ public static class PdfStamps
         };
         // Only "auto" mode makes a field read-only; every other mode stays editable.
         return f with { Kind = kind, Prompt = m.p, DateFormat = m.f, FontFamily = m.fam, Bold = m.b, Editable = m.m != "auto", Group = m.g, Single = m.s, Mark = m.mk };
-    }
-
-    static Dictionary<int, (string Name, string Descr)> PageNames(PdfDocument doc)
-    {
-        var map = new Dictionary<int, (string, string)>();
-        var names = Resolve(doc.Internals.Catalog.Elements["/Names"]) as PdfDictionary;
-        var tree = Resolve(names?.Elements["/Pages"]) as PdfDictionary;
-        if (tree != null) Walk(tree, 0);
-        return map;
-
-        void Walk(PdfDictionary node, int depth)
-        {
-            // Depth limits here and in Inherited and FullName stop reference cycles from looping
-            // forever.
-            if (depth > 16) return;
-            if (Resolve(node.Elements["/Names"]) is PdfArray arr)
-                for (int i = 0; i + 1 < arr.Elements.Count; i += 2)
-                {
-                    var key = (Resolve(arr.Elements[i]) as PdfString)?.Value ?? "";
-                    if (arr.Elements[i + 1] is not PdfReference r) continue;
-                    // A key "name=description" is split at the first '='; a key without one serves
-                    // as both.
-                    var eq = key.IndexOf('=');
-                    string name = eq > 0 ? key[..eq] : key;
-                    string descr = eq > 0 ? key[(eq + 1)..] : key;
-                    if (!name.StartsWith('#')) name = "#" + name;
-                    map[r.ObjectNumber] = (name, descr);
-                }
-            if (Resolve(node.Elements["/Kids"]) is PdfArray kids)
-                foreach (var kid in kids.Elements)
-                    if (Resolve(kid) is PdfDictionary kidD) Walk(kidD, depth + 1);
-        }
     }
 
     // /AcroForm/DR/Font: the document's font resources, addressable by what the field

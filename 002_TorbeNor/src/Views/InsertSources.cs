@@ -1,14 +1,14 @@
 using System.IO;
-using System.Windows;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
+using System.Text;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
 using TorbeNor.Services;
 
 namespace TorbeNor.Views;
 
 /// <summary>
 /// A file to open or insert, as PDF: a PDF as it is, a picture as a page of its size, an SVG
-/// drawn onto a page, an Office file through the Office program installed.
+/// as vector art on a page of its size, an Office file through the Office program installed.
 /// ไฟล์ที่จะเปิดหรือแทรก แปลงเป็น PDF — PDF ใช้ได้เลย รูปภาพเป็นหน้าหนึ่ง ไฟล์ Office แปลงผ่านโปรแกรม Office
 /// </summary>
 public static class InsertSources
@@ -36,8 +36,17 @@ public static class InsertSources
     {
         string ext = Path.GetExtension(path).ToLowerInvariant();
         if (ext == ".pdf" || LooksLikePdf(path)) return File.ReadAllBytes(path);
-        if (Pictures.Contains(ext)) return ImagePdfBuilder.FromImages([File.ReadAllBytes(path)]);
         if (SvgArt.IsSvg(path)) return SvgPage(path);
+        if (Pictures.Contains(ext))
+        {
+            var bytes = File.ReadAllBytes(path);
+            if (!SvgArt.LooksLikeSvg(bytes)) return ImagePdfBuilder.FromImages([bytes]);
+            // An SVG under a picture's name (a logo saved from the web) is read as one, under the name SvgArt reads.
+            var svg = Path.Combine(Path.GetTempPath(), "torbeNor", Guid.NewGuid().ToString("N") + ".svg");
+            Directory.CreateDirectory(Path.GetDirectoryName(svg)!);
+            File.WriteAllBytes(svg, bytes);
+            return SvgPage(svg);
+        }
         if (OfficeConvert.KindOf(path) is { } kind && OfficeConvert.Engines(kind) is [var engine, ..])
             return OfficeConvert.ToPdf(path, new OfficeOptions(), engine, OfficeTimeout);
         throw new InvalidDataException(path);
@@ -54,26 +63,55 @@ public static class InsertSources
     public static int PageCount(byte[] pdf) =>
         DocumentFile.PageCount(pdf) is > 0 and var n ? n : throw new InvalidDataException();
 
-    /// <summary>An SVG drawn at twice its size onto a page of its size.</summary>
+    /// <summary>
+    /// An SVG as vector art (<see cref="SvgArt.Compile(string, double)"/>) on a page of its size: its
+    /// paths, its opacity as graphics states, its gradients as shadings, its pictures with their masks.
+    /// </summary>
     private static byte[] SvgPage(string path)
     {
-        var drawing = SvgArt.Load(path) ?? throw new InvalidDataException(path);
-        var bounds = drawing.Bounds;
-        int w = (int)Math.Ceiling(bounds.Width * 2), h = (int)Math.Ceiling(bounds.Height * 2);
-        if (w < 1 || h < 1) throw new InvalidDataException(path);
-        var visual = new DrawingVisual();
-        using (var dc = visual.RenderOpen())
+        if (SvgArt.SizeOf(path) is not { Width: > 0, Height: > 0 } size || SvgArt.Compile(path) is not { } art)
+            throw new InvalidDataException(path);
+        using var doc = new PdfDocument();
+        var page = doc.AddPage();
+        double w = size.Width * 0.75, h = size.Height * 0.75;
+        (page.Width, page.Height) = (XUnit.FromPoint(w), XUnit.FromPoint(h));
+        PdfDictionary Named(IEnumerable<(string Name, PdfItem Item)> items)
         {
-            dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, bounds.Width, bounds.Height));
-            dc.PushTransform(new TranslateTransform(-bounds.X, -bounds.Y));
-            dc.DrawDrawing(drawing);
+            var dict = new PdfDictionary(doc);
+            foreach (var (name, item) in items) dict.Elements["/" + name] = item;
+            return dict;
         }
-        var bitmap = new RenderTargetBitmap(w, h, 192, 192, PixelFormats.Pbgra32);
-        bitmap.Render(visual);
-        var png = new PngBitmapEncoder();
-        png.Frames.Add(BitmapFrame.Create(bitmap));
+        page.Resources.Elements["/ExtGState"] = Named(art.States.Select(s => (s.Name, (PdfItem)Named(
+            [("Type", new PdfName("/ExtGState")), ("ca", new PdfReal(s.Fill)), ("CA", new PdfReal(s.Stroke))]))));
+        page.Resources.Elements["/Shading"] = Named(art.Shadings.Select(g => (g.Name, (PdfItem)Shading(doc, g, Named))));
+        page.Resources.Elements["/XObject"] = Named(art.Images.Select(i => (i.Name, (PdfItem)PageStampService.NewImage(doc, i.Width, i.Height, i.Rgb,
+            "/DeviceRGB", PageStampService.NewImage(doc, i.Width, i.Height, i.SMask, "/DeviceGray", null))!.Reference!)));
+        // The art spans the unit square: stretched over the page.
+        page.Contents.AppendContent().CreateStream(Encoding.Latin1.GetBytes(
+            $"q {PdfObjectCopy.Num(w)} 0 0 {PdfObjectCopy.Num(h)} 0 0 cm\n{art.Content}Q\n"));
         using var ms = new MemoryStream();
-        png.Save(ms);
-        return ImagePdfBuilder.FromImages([ms.ToArray()]);
+        doc.Save(ms);
+        return ms.ToArray();
+    }
+
+    /// <summary>
+    /// A gradient as an axial or radial shading: its colours from stop to stop, held at the first
+    /// and last stop beyond them.
+    /// </summary>
+    private static PdfDictionary Shading(PdfDocument doc, GradientShading g, Func<IEnumerable<(string, PdfItem)>, PdfDictionary> named)
+    {
+        PdfArray Numbers(IEnumerable<double> values) => new(doc, values.Select(v => (PdfItem)new PdfReal(v)).ToArray());
+        PdfArray Rgb(System.Windows.Media.Color c) => Numbers([c.R / 255.0, c.G / 255.0, c.B / 255.0]);
+        PdfDictionary Blend(System.Windows.Media.Color from, System.Windows.Media.Color to) => named(
+            [("FunctionType", new PdfInteger(2)), ("Domain", Numbers([0, 1])), ("C0", Rgb(from)), ("C1", Rgb(to)), ("N", new PdfInteger(1))]);
+        var stops = g.Stops;
+        PdfDictionary function = stops.Count == 1 || stops[^1].Offset <= stops[0].Offset
+            ? Blend(stops[0].Color, stops[^1].Color)
+            : named([("FunctionType", new PdfInteger(3)), ("Domain", Numbers([stops[0].Offset, stops[^1].Offset])),
+                ("Functions", new PdfArray(doc, stops.Zip(stops.Skip(1), (a, b) => (PdfItem)Blend(a.Color, b.Color)).ToArray())),
+                ("Bounds", Numbers(stops.Skip(1).SkipLast(1).Select(s => s.Offset))),
+                ("Encode", Numbers(stops.Skip(1).SelectMany(_ => new[] { 0.0, 1.0 })))]);
+        return named([("ShadingType", new PdfInteger(g.Radial ? 3 : 2)), ("ColorSpace", new PdfName("/DeviceRGB")),
+            ("Coords", Numbers(g.Coords)), ("Function", function), ("Extend", new PdfArray(doc, new PdfBoolean(true), new PdfBoolean(true)))]);
     }
 }
