@@ -572,8 +572,9 @@ public partial class MainWindow
     {
         if (doc.StampDesign is not { } session || doc.ActiveTool != ToolMode.Hand) return false;
         var box = page.StampEdge;
-        bool move = (Keyboard.Modifiers & ModifierKeys.Control) != 0 && box.Contains(pos);
-        if (!move && HitAnnotation(page, pos, out _, true) != null) return false;
+        // Ctrl moves the box from inside it; any other key held leaves the press to the pieces.
+        bool move = Keyboard.Modifiers == ModifierKeys.Control && box.Contains(pos);
+        if (!move && (Keyboard.Modifiers != ModifierKeys.None || HitAnnotation(page, pos, out _, true) != null)) return false;
         var (left, top, right, bottom) = move ? (true, true, true, true) : StampCropEdges(box, pos);
         if (!(left || top || right || bottom))
         {
@@ -623,7 +624,7 @@ public partial class MainWindow
 
     /// <summary>What a press off the pieces would do to the crop box: move it (Ctrl, inside), resize it at an edge or a corner, or draw a new one.</summary>
     private Cursor StampCropCursor(Rect box, Point at) =>
-        (Keyboard.Modifiers & ModifierKeys.Control) != 0 && box.Contains(at) ? Cursors.SizeAll : StampCropEdges(box, at) switch
+        Keyboard.Modifiers == ModifierKeys.Control && box.Contains(at) ? Cursors.SizeAll : StampCropEdges(box, at) switch
         {
             (true, true, _, _) or (_, _, true, true) => Cursors.SizeNWSE,
             (true, _, _, true) or (_, true, true, _) => Cursors.SizeNESW,
