@@ -130,6 +130,8 @@ public sealed partial class Loc
         // ── recent files ──
         ["rf.page1"] = ("{0} page", "{0} หน้า"),
         ["rf.pages"] = ("{0} pages", "{0} หน้า"),
+        ["rf.visited"] = ("Last opened", "เปิดล่าสุด"),
+        ["rf.visits"] = ("Times opened", "จำนวนครั้งที่เปิด"),
         ["ri.protected"] = ("Password-protected", "มีรหัสผ่าน"),
 
         // ── ribbon tools and comment kinds (AnnotationNames) ──
@@ -1007,6 +1009,9 @@ public sealed partial class Loc
         ["mw.tab.protect"] = ("Protect", "ป้องกัน"),
         ["mw.tab.sign"] = ("Sign", "ลงนาม"),
         ["mw.tab.pages"] = ("Pages", "หน้า"),
+        ["tb.text"] = ("Text page", "หน้าข้อความ"),
+        ["tb.picture"] = ("Scanned page, no text", "หน้าสแกน ไม่มีข้อความ"),
+        ["tb.scantext"] = ("Scanned page with a text layer", "หน้าสแกนที่มีชั้นข้อความ"),
         ["mw.tab.bookmarks"] = ("Bookmarks", "ที่คั่นหน้า"),
         ["mw.tab.comments"] = ("Comments", "คอมเมนต์"),
         ["mw.tab.attachments"] = ("Attachments", "ไฟล์แนบ"),
@@ -1051,6 +1056,8 @@ public sealed partial class Loc
         ["printjob.title"] = ("Printed to PDF", "พิมพ์เป็น PDF"),
         ["printjob.made"] = ("Printed from {0}. Save it to keep it.", "พิมพ์มาจาก {0} บันทึกไว้เพื่อเก็บ"),
         ["printjob.empty"] = ("The print job held no pages.", "งานพิมพ์นี้ไม่มีหน้าใดเลย"),
+        ["printjob.openafter"] = ("Open printed documents here to be saved (otherwise each is saved beside its original at once)", "เปิดเอกสารที่พิมพ์ไว้ที่นี่ก่อนบันทึก (ไม่เช่นนั้นจะบันทึกไว้ข้างไฟล์ต้นฉบับทันที)"),
+        ["printjob.aspictures"] = ("Make the pages of printed documents pictures (no text to select or copy)", "ทำหน้าของเอกสารที่พิมพ์เป็นภาพ (เลือกหรือคัดลอกข้อความไม่ได้)"),
         ["combine.title"] = ("Combine", "รวมไฟล์"),
         ["combine.made"] = ("{0} files combined. Save it to keep it.", "รวม {0} ไฟล์แล้ว บันทึกไว้เพื่อเก็บ"),
         // ── settings, about and what's new (issue 23) ──
