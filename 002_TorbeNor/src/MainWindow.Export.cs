@@ -1,11 +1,13 @@
 using System.IO;
 using System.Text;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using TorbeNor.Mvvm;
 using TorbeNor.Services;
+using TorbeNor.ViewModels;
 using TorbeNor.Views;
 
 namespace TorbeNor;
@@ -23,13 +25,24 @@ public partial class MainWindow
             writer.Write(ExportService.ToText(pdf));
         });
 
-    /// <summary>Word: the comments' notes and links as WordAnnots reads them, the other comments painted into the pages.</summary>
+    /// <summary>
+    /// Word: what goes in and which pages asked first (<see cref="AskExport"/>); the comments' notes
+    /// and links as WordAnnots reads them, the other comments painted into the pages; with the
+    /// headings asked for, the lines that read as a bookmark's title are headings.
+    /// </summary>
     private void Menu_ExportWord(object sender, RoutedEventArgs e)
     {
         if (!ProGate.Require(ProFeature.WordExport, this, "Word")) return;
-        var options = new WordExportOptions();
+        var d = new WordExportOptions();
+        if (AskExport(L("ctx.expsel.word"), [(L("exp.word.layout"), d.KeepLayout), (L("exp.word.images"), d.Images),
+                (L("exp.word.comments"), d.Comments), (L("exp.word.links"), d.Links), (L("exp.word.headings"), d.Roles != null)]) is not (var on, var pages)) return;
         ExportTo(sender, "Word (*.docx)|*.docx", ".docx", (pdf, file) =>
         {
+            var options = d with
+            {
+                KeepLayout = on[0], Images = on[1], Comments = on[2], Links = on[3], Pages = pages,
+                Roles = on[4] ? ExportService.HeadingRoles(PdfBookmarks.Read(pdf)) : d.Roles,
+            };
             var annotations = WordAnnots.Read(pdf).ToDictionary(kv => kv.Key, kv =>
                 ((IReadOnlyList<(string, string)>)kv.Value.Notes.Select(n => (n.Author, n.Text)).ToList(),
                  (IReadOnlyList<string>)kv.Value.Links.Select(l => l.Uri).ToList()));
@@ -43,11 +56,60 @@ public partial class MainWindow
             ExportTo(sender, "Excel (*.xlsx)|*.xlsx", ".xlsx", (pdf, file) => ExportService.ToExcel(pdf, file));
     }
 
+    /// <summary>PowerPoint: text and pictures in place, or each page as one picture at the resolution chosen; the pages asked first.</summary>
     private void Menu_ExportPowerPoint(object sender, RoutedEventArgs e)
     {
-        if (ProGate.Require(ProFeature.PowerPointExport, this, "PowerPoint"))
-            ExportTo(sender, "PowerPoint (*.pptx)|*.pptx", ".pptx",
-                (pdf, file) => ExportService.ToPowerPoint(pdf, file, new PowerPointExportOptions()));
+        if (!ProGate.Require(ProFeature.PowerPointExport, this, "PowerPoint")) return;
+        var d = new PowerPointExportOptions();
+        int[] dpis = [72, 96, 150, 200, 300];
+        var dpi = new ComboBox { ItemsSource = dpis, SelectedItem = d.Dpi };
+        if (AskExport(L("rb.exppptx"), [(L("exp.ppt.picture"), d.PageAsPicture)], (L("exp.ppt.dpi"), dpi)) is not (var on, var pages)) return;
+        var options = d with { PageAsPicture = on[0], Dpi = dpi.SelectedItem as int? ?? d.Dpi, Pages = pages };
+        ExportTo(sender, "PowerPoint (*.pptx)|*.pptx", ".pptx", (pdf, file) => ExportService.ToPowerPoint(pdf, file, options));
+    }
+
+    /// <summary>
+    /// An export's choices in a small window: its check boxes, any drop-downs <paramref name="more"/>
+    /// names, and which pages (<see cref="PageScopePicker"/>, all to start with). The boxes' states
+    /// and the pages (from 0), or null when cancelled.
+    /// </summary>
+    private (bool[] On, List<int> Pages)? AskExport(string title, (string Label, bool On)[] checks, params (string Label, ComboBox Box)[] more)
+    {
+        if (Doc is not { } doc) return null;
+        var panel = new StackPanel { Margin = new Thickness(20), MinWidth = 320 };
+        var boxes = checks.Select(c => new CheckBox { Content = c.Label, IsChecked = c.On, Margin = new Thickness(0, 4, 0, 0) }).ToList();
+        foreach (var box in boxes) panel.Children.Add(box);
+        foreach (var (label, box) in more)
+        {
+            panel.Children.Add(new TextBlock { Text = label, Margin = new Thickness(0, 10, 0, 2) });
+            panel.Children.Add(box);
+        }
+        var scope = new PageScope();
+        var picker = new PageScopePicker { DataContext = scope };
+        var selected = ThumbList.SelectedItems.OfType<PageViewModel>().Where(p => p.Owner == doc).Select(p => p.Index).ToList();
+        (picker.OptSelected.IsEnabled, picker.OptAll.IsChecked) = (selected.Count > 0, true);
+        panel.Children.Add(new TextBlock { Text = L("wm.pages"), Margin = new Thickness(0, 10, 0, 2) });
+        panel.Children.Add(picker);
+        var window = new Wpf.Ui.Controls.FluentWindow
+        {
+            Title = title, Owner = this, SizeToContent = SizeToContent.WidthAndHeight,
+            ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner,
+        };
+        var ok = new Button { Content = L("btn.ok"), IsDefault = true, Padding = new Thickness(16, 4, 16, 4) };
+        var cancel = new Button { Content = L("common.cancel"), IsCancel = true, Padding = new Thickness(16, 4, 16, 4), Margin = new Thickness(8, 0, 0, 0) };
+        List<int> pages = [];
+        ok.Click += (_, _) =>
+        {
+            scope.Kind = picker.OptAll.IsChecked == true ? PageScopeKind.All : picker.OptSelected.IsChecked == true ? PageScopeKind.Selected
+                : picker.OptRange.IsChecked == true ? PageScopeKind.Range : PageScopeKind.Current;
+            scope.Range = picker.RangeBox.Text;
+            pages = scope.Pages(doc.Pages.Count, doc.CurrentPage - 1, selected);
+            if (pages.Count == 0) SoldadexDialog.Info(title, L("msg.nopagesinrange"));
+            else window.DialogResult = true;
+        };
+        panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0), Children = { ok, cancel } });
+        window.Content = panel;
+        return window.ShowDialog() == true ? ([.. boxes.Select(b => b.IsChecked == true)], pages) : null;
     }
 
     /// <summary>Asks where to save, writes the export off the UI thread, then offers the file.</summary>
@@ -74,7 +136,7 @@ public partial class MainWindow
 
     /// <summary>
     /// Each page as a PNG or JPEG picture (a file a page), or as TIFF: one file holding every page,
-    /// or a file a page (<see cref="TiffOptions"/>), drawn at 150 dpi.
+    /// or a file a page, in the colour and compression asked for (<see cref="TiffOptions"/>), drawn at 150 dpi.
     /// </summary>
     private void Menu_ExportImages(object sender, RoutedEventArgs e)
     {
@@ -88,7 +150,14 @@ public partial class MainWindow
             FileName = Path.GetFileNameWithoutExtension(doc.FilePath),
         };
         if (save.ShowDialog(this) != true) return;
-        var tiff = save.FilterIndex >= 3 ? new TiffOptions(OneFile: save.FilterIndex == 3) : null;
+        TiffOptions? tiff = null;
+        if (save.FilterIndex >= 3)
+        {
+            var d = new TiffOptions();
+            if (AskChoices("TIFF", t["btn.ok"], (t["scan.colour"], [t["scan.c.colour"], t["scan.c.grey"], t["scan.c.bw"]], (int)d.Colour),
+                    (t["exp.tiff.compression"], ["LZW", t["exp.tiff.none"], "PackBits", "Deflate (ZIP)", "CCITT G4"], (int)d.Compression)) is not { } c) return;
+            tiff = new TiffOptions((TiffColour)c[0], (TiffCompression)c[1], save.FilterIndex == 3);
+        }
         try
         {
             var files = new List<string>();

@@ -5,7 +5,7 @@ using static TorbeNor.Tests.ProtectTests;
 
 namespace TorbeNor.Tests;
 
-/// <summary>The exports to Word, Excel and PowerPoint: valid packages that hold the pages' text.</summary>
+/// <summary>The exports to Word, Excel and PowerPoint: valid packages that hold the pages' text, as the export's choices ask.</summary>
 public sealed class ExportTests
 {
     private static readonly byte[] TwoPages = Pdf(
@@ -31,6 +31,43 @@ public sealed class ExportTests
         Assert.Single(word.MainDocumentPart.ImageParts);
         Assert.Contains("Check the figure", word.MainDocumentPart.WordprocessingCommentsPart!.Comments!.InnerText);
         Assert.Equal("https://example.com/q3", word.MainDocumentPart.HyperlinkRelationships.Single().Uri.ToString());
+    }
+
+    [Fact]
+    public void WordExportLeavesOutWhatTheOptionsTurnOffAndMakesBookmarkedLinesHeadings()
+    {
+        var pdf = PdfBookmarks.Write(TwoPages, [new("Quarterly report", 0, 0, [new("Sales rose in Q3.", 0, 20, [])])]);
+        var options = new WordExportOptions(Images: false, Comments: false, Links: false, Pages: [0],
+            Roles: ExportService.HeadingRoles(PdfBookmarks.Read(pdf)));
+        using var output = new MemoryStream();
+        ExportService.ToWord(pdf, output, options, new Dictionary<int, (IReadOnlyList<(string, string)>, IReadOnlyList<string>)>
+            { [0] = ([("Ann", "Check the figure")], ["https://example.com/q3"]) });
+
+        using var word = WordprocessingDocument.Open(new MemoryStream(output.ToArray()), false);
+        AssertValid(word);
+        var main = word.MainDocumentPart!;
+        Assert.DoesNotContain("Item", main.Document!.Body!.InnerText);                 // page 2 not asked for
+        Assert.Empty(main.ImageParts);
+        Assert.Null(main.WordprocessingCommentsPart);
+        Assert.Empty(main.HyperlinkRelationships);
+        string? Size(string line) => main.Document.Body.Descendants<DocumentFormat.OpenXml.Wordprocessing.Paragraph>()
+            .Single(p => p.InnerText.Trim() == line).Descendants<DocumentFormat.OpenXml.Wordprocessing.FontSize>().SingleOrDefault()?.Val?.Value;
+        Assert.Equal(["32", "28"], [Size("Quarterly report"), Size("Sales rose in Q3.")]);   // a bookmark's title and its child's
+    }
+
+    [Fact]
+    public void AWorkbooksSheetsAreOfferedByNameInOrder()
+    {
+        var folder = Directory.CreateTempSubdirectory("torbeNor-test-").FullName;
+        try
+        {
+            var book = Path.Combine(folder, "book.xlsx");
+            using (var file = File.Create(book)) ExportService.ToExcel(TwoPages, file);
+            Assert.Equal(["Page 1", "Page 2"], OfficeConvert.SheetNames(book));
+            File.WriteAllText(Path.Combine(folder, "broken.xlsx"), "not a workbook");
+            Assert.Empty(OfficeConvert.SheetNames(Path.Combine(folder, "broken.xlsx")));
+        }
+        finally { Directory.Delete(folder, true); }
     }
 
     [Fact]

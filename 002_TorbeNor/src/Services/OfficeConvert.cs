@@ -33,6 +33,23 @@ public static class OfficeConvert
 
     public static bool IsOffice(string path) => KindOf(path) != null;
 
+    /// <summary>
+    /// A workbook's sheets by name, in order, for choosing which to convert (<see cref="OfficeOptions.Sheets"/>):
+    /// read from an .xlsx or .xlsm file; empty for other files and for one that cannot be read.
+    /// </summary>
+    public static List<string> SheetNames(string path)
+    {
+        if (Path.GetExtension(path).ToLowerInvariant() is not (".xlsx" or ".xlsm")) return [];
+        try
+        {
+            using var book = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(path, false);
+            return book.WorkbookPart?.Workbook?.Sheets?.OfType<DocumentFormat.OpenXml.Spreadsheet.Sheet>()
+                .Select(s => s.Name?.Value ?? "").ToList() ?? [];
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or FormatException or InvalidDataException
+                                  or DocumentFormat.OpenXml.Packaging.OpenXmlPackageException) { return []; }
+    }
+
     /// <summary>The COM class each kind is exported by.</summary>
     private static string ProgId(OfficeKind kind) => kind switch
     {

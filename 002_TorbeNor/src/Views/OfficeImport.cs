@@ -7,8 +7,8 @@ using TorbeNor.Services;
 namespace TorbeNor.Views;
 
 /// <summary>
-/// Bringing Office files in as PDF: the choices for one file (what goes in, page size, layout,
-/// quality) with the program that will convert it, then the conversion with its progress. The
+/// Bringing Office files in as PDF: the choices for one file (what goes in, a workbook's sheets,
+/// page size, layout, quality) with the program that will convert it, then the conversion with its progress. The
 /// texts are the Office add-in's (office.*).
 /// นำไฟล์ Office เข้ามาเป็น PDF — ตัวเลือก แล้วแปลงพร้อมแสดงความคืบหน้า
 /// </summary>
@@ -79,6 +79,10 @@ public static class OfficeImport
         panel.Children.Add(bookmarks);
         if (kind == OfficeKind.Word) panel.Children.Add(comments);
         if (kind == OfficeKind.Excel) { panel.Children.Add(new TextBlock { Text = T("office.pagesize"), Margin = new Thickness(0, 10, 0, 0) }); panel.Children.Add(fit); }
+        // A workbook of more than one sheet: a box a sheet, all ticked.
+        var sheets = OfficeConvert.SheetNames(path) is { Count: > 1 } names ? names.Select(n => new CheckBox { Content = n, IsChecked = true }).ToList() : [];
+        if (sheets.Count > 0) panel.Children.Add(new TextBlock { Text = T("office.sheets"), Margin = new Thickness(0, 10, 0, 0) });
+        foreach (var sheet in sheets) panel.Children.Add(sheet);
         if (kind == OfficeKind.PowerPoint) { panel.Children.Add(new TextBlock { Text = T("office.layout"), Margin = new Thickness(0, 10, 0, 0) }); panel.Children.Add(layout); }
         panel.Children.Add(new TextBlock { Text = T("office.quality"), Margin = new Thickness(0, 10, 0, 0) });
         panel.Children.Add(quality);
@@ -103,6 +107,7 @@ public static class OfficeImport
         {
             Bookmarks = bookmarks.IsChecked == true,
             IncludeComments = kind == OfficeKind.Word && comments.IsChecked == true,
+            Sheets = sheets.Any(b => b.IsChecked != true) ? [.. sheets.Where(b => b.IsChecked == true).Select(b => (string)b.Content)] : null,
             FitToWidth = kind == OfficeKind.Excel && fit.SelectedIndex == 1,
             SlidesPerPage = notes ? 1 : perPage[Math.Max(0, layout.SelectedIndex)],
             NotesPages = kind == OfficeKind.PowerPoint && notes,

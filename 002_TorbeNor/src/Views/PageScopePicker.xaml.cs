@@ -18,6 +18,7 @@ namespace TorbeNor.Views
         {
             // Clicking or tabbing into the box moves the choice to Range, even when the box is
             // left empty.
+            OptRange.IsChecked = true;
             if (DataContext is PageScope scope) scope.Kind = PageScopeKind.Range;
         }
     }
