@@ -33,6 +33,8 @@ namespace TorbeNor
 
         private async void CheckUpdatesOnStartup()
         {
+            // Installers an earlier update downloaded and never ran are swept from the temp folder.
+            UpdateService.CleanUpDownloadedInstallers();
             // Pending finish-up/what's-new dialogs wait until the application is idle.
             Dispatcher.BeginInvoke(() => { if (!ReportUnfinishedUpdate()) ShowWhatsNewAfterUpdate(); },
                 DispatcherPriority.ApplicationIdle);

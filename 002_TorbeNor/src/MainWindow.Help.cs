@@ -7,7 +7,7 @@ using TorbeNor.Views;
 namespace TorbeNor;
 
 /// <summary>
-/// Settings and help: the settings window, the manual and the seller's page, the shortcuts, about,
+/// Settings and help: the settings window, the light/dark switch, the manual and the seller's page, the shortcuts, about,
 /// the licence window and what's new.
 /// การตั้งค่าและวิธีใช้
 /// </summary>
@@ -18,6 +18,14 @@ public partial class MainWindow
         new SettingsDialog(theme => ThemeService.Apply(ThemeService.ModeFor(theme))) { Owner = this }.ShowDialog();
         // The start screen names the user and says whether updates are checked, in the language chosen.
         _shell.Start.Refresh(_shell.Recent);
+    }
+
+    /// <summary>The status bar's switch between light and dark (<see cref="ThemeService.Toggle"/>), kept as the theme chosen.</summary>
+    private void Theme_Toggle(object sender, RoutedEventArgs e)
+    {
+        ThemeService.Toggle();
+        AppSettings.Current.Theme = ThemeService.IsDark ? AppTheme.Dark : AppTheme.Light;
+        AppSettings.Current.Save();
     }
 
     private void Menu_Manual(object sender, RoutedEventArgs e) => OpenLink(SellerInfo.ManualUrl);

@@ -234,6 +234,9 @@ public partial class MainWindow
         _statusText.SetBinding(TextBlock.TextProperty, Bind("ActiveDocument.Status"));
         var status = new DockPanel { Margin = new Thickness(4, 2, 4, 2) };
         foreach (var c in new UIElement[] { StatusPageBox, PinPageBtn, PinListBtn, ReaderBtn }) status.Children.Add(Docked(c, System.Windows.Controls.Dock.Left));
+        var theme = new Button { Content = "◐", ToolTip = L("set.theme") };
+        theme.Click += Theme_Toggle;
+        status.Children.Add(Docked(theme, System.Windows.Controls.Dock.Right));
         status.Children.Add(_statusText);
 
         var root = new Grid();

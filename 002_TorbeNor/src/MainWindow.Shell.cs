@@ -68,6 +68,7 @@ public partial class MainWindow
         DataContext = _shell;
         Content = BuildLayout();
         WirePanels();
+        WireIdleTrim();
         _shell.PropertyChanged += Shell_PropertyChanged;
         Loaded += (_, _) =>
         {
@@ -82,6 +83,29 @@ public partial class MainWindow
             ReopenAfterUpdate();
         };
         if (Application.Current != null) Application.Current.SessionEnding += (_, _) => _sessionEnding = true;
+    }
+
+    /// <summary>
+    /// Memory handed back to Windows while the program is idle: at once when the window is
+    /// minimised (<see cref="EmptyWorkingSet"/>), and after a minute with another program in front
+    /// (<see cref="_idleTrim"/>, <see cref="MemoryTrim.ReleaseToSystem"/>); coming back stops the wait.
+    /// </summary>
+    private void WireIdleTrim()
+    {
+        var idle = _idleTrim = new DispatcherTimer(DispatcherPriority.ApplicationIdle) { Interval = TimeSpan.FromMinutes(1) };
+        idle.Tick += (_, _) =>
+        {
+            idle.Stop();
+            MemoryTrim.ReleaseToSystem();
+        };
+        Deactivated += (_, _) => idle.Start();
+        Activated += (_, _) => idle.Stop();
+        StateChanged += (_, _) =>
+        {
+            if (WindowState != WindowState.Minimized) return;
+            using var self = System.Diagnostics.Process.GetCurrentProcess();
+            EmptyWorkingSet(self.Handle);
+        };
     }
 
     /// <summary>Opens again, once, the documents that were open when an update closed the program.</summary>

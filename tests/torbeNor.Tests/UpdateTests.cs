@@ -54,6 +54,26 @@ public sealed class UpdateTests
     }
 
     [Fact]
+    public void OnlyOurOwnDownloadedInstallersOlderThanTheWaitAreSweptAway()
+    {
+        using var home = new TempHome();
+        var now = DateTime.UtcNow;
+        string File(string name, int minutesOld)
+        {
+            var path = Path.Combine(home.Folder, name);
+            System.IO.File.WriteAllBytes(path, new byte[100]);
+            System.IO.File.SetLastWriteTimeUtc(path, now.AddMinutes(-minutesOld));
+            return path;
+        }
+        var left = File($"torbenor-setup-{Guid.NewGuid():N}.exe", 60);
+        var running = File($"torbenor-setup-{Guid.NewGuid():N}.exe", 1);
+        var notOurs = File("torbenor-setup-old.exe", 60);
+        Assert.Equal((1, 100L), UpdateService.DeleteDownloadedInstallers(home.Folder, TimeSpan.FromMinutes(10), now));
+        Assert.False(System.IO.File.Exists(left));
+        Assert.True(System.IO.File.Exists(running) && System.IO.File.Exists(notOurs));
+    }
+
+    [Fact]
     public async Task ReleaseNotesReachTheWhatsNewListInBothLanguages()
     {
         using var home = new TempHome();

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -58,7 +60,8 @@ public sealed class SettingsDialog : FluentWindow
         Section(body, "set.g.ocr",
             (T("set.ocr.language"), Choice(ocrLanguages, _s.OcrLanguage.Length > 0 ? _s.OcrLanguage : OcrLanguages.Auto, v => _s.OcrLanguage = v)),
             (T("set.ocr.typhoonkey"), typhoonKey),
-            ("", Check("set.ocr.proofread", _s.ThaiOcrProofreader == "typhoon", v => _s.ThaiOcrProofreader = v ? "typhoon" : "")));
+            ("", Check("set.ocr.proofread", _s.ThaiOcrProofreader == "typhoon", v => _s.ThaiOcrProofreader = v ? "typhoon" : "")),
+            (T("set.ocr.files"), OcrFiles()));
 
         Section(body, "set.g.system",
             ("", Check("set.updates", _s.UpdateCheckEnabled, v => _s.UpdateCheckEnabled = v)));
@@ -115,6 +118,44 @@ public sealed class SettingsDialog : FluentWindow
         if (_s.ActiveAi() is { } active) _profiles.SelectedItem = active;
         ShowProfile();
         return panel;
+    }
+
+    /// <summary>
+    /// Tesseract's languages: those in its folder, one of <see cref="OcrService.Downloadable"/>
+    /// fetched now, or a .traineddata file added from disk (<see cref="OcrService.AddLanguageFile"/>),
+    /// for a computer that cannot download it when OCR first needs it.
+    /// </summary>
+    private static UIElement OcrFiles()
+    {
+        var installed = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        void Show() => installed.Text = OcrService.IsAvailable
+            ? string.Join(", ", OcrService.AvailableLanguages().Select(OcrService.FriendlyName)) : T("set.ocr.none");
+        var pick = new ComboBox { ItemsSource = OcrService.Downloadable, DisplayMemberPath = nameof(OcrService.OcrLang.Name), SelectedIndex = 0, MinWidth = 160 };
+        var download = FormLayout.Button(T("set.ocr.download"), async (sender, _) =>
+        {
+            if (pick.SelectedItem is not OcrService.OcrLang language || sender is not Button button) return;
+            button.IsEnabled = false;
+            try { await OcrService.DownloadLanguageAsync(language.Code); }
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException or UnauthorizedAccessException)
+            {
+                SoldadexDialog.Error(T("set.title"), string.Format(T("ocr.model.failed"), e.Message));
+            }
+            button.IsEnabled = true;
+            Show();
+        });
+        var add = FormLayout.Button(T("set.ocr.addfile"), (_, _) =>
+        {
+            var open = new Microsoft.Win32.OpenFileDialog { Filter = "Tesseract (*.traineddata)|*.traineddata" };
+            if (open.ShowDialog() != true) return;
+            try { OcrService.AddLanguageFile(open.FileName); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { SoldadexDialog.Error(T("set.title"), e.Message); }
+            Show();
+        });
+        Show();
+        var row = FormLayout.Buttons(download, add);
+        row.HorizontalAlignment = HorizontalAlignment.Left;
+        row.Children.Insert(0, pick);
+        return new StackPanel { Children = { installed, row } };
     }
 
     /// <summary>Fills the fields from the chosen profile; with none chosen they are hidden.</summary>
