@@ -22,7 +22,7 @@ public partial class MainWindow
         var focused = Keyboard.FocusedElement as DependencyObject;
         if (e.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftShift or Key.RightShift) ShowConnPoints();
         // F3 goes on through the hits while the search box is being typed in.
-        if ((focused is TextBoxBase && !(e.Key == Key.F3 && focused == SearchBox)) || BookmarksPanelHasKey(e)) return;
+        if ((focused is TextBoxBase && !(e.Key == Key.F3 && focused == SearchBox)) || IsInside(focused, _fillBox) || BookmarksPanelHasKey(e)) return;
         bool thumbs = IsInside(focused, ThumbList);
         if (thumbs && e.Key is Key.Enter or Key.Escape or Key.Delete or Key.A or Key.Tab) return;
         e.Handled = Shortcut(e.Key, Keyboard.Modifiers, thumbs, focused);
@@ -67,6 +67,7 @@ public partial class MainWindow
             case Key.D when ctrlShift: ThumbCtx_Delete(this, e); return true;
         }
         if (doc == null) return false;
+        if (FormKey(doc, key, mods)) return true;
         switch (key)
         {
             // zoom / ย่อ-ขยาย

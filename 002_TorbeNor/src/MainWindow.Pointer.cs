@@ -97,9 +97,10 @@ public partial class MainWindow
     private void PagesList_PreviewMouseDown(object sender, MouseButtonEventArgs e)
     {
         if (Doc is not { } doc || PanPress(e) || e.ChangedButton != MouseButton.Left) return;
-        // A press in the box that edits page text, or a text box's words, is the box's own.
+        // A press in the box that edits page text, a text box's words or a field being filled, is the box's own.
         if (_liveTextEdit is { } live && IsInside(e.OriginalSource as DependencyObject, live.Box)) return;
         if (_boxTyping is { } typing && IsInside(e.OriginalSource as DependencyObject, typing.Editor)) return;
+        if (IsInside(e.OriginalSource as DependencyObject, _fillBox)) return;
         if (PageCanvasUnder(e.OriginalSource as DependencyObject) is not { } under) return;
         var (cvs, page) = under;
         var pos = e.GetPosition(cvs);
@@ -108,6 +109,7 @@ public partial class MainWindow
         FlushEdit();
         HoverComment(null, null);
         _snap = null;
+        if (FieldPress(doc, page, cvs, pos, e)) return;
         if (ReplyBadgeAt(page, pos) is { } answered)
         {
             OpenReplies(answered, page);
@@ -230,7 +232,7 @@ public partial class MainWindow
 
     private void PagesList_PreviewMouseMove(object sender, MouseEventArgs e)
     {
-        if (Doc == null) return;
+        if (Doc == null || FieldDrag(e)) return;
         if (_panning) PanTo(e.GetPosition(PagesList));
         else if (_connDrag != null && _selectedAnnPage is { } connPage && OverlayOf(connPage) is { } connOn) SlideConnPoint(e.GetPosition(connOn));
         else if (_drawing && _dragCanvas != null && _drawPage != null) ShowDraw(Held(Snapped(_drawPage, e.GetPosition(_dragCanvas))));
@@ -286,7 +288,7 @@ public partial class MainWindow
             e.Handled = true;
             return;
         }
-        if (e.ChangedButton != MouseButton.Left || Doc == null) return;
+        if (e.ChangedButton != MouseButton.Left || Doc == null || FieldDragEnd(e)) return;
         if (_connDrag != null) EndConnDrag();
         else if (_drawing && _dragCanvas != null && _drawPage is { } page)
         {
@@ -319,6 +321,7 @@ public partial class MainWindow
     {
         EndPan();
         EndConnDrag();
+        FieldDragLost();
         if (_drawing) EndDraw();
         if (_inking) EndInk();
         if (_selecting) _selecting = false;
