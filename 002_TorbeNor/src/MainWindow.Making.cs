@@ -1,5 +1,9 @@
 using System.IO;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using TorbeNor.Services;
 using TorbeNor.Views;
@@ -86,7 +90,10 @@ public partial class MainWindow
         if (pick.ShowDialog(this) == true) await OpenFiles(pick.FileNames);
     }
 
-    /// <summary>Photographed book pages, each found on its photo and straightened into an upright page (a Pro feature).</summary>
+    /// <summary>
+    /// Photographed book pages, each found on its photo, its corners shown to be put right
+    /// (<see cref="AskCorners"/>), and straightened into an upright page (a Pro feature).
+    /// </summary>
     private async void Menu_BookScan(object sender, RoutedEventArgs e)
     {
         if (!ProGate.Require(ProFeature.BookScanExport, this, L("book.title"))) return;
@@ -95,15 +102,57 @@ public partial class MainWindow
         var files = pick.FileNames.Order(StringComparer.CurrentCultureIgnoreCase).ToList();
         try
         {
+            var photos = files.Select(File.ReadAllBytes).ToList();
+            var quads = new List<BookScanService.PageQuad>();
+            foreach (var photo in photos)
+            {
+                BookScanService.PageQuad? found;
+                using (RibbonBusy(sender)) found = await Task.Run(() => BookScanService.FindQuad(photo));
+                if (AskCorners(photo, found, quads.Count + 1, photos.Count) is not { } quad) return;
+                quads.Add(quad);
+            }
             byte[] pdf;
-            using (RibbonBusy(sender)) pdf = await Task.Run(() => BookScanService.PhotosToPdf(files.Select(File.ReadAllBytes)));
+            using (RibbonBusy(sender)) pdf = await Task.Run(() => BookScanService.PhotosToPdf(photos, quads));
             if (_shell.OpenNewFromBytes(pdf, string.Format(L("book.made"), files.Count), L("book.title") + ".pdf") is { } doc)
                 doc.SuggestedFolder = Path.GetDirectoryName(files[0]);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or OpenCvSharp.OpenCVException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or OpenCvSharp.OpenCVException or NotSupportedException or FormatException)
         {
             SoldadexDialog.Error(L("book.title"), L("scan.err.unreadable"), ex.Message);
         }
+    }
+
+    /// <summary>
+    /// A photo with the sheet's corners on it, to be put right: a click picks a corner and drags
+    /// it, the arrows move it a pixel (ten with Shift), Esc lets go; null when given up.
+    /// </summary>
+    private BookScanService.PageQuad? AskCorners(byte[] photo, BookScanService.PageQuad? found, int at, int of)
+    {
+        var picture = new BitmapImage();
+        picture.BeginInit();
+        (picture.StreamSource, picture.DecodePixelHeight, picture.CacheOption) = (new MemoryStream(photo), 640, BitmapCacheOption.OnLoad);
+        picture.EndInit();
+        var sheet = new QuadSheet(picture, found);
+        var window = new Wpf.Ui.Controls.FluentWindow
+        {
+            Title = L("book.title"), Owner = this, SizeToContent = SizeToContent.WidthAndHeight,
+            ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner,
+        };
+        var ok = new Button { Content = L("book.straighten"), IsDefault = true, Padding = new Thickness(16, 4, 16, 4) };
+        var cancel = new Button { Content = L("common.cancel"), IsCancel = true, Padding = new Thickness(16, 4, 16, 4), Margin = new Thickness(8, 0, 0, 0) };
+        ok.Click += (_, _) => window.DialogResult = true;
+        window.PreviewKeyDown += (_, k) => k.Handled = sheet.Press(k.Key, Keyboard.Modifiers.HasFlag(ModifierKeys.Shift));
+        window.Content = new StackPanel
+        {
+            Margin = new Thickness(20),
+            Children =
+            {
+                new TextBlock { Text = string.Format(L("book.corners"), at, of), TextWrapping = TextWrapping.Wrap, MaxWidth = picture.PixelWidth, Margin = new Thickness(0, 0, 0, 8) },
+                new Border { BorderThickness = new Thickness(1), BorderBrush = Brushes.Gray, Child = sheet },
+                new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0), Children = { ok, cancel } },
+            },
+        };
+        return window.ShowDialog() == true ? sheet.Quad : null;
     }
 
     /// <summary>One job done to many files, each result saved as a PDF of its own (a Pro feature).</summary>

@@ -57,6 +57,8 @@ public sealed class PageScanTests
         var size = Assert.Single(Sizes(pdf));
         Assert.Equal(842, size.H);
         Assert.InRange(size.W / size.H, 0.84, 0.87);
+        // Corners put right by hand are the ones straightened: here the whole 1200 × 1000 photo.
+        Assert.Equal((842, 701), Assert.Single(Sizes(BookScanService.PhotosToPdf([png], [BookScanService.PageQuad.Whole]))));
     }
 
     [Fact]

@@ -1347,6 +1347,8 @@ public sealed partial class Loc
         ["scan.made"] = ("{0} pages scanned. Save it to keep it.", "สแกนแล้ว {0} หน้า บันทึกไว้เพื่อเก็บ"),
         ["scan.tab"] = ("Scan", "สแกน"),
         ["book.title"] = ("Book scan", "สแกนหนังสือ"),
+        ["book.corners"] = ("Photo {0} of {1}: put the corners on the sheet's corners. Click a corner to drag it or move it with the arrows (Shift: ten pixels); Esc lets go of it.", "ภาพที่ {0} จาก {1}: วางมุมให้ตรงมุมของแผ่นกระดาษ คลิกมุมเพื่อลากหรือขยับด้วยลูกศร (Shift: ทีละสิบพิกเซล) กด Esc เพื่อปล่อยมุม"),
+        ["book.straighten"] = ("Straighten", "ดึงให้ตรง"),
         ["book.made"] = ("{0} photographed pages straightened. Save it to keep it.", "ดึงภาพถ่าย {0} หน้าให้ตรงแล้ว บันทึกไว้เพื่อเก็บ"),
         ["batch.title"] = ("Batch", "งานแบบกลุ่ม"),
         ["batch.add"] = ("Add files…", "เพิ่มไฟล์…"),

@@ -96,6 +96,20 @@ public static partial class BookScanService
         return new PageQuad(F(c[0]), F(c[1]), F(c[2]), F(c[3]));
     }
 
+    /// <summary>The sheet found in a photo's bytes; null when none stands out.</summary>
+    public static PageQuad? FindQuad(byte[] photo)
+    {
+        using var picture = Read(photo);
+        return FindQuad(picture);
+    }
+
+    private static Mat Read(byte[] photo)
+    {
+        var picture = Cv2.ImDecode(photo, ImreadModes.Color);
+        if (picture.Empty()) throw new InvalidDataException("A photo could not be read.");
+        return picture;
+    }
+
     /// <summary>The sheet of <paramref name="quad"/> in the picture, straightened into its planned rectangle.</summary>
     public static Mat Straighten(Mat picture, PageQuad quad)
     {
@@ -109,17 +123,18 @@ public static partial class BookScanService
     }
 
     /// <summary>
-    /// A book scan: each photo's sheet found (the whole photo when none stands out), straightened,
-    /// and put on a page of its own whose longer side is an A4 page's; one PDF of them, in order.
+    /// A book scan: each photo's sheet at the corners given for it, or found (the whole photo when
+    /// none stands out), straightened, and put on a page of its own whose longer side is an A4
+    /// page's; one PDF of them, in order.
     /// </summary>
-    public static byte[] PhotosToPdf(IEnumerable<byte[]> photos)
+    public static byte[] PhotosToPdf(IEnumerable<byte[]> photos, IReadOnlyList<PageQuad>? corners = null)
     {
         using var doc = new PdfDocument();
+        int at = 0;
         foreach (var photo in photos)
         {
-            using var picture = Cv2.ImDecode(photo, ImreadModes.Color);
-            if (picture.Empty()) throw new InvalidDataException("A photo could not be read.");
-            using var page = Straighten(picture, FindQuad(picture) ?? PageQuad.Whole);
+            using var picture = Read(photo);
+            using var page = Straighten(picture, corners?.ElementAtOrDefault(at++) ?? FindQuad(picture) ?? PageQuad.Whole);
             Cv2.ImEncode(".jpg", page, out var jpeg, new ImageEncodingParam(ImwriteFlags.JpegQuality, 88));
             double k = 297 * 72 / 25.4 / Math.Max(page.Width, page.Height);
             var pdfPage = doc.AddPage();
