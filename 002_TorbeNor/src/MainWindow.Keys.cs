@@ -20,9 +20,9 @@ public partial class MainWindow
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         var focused = Keyboard.FocusedElement as DependencyObject;
-        if (e.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftShift or Key.RightShift) ShowConnPoints();
         // F3 goes on through the hits while the search box is being typed in.
         if ((focused is TextBoxBase && !(e.Key == Key.F3 && focused == SearchBox)) || BookmarksPanelHasKey(e)) return;
+        if (e.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftShift or Key.RightShift) ShowConnPoints();
         bool thumbs = IsInside(focused, ThumbList);
         if (thumbs && e.Key is Key.Enter or Key.Escape or Key.Delete or Key.A or Key.Tab) return;
         e.Handled = Shortcut(e.Key, Keyboard.Modifiers, thumbs, focused);
