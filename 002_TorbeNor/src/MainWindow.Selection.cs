@@ -199,6 +199,7 @@ public partial class MainWindow
     {
         if (_liveTextEdit != null) EndRealTextEdit(true);
         EndBoxTyping();
+        KeepFormEdits();
     }
 
     /// <summary>A press on the pages is under way: drawing, dragging, selecting text or a box.</summary>
