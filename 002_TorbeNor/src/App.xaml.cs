@@ -21,6 +21,7 @@ public partial class App : Application
         PdfFontSetup.Ensure();
         // The signature colours' brushes, which the dialogs look up by name (SigGoodWashBrush, …).
         SignatureBadge.Register(Resources);
+        FormAuthorService.CaptionPicture = FormCaption.Picture;
         // Until a main window shows, closing a dialog must not end the program.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         try

@@ -20,9 +20,9 @@ public partial class MainWindow
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         var focused = Keyboard.FocusedElement as DependencyObject;
-        if (e.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftShift or Key.RightShift) ShowConnPoints();
         // F3 goes on through the hits while the search box is being typed in.
-        if ((focused is TextBoxBase && !(e.Key == Key.F3 && focused == SearchBox)) || BookmarksPanelHasKey(e)) return;
+        if ((focused is TextBoxBase && !(e.Key == Key.F3 && focused == SearchBox)) || IsInside(focused, _fillBox) || BookmarksPanelHasKey(e)) return;
+        if (e.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftShift or Key.RightShift) ShowConnPoints();
         bool thumbs = IsInside(focused, ThumbList);
         if (thumbs && e.Key is Key.Enter or Key.Escape or Key.Delete or Key.A or Key.Tab) return;
         e.Handled = Shortcut(e.Key, Keyboard.Modifiers, thumbs, focused);
@@ -67,6 +67,7 @@ public partial class MainWindow
             case Key.D when ctrlShift: ThumbCtx_Delete(this, e); return true;
         }
         if (doc == null) return false;
+        if (FormKey(doc, key, mods)) return true;
         switch (key)
         {
             // zoom / ย่อ-ขยาย
@@ -89,6 +90,7 @@ public partial class MainWindow
                 ShowConnPoints();
                 return true;
             case Key.Delete when none && _selectedAnn != null: DeleteSelection(); return true;
+            case Key.Delete or Key.Back when none && _selPick != null: DeletePick(); return true;
             case Key.Left or Key.Right or Key.Up or Key.Down when (none || shift || ctrl) && _selectedAnn != null
                 && !IsInside(focused, LeftPanel) && !IsInside(focused, PropsPanel):
                 NudgeSelection(key, mods);
@@ -122,6 +124,7 @@ public partial class MainWindow
                 LoupeBtn.IsChecked = false;
                 ToggleLoupe(LoupeBtn, e);
                 return true;
+            case Key.Escape when _selPick != null: DropPick(); return true;
             case Key.Escape when _selectedAnn != null || HasTextSelection:
                 SelectAnnotation(null);
                 ClearTextSelection();

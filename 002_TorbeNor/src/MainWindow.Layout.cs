@@ -161,6 +161,8 @@ public partial class MainWindow
             "<ItemsControl.ItemsPanel><ItemsPanelTemplate><Canvas /></ItemsPanelTemplate></ItemsControl.ItemsPanel>" +
             "<ItemsControl.ItemTemplate><DataTemplate><Canvas /></DataTemplate></ItemsControl.ItemTemplate></ItemsControl>" +
             "<v:ReplyBadgeLayer /><v:SignatureBadgeLayer />" +
+            // On a page designing a stamp: the box the stamp will take, which the crop gestures draw, resize and move.
+            "<Path Stroke='DodgerBlue' StrokeThickness='1' StrokeDashArray='4 3' IsHitTestVisible='False'><Path.Data><RectangleGeometry Rect='{Binding StampEdge}' /></Path.Data></Path>" +
             "<Canvas x:Name='InputOverlay' Background='Transparent' ClipToBounds='True' />" +
             // Over the overlay, so it takes its own clicks: a note's popup while the note is selected and open.
             "<ItemsControl ItemsSource='{Binding Annotations}'>" +
@@ -240,6 +242,9 @@ public partial class MainWindow
         _statusText.SetBinding(TextBlock.TextProperty, Bind("ActiveDocument.Status"));
         var status = new DockPanel { Margin = new Thickness(4, 2, 4, 2) };
         foreach (var c in new UIElement[] { StatusPageBox, PinPageBtn, PinListBtn, ReaderBtn }) status.Children.Add(Docked(c, System.Windows.Controls.Dock.Left));
+        var theme = new Button { Content = "◐", ToolTip = L("set.theme") };
+        theme.Click += Theme_Toggle;
+        status.Children.Add(Docked(theme, System.Windows.Controls.Dock.Right));
         status.Children.Add(_statusText);
 
         var root = new Grid();

@@ -73,8 +73,8 @@ public partial class MainWindow
     private (PageViewModel Page, SnapIndex Index)? _snap;
     /// <summary>The colour picked for new comments; null gives each tool its usual colour.</summary>
     private Color? _penColour;
-    /// <summary>A picture waiting to be drawn into a page's content (Edit tab); null when none.</summary>
-    private byte[]? _contentPicture;
+    /// <summary>A picture waiting to be drawn into a page's content (Edit tab), kept as a one-page PDF; null when none.</summary>
+    private string? _contentPicture;
     /// <summary>The page text selected: the line bands, the character it started at, and what is drawn for it.</summary>
     private List<Rect> _selBands = [];
     private int _selFrom;
@@ -97,9 +97,10 @@ public partial class MainWindow
     private void PagesList_PreviewMouseDown(object sender, MouseButtonEventArgs e)
     {
         if (Doc is not { } doc || PanPress(e) || e.ChangedButton != MouseButton.Left) return;
-        // A press in the box that edits page text, or a text box's words, is the box's own.
+        // A press in the box that edits page text, a text box's words or a field being filled, is the box's own.
         if (_liveTextEdit is { } live && IsInside(e.OriginalSource as DependencyObject, live.Box)) return;
         if (_boxTyping is { } typing && IsInside(e.OriginalSource as DependencyObject, typing.Editor)) return;
+        if (IsInside(e.OriginalSource as DependencyObject, _fillBox)) return;
         if (PageCanvasUnder(e.OriginalSource as DependencyObject) is not { } under) return;
         var (cvs, page) = under;
         var pos = e.GetPosition(cvs);
@@ -109,6 +110,7 @@ public partial class MainWindow
         HoverComment(null, null);
         HoverSignature(null, null);
         _snap = null;
+        if (FieldPress(doc, page, cvs, pos, e)) return;
         if (ReplyBadgeAt(page, pos) is { } answered)
         {
             OpenReplies(answered, page);
@@ -118,6 +120,11 @@ public partial class MainWindow
         if (_contentPicture != null)
         {
             StartDraw(page, cvs, pos, ToolMode.Rectangle);
+            e.Handled = true;
+            return;
+        }
+        if (PressStampCrop(doc, page, cvs, pos))
+        {
             e.Handled = true;
             return;
         }
@@ -172,12 +179,7 @@ public partial class MainWindow
     /// <summary>A press with the select tools or the text tool; false when it is left to the list (an empty spot).</summary>
     private bool PressToSelect(DocumentViewModel doc, PageViewModel page, Canvas cvs, Point pos, MouseButtonEventArgs e)
     {
-        if (doc.ActiveTool == ToolMode.EditText)
-        {
-            if (!PdfRenderService.SupportsTextEditing || !doc.IsChangeAllowed(AnnotationKind.FreeText) || page.TextRunAt(pos) is not { } run) return false;
-            StartRealTextEdit(page, cvs, run, false);
-            return true;
-        }
+        if (doc.ActiveTool == ToolMode.EditText) return PressContent(doc, page, cvs, pos, e);
         var mods = Keyboard.Modifiers;
         // An Alt that clicks here is not to open the menus when let go.
         _altClicked = (mods & ModifierKeys.Alt) != 0;
@@ -231,7 +233,7 @@ public partial class MainWindow
 
     private void PagesList_PreviewMouseMove(object sender, MouseEventArgs e)
     {
-        if (Doc == null) return;
+        if (Doc == null || FieldDrag(e)) return;
         if (_panning) PanTo(e.GetPosition(PagesList));
         else if (_connDrag != null && _selectedAnnPage is { } connPage && OverlayOf(connPage) is { } connOn) SlideConnPoint(e.GetPosition(connOn));
         else if (_drawing && _dragCanvas != null && _drawPage != null) ShowDraw(Held(Snapped(_drawPage, e.GetPosition(_dragCanvas))));
@@ -249,6 +251,8 @@ public partial class MainWindow
         else if (_selecting && _selCanvas != null) ShowTextSelection(e.GetPosition(_selCanvas));
         else if (_marquee != null && _marqueeCanvas != null) MoveMarquee(e.GetPosition(_marqueeCanvas));
         else if (_editMode != EditMode.None && _editCanvas != null) { if (_editMode != EditMode.Move || !DragSelectionOut(e)) DragEdit(e.GetPosition(_editCanvas)); }
+        else if (PickDragging) DragPick(e);
+        else if (_stampCropDrag is { } crop) DragStampCrop(e.GetPosition(crop.Canvas));
         else Hover(e);
     }
 
@@ -271,8 +275,9 @@ public partial class MainWindow
         HoverSignature(cvs, hit == null && How(tool) == DrawBy.None ? SignatureAt(page.Index, pos) : null);
         cvs.Cursor = How(tool) switch
         {
-            DrawBy.None when tool == ToolMode.EditText => page.TextRunAt(pos) != null ? Cursors.IBeam : null,
+            DrawBy.None when tool == ToolMode.EditText => HoverContent(page, cvs, pos),
             DrawBy.None when hit != null => hit.IsLocked ? Cursors.Arrow : mode == EditMode.Move ? Cursors.SizeAll : Cursors.Cross,
+            DrawBy.None when tool == ToolMode.Hand && Doc.StampDesign != null => StampCropCursor(page.StampEdge, pos),
             DrawBy.None => null,
             DrawBy.Text => Cursors.IBeam,
             _ => Cursors.Cross,
@@ -289,7 +294,7 @@ public partial class MainWindow
             e.Handled = true;
             return;
         }
-        if (e.ChangedButton != MouseButton.Left || Doc == null) return;
+        if (e.ChangedButton != MouseButton.Left || Doc == null || FieldDragEnd(e)) return;
         if (_connDrag != null) EndConnDrag();
         else if (_drawing && _dragCanvas != null && _drawPage is { } page)
         {
@@ -313,6 +318,8 @@ public partial class MainWindow
         }
         else if (_marquee != null) EndMarquee();
         else if (_editMode != EditMode.None) EndEdit(e);
+        else if (PickDragging) EndPickDrag(e);
+        else if (_stampCropDrag != null) EndStampCrop();
         else return;
         e.Handled = true;
     }
@@ -322,17 +329,21 @@ public partial class MainWindow
     {
         EndPan();
         EndConnDrag();
+        FieldDragLost();
         if (_drawing) EndDraw();
         if (_inking) EndInk();
         if (_selecting) _selecting = false;
         if (_marquee != null) EndMarquee();
         if (_editMode != EditMode.None) EndEdit(null);
+        if (PickDragging) EndPickDrag(null);
+        if (_stampCropDrag != null) EndStampCrop();
     }
 
     private void PagesList_MouseLeave(object sender, MouseEventArgs e)
     {
         HoverComment(null, null);
         HoverSignature(null, null);
+        ClearHover();
         if (_polyPreview is { Points.Count: > 1 } && _polyPts != null) _polyPreview.Points[^1] = _polyPts[^1];
     }
 
