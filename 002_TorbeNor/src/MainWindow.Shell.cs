@@ -92,14 +92,14 @@ public partial class MainWindow
     /// </summary>
     private void WireIdleTrim()
     {
-        var idle = _idleTrim = new DispatcherTimer(DispatcherPriority.ApplicationIdle) { Interval = TimeSpan.FromMinutes(1) };
-        idle.Tick += (_, _) =>
+        _idleTrim = new DispatcherTimer(DispatcherPriority.ApplicationIdle) { Interval = TimeSpan.FromMinutes(1) };
+        _idleTrim.Tick += (_, _) =>
         {
-            idle.Stop();
+            _idleTrim?.Stop();
             MemoryTrim.ReleaseToSystem();
         };
-        Deactivated += (_, _) => idle.Start();
-        Activated += (_, _) => idle.Stop();
+        Deactivated += (_, _) => _idleTrim?.Start();
+        Activated += (_, _) => _idleTrim?.Stop();
         StateChanged += (_, _) =>
         {
             if (WindowState != WindowState.Minimized) return;
