@@ -90,6 +90,7 @@ public partial class MainWindow
                 ShowConnPoints();
                 return true;
             case Key.Delete when none && _selectedAnn != null: DeleteSelection(); return true;
+            case Key.Delete or Key.Back when none && _selPick != null: DeletePick(); return true;
             case Key.Left or Key.Right or Key.Up or Key.Down when (none || shift || ctrl) && _selectedAnn != null
                 && !IsInside(focused, LeftPanel) && !IsInside(focused, PropsPanel):
                 NudgeSelection(key, mods);
@@ -123,6 +124,7 @@ public partial class MainWindow
                 LoupeBtn.IsChecked = false;
                 ToggleLoupe(LoupeBtn, e);
                 return true;
+            case Key.Escape when _selPick != null: DropPick(); return true;
             case Key.Escape when _selectedAnn != null || HasTextSelection:
                 SelectAnnotation(null);
                 ClearTextSelection();

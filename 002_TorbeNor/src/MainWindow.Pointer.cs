@@ -178,12 +178,7 @@ public partial class MainWindow
     /// <summary>A press with the select tools or the text tool; false when it is left to the list (an empty spot).</summary>
     private bool PressToSelect(DocumentViewModel doc, PageViewModel page, Canvas cvs, Point pos, MouseButtonEventArgs e)
     {
-        if (doc.ActiveTool == ToolMode.EditText)
-        {
-            if (!PdfRenderService.SupportsTextEditing || !doc.IsChangeAllowed(AnnotationKind.FreeText) || page.TextRunAt(pos) is not { } run) return false;
-            StartRealTextEdit(page, cvs, run, false);
-            return true;
-        }
+        if (doc.ActiveTool == ToolMode.EditText) return PressContent(doc, page, cvs, pos, e);
         var mods = Keyboard.Modifiers;
         // An Alt that clicks here is not to open the menus when let go.
         _altClicked = (mods & ModifierKeys.Alt) != 0;
@@ -255,6 +250,7 @@ public partial class MainWindow
         else if (_selecting && _selCanvas != null) ShowTextSelection(e.GetPosition(_selCanvas));
         else if (_marquee != null && _marqueeCanvas != null) MoveMarquee(e.GetPosition(_marqueeCanvas));
         else if (_editMode != EditMode.None && _editCanvas != null) { if (_editMode != EditMode.Move || !DragSelectionOut(e)) DragEdit(e.GetPosition(_editCanvas)); }
+        else if (PickDragging) DragPick(e);
         else if (_stampCropDrag is { } crop) DragStampCrop(e.GetPosition(crop.Canvas));
         else Hover(e);
     }
@@ -276,7 +272,7 @@ public partial class MainWindow
         HoverComment(hit == null ? null : cvs, hit);
         cvs.Cursor = How(tool) switch
         {
-            DrawBy.None when tool == ToolMode.EditText => page.TextRunAt(pos) != null ? Cursors.IBeam : null,
+            DrawBy.None when tool == ToolMode.EditText => HoverContent(page, cvs, pos),
             DrawBy.None when hit != null => hit.IsLocked ? Cursors.Arrow : mode == EditMode.Move ? Cursors.SizeAll : Cursors.Cross,
             DrawBy.None when tool == ToolMode.Hand && Doc.StampDesign != null => StampCropCursor(page.StampEdge, pos),
             DrawBy.None => null,
@@ -319,6 +315,7 @@ public partial class MainWindow
         }
         else if (_marquee != null) EndMarquee();
         else if (_editMode != EditMode.None) EndEdit(e);
+        else if (PickDragging) EndPickDrag(e);
         else if (_stampCropDrag != null) EndStampCrop();
         else return;
         e.Handled = true;
@@ -335,12 +332,14 @@ public partial class MainWindow
         if (_selecting) _selecting = false;
         if (_marquee != null) EndMarquee();
         if (_editMode != EditMode.None) EndEdit(null);
+        if (PickDragging) EndPickDrag(null);
         if (_stampCropDrag != null) EndStampCrop();
     }
 
     private void PagesList_MouseLeave(object sender, MouseEventArgs e)
     {
         HoverComment(null, null);
+        ClearHover();
         if (_polyPreview is { Points.Count: > 1 } && _polyPts != null) _polyPreview.Points[^1] = _polyPts[^1];
     }
 
