@@ -362,8 +362,9 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Lists the document's saved versions (<see cref="RevisionHistory"/>): what each save added;
-    /// a double click opens that version, as it was, in a tab of its own.
+    /// Lists the document's saved versions (<see cref="RevisionHistory"/>): what each save did to
+    /// the comments and overlays (<see cref="RevisionHistory.Changes"/>), each on its page; a double
+    /// click opens that version, as it was, in a tab of its own.
     /// </summary>
     private async void ShowHistory()
     {
@@ -372,29 +373,51 @@ public partial class MainWindow
         _historyTab.Content = new DockPanel { Children = { Docked(new TextBlock { Text = L("hist.hint"), Opacity = 0.7, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4) }, System.Windows.Controls.Dock.Top), list } };
         if (Doc is not { } doc) return;
         var bytes = doc.FileBytes;
-        var versions = await Task.Run(() => RevisionHistory.Read(bytes)
-            .Select(r => (Revision: r, Comments: RevisionHistory.AnnotationsIn(bytes, r).Count, Validation: RevisionHistory.OnlyAddsValidationData(bytes, r)))
-            .Reverse().ToList());
-        if (Doc != doc) return;
-        foreach (var (revision, comments, validation) in versions)
+        var versions = await Task.Run(() =>
         {
-            string what = revision.IsOriginal ? L("hist.original") : validation ? L("hist.validation") : string.Format(L("hist.comments"), comments);
-            var row = new ListBoxItem
+            var revisions = RevisionHistory.Read(bytes);
+            var changes = RevisionHistory.Changes(bytes, revisions);
+            return revisions.Select((r, i) => (Revision: r, Changes: changes[i], Validation: RevisionHistory.OnlyAddsValidationData(bytes, r))).Reverse().ToList();
+        });
+        if (Doc != doc) return;
+        foreach (var (revision, changes, validation) in versions)
+        {
+            string what = revision.IsOriginal ? L("hist.original") : validation ? L("hist.validation")
+                : string.Format(L("hist.comments"), changes.Count(c => c.What == '+' && c.State.Overlay == null));
+            var lines = new StackPanel
             {
-                Content = new StackPanel
+                Children =
                 {
-                    Children =
-                    {
-                        new TextBlock { Text = string.Format(L("hist.version"), revision.Number), FontWeight = FontWeights.SemiBold },
-                        new TextBlock { Text = $"{what} · {revision.AddedBytes / 1024.0:0.#} KB", Opacity = 0.7 },
-                    },
+                    new TextBlock { Text = string.Format(L("hist.version"), revision.Number), FontWeight = FontWeights.SemiBold },
+                    new TextBlock { Text = $"{what} · {revision.AddedBytes / 1024.0:0.#} KB", Opacity = 0.7 },
                 },
             };
+            // What a later save did, one line each; the first is the document as made.
+            if (!revision.IsOriginal)
+                foreach (var change in changes)
+                    lines.Children.Add(new TextBlock { Text = ChangeLine(change), Opacity = 0.7, FontSize = 11, TextTrimming = TextTrimming.CharacterEllipsis });
+            var row = new ListBoxItem { Content = lines };
             row.MouseDoubleClick += (_, _) => _shell.OpenNewFromBytes(bytes[..revision.End],
                 string.Format(L("hist.opened"), revision.Number, doc.Title),
                 $"{System.IO.Path.GetFileNameWithoutExtension(doc.Title)} (v{revision.Number}).pdf");
             list.Items.Add(row);
         }
         if (versions.Count == 0) list.Items.Add(L("hist.none"));
+    }
+
+    /// <summary>
+    /// One line of what a save did: added, changed or removed, the comment's kind as the editor
+    /// names it (or the overlay's, with its label), who and when, and its page.
+    /// </summary>
+    private static string ChangeLine(RevisionHistory.Change change)
+    {
+        var s = change.State;
+        string name = s.Overlay != null ? L("hist." + s.Overlay) + (string.IsNullOrEmpty(s.OverlayLabel) ? "" : $" “{s.OverlayLabel}”")
+            : s.OwnKind is int kind && Enum.IsDefined((Models.AnnotationKind)kind) ? AnnotationNames.Of((Models.AnnotationKind)kind) : s.Subtype;
+        var parts = new List<string> { string.Format(L(change.What switch { '+' => "hist.added", '~' => "hist.changed", _ => "hist.removed" }), name) };
+        if (s.Author.Length > 0) parts.Add(s.Author);
+        if (s.When is { } when) parts.Add(when.ToString("g"));
+        if (change.Page > 0) parts.Add(string.Format(L("hist.page"), change.Page));
+        return string.Join(" · ", parts);
     }
 }

@@ -130,6 +130,11 @@ public sealed class AnnotationTests(ITestOutputHelper output)
         Assert.Equal(added.Select(a => a.ObjectNumber).Order(),
             RevisionHistory.AnnotationsIn(second, revisions[1]).Where(a => a.Subtype is "Highlight" or "Stamp").Select(a => a.ObjectNumber).Order());
         Assert.Contains(RevisionHistory.AllAnnotationStates(second), s => s.Text == "the whole scope" && s.OwnKind == (int)AnnotationKind.Highlight);
+        // What each save did, on its page: the first added every comment, the second changed two.
+        var changes = RevisionHistory.Changes(second, revisions);
+        Assert.All(changes[1], c => Assert.Equal(('+', 1), (c.What, c.Page)));
+        Assert.Equal(again.Count, changes[1].Count(c => c.State.OwnKind != null));
+        Assert.Equal([('~', "Highlight"), ('~', "Stamp")], changes[2].Select(c => (c.What, c.State.Subtype)).Order());
         // The moved stamp keeps the picture it had.
         string stampNow = IncrementalAnnotService.ObjBody(Encoding.Latin1.GetString(second), added.Single(a => a.Subtype == "Stamp").ObjectNumber);
         string stampWas = IncrementalAnnotService.ObjBody(Encoding.Latin1.GetString(first), added.Single(a => a.Subtype == "Stamp").ObjectNumber);
@@ -142,7 +147,11 @@ public sealed class AnnotationTests(ITestOutputHelper output)
         // Deleting every comment leaves the page with none, in a fourth revision.
         var third = IncrementalAnnotService.Save(second, [new Page(0, [])]);
         Assert.Empty(PdfAnnotationReader.Read(third)[0]);
-        Assert.Equal(4, RevisionHistory.Read(third).Count);
+        var thirdRevisions = RevisionHistory.Read(third);
+        Assert.Equal(4, thirdRevisions.Count);
+        var removed = RevisionHistory.Changes(third, thirdRevisions)[3];
+        Assert.Equal(changes[1].Select(c => (c.State.Key, 1)).Order(), removed.Where(c => c.What == '-').Select(c => (c.State.Key, c.Page)).Order());
+        Assert.Equal(removed.Count, removed.Count(c => c.What == '-'));
     }
 
     [Fact]

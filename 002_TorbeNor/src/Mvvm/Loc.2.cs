@@ -1195,6 +1195,12 @@ public sealed partial class Loc
         ["hist.original"] = ("As first made", "ฉบับแรก"),
         ["hist.validation"] = ("Signature check data only", "เฉพาะข้อมูลตรวจสอบลายเซ็น"),
         ["hist.comments"] = ("{0} comments added", "เพิ่มคอมเมนต์ {0} รายการ"),
+        ["hist.added"] = ("Added: {0}", "เพิ่ม: {0}"),
+        ["hist.changed"] = ("Changed: {0}", "แก้ไข: {0}"),
+        ["hist.removed"] = ("Removed: {0}", "ลบ: {0}"),
+        ["hist.watermark"] = ("Watermark", "ลายน้ำ"),
+        ["hist.stamp"] = ("Stamp", "ตราประทับ"),
+        ["hist.page"] = ("page {0}", "หน้า {0}"),
         ["hist.none"] = ("No saved version could be read.", "ไม่พบฉบับที่บันทึกไว้"),
         ["hist.opened"] = ("Version {0} of {1}, as it was saved. Save it to keep it.", "ฉบับที่ {0} ของ {1} ตามที่บันทึกไว้ บันทึกเพื่อเก็บไว้"),
 

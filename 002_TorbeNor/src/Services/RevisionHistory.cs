@@ -364,6 +364,54 @@ public static class RevisionHistory
 
     }
 
+    // ── what an update changed ───────────────────────────────────────────────
+
+    /// <summary>
+    /// A comment or overlay an update added (<c>'+'</c>), changed (<c>'~'</c>) or took off its page
+    /// (<c>'-'</c>): its state then, and its page from 1 in the order shown (0 when no page lists it).
+    /// </summary>
+    public sealed record Change(char What, AnnotState State, int Page);
+
+    /// <summary>
+    /// What each of <paramref name="revisions"/> (all of the file's, in order) did to the comments
+    /// and overlays: each state a save writes is added when no earlier save had one under its
+    /// <see cref="AnnotState.Key"/>, changed when its place or payload differs from the last one, and
+    /// one a page it writes again no longer lists (<see cref="PageAnnotsIn"/>) is taken off; each on
+    /// its page as the pages are shown (<see cref="PageOrder"/>).
+    /// </summary>
+    public static List<Change>[] Changes(byte[] bytes, IReadOnlyList<Revision> revisions)
+    {
+        var states = AllAnnotationStates(bytes);
+        var order = PageOrder(bytes);
+        // As of the saves gone through: each key's last state, what each page lists, and the page listing each object.
+        var last = new Dictionary<string, AnnotState>();
+        var listed = new Dictionary<int, List<int>>();
+        var pageOf = new Dictionary<int, int>();
+        int PageNumber(int number) => pageOf.TryGetValue(number, out int page) ? order.IndexOf(page) + 1 : 0;
+        var result = new List<Change>[revisions.Count];
+        for (int i = 0; i < revisions.Count; i++)
+        {
+            var revision = revisions[i];
+            var written = states.Where(s => s.Offset >= revision.Start && s.Offset < revision.End).ToList();
+            var pages = PageAnnotsIn(bytes, revision);
+            foreach (var (page, refs) in pages)
+                foreach (int n in refs) pageOf[n] = page;
+            var changes = result[i] = [];
+            foreach (var s in written)
+                if (!last.TryGetValue(s.Key, out var was)) changes.Add(new('+', s, PageNumber(s.Number)));
+                else if ((was.Rect, was.Payload, was.OverlayLabel) != (s.Rect, s.Payload, s.OverlayLabel)) changes.Add(new('~', s, PageNumber(s.Number)));
+            foreach (var (page, refs) in pages)
+            {
+                foreach (int n in listed.GetValueOrDefault(page, []).Except(refs))
+                    if (states.LastOrDefault(s => s.Number == n && s.Offset < revision.Start) is { } gone && written.All(s => s.Key != gone.Key))
+                        changes.Add(new('-', gone, order.IndexOf(page) + 1));
+                listed[page] = refs;
+            }
+            foreach (var s in written) last[s.Key] = s;
+        }
+        return result;
+    }
+
     /// <summary>object number → offset where its body starts; a later definition replaces an earlier one.</summary>
     static Dictionary<int, int> ObjectOffsets(string all)
     {
