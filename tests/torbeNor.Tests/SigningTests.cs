@@ -212,6 +212,7 @@ public sealed class SigningTests
                 asked.Response.Close();
             }
         });
+        // Trusted for the test's length only: a revocation list is read for a chain that ends in a trusted root.
         Assert.True(CertTrustService.TrustOnThisMachine(ca));
         try
         {
