@@ -156,10 +156,19 @@ public partial class MainWindow
             "<Grid Width='{Binding BaseWidth}' Height='{Binding BaseHeight}' Margin='0,8'>" +
             "<Grid.LayoutTransform><ScaleTransform ScaleX='{Binding Zoom}' ScaleY='{Binding Zoom}' /></Grid.LayoutTransform>" +
             "<Border Background='White' BorderThickness='0.5' BorderBrush='{DynamicResource Brush.PageEdge}' />" +
+            // The picture carries the comments: the page is drawn with the visible ones written in as they are
+            // saved (DocumentViewModel.RebuildDisplay). Over it, what is never written: the dashed box of a
+            // signature being placed or of an area being cropped.
             "<Image Source='{Binding Image}' Stretch='Fill' />" +
             "<ItemsControl ItemsSource='{Binding Annotations}'>" +
             "<ItemsControl.ItemsPanel><ItemsPanelTemplate><Canvas /></ItemsPanelTemplate></ItemsControl.ItemsPanel>" +
-            "<ItemsControl.ItemTemplate><DataTemplate><Canvas /></DataTemplate></ItemsControl.ItemTemplate></ItemsControl>" +
+            "<ItemsControl.ItemContainerStyle><Style TargetType='ContentPresenter'>" +
+            "<Setter Property='Canvas.Left' Value='{Binding X}' /><Setter Property='Canvas.Top' Value='{Binding Y}' /></Style></ItemsControl.ItemContainerStyle>" +
+            "<ItemsControl.ItemTemplate><DataTemplate><Rectangle x:Name='Preview' Width='{Binding Width}' Height='{Binding Height}' StrokeThickness='{Binding StrokeThickness}' " +
+            "StrokeDashArray='4 3' Visibility='Collapsed'><Rectangle.Stroke><SolidColorBrush Color='{Binding Color}' /></Rectangle.Stroke></Rectangle>" +
+            "<DataTemplate.Triggers><DataTrigger Binding='{Binding Kind}' Value='SignaturePreview'><Setter TargetName='Preview' Property='Visibility' Value='Visible' /></DataTrigger>" +
+            "<DataTrigger Binding='{Binding Kind}' Value='CropPreview'><Setter TargetName='Preview' Property='Visibility' Value='Visible' /></DataTrigger>" +
+            "</DataTemplate.Triggers></DataTemplate></ItemsControl.ItemTemplate></ItemsControl>" +
             "<v:ReplyBadgeLayer />" +
             // On a page designing a stamp: the box the stamp will take, which the crop gestures draw, resize and move.
             "<Path Stroke='DodgerBlue' StrokeThickness='1' StrokeDashArray='4 3' IsHitTestVisible='False'><Path.Data><RectangleGeometry Rect='{Binding StampEdge}' /></Path.Data></Path>" +

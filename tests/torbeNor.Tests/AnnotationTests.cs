@@ -107,6 +107,43 @@ public sealed class AnnotationTests(ITestOutputHelper output)
         Assert.Contains("/SMask", Encoding.Latin1.GetString(saved));   // the stamp's half-clear picture keeps its alpha
     }
 
+    /// <summary>
+    /// What the page shows of each comment - its saved appearance, drawn by PDFium as the editor
+    /// draws its pages - lies in the box the editor picks the comment up by, on an upright page and
+    /// on a turned one.
+    /// </summary>
+    [Fact]
+    public void EachCommentIsDrawnInTheBoxItIsPickedUpBy()
+    {
+        var pdf = Blank(90);
+        var kinds = EveryKind().Where(d => d.Kind is not (AnnotationKind.Note or AnnotationKind.Rectangle or AnnotationKind.Ellipse))
+            .Concat([A(AnnotationKind.Note, 500, 300, 22, 22, "#FFFFD700"), A(AnnotationKind.Rectangle, 40, 400, 200, 100), A(AnnotationKind.Ellipse, 300, 400, 100, 100)]);
+        foreach (var d in kinds)
+            foreach (int index in new[] { 0, 1 })
+            {
+                var saved = IncrementalAnnotService.Save(pdf, [new Page(index, [d.Kind == AnnotationKind.Stamp ? WithPicture(d) : Plain(d)])]);
+                byte[] px;
+                int w, h;
+                lock (PdfiumNative.PdfiumLock)
+                {
+                    Assert.True(PdfiumNative.TryOpenDocument(saved, out var doc, out var pin));
+                    try { px = PdfiumNative.RenderPage(doc, index, 1, out w, out h, false)!; }
+                    finally { PdfiumNative.CloseDocument(doc, pin); }
+                }
+                // One pixel a point is 0.75 of a Base unit; a stroke and an arrowhead reach a little past the box, a cloud's bumps more.
+                double pad = d.Kind == AnnotationKind.Cloud && !d.StraightPoly ? 10 : d.StrokeThickness + 2;
+                int inside = 0, outside = 0;
+                for (int y = 0; y < h; y++)
+                    for (int x = 0; x < w; x++)
+                    {
+                        if (px[(y * w + x) * 4 + 3] == 0) continue;
+                        if (x / 0.75 >= d.X - pad && x / 0.75 <= d.X + d.Width + pad && y / 0.75 >= d.Y - pad && y / 0.75 <= d.Y + d.Height + pad) inside++;
+                        else outside++;
+                    }
+                Assert.True(inside > 0 && outside == 0, $"{d.Kind} on page {index + 1}: {inside} pixels in its box, {outside} outside");
+            }
+    }
+
     [Fact]
     public void AnIncrementalSaveKeepsTheEarlierRevisionAndLeavesUnchangedCommentsAlone()
     {

@@ -471,7 +471,9 @@ internal static class AnnotationApText
         string P(double x, double y) { var (px, py) = frame.ToPdf(x, y); return N(px) + " " + N(py); }
         double w = Math.Max(0, s.StrokeThickness) * D;
         var (ca, _, _, _) = Rgb(s.Color);
-        int flags = (data.IsPrintable ? 4 : 0) | (data.IsLocked ? 128 : 0) | (s.Kind == AnnotationKind.Note ? 24 : 0);
+        // A note keeps its size (NoZoom) but not NoRotate: its appearance is already turned with the
+        // page, and a viewer would turn it back and pivot it off its box on a turned page.
+        int flags = (data.IsPrintable ? 4 : 0) | (data.IsLocked ? 128 : 0) | (s.Kind == AnnotationKind.Note ? 8 : 0);
         var d = new StringBuilder();
         d.Append($"<< /Type /Annot /Subtype {Subtype(s)} /Rect [{string.Join(" ", rect.Select(N))}] /P {pageNum} 0 R")
          .Append($" /NM {Str(name)} /M {Date(DateTime.Now)} /F {flags}");

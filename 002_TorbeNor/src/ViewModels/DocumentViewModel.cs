@@ -96,8 +96,9 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
         {
             var size = Renderer.BasePageSizes[i];
             var page = new PageViewModel(this, i, size.Width, size.Height);
+            // The comments read are followed as they change, as those added later are (Hook).
             if (prepared.Marks.TryGetValue(i, out var list))
-                foreach (var a in list) page.Annotations.Add(a);
+                foreach (var a in list) { page.Annotations.Add(a); a.PropertyChanged += Annotation_PropertyChanged; }
             Hook(page);
             Pages.Add(page);
         }
@@ -299,6 +300,8 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
             return hidden.Count > 0 ? PdfLayers.WithHidden(shown, hidden) : shown;
         });
         if (_disposed || version != _displayVersion) return;
+        // Pictures drawn while the comments were written show the content as it was: out of date.
+        _displayVersion++;
         Renderer.Load(display, _layerFilter);
         foreach (var p in Pages) p.DisplayChanged();
     }
