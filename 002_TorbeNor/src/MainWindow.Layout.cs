@@ -169,7 +169,7 @@ public partial class MainWindow
             "<DataTemplate.Triggers><DataTrigger Binding='{Binding Kind}' Value='SignaturePreview'><Setter TargetName='Preview' Property='Visibility' Value='Visible' /></DataTrigger>" +
             "<DataTrigger Binding='{Binding Kind}' Value='CropPreview'><Setter TargetName='Preview' Property='Visibility' Value='Visible' /></DataTrigger>" +
             "</DataTemplate.Triggers></DataTemplate></ItemsControl.ItemTemplate></ItemsControl>" +
-            "<v:ReplyBadgeLayer />" +
+            "<v:ReplyBadgeLayer /><v:SignatureBadgeLayer />" +
             // On a page designing a stamp: the box the stamp will take, which the crop gestures draw, resize and move.
             "<Path Stroke='DodgerBlue' StrokeThickness='1' StrokeDashArray='4 3' IsHitTestVisible='False'><Path.Data><RectangleGeometry Rect='{Binding StampEdge}' /></Path.Data></Path>" +
             "<Canvas x:Name='InputOverlay' Background='Transparent' ClipToBounds='True' />" +
