@@ -156,12 +156,13 @@ public partial class MainWindow
     /// <summary>Puts a canned request to the AI panel, which sends it with the document.</summary>
     private void AskAi(string key) { if (AiAllowed()) ShowAiPanel().AskCanned(Loc.Instance[key]); }
 
-    /// <summary>Shows the AI panel, handing it the document's text; a conversation about another document is cleared.</summary>
+    /// <summary>Shows the AI panel, handing it the document's text with each page's comments; a conversation about another document is cleared.</summary>
     private AiPanel ShowAiPanel()
     {
         if (AiAssistant.DocumentTextProvider is null)
         {
-            AiAssistant.DocumentTextProvider = ct => PdfTextAsync(Doc?.WorkingBytesSnapshot, null, ct);
+            AiAssistant.DocumentTextProvider = ct => PdfTextAsync(Doc?.WorkingBytesSnapshot, null, ct,
+                Doc?.Pages.Select(p => CommentDigest.Plain(p.Annotations, p.PageNumber)).ToList());
             AiAssistant.CloseRequested += (_, _) => AiAssistant.Visibility = Visibility.Collapsed;
         }
         if (!ReferenceEquals(_aiDoc, Doc))
@@ -173,8 +174,11 @@ public partial class MainWindow
         return AiAssistant;
     }
 
-    /// <summary>The text of a PDF's pages, or of the one page given, read under the PDFium lock off the UI thread.</summary>
-    private static Task<string> PdfTextAsync(byte[]? pdf, int? onlyPage, CancellationToken ct) =>
+    /// <summary>
+    /// The text of a PDF's pages, or of the one page given, read under the PDFium lock off the UI
+    /// thread; each page followed by its entry of <paramref name="notes"/>, where it has one.
+    /// </summary>
+    private static Task<string> PdfTextAsync(byte[]? pdf, int? onlyPage, CancellationToken ct, IReadOnlyList<string>? notes = null) =>
         pdf == null ? Task.FromResult("") : Task.Run(() =>
         {
             IDocReader? reader = null;
@@ -190,6 +194,7 @@ public partial class MainWindow
                         if (onlyPage is { } only && i != only) continue;
                         using var page = reader.GetPageReader(i);
                         text.Append(page.GetText()).Append("\n\n");
+                        if (notes?.ElementAtOrDefault(i) is { Length: > 0 } said) text.Append(said).Append("\n\n");
                     }
                     return text.ToString().Trim();
                 }

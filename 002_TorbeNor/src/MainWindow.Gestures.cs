@@ -347,10 +347,15 @@ public partial class MainWindow
         if (page.Annotations.Contains(a)) SelectAnnotation(a, page);
         var editor = new TextBox
         {
-            Text = a.Text, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, FontSize = a.FontSize, Width = Math.Max(40, a.Width),
+            Text = ThaiWrap.Breakable(a.Text), AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, FontSize = a.FontSize, Width = Math.Max(40, a.Width),
             MinHeight = a.Height, Foreground = new SolidColorBrush(a.Color), BorderBrush = Brushes.SteelBlue, BorderThickness = new Thickness(1),
         };
         if (a.FontFamilyName.Length > 0) editor.FontFamily = new FontFamily(a.FontFamilyName);
+        // Thai typed here keeps its marks in order and wraps between words as the box will draw it,
+        // its letters on whole pixels of the zoomed page; the words it gives back carry no break marks.
+        Mvvm.ThaiInputBox.SetEnabled(editor, true);
+        Mvvm.ThaiWrapBox.SetEnabled(editor, true);
+        Views.PixelSnap.SetEnabled(editor, true);
         void Look()
         {
             editor.FontWeight = a.FontBold ? FontWeights.Bold : FontWeights.Normal;
@@ -392,14 +397,15 @@ public partial class MainWindow
         _boxTyping = null;
         a.IsEditing = false;
         cvs.Children.Remove(editor);
+        string typed = ThaiWrap.Strip(editor.Text);
         if (!page.Annotations.Contains(a))
         {
-            a.Text = editor.Text;
+            a.Text = typed;
             if (a.Text.Trim().Length > 0) FinishCreate(page, a);
             return;
         }
-        if (editor.Text == a.Text && style == (a.FontBold, a.FontItalic, a.FontUnderline)) return;
-        a.Text = editor.Text;
+        if (typed == a.Text && style == (a.FontBold, a.FontItalic, a.FontUnderline)) return;
+        a.Text = typed;
         doc.PushUndo(before);
         doc.MarkDirty();
         PropsPanel.ShowAnnotation(_selectedAnn, doc);

@@ -5,7 +5,6 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Threading;
 using TorbeNor.Models;
 using TorbeNor.Services;
 using TorbeNor.ViewModels;
@@ -61,7 +60,7 @@ public partial class MainWindow
             };
         if (!ReferenceEquals(editor.DataContext, _noteToType)) return;
         _noteToType = null;
-        Dispatcher.BeginInvoke(DispatcherPriority.Input, () => editor.Focus());
+        Mvvm.FocusBehavior.SetFocusWhenTrue(editor, true);
     }
 
     /// <summary>

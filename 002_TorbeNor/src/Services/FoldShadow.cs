@@ -22,8 +22,7 @@ public static class FoldShadow
         var points = new List<(FoldPt At, double Lift)>();
         foreach (var corner in FoldOutline.Region(fold, width, height))
         {
-            var offset = corner - fold.Mid;
-            double depth = -offset.Dot(fold.Across), along = offset.Dot(fold.Along);
+            double depth = fold.Behind(corner), along = (corner - fold.Mid).Dot(fold.Along);
             double lift = fold.Lift(depth, along);
             points.Add((fold.Mid + fold.Along * along + fold.Across * fold.Project(depth, along), lift));
             // Where the crease meets the page's edge, the roll stands a radius behind it and a radius high.

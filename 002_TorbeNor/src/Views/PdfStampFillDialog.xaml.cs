@@ -98,6 +98,7 @@ public partial class PdfStampFillDialog : FluentWindow
                 {
                     Text = _values.TryGetValue(f.Name, out var v) ? v : "", Tag = f.Name,
                 };
+                Mvvm.ThaiInputBox.SetEnabled(box, true);
                 box.TextChanged += (_, _) => { _values[f.Name] = box.Text; Changed(); };
                 p.Children.Add(box);
             }

@@ -39,8 +39,8 @@ public sealed class ReaderWindow : Window
     private List<int[]> _spreads = [];
     private int _spread;
     private bool _twoUp;
-    /// <summary>One page (false) or two (true) as keys 1 and 2 chose; null lets the screen's shape decide.</summary>
-    private bool? _twoUpChosen;
+    /// <summary>One page or a spread as keys 1 and 2 chose; null lets the screen's shape decide.</summary>
+    private ReaderSpread? _spreadChosen;
     private double _scale;
 
     /// <summary>A turn under way: the spread it goes to, the side whose leaf turns, and the pages on the leaf, behind it, under it and on the other side (−1 for none).</summary>
@@ -82,7 +82,7 @@ public sealed class ReaderWindow : Window
         if (_doc.Pages.Count == 0 || _stage.ActualWidth <= 0) return;
         int keep = PageIndex, n = _doc.Pages.Count;
         double widest = _doc.Pages.Max(p => p.BaseWidth), tallest = _doc.Pages.Max(p => p.BaseHeight);
-        _twoUp = _twoUpChosen ?? _stage.ActualWidth / _stage.ActualHeight >= 1.8 * widest / tallest;
+        _twoUp = _spreadChosen is { } chosen ? chosen == ReaderSpread.Spread : _stage.ActualWidth / _stage.ActualHeight >= 1.8 * widest / tallest;
         _spreads = [];
         for (int i = 0; i < n;)
         {
@@ -225,7 +225,7 @@ public sealed class ReaderWindow : Window
             case Key.Home: Show(0); break;
             case Key.End: Show(_spreads.Count - 1); break;
             case Key.D1 or Key.NumPad1 or Key.D2 or Key.NumPad2:
-                _twoUpChosen = e.Key is Key.D2 or Key.NumPad2;
+                _spreadChosen = e.Key is Key.D2 or Key.NumPad2 ? ReaderSpread.Spread : ReaderSpread.SinglePage;
                 Arrange();
                 break;
             case Key.D3 or Key.NumPad3: Repair(_pairing with { Lead = (_pairing.Lead + 1) % 4 }); break;
@@ -357,8 +357,9 @@ public sealed class ReaderWindow : Window
         var back = Picture(turn.Back);
         foreach (var strip in fold.Strips(24))
         {
-            // The flat back runs from the half turn on to the edge of the leaf.
-            bool flatBack = strip.From >= Math.PI - 1e-9;
+            // The flat back runs from the half turn on to the edge of the leaf, when the leaf reaches past the roll.
+            bool flatBack = strip == fold.FlatBack;
+            if (flatBack && !fold.HasFlatBack) continue;
             var area = fold.Wedge(strip.From, flatBack ? double.PositiveInfinity : strip.To, w, h);
             if (area.Length < 3) continue;
             dc.PushTransform(new MatrixTransform(Shown(fold, strip)));
