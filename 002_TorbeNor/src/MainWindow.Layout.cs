@@ -157,9 +157,13 @@ public partial class MainWindow
             "<Grid.LayoutTransform><ScaleTransform ScaleX='{Binding Zoom}' ScaleY='{Binding Zoom}' /></Grid.LayoutTransform>" +
             "<Border Background='White' BorderThickness='0.5' BorderBrush='{DynamicResource Brush.PageEdge}' />" +
             "<Image Source='{Binding Image}' Stretch='Fill' />" +
+            // Under the overlay: what a blurring or pixelating redaction box will leave of the page under it.
             "<ItemsControl ItemsSource='{Binding Annotations}'>" +
             "<ItemsControl.ItemsPanel><ItemsPanelTemplate><Canvas /></ItemsPanelTemplate></ItemsControl.ItemsPanel>" +
-            "<ItemsControl.ItemTemplate><DataTemplate><Canvas /></DataTemplate></ItemsControl.ItemTemplate></ItemsControl>" +
+            "<ItemsControl.ItemContainerStyle><Style TargetType='ContentPresenter'>" +
+            "<Setter Property='Canvas.Left' Value='{Binding X}' /><Setter Property='Canvas.Top' Value='{Binding Y}' /></Style></ItemsControl.ItemContainerStyle>" +
+            "<ItemsControl.ItemTemplate><DataTemplate><Image Source='{Binding RedactPreview}' Width='{Binding Width}' Height='{Binding Height}' Stretch='Fill' />" +
+            "</DataTemplate></ItemsControl.ItemTemplate></ItemsControl>" +
             "<v:ReplyBadgeLayer />" +
             "<Canvas x:Name='InputOverlay' Background='Transparent' ClipToBounds='True' />" +
             // Over the overlay, so it takes its own clicks: a note's popup while the note is selected and open.

@@ -128,11 +128,16 @@ public partial class MainWindow
         _switchingDocs = true;
         try
         {
-            if (_wiredDoc != null) _wiredDoc.PropertyChanged -= Doc_PropertyChanged;
+            if (_wiredDoc != null)
+            {
+                _wiredDoc.PropertyChanged -= Doc_PropertyChanged;
+                _wiredDoc.RedactionMarked -= PreviewRedaction;
+            }
             _wiredDoc = doc;
             if (doc != null)
             {
                 doc.PropertyChanged += Doc_PropertyChanged;
+                doc.RedactionMarked += PreviewRedaction;
                 doc.Viewport = new Size(PagesList.ActualWidth, PagesList.ActualHeight);
                 doc.DpiScale = VisualTreeHelper.GetDpi(this).PixelsPerDip;
             }

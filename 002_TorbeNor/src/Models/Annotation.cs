@@ -115,6 +115,9 @@ public sealed class Annotation : ObservableObject
     RedactionService.RedactMode _redactMode;
     /// <summary>How a redaction box covers what it hides: solid fill (its <see cref="Color"/>), blur or mosaic.</summary>
     public RedactionService.RedactMode RedactMode { get => _redactMode; set => SetProperty(ref _redactMode, value); }
+    ImageSource? _redactPreview;
+    /// <summary>A blurred or pixelated redaction box's look on the page: what it will leave of the page under it; null until drawn.</summary>
+    public ImageSource? RedactPreview { get => _redactPreview; set => SetProperty(ref _redactPreview, value); }
 
     // ---- words / ข้อความ ----
     string _text = "";

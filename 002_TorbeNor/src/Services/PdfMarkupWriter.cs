@@ -41,8 +41,7 @@ public static class PdfMarkupWriter
     internal static IncrementalAnnotService.Annot Out(Annotation a)
     {
         var data = AnnotationRoundTrip.ToData(a);
-        var turned = AnnotationGeometry.ForWriting(a);
-        var shape = ReferenceEquals(turned, a) ? data : AnnotationRoundTrip.ToData(turned);
+        var shape = AnnotationGeometry.TurnsIntoPoints(a) ? AnnotationRoundTrip.ToData(AnnotationGeometry.ForWriting(a)) : data;
         string? glyphs = null;
         IncrementalAnnotService.PictureEmit? picture = null;
         if (a.Kind == AnnotationKind.FreeText && !string.IsNullOrWhiteSpace(a.Text))

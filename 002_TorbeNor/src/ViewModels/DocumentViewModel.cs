@@ -343,6 +343,8 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
         foreach (Annotation a in e.NewItems ?? Array.Empty<Annotation>()) a.PropertyChanged += Annotation_PropertyChanged;
         if (e.Action == NotifyCollectionChangedAction.Reset && sender is ObservableCollection<Annotation> list)
             foreach (var a in list) { a.PropertyChanged -= Annotation_PropertyChanged; a.PropertyChanged += Annotation_PropertyChanged; }
+        foreach (var mark in (e.Action == NotifyCollectionChangedAction.Reset ? sender as IEnumerable<Annotation> : e.NewItems?.OfType<Annotation>()) ?? [])
+            if (mark.Kind == AnnotationKind.Redact) RedactionMarked?.Invoke(mark);
         CountCommentLayers();
         MarksChanged();
         ShowBadges();
@@ -353,8 +355,15 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
         // Being selected or typed into changes nothing on the page.
         if (e.PropertyName is nameof(Annotation.IsSelected) or nameof(Annotation.IsEditing) or nameof(Annotation.IsNoteEditing)) return;
         if (e.PropertyName == nameof(Annotation.Layer)) CountCommentLayers();
+        if (e.PropertyName == nameof(Annotation.RedactPreview)) return;
+        if (sender is Annotation { Kind: AnnotationKind.Redact } mark
+            && e.PropertyName is nameof(Annotation.X) or nameof(Annotation.Y) or nameof(Annotation.Width) or nameof(Annotation.Height) or nameof(Annotation.RedactMode))
+            RedactionMarked?.Invoke(mark);
         MarksChanged();
     }
+
+    /// <summary>A redaction box came onto a page, moved, took another size or another way of covering.</summary>
+    public event Action<Annotation>? RedactionMarked;
 
     // ---- fonts / ฟอนต์ ----
 
