@@ -68,6 +68,7 @@ public partial class MainWindow
         DataContext = _shell;
         Content = BuildLayout();
         WirePanels();
+        WireIdleTrim();
         _shell.PropertyChanged += Shell_PropertyChanged;
         Loaded += (_, _) =>
         {
@@ -82,6 +83,29 @@ public partial class MainWindow
             ReopenAfterUpdate();
         };
         if (Application.Current != null) Application.Current.SessionEnding += (_, _) => _sessionEnding = true;
+    }
+
+    /// <summary>
+    /// Memory handed back to Windows while the program is idle: at once when the window is
+    /// minimised (<see cref="EmptyWorkingSet"/>), and after a minute with another program in front
+    /// (<see cref="_idleTrim"/>, <see cref="MemoryTrim.ReleaseToSystem"/>); coming back stops the wait.
+    /// </summary>
+    private void WireIdleTrim()
+    {
+        _idleTrim = new DispatcherTimer(DispatcherPriority.ApplicationIdle) { Interval = TimeSpan.FromMinutes(1) };
+        _idleTrim.Tick += (_, _) =>
+        {
+            _idleTrim?.Stop();
+            MemoryTrim.ReleaseToSystem();
+        };
+        Deactivated += (_, _) => _idleTrim?.Start();
+        Activated += (_, _) => _idleTrim?.Stop();
+        StateChanged += (_, _) =>
+        {
+            if (WindowState != WindowState.Minimized) return;
+            using var self = System.Diagnostics.Process.GetCurrentProcess();
+            EmptyWorkingSet(self.Handle);
+        };
     }
 
     /// <summary>Opens again, once, the documents that were open when an update closed the program.</summary>
@@ -126,6 +150,7 @@ public partial class MainWindow
     private void ShowDocument(DocumentViewModel? doc)
     {
         _switchingDocs = true;
+        EndFormWork();
         try
         {
             if (_wiredDoc != null)
@@ -144,6 +169,7 @@ public partial class MainWindow
             _selectedAnn = null;
             _selectedAnnPage = null;
             _extraSel.Clear();
+            DropPick();
             _copyText = "";
             _markPage = null;
             PagesList.ItemsSource = doc?.Pages;
@@ -164,6 +190,10 @@ public partial class MainWindow
     {
         if (e.PropertyName == nameof(DocumentViewModel.CurrentPage) && Doc != null)
             StatusPageBox.Text = PageBox.Text = Doc.CurrentPage.ToString();
+        // Picked page content is let go when the page content changes or the Edit tab's tool is put down.
+        if (sender == _selRunPage?.Owner && (e.PropertyName == nameof(DocumentViewModel.WorkingBytesSnapshot)
+            || (e.PropertyName == nameof(DocumentViewModel.ActiveTool) && _selRunPage.Owner.ActiveTool != ToolMode.EditText)))
+            DropPick();
     }
 
     // ---- closing / ปิดหน้าต่าง ----

@@ -50,6 +50,9 @@ public static class PdfFontSetup
     internal static byte[]? FontFile(string family, bool bold, bool italic)
         => Pick(family, bold, italic) is { } face ? Load(face) : null;
 
+    /// <summary>Whether a face of <paramref name="family"/> is installed.</summary>
+    internal static bool Has(string family) => Pick(family, false, false) != null;
+
     /// <summary>
     /// The file of the face <see cref="FontFile"/> gives, a collection's face named by the URI's
     /// fragment (as <see cref="PrintedFonts.For"/> takes it). Null when the family is not installed.
