@@ -164,7 +164,7 @@ public partial class MainWindow
             "<Setter Property='Canvas.Left' Value='{Binding X}' /><Setter Property='Canvas.Top' Value='{Binding Y}' /></Style></ItemsControl.ItemContainerStyle>" +
             "<ItemsControl.ItemTemplate><DataTemplate><Image Source='{Binding RedactPreview}' Width='{Binding Width}' Height='{Binding Height}' Stretch='Fill' />" +
             "</DataTemplate></ItemsControl.ItemTemplate></ItemsControl>" +
-            "<v:ReplyBadgeLayer />" +
+            "<v:ReplyBadgeLayer /><v:SignatureBadgeLayer />" +
             // On a page designing a stamp: the box the stamp will take, which the crop gestures draw, resize and move.
             "<Path Stroke='DodgerBlue' StrokeThickness='1' StrokeDashArray='4 3' IsHitTestVisible='False'><Path.Data><RectangleGeometry Rect='{Binding StampEdge}' /></Path.Data></Path>" +
             "<Canvas x:Name='InputOverlay' Background='Transparent' ClipToBounds='True' />" +
