@@ -126,14 +126,26 @@ public sealed class ProtectTests
         Assert.Equal("081 234 5678", text.Substring(hit.Start, hit.Length));
 
         // Saving burns the boxes in: RedactionService first removes what they cover (DIP, from the top left).
-        var pdf = Pdf(Line(700, "Call 081 234 5678 today") + Line(650, "Keep this line"), Line(700, "Mail ann@example.com"));
-        byte[] redacted;
+        var pdf = Pdf("0.9 g 0 0 612 792 re f 0 g\n" + Line(700, "Call 081 234 5678 today") + Line(650, "Keep this line"), Line(700, "Mail ann@example.com"));
+        var boxes = new Dictionary<int, List<PdfiumNative.RectDip>> { [0] = [new(150, 110, 80, 16)] };
         lock (PdfiumNative.PdfiumLock)
-            redacted = PdfiumNative.RemoveObjectsInBoxes(pdf, new Dictionary<int, List<PdfiumNative.RectDip>> { [0] = [new(150, 110, 80, 16)] }, out _);
-        var left = ExportService.ToText(redacted);
-        Assert.DoesNotContain("5678", left);
-        Assert.Contains("Keep this line", left);
-        Assert.Contains("ann@example.com", left);   // page 2 had no box
+        {
+            var redacted = PdfiumNative.RemoveObjectsInBoxes(pdf, boxes, out _);
+            var left = ExportService.ToText(redacted);
+            Assert.DoesNotContain("5678", left);
+            Assert.Contains("Keep this line", left);
+            Assert.Contains("ann@example.com", left);   // page 2 had no box
+
+            // The page's background fill meets the box too: it goes with the rest, unless the page's
+            // paths were cut around the boxes already (RedactionService.CutPaths finds them here, by
+            // their place among the page's paths), when the paths stay for what is left of them.
+            Assert.Equal(0, PdfiumNative.PathsInBoxes(redacted, 0, boxes[0])!.Value.Count);
+            var found = PdfiumNative.PathsInBoxes(pdf, 0, boxes[0])!.Value;
+            Assert.Equal((0, 1, 2), (Assert.Single(found.Paths).Order, found.Count, found.Paths[0].FillMode));
+            var kept = PdfiumNative.RemoveObjectsInBoxes(pdf, boxes, out _, new HashSet<int> { 0 });
+            Assert.Equal(1, PdfiumNative.PathsInBoxes(kept, 0, boxes[0])!.Value.Count);
+            Assert.DoesNotContain("5678", ExportService.ToText(kept));
+        }
     }
 
     [Fact]

@@ -64,11 +64,16 @@ internal static class ContentTextRemover
     /// against its box; a path that also clips keeps its clip. Null when the stream does not hold
     /// <paramref name="pathCount"/> painted paths or a box does not match.</summary>
     public static byte[]? RemovePaths(byte[] bytes, int pageIndex, IReadOnlyList<PathTarget> targets, int pathCount) =>
+        ReplacePaths(bytes, pageIndex, targets.Select(t => (t, "")).ToList(), pathCount);
+
+    /// <summary>Puts each target's drawing in place of the painted path at its place, as
+    /// <see cref="RemovePaths"/> takes them out.</summary>
+    public static byte[]? ReplacePaths(byte[] bytes, int pageIndex, IReadOnlyList<(PathTarget Target, string With)> paths, int pathCount) =>
         Edit(bytes, pageIndex, (_, read) =>
         {
             if (read.Paths.Count != pathCount) return null;
             var cuts = new List<(int Start, int End, string With)>();
-            foreach (var t in targets)
+            foreach (var (t, with) in paths)
             {
                 if ((uint)t.Order >= (uint)read.Paths.Count) return null;
                 var path = read.Paths[t.Order];
@@ -77,7 +82,7 @@ internal static class ContentTextRemover
                 if (Math.Abs(box.Left - t.Left) > 0.5 || Math.Abs(box.Bottom - t.Bottom) > 0.5
                     || Math.Abs(box.Right - t.Right) > 0.5 || Math.Abs(box.Top - t.Top) > 0.5)
                     return null;
-                cuts.Add(Replace(read, path, ""));
+                cuts.Add(Replace(read, path, with));
             }
             return cuts;
         });

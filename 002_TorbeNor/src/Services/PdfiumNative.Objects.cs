@@ -456,15 +456,64 @@ internal static partial class PdfiumNative
         return (Math.Min(x0, x1), Math.Max(x0, x1), Math.Max(y0, y1), Math.Min(y0, y1));
     }
 
+    /// <summary>A painted path a box meets: its place among the page's painted paths, its segments as
+    /// the content stream writes them (point, type, whether it closes its figure), the box of those
+    /// points, its matrix to user space, and how it is painted (fill mode: 0 none, 1 even-odd, 2 nonzero).</summary>
+    public sealed record BoxedPath(int Order, List<(double X, double Y, int Type, bool Close)> Segments,
+        (float Left, float Bottom, float Right, float Top) RawBox, Matrix ToUser, int FillMode, bool Stroked);
+
+    /// <summary>
+    /// The top-level painted paths of page <paramref name="pageIndex"/> whose box meets one of
+    /// <paramref name="boxes"/> (DIP), how many painted paths the page has, and the boxes in user
+    /// space as (left, right, top, bottom); null when the page cannot be read.
+    /// </summary>
+    public static (List<BoxedPath> Paths, int Count, List<(double L, double R, double T, double B)> Boxes)? PathsInBoxes(
+        byte[] bytes, int pageIndex, IReadOnlyList<RectDip> boxes)
+    {
+        if (!TryOpenDocument(bytes, out var doc, out var pin)) return null;
+        try
+        {
+            nint page = LoadPage(doc, pageIndex);
+            if (page == 0) return null;
+            try
+            {
+                if (SpaceOf(page) is not { } space) return null;
+                var user = boxes.Select(b => UserBox(space, b)).ToList();
+                var found = new List<BoxedPath>();
+                int order = 0;
+                foreach (var o in ObjectsOf(page).Where(o => o.Type == PathObject))
+                {
+                    if (user.Any(b => o.Left < b.R && o.Right > b.L && o.Bottom < b.T && o.Top > b.B) && PathOf(o.Handle) is { } shape)
+                    {
+                        if (FPDFPageObj_GetMatrix(o.Handle, out var m) == 0) m = Matrix.Identity;
+                        FPDFPath_GetDrawMode(o.Handle, out int fillMode, out _);
+                        found.Add(new BoxedPath(order, Segments(o.Handle), shape.RawBox, m, fillMode, shape.Stroked));
+                    }
+                    order++;
+                }
+                return (found, order, user);
+            }
+            finally
+            {
+                ClosePage(page);
+            }
+        }
+        finally
+        {
+            CloseDocument(doc, pin);
+        }
+    }
+
     /// <summary>
     /// Removes, page by page, every top-level object whose box meets one of the page's
-    /// <paramref name="boxes"/> (DIP), and has PDFium write the pages anew. <paramref name="patches"/>:
-    /// per page, the DIP box around what was removed, for the caller to paint back from the
-    /// original outside the boxes. Throws when the document cannot be read or written, so a
-    /// redaction never passes silently.
+    /// <paramref name="boxes"/> (DIP), and has PDFium write the pages anew; on the pages of
+    /// <paramref name="pathsCut"/>, whose paths were cut around the boxes already, paths stay.
+    /// <paramref name="patches"/>: per page, the DIP box around what was removed, for the caller to
+    /// paint back from the original outside the boxes. Throws when the document cannot be read or
+    /// written, so a redaction never passes silently.
     /// </summary>
     public static byte[] RemoveObjectsInBoxes(byte[] bytes, IReadOnlyDictionary<int, List<RectDip>> boxes,
-        out Dictionary<int, RectDip> patches)
+        out Dictionary<int, RectDip> patches, IReadOnlySet<int>? pathsCut = null)
     {
         patches = [];
         if (!TryOpenDocument(bytes, out var doc, out var pin))
@@ -479,7 +528,9 @@ internal static partial class PdfiumNative
                 {
                     if (SpaceOf(page) is not { } space) continue;
                     var user = list.Select(b => UserBox(space, b)).ToList();
+                    bool keepPaths = pathsCut?.Contains(index) == true;
                     var hit = ObjectsOf(page)
+                        .Where(o => !(keepPaths && o.Type == PathObject))
                         .Where(o => user.Any(b => o.Left < b.R && o.Right > b.L && o.Bottom < b.T && o.Top > b.B)).ToList();
                     if (hit.Count == 0) continue;
                     // The removed objects' corners in DIP, through the page's rotation.

@@ -113,9 +113,12 @@ public static class RedactionService
             kv => kv.Value.Select(b => new PdfiumNative.RectDip(b.X, b.Y, b.Width, b.Height)).ToList());
         byte[] removed;
         Dictionary<int, PdfiumNative.RectDip> patches;
+        // The paths the boxes meet are cut around them where their page allows it, and stay for
+        // the native pass, which takes out the other objects.
+        var (cut, pathsCut) = CutPaths(bytes, rendered);
         // Native PDFium calls are serialized through the shared render lock.
         lock (PdfRenderService.PdfiumLock)
-            removed = PdfiumNative.RemoveObjectsInBoxes(bytes, rendered, out patches);
+            removed = PdfiumNative.RemoveObjectsInBoxes(cut, rendered, out patches, pathsCut);
         // PDFsharp edits the object-removed bytes, but the patches below are rendered from the
         // original bytes. The boxes burned into each patch cover what was removed.
         using var doc = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(removed, false),
@@ -146,6 +149,78 @@ public static class RedactionService
         using var ms = new MemoryStream();
         doc.Save(ms, false);
         return ms.ToArray();
+    }
+
+    // ── Paths cut around the boxes ──
+
+    // Each page's painted paths that its boxes meet, cut in place in the content stream, in the
+    // graphics state they were painted in: a fill split into the strips around each box
+    // (RedactCut.CutFill), a stroke cut segment by segment (RedactCut.CutPolyline). A page whose
+    // stream does not read as PDFium reads it, or that has a path drawn turned, is left whole for
+    // the native pass.
+    private static (byte[] Bytes, HashSet<int> Pages) CutPaths(byte[] bytes, IReadOnlyDictionary<int, List<PdfiumNative.RectDip>> perPage)
+    {
+        var pages = new HashSet<int>();
+        foreach (var (index, boxes) in perPage)
+        {
+            (List<PdfiumNative.BoxedPath> Paths, int Count, List<(double L, double R, double T, double B)> Boxes)? found;
+            lock (PdfRenderService.PdfiumLock)
+                found = PdfiumNative.PathsInBoxes(bytes, index, boxes);
+            if (found is not { Paths.Count: > 0 } f) continue;
+            var jobs = f.Paths.Select(p => (Target: new ContentTextRemover.PathTarget(p.Order, p.RawBox.Left, p.RawBox.Bottom,
+                p.RawBox.Right, p.RawBox.Top), With: CutPath(p, f.Boxes))).ToList();
+            if (jobs.Any(j => j.With is null)) continue;
+            if (ContentTextRemover.ReplacePaths(bytes, index, jobs.Select(j => (j.Target, j.With!)).ToList(), f.Count) is not { } edited) continue;
+            bytes = edited;
+            pages.Add(index);
+        }
+        return (bytes, pages);
+    }
+
+    // What stays of one path outside the boxes (user space as left, right, top, bottom), as content
+    // operators in the path's own space; null for a path drawn turned or slanted.
+    private static string? CutPath(PdfiumNative.BoxedPath path, List<(double L, double R, double T, double B)> boxes)
+    {
+        var m = path.ToUser;
+        if (Math.Abs(m.B) > 1e-6 || Math.Abs(m.C) > 1e-6 || Math.Abs(m.A) < 1e-9 || Math.Abs(m.D) < 1e-9) return null;
+        var rects = boxes.Select(b => new System.Windows.Rect(new System.Windows.Point((b.L - m.E) / m.A, (b.B - m.F) / m.D),
+            new System.Windows.Point((b.R - m.E) / m.A, (b.T - m.F) / m.D))).ToList();
+        // The figures as points, curves flattened into chords and closed figures ending where they began.
+        var figures = new List<List<System.Windows.Point>>();
+        var segments = path.Segments;
+        for (int i = 0; i < segments.Count; i++)
+        {
+            var (x, y, type, close) = segments[i];
+            if (type == PdfiumNative.SegmentMove || figures.Count == 0) figures.Add([new(x, y)]);
+            else if (type == PdfiumNative.SegmentBezier && i + 2 < segments.Count)
+            {
+                var figure = figures[^1];
+                figures[^1].AddRange(RedactCut.Flatten(figure[^1], new(x, y), new(segments[i + 1].X, segments[i + 1].Y),
+                    new(segments[i + 2].X, segments[i + 2].Y)));
+                close = segments[i + 2].Close;
+                i += 2;
+            }
+            else figures[^1].Add(new(x, y));
+            if (close && figures[^1].Count > 1) figures[^1].Add(figures[^1][0]);
+        }
+        static string N(double u) => u.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
+        var ops = new System.Text.StringBuilder();
+        void Figure(IReadOnlyList<System.Windows.Point> points, string end)
+        {
+            ops.Append(N(points[0].X)).Append(' ').Append(N(points[0].Y)).Append(" m\n");
+            foreach (var p in points.Skip(1)) ops.Append(N(p.X)).Append(' ').Append(N(p.Y)).Append(" l\n");
+            ops.Append(end);
+        }
+        if (path.FillMode != 0)
+            foreach (var piece in RedactCut.CutFill(figures.Where(f => f.Count >= 3).ToList(), rects))
+            {
+                foreach (var polygon in piece) Figure(polygon, "h\n");
+                ops.Append(path.FillMode == 1 ? "f*\n" : "f\n");
+            }
+        if (path.Stroked)
+            foreach (var run in figures.Where(f => f.Count >= 2).SelectMany(f => RedactCut.CutPolyline(f, rects)))
+                Figure(run, "S\n");
+        return ops.ToString();
     }
 
     // Paint the patch image over the patch rect (page units, top-left origin).
