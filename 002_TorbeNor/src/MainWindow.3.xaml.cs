@@ -96,12 +96,12 @@ public partial class MainWindow : FluentWindow
         SelBar.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         var w = SelBar.DesiredSize.Width;
         var h = SelBar.DesiredSize.Height;
-        // The bar sits 14 DIP below the selection and flips to 14 DIP above it when it would cross
-        // the bottom margin of 4.
-        var y = onScreen.Bottom + 14;
+        // The bar sits SelBarGap DIP below the selection and flips to SelBarGap DIP above it when it
+        // would cross the bottom margin of 4.
+        var y = onScreen.Bottom + SelBarGap;
         if (y + h > height - 4)
         {
-            y = onScreen.Top - 14 - h;
+            y = onScreen.Top - SelBarGap - h;
             // With no room above either, it settles near the bottom; the Math.Max keeps the
             // clamp's maximum at or above its minimum, which Math.Clamp requires or it throws.
             if (y < bar + 4)

@@ -50,7 +50,7 @@ public partial class MainWindow
         }
         // With Alt, only what is drawn before the picked object counts: the one underneath it.
         int below = alt && _selPick is { } over && _selRunPage == page ? over.ObjIndices.Min() : int.MaxValue;
-        var pick = doc.Renderer.GetContentObjectsAt(page.Index, pos, 4 / ViewZoom, null, below);
+        var pick = doc.Renderer.GetContentObjectsAt(page.Index, pos, PdfRenderService.PickReachDip / ViewZoom, null, below);
         if (pick == null)
         {
             if (alt) return true;
@@ -137,7 +137,7 @@ public partial class MainWindow
     private bool PickBoxHas(ContentPick pick, Point pos)
     {
         var box = pick.BoundsBase;
-        box.Inflate(4 / ViewZoom, 4 / ViewZoom);
+        box.Inflate(PdfRenderService.PickReachDip / ViewZoom, PdfRenderService.PickReachDip / ViewZoom);
         return box.Contains(pos);
     }
 
@@ -292,7 +292,7 @@ public partial class MainWindow
             _reselectAt = null;
             var again = doc.Pages[_reselectPage];
             if (doc.ActiveTool == ToolMode.EditText && _liveTextEdit == null && OverlayOf(again) is { } cvs
-                && doc.Renderer.GetContentObjectsAt(again.Index, point, 4 / ViewZoom) is { } pick)
+                && doc.Renderer.GetContentObjectsAt(again.Index, point, PdfRenderService.PickReachDip / ViewZoom) is { } pick)
                 ShowPick(again, cvs, pick);
         }, DispatcherPriority.Background);
     }
@@ -404,7 +404,7 @@ public partial class MainWindow
         {
             switch (PickGripAt(pos))
             {
-                case EditMode.Rotate: ClearHover(); return Cursors.Hand;
+                case EditMode.Rotate: ClearHover(); return HandCursors.Rotate(Dpi);
                 case EditMode.Resize:
                     ClearHover();
                     var (gx, gy) = _selHandle;
@@ -414,8 +414,9 @@ public partial class MainWindow
         }
         if ((pos - _selHoverAt).Length * ViewZoom < 1 && _selHoverBox?.Parent == cvs) return Cursors.SizeAll;
         var renderer = page.Owner.Renderer;
-        var boxes = renderer.CachedObjectBoxes(page.Index) ?? renderer.ReadObjectBoxes(page.Index);
-        var hit = boxes == null ? null : PdfRenderService.TopObjectAt(boxes, pos, 4 / ViewZoom);
+        // While the view is drawing a page the boxes are not read (they wait for the renderer), only taken when cached.
+        var boxes = renderer.CachedObjectBoxes(page.Index) ?? (renderer.ViewBusy ? null : renderer.ReadObjectBoxes(page.Index));
+        var hit = boxes == null ? null : PdfRenderService.TopObjectAt(boxes, pos, PdfRenderService.PickReachDip / ViewZoom);
         _selHoverAt = pos;
         if (hit is not { } h)
         {
@@ -442,7 +443,7 @@ public partial class MainWindow
                     ((DispatcherTimer)timer!).Stop();
                     if (_hoverRunWant is not { } want || PickDragging) return;
                     var (c, p, at, _, bx) = want;
-                    if (p.Owner.Renderer.GetContentObjectsAt(p.Index, at, 4 / ViewZoom) is { } run)
+                    if (p.Owner.Renderer.GetContentObjectsAt(p.Index, at, PdfRenderService.PickReachDip / ViewZoom) is { } run)
                     {
                         ShowHover(c, run.BoundsBase, null);
                         _hoverRunsFor = bx;
@@ -520,7 +521,7 @@ public partial class MainWindow
     {
         if (Doc is not { } doc || !doc.IsChangeAllowed(AnnotationKind.FreeText)) return false;
         var pick = _selPick is { } sel && _selRunPage == page && PickBoxHas(sel, pos) ? sel
-            : doc.Renderer.GetContentObjectsAt(page.Index, pos, 4 / ViewZoom);
+            : doc.Renderer.GetContentObjectsAt(page.Index, pos, PdfRenderService.PickReachDip / ViewZoom);
         if (pick == null) return false;
         if (!ReferenceEquals(pick, _selPick)) ShowPick(page, cvs, pick);
         var centre = new Point(pick.BoundsBase.X + pick.BoundsBase.Width / 2, pick.BoundsBase.Y + pick.BoundsBase.Height / 2);

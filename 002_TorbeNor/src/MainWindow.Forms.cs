@@ -161,15 +161,7 @@ public partial class MainWindow
     private void ArrangeSelectedField(DocumentViewModel.Restack how)
     {
         if (Doc is not { } doc || _fieldPage is not { } page || _fieldPick is not { } pick
-            || !doc.CanArrangeFormField(page.Index, pick.AnnotIndex, how)) return;
-        int to = how switch
-        {
-            DocumentViewModel.Restack.Front => int.MaxValue,
-            DocumentViewModel.Restack.Forward => pick.AnnotIndex + 1,
-            DocumentViewModel.Restack.Backward => pick.AnnotIndex - 1,
-            _ => 0,
-        };
-        doc.ReplaceBytes(FormService.MoveAnnotation(doc.WorkingBytesSnapshot, page.Index, pick.AnnotIndex, to, out int at));
+            || !doc.ArrangeFormField(page.Index, pick.AnnotIndex, how, out int at)) return;
         _fieldPick = pick with { AnnotIndex = at };
         _reselectFieldIndex = at;
     }

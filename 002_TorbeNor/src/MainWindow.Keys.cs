@@ -148,7 +148,7 @@ public partial class MainWindow
             SelectAnnotation(all.FirstOrDefault(), page);
             foreach (var a in all.Skip(1)) ToggleInSelection(a, page);
         }
-        else if (OverlayOf(page) is { } overlay && page.Owner.Renderer.GetChars(page.Index) is { Count: > 0 } chars)
+        else if (OverlayOf(page) is { } overlay && SelectableChars(page) is { Count: > 0 } chars)
         {
             ClearTextSelection();
             (_selCanvas, _selPage, _selFrom) = (overlay, page, 0);

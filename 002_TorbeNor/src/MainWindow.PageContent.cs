@@ -258,7 +258,8 @@ public partial class MainWindow
         if (!doc.Rights.Modify) { doc.Status = L("ann.notallowed"); return; }
         var open = new OpenFileDialog { Filter = PictureFilter };
         if (open.ShowDialog(this) != true) return;
-        try { _contentPicture = PdfStamps.Store(InsertSources.ToPdf(open.FileName), null); }
+        // The picture waits, kept as a one-page PDF, to go into the page content where the next box is dragged.
+        try { (_stampSourcePath, _stampAsContent) = (PdfStamps.Store(InsertSources.ToPdf(open.FileName), null), true); }
         catch (Exception ex) when (ex is InvalidDataException or IOException or InvalidOperationException or UnauthorizedAccessException)
         {
             SoldadexDialog.Error(L("pc.image"), L("pic.failed"), ex.Message);
@@ -279,7 +280,7 @@ public partial class MainWindow
         foreach (var (key, tool) in new[] { ("ctx.shape.rect", ToolMode.Rectangle), ("ctx.shape.ellipse", ToolMode.Ellipse), ("ctx.shape.line", ToolMode.Line) })
             menu.Items.Add(Mi(L(key), () =>
             {
-                (_shapeAsContent, _contentShapeTool, _contentPicture) = (true, tool, null);
+                (_shapeAsContent, _contentShapeTool, _stampAsContent) = (true, tool, false);
                 doc.ActiveTool = tool;
                 doc.Status = L("pc.draw");
             }));

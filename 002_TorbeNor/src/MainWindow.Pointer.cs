@@ -6,6 +6,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using System.Windows.Threading;
 using TorbeNor.Models;
 using TorbeNor.Services;
 using TorbeNor.Views;
@@ -73,8 +74,6 @@ public partial class MainWindow
     private (PageViewModel Page, SnapIndex Index)? _snap;
     /// <summary>The colour picked for new comments; null gives each tool its usual colour.</summary>
     private Color? _penColour;
-    /// <summary>A picture waiting to be drawn into a page's content (Edit tab), kept as a one-page PDF; null when none.</summary>
-    private string? _contentPicture;
     /// <summary>The page text selected: the line bands, the character it started at, and what is drawn for it.</summary>
     private List<Rect> _selBands = [];
     private int _selFrom;
@@ -116,7 +115,7 @@ public partial class MainWindow
             e.Handled = true;
             return;
         }
-        if (_contentPicture != null)
+        if (_stampAsContent)
         {
             StartDraw(page, cvs, pos, ToolMode.Rectangle);
             e.Handled = true;
@@ -131,7 +130,7 @@ public partial class MainWindow
         if (_shapeAsContent && tool != _contentShapeTool) _shapeAsContent = false;
         if (_polyPts != null)
         {
-            if (How(tool) == DrawBy.Points && page == _polyPage)
+            if ((How(tool) == DrawBy.Points || _cloudPoly && tool == _drawTool) && page == _polyPage)
             {
                 if (e.ClickCount >= 2) FinishPoints();
                 else AddPoint(Held(Snapped(page, pos)));
@@ -232,7 +231,9 @@ public partial class MainWindow
 
     private void PagesList_PreviewMouseMove(object sender, MouseEventArgs e)
     {
-        if (Doc == null || FieldDrag(e)) return;
+        if (Doc == null) return;
+        EdgeScroll(e);
+        if (FieldDrag(e)) return;
         if (_panning) PanTo(e.GetPosition(PagesList));
         else if (_connDrag != null && _selectedAnnPage is { } connPage && OverlayOf(connPage) is { } connOn) SlideConnPoint(e.GetPosition(connOn));
         else if (_drawing && _dragCanvas != null && _drawPage != null) ShowDraw(Held(Snapped(_drawPage, e.GetPosition(_dragCanvas))));
@@ -273,7 +274,12 @@ public partial class MainWindow
         cvs.Cursor = How(tool) switch
         {
             DrawBy.None when tool == ToolMode.EditText => HoverContent(page, cvs, pos),
-            DrawBy.None when hit != null => hit.IsLocked ? Cursors.Arrow : mode == EditMode.Move ? Cursors.SizeAll : Cursors.Cross,
+            DrawBy.None when hit != null => hit.IsLocked ? Cursors.Arrow : mode switch
+            {
+                EditMode.Move => Cursors.SizeAll,
+                EditMode.Rotate => HandCursors.Rotate(Dpi),
+                _ => Cursors.Cross,
+            },
             DrawBy.None when tool == ToolMode.Hand && Doc.StampDesign != null => StampCropCursor(page.StampEdge, pos),
             DrawBy.None => null,
             DrawBy.Text => Cursors.IBeam,
@@ -334,6 +340,41 @@ public partial class MainWindow
         if (_editMode != EditMode.None) EndEdit(null);
         if (PickDragging) EndPickDrag(null);
         if (_stampCropDrag != null) EndStampCrop();
+    }
+
+    // ---- scrolling at the edge while dragging / เลื่อนหน้าเมื่อลากถึงขอบ ----
+
+    /// <summary>A drag on the pages held within <see cref="EdgeBand"/> of the view's top or bottom, or past it, scrolls them, a step a tick.</summary>
+    private void EdgeScroll(MouseEventArgs e)
+    {
+        if (!PagesList.IsMouseCaptured || _panning || _edgeScroll is { IsEnabled: true }) return;
+        double y = e.GetPosition(PagesList).Y;
+        if (y >= EdgeBand && y <= PagesList.ActualHeight - EdgeBand) return;
+        if (_edgeScroll == null)
+        {
+            _edgeScroll = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(40) };
+            _edgeScroll.Tick += (_, _) => EdgeScrollTick();
+        }
+        _edgeScroll.Start();
+    }
+
+    /// <summary>
+    /// A step: the pointer is read where it is, for it need not move (<see cref="GetCursorPos"/>).
+    /// Out of the band, or with the drag over, the scrolling stops; else the pages scroll and the
+    /// drag follows them as if the pointer had moved over them.
+    /// </summary>
+    private void EdgeScrollTick()
+    {
+        double y = GetCursorPos(out var at) ? PagesList.PointFromScreen(new Point(at.X, at.Y)).Y : EdgeBand;
+        double step = y < EdgeBand ? -EdgeBand / 2 : y > PagesList.ActualHeight - EdgeBand ? EdgeBand / 2 : 0;
+        if (step == 0 || !PagesList.IsMouseCaptured || _panning || PagesSv is not { } sv)
+        {
+            _edgeScroll?.Stop();
+            return;
+        }
+        sv.ScrollToVerticalOffset(sv.VerticalOffset + step);
+        sv.UpdateLayout();
+        PagesList_PreviewMouseMove(PagesList, new MouseEventArgs(Mouse.PrimaryDevice, Environment.TickCount) { RoutedEvent = Mouse.PreviewMouseMoveEvent });
     }
 
     private void PagesList_MouseLeave(object sender, MouseEventArgs e)
@@ -411,9 +452,9 @@ public partial class MainWindow
     {
         var box = new Rect(start, end);
         bool click = box.Width * ViewZoom < 4 && box.Height * ViewZoom < 4;
-        if (_contentPicture is { } picture)
+        if (_stampAsContent && _stampSourcePath is { } picture)
         {
-            _contentPicture = null;
+            (_stampAsContent, _stampSourcePath) = (false, null);
             AddPictureContent(page, picture, box, click);
             return;
         }
@@ -423,6 +464,12 @@ public partial class MainWindow
             _shapeAsContent = false;
             AddShapeContent(page, tool, start, end);
             Doc!.ActiveTool = ToolMode.Hand;
+            return;
+        }
+        // A click with the cloud tool starts a cloud polygon, its corners clicked one at a time.
+        if (tool == ToolMode.Cloud && click && OverlayOf(page) is { } cvs)
+        {
+            StartPoints(page, cvs, start, tool);
             return;
         }
         if (ShapeFor(tool, start, end, box, click) is not { } made) return;
@@ -513,6 +560,8 @@ public partial class MainWindow
     private void StartPoints(PageViewModel page, Canvas cvs, Point pos, ToolMode tool)
     {
         (_polyPts, _polyCanvas, _polyPage, _drawTool) = ([pos], cvs, page, tool);
+        // The area closes as a polygon, the cloud tool's run as a cloud.
+        (_cloudPoly, _cloudStraight) = (tool is ToolMode.Area or ToolMode.Cloud, tool == ToolMode.Area);
         _polyPreview = new Polyline { Stroke = new SolidColorBrush(PenColour(tool)), StrokeThickness = 1.5 / ViewZoom, Points = [pos, pos], IsHitTestVisible = false };
         cvs.Children.Add(_polyPreview);
         Doc!.Status = L("draw.points");
@@ -525,21 +574,21 @@ public partial class MainWindow
         _polyPreview.Points.Add(pos);
     }
 
-    /// <summary>A double click ends the run: a line through the points, or a closed area.</summary>
+    /// <summary>A double click ends the run: a line through the points, or a closed area or cloud.</summary>
     private void FinishPoints()
     {
         if (_polyPts is not { } pts || _polyPage is not { } page) return;
-        var tool = _drawTool;
+        var (tool, closed, straight) = (_drawTool, _cloudPoly, _cloudStraight);
         CancelPoints();
         var pen = PenColour(tool);
-        if (tool == ToolMode.Area && pts.Count >= 3)
+        if (closed && pts.Count >= 3)
         {
             var box = Bounds(pts);
             FinishCreate(page, new Annotation
             {
-                Kind = AnnotationKind.Cloud, StraightPoly = true, X = box.X, Y = box.Y, Width = box.Width, Height = box.Height,
+                Kind = AnnotationKind.Cloud, StraightPoly = straight, X = box.X, Y = box.Y, Width = box.Width, Height = box.Height,
                 CloudPoints = pts.Select(p => new Point(p.X - box.X, p.Y - box.Y)).ToList(),
-                Color = pen, HasFill = true, FillColor = pen, FillOpacity = 0.25,
+                Color = pen, HasFill = straight, FillColor = pen, FillOpacity = 0.25,
             });
         }
         else if (tool == ToolMode.Polyline && pts.Count >= 2)
@@ -554,7 +603,7 @@ public partial class MainWindow
     private void CancelPoints()
     {
         if (_polyPreview != null) _polyCanvas?.Children.Remove(_polyPreview);
-        (_polyPts, _polyPreview, _polyCanvas, _polyPage) = (null, null, null, null);
+        (_polyPts, _polyPreview, _polyCanvas, _polyPage, _cloudPoly, _cloudStraight) = (null, null, null, null, false, false);
     }
 
     private static Rect Bounds(IEnumerable<Point> points)
@@ -799,10 +848,22 @@ public partial class MainWindow
 
     // ---- page text / ข้อความบนหน้า ----
 
+    /// <summary>
+    /// The page's characters as text is selected on it: on a page whose font gives its glyphs no
+    /// boxes, each in the box the renderer measured for it (<see cref="PdfRenderService.LooseLines"/>).
+    /// </summary>
+    private static IReadOnlyList<TextChar> SelectableChars(PageViewModel page)
+    {
+        var renderer = page.Owner.Renderer;
+        var chars = renderer.GetChars(page.Index);
+        return renderer.LooseLines(page.Index) is not { } loose ? chars
+            : chars.Select((c, i) => new TextChar(c.Char, loose[i].Left, loose[i].Top, loose[i].Right, loose[i].Bottom)).ToList();
+    }
+
     /// <summary>Starts selecting page text at the character nearest the press; false when there is no text near.</summary>
     private bool StartTextSelection(PageViewModel page, Canvas cvs, Point pos)
     {
-        var chars = page.Owner.Renderer.GetChars(page.Index);
+        var chars = SelectableChars(page);
         int at = CharAt(chars, pos, 12 / ViewZoom);
         ClearTextSelection();
         if (at < 0) return false;
@@ -816,7 +877,7 @@ public partial class MainWindow
     private void ShowTextSelection(Point pos)
     {
         if (_selPage is not { } page || _selCanvas is not { } cvs) return;
-        var chars = page.Owner.Renderer.GetChars(page.Index);
+        var chars = SelectableChars(page);
         int to = CharAt(chars, pos, double.MaxValue);
         if (to < 0) return;
         int from = Math.Min(_selFrom, to), last = Math.Max(_selFrom, to);

@@ -270,14 +270,32 @@ public partial class MainWindow
     private void ScrollToPage(int index)
     {
         if (Doc == null || index < 0 || index >= Doc.Pages.Count) return;
-        var page = Doc.Pages[index];
         Doc.CurrentPage = index + 1;
-        PagesList.ScrollIntoView(page);
-        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
+        PagesList.ScrollIntoView(Doc.Pages[index]);
+        // Until the page stands at the top, the scrolling on the way makes no other page the current one.
+        (_navTarget, _navSettleTries, _suppressScrollTracking) = (index, 3, true);
+        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, SettleNavigation);
+    }
+
+    /// <summary>
+    /// Once the pages are laid out, brings the page gone to (<see cref="_navTarget"/>) up to the top
+    /// of the view; a page not laid out yet is brought into view and waited for again, a few times.
+    /// </summary>
+    private void SettleNavigation()
+    {
+        if (Doc is { } doc && _navTarget < doc.Pages.Count && PagesSv is { } sv)
         {
-            if (PagesSv is { } sv && PagesList.ItemContainerGenerator.ContainerFromItem(page) is FrameworkElement container)
+            var page = doc.Pages[_navTarget];
+            if (PagesList.ItemContainerGenerator.ContainerFromItem(page) is FrameworkElement container)
                 sv.ScrollToVerticalOffset(Math.Max(0, sv.VerticalOffset + BoundsIn(container, sv).Top));
-        });
+            else if (--_navSettleTries > 0)
+            {
+                PagesList.ScrollIntoView(page);
+                Dispatcher.BeginInvoke(DispatcherPriority.Loaded, SettleNavigation);
+                return;
+            }
+        }
+        _suppressScrollTracking = false;
     }
 
     /// <summary>

@@ -94,6 +94,8 @@ public partial class MainWindow
         if (SignIntoField(cert)) return;
         _placingSignature = true;
         doc.Status = Loc.Instance["sign.place"];
+        MakeSignGhost(cert);
+        PagesList.PreviewMouseMove += SignGhost_Move;
         PagesList.PreviewMouseLeftButtonDown += SignPlace_Down;
         PagesList.PreviewMouseLeftButtonUp += SignPlace_Up;
         PreviewKeyDown += SignPlace_Key;
@@ -104,6 +106,9 @@ public partial class MainWindow
     {
         if (_signPreviewAnn is { } preview) _signPreviewPage?.Annotations.Remove(preview);
         (_signPreviewAnn, _signPreviewPage) = (null, null);
+        _signGhostCanvas?.Children.Remove(_signGhost);
+        (_signGhost, _signGhostCanvas) = (null, null);
+        PagesList.PreviewMouseMove -= SignGhost_Move;
         _placingSignature = false;
         _signDrag = null;
         _pendingSignCert = null;
@@ -162,7 +167,41 @@ public partial class MainWindow
         };
         _signPreviewPage = drag.Page;
         drag.Page.Annotations.Add(_signPreviewAnn);
+        PutSignGhost(drag.Canvas, new Rect(x, y, w, h));
         if (Doc != null) Doc.Status = Loc.Instance["sign.preview"];
+    }
+
+    /// <summary>
+    /// The signature as it will look (its pictures and text, <see cref="SigningService.AppearanceOf"/>),
+    /// drawn once: a ghost of it follows the pointer over the pages at the size a click gives, and
+    /// stands in the preview's box once the box is drawn.
+    /// </summary>
+    private void MakeSignGhost(X509Certificate2 cert)
+    {
+        if (_pendingSignInfo is not { Visible: { } placement } info) return;
+        double w = SignatureClickWidth, h = w * SigningService.AppearanceAspect;
+        var picture = SignAppearance.RenderBitmap((int)(w * 2), (int)(h * 2), SigningService.AppearanceOf(cert, info, placement));
+        _signGhost = new Image { Source = picture, Width = w, Height = h, Opacity = 0.6, Stretch = Stretch.Fill, IsHitTestVisible = false };
+    }
+
+    /// <summary>Until a box is drawn the ghost follows the pointer onto the page under it, where a click would put the signature.</summary>
+    private void SignGhost_Move(object sender, MouseEventArgs e)
+    {
+        if (_signDrag != null || _signPreviewAnn != null || PageCanvasUnder(e.OriginalSource as DependencyObject) is not { } hit) return;
+        PutSignGhost(hit.Canvas, new Rect(e.GetPosition(hit.Canvas), new Size(SignatureClickWidth, SignatureClickWidth * SigningService.AppearanceAspect)));
+    }
+
+    private void PutSignGhost(Canvas canvas, Rect box)
+    {
+        if (_signGhost is not { } ghost) return;
+        if (canvas != _signGhostCanvas)
+        {
+            _signGhostCanvas?.Children.Remove(ghost);
+            (_signGhostCanvas = canvas).Children.Add(ghost);
+        }
+        Canvas.SetLeft(ghost, box.X);
+        Canvas.SetTop(ghost, box.Y);
+        (ghost.Width, ghost.Height) = (box.Width, box.Height);
     }
 
     /// <summary>The page canvas (its DataContext the page) that an element under the pointer sits in; none inside a note's popup.</summary>

@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
@@ -32,6 +33,7 @@ public partial class MainWindow
         WireSearch();
         WireSnapshot();
         ShowPinState();
+        SourceInitialized += (_, _) => HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(SideWheel);
         _shell.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName != nameof(MainViewModel.ActiveDocument)) return;
@@ -46,6 +48,7 @@ public partial class MainWindow
 
     private void ViewDoc_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
+        if (e.PropertyName == nameof(DocumentViewModel.Zoom)) KeepPlaceOnZoom();
         if (e.PropertyName != nameof(DocumentViewModel.CurrentPage)) return;
         ShowPinState();
         FollowThumbs();
@@ -102,35 +105,74 @@ public partial class MainWindow
         Dispatcher.BeginInvoke(DispatcherPriority.Input, ApplyWheelZoom);
     }
 
+    /// <summary>A wheel tilted, or a touchpad swept, sideways over the pages scrolls them sideways (WPF hands no such wheel on).</summary>
+    private IntPtr SideWheel(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+    {
+        if (msg != WM_MOUSEHWHEEL || Doc == null || PagesSv is not { } sv || !PagesList.IsMouseOver) return IntPtr.Zero;
+        sv.ScrollToHorizontalOffset(sv.HorizontalOffset + (short)((wParam.ToInt64() >> 16) & 0xFFFF));
+        handled = true;
+        return IntPtr.Zero;
+    }
+
     private void ApplyWheelZoom()
     {
         _zoomApplyQueued = false;
         double notches = _pendingNotches;
         _pendingNotches = 0;
         if (Doc is not { } doc || PagesSv is not { } sv || notches == 0) return;
-        // The page under the pointer, and how far into it, so the same spot stays under the pointer.
-        _anchorPage = null;
-        foreach (var (page, container) in RealizedContainers(PagesList))
-        {
-            var at = PageBoundsIn(page, container, sv);
-            if (at.Width <= 0 || !at.Contains(_pendingAnchor)) continue;
-            (_anchorPage, _anchorFx, _anchorFy, _anchorPos) =
-                (page, (_pendingAnchor.X - at.Left) / at.Width, (_pendingAnchor.Y - at.Top) / at.Height, _pendingAnchor);
-            break;
-        }
+        // The page under the pointer, and how far into it, so the same spot stays under the pointer
+        // (unless a place is kept already for a zoom the pages are not yet laid out at).
+        if (!_reAnchorArmed)
+            foreach (var (page, container) in RealizedContainers(PagesList))
+            {
+                var at = PageBoundsIn(page, container, sv);
+                if (at.Width <= 0 || !at.Contains(_pendingAnchor)) continue;
+                (_anchorPage, _anchorFx, _anchorFy, _anchorPos) =
+                    (page, (_pendingAnchor.X - at.Left) / at.Width, (_pendingAnchor.Y - at.Top) / at.Height, _pendingAnchor);
+                break;
+            }
         doc.SetZoom(doc.Zoom * Math.Pow(1.1, notches));
-        if (_anchorPage != null) Dispatcher.BeginInvoke(DispatcherPriority.Loaded, ReAnchorZoom);
+        // A zoom already at its limit changes nothing, and keeps nothing.
+        if (!_reAnchorArmed) _anchorPage = null;
     }
 
-    /// <summary>Once the pages are laid out at the new zoom, scrolls the spot that was under the pointer back under it.</summary>
+    /// <summary>
+    /// The zoom changed: once the pages are laid out at it, the spot under the pointer (a wheel
+    /// zoom, <see cref="_anchorPage"/>) or in the middle of the view (the keys, the menus, the fit
+    /// commands: <see cref="_zoomFocusPage"/>) is scrolled back where it was. Changes that come
+    /// before that keep the place taken at the first.
+    /// </summary>
+    private void KeepPlaceOnZoom()
+    {
+        if (_reAnchorArmed || PagesSv is not { } sv) return;
+        if (_anchorPage == null)
+        {
+            // Read off the pages as they are still laid out, at the zoom before.
+            _anchorPos = new Point(sv.ViewportWidth / 2, sv.ViewportHeight / 2);
+            foreach (var (page, container) in RealizedContainers(PagesList))
+            {
+                var at = BoundsIn(container, sv);
+                if (at.Width <= 0 || at.Height <= 0 || !at.Contains(_anchorPos)) continue;
+                (_zoomFocusPage, _anchorFx, _anchorFy) = (page, (_anchorPos.X - at.Left) / at.Width, (_anchorPos.Y - at.Top) / at.Height);
+                break;
+            }
+            if (_zoomFocusPage == null) return;
+        }
+        _reAnchorArmed = true;
+        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, ReAnchorZoom);
+    }
+
+    /// <summary>Once the pages are laid out at the new zoom, scrolls the spot kept by <see cref="KeepPlaceOnZoom"/> back where it was.</summary>
     private void ReAnchorZoom()
     {
-        if (_anchorPage is not { } page || PagesSv is not { } sv
+        var page = _anchorPage ?? _zoomFocusPage;
+        bool wheel = _anchorPage != null;
+        (_anchorPage, _zoomFocusPage, _reAnchorArmed) = (null, null, false);
+        if (page == null || PagesSv is not { } sv
             || PagesList.ItemContainerGenerator.ContainerFromItem(page) is not FrameworkElement container) return;
-        var at = PageBoundsIn(page, container, sv);
+        var at = wheel ? PageBoundsIn(page, container, sv) : BoundsIn(container, sv);
         sv.ScrollToHorizontalOffset(sv.HorizontalOffset + at.Left + _anchorFx * at.Width - _anchorPos.X);
         sv.ScrollToVerticalOffset(sv.VerticalOffset + at.Top + _anchorFy * at.Height - _anchorPos.Y);
-        _anchorPage = null;
     }
 
     /// <summary>The page at the top of the view becomes the current page (the last one once the view reaches the end); the rulers follow.</summary>
@@ -143,8 +185,7 @@ public partial class MainWindow
             PageViewModel? shown = null;
             foreach (var (page, container) in RealizedContainers(PagesList))
             {
-                var at = BoundsIn(container, sv);
-                if (at.Height <= 0 || at.Bottom <= PageGap || at.Top >= sv.ViewportHeight) continue;
+                if (container.ActualHeight <= 0 || !IsNear(container, sv, PageGap, sv.ViewportHeight)) continue;
                 if (shown == null || (atEnd ? page.Index > shown.Index : page.Index < shown.Index)) shown = page;
             }
             if (shown != null && ReferenceEquals(doc.Pages.ElementAtOrDefault(shown.Index), shown)) doc.CurrentPage = shown.PageNumber;

@@ -223,8 +223,9 @@ public sealed class FormTests
             Assert.Equal("/A", doc.Pages[0].Elements.GetName("/Tabs"));
         Assert.Same(form, FormService.SetTabOrder(form, 0, [0, 0, 1, 2, 3, 5]));       // an index twice is no order
 
-        var front = FormService.MoveAnnotation(form, 0, 0, int.MaxValue, out int at);
-        Assert.Equal(5, at);
+        // Arranging a field: the widgets all draw (no popups), and the first goes to the top.
+        Assert.Equal(Enumerable.Repeat(true, 6), AnnotsOrder.KeptCounts(form, 0));
+        var front = AnnotsOrder.ReorderKept(form, 0, [1, 2, 3, 4, 5, 0]);
         Assert.Equal("Name", FormService.TabOrder(front, 0)[^1].Name);
     }
 }

@@ -255,27 +255,6 @@ public static class FormService
     // ================================================================== ORDER ON THE PAGE
 
     /// <summary>
-    /// The page's annotation at <paramref name="annotIndex"/> moved to place <paramref name="to"/>
-    /// of its /Annots (kept inside the list): later ones are drawn over earlier ones. <paramref name="at"/>
-    /// is the place it now has; the bytes as they were when there is no such annotation.
-    /// </summary>
-    public static byte[] MoveAnnotation(byte[] bytes, int pageIndex, int annotIndex, int to, out int at)
-    {
-        int placed = annotIndex;
-        var result = Change(bytes, doc =>
-        {
-            if (AnnotsOf(doc, pageIndex) is not { } annots || (uint)annotIndex >= (uint)annots.Elements.Count) return false;
-            placed = Math.Clamp(to, 0, annots.Elements.Count - 1);
-            var item = annots.Elements[annotIndex];
-            annots.Elements.RemoveAt(annotIndex);
-            annots.Elements.Insert(placed, item);
-            return placed != annotIndex;
-        });
-        at = ReferenceEquals(result, bytes) ? annotIndex : placed;
-        return result;
-    }
-
-    /// <summary>
     /// The page's field widgets in the order Tab visits them, with their indexes in /Annots and
     /// their names (a radio button's with its state): by rows for /Tabs /R, by columns for /C,
     /// otherwise in the order of /Annots.

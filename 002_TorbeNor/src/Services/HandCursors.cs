@@ -86,7 +86,7 @@ namespace TorbeNor.Services
                         double t = i / (double)ShadowSteps;
                         var shadow = new Pen(
                             new SolidColorBrush(Color.FromArgb((byte)(26 * (1 - t) + 12), 0, 0, 0)),
-                            OutlineWeight * scale + 2.4 * t) { LineJoin = PenLineJoin.Round };
+                            OutlineWeight * scale + 2 * ShadowBlur * t) { LineJoin = PenLineJoin.Round };
                         var shifted = new TransformGroup();
                         shifted.Children.Add((Transform)transform.Clone());
                         shifted.Children.Add(new TranslateTransform(ShadowOffset * t, ShadowOffset * t));

@@ -685,7 +685,7 @@ public sealed partial class PdfRenderService : IDisposable
                 _baseSizes[index].Height / PointToDip);
             // Keeps at most four pages of boxes, evicting the page furthest from the one being
             // read, so nearby pages stay cached while scrolling.
-            while (_boxes.Count >= 4)
+            while (_boxes.Count >= MaxBoxedPages)
                 _boxes.TryRemove(_boxes.Keys.OrderByDescending(k => Math.Abs(k - index)).First(), out _);
             _boxes[index] = box;
             return box;

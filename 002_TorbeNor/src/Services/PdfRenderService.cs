@@ -382,10 +382,10 @@ public sealed partial class PdfRenderService : IDisposable
         if ((uint)index >= (uint)_baseSizes.Count) return dpiScale;
         var size = _baseSizes[index];
         var area = size.Width * size.Height * zoom * zoom * dpiScale * dpiScale;
-        if (area <= FlushAreaBudget) return dpiScale;
+        if (area <= MaxPagePixels) return dpiScale;
         // Scales density so the rendered area equals the budget, e.g. 612 x 792 DIP at zoom 4 and
         // dpi 2 is about 124 million pixels, so the density becomes about 0.72.
-        return dpiScale * Math.Sqrt(FlushAreaBudget / area);
+        return dpiScale * Math.Sqrt(MaxPagePixels / area);
     }
 
     private void RequireLoadedPage(int index)
@@ -402,7 +402,7 @@ public sealed partial class PdfRenderService : IDisposable
         var sizes = _sizes;
         if ((uint)index >= (uint)sizes.Length) return false;
         var size = sizes[index];
-        return size.Width * size.Height * zoom * zoom * dpiScale * dpiScale > FlushAreaBudget;
+        return size.Width * size.Height * zoom * zoom * dpiScale * dpiScale > MaxPagePixels;
     }
 
     public RenderedRegion? RenderRegion(int index, double zoom, double dpiScale, Rect regionBase, bool fieldsApart = false)
@@ -495,9 +495,9 @@ public sealed partial class PdfRenderService : IDisposable
         var requestedW = Math.Ceiling(right * requested) - Math.Floor(left * requested);
         var requestedH = Math.Ceiling(bottom * requested) - Math.Floor(top * requested);
         var area = requestedW * requestedH;
-        // The density is scaled so the region alone stays within FlushAreaBudget pixels; the whole
+        // The density is scaled so the region alone stays within MaxPagePixels pixels; the whole
         // page is not considered.
-        if (area > FlushAreaBudget) density *= Math.Sqrt(FlushAreaBudget / area);
+        if (area > MaxPagePixels) density *= Math.Sqrt(MaxPagePixels / area);
 
         var scale = PointToDip * zoom * density;
         var perBaseDip = zoom * density;

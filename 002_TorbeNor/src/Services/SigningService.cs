@@ -127,12 +127,7 @@ public static class SigningService
             if (cert is null || look is null) throw new ArgumentException("A visible signature needs a certificate and an appearance.");
             // Rasterize the annotation appearance: RGB image + gray soft mask
             int pxW = Math.Max(2, (int)(f.Width * 4)), pxH = Math.Max(2, (int)(f.Height * 4));
-            var tspec = f.TextSpec;
-            var appSpec = new SignAppearanceSpec(f.SignatureImagePath, f.LogoImagePath, f.LogoOpacity,
-                f.BackgroundOpacity, f.Text ?? DefaultLines(cert, info), f.SigBgRemoval,
-                f.LogoBgRemoval, f.SigBgTolerance, f.LogoBgTolerance,
-                f.SigBox, f.LogoBox, f.TextBox,
-                tspec?.FontFamily, tspec?.FontSize ?? 0, tspec?.ColorHex, tspec?.Align ?? 0);
+            var appSpec = AppearanceOf(cert, info, f);
             double wPt = f.Width * DipToPoint, hPt = f.Height * DipToPoint;
             // The text plan uses a box 1000 units wide, and this is the matching height in those
             // units: 200×68 DIP gives 340. The 1e-6 floor avoids dividing by zero.
@@ -736,6 +731,17 @@ public static class SigningService
             z.Write(data, 0, data.Length);
         }
         return ms.ToArray();
+    }
+
+    /// <summary>What a visible signature shows: its pictures, its boxes and its text (the signer's facts when it has none of its own).</summary>
+    internal static SignAppearanceSpec AppearanceOf(X509Certificate2 cert, SignInfo info, VisiblePlacement f)
+    {
+        var tspec = f.TextSpec;
+        return new SignAppearanceSpec(f.SignatureImagePath, f.LogoImagePath, f.LogoOpacity,
+            f.BackgroundOpacity, f.Text ?? DefaultLines(cert, info), f.SigBgRemoval,
+            f.LogoBgRemoval, f.SigBgTolerance, f.LogoBgTolerance,
+            f.SigBox, f.LogoBox, f.TextBox,
+            tspec?.FontFamily, tspec?.FontSize ?? 0, tspec?.ColorHex, tspec?.Align ?? 0);
     }
 
     private static string DefaultLines(X509Certificate2 cert, SignInfo info) =>

@@ -40,8 +40,9 @@ public sealed partial class DocumentViewModel
     /// </summary>
     public bool EditDocumentText(PdfTextRun run, string text, PdfTextStyle? restyle, TextFrame? frame, Point moveDip)
     {
-        // Unstyled, each part keeps its style as far as the text still runs.
-        IReadOnlyList<(string, PdfTextStyle)> cuts = restyle is { } style || run.Parts is not { Count: > 1 } parts
+        // Unstyled, each part keeps its style as far as the text still runs; Thai typed after Latin
+        // text in a face that cannot draw it goes into a part of its own (PdfRenderService.ThaiPartFor).
+        IReadOnlyList<(string, PdfTextStyle)> cuts = restyle is { } style || (PdfRenderService.ThaiPartFor(run, text) ?? run).Parts is not { Count: > 1 } parts
             ? [(text, restyle ?? run.Style)]
             : Recut(text, parts);
         var written = PdfRenderService.ReplaceTextRunStyled(_working, run, cuts, moveDip);
@@ -179,23 +180,41 @@ public sealed partial class DocumentViewModel
     /// Whether the form field at <paramref name="annotIndex"/> of the page's annotations can move
     /// that way: not past the top or the bottom.
     /// </summary>
-    public bool CanArrangeFormField(int pageIndex, int annotIndex, Restack how)
+    public bool CanArrangeFormField(int pageIndex, int annotIndex, Restack how) => StackPlace(pageIndex, annotIndex, how) != null;
+
+    /// <summary>
+    /// Moves the form field at <paramref name="annotIndex"/> of the page's annotations up or down
+    /// their stack, as one change; <paramref name="at"/> is its place then. False when it cannot move that way.
+    /// </summary>
+    public bool ArrangeFormField(int pageIndex, int annotIndex, Restack how, out int at)
     {
-        int count = AnnotCount(pageIndex);
-        if (annotIndex < 0 || annotIndex >= count) return false;
-        return how is Restack.Front or Restack.Forward ? annotIndex < count - 1 : annotIndex > 0;
+        at = annotIndex;
+        if (StackPlace(pageIndex, annotIndex, how) is not int to) return false;
+        // The entries up to the farther of the two places, with the field taken out and put in again at its new place.
+        var order = Enumerable.Range(0, Math.Max(to, annotIndex) + 1).Where(i => i != annotIndex).ToList();
+        order.Insert(to, annotIndex);
+        ReplaceBytes(AnnotsOrder.ReorderKept(_working, pageIndex, order));
+        at = to;
+        return true;
     }
 
-    /// <summary>How many annotations the page's content lists (/Annots), form fields among them.</summary>
-    private int AnnotCount(int pageIndex)
+    /// <summary>
+    /// Where the field at <paramref name="annotIndex"/> goes among the page's annotations
+    /// (<see cref="AnnotsOrder.KeptCounts"/>): over or under the next one drawn (a popup draws
+    /// nothing and is passed), or to the top or the bottom; null when none drawn lies that way.
+    /// </summary>
+    private int? StackPlace(int pageIndex, int annotIndex, Restack how)
     {
-        try
+        var drawn = AnnotsOrder.KeptCounts(_working, pageIndex);
+        if (annotIndex < 0 || annotIndex >= drawn.Length) return null;
+        int above = annotIndex + 1 < drawn.Length ? Array.IndexOf(drawn, true, annotIndex + 1) : -1;
+        int below = annotIndex > 0 ? Array.LastIndexOf(drawn, true, annotIndex - 1) : -1;
+        return how switch
         {
-            using var doc = PdfReader.Open(new MemoryStream(_working, false), PdfDocumentOpenMode.Import);
-            if (pageIndex < 0 || pageIndex >= doc.PageCount) return 0;
-            var annots = doc.Pages[pageIndex].Elements["/Annots"];
-            return ((annots is PdfSharp.Pdf.Advanced.PdfReference r ? r.Value : annots) as PdfArray)?.Elements.Count ?? 0;
-        }
-        catch (Exception e) when (e is InvalidOperationException or IOException or PdfReaderException) { return 0; }
+            Restack.Front => above < 0 ? null : drawn.Length - 1,
+            Restack.Forward => above < 0 ? null : above,
+            Restack.Backward => below < 0 ? null : below,
+            _ => below < 0 ? null : 0,
+        };
     }
 }

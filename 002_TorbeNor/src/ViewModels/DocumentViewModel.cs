@@ -256,10 +256,13 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
                 if (page.Index >= Renderer.PageCount) continue;
                 double zoom = thumb ? ThumbZoom : _zoom, dpi = DpiScale;
                 int version = _displayVersion;
+                // A page in view being drawn keeps the pointer's lookups off the renderer (PdfRenderService.ViewBusy).
+                if (!thumb) Renderer.ViewDrawingStarted();
                 var drawn = await Task.Run(() =>
                 {
                     try { return Renderer.RenderPage(page.Index, zoom, dpi, background: thumb); }
                     catch (Exception e) when (e is InvalidOperationException or RenderStoppedException or ObjectDisposedException) { return null; }
+                    finally { if (!thumb) Renderer.ViewDrawingEnded(); }
                 });
                 if (drawn == null || version != _displayVersion) continue;
                 if (thumb) page.SetThumbnail(drawn.Image, version);
@@ -299,7 +302,10 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
             return hidden.Count > 0 ? PdfLayers.WithHidden(shown, hidden) : shown;
         });
         if (_disposed || version != _displayVersion) return;
+        // The same pages with other comments draw about as slowly as they did.
+        var times = Renderer.RenderTimes;
         Renderer.Load(display, _layerFilter);
+        Renderer.AssumeRenderTimes(times);
         foreach (var p in Pages) p.DisplayChanged();
     }
 

@@ -67,7 +67,7 @@ namespace TorbeNor.Views
       if (!(scale > 0)) scale = 1;
       // At scale 2 the base diameter is 7 picture units, still 14 screen px; the picked grip is
       // 15% larger.
-      double d = 14 / scale * (picked ? 1.15 : 1);
+      double d = 2 * Radius / scale * (picked ? 1.15 : 1);
       grip.Width = grip.Height = d;
       grip.StrokeThickness = 1.8 / scale;
       grip.Fill = picked ? PickedFill : Fill;

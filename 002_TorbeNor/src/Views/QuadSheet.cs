@@ -10,8 +10,8 @@ namespace TorbeNor.Views;
 
 /// <summary>
 /// A picture of a sheet with its four corners on it (<see cref="QuadGrips"/>): a press picks the
-/// corner nearest it and drags it, the arrows move the picked one a pixel (ten with Shift), Esc
-/// lets go of it. Adjust pages and the book scan show it.
+/// corner nearest it and drags it (inside the outline, the whole sheet), the arrows move the
+/// picked one a pixel (ten with Shift), Esc lets go of it. Adjust pages and the book scan show it.
 /// ภาพแผ่นกระดาษพร้อมมุมทั้งสี่ให้คลิก ลาก และขยับด้วยลูกศร
 /// </summary>
 internal sealed class QuadSheet : Canvas
@@ -21,6 +21,8 @@ internal sealed class QuadSheet : Canvas
     private readonly int _pictureW, _pictureH;
     private int _chosen = -1;
     private bool _dragging, _shown = true;
+    /// <summary>Where a drag of the whole sheet began, and the corners then.</summary>
+    private (Point At, Point[] Corners)? _wholeFrom;
 
     /// <param name="found">The corners they start at (the whole picture when null).</param>
     public QuadSheet(BitmapSource picture, BookScanService.PageQuad? found)
@@ -34,15 +36,26 @@ internal sealed class QuadSheet : Canvas
         MouseLeftButtonDown += (_, e) =>
         {
             if (!_shown) return;
-            _chosen = QuadGrips.Nearest([.. Corners.Select(Screen)], e.GetPosition(this));
-            _dragging = _chosen >= 0 && CaptureMouse();
+            var at = e.GetPosition(this);
+            _chosen = QuadGrips.Nearest([.. Corners.Select(Screen)], at);
+            // A press inside the outline, away from the corners, takes the whole sheet.
+            _wholeFrom = _chosen < 0 && QuadGrips.Inside([.. Corners.Select(Screen)], at) ? (at, [.. Corners]) : null;
+            _dragging = (_chosen >= 0 || _wholeFrom != null) && CaptureMouse();
             ShowCorners();
         };
         MouseMove += (_, e) =>
         {
-            if (!_dragging || _chosen < 0) return;
+            if (!_dragging) return;
             var at = e.GetPosition(this);
-            Corners[_chosen] = new Point(Math.Clamp(at.X / (_pictureW - 1), 0, 1), Math.Clamp(at.Y / (_pictureH - 1), 0, 1));
+            if (_wholeFrom is var (from, was))
+            {
+                // The corners move together, no further than the picture's edges let the first one reach.
+                double dx = (at.X - from.X) / (_pictureW - 1), dy = (at.Y - from.Y) / (_pictureH - 1);
+                dx = Math.Clamp(dx, -was.Min(c => c.X), 1 - was.Max(c => c.X));
+                dy = Math.Clamp(dy, -was.Min(c => c.Y), 1 - was.Max(c => c.Y));
+                for (int i = 0; i < 4; i++) Corners[i] = new Point(was[i].X + dx, was[i].Y + dy);
+            }
+            else if (_chosen >= 0) Corners[_chosen] = new Point(Math.Clamp(at.X / (_pictureW - 1), 0, 1), Math.Clamp(at.Y / (_pictureH - 1), 0, 1));
             ShowCorners();
         };
         MouseLeftButtonUp += (_, _) => { _dragging = false; ReleaseMouseCapture(); };
