@@ -107,6 +107,7 @@ public partial class MainWindow
         if (PlacingElsewhere() && !(_cropMode && HitAnnotation(page, pos, out _, true) is { Kind: AnnotationKind.CropPreview })) return;
         FlushEdit();
         HoverComment(null, null);
+        HoverSignature(null, null);
         _snap = null;
         if (FieldPress(doc, page, cvs, pos, e)) return;
         if (ReplyBadgeAt(page, pos) is { } answered)
@@ -262,6 +263,7 @@ public partial class MainWindow
         if (PlacingElsewhere() || PageCanvasUnder(e.OriginalSource as DependencyObject) is not { } under)
         {
             HoverComment(null, null);
+            HoverSignature(null, null);
             return;
         }
         var (cvs, page) = under;
@@ -271,6 +273,7 @@ public partial class MainWindow
         Annotation? hit = null;
         if (How(tool) == DrawBy.None) hit = HitAnnotation(page, pos, out mode, true);
         HoverComment(hit == null ? null : cvs, hit);
+        HoverSignature(cvs, hit == null && How(tool) == DrawBy.None ? SignatureAt(page.Index, pos) : null);
         cvs.Cursor = How(tool) switch
         {
             DrawBy.None when tool == ToolMode.EditText => HoverContent(page, cvs, pos),
@@ -380,6 +383,7 @@ public partial class MainWindow
     private void PagesList_MouseLeave(object sender, MouseEventArgs e)
     {
         HoverComment(null, null);
+        HoverSignature(null, null);
         ClearHover();
         if (_polyPreview is { Points.Count: > 1 } && _polyPts != null) _polyPreview.Points[^1] = _polyPts[^1];
     }

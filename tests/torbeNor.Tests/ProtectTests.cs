@@ -58,15 +58,23 @@ public sealed class ProtectTests
 
     internal static string Line(double y, string text) => $"BT /F1 12 Tf 72 {y} Td ({text}) Tj ET\n";
 
+    /// <summary>The document's XMP metadata, read as XML (which throws where it is not well-formed).</summary>
+    internal static System.Xml.Linq.XDocument Xmp(PdfDocument doc) => System.Xml.Linq.XDocument.Parse(
+        System.Text.Encoding.UTF8.GetString(doc.Internals.Catalog.Elements.GetDictionary("/Metadata")!.Stream.UnfilteredValue));
+
     [Fact]
     public void EncryptedFileOpensOnlyWithItsPasswordAndDecryptsBack()
     {
-        var pdf = Pdf(Line(700, "Salary list"));
+        var pdf = Pdf(doc => doc.Info.Title = "Q&A <draft>", Line(700, "Salary list"));
         var locked = PasswordProtection.Encrypt(pdf, "s3cret");
 
         Assert.ThrowsAny<PdfReaderException>(() => PdfReader.Open(new MemoryStream(locked), PdfDocumentOpenMode.Import));
         using (var opened = PdfReader.Open(new MemoryStream(locked), "s3cret", PdfDocumentOpenMode.Import))
+        {
             Assert.Equal(1, opened.PageCount);
+            // The metadata PDFsharp writes the title into unescaped is mended under the encryption.
+            Assert.Equal("Q&A <draft>", Xmp(opened).Descendants().First(e => e.Name.LocalName == "li").Value);
+        }
         Assert.True(PasswordProtection.IsEncrypted(locked));
         Assert.False(PasswordProtection.IsEncrypted(pdf));
         // A protected file is not protected twice, and a wrong password takes nothing off.
@@ -118,14 +126,26 @@ public sealed class ProtectTests
         Assert.Equal("081 234 5678", text.Substring(hit.Start, hit.Length));
 
         // Saving burns the boxes in: RedactionService first removes what they cover (DIP, from the top left).
-        var pdf = Pdf(Line(700, "Call 081 234 5678 today") + Line(650, "Keep this line"), Line(700, "Mail ann@example.com"));
-        byte[] redacted;
+        var pdf = Pdf("0.9 g 0 0 612 792 re f 0 g\n" + Line(700, "Call 081 234 5678 today") + Line(650, "Keep this line"), Line(700, "Mail ann@example.com"));
+        var boxes = new Dictionary<int, List<PdfiumNative.RectDip>> { [0] = [new(150, 110, 80, 16)] };
         lock (PdfiumNative.PdfiumLock)
-            redacted = PdfiumNative.RemoveObjectsInBoxes(pdf, new Dictionary<int, List<PdfiumNative.RectDip>> { [0] = [new(150, 110, 80, 16)] }, out _);
-        var left = ExportService.ToText(redacted);
-        Assert.DoesNotContain("5678", left);
-        Assert.Contains("Keep this line", left);
-        Assert.Contains("ann@example.com", left);   // page 2 had no box
+        {
+            var redacted = PdfiumNative.RemoveObjectsInBoxes(pdf, boxes, out _);
+            var left = ExportService.ToText(redacted);
+            Assert.DoesNotContain("5678", left);
+            Assert.Contains("Keep this line", left);
+            Assert.Contains("ann@example.com", left);   // page 2 had no box
+
+            // The page's background fill meets the box too: it goes with the rest, unless the page's
+            // paths were cut around the boxes already (RedactionService.CutPaths finds them here, by
+            // their place among the page's paths), when the paths stay for what is left of them.
+            Assert.Equal(0, PdfiumNative.PathsInBoxes(redacted, 0, boxes[0])!.Value.Count);
+            var found = PdfiumNative.PathsInBoxes(pdf, 0, boxes[0])!.Value;
+            Assert.Equal((0, 1, 2), (Assert.Single(found.Paths).Order, found.Count, found.Paths[0].FillMode));
+            var kept = PdfiumNative.RemoveObjectsInBoxes(pdf, boxes, out _, new HashSet<int> { 0 });
+            Assert.Equal(1, PdfiumNative.PathsInBoxes(kept, 0, boxes[0])!.Value.Count);
+            Assert.DoesNotContain("5678", ExportService.ToText(kept));
+        }
     }
 
     [Fact]
