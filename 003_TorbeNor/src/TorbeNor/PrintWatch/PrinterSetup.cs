@@ -109,7 +109,7 @@ namespace TorbeNor.PrintWatch
       switch (port)
       {
         case 0:
-        case 183:
+        case Spooler.ErrorAlreadyExists:
           break;
         default:
           return Log("AddPort", port);
@@ -124,7 +124,7 @@ namespace TorbeNor.PrintWatch
         pPrintProcessor = "winprint",
         pDatatype = "RAW",
         pComment = "torbeNor",
-        Attributes = 0x40,  // PRINTER_ATTRIBUTE_LOCAL
+        Attributes = Spooler.PrinterAttributeLocal,
       };
 
       var handle = Spooler.AddPrinter(null, 2, ref info);
@@ -133,7 +133,7 @@ namespace TorbeNor.PrintWatch
       // ERROR_UNKNOWN_PRINTER_DRIVER: the driver is installed from the system's
       // driver store, and the printer is added again.
 
-      if (failure == 1797)
+      if (failure == Spooler.ErrorUnknownPrinterDriver)
       {
         int code = Spooler.InstallPrinterDriverFromPackage(null, null, PrintJobName.DriverName, null, 0);
         Log("InstallPrinterDriverFromPackage", code);
@@ -142,11 +142,11 @@ namespace TorbeNor.PrintWatch
 
         handle = Spooler.AddPrinter(null, 2, ref info);
         failure = handle == IntPtr.Zero ? Marshal.GetLastWin32Error() : 0;
-        if (failure == 1797) return Log("no driver", PrintJobName.ExitNoDriver);
+        if (failure == Spooler.ErrorUnknownPrinterDriver) return Log("no driver", PrintJobName.ExitNoDriver);
       }
 
       if (handle != IntPtr.Zero) Spooler.ClosePrinter(handle);
-      return Log("AddPrinter", failure == 1802 ? 0 : failure);  // ERROR_PRINTER_ALREADY_EXISTS
+      return Log("AddPrinter", failure == Spooler.ErrorPrinterAlreadyExists ? 0 : failure);
     }
 
     /// <summary>Enables Windows' PDF printing feature, then installs the printer.</summary>
@@ -179,7 +179,7 @@ namespace TorbeNor.PrintWatch
     {
       try
       {
-        if (!Exists()) return Log("engine: no printer", 1801);  // ERROR_INVALID_PRINTER_NAME
+        if (!Exists()) return Log("engine: no printer", Spooler.ErrorInvalidPrinterName);
 
         if (soldadex)
         {
@@ -201,10 +201,8 @@ namespace TorbeNor.PrintWatch
             pPrintProcessor = "winprint",
             pDatatype = "RAW",
             pComment = "torbeNor",
-            Attributes = 0x40      // PRINTER_ATTRIBUTE_LOCAL
-              | 0x100              // PRINTER_ATTRIBUTE_KEEPPRINTEDJOBS
-              | 0x200              // PRINTER_ATTRIBUTE_DO_COMPLETE_FIRST
-              | 0x1,               // PRINTER_ATTRIBUTE_QUEUED
+            Attributes = Spooler.PrinterAttributeLocal | Spooler.PrinterAttributeKeepPrintedJobs
+              | Spooler.PrinterAttributeDoCompleteFirst | Spooler.PrinterAttributeQueued,
           };
 
           var handle = Spooler.AddPrinter(null, 2, ref info);
@@ -308,7 +306,7 @@ namespace TorbeNor.PrintWatch
           pDependentFiles = P("UNIRES.DLL") + "\0" + P("STDNAMES.GPD") + "\0\0",
         };
 
-        bool added = Spooler.AddPrinterDriverEx(null, 3, ref info, 8);  // APD_COPY_NEW_FILES
+        bool added = Spooler.AddPrinterDriverEx(null, 3, ref info, Spooler.ApdCopyNewFiles);
 
         return Log("engine: add driver", added ? 0 : Marshal.GetLastWin32Error());
       }
@@ -324,12 +322,12 @@ namespace TorbeNor.PrintWatch
       int code = 0;
       for (int attempt = 0; attempt < tries; attempt++)
       {
-        removed = Spooler.DeletePrinterDriverEx(null, null, PrintJobName.SoldadexDriverName, 1, 0);  // DPD_DELETE_UNUSED_FILES
+        removed = Spooler.DeletePrinterDriverEx(null, null, PrintJobName.SoldadexDriverName, Spooler.DpdDeleteUnusedFiles, 0);
         code = removed ? 0 : Marshal.GetLastWin32Error();
-        if (code != 3001) break;                               // ERROR_PRINTER_DRIVER_IN_USE: tried again a second later
+        if (code != Spooler.ErrorPrinterDriverInUse) break;    // tried again a second later
         Thread.Sleep(1000);
       }
-      if (code == 1797) return;                                // ERROR_UNKNOWN_PRINTER_DRIVER: there was none
+      if (code == Spooler.ErrorUnknownPrinterDriver) return;   // there was none
       Log("engine: remove driver", code);
 
       if (removed)
@@ -347,7 +345,7 @@ namespace TorbeNor.PrintWatch
           }
           catch (Exception ex)
           {
-            bool later = Spooler.MoveFileEx(bud, null, 4);      // MOVEFILE_DELAY_UNTIL_REBOOT
+            bool later = Spooler.MoveFileEx(bud, null, Spooler.MoveFileDelayUntilReboot);
             Log("engine: remove " + bud + ": " + ex.Message + (later ? " (deleted at restart)" : ""), later ? 0 : Marshal.GetLastWin32Error());
           }
         }
@@ -359,7 +357,7 @@ namespace TorbeNor.PrintWatch
       var defaults = new Spooler.PrinterDefaults { DesiredAccess = 0xF000C };  // PRINTER_ALL_ACCESS
       if (!Spooler.OpenPrinter(PrintJobName.PrinterName, out var handle, ref defaults)) return Marshal.GetLastWin32Error();
 
-      Spooler.SetPrinter(handle, 0, IntPtr.Zero, 3);   // PRINTER_CONTROL_PURGE: the queue's pending jobs go first
+      Spooler.SetPrinter(handle, 0, IntPtr.Zero, Spooler.PrinterControlPurge);   // the queue's pending jobs go first
       try
       {
         return Spooler.DeletePrinter(handle) ? 0 : Marshal.GetLastWin32Error();
@@ -390,7 +388,7 @@ namespace TorbeNor.PrintWatch
         var defaults = new Spooler.PrinterDefaults { DesiredAccess = 0xF000C };  // PRINTER_ALL_ACCESS
         if (Spooler.OpenPrinter(PrintJobName.PrinterName, out var handle, ref defaults))
         {
-          Spooler.SetPrinter(handle, 0, IntPtr.Zero, 3);     // PRINTER_CONTROL_PURGE
+          Spooler.SetPrinter(handle, 0, IntPtr.Zero, Spooler.PrinterControlPurge);
           if (!Spooler.DeletePrinter(handle)) result = Marshal.GetLastWin32Error();
           Spooler.ClosePrinter(handle);
         }

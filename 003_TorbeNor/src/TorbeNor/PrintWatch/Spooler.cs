@@ -241,7 +241,7 @@ internal static class Spooler
                     }
                 }
                 // Resume is sent only when the queue reports itself paused.
-                if ((status & JobStatusPaused) != 0 && !SetPrinter(handle, 0, IntPtr.Zero, PrinterControlResume))
+                if ((status & PrinterStatusPaused) != 0 && !SetPrinter(handle, 0, IntPtr.Zero, PrinterControlResume))
                 {
                     return Marshal.GetLastWin32Error();
                 }
