@@ -417,7 +417,7 @@ public sealed class Connect : IDTExtensibility2, IRibbonExtensibility
             try { o.Save(OfficePdfOptions.DefaultFolder); } catch { /* unsaved default folder is cosmetic */ }
         }
 
-        var jobPath = Path.Combine(job, "job.json");
+        var jobPath = Path.Combine(job, OfficeMailJob.FileName);
         // The job file is written before the desktop app starts, because the app receives only the
         // path to it.
         jobs.Save(jobPath);
