@@ -911,7 +911,7 @@ public sealed partial class Loc
         ["cmp.sensitivity"] = ("Sensitivity", "ความไว"),
         ["cmp.offset"] = ("Page offset", "เยื้องหน้า"),
         ["cmp.together"] = ("Over each other", "ซ้อนกัน"),
-        ["cmp.counts"] = ("Place {0} of {1}, {2} of them on both pages · marked {3} red, {4} blue, {5} on both · {6:P1} of the page differs", "จุดที่ {0} จาก {1} (อยู่ทั้งสองฉบับ {2}) · ทำเครื่องหมายแดง {3} น้ำเงิน {4} ทั้งสองฉบับ {5} · ต่างกัน {6:P1} ของหน้า"),
+        ["cmp.counts"] = ("Place {0} of {1}, {2} of them on both pages · marked {3} red, {4} blue, {5} on both · {6:P1} of the page and {7:P1} of the ink differ", "จุดที่ {0} จาก {1} (อยู่ทั้งสองฉบับ {2}) · ทำเครื่องหมายแดง {3} น้ำเงิน {4} ทั้งสองฉบับ {5} · ต่างกัน {6:P1} ของหน้า และ {7:P1} ของหมึก"),
         ["compress.title"] = ("Compress", "บีบอัดไฟล์"),
         ["compress.intro"] = ("Compressing turns every page into a picture. The copy opens in a new tab, without:", "การบีบอัดจะเปลี่ยนทุกหน้าเป็นรูปภาพ สำเนาจะเปิดในแท็บใหม่ โดยไม่มี:"),
         ["compress.text"] = ("Text", "ข้อความ"),

@@ -19,9 +19,10 @@ namespace TorbeNor.Views;
 /// Two documents side by side, page against page (<see cref="ComparePairing"/>, shifted by the page
 /// offset typed in): a list of the pairs, each marked as the same or changed (<see cref="PageCompareService.Compare"/>
 /// at the viewpoint's cell fill and the Sensitivity slider's tolerance), and the chosen pair in two
-/// panes with each changed place boxed on the pane it shows on, or, over each other, what only the
-/// first has in red and what only the second has in blue. F3 / Shift+F3 step through the changed
-/// places of all pairs, ←/→ and PgUp/PgDn through the pairs, Ctrl+wheel zooms, Esc closes.
+/// panes with each changed region marked on the pane it shows on in its side's colour, or, over each
+/// other, what only the first has in red and what only the second has in blue. F3 / Shift+F3 step
+/// through the changed places of all pairs, ←/→ and PgUp/PgDn through the pairs, Ctrl+wheel zooms,
+/// Esc closes.
 /// เทียบเอกสารสองฉบับทีละหน้า
 /// </summary>
 public sealed class CompareWindow : FluentWindow
@@ -195,8 +196,9 @@ public sealed class CompareWindow : FluentWindow
         row >= 0 && row < _rows.Items.Count && _rows.Items[row] is ListBoxItem { Tag: Row { Found: { } found } } ? found.Places : [];
 
     /// <summary>
-    /// The chosen pair: each page in its pane with the places that show on it boxed, or both over
-    /// each other with every place boxed; the chosen place stands out and is scrolled into view.
+    /// The chosen pair: each page in its pane with the changed regions that show on it marked in
+    /// their side's colour, or both over each other with every region marked; the chosen place
+    /// stands out and is scrolled into view.
     /// </summary>
     private void ShowRow()
     {
@@ -205,13 +207,15 @@ public sealed class CompareWindow : FluentWindow
         var row = (_rows.SelectedItem as ListBoxItem)?.Tag as Row;
         var a = row is { Left: >= 0 } ? _left[row.Left] : none;
         var b = row is { Right: >= 0 } ? _right[row.Right] : none;
-        // The places are fractions of the area both pages cover, as Compare measured them.
+        // The regions and places are fractions of the area both pages cover, as Compare measured them.
         int w = Math.Max(a.W, b.W), h = Math.Max(a.H, b.H);
         bool together = _together.IsChecked == true;
+        double inkDiffers = row?.Found?.DifferingInkFraction ?? 0;
         if (together)
         {
             var o = Overlay(a.Bgr, a.W, a.H, b.Bgr, b.W, b.H, (0xC6, 0x28, 0x28), (0x15, 0x65, 0xC0), _tolerance);
             Paint(_leftPane, (o.Bgr, o.Width, o.Height), w, h);
+            inkDiffers = o.ColouredFraction;
         }
         else
         {
@@ -219,27 +223,32 @@ public sealed class CompareWindow : FluentWindow
             Paint(_rightPane, b, w, h);
         }
         _rightPane.Visibility = together ? Visibility.Collapsed : Visibility.Visible;
-        var places = row?.Found?.Places ?? [];
-        Rect chosen = Rect.Empty;
-        for (int i = 0; i < places.Count; i++)
+        // Marks a box on the panes it shows on (over each other, on the one pane shown).
+        void Mark(Rect at, Func<bool, bool> showsOn, Brush colour, bool chosen)
         {
-            var place = places[i];
-            var at = place.ToRect(w, h);
-            var colour = place switch { { OnBoth: false, OnRight: false } => Red, { OnBoth: false, OnLeft: false } => Blue, _ => Both };
-            if (i == _place) chosen = at;
             foreach (var pane in new[] { _leftPane, _rightPane })
-                if (together ? pane == _leftPane : place.ShowsOn(pane == _leftPane))
+                if (together ? pane == _leftPane : showsOn(pane == _leftPane))
                 {
-                    var box = new Rectangle { Width = at.Width, Height = at.Height, Stroke = colour, StrokeThickness = i == _place ? 4 : 2 };
-                    if (i == _place) box.Fill = new SolidColorBrush(Color.FromArgb(0x30, 0xFF, 0xC1, 0x07));
+                    var box = new Rectangle { Width = at.Width, Height = at.Height, Stroke = colour, StrokeThickness = chosen ? 4 : 2 };
+                    if (chosen) box.Fill = new SolidColorBrush(Color.FromArgb(0x30, 0xFF, 0xC1, 0x07));
                     Canvas.SetLeft(box, at.X);
                     Canvas.SetTop(box, at.Y);
                     ((Canvas)pane.Children[1]).Children.Add(box);
                 }
         }
+        foreach (var region in row?.Found?.Regions ?? [])
+            Mark(region.ToRect(w, h), region.ShowsOn, region.Side switch { ChangeSide.LeftOnly => Red, ChangeSide.RightOnly => Blue, _ => Both }, false);
+        var places = row?.Found?.Places ?? [];
+        Rect chosen = Rect.Empty;
+        if (_place >= 0 && _place < places.Count)
+        {
+            var place = places[_place];
+            chosen = place.ToRect(w, h);
+            Mark(chosen, place.ShowsOn, place switch { { OnBoth: false, OnRight: false } => Red, { OnBoth: false, OnLeft: false } => Blue, _ => Both }, true);
+        }
         _counts.Text = row?.Found is not { } found ? "" : string.Format(t["cmp.counts"],
             _place >= 0 ? (_place + 1).ToString() : "–", places.Count, found.PlacesOnBoth,
-            found.CountOf(ChangeSide.LeftOnly), found.CountOf(ChangeSide.RightOnly), found.CountOf(ChangeSide.Both), found.ChangedFraction);
+            found.CountOf(ChangeSide.LeftOnly), found.CountOf(ChangeSide.RightOnly), found.CountOf(ChangeSide.Both), found.ChangedFraction, inkDiffers);
         if (chosen.IsEmpty) return;
         _scroll.UpdateLayout();
         _scroll.ScrollToVerticalOffset(chosen.Y * _zoom.ScaleY - _scroll.ViewportHeight / 3);
