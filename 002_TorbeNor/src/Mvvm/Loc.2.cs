@@ -685,7 +685,7 @@ public sealed partial class Loc
         ["lic.req.pending"] = ("Request {0} was sent and is waiting for an answer.", "ส่งคำขอ {0} แล้ว กำลังรอการตอบกลับ"),
         ["lic.req.already"] = ("You already sent request {0}. Press Check to see whether it's been answered.", "คุณส่งคำขอ {0} ไปแล้ว กดตรวจสอบเพื่อดูว่ามีการตอบกลับหรือยัง"),
         ["lic.req.sent2"] = ("Request sent. Your reference is {0}. Press Check later to see whether your licence has arrived.", "ส่งคำขอแล้ว เลขอ้างอิงของคุณคือ {0} กดตรวจสอบภายหลังเพื่อดูว่าใบอนุญาตมาถึงหรือยัง"),
-        ["lic.req.copied2"] = ("The request is copied (reference {0}). Paste it into an e-mail to us.", "คัดลอกคำขอแล้ว (เลขอ้างอิง {0}) วางลงในอีเมลแล้วส่งถึงเรา"),
+        ["lic.req.copied2"] = ("The request is copied (reference {0}). Paste it into an e-mail to {1}.", "คัดลอกคำขอแล้ว (เลขอ้างอิง {0}) วางลงในอีเมลแล้วส่งถึง {1}"),
         ["lic.req.bademail"] = ("That e-mail address doesn't look right.", "อีเมลนี้ดูไม่ถูกต้อง"),
         ["lic.req.noname"] = ("Enter your name, or a company name.", "ใส่ชื่อของคุณ หรือชื่อบริษัท"),
         ["lic.req.notyet"] = ("No answer yet. Check again later.", "ยังไม่มีการตอบกลับ ลองตรวจสอบอีกครั้งภายหลัง"),

@@ -252,7 +252,7 @@ public partial class ActivateDialog : FluentWindow
             // Not sent: keep the reference (save first, the clipboard may fail) and copy the request so it can be sent by hand.
             AppSettings.Current.Save();
             try { System.Windows.Clipboard.SetText(LicenseRequestService.BuildIssueBody(reference, CurrentBuyer(name, email))); } catch { /* clipboard busy/blocked — the recipient can still type it */ }
-            ReqStatus.Text = string.Format(Loc.Instance["lic.req.copied2"], reference);
+            ReqStatus.Text = string.Format(Loc.Instance["lic.req.copied2"], reference, SellerInfo.SalesEmail);
         }
         LockHeight();
     }
@@ -306,7 +306,7 @@ public partial class ActivateDialog : FluentWindow
         AppSettings.Current.Save();
         try { System.Windows.Clipboard.SetText(LicenseRequestService.BuildIssueBody(reference, CurrentBuyer(name, email))); }
         catch { /* clipboard busy/blocked — the recipient can still type the two lines */ }
-        ReqStatus.Text = string.Format(Loc.Instance["lic.req.copied2"], reference);
+        ReqStatus.Text = string.Format(Loc.Instance["lic.req.copied2"], reference, SellerInfo.SalesEmail);
     }
 
     /// <summary>One manual check whether the pending request was answered: a licence gets activated,
@@ -488,7 +488,7 @@ public partial class ActivateDialog : FluentWindow
         await ReportLifecycle("refund", releasedHash);
         ClearPendingRef();
         RefreshState(); RefreshRequestUi();
-        SoldadexDialog.Info(Loc.Instance["lic.title"], string.Format(Loc.Instance["lic.refund.done"], refundRef, "support@pdfvendor.example"));
+        SoldadexDialog.Info(Loc.Instance["lic.title"], string.Format(Loc.Instance["lic.refund.done"], refundRef, SellerInfo.SupportEmail));
     }
 
     private void ChangeKey_Click(object sender, RoutedEventArgs e)
