@@ -197,8 +197,8 @@ public partial class MainWindow : FluentWindow
             ? Loc.Instance["sd.edge.none"]
             : string.Format(Loc.Instance[session.Mode switch
             {
-                "page" => "sd.edge.page",
-                "crop" => "sd.edge.crop",
+                StampLayout.Page => "sd.edge.page",
+                StampLayout.Crop => "sd.edge.crop",
                 _ => "sd.edge.fit",
             }], Mm(area.Width), Mm(area.Height));
     }
@@ -444,9 +444,9 @@ public partial class MainWindow : FluentWindow
             Group = group,
             CollectionPath = def.CollectionPath,
             Id = def.Id,
-            Mode = def.Layout?.Mode ?? "fit",
+            Mode = def.Layout?.Mode ?? StampLayout.Fit,
             MarginMm = def.Layout?.MarginMm ?? 0,
-            Crop = def.Layout?.Mode == "crop" ? new Rect(dx, dy, pageW, pageH) : null,
+            Crop = def.Layout?.Mode == StampLayout.Crop ? new Rect(dx, dy, pageW, pageH) : null,
         };
         OpenStampDesignTab(session, canvasW, canvasH, items);
     }

@@ -27,7 +27,7 @@ public static class IncrementalAnnotService
     /// One annotation to write: <paramref name="Data"/> is saved whole; <paramref name="Shape"/>
     /// is what is drawn and placed (the data with any turn written into its points);
     /// <paramref name="Glyphs"/> a free-text box's lettering as path operators in Base units;
-    /// <paramref name="Extra"/> more raw entries (a measurement's /IT and /Measure).
+    /// <paramref name="Extra"/> more raw entries (a measurement's /IT, /Measure and /Subj).
     /// </summary>
     public sealed record Annot(AnnotationData Data, AnnotationData Shape, string? Glyphs = null,
         string Extra = "", PictureEmit? Picture = null);

@@ -57,7 +57,9 @@ public static class PdfMarkupWriter
             picture = PdfPictureForm.IsPdf(path)
                 ? (ref int next, Action<int, string> emit) => PdfPictureForm.EmitForm(ref next, emit, path)
                 : Png(File.ReadAllBytes(path));
-        string extra = (MeasureKeys.Intent(a) is { } it ? "/IT " + it + " " : "") + (MeasureKeys.Raw(a) ?? "");
+        // A measurement names what it measures in its subject line, unless one came with it.
+        string extra = (MeasureKeys.Intent(a) is { } it ? "/IT " + it + " " : "") + (MeasureKeys.Raw(a) ?? "")
+            + (a.ForeignSubject.Length == 0 && MeasureKeys.Subject(a) is { } subject ? "/Subj (" + subject + ") " : "");
         return new IncrementalAnnotService.Annot(data, shape, glyphs, extra, picture);
     }
 

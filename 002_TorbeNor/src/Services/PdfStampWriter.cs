@@ -273,9 +273,9 @@ public static class PdfStampWriter
         System.Windows.Rect box;
         switch (mode)
         {
-            case "page":
+            case StampLayout.Page:
                 return pageBox;
-            case "crop":
+            case StampLayout.Crop:
                 box = System.Windows.Rect.Intersect(crop, pageBox);
                 if (!box.IsEmpty) return box;
                 break;

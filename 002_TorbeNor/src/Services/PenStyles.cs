@@ -135,9 +135,8 @@ public static class PenStyles
 
             double w = (s - SlowSpeed) / (FastSpeed - SlowSpeed);
             w = w < 0 ? 0 : (w > 1 ? 1 : w);
-            // These are MaxPressure and MaxPressure minus MinPressure as floats; e.g. w 0.5 gives
-            // 0.55.
-            double pressure = 0.949999988079071 - (0.7999999523162842 * w);
+            // e.g. w 0.5 gives 0.55.
+            double pressure = MaxPressure - (MaxPressure - MinPressure) * w;
             pressures[i] = (float)pressure;
         }
         return pressures;

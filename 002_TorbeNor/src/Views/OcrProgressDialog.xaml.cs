@@ -200,16 +200,7 @@ public partial class OcrProgressDialog : Wpf.Ui.Controls.FluentWindow
                         {
                             try
                             {
-                                string ans = await AiService.ReadImageAsync(png,
-                                    "What language is the printed text on this page mostly in? " +
-                                    "Answer with exactly one word from this list and nothing else: " +
-                                    "Thai, English, Chinese, Japanese, Korean, Vietnamese, French, German, " +
-                                    "Spanish, Italian, Portuguese, Indonesian, Malay, Russian, Ukrainian, " +
-                                    "Arabic, Hindi, Greek, Tamil, Telugu, Kannada, Lao, Khmer, Burmese, Other. " +
-                                    "Thai and Lao look alike, so compare the letters on the page with both alphabets before choosing: " +
-                                    "Thai letters look like ก ข ค ง จ ช ซ ญ ด ต ถ ท น บ ป พ ฟ ม ย ร ล ว ส ห อ; " +
-                                    "Lao letters look like ກ ຂ ຄ ງ ຈ ຊ ຍ ດ ຕ ຖ ທ ນ ບ ປ ພ ຟ ມ ຢ ຣ ລ ວ ສ ຫ ອ (rounder, and Lao often has ໍ and ຽ). " +
-                                    "Khmer has stacked subscript consonants; Burmese is made of circles.",
+                                string ans = await AiService.ReadImageAsync(png, OcrLanguages.NamePrompt,
                                     _cts.Token);
                                 return ans;                             // parsed by DetectLanguage
                             }
