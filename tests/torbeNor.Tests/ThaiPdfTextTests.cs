@@ -58,6 +58,30 @@ public sealed class ThaiPdfTextTests
     }
 
     [Fact]
+    public void TheSubsetCopiesOfAFontJoinIntoOneFaceThatDrawsWhatEachCopyDraws()
+    {
+        var face = SubsetFont.Face.Read(CidFontEmbedder.FontBytes!)!;
+        // A copy as another program embeds a subset: the outlines of the glyphs it used, its character map kept.
+        byte[] Copy(string text)
+        {
+            var kept = SubsetFont.Face.Read(SubsetFont.KeepGlyphs(face, ThaiShaper.Shape(face.Data, text)!.Value.Glyphs.Select(g => g.GlyphId).ToHashSet()))!;
+            var tables = new SortedDictionary<string, byte[]>(kept.Tables.Keys.ToDictionary(t => t, t => kept.Table(t)!), StringComparer.Ordinal);
+            foreach (var tag in new[] { "cmap", "name", "OS/2", "post" })
+                if (face.Table(tag) is { } table) tables[tag] = table;
+            return SubsetFont.Write(tables);
+        }
+        static bool Draws(byte[] font, string text) => SubsetFont.Face.Read(font) is { } f
+            && ThaiShaper.Shape(font, text) is { } shaped && shaped.Glyphs.All(g => f.GlyphLength(g.GlyphId) > 0);
+
+        var (first, second) = (Copy("น้ำใส"), Copy("สวัสดีครับ"));
+        Assert.False(Draws(first, "สวัสดีครับ"));
+        Assert.False(Draws(second, "น้ำใส"));
+        var joined = SubsetFont.Join("Thai", false, false, [first, second]);
+        Assert.NotNull(joined);
+        Assert.True(Draws(joined, "น้ำใส") && Draws(joined, "สวัสดีครับ"));
+    }
+
+    [Fact]
     public void AFontWhoseLicenceForbidsEmbeddingIsRefused()
     {
         var font = CidFontEmbedder.FontBytes!;

@@ -1,11 +1,15 @@
+using System.IO;
 using System.Text.RegularExpressions;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
 
 namespace TorbeNor.Services;
 
 /// <summary>
-/// The faces text is written in when the editor rewrites a document's text: the installed face of
-/// the family the text was set in, else - for Thai, which most Latin faces cannot draw - a Thai
-/// face beside it. Faces are read once and kept for the session.
+/// The faces text is written in when the editor rewrites a document's text: the file's own face
+/// of a font it embeds, else the installed face of the family the text was set in, else - for
+/// Thai, which most Latin faces cannot draw - a Thai face beside it. Faces are read once and kept
+/// for the session.
 /// ฟอนต์ที่ใช้เขียนข้อความลงในเอกสาร และฟอนต์ไทยที่ใช้คู่กัน
 /// </summary>
 public static partial class DocumentFontCache
@@ -14,6 +18,13 @@ public static partial class DocumentFontCache
     public sealed record WriteFace(string Family, byte[] Face);
 
     private static readonly Dictionary<(string Family, bool Bold, bool Italic), WriteFace?> Faces = new();
+
+    /// <summary>The TrueType programs the opened files embed, by font name without its subset tag:
+    /// a copy for each subset of the font a file carries.</summary>
+    private static readonly Dictionary<string, List<byte[]>> Carried = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Each carried font's copies joined into one face; null where they cannot be.</summary>
+    private static readonly Dictionary<string, WriteFace?> CarriedFaces = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The family Thai is shaped and written in when the text's own family has no Thai.</summary>
     public static string ShapingFamily => ThaiFace(false)?.Family ?? PdfFontSetup.ThaiFallbacks[0];
@@ -25,12 +36,14 @@ public static partial class DocumentFontCache
     public static bool CanDraw(byte[] face, char c) => SubsetFont.Face.Read(face) is { } f && f.Map.ContainsKey(c);
 
     /// <summary>
-    /// The face that writes <paramref name="text"/> in the style: the style's own family when it is
-    /// installed, may be embedded and draws every letter; else the Thai face for Thai text; else the
+    /// The face that writes <paramref name="text"/> in the style: the file's own face of the font
+    /// when it draws every letter; else the style's own family when it is installed, may be
+    /// embedded and draws every letter; else the Thai face for Thai text; else the
     /// own family as far as it goes. Null when no face is to be had.
     /// </summary>
     public static WriteFace? ResolveWriteFace(PdfTextStyle style, string text)
     {
+        if (CarriedFace(style) is { } carried && Covers(carried.Face, text)) return carried;
         var own = Installed(FamilyOf(style), style.Bold, style.Italic);
         if (own != null && Covers(own.Face, text)) return own;
         if (HasThai(text) && ThaiFace(style.Bold) is { } thai && Covers(thai.Face, text)) return thai;
@@ -75,6 +88,59 @@ public static partial class DocumentFontCache
         if (name.Length == 0 || PdfFontSetup.FontFile(name, false, false) != null) return name;
         var spaced = SpacedName().Replace(name, " ");
         return PdfFontSetup.FontFile(spaced, false, false) != null ? spaced : name;
+    }
+
+    /// <summary>
+    /// Keeps the TrueType programs <paramref name="pdf"/> embeds, so text rewritten in one of its
+    /// fonts can be written in the file's own face.
+    /// </summary>
+    public static void Keep(byte[] pdf)
+    {
+        try
+        {
+            using var doc = PdfReader.Open(new MemoryStream(pdf, false), PdfDocumentOpenMode.Import);
+            foreach (var font in doc.Internals.GetAllObjects().OfType<PdfDictionary>())
+            {
+                if (font.Elements.GetName("/Type") != "/Font" || FontCensus.Describe(font) is not { Embedded: true } described
+                    || ProgramOf(font) is not { Length: > 0 } ttf) continue;
+                lock (Faces)
+                {
+                    if (!Carried.TryGetValue(described.Name, out var copies)) Carried[described.Name] = copies = [];
+                    if (copies.Any(c => c.AsSpan().SequenceEqual(ttf))) continue;
+                    copies.Add(ttf);
+                    CarriedFaces.Remove(described.Name);
+                }
+            }
+        }
+        // A file whose fonts cannot be read opens all the same.
+        catch { }
+    }
+
+    /// <summary>A font's TrueType program (its descriptor's /FontFile2, a composite font's in its
+    /// descendant's), decoded; null when it carries none.</summary>
+    private static byte[]? ProgramOf(PdfDictionary font)
+    {
+        var leaf = font.Elements.GetArray("/DescendantFonts") is { Elements.Count: > 0 } descendants
+            && descendants.Elements.GetDictionary(0) is { } cid ? cid : font;
+        return leaf.Elements.GetDictionary("/FontDescriptor")?.Elements.GetDictionary("/FontFile2")?.Stream?.UnfilteredValue;
+    }
+
+    /// <summary>
+    /// The file's own face for text set in a font it embeds (<see cref="PdfTextStyle.EmbeddedFont"/>):
+    /// the copies kept of the font joined into one (<see cref="SubsetFont.Join"/>). Null when none
+    /// was kept or they cannot be joined.
+    /// </summary>
+    private static WriteFace? CarriedFace(PdfTextStyle style)
+    {
+        if (style.EmbeddedFont is null) return null;
+        string name = Regex.Replace(style.FontName ?? "", @"^[A-Z]{6}\+", "");
+        lock (Faces)
+        {
+            if (CarriedFaces.TryGetValue(name, out var joined)) return joined;
+            if (!Carried.TryGetValue(name, out var copies)) return null;
+            var family = FamilyOf(style);
+            return CarriedFaces[name] = SubsetFont.Join(family, style.Bold, style.Italic, copies) is { } face ? new WriteFace(family, face) : null;
+        }
     }
 
     private static WriteFace? Installed(string family, bool bold, bool italic)

@@ -45,9 +45,10 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
 
     /// <summary>
     /// The slow part of opening, for any thread: the comments read (pictures of stamps made again),
-    /// the page content without them, and the renderer loaded. An encrypted file keeps its comments
-    /// in its pages, where they are drawn but not edited; one locked with a password is drawn with
-    /// <paramref name="password"/>, and without the right one throws PDFium's password error.
+    /// the page content without them, the renderer loaded and the fonts the file embeds kept. An
+    /// encrypted file keeps its comments in its pages, where they are drawn but not edited; one
+    /// locked with a password is drawn with <paramref name="password"/>, and without the right one
+    /// throws PDFium's password error.
     /// </summary>
     public static Prepared Prepare(byte[] file, string? password = null)
     {
@@ -78,6 +79,8 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
             renderer.Dispose();
             throw new InvalidDataException(Loc.Instance["doc.notpdf"]);
         }
+        // The fonts the file embeds are kept, so its text can be rewritten in its own faces.
+        DocumentFontCache.Keep(working);
         return new Prepared(file, working, marks, renderer, MissingFonts(working));
     }
 
