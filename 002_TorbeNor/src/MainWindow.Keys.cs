@@ -20,9 +20,9 @@ public partial class MainWindow
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         var focused = Keyboard.FocusedElement as DependencyObject;
-        if (e.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftShift or Key.RightShift) ShowConnPoints();
         // F3 goes on through the hits while the search box is being typed in.
         if ((focused is TextBoxBase && !(e.Key == Key.F3 && focused == SearchBox)) || IsInside(focused, _fillBox) || BookmarksPanelHasKey(e)) return;
+        if (e.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftShift or Key.RightShift) ShowConnPoints();
         bool thumbs = IsInside(focused, ThumbList);
         if (thumbs && e.Key is Key.Enter or Key.Escape or Key.Delete or Key.A or Key.Tab) return;
         e.Handled = Shortcut(e.Key, Keyboard.Modifiers, thumbs, focused);
@@ -90,6 +90,7 @@ public partial class MainWindow
                 ShowConnPoints();
                 return true;
             case Key.Delete when none && _selectedAnn != null: DeleteSelection(); return true;
+            case Key.Delete or Key.Back when none && _selPick != null: DeletePick(); return true;
             case Key.Left or Key.Right or Key.Up or Key.Down when (none || shift || ctrl) && _selectedAnn != null
                 && !IsInside(focused, LeftPanel) && !IsInside(focused, PropsPanel):
                 NudgeSelection(key, mods);
@@ -123,6 +124,7 @@ public partial class MainWindow
                 LoupeBtn.IsChecked = false;
                 ToggleLoupe(LoupeBtn, e);
                 return true;
+            case Key.Escape when _selPick != null: DropPick(); return true;
             case Key.Escape when _selectedAnn != null || HasTextSelection:
                 SelectAnnotation(null);
                 ClearTextSelection();
@@ -146,7 +148,7 @@ public partial class MainWindow
             SelectAnnotation(all.FirstOrDefault(), page);
             foreach (var a in all.Skip(1)) ToggleInSelection(a, page);
         }
-        else if (OverlayOf(page) is { } overlay && page.Owner.Renderer.GetChars(page.Index) is { Count: > 0 } chars)
+        else if (OverlayOf(page) is { } overlay && SelectableChars(page) is { Count: > 0 } chars)
         {
             ClearTextSelection();
             (_selCanvas, _selPage, _selFrom) = (overlay, page, 0);

@@ -68,6 +68,7 @@ public partial class MainWindow
         DataContext = _shell;
         Content = BuildLayout();
         WirePanels();
+        WireIdleTrim();
         _shell.PropertyChanged += Shell_PropertyChanged;
         Loaded += (_, _) =>
         {
@@ -82,6 +83,29 @@ public partial class MainWindow
             ReopenAfterUpdate();
         };
         if (Application.Current != null) Application.Current.SessionEnding += (_, _) => _sessionEnding = true;
+    }
+
+    /// <summary>
+    /// Memory handed back to Windows while the program is idle: at once when the window is
+    /// minimised (<see cref="EmptyWorkingSet"/>), and after a minute with another program in front
+    /// (<see cref="_idleTrim"/>, <see cref="MemoryTrim.ReleaseToSystem"/>); coming back stops the wait.
+    /// </summary>
+    private void WireIdleTrim()
+    {
+        _idleTrim = new DispatcherTimer(DispatcherPriority.ApplicationIdle) { Interval = TimeSpan.FromMinutes(1) };
+        _idleTrim.Tick += (_, _) =>
+        {
+            _idleTrim?.Stop();
+            MemoryTrim.ReleaseToSystem();
+        };
+        Deactivated += (_, _) => _idleTrim?.Start();
+        Activated += (_, _) => _idleTrim?.Stop();
+        StateChanged += (_, _) =>
+        {
+            if (WindowState != WindowState.Minimized) return;
+            using var self = System.Diagnostics.Process.GetCurrentProcess();
+            EmptyWorkingSet(self.Handle);
+        };
     }
 
     /// <summary>Opens again, once, the documents that were open when an update closed the program.</summary>
@@ -129,17 +153,23 @@ public partial class MainWindow
         EndFormWork();
         try
         {
-            if (_wiredDoc != null) _wiredDoc.PropertyChanged -= Doc_PropertyChanged;
+            if (_wiredDoc != null)
+            {
+                _wiredDoc.PropertyChanged -= Doc_PropertyChanged;
+                _wiredDoc.RedactionMarked -= PreviewRedaction;
+            }
             _wiredDoc = doc;
             if (doc != null)
             {
                 doc.PropertyChanged += Doc_PropertyChanged;
+                doc.RedactionMarked += PreviewRedaction;
                 doc.Viewport = new Size(PagesList.ActualWidth, PagesList.ActualHeight);
                 doc.DpiScale = VisualTreeHelper.GetDpi(this).PixelsPerDip;
             }
             _selectedAnn = null;
             _selectedAnnPage = null;
             _extraSel.Clear();
+            DropPick();
             _copyText = "";
             _markPage = null;
             PagesList.ItemsSource = doc?.Pages;
@@ -160,6 +190,10 @@ public partial class MainWindow
     {
         if (e.PropertyName == nameof(DocumentViewModel.CurrentPage) && Doc != null)
             StatusPageBox.Text = PageBox.Text = Doc.CurrentPage.ToString();
+        // Picked page content is let go when the page content changes or the Edit tab's tool is put down.
+        if (sender == _selRunPage?.Owner && (e.PropertyName == nameof(DocumentViewModel.WorkingBytesSnapshot)
+            || (e.PropertyName == nameof(DocumentViewModel.ActiveTool) && _selRunPage.Owner.ActiveTool != ToolMode.EditText)))
+            DropPick();
     }
 
     // ---- closing / ปิดหน้าต่าง ----
@@ -241,14 +275,32 @@ public partial class MainWindow
     private void ScrollToPage(int index)
     {
         if (Doc == null || index < 0 || index >= Doc.Pages.Count) return;
-        var page = Doc.Pages[index];
         Doc.CurrentPage = index + 1;
-        PagesList.ScrollIntoView(page);
-        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
+        PagesList.ScrollIntoView(Doc.Pages[index]);
+        // Until the page stands at the top, the scrolling on the way makes no other page the current one.
+        (_navTarget, _navSettleTries, _suppressScrollTracking) = (index, 3, true);
+        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, SettleNavigation);
+    }
+
+    /// <summary>
+    /// Once the pages are laid out, brings the page gone to (<see cref="_navTarget"/>) up to the top
+    /// of the view; a page not laid out yet is brought into view and waited for again, a few times.
+    /// </summary>
+    private void SettleNavigation()
+    {
+        if (Doc is { } doc && _navTarget < doc.Pages.Count && PagesSv is { } sv)
         {
-            if (PagesSv is { } sv && PagesList.ItemContainerGenerator.ContainerFromItem(page) is FrameworkElement container)
+            var page = doc.Pages[_navTarget];
+            if (PagesList.ItemContainerGenerator.ContainerFromItem(page) is FrameworkElement container)
                 sv.ScrollToVerticalOffset(Math.Max(0, sv.VerticalOffset + BoundsIn(container, sv).Top));
-        });
+            else if (--_navSettleTries > 0)
+            {
+                PagesList.ScrollIntoView(page);
+                Dispatcher.BeginInvoke(DispatcherPriority.Loaded, SettleNavigation);
+                return;
+            }
+        }
+        _suppressScrollTracking = false;
     }
 
     /// <summary>

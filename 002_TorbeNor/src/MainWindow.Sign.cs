@@ -4,9 +4,11 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
+using System.Windows.Threading;
 using Microsoft.Win32;
 using TorbeNor.Models;
 using TorbeNor.Mvvm;
@@ -94,6 +96,8 @@ public partial class MainWindow
         if (SignIntoField(cert)) return;
         _placingSignature = true;
         doc.Status = Loc.Instance["sign.place"];
+        MakeSignGhost(cert);
+        PagesList.PreviewMouseMove += SignGhost_Move;
         PagesList.PreviewMouseLeftButtonDown += SignPlace_Down;
         PagesList.PreviewMouseLeftButtonUp += SignPlace_Up;
         PreviewKeyDown += SignPlace_Key;
@@ -104,6 +108,9 @@ public partial class MainWindow
     {
         if (_signPreviewAnn is { } preview) _signPreviewPage?.Annotations.Remove(preview);
         (_signPreviewAnn, _signPreviewPage) = (null, null);
+        _signGhostCanvas?.Children.Remove(_signGhost);
+        (_signGhost, _signGhostCanvas) = (null, null);
+        PagesList.PreviewMouseMove -= SignGhost_Move;
         _placingSignature = false;
         _signDrag = null;
         _pendingSignCert = null;
@@ -162,7 +169,41 @@ public partial class MainWindow
         };
         _signPreviewPage = drag.Page;
         drag.Page.Annotations.Add(_signPreviewAnn);
+        PutSignGhost(drag.Canvas, new Rect(x, y, w, h));
         if (Doc != null) Doc.Status = Loc.Instance["sign.preview"];
+    }
+
+    /// <summary>
+    /// The signature as it will look (its pictures and text, <see cref="SigningService.AppearanceOf"/>),
+    /// drawn once: a ghost of it follows the pointer over the pages at the size a click gives, and
+    /// stands in the preview's box once the box is drawn.
+    /// </summary>
+    private void MakeSignGhost(X509Certificate2 cert)
+    {
+        if (_pendingSignInfo is not { Visible: { } placement } info) return;
+        double w = SignatureClickWidth, h = w * SigningService.AppearanceAspect;
+        var picture = SignAppearance.RenderBitmap((int)(w * 2), (int)(h * 2), SigningService.AppearanceOf(cert, info, placement));
+        _signGhost = new Image { Source = picture, Width = w, Height = h, Opacity = 0.6, Stretch = Stretch.Fill, IsHitTestVisible = false };
+    }
+
+    /// <summary>Until a box is drawn the ghost follows the pointer onto the page under it, where a click would put the signature.</summary>
+    private void SignGhost_Move(object sender, MouseEventArgs e)
+    {
+        if (_signDrag != null || _signPreviewAnn != null || PageCanvasUnder(e.OriginalSource as DependencyObject) is not { } hit) return;
+        PutSignGhost(hit.Canvas, new Rect(e.GetPosition(hit.Canvas), new Size(SignatureClickWidth, SignatureClickWidth * SigningService.AppearanceAspect)));
+    }
+
+    private void PutSignGhost(Canvas canvas, Rect box)
+    {
+        if (_signGhost is not { } ghost) return;
+        if (canvas != _signGhostCanvas)
+        {
+            _signGhostCanvas?.Children.Remove(ghost);
+            (_signGhostCanvas = canvas).Children.Add(ghost);
+        }
+        Canvas.SetLeft(ghost, box.X);
+        Canvas.SetTop(ghost, box.Y);
+        (ghost.Width, ghost.Height) = (box.Width, box.Height);
     }
 
     /// <summary>The page canvas (its DataContext the page) that an element under the pointer sits in; none inside a note's popup.</summary>
@@ -309,8 +350,9 @@ public partial class MainWindow
 
     /// <summary>
     /// Checks the document's signatures again and keeps them, with its signing route, on the
-    /// document: the marks on the pages and the bars above them show from these. The file as
-    /// saved is checked, since a signature covers its bytes, not edits not yet saved.
+    /// document: the marks on the pages (<see cref="SignatureBadgeLayer"/>) and the bars above them
+    /// show from these. The file as saved is checked, since a signature covers its bytes, not edits
+    /// not yet saved; whether a signer's certificate was revoked is asked online meanwhile.
     /// </summary>
     private void RefreshSignatureMarks()
     {
@@ -319,8 +361,66 @@ public partial class MainWindow
         byte[]? bytes = File.Exists(doc.FilePath) ? File.ReadAllBytes(doc.FilePath) : doc.WorkingBytesSnapshot;
         var found = bytes == null ? [] : SignatureValidator.Validate(bytes);
         doc.Signatures.Clear();
-        foreach (var s in found) doc.Signatures.Add(s);
+        foreach (var s in found)
+        {
+            doc.Signatures.Add(s);
+            _ = SignatureValidator.CheckRevocation(s);
+        }
         doc.Route = bytes == null ? null : SigningRouteStore.Read(bytes);
+    }
+
+    /// <summary>
+    /// The pointer is on a signature's widget (<paramref name="over"/>), or off them all (null):
+    /// after a short rest its card opens at the pointer; a change of signature closes it.
+    /// </summary>
+    private void HoverSignature(FrameworkElement? page, SignatureInfo? over)
+    {
+        if (ReferenceEquals(over, _hotSig)) return;
+        _sigCardDelay?.Stop();
+        if (_sigCard != null) _sigCard.IsOpen = false;
+        _hotSig = over;
+        if (over == null || page == null) return;
+        if (_sigCardDelay == null)
+        {
+            _sigCardDelay = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(600) };
+            _sigCardDelay.Tick += (_, _) => OpenSignatureCard();
+        }
+        _sigCardDelay.Tag = page;
+        _sigCardDelay.Start();
+    }
+
+    /// <summary>
+    /// A signature's card, in its standing's colours (<see cref="SignatureBadge.WashFor"/>): who
+    /// signed and its standing, the signer's identity and the timestamp each marked by whether it
+    /// holds, what changed since, and when it was checked.
+    /// </summary>
+    private void OpenSignatureCard()
+    {
+        _sigCardDelay?.Stop();
+        if (_hotSig is not { } s || _sigCardDelay?.Tag is not FrameworkElement { IsMouseOver: true } page) return;
+        if (_sigCard == null)
+        {
+            _sigCardBody = new Border { Padding = new Thickness(10, 8, 10, 8), CornerRadius = new CornerRadius(6), BorderThickness = new Thickness(1), MaxWidth = 380 };
+            _sigCard = new Popup { Child = _sigCardBody, Placement = PlacementMode.Mouse, AllowsTransparency = true };
+        }
+        var (wash, ink) = SignatureBadge.WashFor(s.Status);
+        var lines = new StackPanel();
+        System.Windows.Documents.TextElement.SetForeground(lines, new SolidColorBrush(ink));
+        void Line(string? text, double opacity = 1)
+        {
+            if (!string.IsNullOrWhiteSpace(text)) lines.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Opacity = opacity });
+        }
+        lines.Children.Add(new TextBlock { Text = s.ToString(), FontWeight = FontWeights.SemiBold });
+        Line(s.StatusText);
+        Line((s.IdentityEstablished ? "✓ " : "⚠ ") + s.IdentityText);
+        if (s.TimestampText is { } stamp) Line((s.TimestampTrusted ? "✓ " : "⚠ ") + stamp);
+        Line(s.AfterNote);
+        Line(string.Format(Loc.Instance["sig.checkedat"], s.CheckedAt.ToString("t")), 0.7);
+        _sigCardBody!.Background = new SolidColorBrush(wash);
+        _sigCardBody.BorderBrush = new SolidColorBrush(SignatureBadge.For(s.Status).Color);
+        _sigCardBody.Child = lines;
+        _sigCard.PlacementTarget = page;
+        _sigCard.IsOpen = true;
     }
 
     // ---- the signing route / ลำดับผู้ลงนาม ----

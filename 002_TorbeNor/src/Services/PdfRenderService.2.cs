@@ -442,9 +442,9 @@ public sealed partial class PdfRenderService : IDisposable
             if (localTop is { Item1: var ctrlKind } && ctrlKind != ContentKind.Text)
                 return PickOf(index, localBoxes!, localTop.Value);
 
-            // Reaching here with a hit means the top object is Text, and the native search is told
-            // to look past it.
-            bool ctrlTextExcluded = localTop is not null; // top is Text and Text is not allowed
+            // Reaching here with a hit means the top object is Text: the native search finds its
+            // run, unless Text is not allowed.
+            bool ctrlTextExcluded = allow is not null && !allow(ContentKind.Text); // top is Text and Text is not allowed
 
             PageSpace? sp = raw;
             // The identity case passes page-point coordinates and page height straight to pdfium;
@@ -685,7 +685,7 @@ public sealed partial class PdfRenderService : IDisposable
                 _baseSizes[index].Height / PointToDip);
             // Keeps at most four pages of boxes, evicting the page furthest from the one being
             // read, so nearby pages stay cached while scrolling.
-            while (_boxes.Count >= 4)
+            while (_boxes.Count >= MaxBoxedPages)
                 _boxes.TryRemove(_boxes.Keys.OrderByDescending(k => Math.Abs(k - index)).First(), out _);
             _boxes[index] = box;
             return box;
