@@ -226,6 +226,10 @@ public sealed class SigningTests
             using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
             store.Remove(ca);
+            // .NET keeps a copy of each revocation list it read (PEM) under the user's profile on Linux: it goes too.
+            string cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dotnet", "corefx", "cryptography", "crls");
+            foreach (var copy in Directory.Exists(cache) ? Directory.GetFiles(cache) : [])
+                if (File.ReadAllText(copy).Contains(Convert.ToBase64String(crl)[..48])) File.Delete(copy);
         }
     }
 }
