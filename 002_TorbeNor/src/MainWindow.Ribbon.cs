@@ -10,7 +10,6 @@ namespace TorbeNor;
 /// The ribbon's buttons: <c>InitializeComponent</c> makes them without a caption and keeps them
 /// nowhere but in <see cref="_clicks"/>; here each is captioned and put in the tab it is made
 /// under, tab by tab in the order they are made.
-/// ปุ่มของริบบอน — ใส่ชื่อปุ่มและวางในแท็บตามลำดับที่สร้าง
 /// </summary>
 public partial class MainWindow
 {
@@ -37,10 +36,12 @@ public partial class MainWindow
             (nameof(Menu_SplitPdf), "rb.split"), (nameof(Menu_Batch), "batch.title"), (nameof(Ocr_Run), "rb.ocr"), (nameof(Menu_BookScan), "book.title"),
             (nameof(Menu_Compare), "cmp.title"), (nameof(Menu_DocInfo), "di.title"), (nameof(Menu_Fonts), "fd.title")]),
         ("mw.tab.comment", [(nameof(HlText_Click), "rb.highlight"), (nameof(HlArea_Click), "hl.area"), (nameof(HlFree_Click), "ctx.hlfree"),
-            (nameof(MarkupToggle_Click), "rb.underline"), (nameof(MarkupToggle_Click), "rb.strike"), (nameof(MarkupToggle_Click), "rb.select"),
-            (nameof(MarkupToggle_Click), "rb.oval"), (nameof(MarkupToggle_Click), "rb.cloud"), (nameof(MarkupToggle_Click), "rb.line"),
-            (nameof(MarkupToggle_Click), "rb.polyline"), (nameof(MarkupToggle_Click), "rb.connector"), (nameof(MarkupToggle_Click), "rb.text"),
-            (nameof(MarkupToggle_Click), "rb.callout"), (nameof(MarkupToggle_Click), "rb.erase"), (nameof(Comment_Picture), "rb.picture"),
+            (nameof(MarkupToggle_Click), AnnotationNames.KeyOf(ToolMode.Underline)), (nameof(MarkupToggle_Click), AnnotationNames.KeyOf(ToolMode.Strikethrough)),
+            (nameof(MarkupToggle_Click), AnnotationNames.KeyOf(ToolMode.SelectComments)), (nameof(MarkupToggle_Click), AnnotationNames.KeyOf(ToolMode.Ellipse)),
+            (nameof(MarkupToggle_Click), AnnotationNames.KeyOf(ToolMode.Cloud)), (nameof(MarkupToggle_Click), AnnotationNames.KeyOf(ToolMode.Line)),
+            (nameof(MarkupToggle_Click), AnnotationNames.KeyOf(ToolMode.Polyline)), (nameof(MarkupToggle_Click), AnnotationNames.KeyOf(ToolMode.Connector)),
+            (nameof(MarkupToggle_Click), AnnotationNames.KeyOf(ToolMode.FreeText)), (nameof(MarkupToggle_Click), AnnotationNames.KeyOf(ToolMode.Callout)),
+            (nameof(MarkupToggle_Click), AnnotationNames.KeyOf(ToolMode.Erase)), (nameof(Comment_Picture), "rb.picture"),
             (nameof(Comment_Stamp), "stamp"), (nameof(Comment_SaveAsStamp), "ctx.saveasstamp"), (nameof(Comment_Align), "ctx.align"),
             (nameof(Comment_Arrange), "ctx.arrange"), (nameof(Comment_ExportXfdf), "rb.xfdfout"), (nameof(Comment_ImportXfdf), "rb.xfdfin"),
             (nameof(Comment_Summarize), "sum.heading"), (nameof(MoreColours_Click), "ctx.morecolours")]),
