@@ -9,7 +9,6 @@ namespace TorbeNor;
 
 /// <summary>
 /// What each command line the other parts start the program with leads to.
-/// แต่ละคำสั่งที่ส่วนอื่นส่งมาทำอะไร
 /// </summary>
 public partial class App
 {

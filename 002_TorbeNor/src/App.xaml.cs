@@ -10,7 +10,6 @@ namespace TorbeNor;
 /// The program's start: the language and theme from the settings, then what the command line
 /// asks (<see cref="StartCommand"/>) — the main window with files opened, combined or printed in,
 /// the Office add-in's options dialog, or its mail job.
-/// จุดเริ่มของโปรแกรม — ภาษาและธีมตามการตั้งค่า แล้วทำตามบรรทัดคำสั่ง
 /// </summary>
 public partial class App : Application
 {

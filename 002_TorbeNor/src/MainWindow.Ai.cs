@@ -16,7 +16,6 @@ namespace TorbeNor;
 /// <summary>
 /// The ribbon's OCR and AI commands: the searchable text layer, Markdown export, and the AI panel's
 /// summary, questions, translations, extraction and keywords.
-/// คำสั่ง OCR และ AI บนริบบอน
 /// </summary>
 public partial class MainWindow
 {

@@ -16,7 +16,6 @@ namespace TorbeNor;
 /// signing), each shown while the document in front calls for it; the picked thumbnails' bar, the
 /// left panel's row, the selection bar, the start screen's shortcuts and cards, and the status
 /// bar's first and last page.
-/// ปุ่มของแถบต่าง ๆ แบนเนอร์เหนือหน้าเอกสาร หน้าเริ่มต้น และแถบสถานะ
 /// </summary>
 public partial class MainWindow
 {

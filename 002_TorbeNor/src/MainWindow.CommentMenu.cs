@@ -21,7 +21,6 @@ namespace TorbeNor;
 /// What the page's right-click menu and the Comment tab do to comments: properties, colour,
 /// shape, copy, cut and paste, stacking, layers, alignment, replies, a note's words, pictures;
 /// the page's own items; the selected text copied or exported.
-/// คำสั่งของเมนูคลิกขวาและแท็บคอมเมนต์ที่ทำกับคอมเมนต์
 /// </summary>
 public partial class MainWindow
 {

@@ -23,7 +23,6 @@ namespace TorbeNor;
 /// off, Esc lets it go, a double click types over its words, the right click recolours, restyles
 /// or moves text to a layer. A press on an empty spot types new text there. Each change is one
 /// change of the page content.
-/// เลือกรูป เส้น และข้อความที่เป็นของหน้าในแท็บแก้ไข แล้วย้าย ย่อขยาย หมุน ลบ หรือเปลี่ยนสี
 /// </summary>
 public partial class MainWindow
 {

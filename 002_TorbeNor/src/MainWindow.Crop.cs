@@ -14,7 +14,6 @@ namespace TorbeNor;
 /// <summary>
 /// Cropping a picture, stamp or signature on the page: a box over it (a CropPreview comment, never
 /// saved) is sized to what is kept, then the page's right-click menu crops it or gives it up.
-/// ครอปรูปภาพ ตราประทับ หรือลายเซ็นบนหน้า
 /// </summary>
 public partial class MainWindow
 {

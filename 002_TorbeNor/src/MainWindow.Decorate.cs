@@ -11,7 +11,6 @@ namespace TorbeNor;
 
 /// <summary>
 /// Watermarks, headers, footers and page numbers; comparing two documents; compressing; PDF/A.
-/// ลายน้ำ หัวกระดาษ เลขหน้า การเทียบเอกสาร การบีบอัด และ PDF/A
 /// </summary>
 public partial class MainWindow
 {

@@ -14,7 +14,6 @@ namespace TorbeNor;
 
 /// <summary>
 /// Export to pictures, TIFF, text, Word, Excel and PowerPoint, and sending the document by e-mail.
-/// ส่งออกเป็นรูปภาพ TIFF ข้อความ Word Excel PowerPoint และส่งทางอีเมล
 /// </summary>
 public partial class MainWindow
 {

@@ -18,7 +18,6 @@ namespace TorbeNor;
 /// <summary>
 /// Opening files: dropped on the window, from the recent menu and the start screen's recent list
 /// (searched, shown four ways, each file's menu), and the start screen's tips.
-/// เปิดไฟล์ — ลากมาวาง รายการไฟล์ล่าสุด และเคล็ดลับบนหน้าเริ่มต้น
 /// </summary>
 public partial class MainWindow
 {

@@ -16,7 +16,6 @@ namespace TorbeNor;
 /// Finding text: Enter in the search box finds every place the text stands, goes to the first at
 /// or after the page in view and marks it; Enter again goes to the next (Shift+Enter the one
 /// before); the hits list beside the box goes to any of them; Escape clears the search.
-/// ค้นหาข้อความในเอกสาร
 /// </summary>
 public partial class MainWindow
 {

@@ -27,7 +27,6 @@ namespace TorbeNor;
 /// merged into filled copies. Form design: fields added with a tool, picked, moved, resized,
 /// copied, pasted, nudged and deleted, their properties in the properties panel, their place in
 /// the page's stack, the tab order clicked in, and leaving the design.
-/// แท็บฟอร์ม: กรอกช่องบนหน้า นำเข้า ส่งออก และรวมข้อมูลฟอร์ม ออกแบบช่อง ลำดับชั้นและลำดับ Tab ของช่อง
 /// </summary>
 public partial class MainWindow
 {

@@ -18,7 +18,6 @@ namespace TorbeNor;
 /// to proportions or to 45° steps (<see cref="DragRules"/>); Ctrl shows, adds, slides and removes
 /// connection points; the arrows nudge the selected comments; Ctrl+V takes another program's
 /// picture or text; a text box is typed into on the page.
-/// สิ่งที่รายการคีย์ลัดสัญญาไว้บนหน้า — แพนด้วยมือ เลือกข้างใต้ ล็อกแนวลาก จุดเชื่อม ขยับ วาง และพิมพ์ในกล่องข้อความ
 /// </summary>
 public partial class MainWindow
 {

@@ -9,7 +9,6 @@ namespace TorbeNor;
 /// <summary>
 /// Settings and help: the settings window, the light/dark switch, the manual and the seller's page, the shortcuts, about,
 /// the licence window and what's new.
-/// การตั้งค่าและวิธีใช้
 /// </summary>
 public partial class MainWindow
 {

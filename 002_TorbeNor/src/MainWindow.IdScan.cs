@@ -8,7 +8,6 @@ namespace TorbeNor;
 /// <summary>
 /// The ribbon's ID scan: the certified copy made in the ID scan window opens in a new tab, or goes after
 /// the open document's pages; with electronic signing chosen, signing starts on its page.
-/// สแกนบัตร: สำเนาที่ได้เปิดเป็นแท็บใหม่ หรือต่อท้ายเอกสารที่เปิดอยู่
 /// </summary>
 public partial class MainWindow
 {

@@ -14,7 +14,6 @@ namespace TorbeNor;
 /// <summary>
 /// ISA-5.1 instrument symbols (<see cref="IsaSymbols"/>) placed on a drawing as stamps, their tag
 /// written in them and kept as the stamp's takeoff tag.
-/// สัญลักษณ์เครื่องมือวัด ISA วางเป็นตราประทับ
 /// </summary>
 public partial class MainWindow
 {

@@ -13,7 +13,6 @@ namespace TorbeNor;
 /// The window's keyboard shortcuts: those the shortcuts list (<see cref="ShortcutsDialog"/>) and
 /// the menus name, each sent to the handler or helper that does the job. Keys typed into a text
 /// box (but F3 in the search box), and the thumbnails' and the bookmarks' own keys, are left to them.
-/// คีย์ลัดของหน้าต่างหลัก ตามรายการคีย์ลัดและเมนู
 /// </summary>
 public partial class MainWindow
 {

@@ -19,7 +19,6 @@ namespace TorbeNor;
 /// the ribbon, the document tabs, the banners, the left panel (thumbnails, bookmarks, comments,
 /// attachments, layers), the pages with rulers and their layers, the properties and AI panels, the
 /// start screen and the status bar — and the templates that show the documents and pages.
-/// การจัดวางหน้าต่างหลักแบบเรียบง่าย
 /// </summary>
 public partial class MainWindow
 {

@@ -13,7 +13,6 @@ namespace TorbeNor;
 /// <summary>
 /// Making PDFs from other sources: pictures, the webcam, a scanner, Office files and photographed
 /// book pages, each opening as a new document not saved yet; and batch jobs over many files.
-/// สร้าง PDF จากรูปภาพ กล้อง เครื่องสแกน ไฟล์ Office และภาพถ่ายหน้าหนังสือ และงานแบบกลุ่ม
 /// </summary>
 public partial class MainWindow
 {

@@ -17,7 +17,6 @@ namespace TorbeNor;
 /// <summary>
 /// What a sticky note's popup (<see cref="NotePopup"/>) asks of the window: its editor joined to the
 /// note, the popup's place when dragged, its "more" and review menus, the mark and a reply.
-/// สิ่งที่ป๊อปอัปโน้ตขอจากหน้าต่าง — ตัวแก้ข้อความ เมนู สถานะ เครื่องหมาย และการตอบกลับ
 /// </summary>
 public partial class MainWindow
 {

@@ -18,7 +18,6 @@ namespace TorbeNor;
 /// <summary>
 /// The page's own content on the Edit tab: text edited in place in a box over it (its parts keep
 /// their styles), and pictures and shapes drawn into it.
-/// เนื้อหาจริงของหน้าในแท็บแก้ไข — แก้ข้อความในที่ และเพิ่มรูปภาพและรูปทรง
 /// </summary>
 public partial class MainWindow
 {

@@ -22,7 +22,6 @@ namespace TorbeNor;
 /// release makes the comment (<see cref="Made"/>, then <see cref="FinishCreate"/>). With the
 /// select tools a press picks comments and drags them, their grips or a box round several. Points
 /// snap to the corners and ends on the page (<see cref="SnapIndex"/>) unless Alt is held.
-/// ตัวชี้บนหน้า — เครื่องมือที่เลือกกำหนดว่าการกดจะวาด เลือก หรือย้ายคอมเมนต์
 /// </summary>
 public partial class MainWindow
 {

@@ -14,7 +14,6 @@ namespace TorbeNor;
 /// <summary>
 /// The Protect tab's commands: a password on a copy of the document, the password taken off,
 /// hidden information removed, and personal data found and marked for redaction.
-/// คำสั่งบนแท็บป้องกัน
 /// </summary>
 public partial class MainWindow
 {

@@ -11,7 +11,6 @@ namespace TorbeNor;
 /// <summary>
 /// Reading: the full-screen reader, opening files again where they were left, and pinned pages
 /// (kept with the file in <see cref="ReadingMarks"/>).
-/// การอ่าน — โหมดอ่านเต็มจอ อ่านต่อจากหน้าที่ค้างไว้ และหน้าที่ปักหมุด
 /// </summary>
 public partial class MainWindow
 {

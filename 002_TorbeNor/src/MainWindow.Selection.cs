@@ -14,7 +14,6 @@ namespace TorbeNor;
 /// Selecting comments on the pages: which comment a point touches, the selection (a first comment
 /// and the ones added to it), its outline and grips on the pages, and the floating bar that offers
 /// to line a group up.
-/// การเลือกคอมเมนต์บนหน้า — การหาคอมเมนต์ใต้ตัวชี้ กรอบและจุดจับ และแถบจัดแนว
 /// </summary>
 public partial class MainWindow
 {

@@ -25,7 +25,6 @@ namespace TorbeNor;
 /// the start-up checks, the plain layout that places the controls <c>InitializeComponent</c>
 /// creates, the tab strip and page lists bound to the documents, and the helpers the other parts
 /// share (texts, menu rows, scrolling to a page, the left panel).
-/// การสร้างหน้าต่างหลัก — สถานะ การตรวจตอนเริ่ม และการจัดวางตัวควบคุม
 /// </summary>
 public partial class MainWindow
 {

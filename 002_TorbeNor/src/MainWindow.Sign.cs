@@ -22,7 +22,6 @@ namespace TorbeNor;
 /// Digital signatures on the ribbon's Sign tab and the bars above the pages: signing (a visible
 /// signature is placed with a drag on the page), document timestamps, checking signatures, the
 /// signing route and its e-mails, and what to do with a file just signed.
-/// ลงนามดิจิทัล ประทับเวลา ตรวจลายเซ็น และส่งต่อเอกสารตามลำดับผู้ลงนาม
 /// </summary>
 public partial class MainWindow
 {

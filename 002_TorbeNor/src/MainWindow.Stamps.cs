@@ -19,7 +19,6 @@ namespace TorbeNor;
 /// Stamps: the library under the Comment tab's Stamp button (text, dynamic, picture, designed and
 /// fillable stamps in their groups, and a signature), placing a stamp with its ghost on a page,
 /// keeping a selection or a stamp design as a stamp, and the crop box on a stamp design's page.
-/// ตราประทับ: คลังตราประทับ การวางลงบนหน้า และการบันทึกเป็นตราประทับ
 /// </summary>
 public partial class MainWindow
 {

@@ -16,7 +16,6 @@ namespace TorbeNor;
 /// The document tabs: their menu (copy the name or path, show the file, save, save as, move to a
 /// window of its own, close), scrolling and dragging them, closing; a new blank document; undo and
 /// redo; the ribbon's tab; printing.
-/// แท็บเอกสาร บันทึก ปิด เอกสารใหม่ ย้อนกลับ/ทำซ้ำ และการพิมพ์
 /// </summary>
 public partial class MainWindow
 {

@@ -17,7 +17,6 @@ namespace TorbeNor;
 /// perimeters and areas drawn with the line, polyline and area tools and kept as takeoff
 /// quantities; tags found in the page text; the takeoff checked, its untagged symbols found, and
 /// its rows exported.
-/// การวัดและถอดปริมาณ — ตั้งมาตราส่วน วัดระยะ เส้นรอบรูป พื้นที่ หาแท็ก ตรวจ และส่งออก
 /// </summary>
 public partial class MainWindow
 {

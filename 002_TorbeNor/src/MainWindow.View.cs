@@ -17,7 +17,6 @@ namespace TorbeNor;
 /// <summary>
 /// Looking at the pages: going to a page, scrolling and zooming with the wheel, the rulers, the
 /// magnifier, the side panels, a snapshot of an area, and the file's saved versions.
-/// การดูหน้าเอกสาร — ไปยังหน้า เลื่อนและซูม ไม้บรรทัด แว่นขยาย แผงข้าง ภาพบางส่วน และประวัติการบันทึก
 /// </summary>
 public partial class MainWindow
 {

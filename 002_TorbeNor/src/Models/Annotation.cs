@@ -9,7 +9,6 @@ namespace TorbeNor.Models;
 /// One comment or mark on a page, as the editor draws and edits it: its kind, place and shape in
 /// Base units (1/96 inch, top-left origin), its look, its words and thread, and what stamps,
 /// stamp fields and takeoff give it. Every change is announced, so the page redraws it.
-/// คอมเมนต์หรือเครื่องหมายหนึ่งชิ้นบนหน้า — แจ้งทุกการเปลี่ยนแปลงเพื่อให้หน้าวาดใหม่
 /// </summary>
 public sealed class Annotation : ObservableObject
 {

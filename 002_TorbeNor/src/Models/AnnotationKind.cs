@@ -3,7 +3,6 @@ namespace TorbeNor.Models;
 /// <summary>
 /// What an annotation is. The numbers are saved (the "k" of the /SoldadexData payload, which
 /// <see cref="Services.RevisionHistory"/> reads back), so new kinds go at the end.
-/// ชนิดของคอมเมนต์ — ตัวเลขถูกบันทึกลงไฟล์ ห้ามสลับลำดับ
 /// </summary>
 public enum AnnotationKind
 {

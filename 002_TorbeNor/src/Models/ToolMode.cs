@@ -1,6 +1,6 @@
 namespace TorbeNor.Models;
 
-/// <summary>The tool the pointer works with on the pages (เครื่องมือที่เลือกอยู่).</summary>
+/// <summary>The tool the pointer works with on the pages.</summary>
 public enum ToolMode
 {
     Hand, SelectComments, EditText,

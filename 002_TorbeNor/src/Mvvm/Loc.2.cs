@@ -4,7 +4,6 @@ namespace TorbeNor.Mvvm;
 
 /// <summary>
 /// The rest of the string table, and the one instance every binding and lookup goes through.
-/// ตารางข้อความส่วนที่เหลือ และอินสแตนซ์เดียวที่ทุกการผูกข้อมูลและการค้นข้อความใช้ร่วมกัน
 /// </summary>
 public sealed partial class Loc
 {

@@ -2,7 +2,7 @@ using System.Windows.Input;
 
 namespace TorbeNor.Mvvm;
 
-/// <summary>A command that runs a delegate, always able to run (คำสั่งที่เรียกเมธอดที่ให้ไว้).</summary>
+/// <summary>A command that runs a delegate, always able to run.</summary>
 public sealed class RelayCommand(Action<object?> run) : ICommand
 {
     /// <summary>Never raised: the command can always run.</summary>

@@ -3,7 +3,6 @@ namespace TorbeNor.Services;
 /// <summary>
 /// One AI the user has set up: a name to pick it by, the provider's base URL, the key and the model.
 /// The AI panel and the OCR dialog choose among these by name (<see cref="AppSettings.AiProfiles"/>).
-/// AI หนึ่งชุดที่ผู้ใช้ตั้งไว้: ชื่อ, URL ของผู้ให้บริการ, คีย์ และโมเดล
 /// </summary>
 public sealed class AiProfile
 {

@@ -11,7 +11,6 @@ namespace TorbeNor.Services;
 /// Talks to the AI the user has set up: any OpenAI-compatible server (<see cref="AiProviders"/>) at its
 /// base URL, with its key. Chat, summaries and reading a picture go through POST /chat/completions, the
 /// model list through GET /models.
-/// คุยกับ AI ที่ผู้ใช้ตั้งไว้ ผ่าน API แบบเดียวกับ OpenAI
 /// </summary>
 public static class AiService
 {

@@ -10,7 +10,6 @@ namespace TorbeNor.Services;
 /// <summary>
 /// Renders an annotation's lettering as a picture, for appearances whose text has no outline to
 /// write (underlined text) or that must show alike in every viewer without a font.
-/// วาดข้อความของคอมเมนต์เป็นภาพ PNG
 /// </summary>
 public static class AnnotationApRenderer
 {

@@ -57,7 +57,6 @@ internal readonly record struct PageFrame(double X1, double Y1, double W, double
 /// <summary>
 /// One annotation as PDF text: its appearance stream (drawn upright in points, origin at the
 /// bottom-left of its box) and its dictionary, kind by kind.
-/// ลักษณะที่ปรากฏ (appearance stream) และ dictionary ของคอมเมนต์แต่ละชนิดในรูปข้อความ PDF
 /// </summary>
 internal static class AnnotationApText
 {

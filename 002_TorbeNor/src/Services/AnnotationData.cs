@@ -10,7 +10,6 @@ namespace TorbeNor.Services;
 /// <see cref="RevisionHistory"/> reads), and the line a copied or designed piece is stored as.
 /// Lengths are page units of 1/96 inch with a top-left origin (Base units, 0.75 pt each);
 /// point lists are flat x, y pairs; colours are "#AARRGGBB".
-/// ข้อมูลคอมเมนต์หนึ่งชิ้นแบบไม่พึ่ง WPF — ใช้ทั้งเป็น payload ในไฟล์และเป็นบรรทัดของชิ้นงานที่คัดลอก
 /// </summary>
 public sealed class AnnotationData
 {

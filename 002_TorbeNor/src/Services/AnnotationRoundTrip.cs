@@ -7,7 +7,6 @@ namespace TorbeNor.Services;
 /// <summary>
 /// An <see cref="Annotation"/> to and from its saved form: the one-line text a copied or designed
 /// piece is kept as, and the pages' annotations read from a PDF.
-/// แปลงคอมเมนต์ไปเป็นข้อมูลที่บันทึก และอ่านกลับจากไฟล์ PDF
 /// </summary>
 public static class AnnotationRoundTrip
 {

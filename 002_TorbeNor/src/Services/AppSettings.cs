@@ -29,7 +29,6 @@ public sealed class AppSettings
     /// <summary>
     /// The language the settings chose: kept for the next start (which opens in it), applied to every
     /// string now (<see cref="Loc.SetLanguage"/>) and carried to Explorer's menu (<see cref="ExplorerMenu.Sync"/>).
-    /// ภาษาที่เลือกในการตั้งค่า — บันทึก ใช้ทันที และส่งต่อให้เมนูคลิกขวาของ Explorer
     /// </summary>
     public void ChooseLanguage(string language)
     {
@@ -115,7 +114,6 @@ public sealed class AppSettings
     public string AiProfileForOcr { get; set; } = "";
     /// <summary>
     /// The AI every call goes to unless <see cref="AiService.Use"/> picks another: a copy of the chat
-    /// profile that <see cref="SyncActiveAi"/> keeps. AI ที่ทุกคำขอใช้ คัดลอกจากโปรไฟล์ของแชต
     /// </summary>
     public string ActiveAiBaseUrl { get; set; } = "";
     public string ActiveAiKey { get; set; } = "";

@@ -5,7 +5,6 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// New, empty PDFs: the paper sizes offered for them and the file itself.
-/// เอกสาร PDF เปล่า — ขนาดกระดาษที่ให้เลือกและตัวไฟล์
 /// </summary>
 public static class BlankDocument
 {

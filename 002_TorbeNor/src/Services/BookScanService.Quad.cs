@@ -8,7 +8,6 @@ namespace TorbeNor.Services;
 /// <summary>
 /// Photographed pages: where the sheet lies in the picture (its four corners), the upright
 /// rectangle it is planned into, and the pages of a book scan straightened into a PDF.
-/// หน้าที่ถ่ายภาพมา: มุมทั้งสี่ของแผ่นในภาพ และการดึงให้ตรงเป็นหน้าสี่เหลี่ยม
 /// </summary>
 public static partial class BookScanService
 {

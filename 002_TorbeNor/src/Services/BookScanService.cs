@@ -3,7 +3,6 @@ namespace TorbeNor.Services;
 /// <summary>
 /// Page geometry for scanned and photographed pages: a plain grey picture, shrinking it, and how far
 /// its lines of print lean (the skew that <see cref="ScanCleaner.Straighten"/> turns back).
-/// เรขาคณิตของหน้าที่สแกน: ความเอียงของบรรทัด
 /// </summary>
 public static partial class BookScanService
 {

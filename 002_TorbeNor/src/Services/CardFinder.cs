@@ -6,7 +6,6 @@ namespace TorbeNor.Services;
 /// Finds cards, booklet pages and papers lying on a scanner's glass or photographed on a table: the
 /// outlines that stand apart from the background, each as four corners in the order
 /// <see cref="ScanCleaner.Extract"/> wants them (top-left, top-right, bottom-right, bottom-left).
-/// หาขอบบัตรหรือเอกสารในภาพสแกน
 /// </summary>
 public static class CardFinder
 {

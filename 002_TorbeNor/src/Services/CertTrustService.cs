@@ -8,7 +8,6 @@ namespace TorbeNor.Services;
 /// Makes one Digital ID's signatures read as trusted: on this machine (its certificate in the
 /// user's trusted roots, or trusted people when another authority issued it), or elsewhere by
 /// handing the certificate over as a .cer file or an Acrobat FDF data-exchange file.
-/// ทำให้ลายเซ็นของดิจิทัลไอดีเป็นที่เชื่อถือ
 /// </summary>
 public static class CertTrustService
 {

@@ -5,7 +5,6 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// Shows a certificate in Windows' own certificate window (general details, the path to its root,
-/// and each field), owned by the window whose handle is given. แสดงใบรับรองด้วยหน้าต่างของ Windows
 /// </summary>
 public static class CertViewer
 {

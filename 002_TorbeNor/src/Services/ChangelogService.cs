@@ -23,7 +23,6 @@ public sealed record ChangeRelease(string Version, string Date, List<ChangeItem>
 /// The release log: changelog.json beside the version manifest on the update feed, kept in
 /// <see cref="DataFolders.Local"/> once fetched, so the update offer lists what a new version
 /// brings and, after the update, the start screen and the what's-new window show it.
-/// บันทึกการเปลี่ยนแปลงของแต่ละรุ่น — ดึงจากที่เดียวกับ version.json แล้วเก็บไว้ในเครื่อง
 /// </summary>
 public static class ChangelogService
 {

@@ -7,7 +7,6 @@ namespace TorbeNor.Services;
 /// Explorer's "Combine" starts the program once per selected file, each with <c>--combine file</c>.
 /// The first to start collects: it listens on a named pipe while the others hand it their file and
 /// end, and takes them all once none has come for a moment. The pipe is this user's alone.
-/// คำสั่ง "รวมไฟล์" ของ Explorer เปิดโปรแกรมหนึ่งครั้งต่อไฟล์ — ตัวแรกรวบรวมไฟล์จากตัวอื่นผ่าน named pipe
 /// </summary>
 public static class CombineHandOff
 {

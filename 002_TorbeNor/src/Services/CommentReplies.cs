@@ -5,7 +5,6 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// The thread of a comment in the file: replies and review states are annotations of their own
-/// that point at the comment they answer through /IRT (คำตอบและสถานะชี้กลับไปยังคอมเมนต์แม่ด้วย /IRT).
 /// </summary>
 public static class CommentReplies
 {

@@ -13,7 +13,6 @@ public sealed record SummaryComment(int Page, string Kind, string Author, DateTi
 /// The comment summary: a document's comments grouped and ordered as <see cref="SummaryOptions"/>
 /// asks, each with its replies, written as a PDF of its own - the comments alone, or each page
 /// shown beside its comments.
-/// สรุปคอมเมนต์ของเอกสารเป็น PDF ตามการจัดกลุ่มและการเรียงที่เลือก
 /// </summary>
 public static class CommentSummary
 {

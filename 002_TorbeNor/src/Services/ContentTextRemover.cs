@@ -13,7 +13,6 @@ namespace TorbeNor.Services;
 /// was read, so no other drawing is re-encoded. Objects are addressed as PDFium counts them on
 /// the page (one text object per text-showing operator, one path object per painted path), and
 /// an edit is refused (null) when the stream does not count the same.
-/// แก้ content stream ของหน้าเฉพาะช่วงไบต์ของตัวดำเนินการที่เกี่ยวข้อง
 /// </summary>
 internal static class ContentTextRemover
 {

@@ -9,7 +9,6 @@ namespace TorbeNor.Services;
 /// <summary>
 /// Puts a certified copy together: the pages <see cref="CopyLayout"/> plans, the dated certify text
 /// in the signer's ink, and the finished PDF with every picture at its size on the paper.
-/// ประกอบสำเนารับรอง: วางภาพ ข้อความรับรอง และเขียนเป็น PDF
 /// </summary>
 public static class CopyComposer
 {
@@ -25,7 +24,6 @@ public static class CopyComposer
 
     /// <summary>
     /// Today's date as a certify line writes it: Thai months and the Buddhist year for a Thai label
-    /// ("5 มีนาคม 2568"), else English ("5 March 2025").
     /// </summary>
     public static string DateText(DateTime date, bool thai) => thai
         ? date.ToString("d MMMM yyyy", new CultureInfo("th-TH") { DateTimeFormat = { Calendar = new ThaiBuddhistCalendar() } })

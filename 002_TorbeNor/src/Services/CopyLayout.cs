@@ -9,7 +9,6 @@ namespace TorbeNor.Services;
 /// One picture of a copy as it goes on paper: the encoded picture and its size on the page in
 /// millimetres (a card's true size, or larger when enlarged). A full-page picture (a scanned sheet)
 /// takes a page of its own.
-/// ภาพหนึ่งภาพของสำเนา พร้อมขนาดจริงบนกระดาษ
 /// </summary>
 public sealed class CopyPicture
 {
@@ -35,7 +34,6 @@ public sealed class CopyPage
 /// Each document starts a new page; its pictures go one under another, centred, as many as fit above
 /// the room kept for the certify block, or one a page when asked. A picture too large for the page
 /// is shrunk to fit.
-/// จัดภาพสำเนาลงหน้า A4 ตามขนาดจริง แล้วเขียนเป็น PDF
 /// </summary>
 public static class CopyLayout
 {

@@ -8,7 +8,6 @@ namespace TorbeNor.Services;
 /// <summary>
 /// A document's file as a whole: what its owner allows (/Encrypt /P), writing it safely, and
 /// putting several PDFs together into one.
-/// ไฟล์เอกสารทั้งไฟล์ — สิทธิ์ที่เจ้าของอนุญาต การเขียนไฟล์อย่างปลอดภัย และการรวมหลายไฟล์เป็นไฟล์เดียว
 /// </summary>
 public static class DocumentFile
 {

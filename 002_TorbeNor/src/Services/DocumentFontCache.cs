@@ -10,7 +10,6 @@ namespace TorbeNor.Services;
 /// of a font it embeds, else the installed face of the family the text was set in, else - for
 /// Thai, which most Latin faces cannot draw - a Thai face beside it. Faces are read once and kept
 /// for the session.
-/// ฟอนต์ที่ใช้เขียนข้อความลงในเอกสาร และฟอนต์ไทยที่ใช้คู่กัน
 /// </summary>
 public static partial class DocumentFontCache
 {

@@ -8,7 +8,6 @@ namespace TorbeNor.Services;
 /// What a PDF says about itself: its document information (title, author, …, dates), its
 /// version, its pages and their sizes, and whether it holds a form. The document-properties
 /// window shows it; the recent list takes its pages, paper and form from it.
-/// ข้อมูลที่ไฟล์ PDF บอกเกี่ยวกับตัวเอง
 /// </summary>
 public sealed record DocumentInfo(
     string Title, string Author, string Subject, string Keywords, string Creator, string Producer,

@@ -7,7 +7,6 @@ namespace TorbeNor.Services;
 /// <summary>
 /// Fetches a large file (a reading model) to disk, checked against its known sha256. The file only
 /// appears under its own name once it is whole and checked, so a broken download never passes for one.
-/// ดาวน์โหลดไฟล์ใหญ่ แล้วตรวจ sha256 ก่อนวางไว้ที่ปลายทาง
 /// </summary>
 public static class Downloads
 {

@@ -7,7 +7,6 @@ public static partial class ExportService
     /// True when a text layer looks as if it came through a damaged character map: characters from the
     /// private use area or the replacement character, or Thai words with Latin letters inside them (a Thai
     /// font's marks and punctuation mapped onto Latin) in one Thai word of ten or more.
-    /// ชั้นข้อความที่แผนที่อักขระของฟอนต์เสีย
     /// </summary>
     public static bool TextLayerLooksDamaged(string text)
     {

@@ -5,7 +5,6 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// Files carried inside a PDF (its embedded files, listed under /Names /EmbeddedFiles).
-/// ไฟล์แนบที่ฝังอยู่ในไฟล์ PDF
 /// </summary>
 public static class FileAttachments
 {

@@ -4,7 +4,6 @@ namespace TorbeNor.Services;
 /// The shadow a page being turned casts on what lies under it: the outline of the part the fold
 /// lifts, each corner thrown away from the light by its height (<see cref="SheetFold.ShadowThrow"/>)
 /// and its edge softer the higher it is, filled into a <see cref="ShadowMap"/>.
-/// เงาที่หน้ากระดาษซึ่งกำลังพลิกทอดลงบนหน้าด้านล่าง
 /// </summary>
 public static class FoldShadow
 {

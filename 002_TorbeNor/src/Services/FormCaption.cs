@@ -6,7 +6,6 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// The caption of an unsigned signature box, drawn as a picture for <see cref="FormAuthorService.CaptionPicture"/>.
-/// คำบรรยายในช่องลายเซ็นที่ยังไม่ได้ลงนาม
 /// </summary>
 internal static class FormCaption
 {

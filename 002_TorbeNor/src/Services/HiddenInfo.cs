@@ -10,7 +10,6 @@ namespace TorbeNor.Services;
 /// The private information a PDF carries out of sight: its document details and XMP metadata,
 /// its scripts, and the files attached to it. <see cref="Find"/> lists them for
 /// HiddenInfoDialog; <see cref="Remove"/> takes out the kinds chosen.
-/// ข้อมูลที่ซ่อนอยู่ในไฟล์: ข้อมูลเอกสาร สคริปต์ และไฟล์แนบ
 /// </summary>
 public static class HiddenInfo
 {

@@ -7,7 +7,6 @@ namespace TorbeNor.Services;
 /// The sRGB colour profile (IEC 61966-2.1) that a PDF/A output intent names, built from the
 /// standard's published parameters: an ICC version 2 display profile with the D50-adapted
 /// primaries and the sRGB tone curve sampled at 1024 points. Nothing is read from the machine.
-/// โปรไฟล์สี sRGB สร้างจากค่าที่มาตรฐานกำหนด ไม่ต้องอ่านไฟล์จากเครื่อง
 /// </summary>
 internal static class IccProfile
 {

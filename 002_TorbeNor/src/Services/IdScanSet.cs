@@ -3,7 +3,6 @@ namespace TorbeNor.Services;
 /// <summary>
 /// A document set the user put together in the ID scan window ("my sets"): its name and its steps,
 /// each stored as <see cref="IdScanCatalog.Write"/> gives it ("id:both", "house", …).
-/// ชุดเอกสารที่ผู้ใช้สร้างเอง
 /// </summary>
 public sealed class IdScanSet
 {

@@ -1,6 +1,6 @@
 namespace TorbeNor.Services;
 
-/// <summary>Who the user is when they write a comment (ชื่อผู้เขียนคอมเมนต์).</summary>
+/// <summary>Who the user is when they write a comment.</summary>
 public static class IdentityService
 {
     /// <summary>

@@ -11,7 +11,6 @@ namespace TorbeNor.Services;
 /// changed objects, a cross-reference section and a trailer are appended after its %%EOF, so
 /// every earlier state stays readable (<see cref="RevisionHistory"/>) and earlier signatures
 /// keep what they signed. Also the PDF-text helpers the other appending writers share.
-/// บันทึกคอมเมนต์แบบต่อท้ายไฟล์ ไม่แตะไบต์เดิม ประวัติการแก้ไขทุกครั้งจึงยังอ่านได้
 /// </summary>
 public static class IncrementalAnnotService
 {

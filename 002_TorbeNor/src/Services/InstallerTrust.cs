@@ -7,7 +7,6 @@ namespace TorbeNor.Services;
 /// Is a downloaded setup our own installer? Its Authenticode signature must verify through Windows
 /// (WinVerifyTrust, revocation checked along the chain) and be signed by the seller. Where Windows
 /// cannot verify it, it is refused.
-/// ตรวจลายเซ็น Authenticode ของตัวติดตั้ง — ตรวจไม่ได้ก็ไม่รับ
 /// </summary>
 public static class InstallerTrust
 {

@@ -5,7 +5,6 @@ namespace TorbeNor.Services;
 /// for a discrete instrument in the field, on the main panel or behind it, and the frames of a
 /// shared display (DCS), a computer function and a programmable logic controller. The tag's
 /// letters go above the balloon's middle, its number below.
-/// สัญลักษณ์เครื่องมือวัดตามมาตรฐาน ISA-5.1
 /// </summary>
 public static class IsaSymbols
 {

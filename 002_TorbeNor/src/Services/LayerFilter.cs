@@ -5,7 +5,6 @@ namespace TorbeNor.Services;
 /// (<see cref="PdfLayers.ReadMap"/>) and the /OCGs indices turned off; an object is hidden when
 /// one of its /OC marks names a layer whose every layer of that name on the page is off.
 /// Membership dictionaries (/OCMD) carry no name PDFium can report, so their objects stay shown.
-/// ซ่อนวัตถุในเลเยอร์ที่ปิดไว้
 /// </summary>
 public sealed class LayerFilter
 {

@@ -27,7 +27,6 @@ public sealed record LicenseInfo(
 /// It is kept in license.arnlic in <see cref="DataFolders.Local"/>; a released or refunded licence
 /// is remembered by its hash and is not taken again on this computer. What a licence allows, with
 /// a site licence (<see cref="SiteLicenseService"/>) counted as well, is <see cref="EffectiveTier"/>.
-/// ใบอนุญาตส่วนตัว — ลงลายมือชื่อโดยเซิร์ฟเวอร์ ตรวจด้วยกุญแจสาธารณะ
 /// </summary>
 public static class LicenseService
 {

@@ -8,7 +8,6 @@ namespace TorbeNor.Services;
 /// The Typhoon reader run on this machine: a local OpenAI-compatible server holding the Typhoon OCR
 /// model, so no page leaves the computer and nothing is paced. TORBENOR_TYPHOON_LOCAL_URL gives its base
 /// URL; TORBENOR_TYPHOON_LOCAL_START, where set, is the command line that starts it when nothing answers.
-/// ตัวอ่าน Typhoon ที่รันในเครื่อง ไม่มีหน้าเอกสารออกนอกเครื่อง
 /// </summary>
 public static class LocalTyphoonService
 {

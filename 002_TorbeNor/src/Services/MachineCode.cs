@@ -9,7 +9,6 @@ namespace TorbeNor.Services;
 /// This computer's ID: the code a licence is issued for, shown to the buyer and sealed into
 /// licence requests. It is a hash of the system's own machine ID, so it stays the same from run
 /// to run and reveals nothing about the machine.
-/// รหัสเครื่อง — แฮชของรหัสเครื่องของระบบ เหมือนเดิมทุกครั้งที่เปิดโปรแกรม
 /// </summary>
 public static class MachineCode
 {

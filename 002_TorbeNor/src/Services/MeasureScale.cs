@@ -8,7 +8,6 @@ namespace TorbeNor.Services;
 /// A drawing's scale, set by calibrating a line of known length: how many units one PDF point
 /// stands for (the factor <see cref="MeasureKeys"/> writes in a measurement's /Measure) and the
 /// unit. It measures a line's length, a polyline's perimeter and a polygon's area in that unit.
-/// มาตราส่วนของแบบ ตั้งจากเส้นที่รู้ความยาว ใช้วัดระยะ เส้นรอบรูป และพื้นที่เป็นหน่วยจริง
 /// </summary>
 public sealed record MeasureScale(double Factor, string Unit)
 {

@@ -13,7 +13,6 @@ namespace TorbeNor.Services;
 /// <see cref="PrintedFonts"/> as subsets with a /ToUnicode map, so the printout can be searched
 /// and copied. The GDI records that printing programs write are read; EMF+ comments are passed
 /// over, since every dual EMF+ page carries the same drawing as GDI records too.
-/// วาดหน้ากระดาษจากไฟล์สพูลของงานพิมพ์ลงใน PDF
 /// </summary>
 public static class MetafilePdf
 {

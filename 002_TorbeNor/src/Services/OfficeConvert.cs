@@ -8,7 +8,6 @@ namespace TorbeNor.Services;
 /// Word, Excel and PowerPoint files (and HTML pages) made into PDF by an Office program on this
 /// computer: Microsoft Office's own export, driven through COM (<see cref="OfficeEngine.MsOffice"/>),
 /// or LibreOffice run headless (<see cref="OfficeEngine.LibreOffice"/>), whichever is installed.
-/// แปลงไฟล์ Office และหน้า HTML เป็น PDF ด้วย Microsoft Office หรือ LibreOffice ที่มีในเครื่อง
 /// </summary>
 public static class OfficeConvert
 {

@@ -9,7 +9,6 @@ namespace TorbeNor.Services;
 /// or added as pages (<see cref="OfficeMailJob.Convert"/>), the mails merged into one file or kept
 /// one file each as the job says, written to its <see cref="OfficeMailJob.Output"/>; the job's
 /// folder is removed afterwards.
-/// ทำงานแปลงอีเมลที่ add-in ส่งมา แล้วลบโฟลเดอร์งานทิ้ง
 /// </summary>
 public static class OfficeMailRun
 {

@@ -10,7 +10,6 @@ internal static partial class PdfiumNative
 /// One page's text as PDFium reads it, with each character's box in page units (1/96 inch,
 /// top-left origin, as the editor places its marks), and the page's shown size in points.
 /// What the exports read.
-/// ข้อความของหน้าพร้อมกรอบของแต่ละอักษร
 /// </summary>
 internal sealed record PageChars(int Index, double WidthPt, double HeightPt, string Text, IReadOnlyList<PdfiumNative.RectDip> Boxes)
 {

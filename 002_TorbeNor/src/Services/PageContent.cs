@@ -13,7 +13,6 @@ public enum ContentKind { Text, Path, Image, Shading, Form }
 /// A page's coordinate frame: the crop box (<see cref="X"/>, <see cref="Y"/>, <see cref="W"/>,
 /// <see cref="H"/>) in user space and the page's /Rotate (0, 90, 180, 270, clockwise). Display
 /// space is the page as shown, in points, origin at its lower-left corner, y up.
-/// พิกัดของหน้า: กล่องครอปในพื้นที่ผู้ใช้ และการหมุนของหน้า
 /// </summary>
 public readonly record struct PageSpace(double X, double Y, double W, double H, int Rot)
 {

@@ -9,7 +9,6 @@ namespace TorbeNor.Services;
 /// Adds shapes and pictures to a page's own content (the Edit tab), not as comments: they become
 /// part of the page, drawn after what it already draws. Places are in page units (1/96 inch,
 /// top-left origin) of the page as shown, whatever its rotation and crop box.
-/// เพิ่มรูปทรงและรูปภาพลงในเนื้อหาของหน้าจริง ไม่ใช่คอมเมนต์
 /// </summary>
 public static class PageContentWriter
 {

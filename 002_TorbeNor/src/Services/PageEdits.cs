@@ -12,7 +12,6 @@ namespace TorbeNor.Services;
 /// mirrored, straightened by a few degrees, cropped, pages let in from another file, and pages
 /// taken out into a document of their own. Each page keeps its own dictionary, so links, form
 /// fields and the annotations the file carries go with it.
-/// คำสั่งหน้ากระดาษ: จัดลำดับ ลบ ทำสำเนา หมุน กลับด้าน ปรับเอียง ครอป แทรก และแยกหน้าออก
 /// </summary>
 public static class PageEdits
 {

@@ -6,7 +6,6 @@ namespace TorbeNor.Services;
 /// <summary>
 /// Pages moved to another place in the document (the thumbnails dragged): their new order, the
 /// file with its pages in it, and what belongs to each page (its comments) carried along.
-/// ย้ายหน้าไปยังตำแหน่งใหม่ — คอมเมนต์ของแต่ละหน้าย้ายตามไปด้วย
 /// </summary>
 public static class PageMove
 {

@@ -3,7 +3,6 @@ namespace TorbeNor.Services;
 /// <summary>
 /// A part of one page to export on its own (0-based page; box in page units, 1/96 inch, top-left
 /// origin, as the editor's selection has it). Only the text and pictures inside it are written.
-/// ส่วนหนึ่งของหน้าที่จะส่งออก
 /// </summary>
 public sealed record PageRegion(int Page, double X, double Y, double Width, double Height)
 {

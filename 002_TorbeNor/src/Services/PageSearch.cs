@@ -5,7 +5,6 @@ namespace TorbeNor.Services;
 /// <summary>
 /// One place the text searched for stands: its page (from 0), where it runs in the page's text,
 /// its boxes in page units (one a line it runs over) and the words around it, for the hits list.
-/// ตำแหน่งหนึ่งที่พบข้อความที่ค้นหา
 /// </summary>
 internal sealed record SearchHit(int PageIndex, int Start, int Length, IReadOnlyList<PdfiumNative.RectDip> Boxes, string Context);
 
@@ -13,7 +12,6 @@ internal sealed record SearchHit(int PageIndex, int Start, int Length, IReadOnly
 /// Finds text in the pages as PDFium reads them (<see cref="PageChars"/>). Case does not count,
 /// and a run of white space (a line break, a made-up space) matches any other, so a phrase broken
 /// over two lines is still found.
-/// ค้นหาข้อความในหน้า — ไม่สนตัวพิมพ์เล็กใหญ่ และช่องว่างหรือการขึ้นบรรทัดนับเป็นช่องว่างเดียว
 /// </summary>
 internal static class PageSearch
 {

@@ -9,7 +9,6 @@ namespace TorbeNor.Services;
 /// also owns it; the file is encrypted with AES-128 (AESV2), whose metadata
 /// <see cref="XmpTextFix.ApplyEncrypted"/> can mend. A failure is thrown with the sentence the
 /// user sees (the msg_* strings of <see cref="Loc"/>).
-/// ใส่และถอดรหัสผ่านของ PDF
 /// </summary>
 public static class PasswordProtection
 {

@@ -13,7 +13,6 @@ namespace TorbeNor.Services;
 /// /SoldadexData, those of other programs from the standard entries of their kind. Replies and
 /// review states are gathered under the comment they answer; popups, links, form widgets and
 /// kinds the editor has no tool for stay in the file untouched.
-/// อ่านคอมเมนต์ของหน้า: ของเราจาก /SoldadexData ของโปรแกรมอื่นจากคีย์มาตรฐาน
 /// </summary>
 public static class PdfAnnotationReader
 {

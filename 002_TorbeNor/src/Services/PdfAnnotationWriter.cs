@@ -4,7 +4,6 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// Paints annotations into their pages' content, as an incremental update: a drawing, picture
-/// or stamp becomes part of the page itself (วาดคอมเมนต์ลงในเนื้อหาของหน้าอย่างถาวร).
 /// </summary>
 public static class PdfAnnotationWriter
 {

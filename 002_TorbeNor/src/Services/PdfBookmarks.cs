@@ -5,7 +5,6 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// A PDF's bookmarks (its outline): read as a tree of titles and places, and written back.
-/// ที่คั่นหน้า (outline) ของไฟล์ PDF — อ่านเป็นต้นไม้และเขียนกลับ
 /// </summary>
 public static class PdfBookmarks
 {

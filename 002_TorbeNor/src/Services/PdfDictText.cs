@@ -3,7 +3,6 @@ namespace TorbeNor.Services;
 /// <summary>
 /// Reads the top-level entries of a PDF dictionary written as text, so an object can be
 /// rewritten with one entry changed and every other value kept byte for byte.
-/// อ่านคีย์ระดับบนสุดของ dictionary ที่เป็นข้อความ PDF
 /// </summary>
 public static class PdfDictText
 {

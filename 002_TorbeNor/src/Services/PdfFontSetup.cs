@@ -14,7 +14,6 @@ public static class PdfFontSetup
     /// <summary>
     /// Families tried, in order, when the one asked for is not installed: the Thai-capable faces
     /// of Windows, then of the program's own folder and of common Linux distributions.
-    /// ลำดับฟอนต์สำรองที่วาดอักษรไทยได้
     /// </summary>
     internal static readonly string[] ThaiFallbacks =
     [

@@ -7,7 +7,6 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// Puts a picture into a PDF opened with PdfSharp as an image XObject: its colour as /DeviceRGB
-/// and its transparency as a /SMask, both deflated. ฝังรูปภาพลงใน PDF พร้อมความโปร่งใส
 /// </summary>
 public static class PdfImageEmbedder
 {

@@ -9,7 +9,6 @@ namespace TorbeNor.Services;
 /// Writes annotations into a PDF as PDF annotations, each with its appearance and its whole
 /// state, as an incremental update (<see cref="IncrementalAnnotService"/>): a page given here ends
 /// up carrying exactly the annotations listed for it.
-/// เขียนคอมเมนต์ลง PDF เป็น annotation จริงพร้อมลักษณะที่ปรากฏ แบบต่อท้ายไฟล์
 /// </summary>
 public static class PdfMarkupWriter
 {

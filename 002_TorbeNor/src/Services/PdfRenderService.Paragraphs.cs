@@ -5,7 +5,6 @@ namespace TorbeNor.Services;
 /// <summary>
 /// Rewriting several lines of page text at once and writing new text onto a page, on top of the
 /// line writer of <c>PdfRenderService.3</c>: what the document's paragraph and block edits call.
-/// เขียนข้อความหลายบรรทัดทับของเดิม และเขียนข้อความใหม่ลงบนหน้า
 /// </summary>
 public sealed partial class PdfRenderService
 {

@@ -4,7 +4,6 @@ namespace TorbeNor.Services;
 /// The picture adjustments of one scanned shot, as <see cref="ScanCleaner.Adjust"/> applies them:
 /// brightness, contrast and saturation from −50 to +50 (0 is neutral), sharpness from 0 to 100, and
 /// for <see cref="PictureMode.BlackAndWhite"/> the grey level (1–254) that splits black from white.
-/// การปรับภาพของภาพสแกนหนึ่งภาพ
 /// </summary>
 public sealed record PictureAdjust
 {

@@ -5,7 +5,6 @@ namespace TorbeNor.Services;
 /// made before the job's data exists, it gets the printed file — <c>&lt;name&gt;.pdf</c> from the
 /// printer's PDF port or <c>&lt;name&gt;.spl</c> from its queue — and then an empty <c>done</c>
 /// marker, written last. A session that ends without data (the job was deleted) holds only the marker.
-/// โฟลเดอร์งานพิมพ์ที่ตัวเฝ้าเครื่องพิมพ์ส่งมา — รอไฟล์ done ก่อนอ่านข้อมูล
 /// </summary>
 public static class PrintJobFolder
 {

@@ -8,7 +8,6 @@ namespace TorbeNor.Services;
 /// recent first, pinned ones kept. <see cref="RecentFilesStore"/> keeps them (in
 /// %APPDATA%\torbeNor\recent.json) with the list's rules; <see cref="Items"/> are its rows, each
 /// keeping its thumbnail and facts while the list changes around it.
-/// รายการไฟล์ล่าสุด — ไฟล์ที่ปักหมุดไว้ไม่ถูกลบออกเอง
 /// </summary>
 public static class RecentFilesService
 {

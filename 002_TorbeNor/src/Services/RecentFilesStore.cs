@@ -8,7 +8,6 @@ namespace TorbeNor.Services;
 /// a visit moves a file to the top and counts it, pinned files stay, the oldest unpinned go past
 /// <see cref="Limit"/>, and files in temporary storage are not remembered. The start screen's rows
 /// (<see cref="RecentFilesService"/>) follow it.
-/// รายการไฟล์ล่าสุดที่เก็บบนดิสก์ และกฎของรายการ
 /// </summary>
 public sealed class RecentFilesStore
 {

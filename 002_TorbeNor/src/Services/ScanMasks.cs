@@ -6,7 +6,6 @@ namespace TorbeNor.Services;
 /// Covers a part of a scanned picture that must not be read on the copy (the laser code on the back
 /// of an ID card, a religion or blood group field, …): filled black, blurred past reading, or broken
 /// into coarse blocks.
-/// ปิดบังข้อมูลบางส่วนบนภาพสำเนา
 /// </summary>
 public static class ScanMasks
 {

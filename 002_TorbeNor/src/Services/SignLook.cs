@@ -3,7 +3,6 @@ namespace TorbeNor.Services;
 /// <summary>
 /// How the editor draws a visible signature for <see cref="SigningService"/>: SignAppearance's
 /// text layout and raster (WPF), and the installed face a family embeds as.
-/// ตัววาดหน้าตาลายเซ็นของโปรแกรม
 /// </summary>
 internal static class SignLook
 {

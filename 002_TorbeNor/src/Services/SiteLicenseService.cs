@@ -10,7 +10,6 @@ namespace TorbeNor.Services;
 /// signed like a personal licence. It counts on the domain's machines once they have been on the
 /// company network — a domain controller answered — within the last <see cref="ConfirmDays"/> days.
 /// The app re-checks every six hours (MainWindow's CheckLicenseOnStartup).
-/// ใบอนุญาตแบบองค์กร — ผูกกับโดเมน ต้องยืนยันบนเครือข่ายบริษัทภายใน 60 วัน
 /// </summary>
 public static class SiteLicenseService
 {

@@ -4,7 +4,6 @@ namespace TorbeNor.Services;
 /// Work for a thread of its own in a single-threaded apartment: WPF's drawing into bitmaps (which
 /// writing a text box's picture into a PDF may need) refuses the pool's threads, and WIA's automation
 /// objects want one. Apartments are Windows' alone; elsewhere the thread is a plain one.
-/// งานที่ต้องรันบนเธรด STA ของตัวเอง
 /// </summary>
 internal static class StaThread
 {

@@ -20,7 +20,6 @@ public sealed record StampFile(string Name, string Path, StampFileKind Kind, Dyn
 /// The user's stamp library: a folder a group under %APPDATA%\torbeNor\Stamps, holding text and
 /// picture stamps (PNG, JPEG), dynamic stamps (JSON) and collections of designed or fillable stamps
 /// (PDF). Stamps designed in the editor go into the group's own collection.
-/// คลังตราประทับของผู้ใช้ — หนึ่งโฟลเดอร์ต่อหนึ่งกลุ่ม
 /// </summary>
 public static class StampLibrary
 {

@@ -27,7 +27,7 @@ public static partial class StampTokens
             _ => m.Value,
         });
 
-    /// <summary>The Thai month names / ชื่อเดือนภาษาไทย.</summary>
+    /// <summary>The Thai month names.</summary>
     private static readonly string[] ThaiMonths =
     [
         "มกราคม", "กุมภาพันธ์", "มีนาคม", "เมษายน", "พฤษภาคม", "มิถุนายน",

@@ -1,6 +1,6 @@
 namespace TorbeNor.Services;
 
-/// <summary>What the program was started to do, from its command line (งานที่สั่งมาทางบรรทัดคำสั่ง).</summary>
+/// <summary>What the program was started to do, from its command line.</summary>
 public enum StartAction
 {
     /// <summary>No argument: the start screen.</summary>
@@ -20,7 +20,6 @@ public enum StartAction
 /// <summary>
 /// The command line the other parts start <c>torbeNor.exe</c> with, read into what to do: the
 /// files or folder it names and, for the options dialog, the Office program asking.
-/// บรรทัดคำสั่งที่ส่วนอื่นใช้เรียก torbeNor.exe อ่านออกมาเป็นงานที่ต้องทำ
 /// </summary>
 public sealed record StartCommand(StartAction Action, IReadOnlyList<string> Files, OfficeHost Host = OfficeHost.Word)
 {

@@ -10,7 +10,6 @@ namespace TorbeNor.Services;
 /// consonant's tail, moved left past its ascender), sara am splits into nikhahit and sara aa, and
 /// Latin text gets its kerning and ligatures. A legacy Thai font without OpenType tables has its
 /// marks placed from the private-use forms it carries, the way Windows does.
-/// การจัดวางวรรณยุกต์และสระบน-ล่างตามกฎของฟอนต์
 /// </summary>
 public static class ThaiShaper
 {

@@ -7,7 +7,6 @@ namespace TorbeNor.Services;
 /// Lets Thai wrap between words. Thai is written without spaces, and WPF breaks a line only at
 /// spaces, so a zero-width space goes between each pair of Thai words, where the system's ICU line
 /// breaker (with its Thai dictionary) allows a break; the text is saved without them.
-/// ใส่ช่องว่างความกว้างศูนย์ระหว่างคำไทยเพื่อให้ตัดบรรทัดได้
 /// </summary>
 public static class ThaiWrap
 {

@@ -4,7 +4,6 @@ namespace TorbeNor.Services;
 /// The time the licence checks count by. Servers' dates (the update feed's Date header) are kept,
 /// and the time never counts from before the latest of them, so turning the computer's clock back
 /// does not stretch a licence; a clock well behind that date is reported as turned back.
-/// เวลาที่ใช้ตรวจใบอนุญาต — ไม่ย้อนไปก่อนวันที่ที่เซิร์ฟเวอร์บอกล่าสุด
 /// </summary>
 public static class TrustedTime
 {

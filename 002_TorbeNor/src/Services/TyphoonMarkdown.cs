@@ -10,7 +10,6 @@ namespace TorbeNor.Services;
 /// Turns what the Typhoon reader writes into plain Markdown. It may answer in a JSON envelope, and it
 /// writes tables and figures as HTML, which a Markdown file must not hold: tables become pipe tables, a
 /// figure becomes an image line, and a page number tag is dropped.
-/// แปลงผลจากตัวอ่าน Typhoon ให้เป็น Markdown ล้วน
 /// </summary>
 public static class TyphoonMarkdown
 {

@@ -7,7 +7,6 @@ namespace TorbeNor.Services;
 /// OpenAI-compatible API with the key the user got from its free tier (<see cref="AppSettings.TyphoonApiKey"/>).
 /// Its address is not built in; TORBENOR_TYPHOON_URL gives its base URL, and TORBENOR_TYPHOON_MODEL
 /// the model's name where it is not "typhoon-ocr".
-/// ตัวอ่านออนไลน์ Typhoon สำหรับหน้าภาษาไทยและอังกฤษ
 /// </summary>
 public static class TyphoonOcrService
 {

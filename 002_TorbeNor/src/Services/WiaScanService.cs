@@ -7,7 +7,6 @@ namespace TorbeNor.Services;
 /// Windows' scanners through WIA 2.0 (Windows Image Acquisition), reached by late-bound COM
 /// (<c>WIA.DeviceManager</c>), so no interop assembly is needed. Every call runs on a thread of its
 /// own in a single-threaded apartment, as WIA's automation objects want.
-/// สแกนผ่าน WIA ของ Windows
 /// </summary>
 public sealed class WiaScanService : IScanService
 {

@@ -13,7 +13,6 @@ namespace TorbeNor.Services;
 /// attributes and child elements, replies and review states pointing at their comment by name.
 /// The editor's own state of a comment rides along in an element of its own namespace, so a
 /// file read back here gives the same comment whole.
-/// คอมเมนต์ของเอกสารเป็นไฟล์ XFDF สำหรับแลกเปลี่ยนกับโปรแกรม PDF อื่น
 /// </summary>
 public static class XfdfService
 {

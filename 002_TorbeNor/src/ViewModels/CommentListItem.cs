@@ -2,7 +2,7 @@ using TorbeNor.Models;
 
 namespace TorbeNor.ViewModels;
 
-/// <summary>One row of the comments list: a comment and its page (แถวหนึ่งในรายการคอมเมนต์).</summary>
+/// <summary>One row of the comments list: a comment and its page.</summary>
 public sealed record CommentListItem(Annotation Ann, PageViewModel Page)
 {
     /// <summary>Its layer is hidden: the row stays listed but takes no selection.</summary>

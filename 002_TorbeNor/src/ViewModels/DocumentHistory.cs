@@ -5,7 +5,6 @@ namespace TorbeNor.ViewModels;
 /// A step is the whole state from before a change (<typeparamref name="T"/>), pushed before the
 /// change is made; each state carries a version, so undoing back to the saved one makes the
 /// document clean again.
-/// ขั้นย้อนกลับ/ทำซ้ำของเอกสารหนึ่งฉบับ และสถานะว่ายังมีการแก้ไขที่ไม่ได้บันทึก
 /// </summary>
 public sealed class DocumentHistory<T> where T : class
 {

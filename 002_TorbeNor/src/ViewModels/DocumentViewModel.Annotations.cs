@@ -15,7 +15,6 @@ namespace TorbeNor.ViewModels;
 /// <summary>
 /// The comments: adding them, their review states and check marks, their layers, the layers of
 /// the page content, a stamp being designed, takeoff marks and the redaction marks a search makes.
-/// คอมเมนต์ สถานะการตรวจ เลเยอร์ ตรายางที่กำลังออกแบบ และการถอดปริมาณ
 /// </summary>
 public sealed partial class DocumentViewModel
 {

@@ -5,7 +5,6 @@ namespace TorbeNor.ViewModels;
 /// <summary>
 /// Comments added several at once (the marks of a text selection, a file's comments taken in)
 /// and comments moved up or down a page's stack, each as one undoable change.
-/// เพิ่มคอมเมนต์หลายรายการพร้อมกัน และเลื่อนลำดับชั้นของคอมเมนต์
 /// </summary>
 public sealed partial class DocumentViewModel
 {

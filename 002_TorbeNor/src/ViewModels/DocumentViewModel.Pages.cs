@@ -9,7 +9,6 @@ namespace TorbeNor.ViewModels;
 /// The page commands (the thumbnails' menu, the Pages tab): pages turned, mirrored, resized,
 /// cropped and adjusted, copied, deleted and let in, a file attached, and pages taken out into a
 /// PDF of their own. Each change is one undoable change; a page's comments turn and move with it.
-/// คำสั่งหน้ากระดาษ — ทุกคำสั่งย้อนกลับได้ คอมเมนต์หมุนและย้ายตามหน้าของมัน
 /// </summary>
 public sealed partial class DocumentViewModel
 {

@@ -2,7 +2,7 @@ using TorbeNor.Services;
 
 namespace TorbeNor.ViewModels;
 
-/// <summary>Pages put in another order (the thumbnails dragged), and the file as saved for its history (ลำดับหน้าใหม่ และไฟล์ที่บันทึกไว้).</summary>
+/// <summary>Pages put in another order (the thumbnails dragged), and the file as saved for its history.</summary>
 public sealed partial class DocumentViewModel
 {
     /// <summary>The file as last opened or saved, comments and all: what its amendment history is read from.</summary>

@@ -3,7 +3,7 @@ using TorbeNor.Services;
 
 namespace TorbeNor.ViewModels;
 
-/// <summary>Saving, and the document with its comments painted in (บันทึก และเอกสารที่ฝังคอมเมนต์ลงในหน้า).</summary>
+/// <summary>Saving, and the document with its comments painted in.</summary>
 public sealed partial class DocumentViewModel
 {
     /// <summary>Closing it would lose something: a change not saved, or the whole of a document never saved.</summary>

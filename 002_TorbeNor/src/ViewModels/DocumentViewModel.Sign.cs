@@ -2,7 +2,7 @@ using TorbeNor.Services;
 
 namespace TorbeNor.ViewModels;
 
-/// <summary>The signing route the file carries and the file just signed (เส้นทางการลงนาม และไฟล์ที่เพิ่งลงนาม).</summary>
+/// <summary>The signing route the file carries and the file just signed.</summary>
 public sealed partial class DocumentViewModel
 {
     private SigningRoute? _route;

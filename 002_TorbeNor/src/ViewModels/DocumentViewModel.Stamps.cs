@@ -1,6 +1,6 @@
 namespace TorbeNor.ViewModels;
 
-/// <summary>A stamp design kept in the stamp library (ตรายางที่ออกแบบถูกบันทึกลงคลังแล้ว).</summary>
+/// <summary>A stamp design kept in the stamp library.</summary>
 public sealed partial class DocumentViewModel
 {
     /// <summary>The design as it stands is kept as a stamp: closing its tab loses nothing until it changes again.</summary>

@@ -5,7 +5,6 @@ namespace TorbeNor.ViewModels;
 /// <summary>
 /// The drawing's scale and its takeoff: what measuring is done in, and the takeoff marks on the
 /// pages summed into rows.
-/// มาตราส่วนของแบบ และรายการถอดปริมาณของเอกสาร
 /// </summary>
 public sealed partial class DocumentViewModel
 {

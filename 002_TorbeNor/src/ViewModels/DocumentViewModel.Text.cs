@@ -11,7 +11,6 @@ namespace TorbeNor.ViewModels;
 /// Changing the page text itself (the Edit tab): a run, a picked object, a paragraph or a block
 /// rewritten, new text written, text restyled; and where a form field stands among the page's
 /// annotations. Every change is one undoable change of the page content.
-/// แก้ไขข้อความจริงบนหน้า — ทุกการแก้ไขย้อนกลับได้
 /// </summary>
 public sealed partial class DocumentViewModel
 {

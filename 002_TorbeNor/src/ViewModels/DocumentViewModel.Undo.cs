@@ -3,7 +3,7 @@ using TorbeNor.Services;
 
 namespace TorbeNor.ViewModels;
 
-/// <summary>Undo and redo, the unsaved state, and the bytes taken as a change (ย้อนกลับ ทำซ้ำ และสถานะที่ยังไม่บันทึก).</summary>
+/// <summary>Undo and redo, the unsaved state, and the bytes taken as a change.</summary>
 public sealed partial class DocumentViewModel
 {
     /// <summary>

@@ -18,7 +18,6 @@ namespace TorbeNor.ViewModels;
 /// reads (<see cref="WorkingBytesSnapshot"/>); the comments live as <see cref="Annotation"/>s on
 /// the pages and are written back into the file on save (README, "Annotations in the PDF"). What
 /// the pages show is drawn from the content with the comments written in, so they look as saved.
-/// เอกสารที่เปิดอยู่หนึ่งฉบับ (หนึ่งแท็บ) — หน้า คอมเมนต์ มุมมอง และไบต์ของไฟล์
 /// </summary>
 public sealed partial class DocumentViewModel : ObservableObject, IDisposable
 {

@@ -11,7 +11,6 @@ namespace TorbeNor.ViewModels;
 /// <summary>
 /// The main window's state: the open documents (one tab each) and the one in front, the start
 /// screen, the recent files, and which Pro features the licence opens.
-/// สถานะของหน้าต่างหลัก — เอกสารที่เปิด แท็บที่อยู่หน้า หน้าเริ่มต้น ไฟล์ล่าสุด และฟีเจอร์ Pro ที่ใช้ได้
 /// </summary>
 public sealed class MainViewModel : ObservableObject
 {

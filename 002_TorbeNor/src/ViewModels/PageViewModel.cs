@@ -10,7 +10,6 @@ namespace TorbeNor.ViewModels;
 /// <summary>
 /// One page of an open document: where it stands, its size in base units (1/96 inch), its
 /// comments, and its picture at the document's zoom and as a thumbnail, drawn when first asked for.
-/// หน้าหนึ่งของเอกสาร — ลำดับ ขนาด คอมเมนต์ และภาพที่วาดเมื่อถูกขอ
 /// </summary>
 public sealed class PageViewModel : ObservableObject
 {

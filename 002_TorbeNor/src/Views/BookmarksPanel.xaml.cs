@@ -14,7 +14,6 @@ namespace TorbeNor.Views;
 /// are added at the top of the view (named after the selected text), renamed, deleted, cut,
 /// copied and pasted after the selected one (Ctrl+X, C, V). Every
 /// change is written into the file as one undoable change.
-/// ที่คั่นหน้าของเอกสาร — คลิกเพื่อไปยังตำแหน่ง เพิ่ม เปลี่ยนชื่อ และลบได้
 /// </summary>
 public partial class BookmarksPanel : UserControl
 {

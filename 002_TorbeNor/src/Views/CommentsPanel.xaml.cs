@@ -16,7 +16,6 @@ namespace TorbeNor.Views;
 /// pages (with Ctrl they join the selection, or a picked one leaves it), Delete deletes them,
 /// dragging them onto a comment layer moves them there; the page's selection is shown back here
 /// through <see cref="Reveal"/>.
-/// รายการคอมเมนต์ทั้งหมดของเอกสาร เลือกแถวเพื่อเลือกคอมเมนต์บนหน้า
 /// </summary>
 public partial class CommentsPanel : UserControl
 {

@@ -23,7 +23,6 @@ namespace TorbeNor.Views;
 /// other, what only the first has in red and what only the second has in blue. F3 / Shift+F3 step
 /// through the changed places of all pairs, ←/→ and PgUp/PgDn through the pairs, Ctrl+wheel zooms,
 /// Esc closes.
-/// เทียบเอกสารสองฉบับทีละหน้า
 /// </summary>
 public sealed class CompareWindow : FluentWindow
 {

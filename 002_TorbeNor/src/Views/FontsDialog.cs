@@ -18,7 +18,6 @@ namespace TorbeNor.Views;
 /// file, this computer, or nowhere, so its text is drawn in another face - and the pages it is on.
 /// A missing font is mended by adding its font file to this computer; the warning about missing
 /// fonts can be turned off here.
-/// ฟอนต์ในเอกสาร — ฟอนต์ที่ขาดหาย แก้ได้ด้วยการเพิ่มไฟล์ฟอนต์ลงในเครื่อง
 /// </summary>
 public sealed class FontsDialog : FluentWindow
 {

@@ -14,7 +14,6 @@ namespace TorbeNor.Views;
 /// <summary>
 /// The ID scan window's first step — what to scan, the saved sets, the scanner — and the footer that
 /// moves between the three steps.
-/// ขั้นแรกของหน้าต่างสแกนบัตร: เลือกเอกสาร ชุดเอกสาร และเครื่องสแกน
 /// </summary>
 public partial class IdScanWindow
 {

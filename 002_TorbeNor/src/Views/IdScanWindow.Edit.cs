@@ -19,7 +19,6 @@ namespace TorbeNor.Views;
 /// The ID scan window's third step, the editing side: the frame on the scan, the hidden areas on the
 /// finished picture, turning, zoom, the edge and the picture adjustments. Every change finishes the
 /// picture again off the window's thread.
-/// ขั้นที่สาม: แก้กรอบ ปิดบังข้อมูล หมุน และปรับภาพ
 /// </summary>
 public partial class IdScanWindow
 {

@@ -13,7 +13,6 @@ namespace TorbeNor.Views;
 /// <summary>
 /// The ID scan window's third step, the copy side: the pages as they will print, the certify text with
 /// signature, name, date and seal, the purpose line across the pictures, and the finished PDF.
-/// ขั้นที่สาม: หน้าสำเนา ข้อความรับรอง วัตถุประสงค์ และ PDF
 /// </summary>
 public partial class IdScanWindow
 {

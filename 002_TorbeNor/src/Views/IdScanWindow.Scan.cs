@@ -12,7 +12,6 @@ namespace TorbeNor.Views;
 /// <summary>
 /// The ID scan window's second step: what to lay on the glass next, the scanner (or a picture file),
 /// and the shots each scan gives — one a card, or several when several cards lie on the glass.
-/// ขั้นที่สอง: สแกนตามลำดับ
 /// </summary>
 public partial class IdScanWindow
 {

@@ -9,7 +9,6 @@ namespace TorbeNor.Views;
 /// <summary>
 /// A file to open or insert, as PDF: a PDF as it is, a picture as a page of its size, an SVG
 /// as vector art on a page of its size, an Office file through the Office program installed.
-/// ไฟล์ที่จะเปิดหรือแทรก แปลงเป็น PDF — PDF ใช้ได้เลย รูปภาพเป็นหน้าหนึ่ง ไฟล์ Office แปลงผ่านโปรแกรม Office
 /// </summary>
 public static class InsertSources
 {

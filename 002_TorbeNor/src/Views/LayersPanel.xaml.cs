@@ -10,7 +10,6 @@ namespace TorbeNor.Views;
 /// The layers of the document in front (its DataContext): the page content's layers to show or
 /// hide, and the comment layers to show, lock, make the default, locate on the pages (Shift+click)
 /// and drop selected comments on.
-/// เลเยอร์ของเนื้อหาหน้าและเลเยอร์ของคอมเมนต์
 /// </summary>
 public partial class LayersPanel : UserControl
 {

@@ -9,7 +9,6 @@ namespace TorbeNor.Views;
 /// pressed or the box is left: the number is kept within <see cref="Minimum"/> and
 /// <see cref="Maximum"/>, shown again with its unit, and <see cref="Committed"/> is raised. Esc
 /// puts back the number shown before; ↑/↓ and the wheel step it by <see cref="Step"/>.
-/// ช่องกรอกตัวเลขพร้อมหน่วย
 /// </summary>
 public sealed class NumberField : System.Windows.Controls.TextBox
 {

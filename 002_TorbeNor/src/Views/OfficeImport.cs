@@ -10,7 +10,6 @@ namespace TorbeNor.Views;
 /// Bringing Office files in as PDF: the choices for one file (what goes in, a workbook's sheets,
 /// page size, layout, quality) with the program that will convert it, then the conversion with its progress. The
 /// texts are the Office add-in's (office.*).
-/// นำไฟล์ Office เข้ามาเป็น PDF — ตัวเลือก แล้วแปลงพร้อมแสดงความคืบหน้า
 /// </summary>
 public static class OfficeImport
 {

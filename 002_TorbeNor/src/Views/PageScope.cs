@@ -8,7 +8,6 @@ public enum PageScopeKind { Current, All, Selected, Range }
 /// <summary>
 /// The one "which pages?" choice of a page dialog (the picker's data): the page in view, every
 /// page, the pages picked among the thumbnails, or the pages typed ("1-3, 5").
-/// หน้าที่คำสั่งจะทำ: หน้าปัจจุบัน ทุกหน้า หน้าที่เลือก หรือช่วงหน้าที่พิมพ์
 /// </summary>
 public sealed class PageScope
 {

@@ -19,7 +19,6 @@ namespace TorbeNor.Views;
 /// The print window: the printer and its own settings (<see cref="PrinterSettingsUi"/>), the pages,
 /// copies, size on the paper, comments and form fields printed or not, grey; a preview of each page
 /// as it will print, and the printing itself (<see cref="PrintService.BuildFixedDocument"/>).
-/// หน้าต่างพิมพ์ — เลือกเครื่องพิมพ์ หน้า จำนวนชุด ดูตัวอย่าง และสั่งพิมพ์
 /// </summary>
 public sealed class PrintPreviewDialog : FluentWindow
 {

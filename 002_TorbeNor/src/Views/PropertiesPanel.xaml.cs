@@ -14,7 +14,6 @@ namespace TorbeNor.Views;
 /// text size (each change one undoable change of the document), for a form field its name,
 /// tooltip, whether it must be filled, its face and size and a list's options, or for page text
 /// being edited in place the face and size it is set in.
-/// แผงคุณสมบัติของคอมเมนต์ที่เลือก ของช่องฟอร์ม หรือของข้อความที่กำลังแก้ไขบนหน้า
 /// </summary>
 public partial class PropertiesPanel : UserControl
 {

@@ -12,7 +12,6 @@ namespace TorbeNor.Views;
 /// A picture of a sheet with its four corners on it (<see cref="QuadGrips"/>): a press picks the
 /// corner nearest it and drags it (inside the outline, the whole sheet), the arrows move the
 /// picked one a pixel (ten with Shift), Esc lets go of it. Adjust pages and the book scan show it.
-/// ภาพแผ่นกระดาษพร้อมมุมทั้งสี่ให้คลิก ลาก และขยับด้วยลูกศร
 /// </summary>
 internal sealed class QuadSheet : Canvas
 {

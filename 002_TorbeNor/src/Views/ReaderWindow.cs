@@ -18,7 +18,6 @@ namespace TorbeNor.Views;
 /// left at. Keys: arrows, Page Up/Down, Space, Home, End; 1 and 2 show one page or two side by
 /// side, 3 cycles the single pages that lead the spreads (0 to 3), 4 turns the reading direction;
 /// Esc and F11 close.
-/// โหมดอ่านเต็มจอ พลิกหน้าเหมือนหนังสือ
 /// </summary>
 public sealed class ReaderWindow : Window
 {

@@ -12,7 +12,6 @@ namespace TorbeNor.Views;
 /// Drawn over a page (its DataContext): a round badge with the number of replies at the top right
 /// of each comment that has any, coloured by the comment's review state, the same size on screen
 /// at any zoom. The layer takes no clicks; the window finds badges with <see cref="BadgeRect"/>.
-/// ป้ายจำนวนคำตอบที่มุมขวาบนของคอมเมนต์ สีตามสถานะการตรวจ
 /// </summary>
 public sealed class ReplyBadgeLayer : FrameworkElement
 {

@@ -17,7 +17,6 @@ namespace TorbeNor.Views;
 /// The settings <see cref="AppSettings"/> holds that have no other home: language and theme, who the
 /// user is, the AI profiles, OCR, Explorer's menu and the update check. Each change takes effect at
 /// once; the settings are written as the window closes (the language as soon as it is chosen).
-/// การตั้งค่า — ภาษา ธีม ผู้ใช้ โปรไฟล์ AI OCR เมนูคลิกขวา และการตรวจอัปเดต มีผลทันที
 /// </summary>
 public sealed class SettingsDialog : FluentWindow
 {

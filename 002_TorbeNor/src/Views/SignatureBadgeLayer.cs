@@ -15,7 +15,6 @@ namespace TorbeNor.Views;
 /// wash while the widget is wide enough on screen, and on the newest of two or more signatures a
 /// chip with their count; the same size on screen at any zoom. Drawn while the settings'
 /// <see cref="AppSettings.ShowSignatureBadge"/> is on; the layer takes no clicks.
-/// ป้ายสถานะบนลายเซ็นดิจิทัล
 /// </summary>
 public sealed class SignatureBadgeLayer : FrameworkElement
 {

@@ -7,7 +7,6 @@ namespace TorbeNor.Views;
 /// <summary>
 /// The line across the page thumbnails that shows where the pages being dragged will go; it takes
 /// no pointer, so the drop still reaches the list under it.
-/// เส้นบอกตำแหน่งที่หน้าที่ลากอยู่จะถูกวาง
 /// </summary>
 public sealed class ThumbDragAdorner : Adorner
 {

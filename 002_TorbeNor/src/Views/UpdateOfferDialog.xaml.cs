@@ -7,7 +7,6 @@ namespace TorbeNor.Views;
 /// <summary>
 /// Offers a newer version: what it brings (the changelog's releases since this one, or else the
 /// manifest's notes one a line). True when the user chose to update.
-/// เสนอรุ่นใหม่ — แสดงสิ่งที่เปลี่ยน แล้วให้เลือกอัปเดตเลยหรือไว้ทีหลัง
 /// </summary>
 public partial class UpdateOfferDialog : Wpf.Ui.Controls.FluentWindow
 {

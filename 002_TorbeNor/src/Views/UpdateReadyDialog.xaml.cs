@@ -6,7 +6,6 @@ namespace TorbeNor.Views;
 /// <summary>
 /// The installer is downloaded and verified: install now (close, install, reopen), when the
 /// program closes, or not at all. Closing the window is <see cref="Choice.Nothing"/>.
-/// ดาวน์โหลดตัวติดตั้งแล้ว — ติดตั้งเลย ติดตั้งเมื่อปิดโปรแกรม หรือยังไม่ติดตั้ง
 /// </summary>
 public partial class UpdateReadyDialog : Wpf.Ui.Controls.FluentWindow
 {
