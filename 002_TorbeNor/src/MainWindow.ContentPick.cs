@@ -263,12 +263,12 @@ public partial class MainWindow
         {
             DropPick();
             var run = pick.AsRun();
-            var wider = box;
-            wider.Width = Math.Max(1, box.Width * Math.Abs(scale.ScaleX));
+            double wider = Math.Max(1, box.Width * Math.Abs(scale.ScaleX));
             var cuts = (run.Parts is { Count: > 0 } parts ? parts : [new PdfTextRunPart(0, run.Text.Length, run.Style)])
                 .Select(p => (Slice(run.Text, p), p.Style)).Where(c => c.Item1.Length > 0).ToList();
-            EditBlockParagraphs([run with { BoundsBase = wider }], [new DocumentViewModel.ParagraphLine(run.Text, cuts, cuts.Count > 1)]);
-            at = new Point(box.X + Math.Min(box.Width, wider.Width) / 2, box.Y + box.Height / 2);
+            // The text's own frame is found where it stands, and fitted to the text wrapped anew.
+            doc.EditBlockParagraphs([run], [new DocumentViewModel.ParagraphLine(run.Text, cuts, cuts.Count > 1)], wider);
+            at = new Point(box.X + Math.Min(box.Width, wider) / 2, box.Y + box.Height / 2);
         }
         else
         {

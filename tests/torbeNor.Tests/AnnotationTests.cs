@@ -110,14 +110,14 @@ public sealed class AnnotationTests(ITestOutputHelper output)
     /// <summary>
     /// What the page shows of each comment - its saved appearance, drawn by PDFium as the editor
     /// draws its pages - lies in the box the editor picks the comment up by, on an upright page and
-    /// on a turned one.
+    /// on a turned one; a note's replies draw nothing.
     /// </summary>
     [Fact]
     public void EachCommentIsDrawnInTheBoxItIsPickedUpBy()
     {
         var pdf = Blank(90);
-        var kinds = EveryKind().Where(d => d.Kind is not (AnnotationKind.Note or AnnotationKind.Rectangle or AnnotationKind.Ellipse))
-            .Concat([A(AnnotationKind.Note, 500, 300, 22, 22, "#FFFFD700"), A(AnnotationKind.Rectangle, 40, 400, 200, 100), A(AnnotationKind.Ellipse, 300, 400, 100, 100)]);
+        var kinds = EveryKind().Where(d => d.Kind is not (AnnotationKind.Rectangle or AnnotationKind.Ellipse))
+            .Concat([A(AnnotationKind.Rectangle, 40, 400, 200, 100), A(AnnotationKind.Ellipse, 300, 400, 100, 100)]);
         foreach (var d in kinds)
             foreach (int index in new[] { 0, 1 })
             {

@@ -177,10 +177,13 @@ internal static class AnnotationApText
     /// The appearance of <paramref name="s"/> as a form XObject in the page's space, emitted
     /// through <paramref name="emit"/>; returns its number and the /Rect it belongs in.
     /// <paramref name="glyphs"/> is a free-text box's lettering (Base units, y up from the box's
-    /// bottom); <paramref name="picture"/> a unit-square XObject for a picture, or 0.
+    /// bottom); <paramref name="picture"/> a unit-square XObject for a picture, or 0. A note's icon
+    /// keeps upright by itself (NoRotate): drawn upright, its /Rect's top-left corner on the box's as
+    /// seen, about which a viewer turns it back against the page; <paramref name="burned"/> into the
+    /// page, it is turned with it as the rest are.
     /// </summary>
     public static (int Form, double[] Rect) Appearance(AnnotationData s, PageFrame frame, string? glyphs, int picture,
-        ref int next, Action<int, string> emit)
+        ref int next, Action<int, string> emit, bool burned = false)
     {
         var box = Box(s);
         double wPt = box.W * D, hPt = box.H * D;
@@ -313,7 +316,8 @@ internal static class AnnotationApText
             }
         }
 
-        var (ta, tb, tc, td) = frame.Turn;
+        bool upright = s.Kind == AnnotationKind.Note && !burned;
+        var (ta, tb, tc, td) = upright ? (1, 0, 0, 1) : frame.Turn;
         var res = new StringBuilder("<<");
         if (gs.Count > 0) res.Append(" /ExtGState << ").Append(string.Join(" ", gs)).Append(" >>");
         if (picture > 0) res.Append($" /XObject << /Pic {picture} 0 R >>");
@@ -323,7 +327,9 @@ internal static class AnnotationApText
         emit(form, $"{form} 0 obj\n<< /Type /XObject /Subtype /Form /FormType 1 /BBox [0 0 {N(wPt)} {N(hPt)}] " +
                    $"/Matrix [{N(ta)} {N(tb)} {N(tc)} {N(td)} 0 0] /Resources {res} /Length {bytes.Length} >>\n" +
                    $"stream\n{c}\nendstream\nendobj\n");
-        return (form, RectOf(frame, box));
+        if (!upright) return (form, RectOf(frame, box));
+        var (left, top) = frame.ToPdf(box.X, box.Y);
+        return (form, [left, top - hPt, left + wPt, top]);
     }
 
     /// <summary>The /Rect in PDF space of a box given in Base units on the page as seen.</summary>
@@ -470,9 +476,8 @@ internal static class AnnotationApText
         string P(double x, double y) { var (px, py) = frame.ToPdf(x, y); return N(px) + " " + N(py); }
         double w = Math.Max(0, s.StrokeThickness) * D;
         var (ca, _, _, _) = Rgb(s.Color);
-        // A note keeps its size (NoZoom) but not NoRotate: its appearance is already turned with the
-        // page, and a viewer would turn it back and pivot it off its box on a turned page.
-        int flags = (data.IsPrintable ? 4 : 0) | (data.IsLocked ? 128 : 0) | (s.Kind == AnnotationKind.Note ? 8 : 0);
+        // A note keeps its size and stays upright (NoZoom, NoRotate), as its appearance is drawn.
+        int flags = (data.IsPrintable ? 4 : 0) | (data.IsLocked ? 128 : 0) | (s.Kind == AnnotationKind.Note ? 24 : 0);
         var d = new StringBuilder();
         d.Append($"<< /Type /Annot /Subtype {Subtype(s)} /Rect [{string.Join(" ", rect.Select(N))}] /P {pageNum} 0 R")
          .Append($" /NM {Str(name)} /M {Date(DateTime.Now)} /F {flags}");
@@ -545,9 +550,10 @@ internal static class AnnotationApText
 
     static string Cap(LineCapKind cap) => cap == LineCapKind.Arrow ? "/OpenArrow" : "/None";
 
-    /// <summary>A reply or review state: a note of its own that points at its comment through /IRT.</summary>
+    /// <summary>A reply or review state: a note of its own that points at its comment through /IRT,
+    /// drawn as <paramref name="ap"/> (a form's reference) when given.</summary>
     public static string Thread(int parent, double[] rect, string name, string author, string text, DateTime when,
-        string? created, string? modified, string? state)
+        string? created, string? modified, string? state, string? ap = null)
     {
         var d = new StringBuilder($"<< /Type /Annot /Subtype /Text /Rect [{string.Join(" ", rect.Select(N))}] /IRT {parent} 0 R");
         d.Append(" /NM ").Append(Str(name)).Append(" /T ").Append(Str(author))
@@ -561,6 +567,7 @@ internal static class AnnotationApText
             d.Append($" /F 30 /State {Str(state)} /StateModel {Str(model)}");
         }
         if (text.Length > 0) d.Append(" /Contents ").Append(Str(text));
+        if (ap != null) d.Append(" /AP << /N ").Append(ap).Append(" >>");
         return d.Append(" >>").ToString();
     }
 }

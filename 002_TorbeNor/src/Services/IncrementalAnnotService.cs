@@ -78,6 +78,7 @@ public static class IncrementalAnnotService
     public static byte[] Save(byte[] pdf, IReadOnlyList<Page> pages) => Append(pdf, (u, doc) =>
     {
         var layers = PdfAnnotationReader.LayerStates(doc);
+        string? blank = null;
         foreach (var page in pages)
         {
             if ((uint)page.Index >= (uint)doc.PageCount) continue;
@@ -151,8 +152,10 @@ public static class IncrementalAnnotService
                 int ocg = string.IsNullOrWhiteSpace(a.Data.Layer) ? 0 : u.Layer(a.Data.Layer!);
                 u.Emit(num, $"{num} 0 obj\n{AnnotationApText.Dict(a.Data, a.Shape, frame, rect, ap, pageNum, ocg, a.Extra, name)}\nendobj\n");
                 refs.Add($"{num} 0 R");
+                // A reply draws nothing (its comment shows it), not the icon a viewer makes for a note without a picture.
+                if (a.Data.Replies.Count > 0) blank ??= u.Add("<< /Type /XObject /Subtype /Form /BBox [0 0 1 1] /Length 0 >>\nstream\n\nendstream");
                 foreach (var r in a.Data.Replies)
-                    refs.Add(u.Add(AnnotationApText.Thread(num, rect, r.Id, r.Author, r.Text, r.When, r.FileCreated, r.FileModified, null)));
+                    refs.Add(u.Add(AnnotationApText.Thread(num, rect, r.Id, r.Author, r.Text, r.When, r.FileCreated, r.FileModified, null, blank)));
                 foreach (var s in a.Data.States)
                     refs.Add(u.Add(AnnotationApText.Thread(num, rect, s.Id, s.Author, "", s.When, s.FileCreated, s.FileModified, s.State)));
             }
@@ -196,7 +199,7 @@ public static class IncrementalAnnotService
             foreach (var a in page.Annots.Where(a => !printing || a.Data.IsPrintable))
             {
                 int picture = a.Picture?.Invoke(ref u.Next, u.Emit) ?? 0;
-                var (form, rect) = AnnotationApText.Appearance(a.Shape, frame, a.Glyphs, picture, ref u.Next, u.Emit);
+                var (form, rect) = AnnotationApText.Appearance(a.Shape, frame, a.Glyphs, picture, ref u.Next, u.Emit, burned: true);
                 // The form's turn moves its box; the translation puts the turned box on the /Rect.
                 var box = AnnotationApText.Box(a.Shape);
                 var (ta, tb, tc, td) = frame.Turn;

@@ -279,6 +279,12 @@ public static class PdfAnnotationReader
     {
         var n = Numbers(d, "/Rect");
         if (n.Count < 4) return (0, 0, 1, 1);
+        // Kept upright (NoRotate) on a turned page, it is shown unturned from its top-left corner.
+        if ((d.Elements.GetInteger("/F") & 16) != 0 && frame.Rotate != 0)
+        {
+            var (x, y) = frame.ToDisplay(Math.Min(n[0], n[2]), Math.Max(n[1], n[3]));
+            return (x, y, Math.Abs(n[2] - n[0]) / D, Math.Abs(n[3] - n[1]) / D);
+        }
         var p = Points(n, frame);
         return (p.Min(q => q.X), p.Min(q => q.Y), p.Max(q => q.X) - p.Min(q => q.X), p.Max(q => q.Y) - p.Min(q => q.Y));
     }

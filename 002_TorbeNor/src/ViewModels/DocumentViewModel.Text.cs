@@ -76,15 +76,14 @@ public sealed partial class DocumentViewModel
         EditDocumentText(pick.AsRun(), text, restyle, null, default);
 
     /// <summary>
-    /// A block of paragraphs rewritten: the edited paragraphs wrapped again to the block's width,
-    /// from its left edge and first baseline. A frame drawn close round the block is fitted to the
-    /// text as written anew.
+    /// A block of paragraphs rewritten: the edited paragraphs wrapped again to the block's width (or
+    /// <paramref name="widthDip"/>), from its left edge and first baseline. A frame drawn close round
+    /// the block is fitted to the text as written anew.
     /// </summary>
-    public bool EditBlockParagraphs(IReadOnlyList<PdfTextRun> block, List<ParagraphLine> edited)
+    public bool EditBlockParagraphs(IReadOnlyList<PdfTextRun> block, List<ParagraphLine> edited, double? widthDip = null)
     {
         if (block.Count == 0) return false;
-        var bounds = block.Select(r => r.BoundsBase).Aggregate(Rect.Union);
-        double widthPt = bounds.Width * 0.75;
+        double widthPt = (widthDip ?? block.Select(r => r.BoundsBase).Aggregate(Rect.Union).Width) * 0.75;
         var (lines, ends) = PdfRenderService.Wrap(edited.Select(p => (IReadOnlyList<(string, PdfTextStyle)>)CutsOf(p, block[0].Style)).ToList(), widthPt);
         var layout = new BlockLayout(TextAlign.Left, widthPt) { ParaEnds = ends };
         var frame = OwnFrame(block);
