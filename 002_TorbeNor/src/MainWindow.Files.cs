@@ -222,11 +222,12 @@ public partial class MainWindow
 
     /// <summary>
     /// Reads, one file at a time off the UI thread, what the rows show after their name (pages,
-    /// paper, signed, form) and the first page's picture; each file once.
+    /// paper, signed, form) and the first page's picture, of <paramref name="files"/> or the whole
+    /// list; each file once.
     /// </summary>
-    private void RequestRecentFacts()
+    private void RequestRecentFacts(IEnumerable<RecentFile>? files = null)
     {
-        var wanted = _shell.Recent.Where(f => !f.ThumbnailRequested && f.Exists).ToList();
+        var wanted = (files ?? _shell.Recent).Where(f => !f.ThumbnailRequested && f.Exists).ToList();
         if (wanted.Count == 0) return;
         foreach (var f in wanted) f.ThumbnailRequested = true;
         _ = Task.Run(() =>

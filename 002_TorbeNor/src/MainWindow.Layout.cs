@@ -365,6 +365,8 @@ public partial class MainWindow
         };
         card.SetResourceReference(Border.BackgroundProperty, "CardBackgroundFillColorDefaultBrush");
         card.SetBinding(VisibilityProperty, new Binding(nameof(StartInfo.HasResume)) { Source = start, Converter = shown });
+        // How much is read needs the file's page count (its Facts), which the plain list view does not read.
+        start.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(StartInfo.Resume) && start.Resume is { } file) RequestRecentFacts([file]); };
         return card;
     }
 
