@@ -95,7 +95,7 @@ public partial class App
                 string path = OfficeMail.Unique(Path.Combine(place, stem + ".pdf"));
                 DocumentFile.Write(path, pdf);
                 RecentFilesService.Visit(path);
-                Remember(choices, path);
+                Remember(path);
                 Shutdown();
                 return;
             }
@@ -105,7 +105,7 @@ public partial class App
             // The folder a printed document is first saved to is offered for the next one.
             doc.PropertyChanged += (_, e) =>
             {
-                if (e.PropertyName == nameof(DocumentViewModel.FilePath) && doc.FilePath != null) Remember(choices, doc.FilePath);
+                if (e.PropertyName == nameof(DocumentViewModel.FilePath) && doc.FilePath != null) Remember(doc.FilePath);
             };
         }
         finally
@@ -115,8 +115,10 @@ public partial class App
         }
     }
 
-    private static void Remember(PrintedChoices choices, string savedTo)
+    /// <summary>Keeps the folder a printed document was saved to, over the choices as they are now (the banner or the settings may have changed them).</summary>
+    private static void Remember(string savedTo)
     {
+        var choices = PrintedChoices.Load();
         choices.LastFolder = Path.GetDirectoryName(savedTo) ?? "";
         choices.Save();
     }

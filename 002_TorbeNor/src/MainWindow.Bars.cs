@@ -93,11 +93,16 @@ public partial class MainWindow
     {
         var row = Strip();
         row.Margin = new Thickness(0);
-        foreach (var (key, choice) in new[] { ("printjob.openafter", nameof(Services.PrintedChoices.OpenAfter)), ("printjob.aspictures", nameof(Services.PrintedChoices.AsPictures)) })
+        foreach (var (key, choice, set) in new (string, string, Action<Services.PrintedChoices, bool>)[]
+        {
+            ("printjob.openafter", nameof(Services.PrintedChoices.OpenAfter), (c, v) => c.OpenAfter = v),
+            ("printjob.aspictures", nameof(Services.PrintedChoices.AsPictures), (c, v) => c.AsPictures = v),
+        })
         {
             var box = new CheckBox { Content = L(key), Margin = new Thickness(8, 2, 8, 2), VerticalAlignment = VerticalAlignment.Center };
             box.SetBinding(ToggleButton.IsCheckedProperty, new Binding("ActiveDocument.Printed." + choice) { Mode = BindingMode.TwoWay });
-            box.Click += (_, _) => Doc?.Printed?.Save();
+            // The one ticked is kept over the choices as they are now, which another job or the settings may have changed.
+            box.Click += (_, _) => { var kept = Services.PrintedChoices.Load(); set(kept, box.IsChecked == true); kept.Save(); };
             row.Children.Add(box);
         }
         return row;
