@@ -10,7 +10,6 @@ namespace TorbeNor.Services;
 /// <c>--office-options</c> dialog read and write the same file, so a change made in one shows up
 /// in the other. It is kept as JSON the way <see cref="OfficeMailJob"/> is, because the add-in
 /// runs on .NET Framework.
-/// ตัวเลือกการสร้าง PDF ของ add-in ใช้ไฟล์เดียวกับหน้าต่างตัวเลือกในโปรแกรม
 /// </summary>
 [DataContract]
 public sealed class OfficePdfOptions
@@ -71,7 +70,6 @@ public sealed class OfficePdfOptions
     /// <summary>
     /// A missing, unreadable or malformed file gives the defaults, so the ribbon always has
     /// options to show.
-    /// ไฟล์ที่ไม่มีหรืออ่านไม่ได้ให้ค่าเริ่มต้น
     /// </summary>
     public static OfficePdfOptions Load(string folder)
     {

@@ -6,7 +6,6 @@ namespace TorbeNor.Services;
 /// <summary>
 /// The file name and the named arguments of Office's own ExportAsFixedFormat, built from the
 /// options and the scope. The values are Office's enumeration numbers, boxed as int and bool.
-/// ชื่อไฟล์และอาร์กิวเมนต์ของ ExportAsFixedFormat ตามตัวเลือกของผู้ใช้
 /// </summary>
 public static class OfficePdfCall
 {

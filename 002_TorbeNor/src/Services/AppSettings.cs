@@ -114,6 +114,7 @@ public sealed class AppSettings
     public string AiProfileForOcr { get; set; } = "";
     /// <summary>
     /// The AI every call goes to unless <see cref="AiService.Use"/> picks another: a copy of the chat
+    /// profile that <see cref="SyncActiveAi"/> keeps.
     /// </summary>
     public string ActiveAiBaseUrl { get; set; } = "";
     public string ActiveAiKey { get; set; } = "";

@@ -16,6 +16,7 @@ public enum BackgroundScope
 /// <summary>
 /// Makes the paper behind a scanned or photographed signature or logo transparent: the
 /// background colour is guessed from the picture's border, and pixels near it become clear, with a
+/// soft rim so the strokes keep smooth edges.
 /// </summary>
 public static class BackgroundRemoval
 {

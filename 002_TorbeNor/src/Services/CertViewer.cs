@@ -5,6 +5,7 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// Shows a certificate in Windows' own certificate window (general details, the path to its root,
+/// and each field), owned by the window whose handle is given.
 /// </summary>
 public static class CertViewer
 {

@@ -12,6 +12,7 @@ namespace TorbeNor.Services;
 /// Puts a TrueType face into a PDF as a Type0 / CIDFontType2 font whose character codes are the
 /// face's own glyph ids (Identity-H, CIDToGIDMap Identity), so shaped text - Thai with its marks
 /// placed - is written glyph by glyph, with widths and a /ToUnicode map that give the letters back
+/// when the text is copied or searched.
 /// </summary>
 public static class CidFontEmbedder
 {

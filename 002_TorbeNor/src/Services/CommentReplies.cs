@@ -5,6 +5,7 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// The thread of a comment in the file: replies and review states are annotations of their own
+/// that point at the comment they answer through /IRT.
 /// </summary>
 public static class CommentReplies
 {

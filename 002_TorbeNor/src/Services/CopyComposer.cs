@@ -24,6 +24,7 @@ public static class CopyComposer
 
     /// <summary>
     /// Today's date as a certify line writes it: Thai months and the Buddhist year for a Thai label
+    /// ("5 มีนาคม 2568"), else English ("5 March 2025").
     /// </summary>
     public static string DateText(DateTime date, bool thai) => thai
         ? date.ToString("d MMMM yyyy", new CultureInfo("th-TH") { DateTimeFormat = { Calendar = new ThaiBuddhistCalendar() } })

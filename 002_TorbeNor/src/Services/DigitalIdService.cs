@@ -6,6 +6,7 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// One Digital ID the user can sign with: a certificate with its private key in the user's
+/// certificate store, or a password-protected .pfx file.
 /// </summary>
 public sealed class DigitalId
 {
@@ -32,6 +33,7 @@ public sealed class DigitalId
 /// The user's Digital IDs: those in the current user's certificate store ("My") that hold a
 /// private key fit for signing, and the .pfx files added by path (<see cref="AppSettings.DigitalIdFiles"/>).
 /// A file's password is asked when it is first used and its opened certificate is kept until the
+/// program closes.
 /// </summary>
 public static class DigitalIdService
 {

@@ -4,6 +4,7 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// Paints annotations into their pages' content, as an incremental update: a drawing, picture
+/// or stamp becomes part of the page itself.
 /// </summary>
 public static class PdfAnnotationWriter
 {

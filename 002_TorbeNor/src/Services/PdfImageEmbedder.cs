@@ -7,6 +7,7 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// Puts a picture into a PDF opened with PdfSharp as an image XObject: its colour as /DeviceRGB
+/// and its transparency as a /SMask, both deflated.
 /// </summary>
 public static class PdfImageEmbedder
 {

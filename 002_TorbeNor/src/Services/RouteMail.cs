@@ -5,6 +5,7 @@ namespace TorbeNor.Services;
 /// <summary>
 /// The e-mails of a signing route: to the next signer, to the sender and signers once everyone
 /// has signed, back to the sender with a reason, or a plain one with the document and no route;
+/// and who has signed so far.
 /// </summary>
 public static class RouteMail
 {

@@ -10,6 +10,7 @@ namespace TorbeNor.Services;
 /// <summary>
 /// Checks every digital signature and document timestamp a PDF carries: whether the bytes it
 /// signed are unchanged, who signed and whether this machine trusts them, its timestamp, and what
+/// the file's later updates changed.
 /// </summary>
 public static class SignatureValidator
 {

@@ -4,6 +4,7 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// The categories a takeoff quantity is priced under: the tag kinds <see cref="TagPattern"/>
+/// finds on drawings, and the lengths and areas measured on them.
 /// </summary>
 public static class TakeoffCategory
 {

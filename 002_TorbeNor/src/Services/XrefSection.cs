@@ -6,6 +6,7 @@ namespace TorbeNor.Services;
 /// <summary>
 /// The cross-reference section and trailer that close an incremental update: a classic table,
 /// or a cross-reference stream when the file's last section is one, so the update matches the
+/// file it extends.
 /// </summary>
 public static class XrefSection
 {

@@ -31,6 +31,7 @@ public static class StampService
     /// <summary>
     /// Draws stamp text at 300 dpi on a transparent picture: bold or regular in the family and size
     /// (points), in the colour, inside its frame - a double-ruled rounded rectangle, a ribbon with
+    /// notched ends, or none.
     /// </summary>
     internal static BitmapSource Render(string text, string hex, string shape, string family, double sizePt, bool bold)
     {

@@ -45,7 +45,6 @@ public class FluentWindow : Window
     /// <summary>
     /// The system backdrop asked for. The stand-in draws the theme's solid background under
     /// every backdrop, as the library does where the system offers none.
-    /// ฉากหลัง: ตัวแทนนี้ใช้พื้นหลังสีเรียบของธีมเสมอ
     /// </summary>
     public WindowBackdropType WindowBackdropType { get; set; }
 }

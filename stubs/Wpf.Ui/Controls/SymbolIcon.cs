@@ -31,7 +31,6 @@ public sealed class SymbolIcon : TextBlock
     /// <summary>
     /// The glyph for a symbol: each named member's nearest Segoe glyph; a value cast from a
     /// private-use code point is that code point of the font; anything else shows nothing.
-    /// สัญลักษณ์ที่มีชื่อใช้ glyph ของ Segoe ที่ใกล้เคียงที่สุด
     /// </summary>
     private static string Glyph(SymbolRegular symbol) => char.ConvertFromUtf32(symbol switch
     {
