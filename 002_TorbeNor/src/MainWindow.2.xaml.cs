@@ -325,11 +325,13 @@ namespace TorbeNor
             e.Handled = true;
         }
 
-        /// <summary>A move of the selected comments that leaves the pages goes on as a
-        /// "torbeNor.Comments" drag, for a comment layer's row to take; true when it did.</summary>
+        /// <summary>A move of the selected comments that leaves the pages sideways goes on as a
+        /// "torbeNor.Comments" drag, for a comment layer's row to take (past their top or bottom
+        /// they scroll); true when it did.</summary>
         private bool DragSelectionOut(System.Windows.Input.MouseEventArgs e)
         {
-            if (new WpfRect(PagesList.RenderSize).Contains(e.GetPosition(PagesList))) return false;
+            double across = e.GetPosition(PagesList).X;
+            if (across >= 0 && across <= PagesList.ActualWidth) return false;
             EndEdit(null); // the move is let go: the comments stay where they were
             DragDrop.DoDragDrop(PagesList, new DataObject("torbeNor.Comments", SelectedGroup().Select(x => x.A).ToList()), DragDropEffects.Move);
             return true;

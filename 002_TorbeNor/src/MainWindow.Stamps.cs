@@ -535,7 +535,7 @@ public partial class MainWindow
                             AlignTool.Move(c, -box.X, -box.Y);
                             c.ShiftCallout(-box.X, -box.Y);
                         }
-                        File.WriteAllBytes(PdfPictureForm.PreviewPath(path), PdfStampWriter.PreviewPng(copies, box.Size));
+                        if (PdfStampWriter.PreviewPng(copies, box.Size) is { } png) File.WriteAllBytes(PdfPictureForm.PreviewPath(path), png);
                     }
                     return saved;
                 }
