@@ -78,7 +78,7 @@ public partial class MainWindow
     private void Menu_Compress(object sender, RoutedEventArgs e)
     {
         var doc = Doc;
-        var bytes = doc?.BytesToSave();
+        var bytes = CopyBytes(doc);
         if (doc == null || bytes == null) return;
         var t = Loc.Instance;
         try
@@ -105,7 +105,7 @@ public partial class MainWindow
     private void Menu_PdfA(object sender, RoutedEventArgs e)
     {
         var doc = Doc;
-        var bytes = doc?.BytesToSave();
+        var bytes = CopyBytes(doc);
         if (doc == null || bytes == null) return;
         new PdfADialog(bytes, Path.GetFileNameWithoutExtension(doc.FilePath)) { Owner = this }.ShowDialog();
     }

@@ -115,7 +115,7 @@ public partial class MainWindow
     private async void ExportTo(object sender, string filter, string extension, Action<byte[], Stream> write)
     {
         var doc = Doc;
-        var bytes = doc?.BytesToSave();
+        var bytes = CopyBytes(doc);
         if (doc == null || bytes == null) return;
         var save = new SaveFileDialog { Filter = filter, FileName = Path.GetFileNameWithoutExtension(doc.FilePath) + extension };
         if (save.ShowDialog(this) != true) return;
@@ -140,7 +140,7 @@ public partial class MainWindow
     private void Menu_ExportImages(object sender, RoutedEventArgs e)
     {
         var doc = Doc;
-        var bytes = doc?.BytesToSave();
+        var bytes = CopyBytes(doc);
         if (doc == null || bytes == null) return;
         var t = Loc.Instance;
         var save = new SaveFileDialog
@@ -239,7 +239,7 @@ public partial class MainWindow
     private void Menu_Email(object sender, RoutedEventArgs e)
     {
         var doc = Doc;
-        var bytes = doc?.BytesToSave();
+        var bytes = CopyBytes(doc);
         if (doc == null || bytes == null) return;
         try
         {

@@ -21,7 +21,7 @@ public partial class MainWindow
     private void Protect_Encrypt(object sender, RoutedEventArgs e)
     {
         var doc = Doc;
-        var bytes = doc?.BytesToSave();
+        var bytes = CopyBytes(doc);
         if (doc == null || bytes == null) return;
         var t = Loc.Instance;
         if (PasswordProtection.IsEncrypted(bytes))

@@ -220,7 +220,7 @@ public partial class MainWindow
     private void FinishSigning(X509Certificate2 cert, SigningService.SignInfo info)
     {
         var doc = Doc;
-        if (doc?.BytesToSave() is not { } bytes) return;
+        if (doc == null || CopyBytes(doc) is not { } bytes) return;
         byte[] signed;
         try
         {
@@ -248,7 +248,7 @@ public partial class MainWindow
     private void Sign_DateTimeStamp(object sender, RoutedEventArgs e)
     {
         var doc = Doc;
-        if (doc?.BytesToSave() is not { } bytes || !ProGate.Require(ProFeature.Sign, this, Loc.Instance["dts.title"])) return;
+        if (doc == null || CopyBytes(doc) is not { } bytes || !ProGate.Require(ProFeature.Sign, this, Loc.Instance["dts.title"])) return;
         string last = SignPrefs.Load().Templates.Select(t => t.TsaUrl).FirstOrDefault(u => !string.IsNullOrWhiteSpace(u)) ?? OfferedTimestampServer;
         if (SoldadexDialog.Prompt(Loc.Instance["dts.title"], Loc.Instance["dts.server"], last) is not { } url || url.Trim().Length == 0) return;
         byte[] stamped;
@@ -435,7 +435,7 @@ public partial class MainWindow
     private void Route_Click(object sender, RoutedEventArgs e)
     {
         var doc = Doc;
-        if (doc?.BytesToSave() is not { } bytes) return;
+        if (doc == null || CopyBytes(doc) is not { } bytes) return;
         var current = SigningRouteStore.Read(bytes);
         string listed = current == null ? "" : string.Join(", ", current.Signers.Select(s => new MailPerson(s.Name, s.Email)));
         if (SoldadexDialog.Prompt(Loc.Instance["route.title"], Loc.Instance["route.signers"], listed) is not { } typed) return;

@@ -141,6 +141,20 @@ public partial class MainWindow
         return true;
     }
 
+    /// <summary>
+    /// What saving <paramref name="doc"/> would write (<see cref="DocumentViewModel.BytesToSave"/>), for a copy
+    /// made of it; null when there is no document, or (after saying why) when it cannot be written.
+    /// </summary>
+    private static byte[]? CopyBytes(DocumentViewModel? doc)
+    {
+        try { return doc?.BytesToSave(); }
+        catch (Exception e) when (e is IOException or InvalidOperationException)
+        {
+            SoldadexDialog.Error(L("doc.save.title"), string.Format(L("doc.save.failed"), doc!.Title), e.Message);
+            return null;
+        }
+    }
+
     /// <summary>Closes every tab, stopping at one the user keeps open.</summary>
     private void CloseAllTabs()
     {
