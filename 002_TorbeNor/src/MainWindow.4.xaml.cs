@@ -87,7 +87,8 @@ namespace TorbeNor
             }
             else
             {
-                Close();
+                // The program closes, every window of it.
+                foreach (var window in Application.Current.Windows.OfType<MainWindow>().ToList()) window.Close();
             }
         }
 

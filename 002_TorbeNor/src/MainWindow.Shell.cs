@@ -201,19 +201,20 @@ public partial class MainWindow
     {
         base.OnClosing(e);
         if (e.Cancel || _closeConfirmed) return;
-        // The documents to open again after an update are known before their tabs close.
-        _reopenOnUpdate = DocumentsToReopen();
+        // The documents to open again after an update are known before their tabs close, every window's.
+        _reopenOnUpdate = [.. _reopenOnUpdate.Union(DocumentsToReopen(), StringComparer.OrdinalIgnoreCase)];
         foreach (var doc in _shell.Documents.ToList())
             if (!_shell.CloseTab(doc)) { e.Cancel = true; return; }
         _closeConfirmed = true;
     }
 
-    private List<string> _reopenOnUpdate = [];
+    private static List<string> _reopenOnUpdate = [];
 
     protected override void OnClosed(EventArgs e)
     {
         _aiPopWindow?.Close();
-        StartPendingUpdate(_reopenOnUpdate);
+        // An update waits for the program to end, with its last window.
+        if (!Application.Current.Windows.OfType<MainWindow>().Any(w => w != this)) StartPendingUpdate(_reopenOnUpdate);
         base.OnClosed(e);
     }
 

@@ -338,9 +338,9 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     private Popup? _sigCard;
     private Border? _sigCardBody;
     private DispatcherTimer? _sigCardDelay;
-    private string? _updateAfterClose;
-    private string? _updatingTo;
-    private bool _relaunchAfterUpdate;
+    private static string? _updateAfterClose;
+    private static string? _updatingTo;
+    private static bool _relaunchAfterUpdate;
     private bool _sessionEnding;
     private ScrollViewer? _pagesSv;
     private ScrollViewer? _thumbSv;
