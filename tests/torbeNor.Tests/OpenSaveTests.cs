@@ -4,6 +4,7 @@ using Docnet.Core.Models;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using TorbeNor.Models;
+using TorbeNor.Mvvm;
 using TorbeNor.Services;
 using Annot = TorbeNor.Services.IncrementalAnnotService.Annot;
 using Page = TorbeNor.Services.IncrementalAnnotService.Page;
@@ -42,15 +43,20 @@ public sealed class OpenSaveTests
     {
         var pdf = AnnotationTests.Blank();
         var locked = PasswordProtection.Encrypt(pdf, "s3cret");
-        // Opening (DocumentViewModel.Prepare) reads the comments, of which such a file has none, then
-        // loads the pages: none for a damaged file or one not a PDF (doc.notpdf), the password asked for a locked one.
-        foreach (var (file, needsPassword) in new[] { ("Not a PDF\n"u8.ToArray(), false), (pdf[..(pdf.Length / 2)], false), (locked, true) })
+        // Opening (DocumentViewModel.Prepare) reads the comments: a file cut short is damaged (doc.notpdf), even
+        // one PDFium still shows; the others have none, then loading the pages gives none for a file not a PDF
+        // (doc.notpdf) and asks the password for a locked one.
+        var cut = pdf[..System.Text.Encoding.Latin1.GetString(pdf).LastIndexOf("startxref")];
+        Assert.Equal(Loc.Instance["doc.notpdf"], Assert.Throws<InvalidDataException>(() => PdfAnnotationReader.Read(cut)).Message);
+        Assert.True(PdfiumNative.TryOpenDocument(cut, out var doc, out var pin));
+        PdfiumNative.CloseDocument(doc, pin);
+        foreach (var (file, needsPassword) in new[] { ("Not a PDF\n"u8.ToArray(), false), (locked, true) })
         {
             Assert.Empty(PdfAnnotationReader.Read(file));
             var error = Assert.Throws<DocnetLoadDocumentException>(() => DocLib.Instance.GetDocReader(file, null, new PageDimensions(1)));
             Assert.Equal(needsPassword, error.ErrorCode == PdfiumNative.PasswordNeeded);
         }
-        Assert.True(PdfiumNative.TryOpenDocument(locked, out var doc, out var pin, "s3cret"));
+        Assert.True(PdfiumNative.TryOpenDocument(locked, out doc, out pin, "s3cret"));
         Assert.Equal(2, PdfiumNative.TryReadPagePointSizes(doc)?.Count);
         PdfiumNative.CloseDocument(doc, pin);
     }

@@ -5,6 +5,7 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 using TorbeNor.Models;
+using TorbeNor.Mvvm;
 
 namespace TorbeNor.Services;
 
@@ -24,7 +25,7 @@ public static class PdfAnnotationReader
     /// </summary>
     public sealed record Found(AnnotationData Data, PdfDictionary Dict, int Number, IReadOnlyList<int> Thread);
 
-    /// <summary>Every page's annotations, by page index. Empty on a file that cannot be read.</summary>
+    /// <summary>Every page's annotations, by page index. Empty on a file that cannot be read; a file cut short throws <see cref="InvalidDataException"/>.</summary>
     public static Dictionary<int, List<Found>> Read(byte[] pdf)
     {
         var result = new Dictionary<int, List<Found>>();
@@ -34,8 +35,9 @@ public static class PdfAnnotationReader
             var layers = LayerStates(doc);
             for (int i = 0; i < doc.PageCount; i++) result[i] = Page(doc, i, layers);
         }
-        // PDFsharp throws a plain Exception on a file cut short (no startxref to read).
-        catch (Exception e) when (e is InvalidOperationException or IOException or PdfSharp.Pdf.IO.PdfReaderException || e.GetType() == typeof(Exception)) { }
+        catch (Exception e) when (e is InvalidOperationException or IOException or PdfSharp.Pdf.IO.PdfReaderException) { }
+        // PDFsharp throws a plain Exception on a file cut short (no startxref to read): it is damaged, even where PDFium shows it.
+        catch (Exception e) when (e.GetType() == typeof(Exception)) { throw new InvalidDataException(Loc.Instance["doc.notpdf"], e); }
         return result;
     }
 
