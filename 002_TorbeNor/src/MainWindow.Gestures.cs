@@ -87,14 +87,20 @@ public partial class MainWindow
     // ---- what a press reaches / สิ่งที่การกดเลือก ----
 
     /// <summary>
-    /// Alt+click: of the comments at the point, topmost first, the one under the one reached
-    /// before there (or under the selected one), round to the top again.
+    /// Alt+press on a comment: of the comments at the point, topmost first, the selected one is
+    /// held (so Alt+drag moves it, unsnapped) and the one under it, round to the top again, is
+    /// reached when it is let go unmoved (<see cref="_reachedUnder"/>), or at once when the
+    /// selected one cannot be moved; with none of them selected, the topmost.
     /// </summary>
-    private Annotation ReachUnder(PageViewModel page, Point pos, Annotation top)
+    private Annotation ReachUnder(DocumentViewModel doc, PageViewModel page, Point pos, Annotation top)
     {
         var here = Pickable(page).Where(a => Touches(a, pos, LineSlackPx / ViewZoom)).Reverse().ToList();
-        var from = _reachedUnder is { } reached && here.Contains(reached) ? reached : _selectedAnn;
-        return _reachedUnder = here.Count == 0 ? top : here[(here.IndexOf(from!) + 1) % here.Count];
+        int at = here.FindIndex(IsInSelection);
+        if (at < 0) return top;
+        var under = here[(at + 1) % here.Count];
+        if (here[at].IsLocked || !doc.IsChangeAllowed(here[at].Kind)) return under;
+        _reachedUnder = under;
+        return here[at];
     }
 
     /// <summary>
@@ -237,6 +243,8 @@ public partial class MainWindow
         {
             if (at < 0) a.ConnectionPoints.Add(edge);
             _selConnPoint = _connDrag = (a, a.ConnectionPoints[at < 0 ? ^1 : at]);
+            // A point added is a change; one picked is only when it slides.
+            _editMoved = at < 0;
             PagesList.CaptureMouse();
         }
         if (OverlayOf(page) is { } cvs) ShowPoints(page, cvs, a);
@@ -248,17 +256,17 @@ public partial class MainWindow
     {
         if (_connDrag is not var (a, c)) return;
         var edge = EdgeOf(a, pos);
-        (c.U, c.V) = (edge.U, edge.V);
+        (c.U, c.V, _editMoved) = (edge.U, edge.V, true);
         _pointsShown?.Layer.Catch(ConnectorLayer.Where(new SnapHit(a, c)), 0.01);
     }
 
-    /// <summary>The slide ends as one change; the point stays picked.</summary>
+    /// <summary>The slide ends as one change (none when the point was only picked); the point stays picked.</summary>
     private void EndConnDrag()
     {
         if (_connDrag == null) return;
         _connDrag = null;
         PagesList.ReleaseMouseCapture();
-        if (Doc is { } doc) { doc.PushUndo(_editBaseline); doc.MarkDirty(); }
+        if (_editMoved && Doc is { } doc) { doc.PushUndo(_editBaseline); doc.MarkDirty(); }
         _editBaseline = null;
     }
 

@@ -146,8 +146,9 @@ public partial class MainWindow
             e.Handled = true;
             return;
         }
-        // A press on a comment picks it up; with Shift a new shape is drawn over it.
-        if (how is DrawBy.Box or DrawBy.Line or DrawBy.Points or DrawBy.Freehand && (Keyboard.Modifiers & ModifierKeys.Shift) == 0
+        // A press on a comment picks it up; with Shift a new shape is drawn over it. A connector
+        // starts on a shape, at its connection point.
+        if (how is DrawBy.Box or DrawBy.Line or DrawBy.Points or DrawBy.Freehand && tool != ToolMode.Connector && (Keyboard.Modifiers & ModifierKeys.Shift) == 0
             && HitAnnotation(page, pos, out _, true) != null) how = DrawBy.None;
         switch (how)
         {
@@ -180,14 +181,14 @@ public partial class MainWindow
         if (doc.ActiveTool == ToolMode.EditText) return PressContent(doc, page, cvs, pos, e);
         var mods = Keyboard.Modifiers;
         // An Alt that clicks here is not to open the menus when let go.
-        _altClicked = (mods & ModifierKeys.Alt) != 0;
+        (_altClicked, _reachedUnder) = ((mods & ModifierKeys.Alt) != 0, null);
         if (ConnPointPress(page, pos)) return true;
         var hit = HitAnnotation(page, pos, out var mode, true);
         if (hit != null)
         {
             ClearTextSelection();
             if (e.ClickCount >= 2) { EditWords(hit, page); return true; }
-            if (mode == EditMode.Move && (mods & ModifierKeys.Alt) != 0) hit = ReachUnder(page, pos, hit);
+            if (mode == EditMode.Move && (mods & ModifierKeys.Alt) != 0) hit = ReachUnder(doc, page, pos, hit);
             bool movable = !hit.IsLocked && doc.IsChangeAllowed(hit.Kind);
             if (mode == EditMode.Move && (mods & (ModifierKeys.Control | ModifierKeys.Shift)) != 0)
             {
@@ -789,6 +790,8 @@ public partial class MainWindow
         ShowConnPoints();
         // A Shift+click on a selected comment, not dragged, takes it out of the selection.
         if (pressed is { Item5: true } unmoved && !_editMoved) ToggleInSelection(unmoved.Item1, unmoved.Item2);
+        // An Alt+click on a selected comment, not dragged, reaches the one under it.
+        else if (pressed is { } held && _reachedUnder is { } under && !_editMoved) SelectKeepingGroup(under, held.Item2);
         if (pressed is not { } p || Doc is not { } doc || !_editMoved) return;
         if (mode == EditMode.Move)
         {

@@ -181,6 +181,7 @@ public partial class MainWindow
         DropFieldPick();
         _selectedAnn = null;
         _selectedAnnPage = null;
+        _selConnPoint = null;
         _extraSel.Clear();
         doc.CommentSelectionCount = 0;
         PropsPanel.ShowAnnotation(null, doc);

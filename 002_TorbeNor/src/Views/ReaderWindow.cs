@@ -82,7 +82,8 @@ public sealed class ReaderWindow : Window
         int keep = PageIndex, n = _doc.Pages.Count;
         double widest = _doc.Pages.Max(p => p.BaseWidth), tallest = _doc.Pages.Max(p => p.BaseHeight);
         _twoUp = _spreadChosen is { } chosen ? chosen == ReaderSpread.Spread : _stage.ActualWidth / _stage.ActualHeight >= 1.8 * widest / tallest;
-        _spreads = [];
+        // A turn under way goes with the spreads it ran between.
+        (_turn, _spreads) = (null, []);
         for (int i = 0; i < n;)
         {
             int take = _twoUp && i >= _pairing.Lead && i + 1 < n ? 2 : 1;
