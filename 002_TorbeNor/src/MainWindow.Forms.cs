@@ -178,9 +178,11 @@ public partial class MainWindow
     {
         if (_fieldBox != null) _fieldCanvas?.Children.Remove(_fieldBox);
         if (_fieldGrip != null) _fieldCanvas?.Children.Remove(_fieldGrip);
-        bool shown = _fieldPick != null;
+        bool shown = _fieldPick != null, held = _fieldMoving || _fieldResizing || _fieldDrawing;
         (_fieldBox, _fieldGrip, _fieldCanvas, _fieldPick, _fieldPage, _reselectFieldIndex) = (null, null, null, null, null, null);
         _fieldMoving = _fieldResizing = _fieldDrawing = false;
+        // Let go during a drag (a key while the button is down): the pages have the pointer back.
+        if (held) PagesList.ReleaseMouseCapture();
         if (shown && _fillBox == null) PropsPanel.ShowAnnotation(_selectedAnn, Doc);
     }
 
@@ -494,6 +496,7 @@ public partial class MainWindow
         if (_fieldTool != null && none && key == Key.Escape)
         {
             SetFieldTool(null);
+            DropFieldPick();
             return true;
         }
         if (ctrl && key == Key.V && _fieldClipboard is { } clip)
@@ -899,8 +902,8 @@ public partial class MainWindow
     /// </summary>
     private void FieldPropsChanged(PropertiesPanel.FieldProps props)
     {
-        var (page, field) = _fillBox != null && _fillField != null && Doc is { } shown && _fillPageIndex < shown.Pages.Count
-            ? (shown.Pages[_fillPageIndex], _fillField) : (_fieldPage, _fieldPick);
+        var (page, field) = _fillBox is { Parent: Canvas { DataContext: PageViewModel filling } } && _fillField != null
+            ? (filling, _fillField) : (_fieldPage, _fieldPick);
         if (page == null || field == null) return;
         var doc = page.Owner;
         var bytes = doc.WorkingBytesSnapshot;
@@ -957,6 +960,11 @@ public partial class MainWindow
                 PropsPanel.ShowField(fresh, FieldPropsChanged);
             }
         }
-        else if (_fieldPage == page && _fieldPick?.AnnotIndex == annotIndex) RepickField(page, annotIndex);
+        else if (_fieldPage == page && _fieldPick?.AnnotIndex == annotIndex)
+        {
+            // Picked again as it now is: the panel's values are those of the field changed, not a change to make again.
+            _fieldPick = FieldsOn(page).FirstOrDefault(f => f.AnnotIndex == annotIndex) ?? _fieldPick;
+            RepickField(page, annotIndex);
+        }
     }
 }

@@ -309,12 +309,13 @@ public partial class MainWindow
 
     private void ExpandLeft_Click(object sender, MouseButtonEventArgs e) => SetLeftPanel(true);
 
-    /// <summary>The properties panel shown or hidden; shown, it shows the selected comment.</summary>
+    /// <summary>The properties panel shown or hidden; shown, it shows the picked form field or the selected comment.</summary>
     private void ToggleProps(object sender, RoutedEventArgs e)
     {
         bool open = PropsPanelBtn.IsChecked == true;
         PropsPanel.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
-        if (open) PropsPanel.ShowAnnotation(_selectedAnn, Doc);
+        if (open && _fieldPick is { } field) PropsPanel.ShowField(field, FieldPropsChanged);
+        else if (open) PropsPanel.ShowAnnotation(_selectedAnn, Doc);
     }
 
     // ---- snapshot of an area / จับภาพบางส่วน ----

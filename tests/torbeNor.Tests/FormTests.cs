@@ -52,6 +52,28 @@ public sealed class FormTests
     }
 
     [Fact]
+    public void AnAddedButtonResetsTheFormAndAnImageButtonRunsAScript()
+    {
+        var pdf = FormAuthorService.AddField(AnnotationTests.Blank(), 0, (100, 100, 100, 28), PageHeight, NewFieldKind.PushButton, "");
+        pdf = FormAuthorService.AddField(pdf, 0, (100, 140, 80, 80), PageHeight, NewFieldKind.Image, "");
+        pdf = FormAuthorService.AddField(pdf, 0, (100, 240, 160, 24), PageHeight, NewFieldKind.Text, "");
+
+        Assert.Equal([FormAuthorService.ButtonAction.ResetForm, FormAuthorService.ButtonAction.Other, FormAuthorService.ButtonAction.None],
+            Enumerable.Range(0, 3).Select(i => FormAuthorService.PushButtonAction(pdf, 0, i)));
+    }
+
+    [Fact]
+    public void AFieldsFaceAndSizeAreSetOnItsWidget()
+    {
+        var pdf = FormAuthorService.AddField(AnnotationTests.Blank(), 0, (100, 100, 160, 24), PageHeight, NewFieldKind.Text, "");
+
+        pdf = FormAuthorService.SetFieldTextStyle(pdf, 0, 0, "Loma", 14);
+
+        var field = Assert.Single(FormAuthorService.GetFieldBoxes(pdf, 0, PageHeight));
+        Assert.Equal(("Loma", 14), (field.FontFamily, field.FontSizePt));
+    }
+
+    [Fact]
     public void RadioButtonsAddedOneAfterAnotherAreOneGroupWithOneChoice()
     {
         var pdf = FormAuthorService.AddField(AnnotationTests.Blank(), 0, (100, 100, 16, 16), PageHeight, NewFieldKind.RadioButton, "");

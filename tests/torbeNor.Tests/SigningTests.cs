@@ -87,6 +87,25 @@ public sealed class SigningTests
     }
 
     [Fact]
+    public void AnUnsignedSignatureFieldOfTheFormIsSignedIntoWhereItStands()
+    {
+        using var home = new TempHome();
+        const double pageHeight = 842 / 0.75;
+        var form = FormAuthorService.AddField(Pdf(), 0, (100, 200, 200, 60), pageHeight, NewFieldKind.Signature, "");
+        form = FormAuthorService.AddField(form, 0, (100, 300, 160, 24), pageHeight, NewFieldKind.Text, "Name");
+        Assert.True(FormAuthorService.IsUnsignedSignatureField(form, 0, 0));
+        Assert.False(FormAuthorService.IsUnsignedSignatureField(form, 0, 1));
+
+        // As the editor signs a press on the field: the placement is the field's box, in the field.
+        var signed = SigningService.Sign(form, NewId(home.Folder, "Ann"),
+            Info(new SigningService.VisiblePlacement(0, 100, 200, 200, 60)) with { IntoExistingField = true }, Look);
+
+        Assert.False(FormAuthorService.IsUnsignedSignatureField(signed, 0, 0));
+        Assert.Equal(["Signature", "Name"], FormAuthorService.GetFieldBoxes(signed, 0, pageHeight).Select(f => f.Name));
+        Assert.Equal(SignatureInfo.Standing.Sealed, Assert.Single(SignatureValidator.Validate(signed)).Status);
+    }
+
+    [Fact]
     public void ASecondSignatureKeepsTheFirstValidUnlessTheFirstCertifiedNoChanges()
     {
         using var home = new TempHome();
