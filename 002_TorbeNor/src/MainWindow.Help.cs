@@ -15,7 +15,9 @@ public partial class MainWindow
     private void Menu_Settings(object sender, RoutedEventArgs e)
     {
         new SettingsDialog(theme => ThemeService.Apply(ThemeService.ModeFor(theme))) { Owner = this }.ShowDialog();
-        // The start screen names the user and says whether updates are checked, in the language chosen.
+        // The start screen names the user and says whether updates are checked, in the language chosen;
+        // the recent files' page counts are read again in it.
+        foreach (var file in _shell.Recent) file.RefreshLanguage();
         _shell.Start.Refresh(_shell.Recent);
     }
 

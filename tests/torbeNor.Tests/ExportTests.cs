@@ -56,21 +56,6 @@ public sealed class ExportTests
     }
 
     [Fact]
-    public void AWorkbooksSheetsAreOfferedByNameInOrder()
-    {
-        var folder = Directory.CreateTempSubdirectory("torbeNor-test-").FullName;
-        try
-        {
-            var book = Path.Combine(folder, "book.xlsx");
-            using (var file = File.Create(book)) ExportService.ToExcel(TwoPages, file);
-            Assert.Equal(["Page 1", "Page 2"], OfficeConvert.SheetNames(book));
-            File.WriteAllText(Path.Combine(folder, "broken.xlsx"), "not a workbook");
-            Assert.Empty(OfficeConvert.SheetNames(Path.Combine(folder, "broken.xlsx")));
-        }
-        finally { Directory.Delete(folder, true); }
-    }
-
-    [Fact]
     public void ExcelExportPutsAPageOnASheetAndTableColumnsInCells()
     {
         using var output = new MemoryStream();

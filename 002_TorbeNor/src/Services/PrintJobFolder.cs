@@ -33,12 +33,12 @@ public static class PrintJobFolder
     public static Printed? Read(string folder)
     {
         var file = Directory.EnumerateFiles(folder)
-            .Where(f => Path.GetExtension(f).ToLowerInvariant() is ".pdf" or ".spl")
+            .Where(f => Path.GetExtension(f).ToLowerInvariant() is ".pdf" or PrintJobName.SpoolExtension)
             .OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
         if (file == null) return null;
         var data = File.ReadAllBytes(file);
         if (data.Length == 0) return null;
-        bool spool = Path.GetExtension(file).Equals(".spl", StringComparison.OrdinalIgnoreCase);
+        bool spool = Path.GetExtension(file).Equals(PrintJobName.SpoolExtension, StringComparison.OrdinalIgnoreCase);
         // The title is inside the data: the PDF's /Title, the spooled document's name; else the file's own name.
         string? title = spool ? SpoolFile.Read(data)?.DocumentName : PrintJobName.TitleOf(data);
         return new Printed(data, spool, string.IsNullOrWhiteSpace(title) ? Path.GetFileNameWithoutExtension(file) : title.Trim());

@@ -178,37 +178,39 @@ public static class RedactionService
     }
 
     // What stays of one path outside the boxes (user space as left, right, top, bottom), as content
-    // operators in the path's own space; null for a path drawn turned or slanted.
+    // operators in the path's own space; null for a path drawn turned or slanted. The cutting is
+    // done in user space, where RedactCut's tolerances are points.
     private static string? CutPath(PdfiumNative.BoxedPath path, List<(double L, double R, double T, double B)> boxes)
     {
         var m = path.ToUser;
         if (Math.Abs(m.B) > 1e-6 || Math.Abs(m.C) > 1e-6 || Math.Abs(m.A) < 1e-9 || Math.Abs(m.D) < 1e-9) return null;
-        var rects = boxes.Select(b => new System.Windows.Rect(new System.Windows.Point((b.L - m.E) / m.A, (b.B - m.F) / m.D),
-            new System.Windows.Point((b.R - m.E) / m.A, (b.T - m.F) / m.D))).ToList();
+        var rects = boxes.Select(b => new System.Windows.Rect(new System.Windows.Point(b.L, b.B), new System.Windows.Point(b.R, b.T))).ToList();
+        System.Windows.Point User(double x, double y) => new(x * m.A + m.E, y * m.D + m.F);
         // The figures as points, curves flattened into chords and closed figures ending where they began.
         var figures = new List<List<System.Windows.Point>>();
+        var closed = new List<bool>();
         var segments = path.Segments;
         for (int i = 0; i < segments.Count; i++)
         {
             var (x, y, type, close) = segments[i];
-            if (type == PdfiumNative.SegmentMove || figures.Count == 0) figures.Add([new(x, y)]);
+            if (type == PdfiumNative.SegmentMove || figures.Count == 0) { figures.Add([User(x, y)]); closed.Add(false); }
             else if (type == PdfiumNative.SegmentBezier && i + 2 < segments.Count)
             {
                 var figure = figures[^1];
-                figures[^1].AddRange(RedactCut.Flatten(figure[^1], new(x, y), new(segments[i + 1].X, segments[i + 1].Y),
-                    new(segments[i + 2].X, segments[i + 2].Y)));
+                figures[^1].AddRange(RedactCut.Flatten(figure[^1], User(x, y), User(segments[i + 1].X, segments[i + 1].Y),
+                    User(segments[i + 2].X, segments[i + 2].Y)));
                 close = segments[i + 2].Close;
                 i += 2;
             }
-            else figures[^1].Add(new(x, y));
-            if (close && figures[^1].Count > 1) figures[^1].Add(figures[^1][0]);
+            else figures[^1].Add(User(x, y));
+            if (close && figures[^1].Count > 1) { figures[^1].Add(figures[^1][0]); closed[^1] = true; }
         }
         static string N(double u) => u.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
         var ops = new System.Text.StringBuilder();
         void Figure(IReadOnlyList<System.Windows.Point> points, string end)
         {
-            ops.Append(N(points[0].X)).Append(' ').Append(N(points[0].Y)).Append(" m\n");
-            foreach (var p in points.Skip(1)) ops.Append(N(p.X)).Append(' ').Append(N(p.Y)).Append(" l\n");
+            ops.Append(N((points[0].X - m.E) / m.A)).Append(' ').Append(N((points[0].Y - m.F) / m.D)).Append(" m\n");
+            foreach (var p in points.Skip(1)) ops.Append(N((p.X - m.E) / m.A)).Append(' ').Append(N((p.Y - m.F) / m.D)).Append(" l\n");
             ops.Append(end);
         }
         if (path.FillMode != 0)
@@ -218,8 +220,25 @@ public static class RedactionService
                 ops.Append(path.FillMode == 1 ? "f*\n" : "f\n");
             }
         if (path.Stroked)
-            foreach (var run in figures.Where(f => f.Count >= 2).SelectMany(f => RedactCut.CutPolyline(f, rects)))
-                Figure(run, "S\n");
+            for (int f = 0; f < figures.Count; f++)
+            {
+                if (figures[f].Count < 2) continue;
+                var runs = RedactCut.CutPolyline(figures[f], rects);
+                var start = figures[f][0];
+                // A closed figure keeps its join where it began: left whole it is closed again, and
+                // cut, its last piece runs on into its first.
+                if (closed[f] && runs.Count == 1 && runs[0].Count == figures[f].Count && runs[0][0] == start)
+                {
+                    Figure(runs[0][..^1], "h\nS\n");
+                    continue;
+                }
+                if (closed[f] && runs.Count > 1 && runs[0][0] == start && runs[^1][^1] == start)
+                {
+                    runs[^1].AddRange(runs[0].Skip(1));
+                    runs.RemoveAt(0);
+                }
+                foreach (var run in runs) Figure(run, "S\n");
+            }
         return ops.ToString();
     }
 

@@ -197,7 +197,7 @@ internal sealed class Watcher
                         continue;
                     }
                     string stem = PrintJobName.FileStem(title, DateTime.Now, "Printed");
-                    File.WriteAllBytes(Path.Combine(drop, stem + ".spl"), spl);
+                    File.WriteAllBytes(Path.Combine(drop, stem + PrintJobName.SpoolExtension), spl);
                     if (!Spooler.SetJob(printer, id, 0, IntPtr.Zero, Spooler.JobControlDelete))
                     {
                         Log("job " + id + ": could not take it out of the queue, error " + Marshal.GetLastWin32Error());
