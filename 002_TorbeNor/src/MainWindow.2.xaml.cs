@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
+using System.Windows.Threading;
 using Microsoft.Win32;
 using TorbeNor.Models;
 using TorbeNor.Mvvm;
@@ -306,6 +307,62 @@ namespace TorbeNor
                 ScrollToBox(page.Index, union.X, union.Y, union.Width, union.Height, ctx, scrollOnly: true);
             doc.Status = string.Format(L("cl.loc.found"), her.Count, row.Name, page.PageNumber,
                 pages.Count > 1 ? string.Format(L("cl.loc.more"), pages.Count) : "");
+        }
+
+        /// <summary>Brings the next page drawing content in a page layer into view and outlines
+        /// that content there a moment; repeated clicks move down the document and round again.
+        /// A page that names the layer but draws nothing in it is passed over.</summary>
+        internal void LocatePageLayer(LayerRow row)
+        {
+            if (Doc is not { } doc) return;
+            string key = string.Join(" ", row.Indices);
+            int from = key == _locateKey ? _locateAt : -1;
+            bool InLayer(IntPtr o) => PdfiumNative.LayerNamesOf(o).Any(n => n.Trim() == row.Name);
+            foreach (int i in row.Pages.Where(i => i > from).Concat(row.Pages.Where(i => i <= from)))
+            {
+                if (i >= doc.Pages.Count) continue;
+                _locateGroups = doc.Renderer.ObjectBoxesWhere(i, InLayer);
+                if (_locateGroups.Count == 0) continue;
+                _flashTimer?.Stop(); // the outline shown now stays until the next one is drawn
+                (_locateKey, _locateAt, _flashPage) = (key, i, doc.Pages[i]);
+                _locateShapes = doc.Renderer.LayerShapesWhere(i, InLayer);
+                var union = WpfRect.Empty;
+                foreach (var box in _locateGroups) union.Union(box);
+                ScrollToBox(i, union.X, union.Y, union.Width, union.Height, 6, scrollOnly: true);
+                // Drawn once the page is laid out where it was scrolled to.
+                Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, FlashLocated);
+                return;
+            }
+        }
+
+        /// <summary>Outlines the located layer content (<see cref="_locateShapes"/>) on its page
+        /// (<see cref="_flashPage"/>) for a moment and a half, taking away the outline before.</summary>
+        private void FlashLocated()
+        {
+            if (_flashTimer?.Tag is System.Windows.Shapes.Path { Parent: Canvas shownOn } shown) shownOn.Children.Remove(shown);
+            if (_flashPage is not { } page || _locateShapes is not { } shapes || OverlayOf(page) is not { } cvs) return;
+            var outline = new GeometryGroup();
+            foreach (var box in shapes.Regions.Concat(shapes.Points)) outline.Children.Add(new RectangleGeometry(box));
+            if (shapes.Stems != null) outline.Children.Add(shapes.Stems);
+            var mark = new System.Windows.Shapes.Path
+            {
+                Data = outline, Stroke = new SolidColorBrush(WpfColor.FromRgb(0x1E, 0x6F, 0xD9)),
+                StrokeThickness = 2 / ViewZoom, IsHitTestVisible = false,
+            };
+            cvs.Children.Add(mark);
+            if (_flashTimer == null)
+            {
+                _flashTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
+                _flashTimer.Tick += (_, _) =>
+                {
+                    _flashTimer.Stop();
+                    (_flashPage, _locateShapes) = (null, null);
+                    FlashLocated();
+                };
+            }
+            _flashTimer.Tag = mark;
+            _flashTimer.Stop();
+            _flashTimer.Start();
         }
 
         private static WpfRect BoundsOf(Annotation a) => a.IsBox

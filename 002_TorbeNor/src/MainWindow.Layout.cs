@@ -382,6 +382,7 @@ public partial class MainWindow
         CommentsPanelView.Picked += PickFromList;
         CommentsPanelView.DeleteRequested += DeleteSelectionFromList;
         _layersPanel.Locate += LocateCommentLayer;
+        _layersPanel.LocateContent += LocatePageLayer;
         _layersPanel.HasComments = () => HasCommentSelection;
         _layersPanel.CommentsDropped += row => MoveSelectionToLayer(row.Name);
         CommentsPanelView.Toggled += ToggleFromList;

@@ -8,19 +8,24 @@ namespace TorbeNor.Views;
 
 /// <summary>
 /// The layers of the document in front (its DataContext): the page content's layers to show or
-/// hide, and the comment layers to show, lock, make the default, locate on the pages (Shift+click)
-/// and drop selected comments on.
+/// hide and locate on the pages (Shift+click), and the comment layers to show, lock, make the
+/// default, locate on the pages (Shift+click) and drop selected comments on.
 /// </summary>
 public partial class LayersPanel : UserControl
 {
     public LayersPanel()
     {
         InitializeComponent();
-        // Shift+click on a comment layer goes to the next page that has it.
+        // Shift+click on a comment layer or a page layer goes to the next page that has it.
         PreviewMouseLeftButtonDown += (_, e) =>
         {
-            if (Keyboard.Modifiers != ModifierKeys.Shift || (e.OriginalSource as FrameworkElement)?.DataContext is not CommentLayerRow row) return;
-            Locate?.Invoke(row);
+            if (Keyboard.Modifiers != ModifierKeys.Shift) return;
+            switch ((e.OriginalSource as FrameworkElement)?.DataContext)
+            {
+                case CommentLayerRow row: Locate?.Invoke(row); break;
+                case LayerRow { IsLabel: false } layer: LocateContent?.Invoke(layer); break;
+                default: return;
+            }
             e.Handled = true;
         };
     }
@@ -37,6 +42,9 @@ public partial class LayersPanel : UserControl
 
     /// <summary>A comment layer's comments are to be found on the pages.</summary>
     public event Action<CommentLayerRow>? Locate;
+
+    /// <summary>A page layer's content is to be found on the pages.</summary>
+    public event Action<LayerRow>? LocateContent;
 
     private void Locate_Click(object sender, RoutedEventArgs e)
     {
