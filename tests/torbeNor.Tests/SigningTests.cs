@@ -197,9 +197,10 @@ public sealed class SigningTests
     [Fact]
     public async Task ARevokedSignersCertificateReadsAsRevokedOnceCheckedOnline()
     {
-        // An authority this user trusts, whose revocation list (served here) names one of two signers.
+        // An authority this user trusts, whose revocation list (served here) names one of two signers; its name is
+        // its own, so another run at the same time neither finds its list nor removes it.
         using var caKey = System.Security.Cryptography.RSA.Create(2048);
-        var caRequest = new CertificateRequest("CN=torbeNor Test CA", caKey, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+        var caRequest = new CertificateRequest($"CN=torbeNor Test CA {Guid.NewGuid():N}", caKey, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
         caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
         using var ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddYears(1));
