@@ -89,26 +89,17 @@ public partial class MainWindow
         (picker.OptSelected.IsEnabled, picker.OptAll.IsChecked) = (selected.Count > 0, true);
         panel.Children.Add(new TextBlock { Text = L("wm.pages"), Margin = new Thickness(0, 10, 0, 2) });
         panel.Children.Add(picker);
-        var window = new Wpf.Ui.Controls.FluentWindow
-        {
-            Title = title, Owner = this, SizeToContent = SizeToContent.WidthAndHeight,
-            ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner,
-        };
-        var ok = new Button { Content = L("btn.ok"), IsDefault = true, Padding = new Thickness(16, 4, 16, 4) };
-        var cancel = new Button { Content = L("common.cancel"), IsCancel = true, Padding = new Thickness(16, 4, 16, 4), Margin = new Thickness(8, 0, 0, 0) };
         List<int> pages = [];
-        ok.Click += (_, _) =>
+        bool Accept()
         {
             scope.Kind = picker.OptAll.IsChecked == true ? PageScopeKind.All : picker.OptSelected.IsChecked == true ? PageScopeKind.Selected
                 : picker.OptRange.IsChecked == true ? PageScopeKind.Range : PageScopeKind.Current;
             scope.Range = picker.RangeBox.Text;
             pages = scope.Pages(doc.Pages.Count, doc.CurrentPage - 1, selected);
             if (pages.Count == 0) SoldadexDialog.Info(title, L("msg.nopagesinrange"));
-            else window.DialogResult = true;
-        };
-        panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0), Children = { ok, cancel } });
-        window.Content = panel;
-        return window.ShowDialog() == true ? ([.. boxes.Select(b => b.IsChecked == true)], pages) : null;
+            return pages.Count > 0;
+        }
+        return AskIn(this, title, L("btn.ok"), panel, Accept) ? ([.. boxes.Select(b => b.IsChecked == true)], pages) : null;
     }
 
     /// <summary>Asks where to save, writes the export off the UI thread, then offers the file.</summary>

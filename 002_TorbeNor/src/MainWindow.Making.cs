@@ -132,26 +132,17 @@ public partial class MainWindow
         (picture.StreamSource, picture.DecodePixelHeight, picture.CacheOption) = (new MemoryStream(photo), 640, BitmapCacheOption.OnLoad);
         picture.EndInit();
         var sheet = new QuadSheet(picture, found);
-        var window = new Wpf.Ui.Controls.FluentWindow
-        {
-            Title = L("book.title"), Owner = this, SizeToContent = SizeToContent.WidthAndHeight,
-            ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner,
-        };
-        var ok = new Button { Content = L("book.straighten"), IsDefault = true, Padding = new Thickness(16, 4, 16, 4) };
-        var cancel = new Button { Content = L("common.cancel"), IsCancel = true, Padding = new Thickness(16, 4, 16, 4), Margin = new Thickness(8, 0, 0, 0) };
-        ok.Click += (_, _) => window.DialogResult = true;
-        window.PreviewKeyDown += (_, k) => k.Handled = sheet.Press(k.Key, Keyboard.Modifiers.HasFlag(ModifierKeys.Shift));
-        window.Content = new StackPanel
+        var panel = new StackPanel
         {
             Margin = new Thickness(20),
             Children =
             {
                 new TextBlock { Text = string.Format(L("book.corners"), at, of), TextWrapping = TextWrapping.Wrap, MaxWidth = picture.PixelWidth, Margin = new Thickness(0, 0, 0, 8) },
                 new Border { BorderThickness = new Thickness(1), BorderBrush = Brushes.Gray, Child = sheet },
-                new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0), Children = { ok, cancel } },
             },
         };
-        return window.ShowDialog() == true ? sheet.Quad : null;
+        return AskIn(this, L("book.title"), L("book.straighten"), panel, keys: (_, k) => k.Handled = sheet.Press(k.Key, Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)))
+            ? sheet.Quad : null;
     }
 
     /// <summary>One job done to many files, each result saved as a PDF of its own (a Pro feature).</summary>

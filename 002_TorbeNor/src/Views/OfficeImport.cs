@@ -90,17 +90,7 @@ public static class OfficeImport
             Text = engine == OfficeEngine.MsOffice ? string.Format(T("office.engine.ms"), AppName(kind)) : T("office.engine.lo"),
             TextWrapping = TextWrapping.Wrap, Opacity = 0.7, Margin = new Thickness(0, 12, 0, 0), MaxWidth = 360,
         });
-        var window = new Wpf.Ui.Controls.FluentWindow
-        {
-            Title = T("office.title"), Owner = owner, SizeToContent = SizeToContent.WidthAndHeight,
-            ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner,
-        };
-        var ok = new Button { Content = T("office.convert"), IsDefault = true, Padding = new Thickness(16, 4, 16, 4) };
-        var cancel = new Button { Content = T("common.cancel"), IsCancel = true, Padding = new Thickness(16, 4, 16, 4), Margin = new Thickness(8, 0, 0, 0) };
-        ok.Click += (_, _) => window.DialogResult = true;
-        panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0), Children = { ok, cancel } });
-        window.Content = panel;
-        if (window.ShowDialog() != true) return null;
+        if (!MainWindow.AskIn(owner, T("office.title"), T("office.convert"), panel)) return null;
         bool notes = layout.SelectedIndex == perPage.Length;
         return new OfficeOptions
         {
