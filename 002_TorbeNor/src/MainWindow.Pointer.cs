@@ -656,44 +656,63 @@ public partial class MainWindow
 
     // ---- snapping / การดูดจุด ----
 
-    /// <summary>The nearest corner or end on the page within reach of the pointer (the pointer itself with Alt held).</summary>
+    /// <summary>
+    /// The nearest corner or end on the page within reach of the pointer, else the nearest point of
+    /// an edge within reach (line-along-line); the pointer itself with Alt held.
+    /// </summary>
     private Point Snapped(PageViewModel page, Point pos, Annotation? moving = null)
     {
         if ((Keyboard.Modifiers & ModifierKeys.Alt) != 0) return pos;
         if (_snap is not { } snap || snap.Page != page) _snap = snap = (page, SnapIndexOf(page, moving));
-        return snap.Index.Nearest(pos, SnapPointPx / ViewZoom);
+        var point = snap.Index.Nearest(pos, SnapPointPx / ViewZoom);
+        return SnapIndex.Moved(pos, point) ? point : snap.Index.Along(pos, SnapEdgePx / ViewZoom);
     }
 
-    /// <summary>The points a drawn point snaps to: the comments' corners, ends and bends, and the page drawing's corners and path points.</summary>
+    /// <summary>
+    /// The points a drawn point snaps to: the comments' corners, ends and bends, and the page
+    /// drawing's corners and path points; and the edges it snaps along: the comments' sides and
+    /// line segments, and the page drawing's path segments.
+    /// </summary>
     private static SnapIndex SnapIndexOf(PageViewModel page, Annotation? moving)
     {
         var points = new List<Point>();
+        var edges = new List<(Point A, Point B)>();
+        void Along(IReadOnlyList<Point> chain) { for (int i = 0; i + 1 < chain.Count; i++) edges.Add((chain[i], chain[i + 1])); }
         foreach (var a in page.Annotations)
         {
             if (ReferenceEquals(a, moving) || a.LayerHidden || a.IsTransient) continue;
+            var cloud = a.IsBox && a.Kind == AnnotationKind.Cloud && a.CloudPoints.Count >= 3
+                ? a.CloudPoints.Select(p => Turned(a, new Point(a.X + p.X, a.Y + p.Y))).ToList() : null;
             if (!a.IsBox) points.AddRange(a.PathPoints());
-            else if (a.Kind == AnnotationKind.Cloud && a.CloudPoints.Count >= 3) points.AddRange(a.CloudPoints.Select(p => Turned(a, new Point(a.X + p.X, a.Y + p.Y))));
+            else if (cloud != null) points.AddRange(cloud);
             else
                 for (int gy = 0; gy <= 2; gy++)
                     for (int gx = 0; gx <= 2; gx++)
                         points.Add(Turned(a, new Point(a.X + a.Width * gx / 2, a.Y + a.Height * gy / 2)));
+            Along(cloud != null ? [.. cloud, cloud[0]] : Outline(a));
         }
         try
         {
             var shapes = page.Owner.Renderer.LayerShapesWhere(page.Index, _ => true, 50000);
-            foreach (var r in shapes.Regions) points.AddRange([r.TopLeft, r.TopRight, r.BottomLeft, r.BottomRight]);
+            foreach (var r in shapes.Regions)
+            {
+                points.AddRange([r.TopLeft, r.TopRight, r.BottomLeft, r.BottomRight]);
+                Along([r.TopLeft, r.TopRight, r.BottomRight, r.BottomLeft, r.TopLeft]);
+            }
             points.AddRange(shapes.Points.Select(r => new Point(r.X + r.Width / 2, r.Y + r.Height / 2)));
             if (shapes.Stems != null)
                 foreach (var figure in PathGeometry.CreateFromGeometry(shapes.Stems).Figures)
                 {
-                    points.Add(figure.StartPoint);
+                    List<Point> chain = [figure.StartPoint];
                     foreach (var segment in figure.Segments)
-                        if (segment is LineSegment line) points.Add(line.Point);
-                        else if (segment is PolyLineSegment poly) points.AddRange(poly.Points);
+                        if (segment is LineSegment line) chain.Add(line.Point);
+                        else if (segment is PolyLineSegment poly) chain.AddRange(poly.Points);
+                    points.AddRange(chain);
+                    Along(chain);
                 }
         }
         catch (InvalidOperationException) { }
-        return new SnapIndex(points);
+        return new SnapIndex(points, edges);
     }
 
     // ---- dragging a selected comment / ลากคอมเมนต์ที่เลือก ----
@@ -962,6 +981,12 @@ public partial class MainWindow
     {
         if (sender is not ToggleButton { Tag: string name } || !Enum.TryParse<ToolMode>(name, out var tool)) return;
         PickMarkup(tool);
+        ShowActiveTool();
+    }
+
+    /// <summary>The tool toggles show the tool armed in the document in front, whenever it changes.</summary>
+    private void ShowActiveTool()
+    {
         foreach (var (button, _) in _clicks)
             if (button is ToggleButton { Tag: string other } each && Enum.TryParse<ToolMode>(other, out var its)) each.IsChecked = Doc?.ActiveTool == its;
     }

@@ -181,6 +181,7 @@ public partial class MainWindow
             AiAssistant.ResetForNewDocument();
             _aiDoc = doc;
             if (doc != null && doc.CurrentPage > 1) ScrollToPage(doc.CurrentPage - 1);
+            ShowActiveTool();
         }
         finally { _switchingDocs = false; }
     }
@@ -189,6 +190,7 @@ public partial class MainWindow
     {
         if (e.PropertyName == nameof(DocumentViewModel.CurrentPage) && Doc != null)
             StatusPageBox.Text = PageBox.Text = Doc.CurrentPage.ToString();
+        if (e.PropertyName == nameof(DocumentViewModel.ActiveTool)) ShowActiveTool();
         // Picked page content is let go when the page content changes or the Edit tab's tool is put down.
         if (sender == _selRunPage?.Owner && (e.PropertyName == nameof(DocumentViewModel.WorkingBytesSnapshot)
             || (e.PropertyName == nameof(DocumentViewModel.ActiveTool) && _selRunPage.Owner.ActiveTool != ToolMode.EditText)))

@@ -141,8 +141,9 @@ public partial class MainWindow
                 else File.Copy(file, StampLibrary.FreeName(StampLibrary.Folder(group), name, ext));
             }
         }
+        // PDFsharp throws a plain Exception on a PDF cut short, an ArgumentOutOfRangeException on a bare header.
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException
-                                   or PdfSharp.Pdf.IO.PdfReaderException)
+                                   or PdfSharp.Pdf.IO.PdfReaderException or ArgumentOutOfRangeException || ex.GetType() == typeof(Exception))
         {
             SoldadexDialog.Error(L("stamp"), ex.Message);
         }

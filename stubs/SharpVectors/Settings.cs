@@ -3,7 +3,7 @@
 namespace SharpVectors.Dom
 {
     /// <summary>Whether images and style sheets outside the file are fetched; this reader never fetches them.</summary>
-    public enum ExternalResourcesAccessModes { Allow, Deny, Ignore }
+    public enum ExternalResourcesAccessModes { Allow, Ignore }
 }
 
 namespace SharpVectors.Renderers.Wpf

@@ -12,7 +12,7 @@ public enum ToolMode
 /// <summary>What a drag on a selected annotation is changing.</summary>
 public enum EditMode
 {
-    None, Move, Resize, Rotate, LineStart, LineEnd, Bend, CalloutTip, CalloutKnee, Vertex, Corner,
+    None, Move, Resize, Rotate, LineStart, LineEnd, Bend, CalloutTip, CalloutKnee,
 }
 
 /// <summary>What the measure tool draws: a distance, a perimeter or an area.</summary>

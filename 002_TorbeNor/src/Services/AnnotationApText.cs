@@ -5,16 +5,20 @@ using TorbeNor.Models;
 namespace TorbeNor.Services;
 
 /// <summary>
-/// Where a page sits in its PDF: the MediaBox and the /Rotate, so Base units on the page as the
-/// user sees it (top-left origin, 1/96 inch) map to PDF points and back.
+/// Where a page sits in its PDF: the box it is shown by (its CropBox, as PDFium sizes the page, else
+/// its MediaBox) and the /Rotate, so Base units on the page as the user sees it (top-left origin,
+/// 1/96 inch) map to PDF points and back.
 /// </summary>
 internal readonly record struct PageFrame(double X1, double Y1, double W, double H, int Rotate)
 {
     const double D = 0.75;
 
-    public static PageFrame Of(PdfSharp.Pdf.PdfPage page)
+    /// <summary>The page's frame; with <paramref name="media"/> that of its MediaBox, crop box or not.</summary>
+    public static PageFrame Of(PdfSharp.Pdf.PdfPage page, bool media = false)
     {
         var (x1, y1, w, h) = PageGeometry.Media(page);
+        if (!media && page.Elements.GetRectangle("/CropBox") is { IsZero: false } c)
+            (x1, y1, w, h) = (Math.Min(c.X1, c.X2), Math.Min(c.Y1, c.Y2), Math.Abs(c.X2 - c.X1), Math.Abs(c.Y2 - c.Y1));
         return new PageFrame(x1, y1, w, h, PageGeometry.Rotate(page));
     }
 

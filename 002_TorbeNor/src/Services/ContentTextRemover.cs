@@ -480,17 +480,7 @@ internal static class ContentTextRemover
     private static int TokenEnd(byte[] c, int i)
     {
         byte b = c[i];
-        if (b == '(')
-        {
-            int depth = 0;
-            for (; i < c.Length; i++)
-            {
-                if (c[i] == '\\') { i++; continue; }
-                if (c[i] == '(') depth++;
-                else if (c[i] == ')' && --depth == 0) return i + 1;
-            }
-            return c.Length;
-        }
+        if (b == '(') return PdfDictText.StringEnd<byte>(c, i);
         if (b == '<' && i + 1 < c.Length && c[i + 1] == '<')
         {
             int depth = 0;

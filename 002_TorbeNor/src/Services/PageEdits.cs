@@ -104,7 +104,7 @@ public static class PageEdits
         var fits = new Dictionary<int, PageResizeService.Placement>();
         foreach (int i in pages.Where(i => i >= 0 && i < doc.PageCount))
         {
-            var frame = PageFrame.Of(doc.Pages[i]);
+            var frame = PageFrame.Of(doc.Pages[i], media: true);
             var (w, h) = frame.Rotate % 180 == 0 ? (frame.W, frame.H) : (frame.H, frame.W);
             // A page of that size already is left as it is, crop box and all.
             if (Math.Abs(w - widthPt) < 0.01 && Math.Abs(h - heightPt) < 0.01) { fits[i] = new(1, 0, 0); continue; }

@@ -36,8 +36,9 @@ public static class PdfAnnotationReader
             for (int i = 0; i < doc.PageCount; i++) result[i] = Page(doc, i, layers);
         }
         catch (Exception e) when (e is InvalidOperationException or IOException or PdfSharp.Pdf.IO.PdfReaderException) { }
-        // PDFsharp throws a plain Exception on a file cut short (no startxref to read): it is damaged, even where PDFium shows it.
-        catch (Exception e) when (e.GetType() == typeof(Exception)) { throw new InvalidDataException(Loc.Instance["doc.notpdf"], e); }
+        // PDFsharp throws a plain Exception on a file cut short (no startxref to read), and its lexer an
+        // ArgumentOutOfRangeException on one of 30 bytes or fewer: it is damaged, even where PDFium shows it.
+        catch (Exception e) when (e.GetType() == typeof(Exception) || e is ArgumentOutOfRangeException) { throw new InvalidDataException(Loc.Instance["doc.notpdf"], e); }
         return result;
     }
 

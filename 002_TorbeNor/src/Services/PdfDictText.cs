@@ -87,7 +87,7 @@ public static class PdfDictText
             while (i < s.Length && !IsDelimiter(s[i])) i++;
             return i;
         }
-        if (c == '(') return StringEnd(s, i);
+        if (c == '(') return StringEnd<char>(s, i);
         if (c == '<' && i + 1 < s.Length && s[i + 1] != '<')
         {
             int e = s.IndexOf('>', i);
@@ -100,7 +100,7 @@ public static class PdfDictText
             while (i < s.Length)
             {
                 char d = s[i];
-                if (d == '(') { i = StringEnd(s, i); continue; }
+                if (d == '(') { i = StringEnd<char>(s, i); continue; }
                 if (d == '%') { i = Skip(s, i); continue; }
                 if (d == '[' || (d == '<' && i + 1 < s.Length && s[i + 1] == '<')) { depth++; i += d == '[' ? 1 : 2; }
                 else if (d == ']' || (d == '>' && i + 1 < s.Length && s[i + 1] == '>')) { depth--; i += d == ']' ? 1 : 2; }
@@ -117,14 +117,15 @@ public static class PdfDictText
         return m.Success ? i + m.Length : end;
     }
 
-    static int StringEnd(string s, int i)
+    /// <summary>The end of the literal string starting at <paramref name="i"/>, in text or in content bytes.</summary>
+    internal static int StringEnd<T>(ReadOnlySpan<T> s, int i) where T : System.Numerics.IBinaryInteger<T>
     {
         int depth = 0;
         for (; i < s.Length; i++)
         {
-            if (s[i] == '\\') { i++; continue; }
-            if (s[i] == '(') depth++;
-            else if (s[i] == ')' && --depth == 0) return i + 1;
+            if (s[i] == T.CreateTruncating('\\')) { i++; continue; }
+            if (s[i] == T.CreateTruncating('(')) depth++;
+            else if (s[i] == T.CreateTruncating(')') && --depth == 0) return i + 1;
         }
         return s.Length;
     }

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace TorbeNor.Services;
 
@@ -19,7 +20,7 @@ internal static partial class PdfiumNative
     [DllImport(Lib)] private static extern nint FPDFPageObj_GetMark(nint obj, CULong index);
     [DllImport(Lib)] private static extern int FPDFPageObjMark_GetName(nint mark, byte[]? buffer, CULong length, out CULong written);
     [DllImport(Lib)] private static extern int FPDFPageObjMark_GetParamValueType(nint mark, [MarshalAs(UnmanagedType.LPUTF8Str)] string key);
-    [DllImport(Lib)] private static extern int FPDFPageObjMark_GetParamStringValue(nint mark, [MarshalAs(UnmanagedType.LPUTF8Str)] string key, byte[]? buffer, CULong length, out CULong written);
+    [DllImport(Lib)] private static extern int FPDFPageObjMark_GetParamBlobValue(nint mark, [MarshalAs(UnmanagedType.LPUTF8Str)] string key, byte[]? buffer, CULong length, out CULong written);
     [DllImport(Lib)] private static extern int FPDFPath_CountSegments(nint path);
     [DllImport(Lib)] private static extern nint FPDFPath_GetPathSegment(nint path, int index);
     [DllImport(Lib)] private static extern int FPDFPath_GetDrawMode(nint path, out int fillMode, out int stroke);
@@ -38,10 +39,7 @@ internal static partial class PdfiumNative
 
     /// <summary>A top-level page object: its index in drawing order, PDFium's handle and type,
     /// and its box in user space.</summary>
-    internal readonly record struct PageObj(int Index, nint Handle, int Type, double Left, double Bottom, double Right, double Top)
-    {
-        public double Area => Math.Max(0, Right - Left) * Math.Max(0, Top - Bottom);
-    }
+    internal readonly record struct PageObj(int Index, nint Handle, int Type, double Left, double Bottom, double Right, double Top);
 
     /// <summary>What a page holds: characters, images, the share of the page the biggest image
     /// covers (0..1), and form objects.</summary>
@@ -92,12 +90,15 @@ internal static partial class PdfiumNative
 
     private static bool HasParam(nint mark, string key) => FPDFPageObjMark_GetParamValueType(mark, key) != 0;
 
+    /// <summary>A string parameter as the PDF text string it is: UTF-16BE after its byte-order mark, else
+    /// PDFDocEncoding (read as Latin-1). PDFium's string getter takes the bytes for UTF-8, which garbles
+    /// UTF-16BE, so they are read as written.</summary>
     private static string? StringParam(nint mark, string key)
     {
-        if (FPDFPageObjMark_GetParamStringValue(mark, key, null, new CULong(0), out var length) == 0) return null;
-        var buffer = new byte[Math.Max(2, (int)length.Value)];
-        FPDFPageObjMark_GetParamStringValue(mark, key, buffer, new CULong((nuint)buffer.Length), out length);
-        return Utf16(buffer, (int)length.Value);
+        if (FPDFPageObjMark_GetParamBlobValue(mark, key, null, new CULong(0), out var length) == 0) return null;
+        var buffer = new byte[(int)length.Value];
+        FPDFPageObjMark_GetParamBlobValue(mark, key, buffer, new CULong((nuint)buffer.Length), out length);
+        return buffer is [0xFE, 0xFF, ..] ? Encoding.BigEndianUnicode.GetString(buffer, 2, buffer.Length - 2) : Encoding.Latin1.GetString(buffer);
     }
 
     /// <summary>The names of the optional-content layers (/OC marks naming an OCG) an object is

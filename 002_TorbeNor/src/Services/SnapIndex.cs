@@ -15,9 +15,12 @@ public sealed class SnapIndex
     public int Count { get; }
 
     private readonly Dictionary<long, List<Point>> _cells = new();
+    private readonly IReadOnlyList<(Point A, Point B)> _edges;
 
-    public SnapIndex(IReadOnlyList<Point> points)
+    /// <summary>The vertices to snap to, and the <paramref name="edges"/> to snap along.</summary>
+    public SnapIndex(IReadOnlyList<Point> points, IReadOnlyList<(Point A, Point B)>? edges = null)
     {
+        _edges = edges ?? [];
         Count = points.Count;
         foreach (var p in points)
         {
@@ -57,6 +60,22 @@ public sealed class SnapIndex
                         // taken, and on a tie the first vertex found wins.
                         if (d2 < best2) { best2 = d2; best = v; }
                     }
+        return best;
+    }
+
+    /// <summary>The nearest point of an edge within <paramref name="tolerance"/> (line-along-line), else <paramref name="p"/> unchanged.</summary>
+    public Point Along(Point p, double tolerance)
+    {
+        var best2 = tolerance * tolerance;
+        var best = p;
+        foreach (var (a, b) in _edges)
+        {
+            var ab = b - a;
+            var t = ab.LengthSquared > 0 ? Math.Clamp((p - a) * ab / ab.LengthSquared, 0, 1) : 0;
+            var q = a + ab * t;
+            var d2 = (q - p).LengthSquared;
+            if (d2 < best2) { best2 = d2; best = q; }
+        }
         return best;
     }
 

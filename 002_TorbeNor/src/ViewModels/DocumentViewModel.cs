@@ -69,9 +69,9 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
         }
         var renderer = new PdfRenderService { Password = password };
         // The file itself shows the pages as they are, its comments drawn as their program drew them.
-        // A file PDFium cannot read has no pages.
+        // A file PDFium cannot read has no pages, nor has an empty one (Docnet's ArgumentNullException).
         try { renderer.Load(file); }
-        catch (DocnetLoadDocumentException e) when (e.ErrorCode != PdfiumNative.PasswordNeeded) { }
+        catch (Exception e) when (e is ArgumentNullException || e is DocnetLoadDocumentException { ErrorCode: not PdfiumNative.PasswordNeeded }) { }
         catch (DocnetLoadDocumentException) { renderer.Dispose(); throw; }
         if (renderer.PageCount == 0)
         {

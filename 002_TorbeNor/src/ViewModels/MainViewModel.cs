@@ -188,9 +188,6 @@ public sealed class MainViewModel : ObservableObject
     /// <summary>Which Pro features the licence opens, as last checked.</summary>
     public IReadOnlyDictionary<ProFeature, bool> Allowed => _allowed;
 
-    /// <summary>Whether the licence opens the feature, as last checked.</summary>
-    public bool Allows(ProFeature feature) => _allowed.TryGetValue(feature, out var on) && on;
-
     /// <summary>Asks the licence again about every Pro feature; the start screen's licence line follows.</summary>
     public void RefreshProGates()
     {

@@ -31,9 +31,6 @@ public partial class PropertiesPanel : UserControl
 
     public PropertiesPanel() => InitializeComponent();
 
-    /// <summary>The comment shown (null for none), of the document it belongs to.</summary>
-    public Annotation? Shown => _ann;
-
     /// <summary>Shows a comment's properties; null shows that nothing is selected.</summary>
     public void ShowAnnotation(Annotation? a, DocumentViewModel? doc)
     {

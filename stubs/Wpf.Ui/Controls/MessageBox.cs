@@ -9,15 +9,7 @@ public sealed class MessageBox : System.Windows.Window
 {
 }
 
-/// <summary>Which button closed a <see cref="MessageBox"/>.</summary>
+/// <summary>Which button closed a <see cref="MessageBox"/>; named in a using alias only, no member read.</summary>
 public enum MessageBoxResult
 {
-    /// <summary>Closed without a choice.</summary>
-    None,
-
-    /// <summary>The primary button.</summary>
-    Primary,
-
-    /// <summary>The secondary button.</summary>
-    Secondary,
 }
