@@ -5,6 +5,7 @@ using PdfSharp.Pdf.IO;
 using TorbeNor.Models;
 using Xunit.Abstractions;
 using TorbeNor.Services;
+using static TorbeNor.Tests.TestPdf;
 using Annot = TorbeNor.Services.IncrementalAnnotService.Annot;
 using Page = TorbeNor.Services.IncrementalAnnotService.Page;
 
@@ -14,17 +15,6 @@ namespace TorbeNor.Tests;
 [Collection("Environment")]
 public sealed class AnnotationTests(ITestOutputHelper output)
 {
-    /// <summary>A4 pages; the second turned a quarter, as a scan often is.</summary>
-    internal static byte[] Blank(int rotate = 0)
-    {
-        using var doc = new PdfDocument();
-        doc.AddPage();
-        doc.AddPage().Rotate = rotate;
-        using var ms = new MemoryStream();
-        doc.Save(ms);
-        return ms.ToArray();
-    }
-
     static AnnotationData A(AnnotationKind kind, double x, double y, double w, double h, string colour = "#FF1E90FF", string text = "")
         => new() { Id = Guid.NewGuid(), Kind = kind, X = x, Y = y, Width = w, Height = h, Color = colour, Text = text, StrokeThickness = 2, Created = new DateTime(2024, 5, 11, 10, 32, 1) };
 
@@ -62,7 +52,7 @@ public sealed class AnnotationTests(ITestOutputHelper output)
     [Fact]
     public void EveryKindComesBackWithItsPlaceColourTextFlagsAndThread()
     {
-        var pdf = Blank(90);
+        var pdf = Pdf(d => d.Pages[1].Rotate = 90, [A4, A4]);
         var wrote = EveryKind();
         var second = EveryKind();
         var saved = IncrementalAnnotService.Save(pdf,
@@ -115,7 +105,7 @@ public sealed class AnnotationTests(ITestOutputHelper output)
     [Fact]
     public void EachCommentIsDrawnInTheBoxItIsPickedUpBy()
     {
-        var pdf = Blank(90);
+        var pdf = Pdf(d => d.Pages[1].Rotate = 90, [A4, A4]);
         var kinds = EveryKind().Where(d => d.Kind is not (AnnotationKind.Rectangle or AnnotationKind.Ellipse))
             .Concat([A(AnnotationKind.Rectangle, 40, 400, 200, 100), A(AnnotationKind.Ellipse, 300, 400, 100, 100)]);
         foreach (var d in kinds)
@@ -147,7 +137,7 @@ public sealed class AnnotationTests(ITestOutputHelper output)
     [Fact]
     public void AnIncrementalSaveKeepsTheEarlierRevisionAndLeavesUnchangedCommentsAlone()
     {
-        var first = IncrementalAnnotService.Save(Blank(), [new Page(0, EveryKind().Select(d => d.Kind == AnnotationKind.Stamp ? WithPicture(d) : Plain(d)).ToList())]);
+        var first = IncrementalAnnotService.Save(Pdf(null, [A4, A4]), [new Page(0, EveryKind().Select(d => d.Kind == AnnotationKind.Stamp ? WithPicture(d) : Plain(d)).ToList())]);
         // Reopen, change one comment's words, move the stamp (its picture file is not at hand), save again.
         var again = PdfAnnotationReader.Read(first)[0].Select(f => f.Data).ToList();
         again[0].Text = "the whole scope";
@@ -247,7 +237,7 @@ public sealed class AnnotationTests(ITestOutputHelper output)
         (locked.Layer, locked.LayerLocked) = ("Site review", true);
         var hidden = A(AnnotationKind.Ellipse, 300, 100, 100, 100);
         (hidden.Layer, hidden.LayerHidden) = ("Draft", true);
-        var saved = IncrementalAnnotService.Save(Blank(), [new Page(0, [Plain(locked), Plain(hidden)])]);
+        var saved = IncrementalAnnotService.Save(Pdf(null, [A4, A4]), [new Page(0, [Plain(locked), Plain(hidden)])]);
         var back = PdfAnnotationReader.Read(saved)[0].Select(f => f.Data).ToList();
         Assert.Equal([("Site review", false, true), ("Draft", true, false)], back.Select(d => (d.Layer!, d.LayerHidden, d.LayerLocked)));
         // Shown and unlocked again: saved so, though the comments themselves did not change.
@@ -260,7 +250,7 @@ public sealed class AnnotationTests(ITestOutputHelper output)
     public void CommentsKeepTheirPlaceAmongOtherAnnotationsAndOneBroughtToTheFrontIsLast()
     {
         var (low, high) = (A(AnnotationKind.Rectangle, 40, 100, 100, 100), A(AnnotationKind.Ellipse, 300, 100, 100, 100));
-        var pdf = IncrementalAnnotService.Save(Blank(), [new Page(0, [Plain(low), Plain(high)])]);
+        var pdf = IncrementalAnnotService.Save(Pdf(null, [A4, A4]), [new Page(0, [Plain(low), Plain(high)])]);
         // A link of another program between them, which the editor leaves as it is.
         using (var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify))
         {

@@ -2,6 +2,7 @@ using System.Text.RegularExpressions;
 using PdfSharp.Pdf.IO;
 using TorbeNor.Models;
 using TorbeNor.Services;
+using static TorbeNor.Tests.TestPdf;
 using Annot = TorbeNor.Services.IncrementalAnnotService.Annot;
 using Page = TorbeNor.Services.IncrementalAnnotService.Page;
 
@@ -27,11 +28,11 @@ public sealed class CommentTests
         note.States.Add(new ReviewState("s1", "Somchai", "Accepted", new DateTime(2024, 5, 12, 9, 1, 0)));
         var marks = new List<AnnotationData> { A(AnnotationKind.Highlight, 72, 120, 300, 16, "#FFFFFF00", "the scope"), line, ink, note,
             A(AnnotationKind.Rectangle, 40, 700, 200, 100, "#FFCC0000") };
-        var saved = IncrementalAnnotService.Save(AnnotationTests.Blank(90), [new Page(0, marks.Select(d => new Annot(d, d)).ToList()),
+        var saved = IncrementalAnnotService.Save(Pdf(d => d.Pages[1].Rotate = 90, [A4, A4]), [new Page(0, marks.Select(d => new Annot(d, d)).ToList()),
             new Page(1, [new Annot(marks[4], marks[4])])]);
 
         var xfdf = XfdfService.Export(saved, "plan.pdf");
-        var back = PdfAnnotationReader.Read(XfdfService.Import(AnnotationTests.Blank(90), xfdf));
+        var back = PdfAnnotationReader.Read(XfdfService.Import(Pdf(d => d.Pages[1].Rotate = 90, [A4, A4]), xfdf));
         var was = PdfAnnotationReader.Read(saved);
         foreach (var page in new[] { 0, 1 })
             Assert.Equal(was[page].Select(f => f.Data.ToJson()), back[page].Select(f => f.Data.ToJson()));
@@ -39,7 +40,7 @@ public sealed class CommentTests
         Assert.Equal(("ถูกต้องแล้ว", "Accepted"), (thread.Replies.Single().Text, thread.States.Single().State));
 
         // Read from the standard entries alone, as another program would: the same as the PDF's own.
-        var plain = PdfAnnotationReader.Read(XfdfService.Import(AnnotationTests.Blank(90), Regex.Replace(xfdf, "<data xmlns=\"urn:torbenor:annotation\">.*?</data>", "", RegexOptions.Singleline)));
+        var plain = PdfAnnotationReader.Read(XfdfService.Import(Pdf(d => d.Pages[1].Rotate = 90, [A4, A4]), Regex.Replace(xfdf, "<data xmlns=\"urn:torbenor:annotation\">.*?</data>", "", RegexOptions.Singleline)));
         var other = PdfAnnotationReader.Read(System.Text.Encoding.Latin1.GetBytes(System.Text.Encoding.Latin1.GetString(saved).Replace("/SoldadexData", "/SoldadexNone")));
         for (int i = 0; i < marks.Count; i++)
         {
@@ -49,7 +50,7 @@ public sealed class CommentTests
                 Assert.Equal(p, q, 0.01);
         }
         Assert.Equal("Somchai", plain[0].Single(f => f.Data.Kind == AnnotationKind.Note).Data.Replies.Single().Author);
-        Assert.Throws<System.Xml.XmlException>(() => XfdfService.Import(AnnotationTests.Blank(), "not xml"));
+        Assert.Throws<System.Xml.XmlException>(() => XfdfService.Import(Pdf(null, [A4, A4]), "not xml"));
     }
 
     [Fact]
@@ -57,9 +58,9 @@ public sealed class CommentTests
     {
         var box = A(AnnotationKind.Rectangle, 40, 700, 200, 100, "#FFCC0000");
         box.Layer = "ตรวจแบบ";
-        var saved = IncrementalAnnotService.Save(AnnotationTests.Blank(), [new Page(0, [new Annot(box, box)])]);
+        var saved = IncrementalAnnotService.Save(Pdf(null, [A4, A4]), [new Page(0, [new Annot(box, box)])]);
         var xfdf = XfdfService.Export(saved, "plan.pdf");
-        var found = PdfAnnotationReader.Read(XfdfService.Import(AnnotationTests.Blank(), xfdf))[0].Single();
+        var found = PdfAnnotationReader.Read(XfdfService.Import(Pdf(null, [A4, A4]), xfdf))[0].Single();
         // On the layer in the editor and, as a layer of the file, in other programs.
         Assert.Equal(("ตรวจแบบ", "ตรวจแบบ"), (found.Data.Layer, CommentLayers.NameOf(found.Dict)));
         // Into a file that has the layer already: that one, not a second of the name.
@@ -90,7 +91,7 @@ public sealed class CommentTests
     [Fact]
     public void AnAddedShapeIsPageContentNotAComment()
     {
-        var pdf = PageContentWriter.AddShape(AnnotationTests.Blank(), 0, ContentShapeKind.Rectangle, 96, 96, 192, 144, (255, 0, 0), null, 2);
+        var pdf = PageContentWriter.AddShape(Pdf(null, [A4, A4]), 0, ContentShapeKind.Rectangle, 96, 96, 192, 144, (255, 0, 0), null, 2);
 
         Assert.Empty(PdfAnnotationReader.Read(pdf)[0]);
         using (var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import))

@@ -1,4 +1,3 @@
-using PdfSharp.Pdf;
 using TorbeNor.Services;
 using TorbeNor.ViewModels;
 
@@ -42,14 +41,12 @@ public sealed class DocumentTests
     [Fact]
     public void AnOwnerForbiddingCopiesKeepsTextFromBeingCopiedButNotFromComments()
     {
-        using var doc = new PdfDocument();
-        doc.AddPage();
-        doc.SecuritySettings.OwnerPassword = "owner";
-        doc.SecuritySettings.PermitExtractContent = false;
-        doc.SecuritySettings.PermitAnnotations = true;
-        using var ms = new MemoryStream();
-        doc.Save(ms);
-        var rights = DocumentFile.RightsOf(ms.ToArray());
+        var rights = DocumentFile.RightsOf(TestPdf.Pdf(doc =>
+        {
+            doc.SecuritySettings.OwnerPassword = "owner";
+            doc.SecuritySettings.PermitExtractContent = false;
+            doc.SecuritySettings.PermitAnnotations = true;
+        }, [TestPdf.A4]));
         Assert.Equal((false, true), (rights.CopyText, rights.Annotate));
     }
 }

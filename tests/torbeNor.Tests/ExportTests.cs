@@ -1,7 +1,7 @@
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Validation;
 using TorbeNor.Services;
-using static TorbeNor.Tests.ProtectTests;
+using static TorbeNor.Tests.TestPdf;
 
 namespace TorbeNor.Tests;
 

@@ -1,6 +1,7 @@
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using TorbeNor.Services;
+using static TorbeNor.Tests.TestPdf;
 
 namespace TorbeNor.Tests;
 
@@ -10,7 +11,7 @@ namespace TorbeNor.Tests;
 /// </summary>
 public sealed class FormTests
 {
-    /// <summary>The height of <see cref="AnnotationTests.Blank"/>'s A4 pages in Base units (96 dpi).</summary>
+    /// <summary>The height of the tests' A4 pages in Base units (96 dpi).</summary>
     const double PageHeight = 842 / 0.75;
 
     static PdfDictionary Widget(PdfDocument doc, int page, int annot) => doc.Pages[page].Elements.GetArray("/Annots")!.Elements.GetDictionary(annot)!;
@@ -21,7 +22,7 @@ public sealed class FormTests
     [Fact]
     public void AddedTextFieldAndCheckBoxAreFilledInPlace()
     {
-        var blank = AnnotationTests.Blank();
+        var blank = Pdf(null, [A4, A4]);
         Assert.Equal([false, false], FormAuthorService.PagesWithFields(blank, 2));
 
         var pdf = FormAuthorService.AddField(blank, 1, (100, 100, 200, 24), PageHeight, NewFieldKind.Text, "Name");
@@ -54,7 +55,7 @@ public sealed class FormTests
     [Fact]
     public void AnAddedButtonResetsTheFormAndAnImageButtonRunsAScript()
     {
-        var pdf = FormAuthorService.AddField(AnnotationTests.Blank(), 0, (100, 100, 100, 28), PageHeight, NewFieldKind.PushButton, "");
+        var pdf = FormAuthorService.AddField(Pdf(null, [A4, A4]), 0, (100, 100, 100, 28), PageHeight, NewFieldKind.PushButton, "");
         pdf = FormAuthorService.AddField(pdf, 0, (100, 140, 80, 80), PageHeight, NewFieldKind.Image, "");
         pdf = FormAuthorService.AddField(pdf, 0, (100, 240, 160, 24), PageHeight, NewFieldKind.Text, "");
 
@@ -65,7 +66,7 @@ public sealed class FormTests
     [Fact]
     public void AFieldsFaceAndSizeAreSetOnItsWidget()
     {
-        var pdf = FormAuthorService.AddField(AnnotationTests.Blank(), 0, (100, 100, 160, 24), PageHeight, NewFieldKind.Text, "");
+        var pdf = FormAuthorService.AddField(Pdf(null, [A4, A4]), 0, (100, 100, 160, 24), PageHeight, NewFieldKind.Text, "");
 
         pdf = FormAuthorService.SetFieldTextStyle(pdf, 0, 0, "Loma", 14);
 
@@ -76,7 +77,7 @@ public sealed class FormTests
     [Fact]
     public void RadioButtonsAddedOneAfterAnotherAreOneGroupWithOneChoice()
     {
-        var pdf = FormAuthorService.AddField(AnnotationTests.Blank(), 0, (100, 100, 16, 16), PageHeight, NewFieldKind.RadioButton, "");
+        var pdf = FormAuthorService.AddField(Pdf(null, [A4, A4]), 0, (100, 100, 16, 16), PageHeight, NewFieldKind.RadioButton, "");
         pdf = FormAuthorService.AddField(pdf, 0, (100, 130, 16, 16), PageHeight, NewFieldKind.RadioButton, "");
 
         pdf = FormAuthorService.SetButtonState(FormAuthorService.SetButtonState(pdf, 0, 0, true), 0, 1, true);
@@ -93,7 +94,7 @@ public sealed class FormTests
     [Fact]
     public void CopiedFieldIsPastedWithItsPropertiesThenMovedAndTheFirstDeleted()
     {
-        var pdf = FormAuthorService.AddField(AnnotationTests.Blank(), 0, (100, 100, 160, 24), PageHeight, NewFieldKind.ComboBox, "City");
+        var pdf = FormAuthorService.AddField(Pdf(null, [A4, A4]), 0, (100, 100, 160, 24), PageHeight, NewFieldKind.ComboBox, "City");
         pdf = FormAuthorService.UpdateField(pdf, 0, 0, "City", true, 0, ["Bangkok", " ", "Chiang Mai"], tooltip: "Where you live");
 
         var copy = FormAuthorService.CopyField(pdf, 0, 0, PageHeight)!;

@@ -1,7 +1,6 @@
 using Docnet.Core;
 using Docnet.Core.Exceptions;
 using Docnet.Core.Models;
-using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using TorbeNor.Models;
 using TorbeNor.Mvvm;
@@ -41,7 +40,7 @@ public sealed class OpenSaveTests
     [Fact]
     public void ADamagedLockedOrNonPdfFileGivesTheCodesErrorAndALockedOneOpensWithItsPassword()
     {
-        var pdf = AnnotationTests.Blank();
+        var pdf = TestPdf.Pdf(null, [TestPdf.A4, TestPdf.A4]);
         var locked = PasswordProtection.Encrypt(pdf, "s3cret");
         // Opening (DocumentViewModel.Prepare) reads the comments: a file cut short is damaged (doc.notpdf), even
         // one PDFium still shows; the others have none, then loading the pages gives none for a file not a PDF
@@ -103,14 +102,13 @@ public sealed class OpenSaveTests
     [Fact]
     public void SavingKeepsTheCommentsAndTheDocumentInformation()
     {
-        using var made = new PdfDocument();
-        made.AddPage();
-        (made.Info.Title, made.Info.Author, made.Info.Keywords) = ("ใบเสนอราคา", "Somchai", "quote; 2024");
-        made.Info.CreationDate = new DateTime(2024, 5, 11, 10, 0, 0);
-        using var ms = new MemoryStream();
-        made.Save(ms);
+        var made = TestPdf.Pdf(doc =>
+        {
+            (doc.Info.Title, doc.Info.Author, doc.Info.Keywords) = ("ใบเสนอราคา", "Somchai", "quote; 2024");
+            doc.Info.CreationDate = new DateTime(2024, 5, 11, 10, 0, 0);
+        }, [TestPdf.A4]);
         var first = Note("Please check the total");
-        var file = IncrementalAnnotService.Save(ms.ToArray(), [new Page(0, [new Annot(first, first)])]);
+        var file = IncrementalAnnotService.Save(made, [new Page(0, [new Annot(first, first)])]);
 
         // Saved with one more comment, appended to the file.
         var second = Note("Checked");
@@ -124,7 +122,7 @@ public sealed class OpenSaveTests
     [Fact]
     public void AFileWrittenHasItsMetadataMended()
     {
-        var pdf = ProtectTests.Pdf(doc => doc.Info.Title = "Q&A <draft>", ProtectTests.Line(700, "Hello"));
+        var pdf = TestPdf.Pdf(doc => doc.Info.Title = "Q&A <draft>", TestPdf.Line(700, "Hello"));
         string path = Path.Combine(Path.GetTempPath(), $"torbeNor-{Guid.NewGuid():N}.pdf");
         try
         {

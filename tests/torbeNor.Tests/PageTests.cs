@@ -2,37 +2,13 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 using TorbeNor.Services;
+using static TorbeNor.Tests.TestPdf;
 
 namespace TorbeNor.Tests;
 
 /// <summary>The page commands on a PDF's bytes, as the thumbnails' menu, split, extract and resize run them.</summary>
 public sealed class PageTests
 {
-    /// <summary>Pages of the given sizes (points); each carries a square annotation at (10, 20)–(60, 50) named after its page.</summary>
-    static byte[] Pdf(params (double W, double H)[] sizes) => Make(sizes, null);
-
-    static byte[] Make((double W, double H)[] sizes, Action<PdfDocument>? more)
-    {
-        using var doc = new PdfDocument();
-        foreach (var (w, h) in sizes)
-        {
-            var page = doc.AddPage();
-            (page.Width, page.Height) = (PdfSharp.Drawing.XUnit.FromPoint(w), PdfSharp.Drawing.XUnit.FromPoint(h));
-            var square = new PdfDictionary(doc);
-            square.Elements["/Subtype"] = new PdfName("/Square");
-            square.Elements["/NM"] = new PdfString("p" + doc.PageCount);
-            square.Elements["/Rect"] = Numbers(doc, 10, 20, 60, 50);
-            doc.Internals.AddObject(square);
-            page.Elements["/Annots"] = new PdfArray(doc, square.Reference!);
-        }
-        more?.Invoke(doc);
-        using var ms = new MemoryStream();
-        doc.Save(ms);
-        return ms.ToArray();
-    }
-
-    static PdfArray Numbers(PdfDocument doc, params double[] n) => new(doc, n.Select(v => (PdfItem)new PdfReal(v)).ToArray());
-
     static PdfDocument Open(byte[] pdf) => PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import);
 
     static PdfDictionary Annot(PdfPage page, int i = 0) => (PdfDictionary)((PdfReference)page.Annotations.Elements[i]).Value;
@@ -50,7 +26,7 @@ public sealed class PageTests
     [Fact]
     public void TurnedMirroredCopiedLeftOutAndLetInPagesKeepTheirSizesAndAnnotations()
     {
-        var pdf = Pdf((595, 842), (400, 300), (300, 500));
+        var pdf = Pdf(Squares, [A4, (400, 300), (300, 500)]);
 
         using (var turned = Open(PageEdits.Rotate(pdf, [1], -1)))
             Assert.Equal([0, 270, 0], turned.Pages.Cast<PdfPage>().Select(p => p.Rotate));
@@ -66,7 +42,7 @@ public sealed class PageTests
         using (var arranged = Open(PageEdits.Arrange(pdf, [2, 0, 0])))
             Assert.Equal([(300, 500, 0, "p3"), (595, 842, 0, "p1"), (595, 842, 0, "p1")], arranged.Pages.Cast<PdfPage>().Select(Describe));
 
-        using (var inserted = Open(PageEdits.Insert(pdf, 1, Pdf((200, 200)))))
+        using (var inserted = Open(PageEdits.Insert(pdf, 1, Pdf(Squares, [(200, 200)]))))
             Assert.Equal([(595, 842, 0, "p1"), (200, 200, 0, "p1"), (400, 300, 0, "p2"), (300, 500, 0, "p3")], inserted.Pages.Cast<PdfPage>().Select(Describe));
 
         Assert.Throws<ArgumentException>(() => PageEdits.Arrange(pdf, []));
@@ -75,7 +51,7 @@ public sealed class PageTests
     [Fact]
     public void CropTakesTheMarginsAsThePageShowsThem()
     {
-        var pdf = PageEdits.Rotate(Pdf((600, 800)), [0], 1);
+        var pdf = PageEdits.Rotate(Pdf(Squares, [(600, 800)]), [0], 1);
         using var cropped = Open(PageEdits.Crop(pdf, [0], left: 10, top: 20, right: 30, bottom: 40));
         var box = cropped.Pages[0].CropBox;
         // Turned clockwise, the page's own left edge shows at the top, its bottom at the left.
@@ -86,7 +62,7 @@ public sealed class PageTests
     public void ResizedToA4TheContentAndAnnotationsScaleIntoThePage()
     {
         // The second page is A4 as it shows: landscape paper turned a quarter, so it stays as it is.
-        var pdf = PageEdits.Resize(PageEdits.Rotate(Pdf((400, 300), (842, 595)), [1], 1), [0, 1], 595.28, 841.89);
+        var pdf = PageEdits.Resize(PageEdits.Rotate(Pdf(Squares, [(400, 300), (842, 595)]), [1], 1), [0, 1], 595.28, 841.89);
         using var resized = Open(pdf);
         Assert.Equal([(595, 842), (842, 595)], resized.Pages.Cast<PdfPage>().Select(p => (Math.Round(p.MediaBox.Width), Math.Round(p.MediaBox.Height))));
         // 400 wide onto 595: scale 1.4882, centred from the foot by (841.89 - 300 * 1.4882) / 2.
@@ -95,7 +71,7 @@ public sealed class PageTests
 
         // A cropped page is fitted by its media box as well: the comments, as shown from the crop
         // box's corner, move with the content under them (the square's top left shows at 5, 692).
-        var cropped = PageEdits.Crop(Pdf((595, 842)), [0], left: 5, top: 100, right: 50, bottom: 10);
+        var cropped = PageEdits.Crop(Pdf(Squares, [A4]), [0], left: 5, top: 100, right: 50, bottom: 10);
         var fit = PageEdits.ResizeFits(cropped, [0], 612, 792)[0];
         using var letter = Open(PageEdits.Resize(cropped, [0], 612, 792));
         var square = RectOf(letter.Pages[0]);
@@ -103,8 +79,9 @@ public sealed class PageTests
     }
 
     /// <summary>Four pages, bookmarks "A" (page 1) over "A.1" (page 2) and "B" (page 3) over "B.1" (page 4), a form field on pages 2 and 4.</summary>
-    static byte[] Booklet() => Make([(500, 500), (510, 510), (520, 520), (530, 530)], doc =>
+    static byte[] Booklet() => Pdf(doc =>
     {
+        Squares(doc);
         var a = doc.Outlines.Add("A", doc.Pages[0]);
         a.Outlines.Add("A.1", doc.Pages[1]);
         doc.Outlines.Add("B", doc.Pages[2]).Outlines.Add("B.1", doc.Pages[3]);
@@ -127,7 +104,7 @@ public sealed class PageTests
             fields.Elements.Add(widget.Reference!);
         }
         doc.Internals.Catalog.Elements["/AcroForm"] = new PdfDictionary(doc) { Elements = { ["/Fields"] = fields } };
-    });
+    }, [(500, 500), (510, 510), (520, 520), (530, 530)]);
 
     static string Outline(byte[] pdf) => string.Join(" ", PdfBookmarks.Read(pdf).Select(Text));
     static string Text(PdfBookmarks.Bookmark b) => $"{b.Title}@{b.PageIndex}" + (b.Children.Count > 0 ? "[" + string.Join(" ", b.Children.Select(Text)) + "]" : "");
@@ -180,7 +157,7 @@ public sealed class PageTests
     [Fact]
     public void AnAttachedFileIsCarriedInTheDocument()
     {
-        var pdf = FileAttachments.Add(Pdf((300, 300)), "notes.txt", "hello"u8.ToArray());
+        var pdf = FileAttachments.Add(Pdf(Squares, [(300, 300)]), "notes.txt", "hello"u8.ToArray());
         Assert.Contains(HiddenInfo.Find(pdf), i => i.What == HiddenInfo.Kind.Attachments && i.Value.Contains("notes.txt"));
     }
 }

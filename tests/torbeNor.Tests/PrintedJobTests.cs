@@ -68,13 +68,13 @@ public sealed class PrintedJobTests
     [Fact]
     public void ASpooledJobBecomesAPdfWithItsPagesAndText()
     {
-        var spool = Spool("รายงานประจำเดือน.docx - Word", EmfPage("ใบเสร็จรับเงิน ที่ 12"), EmfPage("หน้าสอง"));
+        var spool = Spool("รายงาน R&D.docx - Word", EmfPage("ใบเสร็จรับเงิน ที่ 12"), EmfPage("หน้าสอง"));
 
-        // The spool's pages and name, as PrintedJob.FromSpool reads them and has them drawn.
+        // The spool's pages and name, as PrintedJob.FromSpool reads them, has them drawn and mends the metadata.
         var job = SpoolFile.Read(spool)!;
-        Assert.Equal("รายงานประจำเดือน.docx - Word", job.DocumentName);
+        Assert.Equal("รายงาน R&D.docx - Word", job.DocumentName);
         Assert.Equal(2, job.Pages.Count);
-        var pdf = MetafilePdf.PagesToPdf(job.Pages, job.DocumentName, null)!;
+        var pdf = XmpTextFix.Apply(MetafilePdf.PagesToPdf(job.Pages, job.DocumentName, null, job.FontRecords)!);
 
         lock (PdfiumNative.PdfiumLock)
         {
@@ -87,7 +87,7 @@ public sealed class PrintedJobTests
         Assert.Equal("ใบเสร็จรับเงิน ที่ 12", ThaiPdfTextTests.PageText(pdf, 0).Trim());
         Assert.Equal("หน้าสอง", ThaiPdfTextTests.PageText(pdf, 1).Trim());
         Assert.Matches(@"^/[A-Z]{6}\+", ThaiPdfTextTests.EmbeddedFont(pdf).BaseFont);
-        Assert.Contains("รายงานประจำเดือน", Encoding.UTF8.GetString(pdf));   // the title, in the XMP
+        Assert.Contains("รายงาน R&amp;D", Encoding.UTF8.GetString(pdf));   // the title, in the XMP as XML
     }
 
     [Fact]

@@ -1,63 +1,13 @@
 using PdfSharp.Pdf;
-using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 using TorbeNor.Services;
+using static TorbeNor.Tests.TestPdf;
 
 namespace TorbeNor.Tests;
 
 /// <summary>The Protect tab's jobs and PDF/A, on PDFs made here with a standard font.</summary>
 public sealed class ProtectTests
 {
-    /// <summary>
-    /// The tests' PDF: US Letter pages, one content stream each; /F1 is Helvetica, /F2 Helvetica-Bold
-    /// and /Im1 a grey 2x2 picture. <c>more</c> changes the document before it is saved.
-    /// </summary>
-    internal static byte[] Pdf(params string[] pages) => Pdf(null, pages);
-
-    internal static byte[] Pdf(Action<PdfDocument>? more, params string[] pages)
-    {
-        var doc = new PdfDocument();
-        PdfReference Font(string name)
-        {
-            var font = new PdfDictionary(doc);
-            font.Elements["/Type"] = new PdfName("/Font");
-            font.Elements["/Subtype"] = new PdfName("/Type1");
-            font.Elements["/BaseFont"] = new PdfName(name);
-            doc.Internals.AddObject(font);
-            return font.Reference!;
-        }
-        var (regular, bold) = (Font("/Helvetica"), Font("/Helvetica-Bold"));
-        var image = new PdfDictionary(doc);
-        image.Elements["/Type"] = new PdfName("/XObject");
-        image.Elements["/Subtype"] = new PdfName("/Image");
-        image.Elements["/Width"] = new PdfInteger(2);
-        image.Elements["/Height"] = new PdfInteger(2);
-        image.Elements["/ColorSpace"] = new PdfName("/DeviceGray");
-        image.Elements["/BitsPerComponent"] = new PdfInteger(8);
-        image.CreateStream([40, 90, 140, 200]);
-        doc.Internals.AddObject(image);
-        foreach (var content in pages)
-        {
-            var page = doc.AddPage();
-            page.Width = PdfSharp.Drawing.XUnit.FromPoint(612);
-            page.Height = PdfSharp.Drawing.XUnit.FromPoint(792);
-            var resources = new PdfDictionary(doc);
-            resources.Elements["/Font"] = new PdfDictionary(doc) { Elements = { ["/F1"] = regular, ["/F2"] = bold } };
-            resources.Elements["/XObject"] = new PdfDictionary(doc) { Elements = { ["/Im1"] = image.Reference } };
-            page.Elements["/Resources"] = resources;
-            var stream = new PdfDictionary(doc);
-            stream.CreateStream(System.Text.Encoding.Latin1.GetBytes(content));
-            doc.Internals.AddObject(stream);
-            page.Elements["/Contents"] = stream.Reference;
-        }
-        more?.Invoke(doc);
-        using var output = new MemoryStream();
-        doc.Save(output);
-        return output.ToArray();
-    }
-
-    internal static string Line(double y, string text) => $"BT /F1 12 Tf 72 {y} Td ({text}) Tj ET\n";
-
     /// <summary>The document's XMP metadata, read as XML (which throws where it is not well-formed).</summary>
     internal static System.Xml.Linq.XDocument Xmp(PdfDocument doc) => System.Xml.Linq.XDocument.Parse(
         System.Text.Encoding.UTF8.GetString(doc.Internals.Catalog.Elements.GetDictionary("/Metadata")!.Stream.UnfilteredValue));

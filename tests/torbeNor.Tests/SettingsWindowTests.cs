@@ -16,9 +16,7 @@ public sealed class SettingsWindowTests
         {
             s.ChooseLanguage("th");
             Assert.True(Loc.Instance.IsThai);
-            Loc.SetLanguage("en");                            // a new run starts in English…
-            Loc.SetLanguage(AppSettings.Load().Language);     // …until App's start reads the settings
-            Assert.True(Loc.Instance.IsThai);
+            Assert.Equal("th", AppSettings.Load().Language);   // the language App's start sets
         }
         finally { Loc.SetLanguage("en"); }
     }

@@ -1,6 +1,5 @@
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using TorbeNor.Services;
@@ -24,16 +23,8 @@ public sealed class SigningTests
         (w, h, _, _) => (w, h, new byte[w * h * 3], new byte[w * h]),
         _ => CidFontEmbedder.FontBytes);
 
-    private static byte[] Pdf()
-    {
-        using var doc = new PdfDocument();
-        doc.Options.CompressContentStreams = false;
-        using (var g = XGraphics.FromPdfPage(doc.AddPage()))
-            g.DrawRectangle(XBrushes.Gray, 72, 72, 200, 100);
-        using var ms = new MemoryStream();
-        doc.Save(ms);
-        return ms.ToArray();
-    }
+    /// <summary>The document signed: an A4 page with a grey box drawn on it.</summary>
+    private static readonly byte[] Document = TestPdf.Pdf(null, [TestPdf.A4], "0.5 g 72 670 200 100 re f");
 
     private static X509Certificate2 NewId(string folder, string name)
     {
@@ -67,7 +58,7 @@ public sealed class SigningTests
     {
         using var home = new TempHome();
         var cert = NewId(home.Folder, Thai);
-        var signed = SigningService.Sign(Pdf(), cert, Info(new SigningService.VisiblePlacement(0, 300, 600, 240, 81.6)), Look);
+        var signed = SigningService.Sign(Document, cert, Info(new SigningService.VisiblePlacement(0, 300, 600, 240, 81.6)), Look);
 
         var sig = Assert.Single(SignatureValidator.Validate(signed));
         Assert.Equal((Thai, SignatureInfo.Standing.Sealed, 0), (sig.SignerName, sig.Status, sig.PageIndex));
@@ -91,7 +82,7 @@ public sealed class SigningTests
     {
         using var home = new TempHome();
         const double pageHeight = 842 / 0.75;
-        var form = FormAuthorService.AddField(Pdf(), 0, (100, 200, 200, 60), pageHeight, NewFieldKind.Signature, "");
+        var form = FormAuthorService.AddField(Document, 0, (100, 200, 200, 60), pageHeight, NewFieldKind.Signature, "");
         form = FormAuthorService.AddField(form, 0, (100, 300, 160, 24), pageHeight, NewFieldKind.Text, "Name");
         Assert.True(FormAuthorService.IsUnsignedSignatureField(form, 0, 0));
         Assert.False(FormAuthorService.IsUnsignedSignatureField(form, 0, 1));
@@ -112,7 +103,7 @@ public sealed class SigningTests
         var first = NewId(home.Folder, "Ann");
         var second = NewId(home.Folder, "Ben");
 
-        var once = SigningService.Sign(Pdf(), first, Info(), null);
+        var once = SigningService.Sign(Document, first, Info(), null);
         var twice = SigningService.Sign(once, second, Info(), null);
         var sigs = SignatureValidator.Validate(twice);
         Assert.Equal(["Ann", "Ben"], sigs.Select(s => s.SignerName));
@@ -121,7 +112,7 @@ public sealed class SigningTests
         Assert.Equal(SignatureInfo.Standing.Sealed, sigs[1].Status);
 
         // A certification that allows no changes is broken by any later signature.
-        var certified = SigningService.Sign(Pdf(), first, Info(certify: 1), null);
+        var certified = SigningService.Sign(Document, first, Info(certify: 1), null);
         var after = SignatureValidator.Validate(SigningService.Sign(certified, second, Info(), null));
         Assert.Equal((1, false, SignatureInfo.Standing.Problem), (after[0].CertifyLevel, after[0].ChangesPermitted, after[0].Status));
     }
@@ -132,7 +123,7 @@ public sealed class SigningTests
         using var home = new TempHome();
         var route = new SigningRoute([new RouteSigner("Ann", "ann@example.com"), new RouteSigner("Ben", "ben@example.com")],
             "Kim", "กรุณาลงนาม", 0, DateTime.Now, "kim@example.com");
-        var routed = SigningRouteStore.Write(Pdf(), route);
+        var routed = SigningRouteStore.Write(Document, route);
         var signed = SigningService.Sign(routed, NewId(home.Folder, "Ann"), Info(), null);
 
         var back = SigningRouteStore.Read(signed)!;
@@ -154,7 +145,7 @@ public sealed class SigningTests
     {
         using var home = new TempHome();
         // The file's last section a cross-reference stream, as a file saved with object streams has: the updates follow it.
-        var pdf = Pdf();
+        var pdf = Document;
         string all = Encoding.Latin1.GetString(pdf), trailer = IncrementalAnnotService.LastTrailer(all);
         var section = new StringBuilder();
         XrefSection.Append(section, pdf.Length, new Dictionary<int, int>(), IncrementalAnnotService.DictInt(trailer, "Size"),
@@ -176,7 +167,7 @@ public sealed class SigningTests
         using var tsa = new TsaStandIn.StandIn();
         var cert = NewId(home.Folder, "Ann");
 
-        var signed = SigningService.Sign(Pdf(), cert, Info(tsa: tsa.Url, ltv: true), null);
+        var signed = SigningService.Sign(Document, cert, Info(tsa: tsa.Url, ltv: true), null);
         var sig = Assert.Single(SignatureValidator.Validate(signed));
         Assert.Equal((true, true, "torbeNor Test Timestamp Authority"), (sig.HasTimestamp, sig.TimestampVerified, sig.TimestampAuthority));
         Assert.Equal(SignatureInfo.TimestampTrust.UnknownIssuer, sig.TimestampState);
@@ -191,7 +182,7 @@ public sealed class SigningTests
 
         string gone = tsa.Url;
         tsa.Dispose();
-        Assert.Throws<SigningService.TimestampUnavailableException>(() => SigningService.Sign(Pdf(), cert, Info(tsa: gone), null));
+        Assert.Throws<SigningService.TimestampUnavailableException>(() => SigningService.Sign(Document, cert, Info(tsa: gone), null));
     }
 
     [Fact]
@@ -236,7 +227,7 @@ public sealed class SigningTests
         Assert.True(CertTrustService.TrustOnThisMachine(ca));
         try
         {
-            var sigs = SignatureValidator.Validate(SigningService.Sign(SigningService.Sign(Pdf(), revoked, Info(), null), kept, Info(), null));
+            var sigs = SignatureValidator.Validate(SigningService.Sign(SigningService.Sign(Document, revoked, Info(), null), kept, Info(), null));
             foreach (var sig in sigs) await SignatureValidator.CheckRevocation(sig);
             Assert.Equal((RevocationState.Revoked, false), (sigs[0].Revocation, sigs[0].IdentityEstablished));
             Assert.Equal((RevocationState.Good, true, true), (sigs[1].Revocation, sigs[1].RevocationOnline, sigs[1].IdentityEstablished));

@@ -40,9 +40,10 @@ public sealed class StampLibraryTests
     public void AGroupListsItsPicturesAndCollectionsButNoPreviewOrBrokenTemplate()
     {
         using var home = new TempHome();
+        // As the library's "Add files" adds them: a picture copied in, a PDF as a collection.
         var folder = StampLibrary.Folder("แบบฟอร์ม");
-        File.WriteAllBytes(Path.Combine(folder, "อนุมัติ.png"), Png);
-        using (var doc = new PdfDocument()) { doc.AddPage(); doc.Save(Path.Combine(folder, "approvals.pdf")); }
+        File.WriteAllBytes(StampLibrary.FreeName(folder, "อนุมัติ", ".png"), Png);
+        PdfStampFile.Add(TestPdf.Pdf(null, [TestPdf.A4]), "approvals", StampLibrary.FreeName(folder, "approvals", ".pdf"), "แบบฟอร์ม");
         File.WriteAllBytes(Path.Combine(folder, "approvals.pdf.png"), Png);   // a PDF stamp's preview
         File.WriteAllText(Path.Combine(folder, "broken.json"), "{ not a template");
 
@@ -56,7 +57,7 @@ public sealed class StampLibraryTests
         using var home = new TempHome();
         // "Add from a file…" with a plain two-page PDF: a collection of the group, a stamp a page.
         var path = StampLibrary.FreeName(StampLibrary.Folder("สัญญา"), "ใบรับ", ".pdf");
-        PdfStampFile.Add(AnnotationTests.Blank(), "ใบรับ", path, "สัญญา");
+        PdfStampFile.Add(TestPdf.Pdf(null, [TestPdf.A4, TestPdf.A4]), "ใบรับ", path, "สัญญา");
         var added = Stamps(path);
         Assert.Equal(["ใบรับ 1", "ใบรับ 2"], added.Select(s => s.Title));
 

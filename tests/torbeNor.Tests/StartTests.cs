@@ -1,23 +1,13 @@
 using System.Text;
-using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using TorbeNor.Services;
+using static TorbeNor.Tests.TestPdf;
 
 namespace TorbeNor.Tests;
 
 /// <summary>The editor's start: its command line, the combine hand-off, a printed job's folder and an Office mail job.</summary>
 public sealed class StartTests
 {
-    static byte[] Pdf(int pages, string? title = null)
-    {
-        using var doc = new PdfDocument();
-        for (int i = 0; i < pages; i++) doc.AddPage();
-        if (title != null) doc.Info.Title = title;
-        using var ms = new MemoryStream();
-        doc.Save(ms);
-        return ms.ToArray();
-    }
-
     [Fact]
     public void EachCommandLineFormIsReadToItsAction()
     {
@@ -46,7 +36,7 @@ public sealed class StartTests
         var signed = SigningService.Sign(FormTests.Form(), id, new SigningService.SignInfo(null, null, null, null, DateTime.Now), null);
 
         Assert.Equal(new RecentFacts(1, "A4", Signed: true, Form: true), RecentFacts.Of(signed));
-        Assert.Equal(new RecentFacts(3, "A4", Signed: false, Form: false), RecentFacts.Of(Pdf(3)));
+        Assert.Equal(new RecentFacts(3, "A4", Signed: false, Form: false), RecentFacts.Of(Pdf(null, [A4, A4, A4])));
         Assert.Null(RecentFacts.Of(Encoding.ASCII.GetBytes("not a PDF")));
     }
 
@@ -68,7 +58,7 @@ public sealed class StartTests
         var folder = Directory.CreateTempSubdirectory("torbeNor-print-").FullName;
         try
         {
-            var pdf = Pdf(2, "Quarterly report.docx");
+            var pdf = Pdf(d => d.Info.Title = "Quarterly report.docx", [A4, A4]);
             var waiting = Task.Run(() => PrintJobFolder.Wait(folder, TimeSpan.FromSeconds(20)));
             File.WriteAllBytes(Path.Combine(folder, "Quarterly report.pdf"), pdf);
             Thread.Sleep(400);
@@ -100,7 +90,7 @@ public sealed class StartTests
             if (mails[i].Attachment is { } name)
             {
                 var file = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "att")).FullName, name);
-                File.WriteAllBytes(file, Pdf(1));
+                File.WriteAllBytes(file, Pdf(null, [A4]));
                 item.Attachments.Add(file);
             }
             job.Items.Add(item);
@@ -141,7 +131,7 @@ public sealed class StartTests
         try
         {
             var existing = Path.Combine(outFolder, "Budget.pdf");
-            File.WriteAllBytes(existing, Pdf(5));
+            File.WriteAllBytes(existing, Pdf(null, [A4, A4, A4, A4, A4]));
             var (jobPath, _) = MailJob(new OfficeMailJob { Merge = false, Convert = true, Overwrite = false, Output = outFolder },
                 ("Budget", "The draft is attached.", "draft.pdf"), ("Minutes", "See you Monday.", null));
 

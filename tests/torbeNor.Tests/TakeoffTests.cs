@@ -1,6 +1,6 @@
 using TorbeNor.Models;
 using TorbeNor.Services;
-using static TorbeNor.Tests.ProtectTests;
+using static TorbeNor.Tests.TestPdf;
 using Annot = TorbeNor.Services.IncrementalAnnotService.Annot;
 using Page = TorbeNor.Services.IncrementalAnnotService.Page;
 
@@ -26,21 +26,14 @@ public sealed class TakeoffTests
         var area = Shape(AnnotationKind.Cloud, 300, 100);
         (area.StraightPoly, area.CloudPoints) = (true, [0, 0, 200, 0, 200, 200, 0, 200]);
         var measured = new[] { distance, perimeter, area };
-        foreach (var d in measured)
-        {
-            var (quantity, unit, category) = scale.Measure(d)!.Value;
-            (d.TakeoffQuantity, d.TakeoffUnit, d.TakeoffCategory, d.TakeoffTag, d.TakeoffSource) = (quantity, unit, category, category, "measure");
-        }
-        Assert.Equal([6.0, 9.0, 9.0], measured.Select(d => Math.Round(d.TakeoffQuantity!.Value, 6)));
-        Assert.Equal(["m", "m", "m2"], measured.Select(d => d.TakeoffUnit));
-        Assert.Equal(["cable", "cable", "area"], measured.Select(d => d.TakeoffCategory));
+        // What the editor's measuring tool (MainWindow.TakeMeasure) counts each shape as in the takeoff.
+        Assert.Equal([(6.0, "m", "cable"), (9.0, "m", "cable"), (9.0, "m2", "area")],
+            measured.Select(d => scale.Measure(d)!.Value).Select(m => (Math.Round(m.Quantity, 6), m.Unit, m.Category)));
         Assert.Null(scale.Measure(Shape(AnnotationKind.Rectangle, 0, 0)));   // a box measures nothing
 
-        var blank = Pdf("");
-        var reopened = PdfAnnotationReader.Read(IncrementalAnnotService.Save(blank, [new Page(0, measured.Select(d => new Annot(d, d)).ToList())]))[0]
+        var reopened = PdfAnnotationReader.Read(IncrementalAnnotService.Save(Pdf(""), [new Page(0, measured.Select(d => new Annot(d, d)).ToList())]))[0]
             .Select(f => f.Data).ToList();
-        Assert.Equal(measured.Select(d => (d.TakeoffQuantity, d.TakeoffUnit, d.TakeoffSource)), reopened.Select(d => (d.TakeoffQuantity, d.TakeoffUnit, d.TakeoffSource)));
-        // The shapes come back as they were, so the quantities still match them in the scale.
+        // The shapes come back as they were, so they still measure the same in the scale.
         Assert.Equal([6.0, 9.0, 9.0], reopened.Select(d => Math.Round(scale.Measure(d)!.Value.Quantity, 6)));
     }
 

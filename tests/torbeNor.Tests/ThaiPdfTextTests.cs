@@ -44,11 +44,7 @@ public sealed class ThaiPdfTextTests
         Assert.NotNull(shaped);
         Assert.DoesNotContain(shaped.Value.Glyphs, g => g.GlyphId == 0);
 
-        using var blank = new PdfDocument();
-        blank.AddPage();
-        using var ms = new MemoryStream();
-        blank.Save(ms);
-        var pdf = CidFontEmbedder.WriteRuns(ms.ToArray(),
+        var pdf = CidFontEmbedder.WriteRuns(TestPdf.Pdf(null, [TestPdf.A4]),
             [new CidFontEmbedder.Run(0, Thai, shaped.Value, face, 72, 700, 18, 0.1, 0.2, 0.5)]);
 
         Assert.Equal(Thai, PageText(pdf).Trim());

@@ -1,6 +1,6 @@
 using PdfSharp.Pdf;
 using TorbeNor.Services;
-using static TorbeNor.Tests.ProtectTests;
+using static TorbeNor.Tests.TestPdf;
 
 namespace TorbeNor.Tests;
 
@@ -97,13 +97,15 @@ public sealed class ViewTests
             } };
             doc.Pages[0].Elements.GetDictionary("/Resources")!.Elements["/Properties"] = new PdfDictionary(doc) { Elements = { ["/L1"] = layer.Reference! } };
         }, "/OC /L1 BDC 0 0 0 rg 100 100 200 200 re f EMC 0 0 0 rg 400 100 100 100 re f");
-        var layer = Assert.Single(PdfLayers.Read(pdf));
+        var (layers, pages) = PdfLayers.ReadMap(pdf);
+        var layer = Assert.Single(layers);
         Assert.Equal(("Plan", true), (layer.Name, layer.OnByDefault));
+        Assert.Equal([layer.Index], pages[0].ByName["Plan"]);   // the page draws in it
 
         var hidden = PdfLayers.WithHidden(pdf, [layer.Index]);
         Assert.Equal((255, 255), (AlphaAt(pdf, 200, 200), AlphaAt(pdf, 450, 150)));
         Assert.Equal((0, 255), (AlphaAt(hidden, 200, 200), AlphaAt(hidden, 450, 150)));   // the layer goes; the rest stays
-        Assert.False(PdfLayers.Read(hidden).Single().OnByDefault);
+        Assert.False(PdfLayers.ReadMap(hidden).Entries.Single().OnByDefault);
     }
 
     /// <summary>The coverage PDFium paints at a point of page 1 (PDF points, from the bottom left).</summary>
