@@ -52,7 +52,8 @@ public sealed class AnnotationTests(ITestOutputHelper output)
     [Fact]
     public void EveryKindComesBackWithItsPlaceColourTextFlagsAndThread()
     {
-        var pdf = Pdf(d => d.Pages[1].Rotate = 90, [A4, A4]);
+        // The first page cropped, so shown by its crop box; the second turned a quarter.
+        var pdf = PageEdits.Crop(Pdf(d => d.Pages[1].Rotate = 90, [A4, A4]), [0], 30, 80, 50, 20);
         var wrote = EveryKind();
         var second = EveryKind();
         var saved = IncrementalAnnotService.Save(pdf,
@@ -99,13 +100,13 @@ public sealed class AnnotationTests(ITestOutputHelper output)
 
     /// <summary>
     /// What the page shows of each comment - its saved appearance, drawn by PDFium as the editor
-    /// draws its pages - lies in the box the editor picks the comment up by, on an upright page and
-    /// on a turned one; a note's replies draw nothing.
+    /// draws its pages - lies in the box the editor picks the comment up by, on an upright page
+    /// cropped (shown by its crop box) and on a turned one; a note's replies draw nothing.
     /// </summary>
     [Fact]
     public void EachCommentIsDrawnInTheBoxItIsPickedUpBy()
     {
-        var pdf = Pdf(d => d.Pages[1].Rotate = 90, [A4, A4]);
+        var pdf = PageEdits.Crop(Pdf(d => d.Pages[1].Rotate = 90, [A4, A4]), [0], 30, 80, 50, 20);
         var kinds = EveryKind().Where(d => d.Kind is not (AnnotationKind.Rectangle or AnnotationKind.Ellipse))
             .Concat([A(AnnotationKind.Rectangle, 40, 400, 200, 100), A(AnnotationKind.Ellipse, 300, 400, 100, 100)]);
         foreach (var d in kinds)

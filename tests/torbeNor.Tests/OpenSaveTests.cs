@@ -45,10 +45,15 @@ public sealed class OpenSaveTests
         // Opening (DocumentViewModel.Prepare) reads the comments: a file cut short is damaged (doc.notpdf), even
         // one PDFium still shows; the others have none, then loading the pages gives none for a file not a PDF
         // (doc.notpdf) and asks the password for a locked one.
+        // So is one of 30 bytes or fewer; an empty one has no comments, and Docnet's refusal of it
+        // (ArgumentNullException) gives no pages.
         var cut = pdf[..System.Text.Encoding.Latin1.GetString(pdf).LastIndexOf("startxref")];
-        Assert.Equal(Loc.Instance["doc.notpdf"], Assert.Throws<InvalidDataException>(() => PdfAnnotationReader.Read(cut)).Message);
+        foreach (var damaged in new[] { cut, "%PDF-1.7\n%%EOF\n"u8.ToArray() })
+            Assert.Equal(Loc.Instance["doc.notpdf"], Assert.Throws<InvalidDataException>(() => PdfAnnotationReader.Read(damaged)).Message);
         Assert.True(PdfiumNative.TryOpenDocument(cut, out var doc, out var pin));
         PdfiumNative.CloseDocument(doc, pin);
+        Assert.Empty(PdfAnnotationReader.Read([]));
+        Assert.Throws<ArgumentNullException>(() => DocLib.Instance.GetDocReader([], null, new PageDimensions(1)));
         foreach (var (file, needsPassword) in new[] { ("Not a PDF\n"u8.ToArray(), false), (locked, true) })
         {
             Assert.Empty(PdfAnnotationReader.Read(file));
