@@ -92,11 +92,7 @@ public partial class MainWindow
         List<int> pages = [];
         bool Accept()
         {
-            scope.Kind = picker.OptAll.IsChecked == true ? PageScopeKind.All : picker.OptSelected.IsChecked == true ? PageScopeKind.Selected
-                : picker.OptRange.IsChecked == true ? PageScopeKind.Range : PageScopeKind.Current;
-            scope.Range = picker.RangeBox.Text;
-            pages = scope.Pages(doc.Pages.Count, doc.CurrentPage - 1, selected);
-            if (pages.Count == 0) SoldadexDialog.Info(title, L("msg.nopagesinrange"));
+            pages = picker.ChosenPages(doc.Pages.Count, doc.CurrentPage - 1, selected, title);
             return pages.Count > 0;
         }
         return AskIn(this, title, L("btn.ok"), panel, Accept) ? ([.. boxes.Select(b => b.IsChecked == true)], pages) : null;

@@ -155,7 +155,14 @@ public partial class MainWindow
             int x0 = Math.Clamp((int)(a.X * scale), 0, drawn.Width), y0 = Math.Clamp((int)(a.Y * scale), 0, drawn.Height);
             int x1 = Math.Clamp((int)Math.Ceiling((a.X + a.Width) * scale), 0, drawn.Width), y1 = Math.Clamp((int)Math.Ceiling((a.Y + a.Height) * scale), 0, drawn.Height);
             int cw = x1 - x0, ch = y1 - y0;
-            if (cw <= 0 || ch <= 0) continue;
+            if (cw <= 0 || ch <= 0)
+            {
+                // A box with no part on the page shows nothing of it: a clear pixel, so it is not waited for again.
+                var clear = BitmapSource.Create(1, 1, 96, 96, PixelFormats.Bgra32, null, new byte[4], 4);
+                clear.Freeze();
+                a.RedactPreview = clear;
+                continue;
+            }
             var crop = new byte[cw * ch * 4];
             for (int y = 0; y < ch; y++) Array.Copy(pixels, ((y0 + y) * drawn.Width + x0) * 4, crop, y * cw * 4, cw * 4);
             RedactionService.ApplyToRegion(crop, cw, ch, a.RedactMode, a.Color.R, a.Color.G, a.Color.B, 0);

@@ -287,18 +287,6 @@ public static class FormService
         return ordered.Select(f => (f.Item1, f.Item2)).ToList();
     }
 
-    /// <summary>The pages (from 0) that hold form fields to fill, signature fields left out; none for bytes that cannot be read.</summary>
-    public static HashSet<int> PagesWithFields(byte[] bytes)
-    {
-        try
-        {
-            using var doc = PdfReader.Open(new MemoryStream(bytes, false), PdfDocumentOpenMode.Import);
-            return Enumerable.Range(0, doc.PageCount)
-                .Where(i => WidgetsOf(doc.Pages[i]).Any(w => Inherited(w, "/FT") is PdfName { Value: not "/Sig" })).ToHashSet();
-        }
-        catch (Exception e) when (e is InvalidOperationException or IOException or PdfReaderException) { return []; }
-    }
-
     /// <summary>
     /// Tab order set by hand: the widgets at the /Annots indexes of <paramref name="order"/> take
     /// the places those indexes held, in that order (the page's other annotations stay where they

@@ -8,14 +8,40 @@ namespace TorbeNor.Services;
 internal static class LayerMarks
 {
     /// <summary>
-    /// The page's /Properties key for the layer named <paramref name="layer"/> (as
-    /// <see cref="PdfLayers"/> names layers), added to the page when missing. With
-    /// <paramref name="create"/> a layer not in the document is added to it (shown, at the end of
-    /// the layer list); without, null.
+    /// The page's /Properties key for the layer named <paramref name="layer"/> (<see cref="Group"/>),
+    /// added to the page when missing; null where the document has no such layer and none is made.
     /// </summary>
     public static string? KeyForLayer(PdfPage page, string layer, bool create)
     {
         var doc = page.Owner;
+        if (Group(doc, layer, create) is not { } group) return null;
+        var resources = page.Elements.GetDictionary("/Resources");
+        if (resources == null)
+        {
+            resources = new PdfDictionary(doc);
+            page.Elements["/Resources"] = resources;
+        }
+        if (Resolve(resources.Elements["/Properties"]) is not PdfDictionary properties)
+        {
+            properties = new PdfDictionary(doc);
+            resources.Elements["/Properties"] = properties;
+        }
+        foreach (var key in properties.Elements.Keys)
+            if (ReferenceEquals(Resolve(properties.Elements[key]), group))
+                return key;
+        int n = 0;
+        while (properties.Elements.ContainsKey("/TbnLayer" + n)) n++;
+        properties.Elements["/TbnLayer" + n] = group.Reference;
+        return "/TbnLayer" + n;
+    }
+
+    /// <summary>
+    /// The document's layer named <paramref name="layer"/> (as <see cref="PdfLayers"/> names
+    /// layers). With <paramref name="create"/> a layer not in the document is added to it (shown,
+    /// at the end of the layer list); without, null.
+    /// </summary>
+    public static PdfDictionary? Group(PdfDocument doc, string layer, bool create)
+    {
         var catalog = doc.Internals.Catalog;
         var props = catalog.Elements.GetDictionary("/OCProperties");
         var ocgs = props?.Elements.GetArray("/OCGs");
@@ -46,25 +72,7 @@ internal static class LayerMarks
             Array(doc, d, "/Order").Elements.Add(group.Reference!);
             Array(doc, d, "/ON").Elements.Add(group.Reference!);
         }
-
-        var resources = page.Elements.GetDictionary("/Resources");
-        if (resources == null)
-        {
-            resources = new PdfDictionary(doc);
-            page.Elements["/Resources"] = resources;
-        }
-        if (Resolve(resources.Elements["/Properties"]) is not PdfDictionary properties)
-        {
-            properties = new PdfDictionary(doc);
-            resources.Elements["/Properties"] = properties;
-        }
-        foreach (var key in properties.Elements.Keys)
-            if (ReferenceEquals(Resolve(properties.Elements[key]), group))
-                return key;
-        int n = 0;
-        while (properties.Elements.ContainsKey("/TbnLayer" + n)) n++;
-        properties.Elements["/TbnLayer" + n] = group.Reference;
-        return "/TbnLayer" + n;
+        return group;
     }
 
     private static PdfArray Array(PdfDocument doc, PdfDictionary owner, string key)

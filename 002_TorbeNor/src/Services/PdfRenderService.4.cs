@@ -64,7 +64,7 @@ public sealed partial class PdfRenderService
     }
 
     /// <summary>A base-space DIP point in the page's user space.</summary>
-    private static (double X, double Y) DipToUser(PageSpace space, Point dip) =>
+    internal static (double X, double Y) DipToUser(PageSpace space, Point dip) =>
         space.ToUser(dip.X / PointToDip, space.DisplayH - dip.Y / PointToDip);
 
     /// <summary>A user-space point in base-space DIP.</summary>

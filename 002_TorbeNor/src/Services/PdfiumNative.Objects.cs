@@ -471,38 +471,22 @@ internal static partial class PdfiumNative
     public static (List<BoxedPath> Paths, int Count, List<(double L, double R, double T, double B)> Boxes)? PathsInBoxes(
         byte[] bytes, int pageIndex, IReadOnlyList<RectDip> boxes)
     {
-        if (!TryOpenDocument(bytes, out var doc, out var pin)) return null;
-        try
+        using var opened = OpenedPage.Of(bytes, pageIndex);
+        if (opened == null || SpaceOf(opened.Page) is not { } space) return null;
+        var user = boxes.Select(b => UserBox(space, b)).ToList();
+        var found = new List<BoxedPath>();
+        int order = 0;
+        foreach (var o in ObjectsOf(opened.Page).Where(o => o.Type == PathObject))
         {
-            nint page = LoadPage(doc, pageIndex);
-            if (page == 0) return null;
-            try
+            if (user.Any(b => o.Left < b.R && o.Right > b.L && o.Bottom < b.T && o.Top > b.B) && PathOf(o.Handle) is { } shape)
             {
-                if (SpaceOf(page) is not { } space) return null;
-                var user = boxes.Select(b => UserBox(space, b)).ToList();
-                var found = new List<BoxedPath>();
-                int order = 0;
-                foreach (var o in ObjectsOf(page).Where(o => o.Type == PathObject))
-                {
-                    if (user.Any(b => o.Left < b.R && o.Right > b.L && o.Bottom < b.T && o.Top > b.B) && PathOf(o.Handle) is { } shape)
-                    {
-                        if (FPDFPageObj_GetMatrix(o.Handle, out var m) == 0) m = Matrix.Identity;
-                        FPDFPath_GetDrawMode(o.Handle, out int fillMode, out _);
-                        found.Add(new BoxedPath(order, Segments(o.Handle), shape.RawBox, m, fillMode, shape.Stroked));
-                    }
-                    order++;
-                }
-                return (found, order, user);
+                if (FPDFPageObj_GetMatrix(o.Handle, out var m) == 0) m = Matrix.Identity;
+                FPDFPath_GetDrawMode(o.Handle, out int fillMode, out _);
+                found.Add(new BoxedPath(order, Segments(o.Handle), shape.RawBox, m, fillMode, shape.Stroked));
             }
-            finally
-            {
-                ClosePage(page);
-            }
+            order++;
         }
-        finally
-        {
-            CloseDocument(doc, pin);
-        }
+        return (found, order, user);
     }
 
     /// <summary>

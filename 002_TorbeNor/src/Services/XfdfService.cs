@@ -177,7 +177,7 @@ public static class XfdfService
             {
                 d.Elements["/SoldadexData"] = Text(own.Value);
                 // The comment layer it was on, for other programs too.
-                if (AnnotationData.FromJson(own.Value)?.Layer is { Length: > 0 } layer) d.Elements["/OC"] = Layer(doc, layer).Reference;
+                if (AnnotationData.FromJson(own.Value)?.Layer is { Length: > 0 } layer) d.Elements["/OC"] = LayerMarks.Group(doc, layer, create: true)!.Reference;
             }
             doc.Internals.AddObject(d);
             if ((string?)e.Attribute("name") is { Length: > 0 } nm) byName[nm] = d;
@@ -199,26 +199,6 @@ public static class XfdfService
         using var ms = new MemoryStream();
         doc.Save(ms, false);
         return ms.ToArray();
-    }
-
-    /// <summary>The optional-content group named <paramref name="name"/>, added to the document's when it has none, on in the default view.</summary>
-    static PdfDictionary Layer(PdfDocument doc, string name)
-    {
-        var catalog = doc.Internals.Catalog;
-        if (Resolve(catalog.Elements["/OCProperties"]) is not PdfDictionary props)
-            catalog.Elements["/OCProperties"] = props = new PdfDictionary(doc);
-        if (Resolve(props.Elements["/OCGs"]) is not PdfArray groups)
-            props.Elements["/OCGs"] = groups = new PdfArray(doc);
-        if (groups.Elements.Select(Resolve).OfType<PdfDictionary>().FirstOrDefault(g => g.Elements.GetString("/Name") == name) is { } found)
-            return found;
-        var group = new PdfDictionary(doc);
-        group.Elements["/Type"] = new PdfName("/OCG");
-        group.Elements["/Name"] = Text(name);
-        doc.Internals.AddObject(group);
-        groups.Elements.Add(group.Reference!);
-        if (Resolve(props.Elements["/D"]) is not PdfDictionary)
-            props.Elements["/D"] = new PdfDictionary(doc) { Elements = { ["/Order"] = new PdfArray(doc, group.Reference!) } };
-        return group;
     }
 
     static PdfItem? Resolve(PdfItem? item) => item is PdfReference r ? r.Value : item;

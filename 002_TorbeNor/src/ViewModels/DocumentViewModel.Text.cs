@@ -142,11 +142,7 @@ public sealed partial class DocumentViewModel
     {
         if (Renderer.SpaceOf(pick.PageIndex) is not { } space) return false;
         // The change in the page's own space: where it takes the origin and the two unit steps.
-        (double X, double Y) Through(double x, double y)
-        {
-            var p = change.Transform(PdfRenderService.UserToDip(space, x, y));
-            return space.ToUser(p.X * 0.75, space.DisplayH - p.Y * 0.75);
-        }
+        (double X, double Y) Through(double x, double y) => PdfRenderService.DipToUser(space, change.Transform(PdfRenderService.UserToDip(space, x, y)));
         var (o, ex, ey) = (Through(0, 0), Through(1, 0), Through(0, 1));
         var user = new PdfiumNative.Matrix
         {

@@ -319,7 +319,7 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
     /// <summary>The content whose pages were read for their kind and form fields, and what was read.</summary>
     private byte[]? _censusOf;
     private IReadOnlyList<PageCensus> _census = [];
-    private HashSet<int> _formPages = [];
+    private bool[] _formPages = [];
 
     /// <summary>
     /// Each page's badges: its kind (<see cref="PageCensus.OfAll"/>) and form fields, read off the
@@ -332,16 +332,16 @@ public sealed partial class DocumentViewModel : ObservableObject, IDisposable
         {
             _censusOf = working;
             int count = Pages.Count;
-            (IReadOnlyList<PageCensus>, HashSet<int>) read;
+            (IReadOnlyList<PageCensus>, bool[]) read;
             // A page that cannot be read has no kind; its badges wait for the next content.
-            try { read = await Task.Run(() => (PageCensus.OfAll(working, count), FormService.PagesWithFields(working))); }
+            try { read = await Task.Run(() => (PageCensus.OfAll(working, count), FormAuthorService.PagesWithFields(working, count))); }
             catch (Exception e) when (e is InvalidOperationException or ArgumentException or IOException) { return; }
             if (_disposed || !ReferenceEquals(working, _working)) return;
             (_census, _formPages) = read;
         }
         foreach (var page in Pages)
-            page.Badges = new PageBadges(page.Index < _census.Count ? _census[page.Index].Kind : PageKind.Empty, _formPages.Contains(page.Index),
-                Signatures.Any(s => s.PageIndex == page.Index), page.Annotations.Count > 0);
+            page.Badges = new PageBadges(page.Index < _census.Count ? _census[page.Index].Kind : PageKind.Empty, page.Index < _formPages.Length && _formPages[page.Index],
+                Signatures.Any(s => s.PageIndex == page.Index), page.Annotations.Any(a => !a.IsTransient));
     }
 
     // ---- comments as they change / ติดตามการเปลี่ยนแปลงของคอมเมนต์ ----

@@ -123,10 +123,15 @@ public partial class BookmarksPanel : UserControl
     {
         if (_doc == null || ViewTop?.Invoke() is not var (page, yDip)) return;
         var title = TitleFromSelection?.Invoke() ?? string.Format(L("bm.page"), page + 1);
+        InsertAfterSelected(parent => new Node { Title = title, PageIndex = page, TopPt = yDip * 0.75, Parent = parent });
+    }
+
+    /// <summary>A bookmark made under the selected one's parent, put after it (at the end when none is selected).</summary>
+    private void InsertAfterSelected(Func<Node?, Node> make)
+    {
         var parent = Selected?.Parent;
-        var node = new Node { Title = title, PageIndex = page, TopPt = yDip * 0.75, Parent = parent };
         var list = parent?.Children ?? _roots;
-        list.Insert(Selected is { } at ? list.IndexOf(at) + 1 : list.Count, node);
+        list.Insert(Selected is { } at ? list.IndexOf(at) + 1 : list.Count, make(parent));
         Commit();
     }
 
@@ -183,11 +188,8 @@ public partial class BookmarksPanel : UserControl
                 _clip = Copy(n, null);
                 if (e.Key == Key.X) Delete(BookmarkDelete.WithChildren);
                 break;
-            case Key.V when Keyboard.Modifiers == ModifierKeys.Control && _clip != null:
-                var parent = Selected?.Parent;
-                var list = parent?.Children ?? _roots;
-                list.Insert(Selected is { } at ? list.IndexOf(at) + 1 : list.Count, Copy(_clip, parent));
-                Commit();
+            case Key.V when Keyboard.Modifiers == ModifierKeys.Control && _clip is { } clip:
+                InsertAfterSelected(parent => Copy(clip, parent));
                 break;
             default: return;
         }

@@ -44,7 +44,8 @@ public static class InsertSources
             var svg = Path.Combine(Path.GetTempPath(), "torbeNor", Guid.NewGuid().ToString("N") + ".svg");
             Directory.CreateDirectory(Path.GetDirectoryName(svg)!);
             File.WriteAllBytes(svg, bytes);
-            return SvgPage(svg);
+            try { return SvgPage(svg); }
+            finally { File.Delete(svg); }
         }
         if (OfficeConvert.KindOf(path) is { } kind && OfficeConvert.Engines(kind) is [var engine, ..])
             return OfficeConvert.ToPdf(path, new OfficeOptions(), engine, OfficeTimeout);
