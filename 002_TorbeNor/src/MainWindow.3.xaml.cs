@@ -256,17 +256,24 @@ public partial class MainWindow : FluentWindow
             return copy;
         }).ToList();
         // The crop moves by the same offset so it keeps framing the same pieces.
+        var oldCrop = session.Crop;
         if (session.Crop is { } crop)
             session.Crop = new Rect(crop.X + dx, crop.Y + dy, crop.Width, crop.Height);
 
         // Read before closing, because the new tab starts clean and must inherit the unsaved
         // state.
         var unsaved = d.HasUnsavedChanges;
+        OpenStampDesignTab(session, tw, th, pieces);
+        var made = Doc;
+        if (made == null || made == d || made.StampDesign != session)
+        {
+            session.Crop = oldCrop;                    // the source tab stays as it was
+            return;
+        }
         d.StampDesignHandedOver();                     // closing the tab must not discard
         _shell.CloseTab(d);                            // the source the new tab replaces
-        OpenStampDesignTab(session, tw, th, pieces);
-        if (unsaved) Doc?.MarkDirty();                 // the new paper is still a change
-        if (Doc != null) Doc.Status = string.Format(L("sd.paper.done"),
+        if (unsaved) made.MarkDirty();                 // the new paper is still a change
+        made.Status = string.Format(L("sd.paper.done"),
             widthMm.ToString("0.#"), heightMm.ToString("0.#"));
     }
 
