@@ -98,7 +98,7 @@ public static class FormAuthorService
             dict.Elements["/Rect"] = new PdfArray(doc, new PdfReal(x0), new PdfReal(bottom),
                                                        new PdfReal(x1), new PdfReal(top));
             // The size is written with at most two decimals, so 10.125 becomes 10.13 in the /DA.
-            dict.Elements["/DA"] = new PdfString($"/{fontRes} {fontSizePt:0.##} Tf 0 g");
+            dict.Elements["/DA"] = new PdfString($"/{fontRes} {fontSizePt.ToString("0.##", CultureInfo.InvariantCulture)} Tf 0 g");
             dict.Elements["/MK"] = BorderAndBackground(doc);
 
             switch (kind)
@@ -240,7 +240,7 @@ public static class FormAuthorService
             group.Elements["/Ff"] = new PdfInteger(FfRadio);
             group.Elements["/T"] = new PdfString(groupName);
             group.Elements["/V"] = new PdfName("/Off");
-            group.Elements["/DA"] = new PdfString($"/{fontRes} {fontSizePt:0.##} Tf 0 g");
+            group.Elements["/DA"] = new PdfString($"/{fontRes} {fontSizePt.ToString("0.##", CultureInfo.InvariantCulture)} Tf 0 g");
             // /Kids is made an indirect array so later kids can be appended to the same object.
             group.Elements["/Kids"] = NewIndirectArray(doc);
             fields.Elements.Add(group.Reference);
@@ -569,7 +569,7 @@ public static class FormAuthorService
                 // Only the size number changes, the resource name is kept: "/SoldadexThai 0 Tf 0 g"
                 // with 12 becomes "/SoldadexThai 12 Tf 0 g".
                 var rep = System.Text.RegularExpressions.Regex.Replace(
-                    del, @"/(\S+)\s+[\d.]+\s+Tf", $"/$1 {fontSizePt:0.##} Tf");
+                    del, @"/(\S+)\s+[\d.]+\s+Tf", $"/$1 {fontSizePt.ToString("0.##", CultureInfo.InvariantCulture)} Tf");
                 a.Elements["/DA"] = new PdfString(rep);
             }
 
@@ -605,8 +605,8 @@ public static class FormAuthorService
                 // A /DA without a font and size is replaced whole with a Helvetica one at the new
                 // size.
                 a.Elements["/DA"] = new PdfString(Regex.IsMatch(da, @"/\S+\s+[\d.]+\s+Tf")
-                    ? Regex.Replace(da, @"/(\S+)\s+[\d.]+\s+Tf", $"/$1 {sizePt:0.##} Tf")
-                    : $"/Helv {sizePt:0.##} Tf 0 g");
+                    ? Regex.Replace(da, @"/(\S+)\s+[\d.]+\s+Tf", $"/$1 {sizePt.ToString("0.##", CultureInfo.InvariantCulture)} Tf")
+                    : $"/Helv {sizePt.ToString("0.##", CultureInfo.InvariantCulture)} Tf 0 g");
             }
         }, redraw: true);
 
@@ -941,9 +941,10 @@ public static class FormAuthorService
     /// not the kid.</summary>
     static bool IsDateField(PdfDictionary a)
     {
-        // Unlike the other walks there is no hop limit; only a dictionary that is its own parent
-        // stops a loop.
-        for (var d = a; d is not null; d = d.Elements.GetDictionary("/Parent"))
+        // Like the other walks this stops after 8 levels; a dictionary that is its own parent
+        // also stops a loop.
+        int hop = 0;
+        for (var d = a; d is not null && hop < 8; d = d.Elements.GetDictionary("/Parent"), hop++)
         {
             var aa = d.Elements.GetDictionary("/AA");
             if (aa is not null)
