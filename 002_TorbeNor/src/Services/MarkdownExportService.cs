@@ -283,10 +283,14 @@ public static class MarkdownExportService
         // A model that wraps a long table row breaks the whole table; put such rows back on one line first.
         t = RejoinBrokenTableRows(t);
 
-        // <br> becomes a Markdown hard break.
+        // Inside a table row a <br> becomes a single space, so the row stays on one line.
+        t = Regex.Replace(t, @"^[ \t]*\|.*$",
+            m => Regex.Replace(m.Value, @"[ \t]*<br\s*/?>[ \t]*", " ", RegexOptions.IgnoreCase),
+            RegexOptions.Multiline);
+        // Elsewhere <br> becomes a Markdown hard break.
         t = Regex.Replace(t, @"[ \t]*<br\s*/?>[ \t]*", "  \n", RegexOptions.IgnoreCase);
-        // The <br> rewrite runs after rows are rejoined, so a <br> inside a cell becomes a line
-        // break that splits the row again.
+        // The <br> rewrite runs after rows are rejoined; table rows were handled above, so a
+        // <br> inside a cell no longer splits the row.
         return t.Trim();
     }
 
