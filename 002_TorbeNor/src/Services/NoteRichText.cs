@@ -114,8 +114,12 @@ public static class NoteRichText
         foreach (var node in body.Nodes())
         {
             // Only direct children of body that are p or div start paragraphs; any other top-level
-            // node collects into loose runs, which are flushed as paragraphs before the next block
-            // and at the end.
+            // node, except whitespace-only text at the start, end or next to a block, collects into
+            // loose runs, which are flushed as paragraphs before the next block and at the end.
+            if (node is XText ws && string.IsNullOrWhiteSpace(ws.Value)
+                && (loose.Count == 0 || node.NextNode is null
+                    || node.NextNode is XElement { Name.LocalName: "p" or "div" }))
+                continue;
             if (node is XElement el && el.Name.LocalName is "p" or "div")
             {
                 Flush();
