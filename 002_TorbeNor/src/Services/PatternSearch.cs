@@ -38,14 +38,35 @@ public static class PatternSearch
         bool wantId = kinds.Contains(Kind.ThaiNationalId);
         bool wantPhone = kinds.Contains(Kind.Phone);
         if (wantId || wantPhone)
-            foreach (var (start, len, digits) in NumberRuns(text))
+            foreach (var (start, len, _) in NumberRuns(text))
             {
-                // A 13-digit run that passes the checksum is reported only as an ID, never also as
-                // a phone number.
-                if (wantId && digits.Length == 13 && IsThaiNationalId(digits))
-                    hits.Add(new Hit(start, len, Kind.ThaiNationalId, text.Substring(start, len)));
-                else if (wantPhone && IsThaiPhone(digits, text, start))
-                    hits.Add(new Hit(start, len, Kind.Phone, text.Substring(start, len)));
+                // Split the run into its digit groups; the longest span of groups that matches a
+                // shape is reported, so a number joined to a neighbouring one is still found.
+                var groups = new List<(int Start, int End)>();
+                for (int p = start; p < start + len;)
+                {
+                    int q = p;
+                    while (q < start + len && char.IsAsciiDigit(text[q])) q++;
+                    groups.Add((p, q));
+                    p = q + 1;
+                }
+                for (int g = 0; g < groups.Count;)
+                {
+                    // Groups are joined from g until the digits reach an ID's 13; the last join
+                    // that has a shape is the longest.
+                    int last = g;
+                    Kind? kind = null;
+                    string digits = "";
+                    for (int k = g; k < groups.Count && digits.Length < 13; k++)
+                    {
+                        digits += text[groups[k].Start..groups[k].End];
+                        if (Classify(digits, text, groups[g].Start, wantId, wantPhone) is { } found) (kind, last) = (found, k);
+                    }
+                    if (kind is null) { g++; continue; }
+                    int s = groups[g].Start, l = groups[last].End - s;
+                    hits.Add(new Hit(s, l, kind.Value, text.Substring(s, l)));
+                    g = last + 1;
+                }
             }
 
         if (kinds.Contains(Kind.Email))
@@ -80,6 +101,16 @@ public static class PatternSearch
             return digits.Length is 10 or 11;
         // Example: "02 123 4567" joins to nine digits starting with 0.
         return digits.Length is 9 or 10 && digits[0] == '0';
+    }
+
+    /// <summary>Which number kind a joined digit string is, if any.</summary>
+    private static Kind? Classify(string digits, string text, int start, bool wantId, bool wantPhone)
+    {
+        // A 13-digit run that passes the checksum is reported only as an ID, never also as
+        // a phone number.
+        if (wantId && digits.Length == 13 && IsThaiNationalId(digits)) return Kind.ThaiNationalId;
+        if (wantPhone && IsThaiPhone(digits, text, start)) return Kind.Phone;
+        return null;
     }
 
     /// <summary>Yield the runs of digits, letting a single space or dash
