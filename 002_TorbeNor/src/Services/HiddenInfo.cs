@@ -122,7 +122,7 @@ public static class HiddenInfo
     }
 
     /// <summary>A name tree's leaves (key, value), its /Kids followed.</summary>
-    private static IEnumerable<(string Name, PdfDictionary? Value)> NameTree(PdfDictionary? node, int depth = 0)
+    internal static IEnumerable<(string Name, PdfDictionary? Value)> NameTree(PdfDictionary? node, int depth = 0)
     {
         if (node is null || depth > 32) yield break;
         if (node.Elements.GetArray("/Names") is { } pairs)

@@ -338,13 +338,12 @@ public static class PdfAService
     /// <summary>every filespec in the document-level embedded files name tree, in tree order</summary>
     static IEnumerable<PdfDictionary> FileSpecs(PdfDocument doc)
     {
-        if (doc.Internals.Catalog.Elements.GetDictionary("/Names")?.Elements.GetDictionary("/EmbeddedFiles") is not { } tree
-            || tree.Elements.GetArray("/Names") is not { } names)
+        if (doc.Internals.Catalog.Elements.GetDictionary("/Names")?.Elements.GetDictionary("/EmbeddedFiles") is not { } tree)
             yield break;
         // A name tree's /Names array alternates key and value, so only the odd indices hold
-        // filespecs. For example, [(a) spec1 (b) spec2] yields spec1 and spec2.
-        for (var i = 1; i < names.Elements.Count; i += 2)
-            if (names.Elements.GetDictionary(i) is { } spec) yield return spec;
+        // filespecs. For example, [(a) spec1 (b) spec2] yields spec1 and spec2; /Kids hold more.
+        foreach (var (_, spec) in HiddenInfo.NameTree(tree))
+            if (spec is not null) yield return spec;
     }
 
     static bool HasEmbeddedFiles(PdfDocument doc)
