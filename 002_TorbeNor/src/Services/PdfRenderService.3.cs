@@ -438,6 +438,7 @@ public sealed partial class PdfRenderService : IDisposable
 
         int pageIndex = lines[0].PageIndex;
         bool none = frame is null || frame.DrawsNothing;
+        byte[] original = bytes;
         string block = none ? "" : ContentTextRemover.FrameBlock(frame!, box.L, box.B, box.R, box.T);
         if (existing is { } old)
         {
@@ -488,7 +489,7 @@ public sealed partial class PdfRenderService : IDisposable
 
         // A filled frame goes in as the underlay, so it is drawn beneath the text that is written
         // again.
-        return WriteLines(bytes, lines, outLines, 0, false, block) ?? bytes;
+        return WriteLines(bytes, lines, outLines, 0, false, block) ?? original;
     }
 
     public static byte[] ReplaceTextRunStyled(byte[] bytes, PdfTextRun run,
