@@ -224,7 +224,7 @@ public static class PdfStamps
     static readonly System.Text.RegularExpressions.Regex DialogLabel =
         new(@"name:\s*""([^""]*)""\s*,\s*type:\s*""static_text""", System.Text.RegularExpressions.RegexOptions.Compiled);
     static readonly System.Text.RegularExpressions.Regex DialogFormats =
-        new(@"aStrFmts:\s*\[\s*((?:""[^""]*""\s*,\s*)*)\]", System.Text.RegularExpressions.RegexOptions.Compiled);
+        new(@"aStrFmts:\s*\[\s*((?:""[^""]*""\s*,\s*)*(?:""[^""]*""\s*)?)\]", System.Text.RegularExpressions.RegexOptions.Compiled);
 
     /// <summary>Field name -> (question label, date?, format): the execDialog blocks of one
     /// widget's JS. Dates take their formats positionally from aStrFmts.</summary>
