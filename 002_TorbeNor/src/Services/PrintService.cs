@@ -105,8 +105,9 @@ public static class PrintService
                     int h = pg.GetPageHeight();
 
                     byte[] img = annotations ? pg.GetImage(RenderFlags.RenderAnnotations) : pg.GetImage();
+                    // On white, as the preview shows it: a transparent background would print black in grey.
                     BitmapSource bmp = BitmapSource.Create(
-                        w, h, dpi, dpi, System.Windows.Media.PixelFormats.Bgra32, null, img, w * 4);
+                        w, h, dpi, dpi, System.Windows.Media.PixelFormats.Bgr24, null, PdfRenderService.OnWhite(img, w, h), w * 3);
                     if (grayscale)
                     {
                         bmp = new FormatConvertedBitmap(bmp, System.Windows.Media.PixelFormats.Gray8, null, 0);
