@@ -43,12 +43,13 @@ public static class RevisionHistory
         // visited, or beyond 1000 steps, so a cycle in the /Prev chain cannot run forever.
         for (int guard = 0; at >= 0 && at < bytes.Length && seen.Add(at) && guard++ < 1000; at = PrevOf(all, at))
         {
-            chain.Add(at);
             int prev = PrevOf(all, at);
-            // The chain is walked newest first, so each /Prev must point to an earlier offset. A
-            // pointer forward or to itself ends the walk rather than looping; together with the
-            // seen set and the 1000-step guard, this keeps corrupt files from cycling.
-            if (prev < 0 || prev >= at) break;          // forward or self pointers are corruption
+            // The chain is walked newest first. A linearized file's first-page section points
+            // forward to its main section; the two are one save, so only the main one is listed.
+            // Only a missing or self pointer ends the walk here; the seen set and the 1000-step
+            // guard keep corrupt files from cycling.
+            if (prev <= at) chain.Add(at);
+            if (prev < 0 || prev == at) break;          // self pointers are corruption
         }
         if (chain.Count == 0) return revisions;
 
