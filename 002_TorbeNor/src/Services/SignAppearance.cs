@@ -104,7 +104,7 @@ public static class SignAppearance
         // A positive FontSize is scaled by DesignWidth ÷ NominalWidthPt; otherwise start at a sixth of
         // the box height and shrink until the text fits.
         double fs = s.FontSize > 0 ? Math.Max(1, s.FontSize * DesignWidth / NominalWidthPt)
-                                   : Math.Clamp(b.Height / 6.0, 4, b.Height);
+                                   : Math.Clamp(b.Height / 6.0, Math.Min(4, b.Height), b.Height);
         var ft = Make(fs);
         // Up to four passes scale the size by box height ÷ text height with a 3% margin, never
         // below 2; for example a 100-high box with 150-high text goes from 16.7 to about 10.8.
