@@ -81,8 +81,11 @@ public static class SignPrefs
         "For approval",
     };
 
-    public static SignPrefsData Load()
+    public static SignPrefsData Load() => Load(out _);
+
+    private static SignPrefsData Load(out bool readFailed)
     {
+        readFailed = false;
         // A missing file counts as fresh, so the default reasons are seeded only the first time;
         // an existing file whose reason list is empty stays empty.
         bool fresh = !File.Exists(Path_);
@@ -93,7 +96,8 @@ public static class SignPrefs
                          : JsonSerializer.Deserialize<SignPrefsData>(File.ReadAllText(Path_))
                            ?? new SignPrefsData();
         }
-        catch { data = new SignPrefsData(); fresh = true; }
+        // A file that could not be read is not saved over; one that is no JSON is.
+        catch (Exception e) { data = new SignPrefsData(); fresh = true; readFailed = e is not JsonException; }
 
         if (fresh) data.Reasons.AddRange(DefaultReasons);
 
@@ -118,7 +122,8 @@ public static class SignPrefs
     {
         // Each helper reloads from disk and saves the whole file, so a stale SignPrefsData held by
         // a caller will overwrite these changes if it is saved later.
-        SignPrefsData data = Load();
+        SignPrefsData data = Load(out bool readFailed);
+        if (readFailed) return;
         if (string.Equals(data.LastTemplate, name, StringComparison.OrdinalIgnoreCase)) return;
         data.LastTemplate = name;
         Save(data);
@@ -127,7 +132,8 @@ public static class SignPrefs
     public static void AddReason(string reason)
     {
         if (string.IsNullOrWhiteSpace(reason)) return;
-        SignPrefsData data = Load();
+        SignPrefsData data = Load(out bool readFailed);
+        if (readFailed) return;
         // Duplicates are checked case-insensitively against the untrimmed text, but the trimmed
         // text is stored, so " For approval" still matches nothing and gets added.
         if (!data.Reasons.Any(x => string.Equals(x, reason, StringComparison.OrdinalIgnoreCase)))
@@ -141,7 +147,8 @@ public static class SignPrefs
     public static void RemoveReason(string reason)
     {
         if (string.IsNullOrWhiteSpace(reason)) return;
-        SignPrefsData data = Load();
+        SignPrefsData data = Load(out bool readFailed);
+        if (readFailed) return;
         if (data.Reasons.RemoveAll(x => string.Equals(x, reason, StringComparison.OrdinalIgnoreCase)) > 0)
             Save(data);
     }
@@ -149,7 +156,8 @@ public static class SignPrefs
     /// <summary>Insert-or-replace by name (case-insensitive).</summary>
     public static void SaveTemplate(SignTemplate t)
     {
-        SignPrefsData data = Load();
+        SignPrefsData data = Load(out bool readFailed);
+        if (readFailed) return;
         // Removing before inserting keeps names unique and moves the updated template to the
         // front.
         data.Templates.RemoveAll(x => string.Equals(x.Name, t.Name, StringComparison.OrdinalIgnoreCase));
