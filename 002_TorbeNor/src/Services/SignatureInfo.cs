@@ -214,7 +214,7 @@ public sealed class SignatureInfo : INotifyPropertyChanged
         get
         {
             // A note appears only for a valid signature whose document changed in a permitted way.
-            if (DocumentUnmodified || !CryptographicallyValid || !ChangesPermitted) return null;
+            if (SignedRangeMissing || DocumentUnmodified || !CryptographicallyValid || !ChangesPermitted) return null;
             var l = Loc.Instance;
             var signed = SignedRevisionsAfter > 0;
             var commented = CommentsAfter > 0;
@@ -235,8 +235,8 @@ public sealed class SignatureInfo : INotifyPropertyChanged
     {
         get
         {
-            // Unlike StatusText, SignedRangeMissing is not checked here, so a rewritten range with
-            // a valid signature reports Sealed or ChangedAllowed.
+            // As in StatusText, a missing signed range outranks the crypto result.
+            if (SignedRangeMissing) return Standing.Problem;
             if (Verified == Verification.Invalid) return Standing.Problem;
             if (Verified == Verification.Unverifiable) return Standing.Unverified;
             if (!ChangesPermitted) return Standing.Problem;
