@@ -101,6 +101,11 @@ public static class SigningService
         int pageIndex = Math.Clamp(info.Visible?.PageIndex ?? 0, 0, pages.Count - 1);
         int pageNum = pages[pageIndex];
         int? acroNum = TryRefNum(catalog, "AcroForm");
+        // An inline /AcroForm dictionary moves out of the catalog into the new AcroForm object.
+        string? inlineAcroForm = acroNum is null && PdfDictText.Get(catalog, "/AcroForm") is { } acro
+            && acro.StartsWith("<<", StringComparison.Ordinal) ? acro : null;
+        if (inlineAcroForm is not null)
+            catalog = PdfDictText.Write(PdfDictText.Entries(catalog).Where(e => e.Key != "/AcroForm"));
 
         // New objects take numbers from the trailer /Size upward. sigObj and field are fixed
         // first, and everything else comes from nextObj.
@@ -219,7 +224,8 @@ public static class SigningService
         int tsNum = nextObj;
         // This is the PDF date form. The "zzz" offset loses its colon and gains a trailing
         // apostrophe, so +07:00 becomes +07'00'.
-        string ft = $"D:{info.When:yyyyMMddHHmmss}" + info.When.ToString("zzz").Replace(":", "'") + "'";
+        string ft = "D:" + info.When.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture)
+            + info.When.ToString("zzz", System.Globalization.CultureInfo.InvariantCulture).Replace(":", "'") + "'";
         string? contact = string.IsNullOrWhiteSpace(info.ContactInfo) ? null : "/ContactInfo " + PdfText(info.ContactInfo!) + " ";
         bool certify = info.CertifyLevel >= 1 && info.CertifyLevel <= 3;
         string refs = certify
@@ -275,10 +281,10 @@ public static class SigningService
 
         int extraAcroFormNum = 0;
         string extraAcroFormStr = "";
-        if (!needNewAcroForm)
+        if (!needNewAcroForm || inlineAcroForm is not null)
         {
             var (bodyStr, moddedNum, moddedStr) = BuildModifiedAcroForm(all, acroFormObj,
-                emptySigFieldNum is not null ? null : field);
+                emptySigFieldNum is not null ? null : field, inlineAcroForm);
             acroFormObjStr = bodyStr;
             extraAcroFormNum = moddedNum;
             extraAcroFormStr = moddedStr;
@@ -1052,9 +1058,10 @@ public static class SigningService
         return pageBody.Insert(ins, $" /Annots [{fieldNum} 0 R] ");
     }
 
-    private static (string objStr, int moddedNum, string moddedStr) BuildModifiedAcroForm(string all, int acroNum, int? fieldNum)
+    // `body` is an inline AcroForm dictionary that becomes object `acroNum`; without it, that object's own.
+    private static (string objStr, int moddedNum, string moddedStr) BuildModifiedAcroForm(string all, int acroNum, int? fieldNum, string? body)
     {
-        string body = ObjBody(all, acroNum);
+        body ??= ObjBody(all, acroNum);
         int moddedNum = 0;
         string moddedStr = "";
         if (fieldNum.HasValue)
