@@ -25,7 +25,7 @@ public static class TagPattern
     // one suffix letter. Nothing that continues the token may come before
     // the letters or after the suffix.
     private static readonly Regex Strict = new(
-        @"(?<![A-Za-z0-9""'’\-.])([A-Z]{2,4})([-‐‑]|\s{1,4})?([0-9]{2,6})([A-Z]?)(?![A-Za-z0-9\-])",
+        @"(?<![A-Za-z0-9""'’\-.])([A-Z]{2,4})([-‐‑]|[^\S\r\n\u0085\u2028\u2029]{1,4})?([0-9]{2,6})([A-Z]?)(?![A-Za-z0-9\-])",
         RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
     /// <summary>
