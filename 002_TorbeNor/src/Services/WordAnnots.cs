@@ -53,7 +53,7 @@ internal static class WordAnnots
                 System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.None, out var t))
             return null;
-        var zone = s.Substring(digits.Length);
+        var zone = s.Substring(s.TakeWhile(char.IsDigit).Count());
         if (zone.Length >= 3 && (zone[0] == '+' || zone[0] == '-')
             && int.TryParse(zone.AsSpan(1, 2), out var zh))
         {
