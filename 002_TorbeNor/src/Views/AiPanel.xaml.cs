@@ -228,7 +228,7 @@ public partial class AiPanel : UserControl
         if (e.Key == Key.Return && (Keyboard.Modifiers & ModifierKeys.Shift) == 0)
         {
             e.Handled = true;
-            SendAsync();
+            if (SendBtn.IsEnabled) SendAsync();
         }
     }
 
