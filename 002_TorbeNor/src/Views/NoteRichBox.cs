@@ -513,7 +513,7 @@ public sealed partial class NoteRichBox : System.Windows.Controls.RichTextBox
 
             // A LineBreak ends the current model paragraph with the same paragraph style, so one
             // WPF paragraph can yield several.
-            void Breakline() { paras.Add(new(style, Tidy(runs, CharOf(paragraph, false, false, 0)))); runs = new(); }
+            void Breakline() { paras.Add(new(style, Tidy(runs, CharOf(paragraph, false, false, 0)))); runs.Clear(); }
 
             foreach (Inline inline in paragraph.Inlines)
             {
