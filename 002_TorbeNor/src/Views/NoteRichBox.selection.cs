@@ -12,23 +12,20 @@ public sealed partial class NoteRichBox
     {
         var result = new List<Paragraph>();
         Paragraph? first = Selection.Start.Paragraph;
-        Paragraph? last = Selection.End.Paragraph;
         if (first is null)
         {
             return result;
         }
 
-        // This walks sibling blocks from the start paragraph until it reaches the end paragraph.
-        for (Block? b = first; b is not null; b = b.NextBlock)
+        // This walks the document in order from the start paragraph, nested paragraphs included,
+        // until it reaches the end of the selection.
+        result.Add(first);
+        for (TextPointer? pos = first.ContentEnd; pos is not null && pos.CompareTo(Selection.End) < 0; pos = pos.GetNextContextPosition(LogicalDirection.Forward))
         {
-            if (b is Paragraph p)
+            if (pos.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.ElementStart
+                && pos.GetAdjacentElement(LogicalDirection.Forward) is Paragraph p)
             {
                 result.Add(p);
-            }
-
-            if (b == last)
-            {
-                break;
             }
         }
 
