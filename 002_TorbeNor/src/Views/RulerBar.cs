@@ -61,7 +61,7 @@ public sealed class RulerBar : FrameworkElement
         // The first step giving at least 46 px wins; if none does, the largest, 1000, is kept.
         foreach (var s in Steps)
             if (s * px >= 46) { step = s; break; }
-        var decimals = step < 1 ? "0.##" : "0";
+        var decimals = step % 1 != 0 ? "0.##" : "0";
         // Rounded down to a whole step so labels stay on multiples of the step, e.g. origin 130
         // px, 2 px per unit, step 25 gives first = -75.
         var first = Math.Floor((0 - _origin) / px / step) * step;   // первая видимая отметка
