@@ -84,8 +84,8 @@ public partial class SignDialog
     /// certified signature — lock the MDP combo to Approval.</summary>
     public void ForbidCertifying(string why)
     {
-        // Index 0 is Approval. Disabling the combo keeps later template loads and the user from
-        // choosing a certification level. Template_Changed still writes SelectedIndex.
+        // Index 0 is Approval. Disabling the combo keeps the user from choosing a certification
+        // level, and Template_Changed then keeps Approval.
         PermCombo.SelectedIndex = 0;
         PermCombo.IsEnabled = false;
         PermCombo.ToolTip = why;
@@ -459,7 +459,7 @@ public partial class SignDialog
         if (!string.IsNullOrWhiteSpace(t.TsaUrl)) TsUrl.Text = t.TsaUrl;
         TsChk.IsChecked = t.Timestamp ?? true;
         LtvChk.IsChecked = t.Ltv ?? true;
-        PermCombo.SelectedIndex = Math.Clamp(t.CertifyLevel, 0, 3);
+        PermCombo.SelectedIndex = PermCombo.IsEnabled ? Math.Clamp(t.CertifyLevel, 0, 3) : 0;
         // The certificate is matched by key. If no listed ID matches, the current selection is
         // kept.
         if (!string.IsNullOrEmpty(t.CertKey))
