@@ -62,7 +62,7 @@ namespace TorbeNor.Views
                     // Reversed ranges count the same as forward ones ("9-7" is 7-9). Pages outside
                     // 1.._pageCount are skipped without an error, so a range can be partly kept.
                     if (ends.Length == 2 && int.TryParse(ends[0], out int a) && int.TryParse(ends[1], out int b))
-                        for (int p = Math.Min(a, b); p <= Math.Max(a, b); p++)
+                        for (int p = Math.Max(Math.Min(a, b), 1); p <= Math.Min(Math.Max(a, b), _pageCount); p++)
                         { if (p >= 1 && p <= _pageCount) g.Add(p - 1); }
                     else if (int.TryParse(part, out int q) && q >= 1 && q <= _pageCount)
                         g.Add(q - 1);
