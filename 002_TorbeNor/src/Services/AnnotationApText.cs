@@ -172,7 +172,7 @@ internal static class AnnotationApText
         var off = TimeZoneInfo.Local.GetUtcOffset(local);
         string sign = off < TimeSpan.Zero ? "-" : "+";
         off = off.Duration();
-        return $"(D:{local:yyyyMMddHHmmss}{sign}{off.Hours:00}'{off.Minutes:00}')";
+        return string.Create(CultureInfo.InvariantCulture, $"(D:{local:yyyyMMddHHmmss}{sign}{off.Hours:00}'{off.Minutes:00}')");
     }
 
     // ---- the appearance ----

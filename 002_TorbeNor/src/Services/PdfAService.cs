@@ -588,7 +588,7 @@ public static class PdfAService
     {
         var part = level == Level.A3b ? "3" : "2";
         // The create date and the modify date are the same UTC moment.
-        var date = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+        var date = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
         // The title is escaped so that characters such as < and & cannot break the packet. A null
         // or empty title leaves out the dc:title block entirely.
         var t = SecurityElement.Escape(title ?? "") ?? "";
