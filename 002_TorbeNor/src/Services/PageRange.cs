@@ -14,7 +14,7 @@ public static class PageRange
             // one dash is dropped.
             if (span.Length == 2 && int.TryParse(span[0], out int a) && int.TryParse(span[1], out int b))
             {
-                for (int p = Math.Min(a, b); p <= Math.Max(a, b); p++) Add(p);
+                for (int p = Math.Max(Math.Min(a, b), 1); p <= Math.Min(Math.Max(a, b), pageCount); p++) Add(p);
             }
             else if (int.TryParse(part, out int single))
             {
