@@ -74,6 +74,8 @@ public sealed class ProtectTests
         const string text = "Call 081 234 5678 today, mail ann@example.com";
         var hit = Assert.Single(PatternSearch.Scan(text, [PatternSearch.Kind.Phone]));
         Assert.Equal("081 234 5678", text.Substring(hit.Start, hit.Length));
+        // A row number one space before it is no part of it.
+        Assert.Equal("081 234 5678", Assert.Single(PatternSearch.Scan("7 081 234 5678", [PatternSearch.Kind.Phone])).Text);
 
         // Saving burns the boxes in: RedactionService first removes what they cover (DIP, from the top left).
         var pdf = Pdf("0.9 g 0 0 612 792 re f 0 g\n" + Line(700, "Call 081 234 5678 today") + Line(650, "Keep this line"), Line(700, "Mail ann@example.com"));

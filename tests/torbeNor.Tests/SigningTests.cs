@@ -94,6 +94,22 @@ public sealed class SigningTests
         Assert.False(FormAuthorService.IsUnsignedSignatureField(signed, 0, 0));
         Assert.Equal(["Signature", "Name"], FormAuthorService.GetFieldBoxes(signed, 0, pageHeight).Select(f => f.Name));
         Assert.Equal(SignatureInfo.Standing.Sealed, Assert.Single(SignatureValidator.Validate(signed)).Status);
+
+        // A form whose catalog holds its AcroForm inline, signed on a Thai machine: the signature joins
+        // the form's fields, and its date is in the Gregorian calendar.
+        using var inline = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(form), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+        var acroForm = new PdfDictionary();
+        foreach (var (key, value) in inline.Internals.Catalog.Elements.GetDictionary("/AcroForm")!.Elements) acroForm.Elements[key] = value;
+        inline.Internals.Catalog.Elements["/AcroForm"] = acroForm;
+        using var inlineForm = new MemoryStream();
+        inline.Save(inlineForm);
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("th-TH");
+        try { signed = SigningService.Sign(inlineForm.ToArray(), NewId(home.Folder, "Ben"), Info(), null); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        using var read = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(signed), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+        Assert.Equal(3, read.Internals.Catalog.Elements.GetDictionary("/AcroForm")!.Elements.GetArray("/Fields")!.Elements.Count);
+        Assert.Equal(DateTime.Now.Year, Assert.Single(SignatureValidator.Validate(signed)).SignedAt!.Value.Year);
     }
 
     [Fact]
@@ -115,6 +131,24 @@ public sealed class SigningTests
         var certified = SigningService.Sign(Document, first, Info(certify: 1), null);
         var after = SignatureValidator.Validate(SigningService.Sign(certified, second, Info(), null));
         Assert.Equal((1, false, SignatureInfo.Standing.Problem), (after[0].CertifyLevel, after[0].ChangesPermitted, after[0].Status));
+
+        // A linearized file: its last startxref names the first-page section at its top, whose /Prev
+        // points forward to the main one. The two are one save, which the signature covers.
+        var pdf = new StringBuilder("%PDF-1.4\n");
+        int top = pdf.Length;
+        pdf.Append("xref\n0 0\ntrailer\n<< /Size 4 /Root 1 0 R /Prev 0000000000 >>\nstartxref\n0\n%%EOF\n");
+        var offsets = new List<int>();
+        foreach (var body in new[] { "/Type /Catalog /Pages 2 0 R", "/Type /Pages /Kids [3 0 R] /Count 1", "/Type /Page /Parent 2 0 R /MediaBox [0 0 595 842]" })
+        {
+            offsets.Add(pdf.Length);
+            pdf.Append($"{offsets.Count} 0 obj\n<< {body} >>\nendobj\n");
+        }
+        pdf.Replace("/Prev 0000000000", $"/Prev {pdf.Length:D10}");
+        pdf.Append("xref\n0 4\n0000000000 65535 f \n").AppendJoin("", offsets.Select(o => $"{o:D10} 00000 n \n"))
+           .Append($"trailer\n<< /Size 4 /Root 1 0 R >>\nstartxref\n{top}\n%%EOF\n");
+        var linearized = Encoding.Latin1.GetBytes(pdf.ToString());
+        Assert.Single(RevisionHistory.Read(linearized));
+        Assert.Equal(SignatureInfo.Standing.Sealed, Assert.Single(SignatureValidator.Validate(SigningService.Sign(linearized, first, Info(), null))).Status);
     }
 
     [Fact]
