@@ -343,8 +343,10 @@ public static class RedactionService
             // tuple order follows what UserBox returns.
             bool hit = boxRects.Any(p => l < p.Item2 && r > p.Item1 && b < p.Item3 && t > p.Item4);
             if (!hit) continue;
-            // the annotation and every parent field up the /Parent chain lose their text keys
-            for (var cur = d; cur is not null; cur = cur.Elements.GetDictionary("/Parent"))
+            // the annotation and every parent field up the /Parent chain lose their text keys; like
+            // the form's walks this stops after 8 levels, which also ends a /Parent loop
+            int hop = 0;
+            for (var cur = d; cur is not null && hop < 8; cur = cur.Elements.GetDictionary("/Parent"), hop++)
                 ScrubTextKeys(cur);
             annots.Elements.RemoveAt(ai);
         }
