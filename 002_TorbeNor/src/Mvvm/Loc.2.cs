@@ -789,7 +789,7 @@ public sealed partial class Loc
         ["upd.ready.onclose"] = ("Install when I close torbeNor", "ติดตั้งเมื่อปิด torbeNor"),
         ["upd.ready.nothing"] = ("Not now", "ยังไม่ติดตั้ง"),
         ["upd.notreached"] = ("The update to {0} didn't finish. You still have version {1}.", "อัปเดตเป็นรุ่น {0} ไม่สำเร็จ ยังใช้รุ่น {1} อยู่"),
-        // ── annotations: takeoff categories (issue 8) ──
+        // ── annotations: takeoff categories ──
         ["to.cat.instrument"] = ("Instrument", "เครื่องมือวัด"),
         ["to.cat.valve"] = ("Valve", "วาล์ว"),
 
@@ -849,7 +849,7 @@ public sealed partial class Loc
         ["scan.err.busy"] = ("The scanner is busy. Try again in a moment.", "เครื่องสแกนกำลังทำงานอยู่ ลองใหม่อีกครั้ง"),
         ["scan.err.failed"] = ("The scan didn't work.", "สแกนไม่สำเร็จ"),
         ["scan.err.unreadable"] = ("This picture can't be read.", "อ่านไฟล์ภาพนี้ไม่ได้"),
-        // ── protect, decorate, compare, compress, export, e-mail (issue 20) ──
+        // ── protect, decorate, compare, compress, export, e-mail ──
         ["pw.encrypt"] = ("Protect with a password", "ป้องกันด้วยรหัสผ่าน"),
         ["pw.again"] = ("Type the password again", "พิมพ์รหัสผ่านอีกครั้ง"),
         ["pw.mismatch"] = ("The two passwords aren't the same.", "รหัสผ่านสองครั้งไม่ตรงกัน"),
@@ -939,7 +939,7 @@ public sealed partial class Loc
         ["exp.ppt.picture"] = ("Each page as one picture", "ทั้งหน้าเป็นรูปภาพเดียว"),
         ["exp.ppt.dpi"] = ("Resolution of a page as a picture (dpi)", "ความละเอียดเมื่อทั้งหน้าเป็นรูปภาพ (dpi)"),
         ["mail.failed"] = ("No mail program could open a new message. Attach the file yourself.", "ไม่มีโปรแกรมอีเมลที่เปิดข้อความใหม่ได้ กรุณาแนบไฟล์เอง"),
-        // ── digital signatures: signing, timestamps, checking, the route's e-mails (issue 12) ──
+        // ── digital signatures: signing, timestamps, checking, the route's e-mails ──
         ["sign.nocertify"] = ("This document is already signed, so it can take approval signatures only.", "เอกสารนี้มีลายเซ็นแล้ว จึงลงนามได้แบบอนุมัติเท่านั้น"),
         ["sign.place"] = ("Drag a box on the page where the signature goes, or click. Esc cancels.", "ลากกรอบบนหน้าเอกสารตรงที่จะวางลายเซ็น หรือคลิก กด Esc เพื่อยกเลิก"),
         ["sign.preview"] = ("The signature goes here: Enter signs, a new drag places it again, Esc cancels.", "ลายเซ็นจะอยู่ตรงนี้ กด Enter เพื่อเซ็น ลากใหม่เพื่อวางอีกครั้ง กด Esc เพื่อยกเลิก"),
@@ -969,7 +969,7 @@ public sealed partial class Loc
         ["route.mail.done"] = ("Dear {0},\n\nAll {2} signers have signed \"{1}\"; the signed document is attached.", "เรียน {0}\n\nผู้ลงนามทั้ง {2} คนลงนามในเอกสาร \"{1}\" ครบแล้ว แนบเอกสารที่ลงนามแล้วมาด้วย"),
         ["route.mail.plain"] = ("Please find \"{0}\" attached.", "ขอส่งเอกสาร \"{0}\" ตามที่แนบมา"),
         ["route.mail.plain.signed"] = ("Please find attached \"{0}\", which I have signed.", "ขอส่งเอกสาร \"{0}\" ที่ลงนามแล้วตามที่แนบมา"),
-        // ── documents, tabs, panels and the window's layout (issue 9) ──
+        // ── documents, tabs, panels and the window's layout ──
         ["doc.notpdf"] = ("This file is not a PDF, or it is damaged.", "ไฟล์นี้ไม่ใช่ PDF หรือไฟล์เสียหาย"),
         ["doc.open.title"] = ("Open", "เปิด"),
         ["doc.open.failed"] = ("“{0}” could not be opened.", "เปิด “{0}” ไม่ได้"),
@@ -1034,7 +1034,7 @@ public sealed partial class Loc
         ["mw.tab.comments"] = ("Comments", "คอมเมนต์"),
         ["mw.tab.attachments"] = ("Attachments", "ไฟล์แนบ"),
         ["mw.tab.layers"] = ("Layers", "เลเยอร์"),
-        // ── Office files, the Office PDF options and mail jobs (issue 9; the texts are the add-in's, 001 Strings.cs) ──
+        // ── Office files, the Office PDF options and mail jobs (the texts are the add-in's, 001 Strings.cs) ──
         ["office.title"] = ("Convert to PDF", "แปลงเป็น PDF"),
         ["office.notoffice"] = ("This is not a Word, Excel or PowerPoint file.", "ไฟล์นี้ไม่ใช่ไฟล์ Word, Excel หรือ PowerPoint"),
         ["office.progress"] = ("Converting to PDF…", "กำลังแปลงเป็น PDF…"),
@@ -1079,7 +1079,7 @@ public sealed partial class Loc
         ["printjob.aspictures"] = ("Make the pages of printed documents pictures (no text to select or copy)", "ทำหน้าของเอกสารที่พิมพ์เป็นภาพ (เลือกหรือคัดลอกข้อความไม่ได้)"),
         ["combine.title"] = ("Combine", "รวมไฟล์"),
         ["combine.made"] = ("{0} files combined. Save it to keep it.", "รวม {0} ไฟล์แล้ว บันทึกไว้เพื่อเก็บ"),
-        // ── settings, about and what's new (issue 23) ──
+        // ── settings, about and what's new ──
         ["set.title"] = ("Settings", "การตั้งค่า"),
         ["set.g.look"] = ("Language and look", "ภาษาและหน้าตา"),
         ["set.language"] = ("Language", "ภาษา"),
@@ -1111,7 +1111,7 @@ public sealed partial class Loc
         ["about.title"] = ("About torbeNor", "เกี่ยวกับ torbeNor"),
         ["about.body"] = ("torbeNor {0}\n{1}\n\nMade by {2}.", "torbeNor รุ่น {0}\n{1}\n\nพัฒนาโดย {2}"),
         ["about.nonews"] = ("There are no release notes for this version yet.", "ยังไม่มีบันทึกการเปลี่ยนแปลงของรุ่นนี้"),
-        // ── forms: form data in and out, merge, tab order, arrange (issue 18) ──
+        // ── forms: form data in and out, merge, tab order, arrange ──
         ["form.data.title"] = ("Form data", "ข้อมูลฟอร์ม"),
         ["form.nofields"] = ("This document has no form fields to fill.", "เอกสารนี้ไม่มีช่องฟอร์มให้กรอก"),
         ["form.data.unreadable"] = ("Couldn't read the form data file.", "อ่านไฟล์ข้อมูลฟอร์มไม่ได้"),
@@ -1138,7 +1138,7 @@ public sealed partial class Loc
             "คลิกช่องตามลำดับที่ต้องการให้ Tab ไป กด Enter เพื่อใช้ลำดับนี้ หรือ Esc เพื่อยกเลิก"),
         ["form.order.done"] = ("Tab order set.", "ตั้งลำดับการกด Tab แล้ว"),
 
-        // ── stamps: the library, placing a stamp, keeping one, cropping a picture, ISA symbols (issue 17) ──
+        // ── stamps: the library, placing a stamp, keeping one, cropping a picture, ISA symbols ──
         ["stamp.lib.newgroup"] = ("New group…", "กลุ่มใหม่…"),
         ["stamp.lib.groupname"] = ("Group name:", "ชื่อกลุ่ม:"),
         ["stamp.lib.design"] = ("New stamp design…", "ออกแบบตราประทับใหม่…"),
@@ -1169,7 +1169,7 @@ public sealed partial class Loc
         ["isa.shared"] = ("Shared display and control (DCS)", "จอแสดงผลและควบคุมร่วม (DCS)"),
         ["isa.computer"] = ("Computer function", "ฟังก์ชันคอมพิวเตอร์"),
         ["isa.plc"] = ("Programmable logic control (PLC)", "ระบบควบคุม PLC"),
-        // ── view, find, thumbnails, reading, snapshot, saved versions (issue 15) ──
+        // ── view, find, thumbnails, reading, snapshot, saved versions ──
         ["find.tip"] = ("Find text: Enter finds it and goes to the next, Shift+Enter to the one before, Esc clears", "ค้นหาข้อความ: Enter ค้นหาและไปยังที่ถัดไป Shift+Enter ย้อนกลับ Esc ล้าง"),
         ["find.searching"] = ("Searching…", "กำลังค้นหา…"),
         ["find.none"] = ("“{0}” is not in the document.", "ไม่พบ “{0}” ในเอกสาร"),
@@ -1203,7 +1203,7 @@ public sealed partial class Loc
         ["hist.none"] = ("No saved version could be read.", "ไม่พบฉบับที่บันทึกไว้"),
         ["hist.opened"] = ("Version {0} of {1}, as it was saved. Save it to keep it.", "ฉบับที่ {0} ของ {1} ตามที่บันทึกไว้ บันทึกเพื่อเก็บไว้"),
 
-        // ── drawing and editing comments: XFDF, the summary, page content (issue 16) ──
+        // ── drawing and editing comments: XFDF, the summary, page content ──
         ["sum.page"] = ("Page {0}", "หน้า {0}"),
         ["sum.heading"] = ("Comment summary", "สรุปคอมเมนต์"),
         ["sum.title"] = ("Comment summary: {0}", "สรุปคอมเมนต์: {0}"),
@@ -1265,7 +1265,7 @@ public sealed partial class Loc
         ["pc.larger"] = ("Larger", "ใหญ่ขึ้น"),
         ["pc.smaller"] = ("Smaller", "เล็กลง"),
 
-        // ── open, save, tabs, recent files, start screen, print, document properties, fonts (issue 14) ──
+        // ── open, save, tabs, recent files, start screen, print, document properties, fonts ──
         ["rc.open"] = ("Open", "เปิด"),
         ["rc.reveal"] = ("Show in folder", "แสดงในโฟลเดอร์"),
         ["rc.openfolder"] = ("Open the folder", "เปิดโฟลเดอร์"),
@@ -1342,7 +1342,7 @@ public sealed partial class Loc
         ["fd.filter"] = ("Font files", "ไฟล์ฟอนต์"),
         ["fd.addfailed"] = ("The font could not be added.", "เพิ่มฟอนต์ไม่สำเร็จ"),
 
-        // ── pages and making PDFs: the thumbnails' menu, adjust, crop, extract, split, attach, pictures, webcam, scan, book scan, batch (issue 19) ──
+        // ── pages and making PDFs: the thumbnails' menu, adjust, crop, extract, split, attach, pictures, webcam, scan, book scan, batch ──
         ["pg.rotl"] = ("Rotate left", "หมุนซ้าย"),
         ["pg.rotr"] = ("Rotate right", "หมุนขวา"),
         ["pg.fliph"] = ("Mirror left to right", "กลับด้านซ้าย-ขวา"),
@@ -1428,7 +1428,7 @@ public sealed partial class Loc
         ["adj.crop"] = ("Trim the edges, % of the page as turned: left, top, right, bottom", "ตัดขอบ (% ของหน้าหลังหมุน): ซ้าย บน ขวา ล่าง"),
         ["adj.stretch"] = ("Straighten a photographed page: drag the corners onto the sheet's corners", "ดึงภาพถ่ายให้ตรง: ลากมุมให้ตรงมุมกระดาษ"),
         ["adj.apply"] = ("Apply", "ใช้"),
-        // ── measure and takeoff: calibrating, measuring, tags, checking and exporting (issue 22) ──
+        // ── measure and takeoff: calibrating, measuring, tags, checking and exporting ──
         ["ms.cal.title"] = ("Set the scale", "ตั้งมาตราส่วน"),
         ["ms.cal.start"] = ("To set the scale, draw a line along a length you know.", "ลากเส้นตามระยะที่รู้ความยาว เพื่อตั้งมาตราส่วน"),
         ["ms.cal.ask"] = ("How long is the line you drew? For example 5 m, 2500 mm or 16 ft:", "เส้นที่ลากยาวเท่าไร เช่น 5 m, 2500 mm หรือ 16 ft:"),
@@ -1454,7 +1454,7 @@ public sealed partial class Loc
         ["to.col.total"] = ("Total", "รวม"),
         ["to.col.pages"] = ("Pages", "หน้า"),
         ["to.col.marks"] = ("Marks", "จำนวนเครื่องหมาย"),
-        // ── ribbon: the Home and Help tabs and the captions no other text gives (issue 24) ──
+        // ── ribbon: the Home and Help tabs and the captions no other text gives ──
         ["mw.tab.home"] = ("Home", "หน้าแรก"),
         ["mw.tab.help"] = ("Help", "วิธีใช้"),
         ["rb.new"] = ("New", "สร้างใหม่"),

@@ -28,7 +28,7 @@ public partial class SignDialog
     public SignTextSpec TextSpec { get => _textSpec; }
     SignTextSpec _textSpec = new();
     /// <summary>
-    /// Drag/resize/rotate history of the stamp layout (D49), with
+    /// Drag/resize/rotate history of the stamp layout, with
     /// Photoshop/Word keys: Ctrl+Z undo, Ctrl+Y / Ctrl+Shift+Z redo. Restoring
     /// repaints the canvas.
     /// </summary>
@@ -80,7 +80,7 @@ public partial class SignDialog
         else if (e.Key == Key.Y || (e.Key == Key.Z && shift)) { RedoLayout(); e.Handled = true; }
     }
 
-    /// <summary>D18: hierarchy actions may forbid further certification for a
+    /// <summary>Hierarchy actions may forbid further certification for a
     /// certified signature — lock the MDP combo to Approval.</summary>
     public void ForbidCertifying(string why)
     {
@@ -107,14 +107,14 @@ public partial class SignDialog
         var prefs = SignPrefs.Load();
         ReasonBox.ItemsSource = prefs.Reasons;
         ReasonBox.Text = prefs.Reasons.FirstOrDefault() ?? "I approve this document";
-        ReasonBox.LostFocus += Field_Changed; // D5
+        ReasonBox.LostFocus += Field_Changed;
         TemplateCombo.ItemsSource = prefs.Templates;
         var tpl = prefs.Templates.FirstOrDefault(t =>
                       string.Equals(t.Name, prefs.LastTemplate, StringComparison.OrdinalIgnoreCase))
                   ?? prefs.Templates.FirstOrDefault();
         // The size presets are filled before a template is selected, because Template_Changed
         // writes into SizeCombo.
-        SizeCombo.Items.Add(Loc.Instance["st.size.auto"]);   // D7: font size presets
+        SizeCombo.Items.Add(Loc.Instance["st.size.auto"]);   // font size presets
         foreach (double p in new[] { 5, 6, 7, 8, 9, 10, 11, 12, 14, 16, 18, 20, 24 })
             SizeCombo.Items.Add(p.ToString());
         SizeCombo.Text = Loc.Instance["st.size.auto"];
@@ -194,7 +194,7 @@ public partial class SignDialog
         MarkTemplateDirty();
     }
 
-    // --- Element layout boxes (element selection & move/resize, D22) ---
+    // --- Element layout boxes (element selection & move/resize) ---
     ElemBox? _sigBox, _logoBox, _textBox;   // null = default layout
     string _sel = "";                       // selected element id
 
@@ -674,7 +674,7 @@ public partial class SignDialog
         (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFrom("#3B82F6")!;
 
     /// <summary>
-    /// D30: the title bar shows a "modified" marker whenever the dialog's content
+    /// The title bar shows a "modified" marker whenever the dialog's content
     /// no longer matches the loaded template ("unsaved changes"); the marker clears
     /// again when the user's edits match the template (or save it).
     /// </summary>
