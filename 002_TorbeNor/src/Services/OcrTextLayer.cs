@@ -18,8 +18,8 @@ public static class OcrTextLayer
 
     /// <summary>
     /// Returns <paramref name="original"/> with each page's recognised text laid
-    /// over it, invisibly. Line positions come from Tesseract, in image pixels
-    /// at <paramref name="dpi"/>; <paramref name="pagePng"/> supplies page i for
+    /// over it, invisibly. Line positions are in PDF points, as ReadPage gives
+    /// them; <paramref name="pagePng"/> supplies page i, at <paramref name="dpi"/>, for
     /// when the original can't be edited and the best left to do is draw the scan
     /// back under the text rather than give the caller nothing at all.
     /// </summary>
