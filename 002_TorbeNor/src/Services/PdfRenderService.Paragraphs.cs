@@ -4,7 +4,7 @@ namespace TorbeNor.Services;
 
 /// <summary>
 /// Rewriting several lines of page text at once and writing new text onto a page, on top of the
-/// line writer of <c>PdfRenderService.3</c>: what the document's paragraph and block edits call.
+/// line writer of <c>PdfRenderService.LineWriter</c>: what the document's paragraph and block edits call.
 /// </summary>
 public sealed partial class PdfRenderService
 {

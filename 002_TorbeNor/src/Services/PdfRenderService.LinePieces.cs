@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace TorbeNor.Services;
 
-/// <summary>The measuring and splitting that writing text back in place (PdfRenderService.3)
+/// <summary>The measuring and splitting that writing text back in place (PdfRenderService.LineWriter)
 /// rests on: line steps and sizes, pieces of a line, their widths and their placements.</summary>
 public sealed partial class PdfRenderService
 {
