@@ -358,7 +358,7 @@ public sealed class Connect : IDTExtensibility2, IRibbonExtensibility
 
         // A single mail always counts as a merge, so the output becomes one named PDF file instead
         // of a folder.
-        var jobs = new OfficeMailJob
+        var mailJob = new OfficeMailJob
         {
             Merge = collected.Count == 1 || (merge ?? o.MailMerge),
             Embed = o.MailAttach,
@@ -367,7 +367,7 @@ public sealed class Connect : IDTExtensibility2, IRibbonExtensibility
             OpenAfter = keepInTemp || o.OpenAfter,
             Overwrite = o.Overwrite,
         };
-        foreach (var (item, _) in collected) jobs.Items.Add(item);
+        foreach (var (item, _) in collected) mailJob.Items.Add(item);
 
         // A merged file is named from the time of the newest mail and the item count, for example
         // three mails give the "merged" text formatted with 3.
@@ -379,15 +379,15 @@ public sealed class Connect : IDTExtensibility2, IRibbonExtensibility
         {
             var outDir = Path.Combine(Path.GetTempPath(), "torbeNor-office", stamp);
             Directory.CreateDirectory(outDir);
-            jobs.Output = jobs.Merge ? Path.Combine(outDir, name + ".pdf") : outDir;
-            jobs.Overwrite = true; // a fresh directory nothing else points at
+            mailJob.Output = mailJob.Merge ? Path.Combine(outDir, name + ".pdf") : outDir;
+            mailJob.Overwrite = true; // a fresh directory nothing else points at
         }
         else
         {
             var folder = Directory.Exists(o.MailFolder) ? o.MailFolder
                 : Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             string? target;
-            if (jobs.Merge)
+            if (mailJob.Merge)
             {
                 using var dialog = new SaveFileDialog
                 {
@@ -403,7 +403,7 @@ public sealed class Connect : IDTExtensibility2, IRibbonExtensibility
                 target = dialog.ShowDialog(new Owner(Exporter.WindowOf(_app, _host))) == DialogResult.OK ? dialog.FileName : null;
                 // Only the folder of the chosen file is remembered, for example "C:\Docs\a.pdf"
                 // stores "C:\Docs".
-                if (target != null) { jobs.Overwrite = true; o.MailFolder = Path.GetDirectoryName(target) ?? ""; }
+                if (target != null) { mailJob.Overwrite = true; o.MailFolder = Path.GetDirectoryName(target) ?? ""; }
             }
             else
             {
@@ -413,14 +413,14 @@ public sealed class Connect : IDTExtensibility2, IRibbonExtensibility
             // When the user cancels, the mail that was already saved is removed and no job is
             // written.
             if (target is null) { TryDelete(job); return; }
-            jobs.Output = target;
+            mailJob.Output = target;
             try { o.Save(OfficePdfOptions.DefaultFolder); } catch { /* unsaved default folder is cosmetic */ }
         }
 
         var jobPath = Path.Combine(job, OfficeMailJob.FileName);
         // The job file is written before the desktop app starts, because the app receives only the
         // path to it.
-        jobs.Save(jobPath);
+        mailJob.Save(jobPath);
         StartTorbeNor($"--office-mail \"{jobPath}\"");
     }
 

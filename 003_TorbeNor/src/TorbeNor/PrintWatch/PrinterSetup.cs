@@ -105,14 +105,14 @@ namespace TorbeNor.PrintWatch
     static int AddPrinter()
     {
       // A port that is already there (ERROR_ALREADY_EXISTS) is no error.
-      int port = Spooler.LocalPort("AddPort", PrintJobName.PortName);
-      switch (port)
+      int portResult = Spooler.LocalPort("AddPort", PrintJobName.PortName);
+      switch (portResult)
       {
         case 0:
         case Spooler.ErrorAlreadyExists:
           break;
         default:
-          return Log("AddPort", port);
+          return Log("AddPort", portResult);
       }
       if (Exists()) return Log("printer already there", 0);
 
@@ -290,7 +290,7 @@ namespace TorbeNor.PrintWatch
           copied.Add(beside);
         }
 
-        string driverPath = P("TORBENOR.GPD");
+        string driverPath = P(PrintJobName.SoldadexGpd);
         File.Copy(gpd, driverPath, true);
         copied.Add(driverPath);
 
@@ -300,7 +300,7 @@ namespace TorbeNor.PrintWatch
           pName = PrintJobName.SoldadexDriverName,
           pEnvironment = "Windows x64",
           pDriverPath = P("UNIDRV.DLL"),
-          pDataFile = P("TORBENOR.GPD"),
+          pDataFile = P(PrintJobName.SoldadexGpd),
           pConfigFile = P("UNIDRVUI.DLL"),
           pHelpFile = P("UNIDRV.HLP"),
           pDependentFiles = P("UNIRES.DLL") + "\0" + P("STDNAMES.GPD") + "\0\0",
@@ -354,7 +354,7 @@ namespace TorbeNor.PrintWatch
 
     static int DeletePrinter()
     {
-      var defaults = new Spooler.PrinterDefaults { DesiredAccess = 0xF000C };  // PRINTER_ALL_ACCESS
+      var defaults = new Spooler.PrinterDefaults { DesiredAccess = Spooler.PrinterAllAccess };
       if (!Spooler.OpenPrinter(PrintJobName.PrinterName, out var handle, ref defaults)) return Marshal.GetLastWin32Error();
 
       Spooler.SetPrinter(handle, 0, IntPtr.Zero, Spooler.PrinterControlPurge);   // the queue's pending jobs go first
@@ -385,7 +385,7 @@ namespace TorbeNor.PrintWatch
           foreach (var other in Process.GetProcessesByName("torbeNor.PrintWatch"))
             if (other.Id != mine) { try { other.Kill(); } catch { } }
 
-        var defaults = new Spooler.PrinterDefaults { DesiredAccess = 0xF000C };  // PRINTER_ALL_ACCESS
+        var defaults = new Spooler.PrinterDefaults { DesiredAccess = Spooler.PrinterAllAccess };
         if (Spooler.OpenPrinter(PrintJobName.PrinterName, out var handle, ref defaults))
         {
           Spooler.SetPrinter(handle, 0, IntPtr.Zero, Spooler.PrinterControlPurge);

@@ -222,9 +222,9 @@ internal static class Spooler
                 }
                 // The attribute word is found by its marshalled offset inside the block GetPrinter
                 // filled.
-                int attributes = (int)Marshal.OffsetOf<PrinterInfo2>(nameof(PrinterInfo2.Attributes));
+                int attributesOffset = (int)Marshal.OffsetOf<PrinterInfo2>(nameof(PrinterInfo2.Attributes));
                 uint wanted = PrinterAttributeQueued | PrinterAttributeKeepPrintedJobs | PrinterAttributeDoCompleteFirst;
-                uint current = (uint)Marshal.ReadInt32(info, attributes);
+                uint current = (uint)Marshal.ReadInt32(info, attributesOffset);
                 uint status = (uint)Marshal.ReadInt32(info,
                     (int)Marshal.OffsetOf<PrinterInfo2>(nameof(PrinterInfo2.Status)));
                 // SetPrinter is called only when a wanted bit is missing, so an already ready
@@ -232,7 +232,7 @@ internal static class Spooler
                 if ((current & wanted) != wanted)
                 {
                     // No security descriptor, so SetPrinter leaves the queue's security as it is.
-                    Marshal.WriteInt32(info, attributes, (int)(current | wanted));
+                    Marshal.WriteInt32(info, attributesOffset, (int)(current | wanted));
                     Marshal.WriteIntPtr(info,
                         (int)Marshal.OffsetOf<PrinterInfo2>(nameof(PrinterInfo2.pSecurityDescriptor)), IntPtr.Zero);
                     if (!SetPrinter(handle, 2, info, 0))

@@ -46,7 +46,7 @@ internal sealed class Watcher
     {
         Directory.CreateDirectory(PrintJobName.SpoolFolder);
 
-        using FileSystemWatcher watcher = new FileSystemWatcher(PrintJobName.SpoolFolder, "job.pdf")
+        using FileSystemWatcher watcher = new FileSystemWatcher(PrintJobName.SpoolFolder, PrintJobName.JobFileName)
         {
             NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite,
         };
