@@ -104,7 +104,7 @@ public sealed class MailItem
     public Items Attachments => new(_headers["Attachment"].Select(value =>
     {
         var parts = Regex.Match(value, "^(.*?)\\s*(?:<([^>]*)>)?$");
-        return (object)new Attachment(Path.Combine(Path.GetDirectoryName(_file)!, parts.Groups[1].Value), parts.Groups[2].Value);
+        return new Attachment(Path.Combine(Path.GetDirectoryName(_file)!, parts.Groups[1].Value), parts.Groups[2].Value);
     }));
 
     private string Header(string name) => _headers[name].FirstOrDefault() ?? "";

@@ -13,7 +13,7 @@ public sealed class AddOnsTests
     {
         using var box = new Sandbox();
         string dll = Path.Combine(box.App, "office", "torbeNor.OfficeAddin.dll");
-        Assert.Equal(2, box.PrintWatch("--office-on"));
+        Assert.Equal(Services.PrintJobName.ExitNoDriver, box.PrintWatch("--office-on"));
         Directory.CreateDirectory(Path.GetDirectoryName(dll)!);
         File.WriteAllText(dll, "");
 

@@ -13,7 +13,7 @@ namespace TorbeNor.Tests;
 /// </summary>
 public sealed class PrinterTests : IDisposable
 {
-    const string Engine = "torbeNor Printer Driver", Windows = "Microsoft Print To PDF";
+    const string Engine = PrintJobName.SoldadexDriverName, Windows = PrintJobName.DriverName;
     readonly Sandbox _box = new Sandbox();
 
     /// <summary>Setup logs into the spool folder (/usr/share/torbeNor/Printer under Mono); one the test made goes again.</summary>
@@ -43,7 +43,7 @@ public sealed class PrinterTests : IDisposable
     [Fact]
     public void EngineSoldadexRebuildsThePrinterOnTheEngineDriver()
     {
-        Assert.Equal(1801 & 0xFF, _box.PrintWatch("--engine-soldadex"));
+        Assert.Equal(PrintWatch.Spooler.ErrorInvalidPrinterName & 0xFF, _box.PrintWatch("--engine-soldadex"));
         StartingPrinter();
         string gpd = Path.Combine(_box.Printer, PrintJobName.SoldadexGpd);
         File.Move(gpd, gpd + ".away");

@@ -92,8 +92,8 @@ public sealed class AnnotationTests(ITestOutputHelper output)
         Assert.True(plain[0].Single(f => f.Data.Kind == AnnotationKind.Cloud && f.Data.StraightPoly).Data.HasFill);
         Assert.Equal("Site review", read[1].Single(f => f.Data.IsLocked).Data.Layer);
         using var doc = PdfReader.Open(new MemoryStream(saved), PdfDocumentOpenMode.Import);
-        var groups = ((PdfDictionary)((PdfReference)doc.Internals.Catalog.Elements.GetDictionary("/OCProperties")!.Elements.GetArray("/OCGs")!.Elements[0]).Value);
-        Assert.Equal("Site review", groups.Elements.GetString("/Name"));   // one layer for both pages
+        var layer = ((PdfDictionary)((PdfReference)doc.Internals.Catalog.Elements.GetDictionary("/OCProperties")!.Elements.GetArray("/OCGs")!.Elements[0]).Value);
+        Assert.Equal("Site review", layer.Elements.GetString("/Name"));   // one layer for both pages
         Assert.Single(doc.Internals.Catalog.Elements.GetDictionary("/OCProperties")!.Elements.GetArray("/OCGs")!.Elements);
         Assert.Contains("/SMask", Encoding.Latin1.GetString(saved));   // the stamp's half-clear picture keeps its alpha
     }

@@ -193,7 +193,7 @@ public sealed class FormTests
         Assert.Equal(["/Yes", "/Off", "/L"], new[] { 1, 2, 3 }.Select(i => annots.Elements.GetDictionary(i)!.Elements.GetName("/AS")));
         Assert.False(annots.Elements.GetDictionary(0)!.Elements.ContainsKey("/AP"));   // the text is drawn again from its value
         Assert.True(annots.Elements.GetDictionary(1)!.Elements.ContainsKey("/AP"));    // a check box keeps its states
-        Assert.True(((PdfDictionary)doc.Internals.Catalog).Elements.GetDictionary("/AcroForm")!.Elements.GetBoolean("/NeedAppearances"));
+        Assert.True(doc.Internals.Catalog.Elements.GetDictionary("/AcroForm")!.Elements.GetBoolean("/NeedAppearances"));
 
         // "Off" unchecks; a radio value no button has leaves the group with none; unknown names alone change nothing.
         var unset = Values(FormService.Fill(filled, new Dictionary<string, string> { ["Agree"] = "Off", ["Size"] = "M" }, out _));

@@ -48,7 +48,7 @@ public sealed class PrintedJobTests
     {
         var nameBytes = Encoding.Unicode.GetBytes(name + "\0");
         var s = new MemoryStream();
-        s.Write(BitConverter.GetBytes(0x00010000));
+        s.Write(BitConverter.GetBytes(SpoolFile.Version));
         s.Write(BitConverter.GetBytes(16 + nameBytes.Length));
         s.Write(BitConverter.GetBytes(16));
         s.Write(BitConverter.GetBytes(0));
