@@ -196,7 +196,7 @@ public partial class MainWindow
                 sx = sy = Math.Abs(sx) > Math.Abs(sy) ? sx : sy;
             (scale.CenterX, scale.CenterY) = (ax, ay);
             (scale.ScaleX, scale.ScaleY) = (Math.Abs(sx) < 0.05 ? 0.05 : sx, Math.Abs(sy) < 0.05 ? 0.05 : sy);
-            readout = $"{_selLocalW * Math.Abs(scale.ScaleX) * 0.75:0} × {_selLocalH * Math.Abs(scale.ScaleY) * 0.75:0} pt";
+            readout = $"{_selLocalW * Math.Abs(scale.ScaleX) * PtPerBase:0} × {_selLocalH * Math.Abs(scale.ScaleY) * PtPerBase:0} pt";
         }
         else if (_selRotatingC && _selRotateXf is { } turn)
         {

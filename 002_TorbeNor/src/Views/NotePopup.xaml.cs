@@ -213,7 +213,7 @@ namespace TorbeNor.Views
                 // the 0.66 of a superscript character is no font point size: that would wander on every read
                 SizeBox.Text =
                     Editor.Value(TextElement.FontSizeProperty) is double fs
-                        ? NoteRichBox.Pt(fs / (IsScript() ? 0.66 : 1.0)).ToString("0.##",
+                        ? NoteRichBox.Pt(fs / (IsScript() ? NoteRichBox.ScriptScale : 1.0)).ToString("0.##",
                             System.Globalization.CultureInfo.InvariantCulture) : "";
                 // OpenType weight 600 and above counts as bold, so semibold text shows as bold and
                 // a click then sets it back to normal.
@@ -300,7 +300,7 @@ namespace TorbeNor.Views
             pt = System.Math.Clamp(pt, 4, 200);
             // the size in the bar is the nominal size: under superscript or subscript
             // the font size is 0.66 of that
-            double scale = IsScript() ? 0.66 : 1.0;
+            double scale = IsScript() ? NoteRichBox.ScriptScale : 1.0;
             // Skips the write when the run already shows this nominal size within 0.01 pt, so
             // leaving the box or pressing Return on an unchanged size does not rewrite the text.
             if (Editor.Value(TextElement.FontSizeProperty) is double dip &&

@@ -429,7 +429,7 @@ public sealed partial class NoteRichBox : System.Windows.Controls.RichTextBox
         var run = new Run(text)
         {
             FontFamily = new FontFamily(s.Family),
-            FontSize = Dip(s.Size) * (s.Script != 0 ? 0.66 : 1),
+            FontSize = Dip(s.Size) * (s.Script != 0 ? ScriptScale : 1),
             FontWeight = s.Bold ? FontWeights.Bold : FontWeights.Normal,
             FontStyle = s.Italic ? FontStyles.Italic : FontStyles.Normal,
             Foreground = Freeze(new SolidColorBrush(s.Color)),
@@ -612,7 +612,7 @@ public sealed partial class NoteRichBox : System.Windows.Controls.RichTextBox
         string family = e.FontFamily.Source.Split(',')[0].Trim();
         // Non-solid brushes become black, and alpha is discarded.
         System.Windows.Media.Color color = e.Foreground is SolidColorBrush b ? b.Color : Colors.Black;
-        double pt = Pt(e.FontSize / (script != 0 ? 0.66 : 1));
+        double pt = Pt(e.FontSize / (script != 0 ? ScriptScale : 1));
         // Weights of 600 and above, SemiBold included, count as bold.
         return new NoteChar(family, pt, e.FontWeight.ToOpenTypeWeight() >= 600,
             e.FontStyle != FontStyles.Normal, under, strike,

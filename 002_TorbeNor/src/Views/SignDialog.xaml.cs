@@ -231,7 +231,7 @@ public partial class SignDialog
             var b = EffBox(spec, id);
             // Boxes are stored as fractions of the canvas and scaled here to canvas units. The
             // 8-unit minimum keeps a tiny or zero-size box visible and clickable.
-            var r = new Rect(b.X * 520, b.Y * 177, Math.Max(8, b.W * 520), Math.Max(8, b.H * 177));
+            var r = new Rect(b.X * PW, b.Y * PH, Math.Max(8, b.W * PW), Math.Max(8, b.H * PH));
             bool sel = id == _sel;
             var rect = new System.Windows.Shapes.Rectangle
             {
@@ -331,7 +331,7 @@ public partial class SignDialog
         var p = e.GetPosition(LayoutCanvas);
         // Pointer deltas are converted to fractions of the 520x177 canvas, the units that ElemBox
         // stores.
-        double dx = (p.X - _dragStart.X) / 520.0, dy = (p.Y - _dragStart.Y) / 177.0;
+        double dx = (p.X - _dragStart.X) / PW, dy = (p.Y - _dragStart.Y) / PH;
         var b0 = _dragStartBox;
         ElemBox nb = b0;
         if (_dragMode == "move")
@@ -345,8 +345,8 @@ public partial class SignDialog
             // Resize in the box's own rotated frame: work in unrotated space and
             // keep the OPPOSITE corner fixed.
             double rot = b0.Rotation;
-            double w0s = b0.W * 520, h0s = b0.H * 177;
-            double cxo = (b0.X + b0.W / 2) * 520, cyo = (b0.Y + b0.H / 2) * 177;
+            double w0s = b0.W * PW, h0s = b0.H * PH;
+            double cxo = (b0.X + b0.W / 2) * PW, cyo = (b0.Y + b0.H / 2) * PH;
 
             // drag delta in the pre-rotation frame
             var d = Rot(p.X - _dragStart.X, p.Y - _dragStart.Y, -rot);
@@ -367,11 +367,11 @@ public partial class SignDialog
 
             // Converts back to fractions of the canvas. This result is not clamped, so a resized
             // box can extend past the canvas edge.
-            nb = new ElemBox((cxn - wn / 2) / 520, (cyn - hn / 2) / 177, wn / 520, hn / 177, rot);
+            nb = new ElemBox((cxn - wn / 2) / PW, (cyn - hn / 2) / PH, wn / PW, hn / PH, rot);
         }
         else if (_dragMode == "rotate")
         {
-            double cxs = (b0.X + b0.W / 2) * 520, cys = (b0.Y + b0.H / 2) * 177;
+            double cxs = (b0.X + b0.W / 2) * PW, cys = (b0.Y + b0.H / 2) * PH;
             // Atan2 gives 0 along +X. Adding 90 makes a pointer straight above the centre read as
             // 0°, which matches the rotate handle drawn above the box. A pointer at (cx, cy-50)
             // gives atan2 = -90, and -90 + 90 = 0.
