@@ -48,14 +48,13 @@ public partial class HiddenInfoDialog : FluentWindow
 
         // Red badge — attention tone before removal.
         d.Glyph.Symbol = Wpf.Ui.Controls.SymbolRegular.Delete24;
-        // Variable is named amber but holds the red badge colour; the same RGB feeds all three
-        // brushes so only alpha differs between them.
-        var amber = (Color)ColorConverter.ConvertFromString("#E53935")!;
+        // The same RGB feeds all three brushes so only alpha differs between them.
+        var red = (Color)ColorConverter.ConvertFromString("#E53935")!;
         // Outer ring alpha 0x18 (24/255, about 9%) sits lighter than the inner 0x28 (40/255, about
         // 16%), giving a two-tone halo.
-        d.BadgeOuter.Background = new SolidColorBrush(Color.FromArgb(0x18, amber.R, amber.G, amber.B));
-        d.BadgeInner.Background = new SolidColorBrush(Color.FromArgb(0x28, amber.R, amber.G, amber.B));
-        d.Glyph.Foreground      = new SolidColorBrush(amber);
+        d.BadgeOuter.Background = new SolidColorBrush(Color.FromArgb(0x18, red.R, red.G, red.B));
+        d.BadgeInner.Background = new SolidColorBrush(Color.FromArgb(0x28, red.R, red.G, red.B));
+        d.Glyph.Foreground      = new SolidColorBrush(red);
 
         d.OkBtn.Content     = removeText;
         d.CancelBtn.Content = Loc.Instance["lbl.cancel"];

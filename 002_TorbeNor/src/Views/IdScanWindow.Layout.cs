@@ -443,7 +443,7 @@ public partial class IdScanWindow : FluentWindow
         NextPage = IconAct(SymbolRegular.ChevronRight24, NextPage_Click);
         // 210 by 297 matches the A4 proportion. Inside the 150-wide Viewbox it scales by about
         // 0.714, to roughly 150 by 212.
-        ResultPage = new Ctl.Canvas { Width = 210, Height = 297, Background = Brushes.White };
+        ResultPage = new Ctl.Canvas { Width = CopyLayout.PageWmm, Height = CopyLayout.PageHmm, Background = Brushes.White };
 
         CertifyMore = IconAct(SymbolRegular.MoreHorizontal24, CertifyMore_Click);
         CertifyBox = Option("Certified copy");

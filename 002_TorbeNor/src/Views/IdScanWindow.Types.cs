@@ -46,7 +46,7 @@ public partial class IdScanWindow
 
     internal static CopyPicture PassportPicture() => new() { Image = new byte[3], WidthMm = 125d, HeightMm = 88d };
 
-    internal static CopyPicture PagePicture() => new() { Image = new byte[4], WidthMm = 210d, HeightMm = 297d, FullPage = true };
+    internal static CopyPicture PagePicture() => new() { Image = new byte[4], WidthMm = CopyLayout.PageWmm, HeightMm = CopyLayout.PageHmm, FullPage = true };
 
     /// <summary>
     /// Stride is the row length in bytes, rounded up to whole bytes. For example, 101 pixels at 1
