@@ -16,10 +16,7 @@ using FluentWindow = Wpf.Ui.Controls.FluentWindow;
 using SymbolRegular = Wpf.Ui.Controls.SymbolRegular;
 using WpfPoint = System.Windows.Point;
 using WpfRect = System.Windows.Rect;
-using WpfSize = System.Windows.Size;
 using WpfColor = System.Windows.Media.Color;
-using WpfBrush = System.Windows.Media.Brush;
-using WpfPen = System.Windows.Media.Pen;
 
 
 namespace TorbeNor

@@ -16,7 +16,6 @@ using TorbeNor.Models;
 using TorbeNor.Services;
 using TorbeNor.ViewModels;
 using TorbeNor.Views;
-using AM = TorbeNor.Models;
 using MenuItem = System.Windows.Controls.MenuItem;
 
 namespace TorbeNor;
@@ -203,23 +202,23 @@ public partial class MainWindow
             // Shape conversion: let the user switch the kind on the fly. Only offered for
             // annotations whose geometry is interchangeable (the two-point shapes plus the
             // closed cloud/polygon), so converting never mangles a freehand or text object.
-            if (hit.Kind is AM.AnnotationKind.Rectangle or AM.AnnotationKind.Ellipse
-                or AM.AnnotationKind.Line or AM.AnnotationKind.Arrow or AM.AnnotationKind.Cloud)
+            if (hit.Kind is AnnotationKind.Rectangle or AnnotationKind.Ellipse
+                or AnnotationKind.Line or AnnotationKind.Arrow or AnnotationKind.Cloud)
             {
                 var shapeMenu = TorbeNor.Views.MenuIcon.With(new MenuItem { Header = L("ctx.changeshape") }, SymbolRegular.Shapes24);
-                shapeMenu.Items.Add(Mi(SymbolRegular.Rectangle24, L("ctx.shape.rect"), () => ConvertShape(page, hit, AM.AnnotationKind.Rectangle, false)));
-                shapeMenu.Items.Add(Mi(SymbolRegular.CircleSmall24, L("ctx.shape.ellipse"), () => ConvertShape(page, hit, AM.AnnotationKind.Ellipse, false)));
-                shapeMenu.Items.Add(Mi(SymbolRegular.Cloud24, L("ctx.shape.cloud"), () => ConvertShape(page, hit, AM.AnnotationKind.Cloud, false)));
+                shapeMenu.Items.Add(Mi(SymbolRegular.Rectangle24, L("ctx.shape.rect"), () => ConvertShape(page, hit, AnnotationKind.Rectangle, false)));
+                shapeMenu.Items.Add(Mi(SymbolRegular.CircleSmall24, L("ctx.shape.ellipse"), () => ConvertShape(page, hit, AnnotationKind.Ellipse, false)));
+                shapeMenu.Items.Add(Mi(SymbolRegular.Cloud24, L("ctx.shape.cloud"), () => ConvertShape(page, hit, AnnotationKind.Cloud, false)));
                 // The polygon is a Cloud conversion with the flag set to true, so there is no
                 // separate polygon kind.
-                shapeMenu.Items.Add(Mi(SymbolRegular.Shapes24, L("ctx.shape.polygon"), () => ConvertShape(page, hit, AM.AnnotationKind.Cloud, true)));
-                shapeMenu.Items.Add(Mi(SymbolRegular.LineHorizontal3Arrow24, L("ctx.shape.line"), () => ConvertShape(page, hit, AM.AnnotationKind.Line, false)));
-                shapeMenu.Items.Add(Mi(SymbolRegular.AlignHorizontalCenter16, L("ctx.shape.arrow"), () => ConvertShape(page, hit, AM.AnnotationKind.Arrow, false)));
+                shapeMenu.Items.Add(Mi(SymbolRegular.Shapes24, L("ctx.shape.polygon"), () => ConvertShape(page, hit, AnnotationKind.Cloud, true)));
+                shapeMenu.Items.Add(Mi(SymbolRegular.LineHorizontal3Arrow24, L("ctx.shape.line"), () => ConvertShape(page, hit, AnnotationKind.Line, false)));
+                shapeMenu.Items.Add(Mi(SymbolRegular.AlignHorizontalCenter16, L("ctx.shape.arrow"), () => ConvertShape(page, hit, AnnotationKind.Arrow, false)));
                 menu.Items.Add(shapeMenu);
             }
 
             // Line / arrow arrowheads: None / End / Start / Both.
-            if (hit.Kind is AM.AnnotationKind.Line or AM.AnnotationKind.Arrow)
+            if (hit.Kind is AnnotationKind.Line or AnnotationKind.Arrow)
             {
                 var capMenu = TorbeNor.Views.MenuIcon.With(new MenuItem { Header = L("ctx.lineends") }, SymbolRegular.ArrowRight24);
                 capMenu.Items.Add(Mi(L("ctx.noheads"), () => { hit.StartCap = LineCapKind.None; hit.EndCap = LineCapKind.None; }));
@@ -228,15 +227,15 @@ public partial class MainWindow
                 capMenu.Items.Add(Mi(L("ctx.arrowboth"), () => { hit.StartCap = LineCapKind.Arrow; hit.EndCap = LineCapKind.Arrow; }));
                 menu.Items.Add(capMenu);
                 // An arrow with no heads IS a line - offer the conversion back.
-                if (hit.Kind == AM.AnnotationKind.Arrow)
+                if (hit.Kind == AnnotationKind.Arrow)
                     menu.Items.Add(Mi(SymbolRegular.LineHorizontal3Arrow24, L("ctx.arrowtoline"),
-                        () => { hit.StartCap = LineCapKind.None; hit.EndCap = LineCapKind.None; ConvertShape(page, hit, AM.AnnotationKind.Line, false); }));
+                        () => { hit.StartCap = LineCapKind.None; hit.EndCap = LineCapKind.None; ConvertShape(page, hit, AnnotationKind.Line, false); }));
             }
 
             // Line style for stroked shapes and ink: solid / dashed / dotted / dash-dot.
-            if (hit.Kind is AM.AnnotationKind.Rectangle or AM.AnnotationKind.Ellipse
-                or AM.AnnotationKind.Cloud
-                or AM.AnnotationKind.Line or AM.AnnotationKind.Arrow or AM.AnnotationKind.Ink)
+            if (hit.Kind is AnnotationKind.Rectangle or AnnotationKind.Ellipse
+                or AnnotationKind.Cloud
+                or AnnotationKind.Line or AnnotationKind.Arrow or AnnotationKind.Ink)
             {
                 var styleMenu = TorbeNor.Views.MenuIcon.With(new MenuItem { Header = L("ctx.linestyle") }, SymbolRegular.LineStyle24);
                 styleMenu.Items.Add(Mi(L("ctx.solid"),    () => hit.StrokeStyle = StrokeStyleKind.Solid));
@@ -247,7 +246,7 @@ public partial class MainWindow
             }
 
             // Corner radius (rectangles only).
-            if (hit.Kind == AM.AnnotationKind.Rectangle)
+            if (hit.Kind == AnnotationKind.Rectangle)
             {
                 var radMenu = TorbeNor.Views.MenuIcon.With(new MenuItem { Header = L("ctx.cornerradius") }, SymbolRegular.PanelTop24);
                 // The radius values are fixed presets: 0, 6, 14 and 26.

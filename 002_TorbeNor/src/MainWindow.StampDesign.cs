@@ -18,7 +18,6 @@ using TorbeNor.Views;
 using Docnet.Core.Models;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
-using SwMessageBox = Wpf.Ui.Controls.MessageBox;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
 using Button = System.Windows.Controls.Button;

@@ -15,8 +15,6 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using Wpf.Ui.Controls;
 using Color = System.Windows.Media.Color;
-using YesNo = Wpf.Ui.Controls.MessageBox;
-using YesNoResult = Wpf.Ui.Controls.MessageBoxResult;
 
 namespace TorbeNor.Services;
 

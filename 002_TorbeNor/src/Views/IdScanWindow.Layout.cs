@@ -8,9 +8,6 @@ using TorbeNor.Services;
 using Wpf.Ui.Controls;
 using Ctl = System.Windows.Controls;
 using Run = System.Windows.Documents.Run;
-using WpfButton = System.Windows.Controls.Button;
-using DrawRect = System.Windows.Shapes.Rectangle;
-using DrawLine = System.Windows.Shapes.Line;
 
 namespace TorbeNor.Views;
 
