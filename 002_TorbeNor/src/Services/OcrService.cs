@@ -175,7 +175,7 @@ public static class OcrService
             {
                 // Scaling by 300/72 turns 72-point PDF units into 300 dpi pixels: a 612-point-wide
                 // Letter page renders 2550 pixels wide.
-                doc = DocLib.Instance.GetDocReader(bytes, new PageDimensions(300.0 / 72.0));
+                doc = DocLib.Instance.GetDocReader(bytes, new PageDimensions(Dpi / 72.0));
                 using var page = doc.GetPageReader(pageIndex);
                 int w = page.GetPageWidth(), h = page.GetPageHeight();
                 byte[] px = PdfRenderService.OnWhite(page.GetImage(), w, h);

@@ -880,7 +880,7 @@ public static class PaddleOcrService
         {
             ct.ThrowIfCancellationRequested();
             var png = OcrService.RenderPagePng(bytes, p);
-            var lines = ReadPage(png, 300, ct, recogniser);
+            var lines = ReadPage(png, OcrService.Dpi, ct, recogniser);
             progress?.Invoke(new Progress(p + 1, pages, typhoonDone, 0));
             if (viaTyphoon)
             {
@@ -898,7 +898,7 @@ public static class PaddleOcrService
                         if (!asked.Contains(lines[index])) continue;
                         ct.ThrowIfCancellationRequested();
                         progress?.Invoke(new Progress(p + 1, pages, done, asked.Count));
-                        var packet = typhoon!(p, CropForTyphoon(bgr, lines[index], 300));
+                        var packet = typhoon!(p, CropForTyphoon(bgr, lines[index], OcrService.Dpi));
                         done++;
                         typhoonDone++;
                         // An empty or blank answer keeps the recogniser's reading. A real answer
@@ -917,6 +917,6 @@ public static class PaddleOcrService
         ct.ThrowIfCancellationRequested();
         // The page count, render function and 300 dpi must match those used above, so the text
         // lines up with the images.
-        return OcrTextLayer.Apply(bytes, pageLines, p => OcrService.RenderPagePng(bytes, p), 300);
+        return OcrTextLayer.Apply(bytes, pageLines, p => OcrService.RenderPagePng(bytes, p), OcrService.Dpi);
     }
 }

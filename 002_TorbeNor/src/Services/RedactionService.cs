@@ -366,13 +366,13 @@ public static class RedactionService
     {
         // This gives 2 pixels per DIP, matching Quality. PaintBoxes and the crop rely on that
         // scale.
-        const double PxPerDip = 2.0 * PointToDip;
+        const double PxPerPoint = Quality * PointToDip;
         IDocReader? reader = null;
         try
         {
             lock (PdfRenderService.PdfiumLock)
             {
-                reader = DocLib.Instance.GetDocReader(bytes, new PageDimensions(PxPerDip));
+                reader = DocLib.Instance.GetDocReader(bytes, new PageDimensions(PxPerPoint));
                 using var page = reader.GetPageReader(pageIndex);
                 int w = page.GetPageWidth(), h = page.GetPageHeight();
                 var raw = page.GetImage();

@@ -61,10 +61,10 @@ public static class RollWash
         var rows = Math.Clamp((int)Math.Ceiling(span / 3), 4, maxRows);
         var dx = rMax / cols;
         var dy = span / rows;
-        var sample = new double[129];
+        var sample = new double[ShadeSteps + 1];
         // Samples shading at 129 evenly spaced angles from π/2 to π, so each interpolation step
         // reads two neighbouring entries.
-        for (var i = 0; i <= ShadeSteps; i++) sample[i] = fold.ShadeAt(Math.PI / 2 * (1 + i / 128.0));
+        for (var i = 0; i <= ShadeSteps; i++) sample[i] = fold.ShadeAt(Math.PI / 2 * (1 + i / (double)ShadeSteps));
         var colors = new int[cols * rows];
         for (var i = 0; i < rows; i++)
         {
@@ -92,9 +92,9 @@ public static class RollWash
                 // Fades the wash linearly over 1.5 points once the traced point leaves the page.
                 var mask = Math.Clamp(1 - edge / 1.5, 0, 1);
                 if (mask <= 0) continue;
-                var pos = (angle / (Math.PI / 2) - 1) * 128;
+                var pos = (angle / (Math.PI / 2) - 1) * ShadeSteps;
                 // Capping j0 at 127 keeps j0+1 inside the 129 samples when the angle reaches π.
-                var j0 = Math.Clamp((int)pos, 0, 127);
+                var j0 = Math.Clamp((int)pos, 0, ShadeSteps - 1);
                 var d = sample[j0] + (sample[j0 + 1] - sample[j0]) * Math.Clamp(pos - j0, 0, 1);
                 if (d >= 0)
                 {
