@@ -132,12 +132,12 @@ public static class OcrService
         bool proofreaderSawThePage = false)
     {
         int pages = PageCount(bytes);
-        string dir = Path.Combine(Path.GetTempPath(), "torbenor_ocr_" + Guid.NewGuid().ToString("N"));
+        string outputBase = Path.Combine(Path.GetTempPath(), "torbenor_ocr_" + Guid.NewGuid().ToString("N"));
 
         // The engine loads every model named in langs ("tha+eng" style) from TessdataDir, and
         // fails if one is missing.
         using (var engine = new TesseractEngine(TessdataDir, langs, EngineMode.Default))
-        using (var renderer = ResultRenderer.CreatePdfRenderer(dir, TessdataDir, false))
+        using (var renderer = ResultRenderer.CreatePdfRenderer(outputBase, TessdataDir, false))
         using (renderer.BeginDocument("torbeNor OCR"))
         {
             for (int i = 0; i < pages; i++)
@@ -153,7 +153,7 @@ public static class OcrService
 
         // The renderer writes to the path it was given plus ".pdf", so that is where the output is
         // read back from.
-        string written = dir + ".pdf";
+        string written = outputBase + ".pdf";
         byte[] produced = File.ReadAllBytes(written);
         // A leftover temp file is not worth failing a finished OCR over.
         try { File.Delete(written); } catch { }

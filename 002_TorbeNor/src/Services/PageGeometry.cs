@@ -61,14 +61,13 @@ internal static class PageGeometry
     public static string OverlayMatrix(PdfPage page)
     {
         var (x1, y1, dw, dh) = Media(page);
-        string f = Rotate(page) switch
+        return Rotate(page) switch
         {
             90 => $"0 {F(dh)} -{F(dw)} 0 {F(x1 + dw)} {F(y1)}",
             180 => $"-{F(dw)} 0 0 -{F(dh)} {F(x1 + dw)} {F(y1 + dh)}",
             270 => $"0 -{F(dh)} {F(dw)} 0 {F(x1)} {F(y1 + dh)}",
             _ => $"{F(dw)} 0 0 {F(dh)} {F(x1)} {F(y1)}",
         };
-        return f;
     }
 
     /// <summary>

@@ -259,13 +259,13 @@ internal sealed class PdfNameCensus
         // "obj" is searched backwards so the nearest object header before the keyword is taken as
         // the start of the dictionary.
         var span = raw.AsSpan(from, at - from);
-        var endDict = span.LastIndexOf("obj"u8);
-        if (endDict < 0)
+        var objAt = span.LastIndexOf("obj"u8);
+        if (objAt < 0)
         {
             return false;
         }
 
-        var dictStart = from + endDict + 3;
+        var dictStart = from + objAt + 3;
         // The window is clipped at the end of the file so a keyword near the end does not read
         // past the array.
         var streamAt = raw.AsSpan(at, Math.Min(4096, raw.Length - at)).IndexOf("stream"u8);

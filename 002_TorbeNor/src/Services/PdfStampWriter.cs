@@ -83,34 +83,34 @@ public static class PdfStampWriter
         var fields = bg.Where(a => a.IsStampField).ToList();
         var art = DrawArt(visible, wPt, hPt);
 
-        PdfDocument return_;
+        PdfDocument collection;
         if (File.Exists(collectionPath))
         {
             // The file is read into memory first, so it is not held open while it is written back
             // below.
-            return_ = PdfReader.Open(new MemoryStream(File.ReadAllBytes(collectionPath)), PdfDocumentOpenMode.Modify);
+            collection = PdfReader.Open(new MemoryStream(File.ReadAllBytes(collectionPath)), PdfDocumentOpenMode.Modify);
             // The old stamp is removed before the new page is added, so its name and fields do not
             // clash with the reused id.
-            if (replaceId != null) PdfStampFile.Remove(return_, replaceId);
+            if (replaceId != null) PdfStampFile.Remove(collection, replaceId);
         }
         else
         {
-            return_ = new PdfDocument();
-            return_.Info.Title = groupTitle;
+            collection = new PdfDocument();
+            collection.Info.Title = groupTitle;
         }
-        using (var out_ = return_)
+        using (collection)
         using (var piece = PdfReader.Open(new MemoryStream(art), PdfDocumentOpenMode.Import)!)
         {
             // The artwork page is copied in as it is; the fields are added as widgets on it.
-            var page = out_.AddPage(piece.Pages[0]);
+            var page = collection.AddPage(piece.Pages[0]);
             // The copied artwork page may carry annotations from the flattening; they are dropped
             // so the page's only annotations are the widgets added below.
             page.Elements.Remove("/Annots");
 
-            var acro = PdfStampFile.AcroForm(out_);
-            var helv = HelvOf(out_, acro);
-            var thai = ThaiOf(out_, acro);
-            var annots = new PdfArray(out_);
+            var acro = PdfStampFile.AcroForm(collection);
+            var helv = HelvOf(collection, acro);
+            var thai = ThaiOf(collection, acro);
+            var annots = new PdfArray(collection);
             page.Elements["/Annots"] = annots;
 
             var meta = new SoldadexStampMeta();
@@ -136,7 +136,7 @@ public static class PdfStampWriter
                 var fmt = k == "date" ? (f.StampFieldFormat.Length > 0 ? f.StampFieldFormat : "dd mmm yyyy") : "";
                 var prompt = f.StampFieldPrompt.Length > 0 ? f.StampFieldPrompt : Cap(k) + " " + seq;
 
-                var w_ = Widget(out_, page, helv, thai, f, name, hPt);
+                var widget = Widget(collection, page, helv, thai, f, name, hPt);
 
                 // An automatic date or name is computed by the script; everything else is asked for.
                 string script;
@@ -154,11 +154,11 @@ public static class PdfStampWriter
                     default:
                         script = "// $$$InteractiveField:Text," + Js(prompt); break;
                 }
-                SetScript(out_, w_, script);
+                SetScript(collection, widget, script);
                 if (capture) asked.Add((name, prompt, k == "date", fmt));
 
-                annots.Elements.Add(w_.Reference!);
-                widgets.Add(w_);
+                annots.Elements.Add(widget.Reference!);
+                widgets.Add(widget);
                 meta.fields[name] = new SoldadexStampFieldMeta
                 {
                     k = k, p = prompt, m = f.StampFieldMode, f = fmt, g = f.StampFieldGroup, s = f.StampFieldSingle, mk = f.StampFieldMark,
@@ -175,7 +175,7 @@ public static class PdfStampWriter
                     // event.value to the last asked item and sets the others by name.
                     var host = widgets.FirstOrDefault(w => w.Elements.GetString("/T") == asked[^1].name);
                     if (host != null)
-                        SetScript(out_, host, Script(host) + "\n" + DialogScript(id, stampTitle, asked));
+                        SetScript(collection, host, Script(host) + "\n" + DialogScript(id, stampTitle, asked));
                 }
 
                 foreach (var w in widgets)
@@ -207,13 +207,13 @@ public static class PdfStampWriter
             page.Elements["/SoldadexStamp"] = new PdfString(System.Text.Json.JsonSerializer.Serialize(meta), PdfStringEncoding.Unicode);
 
             // Name the page in the catalog so the stamp can be found by its id.
-            PdfStampFile.AddName(out_, id + "=" + stampTitle, page);
+            PdfStampFile.AddName(collection, id + "=" + stampTitle, page);
 
             // The document is saved to memory first, so the file is only written once the whole
             // save has succeeded.
             using (var ms = new MemoryStream())
             {
-                out_.Save(ms);
+                collection.Save(ms);
                 // Creates the target folder when the collection is new; a path with no folder part
                 // would make GetDirectoryName fail.
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(collectionPath))!);
@@ -406,17 +406,17 @@ public static class PdfStampWriter
         var borderPt = hasBorder ? f.StrokeThickness * D : 0.0;
         var c = f.Color;
 
-        var w_ = new PdfDictionary(doc);
-        doc.Internals.AddObject(w_);
-        w_.Elements["/Type"] = new PdfName("/Annot");
-        w_.Elements["/Subtype"] = new PdfName("/Widget");
-        w_.Elements["/FT"] = new PdfName("/Tx");
+        var widget = new PdfDictionary(doc);
+        doc.Internals.AddObject(widget);
+        widget.Elements["/Type"] = new PdfName("/Annot");
+        widget.Elements["/Subtype"] = new PdfName("/Widget");
+        widget.Elements["/FT"] = new PdfName("/Tx");
         // The field name starts with the stamp id, so the stamp's fields can be found and removed.
-        w_.Elements["/T"] = new PdfString(name);
-        w_.Elements["/F"] = new PdfInteger(4);     // print
-        w_.Elements["/P"] = page.Reference!;
+        widget.Elements["/T"] = new PdfString(name);
+        widget.Elements["/F"] = new PdfInteger(4);     // print
+        widget.Elements["/P"] = page.Reference!;
         // PDF rects grow UP from the page's bottom edge.
-        w_.Elements["/Rect"] = new PdfArray(doc, new PdfItem[]
+        widget.Elements["/Rect"] = new PdfArray(doc, new PdfItem[]
         {
             new PdfReal(x), new PdfReal(hPt - (f.Y + f.Height) * D),
             new PdfReal(x + w), new PdfReal(hPt - f.Y * D),
@@ -425,16 +425,16 @@ public static class PdfStampWriter
         var fs = f.StampField == "tick" ? 0.0 : f.FontSize * D;
         // /Helv is WinAnsi only, so the embedded Thai face is used whenever there is one.
         var daFont = thai != null ? "/SoldadexThai" : "/Helv";
-        w_.Elements["/DA"] = new PdfString(
+        widget.Elements["/DA"] = new PdfString(
             $"{N(c.R / 255.0)} {N(c.G / 255.0)} {N(c.B / 255.0)} rg {daFont} {N(fs)} Tf");
         // A tick is centred; other fields take the annotation's alignment.
-        w_.Elements["/Q"] = new PdfInteger(f.StampField == "tick" ? 1 : PdfMarkupWriter.QOf(f));
-        w_.Elements["/V"] = new PdfString("");
+        widget.Elements["/Q"] = new PdfInteger(f.StampField == "tick" ? 1 : PdfMarkupWriter.QOf(f));
+        widget.Elements["/V"] = new PdfString("");
 
         // Border width and colour: only a tick field with a stroke has a border.
         var bs = new PdfDictionary(doc);
         bs.Elements["/W"] = new PdfReal(borderPt);
-        w_.Elements["/BS"] = bs;
+        widget.Elements["/BS"] = bs;
         var mk = new PdfDictionary(doc);
         if (hasBorder)
         {
@@ -442,7 +442,7 @@ public static class PdfStampWriter
             mk.Elements["/BC"] = new PdfArray(doc, new PdfItem[] {
                 new PdfReal(bc.R / 255.0), new PdfReal(bc.G / 255.0), new PdfReal(bc.B / 255.0) });
         }
-        w_.Elements["/MK"] = mk;
+        widget.Elements["/MK"] = mk;
 
         // The appearance stream: the border, if any, and an empty /Tx marked-content block
         // for the viewer to fill.
@@ -468,10 +468,10 @@ public static class PdfStampWriter
         }
         // The body holds only ASCII operators and numbers, so Latin1 writes it byte for byte.
         ap.CreateStream(System.Text.Encoding.Latin1.GetBytes(apBody + "/Tx BMC\nEMC\n"));
-        var ap_ = new PdfDictionary(doc);
-        ap_.Elements["/N"] = ap.Reference!;
-        w_.Elements["/AP"] = ap_;
-        return w_;
+        var apDict = new PdfDictionary(doc);
+        apDict.Elements["/N"] = ap.Reference!;
+        widget.Elements["/AP"] = apDict;
+        return widget;
     }
 
     /// <summary>

@@ -137,12 +137,12 @@ public static class PerspectiveService
 
     private static byte[] ToOpaqueBgra(byte[] raw, int w, int h)
     {
-        var rgb = PdfRenderService.OnWhite(raw, w, h); // white-composited, 3 bytes per pixel
+        var bgr = PdfRenderService.OnWhite(raw, w, h); // white-composited, 3 bytes per pixel
         var bgra = new byte[w * h * 4];
         for (int i = 0, j = 0; i < bgra.Length; i += 4, j += 3)
         {
             // The alpha is forced to 255 because the pixels are already composited on white.
-            bgra[i] = rgb[j]; bgra[i + 1] = rgb[j + 1]; bgra[i + 2] = rgb[j + 2]; bgra[i + 3] = 255;
+            bgra[i] = bgr[j]; bgra[i + 1] = bgr[j + 1]; bgra[i + 2] = bgr[j + 2]; bgra[i + 3] = 255;
         }
         return bgra;
     }

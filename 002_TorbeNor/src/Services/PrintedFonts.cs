@@ -128,8 +128,7 @@ internal sealed class PrintedFonts
         _doc.Internals.AddObject(stream);
         // The Type0 object is reserved now so pages can name it by reference; Build fills it in
         // from Finish.
-        var e = new Embedded { Face = face, Type0 = stream, Res = "SoldadexP" + (++_next) };
-        return e;
+        return new Embedded { Face = face, Type0 = stream, Res = "SoldadexP" + (++_next) };
     }
 
     /// <summary>Each glyph's letters, from the font's cmap. A Thai presentation form stands for its one letter;

@@ -68,9 +68,9 @@ public static class SignatureBadge
     public static bool ShowsWord(double chipDip, double widgetWidthDip, double zoom) =>
         chipDip <= widgetWidthDip * zoom * 0.66;
 
-    /// <summary>Glyph, color, and semantic-color resource key for each standing;
+    /// <summary>Colour, glyph and the key of its word for each standing;
     /// <see cref="SignatureInfo.Standing.ChangedAllowed"/> shares Sealed's "good" entry.</summary>
-    public static (Color Color, string Glyph, string ColorKey) For(SignatureInfo.Standing s) => s switch
+    public static (Color Color, string Glyph, string WordKey) For(SignatureInfo.Standing s) => s switch
     {
         SignatureInfo.Standing.Sealed => (Good, "✓", "sig.badge.ok"),
         SignatureInfo.Standing.ChangedAllowed => (Good, "✓", "sig.badge.ok"),

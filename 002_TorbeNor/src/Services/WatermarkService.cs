@@ -84,7 +84,7 @@ public static class WatermarkService
             $"q {PageGeometry.OverlayMatrix(page)} cm {name} Do Q\n";
         // Each stamp is a separate stream appended to /Contents, so removing it leaves the page's
         // own content untouched.
-        var stream = (PdfContent)page.Contents.AppendContent();
+        var stream = page.Contents.AppendContent();
         stream.CreateStream(Latin1.GetBytes(content));
 
         // tag this watermark so we can list / edit / remove it afterwards

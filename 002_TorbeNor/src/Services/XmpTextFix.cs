@@ -152,7 +152,7 @@ public static class XmpTextFix
             while (len > 0 && pdf[start + len - 1] is (byte)'\n' or (byte)'\r') len--;
         }
         if (start + len > pdf.Length) return null;
-        return (dict, pdf.AsSpan((int)start, len).ToArray());
+        return (dict, pdf.AsSpan(start, len).ToArray());
     }
 
     // Walks xref sections through the /Prev chain for num's offset; a free entry gives null.
