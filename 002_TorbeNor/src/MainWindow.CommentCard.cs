@@ -143,11 +143,11 @@ namespace TorbeNor
                     },
                 };
 
-                var who2 = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
-                who2.Inlines.Add(new Run(who) { FontWeight = FontWeights.SemiBold });
-                who2.Inlines.Add(new Run("  ·  " + When(r.When)));
-                who2.SetResourceReference(TextBlock.FontSizeProperty, "UiFontSizeSmall");
-                who2.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
+                var byline = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+                byline.Inlines.Add(new Run(who) { FontWeight = FontWeights.SemiBold });
+                byline.Inlines.Add(new Run("  ·  " + When(r.When)));
+                byline.SetResourceReference(TextBlock.FontSizeProperty, "UiFontSizeSmall");
+                byline.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
 
                 // Two lines at most, cut at the flat stack's character figure.
                 var body = new TextBlock
@@ -160,7 +160,7 @@ namespace TorbeNor
                 var line = new DockPanel { Margin = new Thickness(0, 3, 0, 3) };
                 DockPanel.SetDock(bdg, Dock.Left);
                 line.Children.Add(bdg);
-                line.Children.Add(new StackPanel { Children = { who2, body } });
+                line.Children.Add(new StackPanel { Children = { byline, body } });
                 panel.Children.Add(line);
             }
 
@@ -287,22 +287,22 @@ namespace TorbeNor
             _clLocatePage = page.Index;
 
             // The whole layer on that page, not one comment, is brought into view.
-            var her = page.Annotations.Where(a => a.Layer == row.Name && !a.IsTransient).ToList();
-            const double ctx = 6; // pt, per side
+            var onLayer = page.Annotations.Where(a => a.Layer == row.Name && !a.IsTransient).ToList();
+            const double margin = 6; // pt, per side
             var union = WpfRect.Empty;
             // Union of an empty Rect with a box yields that box, so the first comment seeds the
             // bounds.
-            foreach (var a in her) union.Union(BoundsOf(a));
+            foreach (var a in onLayer) union.Union(BoundsOf(a));
             if (!row.IsLocked) // a locked layer's comments cannot be selected
             {
                 // The first comment replaces any selection; the rest are toggled in, so earlier
                 // selections elsewhere are dropped.
-                SelectAnnotation(her[0], page);
-                foreach (var a in her.Skip(1)) ToggleInSelection(a, page);
+                SelectAnnotation(onLayer[0], page);
+                foreach (var a in onLayer.Skip(1)) ToggleInSelection(a, page);
             }
             if (!union.IsEmpty)
-                ScrollToBox(page.Index, union.X, union.Y, union.Width, union.Height, ctx, scrollOnly: true);
-            doc.Status = string.Format(L("cl.loc.found"), her.Count, row.Name, page.PageNumber,
+                ScrollToBox(page.Index, union.X, union.Y, union.Width, union.Height, margin, scrollOnly: true);
+            doc.Status = string.Format(L("cl.loc.found"), onLayer.Count, row.Name, page.PageNumber,
                 pages.Count > 1 ? string.Format(L("cl.loc.more"), pages.Count) : "");
         }
 
@@ -468,7 +468,7 @@ namespace TorbeNor
             var items = new System.Collections.Generic.List<System.Windows.Controls.Control>();
             foreach (var st in DocumentViewModel.ReviewStates)
             {
-                var rb = new MenuItem
+                var item = new MenuItem
                 {
                     Header = L("rv." + st.ToLowerInvariant()),
                     IsCheckable = true,
@@ -476,8 +476,8 @@ namespace TorbeNor
                 };
                 // Copied to a local so each click handler holds its own state.
                 var state = st;
-                rb.Click += (_, _) => { FlushEdit(); Doc?.SetReviewState(which, state); };
-                items.Add(rb);
+                item.Click += (_, _) => { FlushEdit(); Doc?.SetReviewState(which, state); };
+                items.Add(item);
             }
             items.Add(new System.Windows.Controls.Separator());
             var me = IdentityService.AuthorName;

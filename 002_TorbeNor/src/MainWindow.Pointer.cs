@@ -988,7 +988,7 @@ public partial class MainWindow
     private void ShowActiveTool()
     {
         foreach (var (button, _) in _clicks)
-            if (button is ToggleButton { Tag: string other } each && Enum.TryParse<ToolMode>(other, out var its)) each.IsChecked = Doc?.ActiveTool == its;
+            if (button is ToggleButton { Tag: string toolName } toggle && Enum.TryParse<ToolMode>(toolName, out var tool)) toggle.IsChecked = Doc?.ActiveTool == tool;
     }
 
     private void PickMarkup(ToolMode tool)

@@ -209,8 +209,8 @@ public partial class MainWindow : FluentWindow
         var d = Doc;
         if (d is not { StampDesign: not null } || d.Pages.Count == 0) return;
         var page = d.Pages[0];
-        const double Dip = 25.4 / 96;
-        var dlg = NewStampDesignDialog.ForPaper(page.BaseWidth * Dip, page.BaseHeight * Dip);
+        const double MmPerDip = 25.4 / 96;
+        var dlg = NewStampDesignDialog.ForPaper(page.BaseWidth * MmPerDip, page.BaseHeight * MmPerDip);
         dlg.Owner = this;
         if (dlg.ShowDialog() != true) return;
         ChangeStampPaper(dlg.WidthMm, dlg.HeightMm);
@@ -223,16 +223,16 @@ public partial class MainWindow : FluentWindow
         var d = Doc;
         if (d is not { StampDesign: { } session } || d.Pages.Count == 0) return;
         var page = d.Pages[0];
-        const double Dip = 25.4 / 96;
+        const double MmPerDip = 25.4 / 96;
         // Within half a millimetre on both sides the paper counts as unchanged, so rounding in the
         // dialog does not reopen the tab.
-        if (Math.Abs(widthMm - page.BaseWidth * Dip) < 0.5
-            && Math.Abs(heightMm - page.BaseHeight * Dip) < 0.5) return;
+        if (Math.Abs(widthMm - page.BaseWidth * MmPerDip) < 0.5
+            && Math.Abs(heightMm - page.BaseHeight * MmPerDip) < 0.5) return;
 
         FlushEdit();
         SelectAnnotation(null);
-        var tw = widthMm / Dip;
-        var th = heightMm / Dip;
+        var tw = widthMm / MmPerDip;
+        var th = heightMm / MmPerDip;
         var span = PdfStampWriter.Bounds(page.Annotations.Where(StampPiece));
         double dx = 0, dy = 0;
         if (!span.IsEmpty)
@@ -413,9 +413,9 @@ public partial class MainWindow : FluentWindow
             .ToList();
         if (items.Count == 0) return;
         // 72 points per inch against 96 DIP per inch.
-        const double Dip = 96.0 / 72;                     // points to DIP
-        var pageW = def.WidthPt * Dip;
-        var pageH = def.HeightPt * Dip;
+        const double DipPerPoint = 96.0 / 72;                     // points to DIP
+        var pageW = def.WidthPt * DipPerPoint;
+        var pageH = def.HeightPt * DipPerPoint;
         double canvasW;
         double canvasH;
         double dx;

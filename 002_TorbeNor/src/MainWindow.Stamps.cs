@@ -228,14 +228,14 @@ public partial class MainWindow
     {
         var dlg = new NewStampDesignDialog(StampLibrary.Groups(), DefaultStampGroup) { Owner = this };
         if (dlg.ShowDialog() != true) return;
-        const double Dip = 96 / 25.4;
+        const double DipPerMm = 96 / 25.4;
         var session = new StampDesignSession
         {
             Title = dlg.StampName,
             Group = dlg.Group,
             CollectionPath = StampLibrary.CollectionPath(dlg.Group),
         };
-        OpenStampDesignTab(session, dlg.WidthMm * Dip, dlg.HeightMm * Dip, []);
+        OpenStampDesignTab(session, dlg.WidthMm * DipPerMm, dlg.HeightMm * DipPerMm, []);
     }
 
     // ---- picking a stamp to place / เลือกตราประทับเพื่อวาง ----

@@ -133,9 +133,8 @@ internal sealed class SplitLinesConverter : IValueConverter
     {
         // A null or non-string value gives an empty array; blank lines and surrounding spaces
         // never become paragraphs.
-        var different = (value as string ?? "").Split('\n',
+        return (value as string ?? "").Split('\n',
             StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        return different;
     }
 
     /// <summary>

@@ -162,12 +162,12 @@ public static class ThaiWrapBox
         var st = Of(box);
         string shown = box.Text;
         int c = box.CaretIndex;
-        bool no_selection = box.SelectionLength == 0;
+        bool noSelection = box.SelectionLength == 0;
 
         // The caret is stepped past the mark and the command is not marked handled, so WPF still
         // runs it on the letter beyond.
         if ((e.Command == EditingCommands.MoveRightByCharacter || e.Command == EditingCommands.Delete)
-            && no_selection && c < shown.Length && shown[c] == Mark)
+            && noSelection && c < shown.Length && shown[c] == Mark)
         {
             st.Busy = true;
             try { box.Select(c + 1, 0); }
@@ -175,7 +175,7 @@ public static class ThaiWrapBox
             return;
         }
         // Backspace likewise steps back over the mark, then deletes the letter before it.
-        if (e.Command == EditingCommands.Backspace && no_selection && c > 0 && shown[c - 1] == Mark)
+        if (e.Command == EditingCommands.Backspace && noSelection && c > 0 && shown[c - 1] == Mark)
         {
             st.Busy = true;
             try { box.Select(c - 1, 0); }

@@ -82,7 +82,7 @@ public sealed partial class NoteRichBox
         object? now = Value(Inline.BaselineAlignmentProperty);
 
         // Toggling off sets Baseline.
-        BaselineAlignment off = now is BaselineAlignment a && a == want
+        BaselineAlignment target = now is BaselineAlignment a && a == want
             ? BaselineAlignment.Baseline : want;
 
         // An empty selection: set the look the next typed text gets.
@@ -90,15 +90,15 @@ public sealed partial class NoteRichBox
         {
             // The font size at the caret may already be scaled. It is restored to full size before
             // any scaling, so toggling never shrinks it twice.
-            bool wasSub = now is BaselineAlignment current && current != BaselineAlignment.Baseline;
+            bool wasScript = now is BaselineAlignment current && current != BaselineAlignment.Baseline;
             if (Value(TextElement.FontSizeProperty) is double size)
             {
                 // Example: a 0.66-scaled 8.8 becomes 13.33 again.
-                double full = wasSub ? size / ScriptScale : size;
-                Selection.ApplyPropertyValue(TextElement.FontSizeProperty, off == BaselineAlignment.Baseline ? full : full * ScriptScale);
+                double full = wasScript ? size / ScriptScale : size;
+                Selection.ApplyPropertyValue(TextElement.FontSizeProperty, target == BaselineAlignment.Baseline ? full : full * ScriptScale);
             }
 
-            Apply(Inline.BaselineAlignmentProperty, off);
+            Apply(Inline.BaselineAlignmentProperty, target);
             return;
         }
 
@@ -119,18 +119,18 @@ public sealed partial class NoteRichBox
                 {
                     // Each run's full size is recovered before scaling, so switching from
                     // superscript to subscript keeps the size instead of scaling again.
-                    bool wasSub = run.BaselineAlignment is BaselineAlignment.Superscript or BaselineAlignment.Subscript;
-                    runs.Add((s, e, wasSub ? run.FontSize / ScriptScale : run.FontSize));
+                    bool wasScript = run.BaselineAlignment is BaselineAlignment.Superscript or BaselineAlignment.Subscript;
+                    runs.Add((s, e, wasScript ? run.FontSize / ScriptScale : run.FontSize));
                 }
             }
         }
 
-        bool arrive = off != BaselineAlignment.Baseline;
+        bool toScript = target != BaselineAlignment.Baseline;
         foreach ((TextPointer s, TextPointer e, double fs) in runs)
         {
             var range = new TextRange(s, e);
-            range.ApplyPropertyValue(Inline.BaselineAlignmentProperty, off);
-            range.ApplyPropertyValue(TextElement.FontSizeProperty, arrive ? fs * ScriptScale : fs);
+            range.ApplyPropertyValue(Inline.BaselineAlignmentProperty, target);
+            range.ApplyPropertyValue(TextElement.FontSizeProperty, toScript ? fs * ScriptScale : fs);
         }
 
         Save();

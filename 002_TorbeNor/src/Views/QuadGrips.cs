@@ -55,8 +55,7 @@ namespace TorbeNor.Views
 
     public static Ellipse New()
     {
-      var grip = new Ellipse { Fill = Fill, Stroke = Stroke, Visibility = Visibility.Collapsed };
-      return grip;
+      return new Ellipse { Fill = Fill, Stroke = Stroke, Visibility = Visibility.Collapsed };
     }
 
     /// <summary>Манипулятор: центр на картинке, размер компенсирован зумом (∝ 1/scale),
