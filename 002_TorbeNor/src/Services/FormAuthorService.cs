@@ -697,27 +697,27 @@ public static class FormAuthorService
     public static byte[] PasteField(byte[] bytes, int pageIndex, Rect rectBase, double pageHeightBase,
         FieldTemplate t)
     {
-        byte[] B = AddField(bytes, pageIndex, rectBase, pageHeightBase, t.Kind, t.Name,
+        byte[] made = AddField(bytes, pageIndex, rectBase, pageHeightBase, t.Kind, t.Name,
             t.FontSizePt > 0 ? t.FontSizePt : 10);
         // The same array coming back means AddField failed or refused the rectangle, so nothing
         // else is applied.
-        if (B == bytes) return bytes;
+        if (made == bytes) return bytes;
 
         // The new field IS the last one on that page — read its widget index back
         // rather than guessing from the name (two copies can share one).
-        var boxes = GetFieldBoxes(B, pageIndex, pageHeightBase);
-        if (boxes.Count == 0) return B;
+        var boxes = GetFieldBoxes(made, pageIndex, pageHeightBase);
+        if (boxes.Count == 0) return made;
         int w = boxes[^1].AnnotIndex;
 
         // The name just given by AddField is passed again so UpdateField keeps it and does not
         // bring back the copied name.
-        B = UpdateField(B, pageIndex, w, boxes[^1].Name, t.Required,
+        made = UpdateField(made, pageIndex, w, boxes[^1].Name, t.Required,
                         t.FontSizePt, t.Options.Length > 0 ? t.Options : null,
                         t.Border, t.Back, setColours: true);
 
         if (!string.IsNullOrWhiteSpace(t.FontFamily))
-            B = SetFieldTextStyle(B, pageIndex, w, t.FontFamily, 0);
-        return B;
+            made = SetFieldTextStyle(made, pageIndex, w, t.FontFamily, 0);
+        return made;
     }
 
     // ================================================================== helpers

@@ -217,16 +217,16 @@ public static class PdfLayers
             props!.Elements["/D"] = cfg;
             props.Elements.Remove("/Configs");
 
-            var off_refs = new HashSet<PdfDictionary>(ReferenceEqualityComparer.Instance);
+            var offGroups = new HashSet<PdfDictionary>(ReferenceEqualityComparer.Instance);
             foreach (var o in off.Elements)
-                if (Resolve(o) is PdfDictionary dg) off_refs.Add(dg);
-            if (off_refs.Count > 0)
+                if (Resolve(o) is PdfDictionary dg) offGroups.Add(dg);
+            if (offGroups.Count > 0)
                 foreach (var p in doc.Pages)
                     if (p.Elements.GetArray("/Annots") is { } annots)
                         foreach (var a in annots.Elements)
                             if (Resolve(a) is PdfDictionary ad
                                 && Resolve(ad.Elements["/OC"]) is PdfDictionary m
-                                && off_refs.Contains(m))
+                                && offGroups.Contains(m))
                                 ad.Elements.SetInteger("/F", ad.Elements.GetInteger("/F") | 0x02);
 
             using var output = new MemoryStream();

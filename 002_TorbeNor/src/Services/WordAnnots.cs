@@ -110,7 +110,7 @@ internal static class WordAnnots
                         continue;
                     var text = a.Elements.GetString("/Contents") ?? "";
                     if (text.Trim().Length > 0)
-                        notes.Add(new Note(a.Elements.GetString("/T") is { Length: > 0 } so ? so : "torbeNor",
+                        notes.Add(new Note(a.Elements.GetString("/T") is { Length: > 0 } author ? author : "torbeNor",
                             text.Trim(), Date(a.Elements.GetString("/M"))));
                 }
                 // Pages with neither links nor notes get no entry. Keys are zero-based page

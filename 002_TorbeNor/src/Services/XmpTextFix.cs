@@ -27,9 +27,9 @@ public static class XmpTextFix
     {
         try
         {
-            var z = Encoding.Latin1;
+            var latin1 = Encoding.Latin1;
             int tailLength = Math.Min(pdf.Length, 8192);
-            string tail = z.GetString(pdf, pdf.Length - tailLength, tailLength);
+            string tail = latin1.GetString(pdf, pdf.Length - tailLength, tailLength);
             var starts = Regex.Matches(tail, @"startxref\s+(\d+)");
             if (starts.Count == 0) return pdf;
             long startxref = long.Parse(starts[^1].Groups[1].Value, CultureInfo.InvariantCulture);
@@ -61,7 +61,7 @@ public static class XmpTextFix
             string trailerItems = Regex.Replace(trailer.Groups[1].Value, @"/(Prev|XRefStm)\s+\d+", "").Trim();
 
             using var ms = new MemoryStream(pdf.Length + bytes.Length + 512);
-            void W(string s) => ms.Write(z.GetBytes(s));
+            void W(string s) => ms.Write(latin1.GetBytes(s));
             ms.Write(pdf);
             if (pdf.Length > 0 && pdf[^1] != '\n') W("\n");
             long objOffset = ms.Position;
@@ -125,15 +125,15 @@ public static class XmpTextFix
     {
         var off = Offset(pdf, startxref, num);
         if (off is not > 0 || off >= pdf.Length) return null;
-        var z = Encoding.Latin1;
+        var latin1 = Encoding.Latin1;
         var s = pdf.AsSpan((int)off!);
         int obj = s.IndexOf(" obj"u8);
         int end = s.IndexOf("endobj"u8);
         if (obj < 0 || end < 0 || obj > 32) return null;
-        var id = Regex.Match(z.GetString(pdf, (int)off!, obj), @"^\s*(\d+)\s+\d+$");
+        var id = Regex.Match(latin1.GetString(pdf, (int)off!, obj), @"^\s*(\d+)\s+\d+$");
         if (!id.Success || Int(id.Groups[1].Value) != num) return null;
         int stream = withStream ? s[..end].IndexOf("stream"u8) : -1;
-        string dict = z.GetString(pdf, (int)off! + obj + 4, (stream < 0 ? end : stream) - obj - 4);
+        string dict = latin1.GetString(pdf, (int)off! + obj + 4, (stream < 0 ? end : stream) - obj - 4);
         if (!withStream) return (dict, null);
         if (stream < 0) return null;
         int start = (int)off! + stream + 6;
@@ -158,7 +158,7 @@ public static class XmpTextFix
     // Walks xref sections through the /Prev chain for num's offset; a free entry gives null.
     private static long? Offset(byte[] pdf, long xrefAt, int num)
     {
-        var z = Encoding.Latin1;
+        var latin1 = Encoding.Latin1;
         for (int hops = 0; hops < 256 && xrefAt > 0 && xrefAt < pdf.Length; hops++) // bounds prev chains
         {
             var s = pdf.AsSpan((int)xrefAt);
@@ -166,7 +166,7 @@ public static class XmpTextFix
             int trailer = s.IndexOf("trailer"u8);
             if (trailer < 0) return null;
             int first = 0, count = 0;
-            foreach (var row in z.GetString(pdf, (int)xrefAt + 4, trailer - 4)
+            foreach (var row in latin1.GetString(pdf, (int)xrefAt + 4, trailer - 4)
                                   .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var f = row.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -179,7 +179,7 @@ public static class XmpTextFix
                 }
             }
             int rest = s[trailer..].IndexOf("startxref"u8);
-            var prev = Regex.Match(z.GetString(pdf, (int)xrefAt + trailer,
+            var prev = Regex.Match(latin1.GetString(pdf, (int)xrefAt + trailer,
                                                rest < 0 ? Math.Min(4096, s.Length - trailer) : rest), @"/Prev\s+(\d+)");
             if (!prev.Success) return null;
             xrefAt = long.Parse(prev.Groups[1].Value, CultureInfo.InvariantCulture);
@@ -351,9 +351,9 @@ public static class XmpTextFix
     {
         try
         {
-            var z = Encoding.Latin1;
+            var latin1 = Encoding.Latin1;
             int tailLength = Math.Min(pdf.Length, 8192);
-            string tail = z.GetString(pdf, pdf.Length - tailLength, tailLength);
+            string tail = latin1.GetString(pdf, pdf.Length - tailLength, tailLength);
             var starts = Regex.Matches(tail, @"startxref\s+(\d+)");
             if (starts.Count == 0) return pdf;
             long startxref = long.Parse(starts[^1].Groups[1].Value, CultureInfo.InvariantCulture);
@@ -412,7 +412,7 @@ public static class XmpTextFix
             string trailerItems = Regex.Replace(items, @"/(Prev|XRefStm)\s+\d+", "").Trim();
 
             using var ms = new MemoryStream(pdf.Length + ciphertext.Length + 512);
-            void W(string s) => ms.Write(z.GetBytes(s));
+            void W(string s) => ms.Write(latin1.GetBytes(s));
             ms.Write(pdf);
             if (pdf.Length > 0 && pdf[^1] != '\n') W("\n");
             long objOffset = ms.Position;
