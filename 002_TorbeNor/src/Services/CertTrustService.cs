@@ -68,8 +68,7 @@ public static class CertTrustService
     {
         string name = SigningService.PdfText(cert.GetNameInfo(X509NameType.SimpleName, false));
         string email = SigningService.PdfText(cert.GetNameInfo(X509NameType.EmailName, false));
-        string date = "D:" + when.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture)
-            + when.ToString("zzz", System.Globalization.CultureInfo.InvariantCulture).Replace(":", "'") + "'";
+        string date = SigningService.PdfDate(when);
         var body = new StringBuilder()
             .Append("%FDF-1.2\n%\u00E2\u00E3\u00CF\u00D3\n")
             .Append("1 0 obj\n<< /FDF << /PPK << /AddressBook << /Entries [")

@@ -222,10 +222,7 @@ public static class SigningService
         // This is read only after every allocation, including the font objects, so it is the first
         // unused object number.
         int tsNum = nextObj;
-        // This is the PDF date form. The "zzz" offset loses its colon and gains a trailing
-        // apostrophe, so +07:00 becomes +07'00'.
-        string ft = "D:" + info.When.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture)
-            + info.When.ToString("zzz", System.Globalization.CultureInfo.InvariantCulture).Replace(":", "'") + "'";
+        string ft = PdfDate(info.When);
         string? contact = string.IsNullOrWhiteSpace(info.ContactInfo) ? null : "/ContactInfo " + PdfText(info.ContactInfo!) + " ";
         bool certify = info.CertifyLevel >= 1 && info.CertifyLevel <= 3;
         string refs = certify
@@ -781,6 +778,14 @@ public static class SigningService
     /// </summary>
     private static string Esc(string s) => s.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)")
                                            .Replace("\r", " ").Replace("\n", " ");
+
+    /// <summary>
+    /// The PDF date form of <paramref name="when"/>, in the Gregorian calendar whatever the locale. The
+    /// "zzz" offset loses its colon and gains a trailing apostrophe, so +07:00 becomes +07'00'.
+    /// </summary>
+    internal static string PdfDate(DateTime when) =>
+        "D:" + when.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture)
+        + when.ToString("zzz", System.Globalization.CultureInfo.InvariantCulture).Replace(":", "'") + "'";
 
     // PDF text string value — ASCII literal when safe, UTF-16BE hex string (FEFF BOM, per PDF 32000-1 §7.9.2.2)
     // when any char falls outside 0x20-0x7E.
