@@ -264,7 +264,7 @@ public partial class MainWindow : FluentWindow
         var unsaved = d.HasUnsavedChanges;
         OpenStampDesignTab(session, tw, th, pieces);
         var made = Doc;
-        if (made == null || made == d || made.StampDesign != session)
+        if (made == null || made == d)
         {
             session.Crop = oldCrop;                    // the source tab stays as it was
             return;
