@@ -86,11 +86,12 @@ public partial class OcrDialog : FluentWindow
             // still the user's intention for a language that allows it.
             _forced = true;
             TyphoonNone.IsChecked = true;
-            _forced = false;
         }
         // Called directly because a radio that was already checked raises no Checked event, yet
-        // the note must follow the new language.
+        // the note must follow the new language. Like the force pass, it writes nothing down.
+        _forced = true;
         Typhoon_Changed(this, new RoutedEventArgs());
+        _forced = false;
     }
 
     private void Typhoon_Changed(object sender, RoutedEventArgs e)
